@@ -1,0 +1,1034 @@
+using System;
+using System.IO;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Timer = System.Timers.Timer;
+using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
+using Path = System.IO.Path;
+using System.Windows.Threading;
+using Un4seen.Bass;
+using System.Diagnostics;
+
+namespace ElveZo
+{
+    public partial class WindowMain
+    {
+        /// <summary>
+        /// Sends every entry queued in filesToSpot to Nuendo, one "insert file" command per file.
+        /// descriptionsToSpot, syncPointToSpot, channelsToSpot and sampleRateToSpot are dequeued in
+        /// step with it, so all five queues must hold the same count and order. The files parameter
+        /// is not read; the queues are the real input.
+        /// </summary>
+        public bool SpotNuendo(string[] files)
+        {
+            if (isRFWP)
+            {
+                BringToForeground();
+            }
+
+            string sResult = "";
+            string spotFiles;
+            // The count is taken once before the loop. Anything enqueued while spotting is not
+            // sent in this call.
+            var ii = filesToSpot.Count;
+            int offset = 0;
+            double timelineCursor = 0; /// track timeline cursor for non-sync importing 
+            int transferSampleRate = GetTransferSampleRate();
+
+            bool bSpotWithHandles = chkSpotWithHandles.IsChecked;
+            if (bSpotWithHandles)
+                bSpotWithHandles = SpotCheck(bSpotWithHandles);
+
+            // sResult is overwritten on each pass, so only the last CallNuendo answer decides
+            // success. An error on an earlier file is lost if the last one answers "ok".
+            while (ii > 0)
+            {
+                var name = descriptionsToSpot.Dequeue();
+                name = Utils.RemoveDiacritics(name);
+                var file = filesToSpot.Dequeue();
+                double syncPoint = syncPointToSpot.Dequeue();
+                var channels = channelsToSpot.Dequeue();
+
+                var sampleRate = (int)sampleRateToSpot.Dequeue();
+                // BASS_STREAM_PRESCAN scans the whole file, so the length and the byte-to-second
+                // conversions below are exact for variable-bitrate files. A failed open returns 0,
+                // and the conversions on it then give no usable values.
+                int stream = Bass.BASS_StreamCreateFile(file, 0, 0, BASSFlag.BASS_STREAM_PRESCAN);
+
+
+                double ultraPoint = 0;
+                if (IsUltra)
+                    ultraPoint = Bass.BASS_ChannelBytes2Seconds(stream, (long)((int)syncPoint * (channels * 2)));
+
+                double totalFileSeconds = Bass.BASS_ChannelBytes2Seconds(stream, Bass.BASS_ChannelGetLength(stream));
+
+
+                if (chkUseDescriptionForRegion.IsChecked == false)
+                {
+                    name = Path.GetFileNameWithoutExtension(file);
+                }
+
+                // With a visible in/out range, the range replaces the zoom bounds. This writes the
+                // shared _zoomStartBytes/_zoomEndBytes/len fields, not locals, and the change
+                // persists after spotting.
+                if (mrkInYellow.Visibility == Visibility.Visible)
+                {
+                    _zoomStartBytes = _rangeStart;
+                    _zoomEndBytes = _rangeEnd;
+                    len = _rangeEnd - _rangeStart;
+                }
+
+                double fileStart = Bass.BASS_ChannelBytes2Seconds(stream, _zoomStartBytes);
+                double fileEnd = Bass.BASS_ChannelBytes2Seconds(stream, _zoomEndBytes);
+                // The length is taken from the unrounded bounds. Rounding start and end afterwards
+                // does not change it.
+                double fileLen = fileEnd - fileStart;
+
+                fileStart = Math.Round(fileStart, 2);
+                fileEnd = Math.Round(fileEnd, 2);
+                
+                // Handles with the first cmbHandles entry: the region is sent as is. Its start and
+                // length are scaled by pitch ratio and file ratio, then adjusted for the solo or
+                // downmix view.
+                if (bSpotWithHandles && cmbHandles.SelectedIndex == 0 && isRegion()) // multiple selected
+                {
+                    // compute bias locked
+                    double fileRatio = FileRatio();
+                    fileStart = PitchRatio(fileStart) * fileRatio;
+                    fileLen = PitchRatio(fileLen) * fileRatio;
+
+                    //  compute bias solo - file start is the same as single located at different channel.
+                    if (IsDmixStereo && _ritem.channels  != 0)
+                    {
+                        // In a stereo downmix the byte positions span all source channels but the
+                        // view shows two. Dividing by the channel count and multiplying by 2 maps
+                        // them back. For example, 6 channels: 3.0 s becomes 1.0 s.
+                        fileStart = fileStart / _ritem.channels  * 2;
+                        fileLen = fileLen / _ritem.channels  * 2;
+                    } else if ((IsDmixMono || iSoloed != 0) && _ritem.channels != 0)
+                    {
+                        fileStart = fileStart / _ritem.channels;
+                        fileLen = fileLen / _ritem.channels;
+                    } else if (_SoundPlayer._IsSplitStereo)
+                    {
+                        if (iSoloed == 0)
+                        {
+                            // Split-stereo with nothing soloed scales the other way, multiplying
+                            // by the split count.
+                            fileStart = fileStart * _SoundPlayer.SplitCount;
+                            fileLen = fileLen * _SoundPlayer.SplitCount;
+                        }
+                    }
+
+                    // The fields are tab separated: file, name, track offset 0, position 0, source
+                    // start, length. double.ToString() uses the current culture, so the decimal
+                    // separator follows the system locale.
+                    spotFiles = "insert file\t" + file + "\t" + name + "\t0\t0" + "\t" + fileStart.ToString() + "\t" +
+                                fileLen.ToString();
+                }
+                else if (bSpotWithHandles && cmbHandles.SelectedIndex != 0 && isRegion())
+                {
+                    // rowItem is not used further here.
+                    var rowItem = GetFileInfo();
+                    // The handle start is already in seconds. It gets the pitch ratio but not the
+                    // file ratio, unlike the zoom bounds below.
+                    double start = PitchRatio(GetHandleSeconds());
+                    double fileRatio = FileRatio();
+                    start = Math.Round(start, 2);
+                    fileStart = start;
+                    fileLen = PitchRatio(fileLen) * fileRatio;
+                    double zoomStart = PitchRatio(Bass.BASS_ChannelBytes2Seconds(stream, _zoomStartBytes) * fileRatio);
+                    double zoomEnd = PitchRatio(Bass.BASS_ChannelBytes2Seconds(stream, _zoomEndBytes) * fileRatio);
+
+                    
+                    //  handel bias solo
+                    if (IsDmixStereo && _ritem.channels  != 0)
+                    {
+                        // In the stereo-downmix case only the length is rescaled. zoomStart and
+                        // zoomEnd stay in full-channel seconds for the comparison below.
+                        fileLen = fileLen / _ritem.channels  * 2;
+                    }
+                    else
+                    if (IsDmixMono || iSoloed != 0)
+                    {
+                        // This branch has no channels != 0 guard, unlike the matching branch in
+                        // SpotReaper. A zero channel count makes these results Infinity or NaN.
+                        zoomStart = zoomStart / _ritem.channels ;
+                        zoomEnd = zoomEnd / _ritem.channels;
+                        fileLen = fileLen / _ritem.channels;
+                    } else if (_SoundPlayer._IsSplitStereo)
+                    {
+                        if (iSoloed == 0)
+                        {
+                            zoomStart = zoomStart * _SoundPlayer.SplitCount;
+                            fileLen = fileLen * _SoundPlayer.SplitCount;
+                        }
+                    }
+
+                    // A handle reaching before the file start is clamped to 0.
+                    if (fileStart <= 0)
+                    {
+                        fileStart = 0;
+                    }
+
+                    // When the region starts before the handle-adjusted start, the region's own
+                    // bounds win for both start and length.
+                    if (zoomStart < fileStart)
+                    {
+                        fileStart = zoomStart;
+                        fileLen = zoomEnd - zoomStart;
+                    }
+
+                    // The length is cut so start + length never passes the end of the file.
+                    if (fileStart + fileLen > totalFileSeconds)
+                        fileLen = totalFileSeconds - fileStart;
+
+                    fileLen = Math.Round(fileLen, 2);
+
+                    spotFiles = "insert file\t" + file + "\t" + name + "\t0\t0"  + "\t" + fileStart.ToString() + "\t" +
+                                fileLen.ToString();
+
+                }
+                else
+                {
+                    if (IsUltra)
+                    {
+                        // Casting to long drops the fraction before negating. The Ultra offset is
+                        // passed as whole negative seconds.
+                        ultraPoint = (long)PitchRatio(ultraPoint);
+                        ultraPoint *= -1;
+                    }
+                    /// for non solo scenarios
+
+                    fileStart = 0;
+                    // Without a visible sync marker, no sync offset is sent.
+                    if (mrkSync.Visibility == Visibility.Hidden)
+                        ultraPoint = 0;
+
+                    // Sync placement is used only for a real sync point (> 1) and not in-line
+                    // mode. Otherwise the file goes at timelineCursor.
+                    if (syncPoint > 1 && chkSpotInLine.IsChecked != true)
+                        spotFiles = "insert file\t" + file + "\t" + name + "\t" + offset.ToString() + "\t" + ultraPoint.ToString() + "\t" +
+                                    fileStart.ToString() + "\t" + totalFileSeconds.ToString();
+                    else
+                        spotFiles = "insert file\t" + file + "\t" + name + "\t" + offset.ToString() + "\t" +
+                                    timelineCursor.ToString() + "\t" + fileStart.ToString() + "\t" + totalFileSeconds.ToString(); // in-line placement
+
+                    // ii is at least 1 inside the loop, so this always runs, even for the last
+                    // file.
+                    if (ii > 0)
+                    {
+                        if (chkSpotInLine.IsChecked == true)
+                        {
+                            // In-line mode butts files end to end. For example, clips of 2.5 s and
+                            // 4 s land at 0 and 2.5.
+                            timelineCursor += totalFileSeconds;
+                        }
+                        else
+                        {
+                            offset++; // place on new track in Nuendo;
+                        }
+                    }
+                }
+
+                // The stream is freed before the workstation call. Only the built command string
+                // is needed from here on.
+                if (stream != 0)
+                    Bass.BASS_StreamFree(stream);
+                sResult = CallNuendo(spotFiles);
+                ii--;
+            }
+
+            // The Nuendo link is released once after all files, whatever the result.
+            HangUpNuendo();
+
+            // Success is a case-insensitive "ok". An empty answer is failure but shows no error
+            // box.
+            if (sResult.ToLower().CompareTo("ok") == 0)
+            {
+                if (isRFWP)
+                    ShowInfoStripMessage("Spotted REF!!");
+                else
+                    ShowInfoStripMessage("SPOTTED!!");
+            }
+            else{
+                this.Focus();
+                if (sResult != "")
+                    ShowMessage(LogEventType.Error, "Nuendo Spot with Handles Error:",  sResult, null);
+            }
+            
+            if (sResult.ToLower().CompareTo("ok") == 0)
+                return true;
+            return false;
+        }
+
+        /// <summary>
+        /// Sends all queued files to Reaper in a single "XferFile" command, tab separated. Like
+        /// SpotNuendo, it drains filesToSpot and ignores the files parameter.
+        /// </summary>
+        public bool XferToReaper(string[] files)
+        {
+            var ii = filesToSpot.Count;
+            string spotFiles = "XferFile";
+            while (ii > 0)
+            {
+                var file = filesToSpot.Dequeue();
+                spotFiles += "\t" + file;
+
+                ii--;
+            }
+
+            // Commands over 4194304 characters (4 Mi) are refused. At that point the queue has
+            // already been emptied, so the selection must be queued again.
+            if (spotFiles.Length > 4194304)
+            {
+                ShowMessage(LogEventType.Information, "Xfer Error: Too many records selected!!",
+                        "Please reduce the amount and try again.", null);
+
+                return false;
+            }
+
+            string sResult = CallReaper(spotFiles);
+            // An empty answer still shows the completion strip but returns false.
+            if (sResult.ToLower().CompareTo("ok") == 0 || sResult.ToLower().CompareTo("") == 0)
+            {
+                if (isRFWP)
+                    ShowInfoStripMessage("XFER Ref Complete!!");
+                else
+                    ShowInfoStripMessage("File(s) XFERed!!");
+            }
+
+            if (sResult.ToLower().CompareTo("ok") == 0)
+                return true;
+            return false;
+        }
+
+        /// <summary>
+        /// Timer callback that polls Reaper for the open project and its transfer folder.
+        /// System.Timers fires on a pool thread, so all work is marshalled to the UI thread by a
+        /// blocking Invoke. It also runs directly, with null arguments, from ReaperTimerStart.
+        /// </summary>
+        private void ReaperSessionProc(Object source, ElapsedEventArgs e)
+        {
+            this.Dispatcher.Invoke(new Action(() => //from file thread now part of main GUI thread
+                {
+                    TargetApp ta = RegionSpotting();
+                    // Polling happens only when the target app is Reaper and this window is
+                    // active, so Reaper is not queried while the window is in the background.
+                    if (ta.sTargetAppProc.ToLower().CompareTo("reaper") == 0 && self.IsActive)
+                    {
+                        Process[] p = Process.GetProcessesByName(ta.sTargetAppProc);
+                        var sfPath = "";
+                        if (p.Length != 0)
+                        {
+                            string spotFiles = "GetProjName";
+                            string answer = CallReaper(spotFiles);
+                            
+                            var resultA = "";
+                            // The answer has the form "<project path>&&<transfer folder>". Without
+                            // "&&" the whole answer is taken as the project and sfPath stays
+                            // empty.
+                            int iPos = answer.IndexOf("&&");
+                            if (iPos >= 0)
+                            {
+                                resultA = answer.Substring(0, iPos);
+                                sfPath = answer.Substring(iPos + 2, answer.Length - iPos - 2);
+                            }
+                            else
+                            {
+                                resultA = answer;
+                            }
+
+                            // "ok", "error", "none" or an empty answer means no project is open.
+                            // ReaperProject keeps its previous value in this case.
+                            if (resultA.CompareTo("ok") == 0 || resultA.CompareTo("error") == 0 ||
+                                resultA.CompareTo("none") == 0 || resultA.Length == 0)
+                            {
+                                lblActiveProject.Content = "(none)";
+                            }
+                            else
+                            {
+                                var filename = Path.GetFileName(resultA);
+                                var path = Path.GetDirectoryName(resultA);
+
+                                ReaperProject = resultA;
+                                lblActiveProject.Content = Utils.TruncatePath(filename, 35);
+                                lblActiveProject.ToolTip = resultA;
+
+                                // When auto-switching is off, the transfer path is taken directly
+                                // from Reaper's reported folder. When it is on, ReadPath below
+                                // decides instead.
+                                if (!(bool)chkAutoSwitchingPaths.IsChecked)
+                                {
+                                    if (settings.strTransferPath != sfPath)
+                                    {
+                                        SetMark("Transfer Path Changed!");
+                                    }
+                                    settings.strTransferPath = sfPath;
+                                    lblTransferPath.Content = Utils.TruncatePath(settings.strTransferPath, 40);
+                                    lblTransferPath.ToolTip = settings.strTransferPath;
+                                }
+                            }
+
+                            // Auto-switching is skipped until a project has ever been seen.
+                            if (ReaperProject == "")
+                            {
+                                lblActiveProject.Content = "(none)";
+
+                                return;
+                            }
+                        }
+                        else
+                        {
+                            lblActiveProject.Content = "(none)";
+                        }
+
+                        if (chkAutoSwitchingPaths.IsChecked == true)
+                        {
+                            ReadPath();
+                        }
+                    }
+                }),
+                DispatcherPriority.Normal);
+        }
+
+        /// <summary>
+        /// Polling starts only when the configured app is Reaper and auto-switching or
+        /// session-folder following is on. If both are on, the second block replaces the first
+        /// timer, so only one timer ever runs. Each block polls once right away so the labels
+        /// update without waiting 7 s.
+        /// </summary>
+        private void ReaperTimerStart()
+        {
+            var app = settings.AppName;
+            if (app.ToLower().CompareTo("reaper") == 0)
+            {
+                if (chkAutoSwitchingPaths.IsChecked == true)
+                {
+                    ReaperSessionProc(null, null);
+                    ReaperTimerStop();
+                    reaperTimer = new Timer();
+                    reaperTimer.Elapsed += ReaperSessionProc; // Uses an event handler instead of a delegate
+                    reaperTimer.Interval = 7000;
+                    reaperTimer.Enabled = true;
+                }
+
+                if (chkFollowSessionFolder.IsChecked == true)
+                {
+                    ReaperSessionProc(null, null);
+                    ReaperTimerStop();
+                    reaperTimer = new Timer();
+                    reaperTimer.Elapsed += ReaperSessionProc; // Uses an event handler instead of a delegate
+                    reaperTimer.Interval = 7000;
+                    reaperTimer.Enabled = true;
+                }
+
+            }
+            else
+            {
+                ReaperTimerStop();
+            }
+        }
+
+        /// <summary>
+        /// The disposed timer stays referenced in reaperTimer. Calling this again disposes it
+        /// again, which Timer.Dispose tolerates.
+        /// </summary>
+        private void ReaperTimerStop()
+        {
+            if (reaperTimer != null)
+            {
+                reaperTimer.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Reaper counterpart of SpotNuendo. It uses the same queues and scaling, but with Reaper's
+        /// "SpotFile" and "SpotMultiFile..." commands.
+        /// </summary>
+        public bool SpotReaper(string[] files)
+        {
+            string sResult = "";
+            string spotFiles;
+            var ii = filesToSpot.Count;
+            int offset = 0;
+            int transferSampleRate = GetTransferSampleRate();
+
+            bool bSpotWithHandles = chkSpotWithHandles.IsChecked;
+            if (bSpotWithHandles)
+                bSpotWithHandles = SpotCheck(bSpotWithHandles);
+
+            while (ii > 0)
+            {
+                var name = descriptionsToSpot.Dequeue();
+               
+                name = Utils.RemoveDiacritics(name);
+                
+                var file = filesToSpot.Dequeue();
+                /// Reaper: Turn off possible external Atmos import syncing.
+                double syncPoint = 0;
+
+                var channels = channelsToSpot.Dequeue();
+
+                var sampleRate = (int)sampleRateToSpot.Dequeue();
+
+                int stream = Bass.BASS_StreamCreateFile(file, 0, 0, BASSFlag.BASS_STREAM_PRESCAN);
+
+                // With syncPoint fixed at 0, ultraPoint is always 0 (or -0).
+                double ultraPoint = Bass.BASS_ChannelBytes2Seconds(stream, (long)(syncPoint * (channels * 2)));
+                ultraPoint *= -1; // ultra is negative offset
+
+                double totalFileSeconds = Bass.BASS_ChannelBytes2Seconds(stream, Bass.BASS_ChannelGetLength(stream));
+
+
+                if (chkUseDescriptionForRegion.IsChecked == false)
+                {
+                    name = Path.GetFileNameWithoutExtension(file);
+                }
+
+                if (mrkInYellow.Visibility == Visibility.Visible)
+                {
+                    _zoomStartBytes = _rangeStart;
+                    _zoomEndBytes = _rangeEnd;
+                    len = _rangeEnd - _rangeStart;
+                }
+
+                double fileStart = Bass.BASS_ChannelBytes2Seconds(stream, _zoomStartBytes);
+                double fileEnd = Bass.BASS_ChannelBytes2Seconds(stream, _zoomEndBytes);
+                double fileLen = fileEnd - fileStart;
+
+                fileStart = System.Math.Round(fileStart, 2);
+                fileEnd = System.Math.Round(fileEnd, 2);
+
+                
+                if (bSpotWithHandles && cmbHandles.SelectedIndex == 0 && isRegion()) // multiple selected
+                {
+                    // compute bias locked
+                    double fileRatio = FileRatio();
+                    fileStart = PitchRatio(fileStart) * fileRatio;
+                    fileLen = PitchRatio(fileLen) * fileRatio;
+
+                    //  compute bias solo - file start is the same as single located at different channel.
+                    if (IsDmixStereo && _ritem.channels  != 0)
+                    {
+                        fileStart = fileStart / _ritem.channels  * 2;
+                        fileLen = fileLen / _ritem.channels  * 2;
+                    } else if ((IsDmixMono || iSoloed != 0) && _ritem.channels != 0)
+                    {
+                        fileStart = fileStart / _ritem.channels;
+                        fileLen = fileLen / _ritem.channels;
+                    } else if (_SoundPlayer._IsSplitStereo)
+                    {
+                        if (iSoloed == 0)
+                        {
+                            fileStart = fileStart * _SoundPlayer.SplitCount;
+                            fileLen = fileLen * _SoundPlayer.SplitCount;
+                        }
+                    }
+
+                    spotFiles = "SpotFile\t" + file + "\t" + name + "\t"
+                                + fileStart.ToString() + "\t" + fileLen.ToString();
+                }
+                else if (bSpotWithHandles && cmbHandles.SelectedIndex != 0 && isRegion())
+                {
+                    var rowItem = GetFileInfo();
+                    double start = PitchRatio(GetHandleSeconds());
+                    double fileRatio = FileRatio();
+                    start = System.Math.Round(start, 2);
+                    fileStart = start;
+                    fileLen = PitchRatio(fileLen) * fileRatio;
+                    double zoomStart = PitchRatio(Bass.BASS_ChannelBytes2Seconds(stream, _zoomStartBytes) * fileRatio);
+                    double zoomEnd = PitchRatio(Bass.BASS_ChannelBytes2Seconds(stream, _zoomEndBytes) * fileRatio);
+
+
+                    //  handel bias solo
+                    if (IsDmixStereo && _ritem.channels  != 0)
+                    {
+                        fileLen = fileLen / _ritem.channels  * 2;
+                    }
+                    else 
+                    if ((IsDmixMono || iSoloed != 0) && _ritem.channels != 0)
+                    {
+                        zoomStart = zoomStart / _ritem.channels ;
+                        zoomEnd = zoomEnd / _ritem.channels;
+                        fileLen = fileLen / _ritem.channels;
+                    } else if (_SoundPlayer._IsSplitStereo)
+                    {
+                        if (iSoloed == 0)
+                        {
+                            zoomStart = zoomStart * _SoundPlayer.SplitCount;
+                            fileLen = fileLen * _SoundPlayer.SplitCount;
+                        }
+                    }
+                    
+
+                    if (fileStart <= 0)
+                    {
+                        fileStart = 0;
+                    }
+
+                    if (zoomStart < fileStart)
+                    {
+                        fileStart = zoomStart;
+                        fileLen = zoomEnd - zoomStart;
+                    }
+
+                    if (fileStart + fileLen > totalFileSeconds)
+                        fileLen = totalFileSeconds - fileStart;
+
+                    fileLen = Math.Round(fileLen, 2);
+
+                    spotFiles = "SpotFile\t" + file + "\t" + name + "\t"
+                                + fileStart.ToString() + "\t" + fileLen.ToString();
+                }
+                else
+                {
+                    fileStart = 0;
+
+                    /// REMOVED TIMECODE FROM IMPORT TO REAPER DUE TO NOT READING TIMEBASE TYPES
+                    if (syncPoint > 1 && !(bool)chkSpotInLine.IsChecked) /// in-line uses same xfer call of old method.
+                        spotFiles = "SpotMultiFileOnMultiTrack\t" + file + "\t" + name + "\t" + offset.ToString() + "\t" +
+                                    ultraPoint.ToString() + "\t" + fileStart.ToString() + "\t" +
+                                    totalFileSeconds.ToString();
+                    else if ((bool)chkSpotInLine.IsChecked)
+                        spotFiles = "SpotMultiFileInLine\t" + file + "\t" + name + "\t" + offset.ToString();
+                    else
+                        spotFiles = "SpotMultiFileOnMultiTrack\t" + file + "\t" + name + "\t" + offset.ToString();
+
+
+                    // The track offset advances only in multitrack mode. In-line placement is left
+                    // to Reaper.
+                    if (ii > 0 && ((chkSpotInLine.IsChecked) == false))
+                    {
+                        offset++; // place on new track in Reaper
+                    }
+                }
+
+                if (stream != 0)
+                    Bass.BASS_StreamFree(stream);
+                sResult = CallReaper(spotFiles);
+
+                ii--;
+
+                // After the last file, the result is judged and the method returns. The lines
+                // after the loop are reached only when the queue was empty, and then they return
+                // false.
+                if (ii <= 0)
+                {
+                    if (sResult.ToLower().CompareTo("ok") == 0)
+                        return true;
+
+                    // Focus can throw if the window is closing. The error message is still wanted,
+                    // so any failure is ignored.
+                    try
+                    {
+                        this.Focus();
+                    }
+                    catch
+                    {
+                    }
+
+                    if (sResult != "")
+                        ShowMessage(LogEventType.Error, "REAPER Spotting Error:", "If you keep seeing this Error...Reinstall the REAPER RPI Plugin from the full installer.\r\n\r\n" + sResult, null);
+
+                    return false;
+                }
+            }
+            if (sResult.ToLower().CompareTo("ok") == 0)
+                return true;
+
+            return false;
+        }
+
+        public void HidePeekTreeIfNotPinned()
+        {
+            if (chkPeekTreePin.IsChecked == false)
+                expLeft.IsExpanded = false;
+        }
+
+        /// <summary>
+        /// A click on a root node sets isRootClicked, and that click is swallowed here.
+        /// _isPeekTreeHidable is cleared while the item is handled.
+        /// </summary>
+        private void treePeektreeItem_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            if (isRootClicked == true)
+            {
+                isRootClicked = false;
+                return;
+            }
+
+            TabState = 4;
+            _isPeekTreeHidable = false;
+            treePeektreeItemSelectedHandlerD();
+            _isPeekTreeHidable = true;
+        }
+
+        private void treePeektreeItem_KeyUp(object sender, KeyEventArgs e)
+        {
+            // Return appears on both sides of the ||, so only Return triggers the search.
+            if (e.Key == Key.Return ||
+                e.Key == Key.Return )
+            {
+                e.Handled = true;
+                FillResults(true);
+                return;
+            }
+
+            if (e.Key == Key.OemPlus)
+            {
+                // OemPlus (the '+' key) copies a recent search into favourites. It looks the key
+                // up in RecentSearches even when the item is a favourite, and indexing with a key
+                // that is not there throws KeyNotFoundException.
+                var item = treePeekTree.SelectedItem as TreeItemDelete;
+                if (item == null) return;
+                if (item.sKey.Length > 0)
+                {
+                    ptH.AddFaveSearchTerms(settings.RecentSearches[item.sKey]);
+                    return;
+                }
+            }
+
+            return;
+        }
+
+        /// <summary>
+        /// Previews a file from the tree as a synthetic row, with store, cloud and Wwise modes
+        /// cleared first.
+        /// </summary>
+        public void treePeektreePlayItem(string sFn)
+        {
+            _SoundPlayer.Pause();
+            var ritem = new SelectedRow();
+            var fi = new FileInfo(sFn);
+            ritem.sFolder = fi.Directory.ToString();
+            ritem.sSourceFilename = fi.Name.ToString();
+            ritem.sDescription = Path.GetFileNameWithoutExtension(ritem.sSourceFilename);
+            _bCopiedToTransfer = true; // to make the path work correctly as mp3 preview.
+
+            IsUnPurchasedCP = false;
+            IsCPMasterDBFiles = false;
+            dataGridResults.AllowDrag = true;
+            dataGridResults.SelectionMode = SelectionMode.Extended;
+            IsWwiseRecall = false;
+            IsPreviewCloud = false;
+            // The flag is set only for the duration of dgdGlobalRowChanged.
+            bImgTreeTargetClicked = true;
+            dgdGlobalRowChanged(ritem);
+            bImgTreeTargetClicked = false;
+        }
+
+        /// <summary>
+        /// Dispatches on the tree item's Name: recent or favourite search, history file,
+        /// transferred file, transfer path, or Wwise object.
+        /// </summary>
+        private void treePeektreeItemSelectedHandlerD()
+        {
+            IsWwiseRecall = false;
+            var item = treePeekTree.SelectedItem as TreeItemDelete;
+            if (item != null)
+            {
+                string sKey = item.sKey;
+
+                // Suggestion callbacks are disabled while the boxes are filled, so setting Text
+                // does not fire lookups. They are re-enabled after filling.
+                if (_acmBingSuggestion1 != null)
+                    _acmBingSuggestion1.callFunction = 0;
+                if (_acmBingSuggestion2 != null)
+                    _acmBingSuggestion2.callFunction = 0;
+                if (_acmBingSuggestion3 != null)
+                    _acmBingSuggestion3.callFunction = 0;
+                if (_acmBingSuggestion4 != null)
+                    _acmBingSuggestion4.callFunction = 0;
+
+                if (item.Name.CompareTo("RecentSearchItems") == 0)
+                {
+                    // The stored fields and values are tab separated and must hold at least four
+                    // entries, or the indexing throws IndexOutOfRangeException.
+                    string[] fieldsSplit = settings.RecentSearches[sKey].Fields.Split('\t');
+                    string[] valuesSplit = settings.RecentSearches[sKey].Values.Split('\t');
+
+                    cboSearch1.Text = (String)fieldsSplit[0].ToString();
+                    if (chkThesaurus.IsChecked == false)
+                        cboSearch2.Text = (String)fieldsSplit[1].ToString();
+                    cboSearch3.Text = (String)fieldsSplit[2].ToString();
+                    cboSearch4.Text = (String)fieldsSplit[3].ToString();
+
+                    if (chkThesaurus.IsChecked == false)
+                        txtBoxSearch2.Text = (String)valuesSplit[1].ToString();
+                    else
+                    {
+                        txtBoxSearch2.Text = "";
+                        if (_acmBingSuggestion1 != null)
+                            _acmBingSuggestion1.callFunction = 1;
+                    }
+                    // Box 1 is cleared first and then set, so a change event fires even if the
+                    // text is the same. _acmBingSuggestion1 is dereferenced here without the null
+                    // check used around it.
+                    txtBoxSearch1.Text = "";
+                    _acmBingSuggestion1._callFillResult = true;
+                    txtBoxSearch1.Text = (String)valuesSplit[0].ToString();
+                    txtBoxSearch3.Text = (String)valuesSplit[2].ToString();
+                    txtBoxSearch4.Text = (String)valuesSplit[3].ToString();
+
+                    if (_acmBingSuggestion1 != null)
+                        _acmBingSuggestion1.callFunction = 1;
+                    if (_acmBingSuggestion2 != null)
+                        _acmBingSuggestion2.callFunction = 1;
+                    if (_acmBingSuggestion3 != null)
+                        _acmBingSuggestion3.callFunction = 1;
+                    if (_acmBingSuggestion4 != null)
+                        _acmBingSuggestion4.callFunction = 1;
+
+                    // In thesaurus mode the search is left to the suggestion callback instead of
+                    // running here.
+                    if (chkThesaurus.IsChecked == false)
+                        FillResults(false);
+                    HidePeekTreeIfNotPinned();
+                }
+                else if (item.Name.CompareTo("FaveSearchItems") == 0)
+                {
+                    string[] fieldsSplit = settings.FaveSearches[sKey].Fields.Split('\t');
+                    string[] valuesSplit = settings.FaveSearches[sKey].Values.Split('\t');
+
+                    cboSearch1.Text = (String)fieldsSplit[0].ToString();
+                    cboSearch2.Text = (String)fieldsSplit[1].ToString();
+                    cboSearch3.Text = (String)fieldsSplit[2].ToString();
+                    cboSearch4.Text = (String)fieldsSplit[3].ToString();
+
+                    txtBoxSearch2.Text = (String)valuesSplit[1].ToString();
+                    txtBoxSearch3.Text = (String)valuesSplit[2].ToString();
+                    txtBoxSearch4.Text = (String)valuesSplit[3].ToString();
+
+                    if (chkThesaurus.IsChecked == false)
+                        txtBoxSearch2.Text = (String)valuesSplit[1].ToString();
+                    else
+                    {
+                        txtBoxSearch2.Text = "";
+                        if (_acmBingSuggestion1 != null)
+                            _acmBingSuggestion1.callFunction = 1;
+                    }
+
+                    _acmBingSuggestion1._callFillResult = true;
+                    txtBoxSearch1.Text = (String)valuesSplit[0].ToString();
+
+                    if (_acmBingSuggestion1 != null)
+                        _acmBingSuggestion1.callFunction = 1;
+                    if (_acmBingSuggestion2 != null)
+                        _acmBingSuggestion2.callFunction = 1;
+                    if (_acmBingSuggestion3 != null)
+                        _acmBingSuggestion3.callFunction = 1;
+                    if (_acmBingSuggestion4 != null)
+                        _acmBingSuggestion4.callFunction = 1;
+
+                    if (chkThesaurus.IsChecked == false)
+                        FillResults(false);
+
+                    HidePeekTreeIfNotPinned();
+                } else if (item.Name.CompareTo("HistoryFile") == 0)
+                {
+                    if (!bSearched) InitWaveForm();
+                    _SoundPlayer.Stop();
+                    var ritem = new SelectedRow();
+                    // The tooltip holds the full path or http URL of the played file.
+                    var sPath = item.ToolTip.ToString();
+                    if (sPath.StartsWith("http"))
+                    {
+                        ritem.sSourceFilename = Utils.getFileNameFromHttpPath(sPath);
+                        ritem.sFolder = Utils.getDirectoryFromHttpPath(sPath);
+                        ritem.sDescription = ritem.sSourceFilename;
+                    }
+                    else
+                    {
+                        var fi = new FileInfo(sPath);
+                        ritem.sFolder = fi.Directory.ToString();
+                        ritem.sSourceFilename = fi.Name.ToString();
+                        ritem.sDescription = Path.GetFileNameWithoutExtension(ritem.sSourceFilename);
+                    }
+                    self.IsExtracted = false;
+                    self.IsReversed = false;
+                    IsPreviewCloud = false;
+                    dgdGlobalRowChanged(ritem);
+                } else if (item.Name.CompareTo("RecentTransferedFile") == 0)
+                {
+                    if (!bSearched) InitWaveForm();
+                    _SoundPlayer.Stop();
+                    var ritem = new SelectedRow();
+                    string str = settings.RecentTransferedFiles[sKey].sSrcFile.ToString();
+
+                    // Whether the stored path was encrypted is noted before decrypting, so an http
+                    // folder can be re-encrypted in the same form.
+                    bool isItEncrypted = Encryption.IsEncrypt(str);
+
+                    str = Encryption.Decrypt(str);
+                    if (str.StartsWith("http"))
+                    {
+                        ritem.sSourceFilename = Utils.getFileNameFromHttpPath(str);
+                        var path = Utils.getDirectoryFromHttpPath(str);
+                        ritem.sFolder = isItEncrypted ? Encryption.EncryptWithEncryptedString(path) : path;
+                        ritem.sDescription = ritem.sSourceFilename;
+                    }
+                    else
+                    {
+                        var fi = new FileInfo(str);
+                        ritem.sFolder = fi.Directory.ToString();
+                        ritem.sSourceFilename = fi.Name.ToString();
+                        ritem.sDescription = Path.GetFileNameWithoutExtension(ritem.sSourceFilename);
+                    }
+
+                    self.IsExtracted = false;
+                    self.IsReversed = false;
+                    IsPreviewCloud = false;
+                    dgdGlobalRowChanged(ritem);
+                    HidePeekTreeIfNotPinned();
+                } else if (item.Name.CompareTo("RecentXferPath") == 0)
+                {
+                    settings.strTransferPath = item.ToolTip.ToString();
+                    FinalizeTransferPath(false);
+                    HidePeekTreeIfNotPinned();
+                } else if (item.Name.CompareTo("WwiseObjectItem") == 0)
+                {
+                    if (!bSearched) InitWaveForm();
+                    if (IsWwiseTransfer)
+                    {
+                        return;
+                    }
+
+                    // The handler already runs on the UI thread, so Invoke executes inline. The
+                    // return inside leaves only the lambda.
+                    this.Dispatcher.Invoke(new Action(() => //from file thread now part of main GUI thread
+                        {
+                            var enumKvp = settings.WwiseObjectItems.GetEnumerator();
+                            while (enumKvp.MoveNext())
+                            {
+                                var kvp = enumKvp.Current;
+                                if (kvp.Key == item.sKey)
+                                {
+                                    if (!IsWwiseConnected)
+                                    {
+                                        // Connection is tried lazily on first use. On failure a
+                                        // beep and a mark are shown, and nothing is recalled.
+                                        if (IsRunningWwise() && BH_Waapi_Connect(WWise_Port))
+                                        {
+                                            IsWwiseConnected = true;
+                                        }
+                                        else
+                                        {
+                                            _SoundPlayer.Pause();
+                                            System.Media.SystemSounds.Beep.Play();
+                                            SetMark("Failed to Connect to Wwise!");
+                                            return;
+                                        }
+                                    }
+
+                                    if (IsWwiseConnected)
+                                    {
+                                        MyProjectInfo myProject = new MyProjectInfo();
+                                        if (BH_Waapi_GetProjectName(ref myProject))
+                                        {
+                                            TabState = 7;
+                                            var regionTag = kvp.Value.sGUID;
+                                            var srcFullPath = kvp.Value.sSrcFile;
+
+                                            _SoundPlayer.Stop();
+                                            _ritemForWwiseRecall = new SelectedRow();
+
+                                            var fi1 = new FileInfo(srcFullPath);
+                                            _ritemForWwiseRecall.sFolder = fi1.Directory.ToString();
+                                            _ritemForWwiseRecall.sSourceFilename = fi1.Name.ToString();
+                                            _ritemForWwiseRecall.sDescription =
+                                                Path.GetFileNameWithoutExtension(
+                                                    _ritemForWwiseRecall.sSourceFilename);
+
+                                            _bCopiedToTransfer = true; // to make the path work correctly.
+                                            IsExtracted = IsReversed = false;
+                                            _ritemForWwiseRecall.getSampleRate();
+                                            IsUnPurchasedCP = false;
+                                            IsCPMasterDBFiles = false;
+                                            IsWwiseRecall = true;
+                                            IsPreviewCloud = false;
+                                            dgdGlobalRowChanged(_ritemForWwiseRecall);
+
+                                            // Object properties are read only when the stored
+                                            // project name matches the open Wwise project.
+                                            // Otherwise only the source file is previewed.
+                                            if (IsWwiseConnected)
+                                            {
+                                                if (kvp.Value.sProjectName == myProject.name)
+                                                {
+                                                    // avoid filter out at preview
+                                                    IsWwiseRecall = true;
+                                                    m_isMasterRecall = true;
+                                                    readPropertyFromWwiseObject(regionTag);
+                                                    m_isMasterRecall = false; // completion of master recall
+                                                }
+                                            }
+                                        }
+                                    }
+
+                                    break;
+                                }
+                            }
+                        }),
+                        DispatcherPriority.Normal);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The player has to be initialised before the first preview when no search has run yet.
+        /// </summary>
+        private void InitWaveForm()
+        {
+            _SoundPlayer.InitBASS();
+            _SoundPlayer.VSTSetup();
+            var waveEngine = WaveformEngine.Instance;
+            waveformTimeline.RegisterSoundPlayer(waveEngine);
+        }
+
+        /// <summary>
+        /// Writes the file without the from..to range into a temporary file that is kept after
+        /// disposal, and returns its path. It returns "" on failure or for any extension other than
+        /// wav, bwf, mp3, ogg, aif or aiff; the extension check ignores case.
+        /// </summary>
+        private string CreateFileWithoutRegion(SelectedRow ritem, long from, long to)
+        {
+            var file = ritem.sFullPath;
+            var resampleFile = "";
+
+            string ext = Path.GetExtension(file);
+            bool bWriteResult = false;
+
+            using (var tf = new TemporaryFile())
+            {
+                // canDeleted = false keeps the file on disk when the using block disposes it, so
+                // the returned path stays valid.
+                tf.canDeleted = false;
+                resampleFile = tf.FilePath;
+
+                if (ext.ToLower().CompareTo(".wav") == 0 ||
+                    ext.ToLower().CompareTo(".bwf") == 0)
+                {
+                    bWriteResult = WriteFileWithoutRegionWave(file, resampleFile, from, to);
+                } else if (ext.ToLower().CompareTo(".mp3") == 0)
+                {
+                    bWriteResult = WriteFileWithoutRegionBass(file, resampleFile, from, to);
+                } else if (ext.ToLower().CompareTo(".ogg") == 0)
+                {
+                    bWriteResult = WriteFileWithoutRegionBass(file, resampleFile, from, to);
+                } else if (ext.ToLower().CompareTo(".aif") == 0)
+                {
+                    bWriteResult = WriteFileWithoutRegionBass(file, resampleFile, from, to);
+                } else if (ext.ToLower().CompareTo(".aiff") == 0)
+                {
+                    bWriteResult = WriteFileWithoutRegionBass(file, resampleFile, from, to);
+                }
+            }
+
+            if (bWriteResult == false) return "";
+            return resampleFile;
+        }
+    }
+}

@@ -1,0 +1,978 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Media;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using Un4seen.Bass;
+using Un4seen.Bass.AddOn.Mix;
+
+namespace ElveZo
+{
+	public partial class WindowMain
+	{
+		/// <summary>
+		/// Soloing the channel that is already soloed clears the solo instead. Otherwise every
+		/// other channel's mute box is checked, all levels are zeroed except this one, and the
+		/// matrix is rebuilt. The mute boxes and message only change when not extracted.
+		/// </summary>
+		private void SoloChan5()
+		{
+			if (iSoloed == 5)
+			{
+				SoloClear();
+				return;
+			}
+			if (!IsExtracted)
+			{
+				chkMute1.IsChecked = true;
+				chkMute2.IsChecked = true;
+				chkMute3.IsChecked = true;
+				chkMute4.IsChecked = true;
+				chkMute6.IsChecked = true;
+				chkMute7.IsChecked = true;
+				chkMute8.IsChecked = true;
+				chkMute9.IsChecked = true;
+				chkMute10.IsChecked = true;
+				SetMark("Channel 5 Soloed!");
+				QAPLabelColor(1);
+			}
+			SoloMatrix(5);
+			iSoloed = 5;
+			UpdateMatrix("");
+		}
+
+		private void SoloChan6()
+		{
+			if (iSoloed == 6)
+			{
+				SoloClear();
+				return;
+			}
+			if (!IsExtracted)
+			{
+				chkMute1.IsChecked = true;
+				chkMute2.IsChecked = true;
+				chkMute3.IsChecked = true;
+				chkMute4.IsChecked = true;
+				chkMute5.IsChecked = true;
+				chkMute7.IsChecked = true;
+				chkMute8.IsChecked = true;
+				chkMute9.IsChecked = true;
+				chkMute10.IsChecked = true;
+				SetMark("Channel 6 Soloed!");
+				QAPLabelColor(1);
+			}
+			SoloMatrix(6);
+			iSoloed = 6;
+			UpdateMatrix("");
+		}
+
+		private void SoloChan7()
+		{
+			// Here the repeat-solo check is only made when not extracted.
+			if (!IsExtracted)
+			{
+				if (iSoloed == 7)
+				{
+					SoloClear();
+					return;
+				}
+				chkMute1.IsChecked = true;
+				chkMute2.IsChecked = true;
+				chkMute3.IsChecked = true;
+				chkMute4.IsChecked = true;
+				chkMute5.IsChecked = true;
+				chkMute6.IsChecked = true;
+				chkMute8.IsChecked = true;
+				chkMute9.IsChecked = true;
+				chkMute10.IsChecked = true;
+				SetMark("Channel 7 Soloed!");
+				QAPLabelColor(1);
+			}
+			SoloMatrix(7);
+			iSoloed = 7;
+			UpdateMatrix("");
+		}
+
+		private void SoloChan8()
+		{
+			if (!IsExtracted)
+			{
+				if (iSoloed == 8)
+				{
+					SoloClear();
+					return;
+				}
+				chkMute1.IsChecked = true;
+				chkMute2.IsChecked = true;
+				chkMute3.IsChecked = true;
+				chkMute4.IsChecked = true;
+				chkMute5.IsChecked = true;
+				chkMute6.IsChecked = true;
+				chkMute7.IsChecked = true;
+				chkMute9.IsChecked = true;
+				chkMute10.IsChecked = true;
+				SetMark("Channel 8 Soloed!");
+				QAPLabelColor(1);
+			}
+			SoloMatrix(8);
+			iSoloed = 8;
+			UpdateMatrix("");
+		}
+
+		private void SoloChan9()
+		{
+			if (!IsExtracted)
+			{
+				chkMute1.IsChecked = true;
+				chkMute2.IsChecked = true;
+				chkMute3.IsChecked = true;
+				chkMute4.IsChecked = true;
+				chkMute5.IsChecked = true;
+				chkMute6.IsChecked = true;
+				chkMute7.IsChecked = true;
+				chkMute8.IsChecked = true;
+				chkMute10.IsChecked = true;
+				SetMark("Channel 9 Soloed!");
+				QAPLabelColor(1);
+			}
+			SoloMatrix(9);
+			iSoloed = 9;
+			UpdateMatrix("");
+		}
+
+		private void SoloChan10()
+		{
+			if (!IsExtracted)
+			{
+				chkMute1.IsChecked = true;
+				chkMute2.IsChecked = true;
+				chkMute3.IsChecked = true;
+				chkMute4.IsChecked = true;
+				chkMute5.IsChecked = true;
+				chkMute6.IsChecked = true;
+				chkMute7.IsChecked = true;
+				chkMute8.IsChecked = true;
+				chkMute9.IsChecked = true;
+				SetMark("Channel 10 Soloed!");
+				QAPLabelColor(1);
+			}
+			SoloMatrix(10);
+			iSoloed = 10;
+			UpdateMatrix("");
+		}
+
+		/// <summary>
+		/// A mute sets the channel level to 0 and rebuilds the matrix at once. Label colour 3 marks
+		/// a muted state.
+		/// </summary>
+		private void MuteChan1()
+		{
+			Chan1 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 1 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan2()
+		{
+			Chan2 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 2 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan3()
+		{
+			Chan3 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 3 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan4()
+		{
+			Chan4 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 4 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan5()
+		{
+			Chan5 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 5 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan6()
+		{
+			Chan6 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 6 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan7()
+		{
+			Chan7 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 7 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan8()
+		{
+			Chan8 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 8 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan9()
+		{
+			Chan9 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 9 Muted!");
+			QAPLabelColor(3);
+		}
+
+		private void MuteChan10()
+		{
+			Chan10 = 0;
+			UpdateMatrix("");
+			if (!IsWwiseRecall)
+				SetMark("Channel 10 Muted!");
+			QAPLabelColor(3);
+		}
+
+		/// <summary>
+		/// After restoring the level, colour 3 stays while any other channel is still muted; colour
+		/// 2 is used only when none are.
+		/// </summary>
+		private void UnMuteChan1()
+		{
+			Chan1 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 1 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan2()
+		{
+			Chan2 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 2 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan3()
+		{
+			Chan3 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 3 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan4()
+		{
+			Chan4 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 4 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan5()
+		{
+			Chan5 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 5 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan6()
+		{
+			Chan6 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 6 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan7()
+		{
+			Chan7 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 7 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan8()
+		{
+			Chan8 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 8 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan9()
+		{
+			Chan9 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 9 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		private void UnMuteChan10()
+		{
+			Chan10 = 1;
+			AnyChannel_UnChecked();
+			if (!IsWwiseRecall)
+				SetMark("Channel 10 Un-Muted!");
+			if (bIsAnyChannelMuted())
+			{
+				QAPLabelColor(3);
+				return;
+			}
+			QAPLabelColor(2);
+		}
+
+		/// <summary>
+		/// Only acts in extracted or summed-to-mono mode. It clears the solo and restores all ten
+		/// levels to 1.
+		/// </summary>
+		private void ResetMatrix()
+		{
+			if (!IsExtracted && !IsSummed2Mono)
+				return;
+
+			iSoloed = 0;
+			Chan1 = 1;
+			Chan2 = 1;
+			Chan3 = 1;
+			Chan4 = 1;
+			Chan5 = 1;
+			Chan6 = 1;
+			Chan7 = 1;
+			Chan8 = 1;
+			Chan9 = 1;
+			Chan10 = 1;
+			UpdateMatrix("");
+		}
+
+		/// <summary>
+		/// Zeroes all ten levels, then restores only the given channel. A value outside 1..10
+		/// leaves every channel silent. The matrix itself is not rebuilt here.
+		/// </summary>
+		private void SoloMatrix(int channel)
+		{
+			Chan1 = 0;
+			Chan2 = 0;
+			Chan3 = 0;
+			Chan4 = 0;
+			Chan5 = 0;
+			Chan6 = 0;
+			Chan7 = 0;
+			Chan8 = 0;
+			Chan9 = 0;
+			Chan10 = 0;
+			switch (channel)
+			{
+				case 1: Chan1 = 1; break;
+				case 2: Chan2 = 1; break;
+				case 3: Chan3 = 1; break;
+				case 4: Chan4 = 1; break;
+				case 5: Chan5 = 1; break;
+				case 6: Chan6 = 1; break;
+				case 7: Chan7 = 1; break;
+				case 8: Chan8 = 1; break;
+				case 9: Chan9 = 1; break;
+				case 10: Chan10 = 1; break;
+			}
+		}
+
+		/// <summary>
+		/// Rebuilds the mixer matrix from the ten channel levels and applies it to the mixer. The
+		/// flat array holds one row per output and one column per input, so output o and input i
+		/// sit at o * 10 + i. For example, with 2 speakers the array has 20 entries, and right (1)
+		/// from input 1 is entry 11. Nothing happens before a search has run.
+		/// </summary>
+		public void UpdateMatrix(string path)
+		{
+			if (!bSearched)
+				return;
+
+			SelectedRow row = GetFileInfo();
+			// An empty path means the currently selected row is used.
+			if (path == "")
+				path = row.sFullPath;
+			if (row.sFullPath == "\\" && !IsProcessing)
+				return;
+
+			// In split-stereo mode the split count replaces the file's own channel count.
+			int channels = _SoundPlayer._IsSplitStereo ? _SoundPlayer.SplitCount : row.channels;
+
+			// When the channel count is not known yet, it is read from a decoding stream
+			if ((IsProcessing || channels == 0) && !_SoundPlayer._IsSplitStereo)
+			{
+				int stream = 0;
+				BASS_CHANNELINFO info = new BASS_CHANNELINFO();
+				try
+				{
+					// The stream is only for reading channel info, so it is opened decode-only and
+					// freed in the finally block even when reading fails.
+					if (!path.StartsWith("http"))
+						stream = Bass.BASS_StreamCreateFile(path, 0L, 0L, BASSFlag.BASS_STREAM_DECODE);
+					else
+						stream = Bass.BASS_StreamCreateURL(path, 0, BASSFlag.BASS_STREAM_DECODE, null, IntPtr.Zero);
+					if (stream != 0)
+						Bass.BASS_ChannelGetInfo(stream, info);
+					// If no stream could be created, channels takes whatever info.chans was
+					// initialised to.
+					channels = info.chans;
+				}
+				finally
+				{
+					if (stream != 0)
+						Bass.BASS_StreamFree(stream);
+				}
+			}
+
+			int speakers = _SoundPlayer.speakers;
+			int channelOrder = cmbChannelOrder.SelectedIndex;
+			if (_SoundPlayer._IsRewireEnabled)
+				speakers = 6;
+
+			int sourceChannels = channels;
+			int inputs = 10;
+			float[] levels = { Chan1, Chan2, Chan3, Chan4, Chan5, Chan6, Chan7, Chan8, Chan9, Chan10 };
+			float[] matrix = new float[speakers * inputs];
+			int left = 0;
+			int right = 1;
+			// In channel order 0 on a surround layout, the second front speaker is output 2 rather
+			// than 1, so right moves there.
+			if (channelOrder == 0 && speakers != 2)
+				right = 2;
+
+			// Mono-like cases (downmix, sum, extract, solo or a 1-channel source) send every
+			// source channel to one output pair.
+			if (IsDmixMono || IsSummed2Mono || IsExtracted || iSoloed != 0 || sourceChannels == 1)
+			{
+				// Every source channel goes to the same pair of outputs (or to the center)
+				if (mnuMonoToCenter.IsChecked && speakers > 4 && !IsProcessing)
+				{
+					if (channelOrder == 0)
+					{
+						left = 1;
+						right = 1;
+					}
+					else if (channelOrder == 1)
+					{
+						left = 2;
+						right = 2;
+					}
+					else
+					{
+						left = 4;
+						right = 4;
+					}
+				}
+
+				// Summing a stereo source to mono feeds both channels into each output, so each is
+				// scaled to 0.7 to limit the added level.
+				float gain = 1f;
+				if ((IsDmixMono || IsSummed2Mono) && sourceChannels == 2)
+					gain = 0.7f;
+
+				// At least one input is always routed, even when the channel count read as 0, and
+				// never more than 10.
+				int used = Math.Max(1, Math.Min(sourceChannels, inputs));
+				for (int input = 0; input < used; input++)
+				{
+					matrix[MM(left) * inputs + input] = levels[input] * gain;
+					matrix[MM(right) * inputs + input] = levels[input] * gain;
+				}
+			}
+			else if (!IsProcessing && (speakers == 2 || _SoundPlayer._IsFieldRecorder) || chkDMixStereo.IsChecked.Value || IsFreeEdition)
+			{
+				// Stereo downmix
+				int leftOut = MM(0) * inputs;
+				int rightOut = MM(right) * inputs;
+
+				matrix[leftOut] = Chan1;
+				if (sourceChannels == 1)
+					matrix[rightOut] = 1f;
+				else
+					matrix[rightOut + 1] = Chan2;
+
+				if (sourceChannels == 3)
+				{
+					matrix[rightOut + 1] = Chan2;
+					matrix[leftOut + 2] = Chan3;
+					matrix[rightOut + 2] = Chan3;
+				}
+				if (sourceChannels == 4)
+				{
+					matrix[leftOut + 2] = Chan3;
+					matrix[rightOut + 3] = Chan4;
+				}
+				if (sourceChannels >= 5)
+				{
+					matrix[leftOut + 2] = Chan3;
+					matrix[rightOut + 2] = Chan3;
+					matrix[leftOut + 3] = Chan4;
+					matrix[rightOut + 3] = Chan4;
+					matrix[leftOut + 4] = Chan5;
+					matrix[rightOut + 5] = Chan6;
+				}
+				if (sourceChannels >= 7)
+					matrix[leftOut + 6] = Chan7;
+				if (sourceChannels >= 8)
+					matrix[rightOut + 7] = Chan8;
+				if (sourceChannels >= 9)
+					matrix[leftOut + 8] = Chan9;
+				if (sourceChannels >= 10)
+					matrix[rightOut + 9] = Chan10;
+			}
+			else if (!IsProcessing)
+			{
+				// Surround routing, depending on the selected channel order
+				matrix[MM(0) * inputs] = Chan1;
+				if (channelOrder == 0 && speakers != 2)
+					matrix[MM(2) * inputs + 1] = Chan2;
+				else
+					matrix[MM(1) * inputs + 1] = Chan2;
+
+				if (speakers >= 4)
+				{
+					if (sourceChannels == 4)
+					{
+						matrix[MM(2) * inputs + 2] = Chan3;
+						matrix[MM(3) * inputs + 3] = Chan4;
+					}
+					else if (channelOrder == 0)
+					{
+						if (sourceChannels > 2)
+							matrix[MM(1) * inputs + 2] = Chan3;
+						// With 5 source channels, channel 4 is placed in the 6-speaker block below
+						// instead.
+						if (sourceChannels != 5 && sourceChannels > 3)
+							matrix[MM(5) * inputs + 3] = Chan4;
+					}
+					else if (channelOrder == 1)
+					{
+						if (sourceChannels > 2)
+							matrix[MM(2) * inputs + 2] = Chan3;
+						if (sourceChannels != 5 && sourceChannels > 3)
+							matrix[MM(3) * inputs + 3] = Chan4;
+					}
+					else
+					{
+						if (sourceChannels > 2)
+							matrix[MM(4) * inputs + 2] = Chan3;
+						if (sourceChannels != 5 && sourceChannels > 3)
+							matrix[MM(5) * inputs + 3] = Chan4;
+					}
+				}
+
+				if (speakers >= 6)
+				{
+					if (channelOrder == 0)
+					{
+						if (sourceChannels == 5)
+						{
+							matrix[MM(3) * inputs + 3] = Chan4;
+							matrix[MM(4) * inputs + 4] = Chan5;
+						}
+						else
+						{
+							// A soloed channel 5 or 6 is routed even when the source reports fewer
+							// channels.
+							if (sourceChannels > 4 || iSoloed == 5)
+								matrix[MM(3) * inputs + 4] = Chan5;
+							if (sourceChannels > 5 || iSoloed == 6)
+								matrix[MM(4) * inputs + 5] = Chan6;
+						}
+					}
+					else if (channelOrder == 1)
+					{
+						if (sourceChannels == 5)
+						{
+							matrix[MM(4) * inputs + 3] = Chan4;
+							matrix[MM(5) * inputs + 4] = Chan5;
+						}
+						else
+						{
+							if (sourceChannels > 4)
+								matrix[MM(4) * inputs + 4] = Chan5;
+							if (sourceChannels > 5)
+								matrix[MM(5) * inputs + 5] = Chan6;
+						}
+					}
+					else if (sourceChannels == 5)
+					{
+						matrix[MM(2) * inputs + 3] = Chan4;
+						matrix[MM(3) * inputs + 4] = Chan5;
+					}
+					else
+					{
+						if (sourceChannels > 4)
+							matrix[MM(2) * inputs + 4] = Chan5;
+						if (sourceChannels > 5)
+							matrix[MM(3) * inputs + 5] = Chan6;
+					}
+				}
+
+				if (speakers >= 8)
+				{
+					if (sourceChannels > 6)
+						matrix[MM(6) * inputs + 6] = Chan7;
+					if (sourceChannels > 7)
+						matrix[MM(7) * inputs + 7] = Chan8;
+				}
+			}
+			else
+			{
+				// While processing, each channel keeps its own output
+				if (sourceChannels == 1 && !_SoundPlayer._IsSplitStereo)
+					return;
+
+				try
+				{
+					// While processing, speakers is set to 10, so the copy below reads a 10 x 10
+					// block (indexes up to 99) of this 384-entry array.
+					matrix = new float[384];
+					speakers = inputs;
+					matrix[0] = Chan1;
+					if (iSoloed == 0)
+					{
+						int used = Math.Min(sourceChannels, inputs);
+						// Identity routing: input i goes to output i, e.g. input 3 at 3 * 10 + 3 =
+						// 33. When a channel is soloed, only channel 1 is routed.
+						for (int input = 1; input < used; input++)
+							matrix[input * inputs + input] = levels[input];
+					}
+				}
+				catch
+				{
+					SystemSounds.Beep.Play();
+					SetMark("Matrix Error:");
+				}
+			}
+
+			// BASSmix takes the matrix as [output, input], so the flat array is copied row by row.
+			float[,] mixMatrix = new float[speakers, inputs];
+			for (int output = 0; output < speakers; output++)
+			{
+				for (int input = 0; input < inputs; input++)
+					mixMatrix[output, input] = matrix[output * inputs + input];
+			}
+			BassMix.BASS_Mixer_ChannelSetMatrix(_SoundPlayer.MixerVST, mixMatrix);
+		}
+
+		/// <summary>
+		/// Maps a logical output index to a physical one by adding the selected channel offset
+		/// (selected index times 2). The result is clamped to the last output; for example, with 6
+		/// speakers and offset 2, value 5 becomes 7 and is returned as 5.
+		/// </summary>
+		private int MM(int value)
+		{
+			if (_SoundPlayer._IsRewireEnabled)
+				return value;
+
+			int speakers = _SoundPlayer.speakers;
+			int offset = cmbChannelOffset.SelectedIndex * 2;
+			// No offset is applied when the combo box is disabled or while processing.
+			if (offset == 0 || !cmbChannelOffset.IsEnabled || IsProcessing)
+				return value;
+
+			value += offset;
+			if (value + 1 > speakers)
+				return speakers - 1;
+			return value;
+		}
+
+		private void btnTitleBarMaximize_Click(object sender, RoutedEventArgs e)
+		{
+			WindowState = WindowState.Maximized;
+			btnTitleBarMaximize.Visibility = Visibility.Collapsed;
+			btnToolBarRestore.Visibility = Visibility.Visible;
+		}
+
+		private void btnTitlelBarMinimize_Click(object sender, RoutedEventArgs e)
+		{
+			WindowState = WindowState.Minimized;
+		}
+
+		private void btnToolBarRestore_Click(object sender, RoutedEventArgs e)
+		{
+			WindowState = WindowState.Normal;
+			btnTitleBarMaximize.Visibility = Visibility.Visible;
+			btnToolBarRestore.Visibility = Visibility.Collapsed;
+		}
+
+		/// <summary>
+		/// Toggles the results between the local table and the master catalogue table. Each switch
+		/// rebuilds the results by importing the rows of the other table.
+		/// </summary>
+		private void btnSearchCPM_Click(object sender, RoutedEventArgs e)
+		{
+			if (!IsLoggedinToWP)
+			{
+				SetMark("Please Log in First!");
+				SystemSounds.Beep.Play();
+				return;
+			}
+			if (GeoLocationService.MasterDBOk == "NO")
+			{
+				ShowMessage(LogEventType.Information, "\r\nThe CPM Database Service Offline:", GeoLocationService.MasterDBMsg, "");
+				return;
+			}
+			if (!File.Exists(_masterDBPath) && !File.Exists(_masterNewDBPath))
+			{
+				ShowMessage(LogEventType.Information, "\r\nThe CPM Database is still Downloading...", "The Master CPM Database is not fully Downloaded yet.\r\nThis is being done in the background.\r\n\r\nTry again in a few minutes!", "");
+				return;
+			}
+			// A new database file without the main one means the download finished but is only
+			// picked up after a restart.
+			if (!File.Exists(_masterDBPath) && File.Exists(_masterNewDBPath))
+			{
+				ShowMessage(LogEventType.Information, "\r\nThe CPM Database is now Ready!", "The Master CPM Database was Downloaded and is now ready to use.  Restart ElveZo to be able to start searching the CPM also directly from the Results List!   8)", "");
+				return;
+			}
+			// An empty master table leaves the results unchanged and the mode off.
+			if (_MasterSoundDataTable.Rows.Count == 0)
+			{
+				IsCPMasterDBFiles = false;
+				return;
+			}
+
+			if (!IsCPMasterDBFiles)
+			{
+				// While a background catalogue search thread exists, switching to the catalogue is
+				// ignored.
+				if (_backgroundCPMSearchThread != null)
+					return;
+
+				_SoundDataTable.Rows.Clear();
+				foreach (DataRow masterRow in _MasterSoundDataTable.Rows)
+					_SoundDataTable.ImportRow(masterRow);
+
+				IsUnPurchasedCP = true;
+				IsCPMasterDBFiles = true;
+				// The current foreground brush is kept so that switching back can restore the
+				// button's look.
+				_preview_CPMButton_color = btnSearchCPM.Foreground;
+				btnSearchCPM.Foreground = new SolidColorBrush(Color.FromArgb(255, 220, 250, 250));
+				btnSearchCPM.Background = new SolidColorBrush(Color.FromArgb(255, 220, 250, 250));
+				return;
+			}
+
+			_SoundDataTable.Rows.Clear();
+			foreach (DataRow backRow in _backSoundDataTable.Rows)
+				_SoundDataTable.ImportRow(backRow);
+
+			IsUnPurchasedCP = false;
+			IsCPMasterDBFiles = false;
+			btnSearchCPM.Foreground = _preview_CPMButton_color;
+			btnSearchCPM.Background = _preview_CPMButton_color;
+		}
+
+		private void mnuDisableCPMSearch_Unchecked(object sender, RoutedEventArgs e)
+		{
+			settings.IsEnableMasterDBSearch = true;
+			btnSearchCPM.Visibility = Visibility.Visible;
+		}
+
+		private void mnuDisableCPMSearch_Checked(object sender, RoutedEventArgs e)
+		{
+			settings.IsEnableMasterDBSearch = false;
+			btnSearchCPM.Visibility = Visibility.Hidden;
+		}
+
+		private void btnCPMBuyNow_Click(object sender, RoutedEventArgs e)
+		{
+			string cpmPath = GetCPMPath();
+			if (!File.Exists(cpmPath))
+			{
+				ShowMessage(LogEventType.Information, "The CloudPacks Engine doesn't look to be Installed!", "Please Re-Run the ElveZo Full Installer OR you grab the update it from the Main Downloads Page..\r\n\r\n", "Expected path: " + cpmPath);
+				return;
+			}
+			OpenContainingFolder();
+		}
+
+		/// <summary>
+		/// Clicking a section root toggles its expansion and flags the click as a root click.
+		/// Sections with a count label refresh it here.
+		/// </summary>
+		private void treeCloud_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeCloud.IsExpanded = !treeCloud.IsExpanded;
+			set_treeCloudPack_Count();
+			isRootClicked = true;
+		}
+
+		private void treeGroups_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeGroups.IsExpanded = !treeGroups.IsExpanded;
+			set_treeGroups_Count();
+			isRootClicked = true;
+		}
+
+		/// <summary>
+		/// The count label lives in the item's template, so FindName gives null until the template
+		/// is applied. An empty section shows a blank label rather than 0.
+		/// </summary>
+		public void set_treeGroups_Count()
+		{
+			Label countLabel = (Label)treeGroups.Template.FindName("lblCount", treeGroups);
+			if (countLabel != null)
+				countLabel.Content = treeGroups.Items.Count == 0 ? "" : treeGroups.Items.Count.ToString();
+		}
+
+		public void set_treeImports_Count()
+		{
+			Label countLabel = (Label)treeImports.Template.FindName("lblCount", treeImports);
+			if (countLabel != null)
+				countLabel.Content = treeImports.Items.Count == 0 ? "" : treeImports.Items.Count.ToString();
+		}
+
+		public void set_treeCloudPack_Count()
+		{
+			Label countLabel = (Label)treeCloud.Template.FindName("lblCount", treeCloud);
+			if (countLabel != null)
+				countLabel.Content = treeCloud.Items.Count == 0 ? "" : treeCloud.Items.Count.ToString();
+		}
+
+		public void set_treeCollection_Count()
+		{
+			Label countLabel = (Label)treeCollections.Template.FindName("lblCount", treeCollections);
+			if (countLabel != null)
+				countLabel.Content = treeCollections.Items.Count == 0 ? "" : treeCollections.Items.Count.ToString();
+		}
+
+		public void set_treeFavorite_Count()
+		{
+			Label countLabel = (Label)treeFavoriteSearches.Template.FindName("lblCount", treeFavoriteSearches);
+			if (countLabel != null)
+				countLabel.Content = treeFavoriteSearches.Items.Count == 0 ? "" : treeFavoriteSearches.Items.Count.ToString();
+		}
+
+		private void treeImports_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeImports.IsExpanded = !treeImports.IsExpanded;
+			set_treeImports_Count();
+			isRootClicked = true;
+		}
+
+		private void treeCollections_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+		{
+			treeCollections.IsExpanded = !treeCollections.IsExpanded;
+			set_treeCollection_Count();
+			isRootClicked = true;
+		}
+
+		private void treeXfers_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeXfers.IsExpanded = !treeXfers.IsExpanded;
+			isRootClicked = true;
+		}
+
+		private void treePaths_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treePaths.IsExpanded = !treePaths.IsExpanded;
+			isRootClicked = true;
+		}
+
+		private void treeRecentSearches_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeRecentSearches.IsExpanded = !treeRecentSearches.IsExpanded;
+			isRootClicked = true;
+		}
+
+		private void treeHistory_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeHistory.IsExpanded = !treeHistory.IsExpanded;
+			isRootClicked = true;
+		}
+
+		private void treeWwise_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeWwise.IsExpanded = !treeWwise.IsExpanded;
+			isRootClicked = true;
+		}
+
+		private void treeFavoriteSearches_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			treeFavoriteSearches.IsExpanded = !treeFavoriteSearches.IsExpanded;
+			set_treeFavorite_Count();
+			isRootClicked = true;
+		}
+	}
+}

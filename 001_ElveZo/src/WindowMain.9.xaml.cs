@@ -1,0 +1,1040 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Media;
+using System.Security;
+using System.Security.Principal;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using ElveZo.Configuration;
+using ExtendedGrid.ExtendedGridControl;
+using Microsoft.VisualBasic.FileIO;
+using Ookii.Dialogs.Wpf;
+using Sid.Windows.Controls;
+using Xceed.Wpf.DataGrid;
+using FileSystem = Microsoft.VisualBasic.FileIO.FileSystem;
+using Directory = System.IO.Directory;
+using DataViewSamples;
+
+namespace ElveZo
+{
+    /// <summary>
+    ///     Interaction logic for WindowMain.xaml
+    /// </summary>
+    public partial class WindowMain
+    {
+        #region DRAG DROP
+        private void dataGridResults_Drop(object sender, DragEventArgs e)
+        {
+            ElveZo.Focus();
+            // A drop that began on the results grid itself is only reset here and never imported,
+            // so dragging rows within the grid does nothing.
+            if (isResultsDrag)
+            {
+                isResultsDrag = false;
+                bPreventOperation = false;
+                return;
+            }
+
+            if (!e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                e.Effects = DragDropEffects.None;
+                return;
+            }
+
+            // This is marked handled only once a file list is known to be present, so other drop
+            // formats stay available to other handlers.
+            e.Handled = true;
+
+            // Only one import may run at a time, because ImportWorker is replaced when a new one
+            // starts. While one is busy, every drop is refused.
+            if (ImportWorker != null && ImportWorker.IsBusy)
+            {
+                e.Effects = DragDropEffects.None;
+                return;
+            }
+
+            // strPath is set only when the transfer folder exists, and it always ends in a
+            // backslash so file names can be appended directly, e.g. "D:\Out" becomes "D:\Out\".
+            var strPath = "";
+            if (settings.strTransferPath.Length > 0)
+            {
+                var diTransPath = new DirectoryInfo(settings.strTransferPath);
+                if (diTransPath.Exists)
+                {
+                    strPath = settings.strTransferPath.Trim();
+                    if (!strPath.EndsWith("\\"))
+                        strPath = strPath + "\\";
+                }
+            }
+
+            var files = (string[])e.Data.GetData(DataFormats.FileDrop);
+            var draggedOutOfCPortal = false;
+
+            if (files.Length == 0)
+                return;
+            if (files.Length == 1)
+            {
+                var path = files[0]; //Gets the full path of the 1st dragged in file
+                // Only a single dropped .db file opens a database. A .db file dropped together
+                // with other items goes through the import paths below.
+                if (Path.GetExtension(path).ToLower().Equals(".db"))
+                {
+                    // Load a database
+                    if (clsGetConnection.whichCon == "cube")
+                    {
+                        //Check if cube connections are open
+                        if (dbc != null && dbc.dbConnection != null && dbc.dbConnection.State != 0)
+                            dbc.dbConnection.Close();
+
+                        if (cCon != null && cCon.State != 0)
+                            cCon.Close();
+
+                        //Defaults to SQLite, cube is sometimes defaulted
+                        clsGetConnection.whichCon = "sqlite";
+                    }
+
+                    // Any open cube connections have been closed and the connection type set to
+                    // SQLite before this call, so the new file opens through SQLite.
+                    OpenDatabase(path);
+                    // The database has just been reopened from the dropped file, so the change
+                    // status is reset to false.
+                    NotifyDBChangeStatus(false);
+                    return;
+                }
+            }
+
+            // Holding either Ctrl key, or running the Lite edition, skips the import dialog and
+            // starts a background import of the dropped paths at once.
+            if (Keyboard.IsKeyDown(Key.RightCtrl) || Keyboard.IsKeyDown(Key.LeftCtrl) || IsLite)
+            {
+                //DO DIRECT ADD DROP INTO DB
+
+                if (ChkPrevileges("INSERT", dbc, true))
+                    if (!setPathFromDrop(e))
+                    {
+                        // draggedOutOfCPortal is never set true in this method, so every dropped
+                        // path is added here.
+                        var importResults = new ImportResults();
+                        foreach (var path in files)
+                            if (draggedOutOfCPortal == false)
+                                importResults.ImportItems.Add(path); //List<string> containing all the duropped content
+                        // If nothing was collected, the drop is refused before playback is paused
+                        // or a worker is created.
+                        if (0 == importResults.ImportItems.Count)
+                        {
+                            e.Effects = DragDropEffects.None;
+                            return;
+                        }
+
+                        // Playback is paused before the import starts.
+                        _SoundPlayer.Pause();
+
+                        // A new worker is created for each import and its handlers are attached
+                        // before RunWorkerAsync. The busy check above relies on this field.
+                        ImportWorker = new BackgroundWorker();
+                        ImportWorker.WorkerSupportsCancellation = true;
+                        ImportWorker.WorkerReportsProgress = true;
+                        ImportWorker.DoWork += ImportWorker_ImportSoundFiles;
+                        ImportWorker.RunWorkerCompleted += ImportWorker_ImportSoundFilesCompleted;
+                        ImportWorker.ProgressChanged += ImportWorker_ProgressChangedEventHandler;
+                        // The import panel is shown before the worker starts, so progress reports
+                        // have somewhere to appear.
+                        grdImport.Visibility = Visibility.Visible;
+                        ImportWorker.RunWorkerAsync(importResults);
+                    }
+            }
+            else //SHOW DIALOG
+            {
+                // The free edition stops here once CheckingMaxRecordsOfDB reports the record
+                // limit, before any dialog is shown.
+                if (draggedOutOfCPortal == false)
+                {
+                    //Check if the free edition is active and has already added max files
+                    if (IsFreeEdition && CheckingMaxRecordsOfDB()) return;
+
+                    if (ChkPrevileges("INSERT", dbc, true))
+                        if (!setPathFromDrop(e))
+                        {
+                            // foldersToAdd holds distinct folders only. A dropped folder adds
+                            // itself, and a dropped file adds its parent, e.g. "D:\Sfx\a.wav" adds
+                            // "D:\Sfx".
+                            var foldersToAdd = new List<string>();
+                            //check if all items are folders by checking each item for having an extension
+                            //for example a textfile test.txt has an extension of .txt
+                            //also if the filname has no extension folder names are allowed to have dots in their name!
+                            //therefore in this special case we have to get the folders parent. 
+                            foreach (var s in files)
+                                //if we dont have an extension and therefore are a folder
+                                if (Path.GetExtension(s).Length == 0)
+                                {
+                                    if (!foldersToAdd.Contains(s))
+                                        foldersToAdd.Add(s);
+                                    //we are no folder but a file, let's get the files parent
+                                }
+                                else
+                                {
+                                    if (!foldersToAdd.Contains(Path.GetDirectoryName(s)))
+                                        foldersToAdd.Add(Path.GetDirectoryName(s));
+                                }
+
+                            var bImportItemsExisting = false;
+                            //Check if the above directories exist in an Import
+                            var existingParentFolders = new List<string>();
+                            var existingParentFoldersNames = new List<string>();
+                            // Every dropped folder is checked against every path of every import
+                            // already in the tree.
+                            foreach (var folder in foldersToAdd)
+                                foreach (TreeItemCheck importItem in treeImports.Items)
+                                    foreach (var importPath in importItem.FolderPaths)
+                                        if (folder.ToLower().Equals(importPath.ToLower()) ||
+                                            folder.ToLower().StartsWith(importPath.ToLower()))
+                                        {
+                                            bImportItemsExisting = true;
+                                            // The import paths and titles are collected without
+                                            // duplicates, so each appears once in the question
+                                            // text.
+                                            if (!existingParentFolders.Contains(importPath))
+                                                existingParentFolders.Add(importPath);
+                                            if (!existingParentFoldersNames.Contains(importItem.Title))
+                                                existingParentFoldersNames.Add(importItem.Title);
+                                        }
+
+                            if (bImportItemsExisting)
+                            {
+                                string existingFolderNames =
+                                    "Would you like to add these files/folders to the Import named ";
+                                string existingFolders =
+                                    " at this below root location?\r\n\r\n\r\n";
+
+                                foreach (var eName in existingParentFoldersNames)
+                                    existingFolderNames += "'" + eName + "', ";
+                                // This strips the trailing ", " left by the loop above. At least
+                                // one name is present here because bImportItemsExisting is true.
+                                existingFolderNames =
+                                    existingFolderNames.Remove(existingFolderNames.Length - 2, 2);
+
+                                foreach (var eFolder in existingParentFolders)
+                                    existingFolders += eFolder + "\r\n";
+
+                                var res = ShowQuestion("\r\nExisting 'Import' Detected!",
+                                    existingFolderNames + existingFolders);
+
+                                // Only an explicit No creates a new import. Any other answer,
+                                // including closing the dialog, adds the items to the existing
+                                // import.
+                                if (res == TaskDialogResult.No) //simulation create new Import --> Submits for Import
+                                    bImportItemsExisting = false;
+                                else //simulate add to existing Import --> Submits to IMPORT TreeView Branch
+                                    bImportItemsExisting = true;
+                            }
+
+                            _SoundPlayer.Pause();
+                            // The summary text is built from the raw dropped paths, not from
+                            // foldersToAdd.
+                            var toImport = checkDropContent(files);
+
+                            // When matching imports were found, their titles go to the dialog so
+                            // the new items can be attached to those imports.
+                            if (bImportItemsExisting)
+                            {
+                                ////draggin on already imported folders --> Call the import dialog and go over the import --> search the checkbox in DB
+                                var window = new WindowImport(dbc, this, toImport, existingParentFoldersNames);
+                                // The dialog receives the original dropped paths, not the folders
+                                // derived from them.
+                                window.paths = files.ToList();
+                                window.ShowDialog(this);
+                            }
+                            else
+                            {
+                                ////call import dialog directly after dropping a folder or file onto BHC
+                                var window = new WindowImport(dbc, this, toImport);
+                                window.paths = files.ToList();
+                                window.ShowDialog(this);
+                            }
+                        }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Builds the summary line for the import dialog from the dropped paths. Items without an
+        /// extension count as folders. A single item shows its full path, several items of one kind
+        /// show a generic line, and a mix of files and folders shows the mixed message.
+        /// </summary>
+        public string checkDropContent(string[] files)
+        {
+            var text = "";
+            var bFolder = false;
+            var bfile = false;
+
+
+            foreach (var s in files)
+                //If the file has no extension we are dealing with a folder
+                if (Path.GetExtension(s).Length == 0)
+                    bFolder = true;
+                else
+                    bfile = true;
+
+            if (bfile && !bFolder)
+            {
+                if (files.Length == 1)
+                    text = "Selected File: " + files[0];
+                else
+                    text = "Multiple files ready to Import...";
+            }
+
+            else if (!bfile & bFolder)
+            {
+                if (files.Length == 1)
+                    text = "Selected Folder: " + files[0];
+                else
+                    text = "Multiple folders ready to Import...";
+            }
+            else
+            {
+                text = "Multiple Files and Folders Selected...";
+            }
+
+            return text;
+        }
+
+        #endregion
+
+        #region BROWSERTAB
+
+        private void treeBrowser_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Only the first item whose container has already been generated is expanded. If no
+            // container exists yet, nothing is expanded.
+            foreach (var item in treeBrowser.Items) //Single
+            {
+                if (treeBrowser.ItemContainerGenerator.ContainerFromItem(item) is TreeViewItem tvi)
+                {
+                    tvi.IsExpanded = true; //Set expend
+                    return;
+                }
+            }
+        }
+
+        private void browserFillTree()
+        {
+            // The setting holds either a literal path or one of the keywords "mydocuments" and
+            // "desktop", compared without regard to case.
+            var startPath = settings.sBrowserDrive; //Starting path: Drive or MyDocuments or Desktop
+
+            if (settings.sBrowserDrive.ToLower() ==
+                "mydocuments") //Checking path if it is "mydocuments" or "desktop" or in Darive
+                startPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+
+            else if (settings.sBrowserDrive.ToLower() == "desktop")
+                startPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+
+            // Paths of five characters or fewer, such as a drive root "C:\" (3 characters), leave
+            // the path label empty.
+            if (startPath.Length > 5) lblbrowserFolderPath.Content = startPath;
+            else lblbrowserFolderPath.Content = ""; //Show Text: Path
+
+            // Any failure here, such as an unreadable start path, is swallowed and leaves the tree
+            // as it was.
+            try
+            {
+                //Set Treeview Browser content
+                var tree = new ObservableCollection<ExplorerView.DirectoryRecord>
+                {
+                    new ExplorerView.DirectoryRecord
+                    {
+                        Info = new DirectoryInfo(startPath)
+                    }
+                };
+
+                // The tree always has exactly one root record, the start folder.
+                treeBrowser.ItemsSource = tree;
+
+                // The new root is expanded if its container already exists. Otherwise
+                // treeBrowser_Loaded does the same once it loads.
+                foreach (var item in treeBrowser.Items) //Single
+                {
+                    if (treeBrowser.ItemContainerGenerator.ContainerFromItem(item) is TreeViewItem tvi)
+                    {
+                        tvi.IsExpanded = true; //Set expend
+                        break;
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        #region DATAGRID EVENTS
+
+        private void dgdBrowser_OnPreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            // The "Browser: disableDelete" command hides both delete entries. Otherwise only the
+            // folder delete entry is shown again here.
+            if (!CustomCmds("Browser: disableDelete"))
+                mnuBrowserDeleteFolder.Visibility = Visibility.Visible;
+            else
+            {
+                mnuBrowserDeleteFolder.Visibility = Visibility.Collapsed;
+                mnuBrowserDeleteFiles.Visibility = Visibility.Collapsed;
+            }
+
+            mnuBrowserAddFolderToDB.Visibility = Visibility.Visible; //Context Show
+            mnuBrowserOpenFolder.Header = "Open Folder in Explorer"; //Context Text
+            separatorBrowsermnu.Visibility = Visibility.Visible; //Context Show
+
+            //Get Source element in Treeview --> Not selecteditem
+            if (VisualUpwardSearch(e.OriginalSource as DependencyObject) is TreeViewItem tvi)
+            {
+                tvi.Focus();
+                if (!(tvi.Header is ExplorerView.DirectoryRecord selectedTVI))
+                    return;
+
+                // If the path no longer exists, the left menu storyboard is started and the event
+                // is handled, which stops the usual right-click handling.
+                if (!File.Exists(selectedTVI.FullPath) && !Directory.Exists(selectedTVI.FullPath))
+                {
+                    BHShowBrowserMenuLeft_BeginStoryboard.Storyboard.Begin();
+                    e.Handled = true; //Blocking of other Mouserdown actions
+                    return;
+                }
+
+                //Special Selected Folder - Upper Logic Check
+                var bIsSpecial = false;
+                // Special folders are compared with all backslashes removed and in lower case, so
+                // "C:\Users\Me\Desktop\" matches "C:\Users\Me\Desktop".
+                foreach (Environment.SpecialFolder folder in Enum.GetValues(typeof(Environment.SpecialFolder)))
+                    if (selectedTVI.FullPath.ToLower().Replace("\\", "") ==
+                        Environment.GetFolderPath(folder).ToLower().Replace("\\", ""))
+                    {
+                        bIsSpecial = true;
+                        break;
+                    }
+
+                //Checking for drive
+                if (!bIsSpecial)
+                {
+                    var drvList = DriveInfo.GetDrives().ToList();
+                    if (drvList != null)
+                        if (drvList.Count > 0)
+                            if (drvList.Exists(x => x.Name.ToLower().Equals(selectedTVI.FullPath.ToLower())))
+                                bIsSpecial = true;
+                }
+
+                // For special folders and drives, adding to the database and deleting are hidden,
+                // and the open entry is relabelled for a drive.
+                if (bIsSpecial)
+                {
+                    mnuBrowserAddFolderToDB.Visibility = Visibility.Collapsed;
+                    mnuBrowserDeleteFolder.Visibility = Visibility.Collapsed;
+                    mnuBrowserOpenFolder.Header = "Open Drive in Explorer";
+                    separatorBrowsermnu.Visibility = Visibility.Collapsed;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Walks up the visual tree from the clicked element to the nearest TreeViewItem. It
+        /// returns null if there is none.
+        /// </summary>
+        private static TreeViewItem VisualUpwardSearch(DependencyObject source)
+        {
+            while (source != null && !(source is TreeViewItem)) source = VisualTreeHelper.GetParent(source);
+            return source as TreeViewItem;
+        }
+
+        /// <summary>
+        ///     //CONTEXT MENU
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void dgdBrowser_RightButtonDown(object sender, MouseButtonEventArgs e) //CONTEXT MENU
+        {
+            if (!CustomCmds("Browser: disableDelete"))
+                mnuBrowserDeleteFolder.Visibility = Visibility.Visible;
+            else
+            {
+                mnuBrowserDeleteFolder.Visibility = Visibility.Collapsed;
+                mnuBrowserDeleteFiles.Visibility = Visibility.Collapsed;
+            }
+
+            // Any playing sound is stopped when the context menu opens.
+            _SoundPlayer.Stop();
+        }
+
+        #endregion
+
+        #region SELECT DRIVE
+
+        private void cmbBrowser_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // An index of -1 is set when a recent place is chosen, so this return avoids reloading
+            // the tree a second time.
+            if (cmbBrowser.SelectedIndex == -1)
+                return;
+            // When storing is enabled, the folder being left is saved to the recent places before
+            // the drive changes.
+            if ((bool)chkBrowserStore.IsChecked) AddBrowserFav(); //Duplicate menu button
+            cmbBrowser.Foreground = new SolidColorBrush(Color.FromArgb(255, 180, 200, 223));
+            try
+            {
+                settings.sBrowserDrive = cmbBrowser.SelectedItem.ToString();
+                browserFillTree(); //Recursive Treeview fill call with path
+            }
+            catch
+            {
+            }
+        }
+
+        private void cmbBrowser_DropDownClosed(object sender, EventArgs e)
+        {
+        }
+
+        private void txtBoxFilterBrowser_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (browserExplorerFileInfos == null)
+                return;
+
+            // An empty filter restores the full file list from browserExplorerFileInfos.
+            if (txtBoxFilterBrowser.Text == "")
+            {
+                var finf = browserExplorerFileInfos;
+                fileDataTable.Clear();
+                fillFileDataTable(finf);
+                lblWaveForm.Content = "Displaying " + finf.Count() + " Files"; //Change Waveform label for info
+                return;
+            }
+
+            //Filtering rows
+            var infs = browserExplorerFileInfos.FindAll(finfo =>
+                finfo.Name.ToLower().Contains(txtBoxFilterBrowser.Text.ToLower()));
+            //Clear and fill only with filtered rows
+            fileDataTable.Clear();
+            fillFileDataTable(infs);
+            lblWaveForm.Content = "Displaying " + infs.Count() + " Files"; //Change Waveform label for info
+        }
+
+        #endregion
+
+        #region HISTORY
+
+        private void chkBrowserRetainFilterSearch_Check(object sender, RoutedEventArgs e)
+        {
+            bPreventOperation = false;
+        }
+
+        private void chkBrowserRetainFilterSearch_Uncheck(object sender, RoutedEventArgs e)
+        {
+            bPreventOperation = false;
+        }
+
+        private void cmbBrowserFavs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (cmbBrowserFavs.SelectedValue != null)
+            {
+                var cmb = cmbBrowserFavs.SelectedValue.ToString();
+                // A ComboBoxItem has no path value of its own; its ToString gives the type name,
+                // so such items and empty values are ignored.
+                if (cmb != "System.Windows.Controls.ComboBoxItem" && cmb != "")
+                {
+                    // The drive combo text is made fully transparent (alpha 0) while a recent
+                    // place is in use, and its selection is cleared.
+                    cmbBrowser.Foreground = new SolidColorBrush(Color.FromArgb(0, 39, 56, 85));
+                    cmbBrowser.SelectedIndex = -1;
+                    settings.sBrowserDrive = cmb;
+                    browserFillTree(); //recursive call with path
+                }
+            }
+        }
+
+        private void clearAllRecentPlaces(object sender, RoutedEventArgs e)
+        {
+            // Anything other than Yes leaves the list untouched.
+            if (ShowQuestion("Alert!", "Clear all Recents Paths now from the popup box?") !=
+                TaskDialogResult.Yes)
+            {
+                return;
+            }
+
+            cmbBrowserFavs.Items.Clear();
+            settings.cmbBrowserFavs = "";
+            settings.SaveWindowSettings(); // Write settings
+            SetMark("Recent Paths Cleared!");
+        }
+
+        private void removeCurrentSelPlace(object sender, RoutedEventArgs e)
+        {
+            settings.cmbBrowserFavs = "";
+            var sb = new StringBuilder();
+            // This compares references. All items are strings added by AddBrowserFav, so the
+            // selected string object is the one skipped.
+            foreach (var strng in cmbBrowserFavs.Items)
+                if (strng != cmbBrowserFavs.SelectedItem)
+                    sb.Append(strng + ",");
+            settings.cmbBrowserFavs = sb.ToString();
+            settings.SaveWindowSettings(); // Write settings
+
+            if (cmbBrowserFavs.SelectedIndex >= 0)
+                cmbBrowserFavs.Items.RemoveAt(cmbBrowserFavs.SelectedIndex);
+            refreshDgdBrowser();
+            SetMark("Place Removed!");
+        }
+
+        private void removeCurrentPlace(object sender, RoutedEventArgs e)
+        {
+            settings.cmbBrowserFavs = "";
+            var sb = new StringBuilder();
+            var indexToRemove = 0;
+            for (var i = 0; i < cmbBrowserFavs.Items.Count; i++)
+                if (cmbBrowserFavs.Items[i].ToString() != settings.strCurRecentPlace)
+                {
+                    sb.Append(cmbBrowserFavs.Items[i] + ",");
+                }
+                else
+                {
+                    indexToRemove = i;
+                }
+
+            settings.cmbBrowserFavs = sb.ToString();
+
+            settings.SaveWindowSettings(); // Write settings
+            cmbBrowserFavs.Items.RemoveAt(indexToRemove);
+            refreshDgdBrowser();
+            SetMark("Place Removed!");
+        }
+
+        /// <summary>
+        /// When no is true, the menu is built for the combo box as a whole: it removes the selected
+        /// place and can clear them all. When false, it is built for a single item and removes the
+        /// place that was right-clicked.
+        /// </summary>
+        public void cmbBrowserFavs_CreateContextMenu(bool no)
+        {
+            var canDelete = true;
+
+            var cm = new ContextMenu();
+
+            var mi1 = new MenuItem();
+            mi1.Header = "Remove Current Place";
+            mi1.IsCheckable = false;
+            mi1.IsEnabled = canDelete;
+            cm.Items.Add(mi1);
+            if (no)
+                mi1.Click += removeCurrentSelPlace;
+            else
+                mi1.Click += removeCurrentPlace;
+            if (no)
+            {
+                var mi4 = new MenuItem();
+                mi4.Header = "Clear All Recent Places";
+                mi4.IsCheckable = false;
+                mi4.IsEnabled = canDelete;
+                cm.Items.Add(mi4);
+                mi4.Click += clearAllRecentPlaces;
+            }
+
+            cmbBrowserFavs.ContextMenu = cm;
+        }
+
+        private void cmbBrowserFavs_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        {
+            // A Rectangle source means the click was on the combo itself rather than on an item.
+            // With no items there, no menu is shown.
+            if (e.OriginalSource.ToString() == "System.Windows.Shapes.Rectangle")
+            {
+                if (cmbBrowserFavs.Items.Count > 0)
+                {
+                    cmbBrowserFavs_CreateContextMenu(true);
+                    return;
+                }
+
+                cmbBrowserFavs.ContextMenu = null;
+                return;
+            }
+
+            // The item clicked may be its TextBlock or its Border. Both carry the place path as
+            // their DataContext.
+            if (e.OriginalSource.ToString() == "System.Windows.Controls.TextBlock")
+            {
+                var tb = e.OriginalSource as TextBlock;
+                var s = tb.DataContext as string;
+                settings.strCurRecentPlace = s;
+            }
+            else
+            {
+                var selectedItem = e.OriginalSource as Border;
+                var s = selectedItem.DataContext as string;
+                settings.strCurRecentPlace = s;
+            }
+
+            cmbBrowserFavs_CreateContextMenu(false);
+        }
+
+        private void btnBrowserAddFav_Click(object sender, RoutedEventArgs e)
+        {
+            AddBrowserFav(); //Write to history
+        }
+
+        private void AddBrowserFav() //Duplicated function for History  --> Collect settings struct
+        {
+            // Drive roots are three characters long, e.g. "C:\", so they are never stored.
+            var item = Convert.ToString(lblbrowserFolderPath.Content);
+            var lenth = 0;
+            foreach (var s in item)
+                lenth++;
+            if (lenth != 3)
+                if (item != "")
+                {
+                    // A place already in the list is moved to the front rather than added twice.
+                    if (cmbBrowserFavs.Items.Contains(item))
+                        cmbBrowserFavs.Items.Remove(item);
+                    cmbBrowserFavs.Items.Insert(0, item);
+                    SetMark("Location Added!!");
+                    // The list is kept to at most 24 entries. When a 25th appears, the entry at
+                    // index 23 is removed.
+                    if (cmbBrowserFavs.Items.Count > 24)
+                        cmbBrowserFavs.Items.RemoveAt(23);
+                }
+
+            //Save to history genearl params
+            settings.cmbBrowserFavs = "";
+            var sb = new StringBuilder();
+            foreach (var strng in cmbBrowserFavs.Items)
+                sb.Append(strng + ",");
+            settings.cmbBrowserFavs = sb.ToString(); // Write settings
+
+            settings.SaveWindowSettings(); // Write settings
+        }
+
+        #endregion
+
+        #region EXPLORER OPTIONS
+
+        public void chkBrowserShowAll_Checked(object sender, RoutedEventArgs e)
+        {
+            refreshDgdBrowser();
+            bPreventOperation = false;
+        }
+
+        #endregion
+
+        #endregion
+
+        private void btnBrowserSettings_Click(object sender, RoutedEventArgs e)
+        {
+            grdBrowserMenuSettings.Visibility = Visibility.Visible; //Show Options Window
+            // bPreventOperation is set while the options panel is open. The option handlers clear
+            // it again.
+            bPreventOperation = true;
+        }
+
+        private void grdBrowserMenuSettings_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            grdBrowserMenuSettings.Visibility = Visibility.Hidden; //Hidden
+        }
+
+        #region DATA GRID ITEMS
+
+        private void dbdBrowser_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+        {
+            var permitColumnsNames = new List<string>
+                { "Name", "Length", "Extension", "Directory", "LastWriteTime" };
+
+            if (!permitColumnsNames.Contains(e.PropertyName))
+            {
+                e.Cancel = true;
+                return;
+            }
+
+            // LastWriteTime is shown as "DateModified". Other names are split into words by
+            // MixedCaseToSpace.
+            e.Column.Header = e.Column.Header.ToString().ToLower() == "lastwritetime"
+                ? "DateModified"
+                : e.Column.Header.ToString().MixedCaseToSpace();
+
+            // Saved column settings are looked up by the display header, so they must be keyed by
+            // the renamed header.
+            var sdgc = settings.browserColumns.Where(x => x.Key.CompareTo(e.Column.Header) == 0).ToList();
+            if (sdgc.Count > 0)
+            {
+                e.Column.IsReadOnly = true;
+                e.Column.Visibility = sdgc[0].Value.Visilibity ? Visibility.Visible : Visibility.Hidden;
+                e.Column.Width = sdgc[0].Value.DisplayWidth;
+                // A saved order is applied only if it is below the current column count, since a
+                // larger DisplayIndex is out of range.
+                if (sdgc[0].Value.DisplayOrder < dgdBrowser.Columns.Count)
+                    e.Column.DisplayIndex = sdgc[0].Value.DisplayOrder;
+            }
+        }
+
+        #endregion
+
+        private void btnBrowserBrowse_Click(object sender, RoutedEventArgs e)
+        {
+            // When storing is enabled, the folder being left is saved to the recent places before
+            // the dialog opens.
+            if ((bool)chkBrowserStore.IsChecked) AddBrowserFav(); //Add current folder browser
+
+            var dlg = new VistaFolderBrowserDialog();
+            dlg.Description = "Select a Folder";
+            //Set WPF treeview source path by dialog result
+            if (settings.sBrowserDrive == null || settings.sBrowserDrive.Length == 0 ||
+                !Directory.Exists(settings.sBrowserDrive))
+            {
+                // With no usable saved folder, the dialog starts at the root of the drive that
+                // holds the system folder, e.g. "C:\".
+                var root = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
+                dlg.SelectedPath = root;
+            }
+            else
+            {
+                dlg.SelectedPath = settings.sBrowserDrive; //Set root path as start dialog folder
+            }
+
+            dlg.ShowNewFolderButton = true; //Set for new folder button active for single folder selection
+            var result = dlg.ShowDialog();
+            if (result == true)
+            {
+                // The drive combo text is made fully transparent (alpha 0) while a browsed folder
+                // is in use.
+                cmbBrowser.Foreground = new SolidColorBrush(Color.FromArgb(0, 39, 56, 85));
+                settings.sBrowserDrive = dlg.SelectedPath; //sBrowserDrive is a root path of source Treeview WPF
+                browserFillTree();
+            }
+        }
+
+        private void dgdBrowser_Drop(object sender, DragEventArgs e)
+        {
+            if (e.Data is DataObject && ((DataObject)e.Data).ContainsFileDropList())
+                try
+                {
+                    var files = (string[])e.Data.GetData(DataFormats.FileDrop); //Gets the full path of the 1st dragged in file
+                    var dInfo = new FileInfo(files[0]);
+                    // Only the first dropped item is used, and only when it has no extension,
+                    // which is treated as a folder.
+                    if (dInfo.Extension == "")
+                    {
+                        settings.sBrowserDrive = dInfo.ToString();
+                        browserFillTree();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.ERROR, "SettingTransferPath: " + ex);
+                }
+        }
+
+
+        #region Message Box
+
+        private void mnuBrowserOpenContainingFolder(object sender, RoutedEventArgs e)
+        {
+            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin();
+            OpenContainingFolder();
+        }
+
+        public void CopyFile(List<SelectedRow> selectedList = null)
+        {
+            bPreventOperation = false;
+
+            // A TabState of 1 stops the copy with an "Already Copied!" notice.
+            if (TabState == 1)
+            {
+                self.SetMark("Already Copied!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+
+            // During a download the copy is deferred. postDLCmd "C" records it for the download to
+            // act on later.
+            if (isDownloading)
+            {
+                SetMark("Waiting to Copy ...");
+                SystemSounds.Beep.Play();
+                postDLCmd = "C";
+                _SoundPlayer.Pause();
+                return;
+            }
+
+            SetMark("");
+
+            // With no list passed in, the current selection is used.
+            if (selectedList == null)
+                selectedList = GetFilesInfo();
+
+            // One encrypted file that is also listed in the CP items blocks the whole batch before
+            // anything is copied.
+            foreach (var info in selectedList)
+                if (Encryption.IsEncrypt(info.sFullPath))
+                    if (ContainsInCPItems(info.id))
+                    {
+                        SetMark("NOT Allowed till Purchased!");
+                        SystemSounds.Beep.Play();
+                        return;
+                    }
+
+            // The copy goes ahead only when checkDoAllSelectedExist returns true, so a failed
+            // check copies none of the files.
+            if (!checkDoAllSelectedExist(selectedList)) return;
+
+
+            // Existing queues are cleared first, so the transfer window lists only this batch.
+            ClearAllQueues();
+
+            var iCount = 0;
+            foreach (var info in selectedList)
+            {
+                CopyFileToTransferPath(info);
+
+                iCount++;
+            }
+
+            CreateTransferWindow();
+
+            // Rows are dimmed only when copying from the results tab, which has TabState 0.
+            if (TabState == 0)
+                foreach (var drv in dataGridResults.SelectedItems)
+                    DimmRecord(dataGridResults.Items.IndexOf(drv));
+        }
+
+        private void mnuBrowserCopyFIle_Click(object sender, RoutedEventArgs e)
+        {
+            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin();
+            CopyFile();
+        }
+
+        private void DeleteFile()
+        {
+            _SoundPlayer.Stop();
+            var info = GetFileInfo();
+            try
+            {
+                // File.Delete removes the file outright, unlike DeleteFiles, which uses the
+                // recycle bin. Failures are only logged.
+                File.Delete(info.sFullPath);
+                ShowInfoStripMessage("File Deleted!");
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.ERROR, "DeleteFile: " + ex);
+            }
+        }
+
+        private void DeleteFiles()
+        {
+            _SoundPlayer.Stop();
+            var selectedFiles = GetFilesInfo();
+
+            foreach (var info in selectedFiles)
+                try
+                {
+                    // Files go to the recycle bin, and only error dialogs are shown. A failure on
+                    // one file is logged and the loop moves on to the next.
+                    FileSystem.DeleteFile(info.sFullPath, UIOption.OnlyErrorDialogs,
+                        RecycleOption.SendToRecycleBin);
+
+                    //delete cach file
+                    FileSystem.DeleteFile(sCachePath, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                    ShowInfoStripMessage("FILE DELETED!!");
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.ERROR, "DeleteFiles: " + ex);
+                }
+        }
+
+        #endregion   
+        #region LEFT MENU ACTIONS
+
+        private void mnuBrowserOpenFolder_Click(object sender, RoutedEventArgs e)
+        {
+            HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin();
+
+            if (!(treeBrowser.SelectedItem is ExplorerView.DirectoryRecord selectedTVI))
+                return;
+
+            _SoundPlayer.Pause();
+            // The folder path is passed to explorer.exe as its argument.
+            Process.Start("explorer.exe", selectedTVI.FullPath);
+        }
+
+        private void mnuBrowserAddFolderToDB_Click(object sender, RoutedEventArgs e)
+        {
+            //Manual Import via TreeBrowser - via context menu
+            //If no action going, send dropped folder path to ImportSoundFiles
+            if (ChkPrevileges("INSERT", dbc, true))
+            {
+                //Stop Status Animations on Click
+                HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin();
+
+                //Process Import
+                _SoundPlayer.Pause();
+                // As with drops, no second import starts while one is running.
+                if (ImportWorker != null && ImportWorker.IsBusy) return;
+
+#pragma warning disable 168
+                if (!(treeBrowser.SelectedItem is ExplorerView.DirectoryRecord selectedTVI))
+                    return;
+#pragma warning restore 168
+
+                var importResults = new ImportResults();
+
+                //Normal Context Menu Click
+                if (treeBrowser.SelectedItem is ExplorerView.DirectoryRecord explorerView)
+                    importResults.ImportItems.Add(explorerView.FullPath);
+                if (importResults.ImportItems.Count == 0) return;
+                ImportWorker = new BackgroundWorker();
+                ImportWorker.WorkerSupportsCancellation = true;
+                ImportWorker.WorkerReportsProgress = true;
+                ImportWorker.DoWork += ImportWorker_ImportSoundFiles;
+                ImportWorker.RunWorkerCompleted += ImportWorker_ImportSoundFilesCompleted;
+                ImportWorker.ProgressChanged += ImportWorker_ProgressChangedEventHandler;
+                grdImport.Visibility = Visibility.Visible;
+                ImportWorker.RunWorkerAsync(importResults);
+            }
+        }
+
+        private void mnuBrowserDeleteFolder_Click(object sender, RoutedEventArgs e)
+        {
+            HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin();
+            if (!(treeBrowser.SelectedItem is ExplorerView.DirectoryRecord selectedTVI))
+                return;
+            _SoundPlayer.Pause();
+
+            // Only a Yes deletes the folder, and it goes to the recycle bin.
+            if (ShowQuestion("Are you sure you want to Delete this Folder?", selectedTVI.FullPath) !=
+                TaskDialogResult.Yes)
+                return;
+
+            try
+            {
+                FileSystem.DeleteDirectory(selectedTVI.FullPath, UIOption.OnlyErrorDialogs,
+                    RecycleOption.SendToRecycleBin);
+                // After a delete, the browser root moves up one level. For "D:\Sfx\Old",
+                // GetParent("D:\Sfx\Old\") returns "D:\Sfx\Old", its Parent is "D:\Sfx", and the
+                // new root becomes "D:\Sfx\".
+                var startPath =
+                    Directory.GetParent(settings.sBrowserDrive.EndsWith("\\") ? settings.sBrowserDrive : settings.sBrowserDrive + "\\");
+                settings.sBrowserDrive = startPath.Parent.FullName.EndsWith("\\") ? startPath.Parent.FullName : startPath.Parent.FullName + "\\"; //Set up level folder path
+                ShowInfoStripMessage("FOLDER DELETED!!");
+                browserFillTree();
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.ERROR, "DeleteFolder: " + ex);
+            }
+        }
+
+        #endregion
+    }
+}
