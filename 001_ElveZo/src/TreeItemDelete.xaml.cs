@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Net.Mail;
-using Mailjet.Client;
 using Newtonsoft.Json.Linq;
 using System.Windows.Automation.Peers;
 using System.Data;

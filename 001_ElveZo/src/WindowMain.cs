@@ -26,8 +26,6 @@ using Ookii.Dialogs.Wpf;
 using WPFSoundVisualizationLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Mailjet.Client;
-using Mailjet.Client.Resources;
 using Xceed.Wpf.DataGrid;
 using System.Collections;
 using System.Net;
