@@ -1,5 +1,4 @@
 using ElveZo.Configuration;
-using ElveZoDL;
 using Newtonsoft.Json;
 using System.ComponentModel;
 using System.Net.Http;

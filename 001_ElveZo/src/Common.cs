@@ -304,9 +304,9 @@ namespace ElveZo
             try
             {
                 StringBuilder stringBuilder = new StringBuilder();
-                // A plain StringWriter reports UTF-16, so XmlDocument.Save rewrites the
-                // declaration to utf-16 in the returned text.
-                StringWriter writer = new StringWriter(stringBuilder);
+                // StringWriterUtf8 reports UTF-8, so the declaration stays utf-8 and matches
+                // the bytes the iXML chunk is stored in.
+                StringWriter writer = new StringWriterUtf8(stringBuilder);
                 xmlDoc.Save(writer);
                 writer.Flush();
 

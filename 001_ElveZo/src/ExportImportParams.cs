@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Windows;
-using xdg = Xceed.Wpf.DataGrid;
 
 namespace ElveZo
 {

@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Shell;
 using Xceed.Wpf.DataGrid;
+using DataRow = System.Data.DataRow;
 
 namespace ElveZo
 {

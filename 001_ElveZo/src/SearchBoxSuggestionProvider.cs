@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using ExtendedGrid;
 
 
 namespace ElveZo

@@ -1,5 +1,4 @@
 using Un4seen.Bass;
-using Un4seen.Bass.AddOn.Tags;
 using System.IO;
 using System;
 using System.Collections.Generic;

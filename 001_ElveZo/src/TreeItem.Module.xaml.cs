@@ -153,7 +153,7 @@ namespace ElveZo
             var path = _filePath;
             // The stored path is decrypted before use, so both branches below work on the
             // decrypted form.
-            var path2 = ElveZoEncryption.Encryption.Decrypt(path);
+            var path2 = Encryption.Decrypt(path);
 
             if (!path2.StartsWith("http"))
             {
@@ -162,7 +162,7 @@ namespace ElveZo
             }
             else
             {
-                path = ElveZoEncryption.Encryption.Decrypt(_filePath);
+                path = Encryption.Decrypt(_filePath);
                 path = path.Replace("\\", "/");
                 var idx = path.LastIndexOf("/");
 

@@ -11,7 +11,6 @@ using System.Xml;
 using System.Net.Http;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

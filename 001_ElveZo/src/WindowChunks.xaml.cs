@@ -1,11 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using WaveDataUtility;
 using Microsoft.Win32;
-using Ookii.Dialogs.Wpf;
-using Xceed.Wpf.DataGrid;
-using Xceed.Wpf.DataGrid.Settings;
 using System.Windows.Controls;
 
 

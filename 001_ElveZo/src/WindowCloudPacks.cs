@@ -1,5 +1,4 @@
 using ElveZo.Configuration;
-using ElveZoDL;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using elveZo_CloudClient;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -13,8 +12,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using WpfApp3;
-using Bass_Wrapper_Dev_Kit;
 
 namespace ElveZo
 {

@@ -1,13 +1,10 @@
-using Ookii.Dialogs.Wpf;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Media;
-using static ElveZo.MP3Ops;
 using System.Windows.Interop;
-using static ElveZo.Ops;
 
 namespace ElveZo
 {

@@ -1,12 +1,6 @@
 using ElveZo.Chunks;
-using ElveZo.ConversionTools;
-using ElveZo.Injector;
-using ExtendedGridLibrary.ExtGrid;
-using MahApps.Metro.Controls.Dialogs;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
-using Ookii.Dialogs.Wpf;
-using Sid.TaskDialog;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

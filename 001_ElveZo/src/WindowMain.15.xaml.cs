@@ -18,8 +18,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Vst;
-using Un4seen.BassAsio;
-using Xceed.Wpf.DataGrid;
 
 
 namespace ElveZo

@@ -15,13 +15,8 @@ using System.ServiceModel;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using ExtendedGrid.ExtendedGridControl;
-using FlacLibSharp;
-using MahApps.Metro.Controls;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Ookii.Dialogs.Wpf;
 namespace ElveZo
 {
 	public partial class WindowMain : Window

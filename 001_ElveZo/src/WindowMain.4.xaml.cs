@@ -23,20 +23,14 @@ using Un4seen.Bass;
 
 using System.Windows.Media.Animation;
 
-using static ElveZo.Help;
-using static ElveZo.DBfunc;
 using static ElveZo.LicenseManager;
-using WUPIOffline;
 
 using static ElveZo.MailJetService;
 using System.Configuration;
 
-using static ElveZo.LazyWPFUtils;
 using static ElveZo.Utils;
 
-using ElveZo.Configuration.Windows;
 
-using static ElveZo.CollectionAdmin;
 
 namespace ElveZo 
 {

@@ -1,26 +1,5 @@
-using ElveZo.BH;
-using ElveZo.Common;
-using ElveZo.Common.BH2012;
 using ElveZo.Configuration;
-using ElveZo.Configuration.Windows;
-using ElveZo.DataGridUtilities;
-using ElveZo.NAudio.Dsp;
-using ElveZo.NAudio.Wave;
-using ElveZo.NAudio.WaveFormRenderer;
-using ElveZo.QGen;
-using ElveZo.SpecialNotices;
-using ElveZo.StartUp;
-using CUETools.Codecs;
-using CUETools.Codecs.FLAKE;
-using ExtendedGrid.ExtendedGridControl;
-using Id3;
-using Id3.Frames;
-using Id3.v1;
-using Id3.v2;
-using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using Newtonsoft.Json;
-using Ookii.Dialogs.Wpf;
 using Sid.Windows.Controls;
 using System;
 using System.Collections.Generic;
@@ -43,12 +22,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Xceed.Wpf.DataGrid;
-using Xceed.Wpf.DataGrid.ValidationRules;
 using static ElveZo.WindowMain;
-using Un4seen.Bass;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using System.ServiceModel.Channels;
 
 using Application = System.Windows.Application;
@@ -59,22 +33,14 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using Point = System.Windows.Point;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using ToolTip = System.Windows.Controls.ToolTip;
-using Xceed.Wpf.DataGrid.Export;
-using Xceed.Wpf.DataGrid.Print;
 using System.Windows.Documents.DocumentStructures;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
-using ElveZo.Common.Plumbing;
 using IDataObject = System.Windows.Forms.IDataObject;
-using SearchBoxPro.SSP;
-using ElveZo.Configuration.DropBox;
-using ElveZo.JRiver;
 using ApplicationException = System.ApplicationException;
 using System.Reactive;
 using System.Windows.Media.Converters;
-using ElveZo.Configuration.DeezerUI;
 using System.Security.Cryptography;
-using ElveZo.WPFSoundVisualizationLib;
 
 namespace ElveZo {
     public partial class WindowMain : Window, System.Windows.Forms.IWin32Window {
@@ -218,7 +184,7 @@ namespace ElveZo {
                     //still being written to
                     //or being processed by another thread
                     //or does not exist (has already been processed)
-                    Utils.LogWrite(Common.LogEventType.Error, ex.Message);
+                    Utils.LogWrite(LogEventType.Error, ex.Message);
                     return true;
                 } finally {
                     // The probe handle is closed at once, so the check itself never leaves the
@@ -870,7 +836,7 @@ namespace ElveZo {
                             // launch, and the list and connection are switched over anyway.
                             File.Delete(settings.strDatabase);
                         } catch (Exception exc) {
-                            Utils.LogWrite(Common.LogEventType.Error, exc.Message);
+                            Utils.LogWrite(LogEventType.Error, exc.Message);
                             addFilePathToToBeExecutedList(settings.strDatabase);
                             ShowMessage(LogEventType.Information, "Delete Database", "The Database you are trying to delete is currently locked.....It will be deleted the next time ElveZo launches", null);
                         }

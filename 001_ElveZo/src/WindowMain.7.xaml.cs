@@ -9,7 +9,6 @@ using System.Windows.Input;
 using ElveZo.Chunks;
 using ElveZo.Chunks.Writers;
 using ElveZo.Windows;
-using ExtendedGrid.ExtendedGridControl;
 
 namespace ElveZo {
     public partial class WindowMain : Window {

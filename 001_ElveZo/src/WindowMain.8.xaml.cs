@@ -1,11 +1,4 @@
 using ElveZo.Configuration;
-using ElveZo.Configuration.Remoting_Controller;
-using ElveZo.Configuration.Remoting_Controller.WebServer;
-using CUETools.Codecs.Encoders;
-using CUETools.Codecs.FLAKE;
-using HalfShellSupport;
-using ID3Tag;
-using MahApps.Metro.Controls;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -442,7 +435,7 @@ namespace ElveZo
                 foreach (TreeItemCloud itemCloud in treeCloud.Items)
                 {
                     // Only cloud items that are not marked missing supply ids.
-                    if (itemCloud.isMissing == false)
+                    if (itemCloud.isMissing == MISSING_STATE.NONE)
                     {
                         idsAdded.Add(itemCloud.Id);
                     }

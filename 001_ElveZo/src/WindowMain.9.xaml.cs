@@ -15,14 +15,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using ElveZo.Configuration;
-using ExtendedGrid.ExtendedGridControl;
 using Microsoft.VisualBasic.FileIO;
 using Ookii.Dialogs.Wpf;
 using Sid.Windows.Controls;
-using Xceed.Wpf.DataGrid;
 using FileSystem = Microsoft.VisualBasic.FileIO.FileSystem;
 using Directory = System.IO.Directory;
-using DataViewSamples;
 
 namespace ElveZo
 {
@@ -830,7 +827,7 @@ namespace ElveZo
                 }
                 catch (Exception ex)
                 {
-                    Utils.LogWrite(LogEventType.ERROR, "SettingTransferPath: " + ex);
+                    Utils.LogWrite(LogEventType.Error, "SettingTransferPath: " + ex);
                 }
         }
 
@@ -926,7 +923,7 @@ namespace ElveZo
             }
             catch (Exception ex)
             {
-                Utils.LogWrite(LogEventType.ERROR, "DeleteFile: " + ex);
+                Utils.LogWrite(LogEventType.Error, "DeleteFile: " + ex);
             }
         }
 
@@ -949,7 +946,7 @@ namespace ElveZo
                 }
                 catch (Exception ex)
                 {
-                    Utils.LogWrite(LogEventType.ERROR, "DeleteFiles: " + ex);
+                    Utils.LogWrite(LogEventType.Error, "DeleteFiles: " + ex);
                 }
         }
 
@@ -1031,7 +1028,7 @@ namespace ElveZo
             }
             catch (Exception ex)
             {
-                Utils.LogWrite(LogEventType.ERROR, "DeleteFolder: " + ex);
+                Utils.LogWrite(LogEventType.Error, "DeleteFolder: " + ex);
             }
         }
 

@@ -9,27 +9,13 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Web;
 
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 
 using ElveZo.Configuration;
-using ElveZo.Configuration.Windows;
-using ElveZo.WaveForm;
-using ElveZo.CPUID;
-using ElveZo.Configuration.Windows.Client.ConfigurationService;
-using ElveZo.Configuration.Windows.v2.Client.ConfigurationService;
 using ElveZo.Chunks;
-using ElveZo.Playlists;
 
-using Un4seen.Bass;
-using Un4seen.Bass.AddOn.Tags;
 
 using System.Windows.Media.Animation;
 using System.Diagnostics.Eventing.Reader;
-using Microsoft.Scripting.Utils;
-using ID3.ID3v23;
-using FlacLibSharp;
-using EMF.Common;
-using XamlRadialProgressBar.View;
 namespace ElveZo
 {
 public partial class WindowMain : Window

@@ -19,14 +19,10 @@ using Microsoft.Win32;
 using System.Media;
 using System.ComponentModel;
 using ElveZo;
-using ElveZo.Configuration.Windows;
 using ExtendedGrid.ExtendedGridControl;
-using Microsoft.WindowsAPICodePack.Taskbar;
-using Ookii.Dialogs.Wpf;
 using WPFSoundVisualizationLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Xceed.Wpf.DataGrid;
 using System.Collections;
 using System.Net;
 using System.ServiceModel;
@@ -39,10 +35,8 @@ using System.Net.Http;
 using Color = System.Windows.Media.Color;
 using Brushes = System.Windows.Media.Brushes;
 using Image = System.Windows.Controls.Image;
-using CUETools.Codecs.FLAKE;
 using System.Data.OleDb;
 using System.Data.Odbc;
-using FlacLibSharp;
 namespace ElveZo
 {
 	/// <summary>

@@ -1,13 +1,8 @@
 using ElveZo.Configuration;
-using ElveZo.Configuration.Windows;
-using CUETools.Codecs;
-using ID3Tag;
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using Sid.Windows.Controls;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,12 +28,8 @@ using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Threading;
 using Un4seen.Bass;
-using Un4seen.Bass.Misc;
-using Un4seen.BassAsio;
 using Un4seen.BassWasapi;
 using wyDay.TurboActivate;
-using Xceed.Wpf.DataGrid;
-using Xceed.Wpf.DataGrid.Views;
 using MessageBox = System.Windows.MessageBox;
 using DataGridColumn = System.Windows.Controls.DataGridColumn;
 using System.Drawing;
@@ -722,7 +713,6 @@ namespace ElveZo
                 Utils.LogWrite(LogEventType.Information, "Boot-21");
 
 
-                UrlManager um = new UrlManager();
 
 
                 grdOnlineLogin.Visibility = Visibility;

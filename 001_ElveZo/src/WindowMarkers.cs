@@ -11,7 +11,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using CueTools.Codecs;
 
 namespace ElveZo
 {
@@ -999,6 +998,107 @@ namespace ElveZo
 
             dtMarker.Rows.Clear();
             dtMarker.AcceptChanges();
+        }
+
+        /// <summary>
+        /// Writes the grid's markers into the selected file through CueTransferWriter, replacing
+        /// its cue, LIST and smpl chunks. Every CUE, Region and Loop row becomes a cue point with
+        /// its name as "labl"; a Region adds an "ltxt" with its length, a Loop a "type=6" note and
+        /// a sampler loop, which is how CueChunkWF reads them back. The sync row is not written.
+        /// </summary>
+        public void SaveMarkerData(object param = null)
+        {
+            var sel = WindowMain.self.GetFileInfo();
+            if (sel == null || dtMarker == null) return;
+            var path = sel.sFullPath;
+            if (path.StartsWith("http") || WindowMain.self.isLocalCloud) return;
+            if (!Utils.isWaveFile(path) && !Utils.isAiffFile(path)) return;
+
+            // Seconds become sample frames the inverse way DisplayMarkers turns frames into seconds.
+            var framesPerSec = MyWaveForm.Instance.TotalSampleCount /
+                               (MyWaveForm.Instance.ChannelLength * MyWaveForm.Instance.ChannelNumber);
+
+            var cues = new List<byte[]>();
+            var adtl = new System.IO.MemoryStream();
+            var loops = new List<byte[]>();
+            var id = 0;
+            foreach (DataRow row in dtMarker.Rows)
+            {
+                var type = Convert.ToString(row["_Type"]);
+                if (type != "CUE" && type != "Region" && type != "Loop") continue;
+
+                id++;
+                var start = (int)Math.Round(ConvertStringToTime((string)row["Position"]) * framesPerSec);
+                var length = (int)Math.Round(ConvertStringToTime((string)row["Duration"]) * framesPerSec);
+
+                var cue = new System.IO.MemoryStream();
+                var cw = new System.IO.BinaryWriter(cue);
+                cw.Write(id);
+                cw.Write(start);
+                cw.Write(0x61746164); // "data"
+                cw.Write(0);
+                cw.Write(0);
+                cw.Write(start);
+                cues.Add(cue.ToArray());
+
+                WriteSubChunk(adtl, "labl", id, System.Text.Encoding.Default.GetBytes(Convert.ToString(row["Name"]) + "\0"));
+                if (type == "Region")
+                {
+                    var ltxt = new byte[16];
+                    BitConverter.GetBytes(length).CopyTo(ltxt, 0);
+                    System.Text.Encoding.ASCII.GetBytes("rgn ").CopyTo(ltxt, 4);
+                    WriteSubChunk(adtl, "ltxt", id, ltxt);
+                }
+                else if (type == "Loop")
+                {
+                    WriteSubChunk(adtl, "note", id, System.Text.Encoding.ASCII.GetBytes("type=6\0"));
+                    var loop = new byte[24];
+                    BitConverter.GetBytes(id).CopyTo(loop, 0);
+                    BitConverter.GetBytes(start).CopyTo(loop, 8);
+                    BitConverter.GetBytes(start + length).CopyTo(loop, 12);
+                    loops.Add(loop);
+                }
+            }
+
+            var cueData = new System.IO.MemoryStream();
+            cueData.Write(BitConverter.GetBytes(cues.Count), 0, 4);
+            foreach (var c in cues) cueData.Write(c, 0, c.Length);
+
+            var listData = new System.IO.MemoryStream();
+            listData.Write(System.Text.Encoding.ASCII.GetBytes("adtl"), 0, 4);
+            adtl.WriteTo(listData);
+
+            // smpl header: nine 32-bit fields, the eighth is the loop count.
+            var smplData = new System.IO.MemoryStream();
+            var header = new byte[36];
+            BitConverter.GetBytes(loops.Count).CopyTo(header, 28);
+            smplData.Write(header, 0, header.Length);
+            foreach (var l in loops) smplData.Write(l, 0, l.Length);
+
+            using (var writer = new ElveZo.Chunks.Writers.CueTransferWriter())
+            {
+                if (!writer.Open(path))
+                {
+                    Utils.LogWrite(LogEventType.Error, "SaveMarkerData: couldn't open " + path);
+                    return;
+                }
+                writer.Write(new ElveZo.Chunks.CueChunk(new ElveZo.Chunks.Chunk(0, "cue ", cueData.ToArray())),
+                    new ElveZo.Chunks.LISTChunk(new ElveZo.Chunks.Chunk(0, "LIST", listData.ToArray())),
+                    new ElveZo.Chunks.Chunk(0, "smpl", smplData.ToArray()));
+            }
+        }
+
+        /// <summary>
+        /// Appends an adtl sub-chunk: id, size, cue point id, body, pad byte when the size is odd.
+        /// </summary>
+        private static void WriteSubChunk(System.IO.MemoryStream ms, string ckId, int cueId, byte[] body)
+        {
+            var size = 4 + body.Length;
+            ms.Write(System.Text.Encoding.ASCII.GetBytes(ckId), 0, 4);
+            ms.Write(BitConverter.GetBytes(size), 0, 4);
+            ms.Write(BitConverter.GetBytes(cueId), 0, 4);
+            ms.Write(body, 0, body.Length);
+            if (size % 2 == 1) ms.WriteByte(0);
         }
 
         #endregion

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.IO;
-using ElveZo.Startup;
 using ElveZo.Chunks;
 using System.Data.SQLite;
 using System.Windows.Input;

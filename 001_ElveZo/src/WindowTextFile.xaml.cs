@@ -14,7 +14,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using EventLog = ElveZo.Configuration.EventLog;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 

@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SQLite;
 using System.Data.Common;
 using System.Data.SqlClient;
-using ElveZo.Configuration.Framework.CubeSql;
 
 namespace ElveZo
 {
@@ -177,7 +176,7 @@ namespace ElveZo
                     builder["Trusted_Connection"] = "yes";
                     // A timeout of 0 makes the client wait without limit for the connection.
                     builder["connection timeout"] = 0;
-                    _connection = new Configuration.Framework.CubeSql.CubeSqlConnection(builder.ConnectionString);
+                    _connection = new CubeSqlConnection(builder.ConnectionString);
 
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {

@@ -13,13 +13,7 @@ using CUETools.Codecs;
 using CUETools.Codecs.FLAKE;
 using Sid.Windows.Controls;
 using ElveZo.Chunks.Writers;
-using ElveZo.Chunks.Models;
-using ElveZo.BLL;
-using ElveZo.Common;
 using ElveZo.Configuration;
-using ElveZo.Configuration.Windows;
-using ElveZo.Configuration.Plugin;
-using ElveZo.Configuration.Options;
 
 namespace ElveZo
 {

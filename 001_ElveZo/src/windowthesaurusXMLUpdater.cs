@@ -10,7 +10,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Xml;
 using System.Xml.Linq;
-using ElveZo.Properties;
 using Microsoft.Win32;
 
 namespace ElveZo

@@ -1,7 +1,3 @@
-using ABSEncodeLib;
-using ElveZo.Miscellaneous;
-using ElveZo.UserCommon;
-using ElveZo.UserControls.TableControls;
 using ElveZo.Windows;
 using System;
 using System.IO.Packaging;

@@ -7,6 +7,7 @@ using AHD.ID3;
 using AHD.ID3.Frames;
 using AHD.ID3.Types;
 using Xceed.Wpf.DataGrid;
+using DataRow = System.Data.DataRow;
 
 namespace ElveZo.Chunks.Writers
 {
