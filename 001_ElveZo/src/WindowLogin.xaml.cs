@@ -23,7 +23,6 @@ using Microsoft.Win32;
 using System.Security.Policy;
 using System.Dynamic;
 using ElveZo.Configuration;
-using WPFSoundVisualizationLib;
 
 namespace ElveZo
 {

@@ -27,7 +27,6 @@ using Newtonsoft.Json.Linq;
 using Microsoft.WindowsAPICodePack.Taskbar;
 using Sid.Windows.Controls;
 using Un4seen.Bass;
-using WPFSoundVisualizationLib;
 using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
 using Point = System.Windows.Point;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using ElveZo.Configuration;
 using Microsoft.Win32;
-using WPFSoundVisualizationLib;
 using Xceed.Wpf.DataGrid;
 using System.ServiceModel.Channels;
 using System.Security.Principal;

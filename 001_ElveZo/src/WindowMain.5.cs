@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Un4seen.Bass;
-using WPFSoundVisualizationLib;
 
 namespace ElveZo
 {

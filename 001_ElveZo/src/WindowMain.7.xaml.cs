@@ -99,10 +99,10 @@ namespace ElveZo {
                                     if ( TabState == 3 ) {
                                         channels = getChannels( completePath );
                                     }
-                                    List<WindowDataGridResults.SelectedRow> splittedFiles = new List<WindowDataGridResults.SelectedRow>();
+                                    List<SelectedRow> splittedFiles = new List<SelectedRow>();
                                     splittedFiles.AddRange( GetSplitItems( completePath, channels ) );
-                                    foreach ( WindowDataGridResults.SelectedRow sel in GetSplitItems( completePath, channels ) ) {
-                                        foreach ( WindowDataGridResults.SelectedRow sel2 in splittedFiles ) {
+                                    foreach ( SelectedRow sel in GetSplitItems( completePath, channels ) ) {
+                                        foreach ( SelectedRow sel2 in splittedFiles ) {
                                             if ( sel2.sFullPath.ToUpper().CompareTo( completePath.ToUpper() ) == 0 && sel2.id == id ) {
                                                 f = true;
                                                 break;
@@ -436,7 +436,7 @@ namespace ElveZo {
                             // The dictionary collects distinct lower-case extensions. A second
                             // extension ends the scan and the whole edit is refused.
                             var dictExtensions = new Dictionary<string, string>();
-                            var obsItems = new List<WindowDataGridResults.SelectedRow>();
+                            var obsItems = new List<SelectedRow>();
                             for ( int i = 0; i < dataGridResults.SelectedItems.Count; i++ ) {
                                 DataRowView drw = dataGridResults.SelectedItems[i] as DataRowView;
                                 int id = Convert.ToInt32( drw["id"] );
@@ -463,7 +463,7 @@ namespace ElveZo {
                                             continue;
                                         }
                                     }
-                                    var obItem = new WindowDataGridResults.SelectedRow();
+                                    var obItem = new SelectedRow();
                                     obItem.id = id;
                                     obItem.sSourceFilename = completePath;
                                     obsItems.Add( obItem );

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using WPFSoundVisualizationLib;
 using Xceed.Wpf.DataGrid;
 using DataRow = System.Data.DataRow;
 

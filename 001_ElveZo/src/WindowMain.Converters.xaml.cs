@@ -373,7 +373,7 @@ private bool WriteFileWithoutRegionWave(string sourceFile, string destFile, long
                     }
                     if (listChunk != null)
                     {
-                        listChunk.alignment = aligment;
+                        listChunk.aligment = aligment;
                         listChunk.Align(0);
                     }
                     if (smplChunk != null)

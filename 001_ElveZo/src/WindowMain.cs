@@ -20,7 +20,6 @@ using System.Media;
 using System.ComponentModel;
 using ElveZo;
 using ExtendedGrid.ExtendedGridControl;
-using WPFSoundVisualizationLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections;

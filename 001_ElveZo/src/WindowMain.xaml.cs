@@ -291,6 +291,154 @@ namespace ElveZo
         public bool _isPeekTreeHidable = true;
 
         private string sPProExtensionVersion= string.Empty;
+
+        #region Start and state
+
+        /// <summary>
+        /// The running main window. The constructor sets it first; other windows and the tree
+        /// items reach the main window through it.
+        /// </summary>
+        public static WindowMain self;
+
+        /// <summary>
+        /// The user's preferences, read once from Preferences.config in the documents folder.
+        /// </summary>
+        public static SettingsProgram settings = new SettingsProgram();
+
+        /// <summary>
+        /// Owner of the message boxes: the splash screen while the constructor runs, then the main
+        /// window.
+        /// </summary>
+        public static Window parentwindowForMsg;
+
+        /// <summary>
+        /// The audio player of the program (playback, VST rack, mixer).
+        /// </summary>
+        public SoundPlayer _SoundPlayer;
+
+        /// <summary>
+        /// Edition flags. The Free (Creator) edition is also Lite; Lite hides details editing,
+        /// groups and the VST rack.
+        /// </summary>
+        public bool IsLite = false;
+        public bool IsFreeEdition = false;
+
+        public bool[] bVSTCheckFlag;
+        public bool bDrawWaveForm = false;
+        public bool bFocus = false;
+        public bool bPreventOperation = false;
+        public bool bSearched = false;
+        public string cur_dateformat = "";
+
+        /// <summary>
+        /// The side panel tab the results come from: 0 search, 1 peek tree/library, 2 groups,
+        /// 3 imports, 4 start, 7 cloud packs.
+        /// </summary>
+        public int TabState = 0;
+
+        /// <summary>
+        /// The file list of the offline rename panel.
+        /// </summary>
+        public DataTable Files;
+
+        /// <summary>
+        /// The rows of the file browser grid (dgdBrowser).
+        /// </summary>
+        public DataTable fileDataTable;
+        public List<FileInfo> browserExplorerFileInfos = new List<FileInfo>();
+
+        public DataTable taglistFiles;
+        public List<UserItem> lRegisteredUsers;
+
+        /// <summary>
+        /// An extra SQL condition the sound table adapters add to every search (empty: none).
+        /// </summary>
+        public string strShowFolderContent = "";
+
+        public List<string> disabledImportIdList = new List<string>();
+        public List<string> disabledGroupList = new List<string>();
+
+        #endregion Start and state
+
+        #region Licence state
+
+        /// <summary>
+        /// The licensing client. It is asked, never told: only a real activation answers true.
+        /// </summary>
+        public TurboActivate ta;
+        public uint trialDaysRemaining = 0;
+
+        public bool bIsLicenseValid = false;
+        public bool bDemo = false;
+        public bool bRegistered = false;
+        public bool isActivated = false;
+        public bool bTerminal = false;
+        public bool bAddonServer = false;
+        public bool isCmTarget = false;
+        public bool isCreatorKilled = false;
+        public bool IsMaintenanceExpired = false;
+
+        public DateTime sSubscriptionEnd = DateTime.MinValue;
+        public bool IsSubscriptionLicense = false;
+        public bool IsCloudOfflineKey = false;
+        public bool IsCloudOfflineKeyMissing = false;
+        public bool IsInternetConnection = false;
+        public License curLicense;
+
+        /// <summary>
+        /// Every minute: the cloud licence keep-alive (CheckSubscriptionLicense).
+        /// </summary>
+        public System.Timers.Timer _ping_timer_for_sublicense;
+
+        /// <summary>
+        /// Every 5 minutes while the licence server cannot be reached: CheckCloudOfflineKey.
+        /// </summary>
+        public System.Timers.Timer _ping_timer_for_internet;
+
+        #endregion Licence state
+
+        #region Account and CloudPacks state
+
+        public bool IsLoggedinToWP = false;
+        public bool isSentSignedInMsg = false;
+        public WindowLogin _loginWindow;
+
+        public bool IsExistsCPM = false;
+        public bool IsCPMAutoLaunch = false;
+        public bool IsStoreView = false;
+        public bool IsUnPurchasedCP = false;
+        public bool IsCPMasterDBFiles = false;
+        public System.Threading.Thread _backgroundCPMSearchThread;
+        public System.Windows.Media.Brush _preview_CPMButton_color;
+
+        /// <summary>
+        /// The pipe to the Cloud Pack Manager companion program.
+        /// </summary>
+        public CPMPipeServer ServerPipe;
+
+        #endregion Account and CloudPacks state
+
+        #region Search state
+
+        public bool isAdvancedSearchMode = false;
+        public bool IsForceShowAllRecords = false;
+        public int searching_count = 0;
+        public bool isRootClicked = false;
+        public List<string> _CatID_List = new List<string>();
+
+        public AutoCompleteManager _acmBingSuggestion1;
+        public AutoCompleteManager _acmBingSuggestion2;
+        public AutoCompleteManager _acmBingSuggestion3;
+        public AutoCompleteManager _acmBingSuggestion4;
+        public SearchBoxSuggestionProvider _BingSuggestion1;
+
+        /// <summary>
+        /// The context menu of the results grid header (columns, snapshots, fonts).
+        /// </summary>
+        public ContextMenu cxMenuResults;
+
+        #endregion Search state
+
         #endregion Variables
 
         #region CONSTRUCTORS, DESTRUCTORS, FINALIZERS

@@ -1014,6 +1014,8 @@ namespace ElveZo
             if (path.StartsWith("http") || WindowMain.self.isLocalCloud) return;
             if (!Utils.isWaveFile(path) && !Utils.isAiffFile(path)) return;
 
+            if (MyWaveForm.Instance.ChannelLength <= 0 || MyWaveForm.Instance.ChannelNumber <= 0) return;
+
             // Seconds become sample frames the inverse way DisplayMarkers turns frames into seconds.
             var framesPerSec = MyWaveForm.Instance.TotalSampleCount /
                                (MyWaveForm.Instance.ChannelLength * MyWaveForm.Instance.ChannelNumber);
