@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -1016,5 +1017,158 @@ namespace ElveZo
 
             TagListCount();
         }
+
+        #region Details pane
+
+        /// <summary>
+        /// True once the details grid shows a sound; editing is refused before that.
+        /// </summary>
+        public bool BIsDrawn = false;
+
+        /// <summary>
+        /// True while a cloud pack preview (not a database record) is shown.
+        /// </summary>
+        public bool IsPreviewCloud = false;
+
+        /// <summary>
+        /// Adds a field to the details being collected. Empty values are skipped, and the first
+        /// non-empty value of a field wins (the chunks are read in order of preference).
+        /// </summary>
+        public void AddDetail(ref Dictionary<string, string> dic, string key, string value)
+        {
+            if (dic == null || string.IsNullOrEmpty(key) || value == null)
+                return;
+            value = value.Trim('\0', ' ');
+            if (value.Length == 0)
+                return;
+            string existing;
+            if (!dic.TryGetValue(key, out existing) || string.IsNullOrEmpty(existing))
+                dic[key] = value;
+        }
+
+        /// <summary>
+        /// Shows the details of row (null: the selected item): its database record, or for a
+        /// file outside the database the tags read from the file. The fields shown are all
+        /// detail fields, or the user's own list when the details view is "defined".
+        /// </summary>
+        public void loadDetailsGrid(SelectedRow row)
+        {
+            if (row == null)
+                row = GetFileInfo();
+            Dictionary<string, string> dic = null;
+            string id = "";
+            if (row != null && row.id > 0)
+            {
+                dic = dbc.getRecordFromDB(row.id);
+                id = row.id.ToString();
+            }
+            else if (row != null && !string.IsNullOrEmpty(row.sSourceFilename))
+            {
+                DoWorkEventArgs args = new DoWorkEventArgs(row.sFullPath);
+                FillDetailsWorker_FillDetails(this, args);
+                dic = args.Result as Dictionary<string, string>;
+            }
+            if (dic == null || dic.Count == 0)
+            {
+                ClearDetails();
+                return;
+            }
+
+            IEnumerable<string> fields = settings.detailsFieldsString;
+            if (settings.detailsFieldsViewType.Equals("defined"))
+            {
+                string defined = settings.detailsUserDefinedFields != "" ? settings.detailsUserDefinedFields : settings.defaultDetailsFieldsForUserDefined;
+                fields = defined.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(f => f.Trim());
+            }
+
+            lock (detailsTable)
+            {
+                detailsTable.Rows.Clear();
+                foreach (string field in fields)
+                {
+                    string value;
+                    if (!dic.TryGetValue(field, out value))
+                        value = "";
+                    if (field == "folder" && Encryption.IsEncrypt(value))
+                        value = Encryption.Decrypt(value);
+                    detailsTable.Rows.Add(field, value, id);
+                }
+            }
+            BIsDrawn = true;
+            try
+            {
+                imgID3.Source = null;
+                ReadImageFromFile(row.sFullPath);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Warning, "loadDetailsGrid: cover " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Empties the details grid and the cover image.
+        /// </summary>
+        public void ClearDetails()
+        {
+            lock (detailsTable)
+            {
+                detailsTable.Rows.Clear();
+            }
+            BIsDrawn = false;
+            if (imgID3 != null)
+                imgID3.Source = null;
+        }
+
+        #endregion Details pane
+
+        #region iXML field bits
+
+        /// <summary>
+        /// The iXML fields iXMLTailWriter tracks, one bit each (the bits of iXMLParameterType).
+        /// </summary>
+        public const ulong HEAD_BIT_FILENAME = (ulong)iXMLParameterType.NOTE;
+        public const ulong HEAD_BIT_PROJECT = (ulong)iXMLParameterType.PROJECT;
+        public const ulong HEAD_BIT_TAPE = (ulong)iXMLParameterType.TAPE;
+        public const ulong HEAD_BIT_SCENE = (ulong)iXMLParameterType.SCENE;
+        public const ulong HEAD_BIT_IXML_TIMECODE_RATE = (ulong)iXMLParameterType.TIMECODE_RATE;
+        public const ulong HEAD_BIT_IXML_TIMECODE_FLAG = (ulong)iXMLParameterType.TIMECODE_FLAG;
+        public const ulong HEAD_BIT_BWF_CODING_HISTORY = (ulong)iXMLParameterType.BWFCodingHistory;
+        public const ulong HEAD_BIT_BWF_DESCRIPTION = (ulong)iXMLParameterType.BWFDescription;
+        public const ulong HEAD_BIT_BWF_ORIG_DATE = (ulong)iXMLParameterType.BWFOrigDate;
+        public const ulong HEAD_BIT_BWF_TIME_ORIGIN = (ulong)iXMLParameterType.BWFOrigTime;
+        public const ulong HEAD_BIT_BWF_ORIGINATOR_REF = (ulong)iXMLParameterType.BWFOriginatorRef;
+        public const ulong HEAD_BIT_BWF_ORIGINATOR = (ulong)iXMLParameterType.BWFOriginator;
+        public const ulong HEAD_BIT_BWF_TIMECODE_LOW = (ulong)iXMLParameterType.BWFTimeReferenceLow;
+        public const ulong HEAD_BIT_BWF_TIMECODE_HIGH = (ulong)iXMLParameterType.BWFTimeReferenceHigh;
+        public const ulong HEAD_BIT_IXML_MEDIA_ALBUM = (ulong)iXMLParameterType.STMediaAlbum;
+        public const ulong HEAD_BIT_IXML_MEDIA_CDNAME = (ulong)iXMLParameterType.STAudioCDName;
+        public const ulong HEAD_BIT_IXML_MEDIA_COMMENT = (ulong)iXMLParameterType.STMediaComment;
+        public const ulong HEAD_BIT_IXML_MEDIA_ACTOR = (ulong)iXMLParameterType.STAudioActor;
+        public const ulong HEAD_BIT_IXML_MEDIA_CATEGORYPOST = (ulong)iXMLParameterType.STMediaCategoryPost;
+        public const ulong HEAD_BIT_IXML_MEDIA_MUSICALCATEGORY = (ulong)iXMLParameterType.STMusicalCategory;
+        public const ulong HEAD_BIT_IXML_MEDIA_TRACKNUMBER = (ulong)iXMLParameterType.STMediaTrackNumber;
+        public const ulong HEAD_BIT_IXML_MEDIA_COMPANY = (ulong)iXMLParameterType.STMediaCompany;
+        public const ulong HEAD_BIT_IXML_MEDIA_LIBRARYNAME = (ulong)iXMLParameterType.STMediaLibraryName;
+        public const ulong HEAD_BIT_IXML_MEDIA_LIBRARYLOCATION = (ulong)iXMLParameterType.STMediaRecordingLocation;
+        public const ulong HEAD_BIT_IXML_MEDIA_TRACKTITLE = (ulong)iXMLParameterType.STMediaTrackTitle;
+        public const ulong HEAD_BIT_IXML_MEDIA_ARTIST = (ulong)iXMLParameterType.STMediaArtist;
+        public const ulong HEAD_BIT_IXML_MEDIA_SOUNDEDITOR = (ulong)iXMLParameterType.STAudioSoundEditor;
+        public const ulong HEAD_BIT_IXML_MEDIA_GENRE = (ulong)iXMLParameterType.STMediaGenre;
+        public const ulong HEAD_BIT_IXML_MEDIA_EPISODE = (ulong)iXMLParameterType.STAudioEpisode;
+        public const ulong HEAD_BIT_IXML_MEDIA_RATING = (ulong)iXMLParameterType.STMediaRating;
+        public const ulong HEAD_BIT_IXML_MEDIA_SYNCPOINT = (ulong)iXMLParameterType.STAudioSyncpoint;
+        public const ulong HEAD_BIT_IXML_MEDIA_MANUFACTURER = (ulong)iXMLParameterType.STMediaLibraryManufacturerName;
+        public const ulong HEAD_BIT_IXML_MEDIA_COPYRIGHT = (ulong)iXMLParameterType.STSmfCopyRight;
+        public const ulong HEAD_BIT_IXML_MEDIA_MIXER = (ulong)iXMLParameterType.STAudioSoundMixer;
+        public const ulong HEAD_BIT_IXML_MEDIA_INSTRUMENT = (ulong)iXMLParameterType.STMusicalInstrument;
+        public const ulong HEAD_BIT_IXML_MEDIA_METHOD = (ulong)iXMLParameterType.STMediaRecordingMethod;
+        public const ulong HEAD_BIT_IXML_MEDIA_MUSICAL_CHARACTER = (ulong)iXMLParameterType.STMusicalCharacter;
+        public const ulong HEAD_BIT_IXML_MEDIA_MUSICAL_TEMPO = (ulong)iXMLParameterType.STMusicalTempo;
+        public const ulong HEAD_BIT_IXML_MEDIA_UNIQ_ID = (ulong)iXMLParameterType.STMediaTemplateCategory;
+        public const ulong HEAD_BIT_IXML_MEDIA_MUSICAL_STYLE = (ulong)iXMLParameterType.STMusicalStyle;
+
+        #endregion iXML field bits
+
     }
 }

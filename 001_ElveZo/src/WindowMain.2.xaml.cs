@@ -476,5 +476,313 @@ namespace ElveZo
 				}
 			}
 		}
+
+		#region Licence gate
+
+		private System.Management.ManagementEventWatcher _usbRemovalWatcher;
+
+		/// <summary>
+		/// Runs the licence scan (WindowDeviceScan: key files, USB keys, the cloud licence and
+		/// its offline certificate). The scan window sets the licence flags and the edition; bShow
+		/// shows it at once instead of fading it in. With a valid licence a removed USB device
+		/// starts the scan again, and a cloud licence starts its keep-alive ping.
+		/// </summary>
+		public void DeviceScan(bool bShow)
+		{
+			StopWatchingUSBRemoval();
+			WindowDeviceScan scan = new WindowDeviceScan();
+			if (IsLoaded)
+				scan.Owner = this;
+			if (bShow)
+				scan.Opacity = 1;
+			scan.ShowDialog();
+
+			if (!bIsLicenseValid)
+				return;
+			if (IsSubscriptionLicense && _ping_timer_for_sublicense == null && _ping_timer_for_internet == null)
+				StartPingTimerForSubscriptionLicense();
+			try
+			{
+				System.Management.WqlEventQuery query = new System.Management.WqlEventQuery("__InstanceDeletionEvent", new TimeSpan(0, 0, 3), "TargetInstance ISA 'Win32_USBControllerdevice'");
+				_usbRemovalWatcher = new System.Management.ManagementEventWatcher(new System.Management.ManagementScope("root\\CIMV2"), query);
+				_usbRemovalWatcher.EventArrived += (s, args) => Dispatcher.BeginInvoke(new Action(() =>
+				{
+					Utils.LogWrite(LogEventType.Information, "USB device removed: licence rescan");
+					bIsLicenseValid = false;
+					DeviceScan(true);
+					if (!bIsLicenseValid && !bDemo && !IsFreeEdition)
+						DisableAppFeatures(false);
+				}));
+				_usbRemovalWatcher.Start();
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Warning, "DeviceScan: USB watcher " + ex.Message);
+				_usbRemovalWatcher = null;
+			}
+		}
+
+		public void StopWatchingUSBRemoval()
+		{
+			if (_usbRemovalWatcher == null)
+				return;
+			try
+			{
+				_usbRemovalWatcher.Stop();
+				_usbRemovalWatcher.Dispose();
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Warning, "StopWatchingUSBRemoval: " + ex.Message);
+			}
+			_usbRemovalWatcher = null;
+		}
+
+		/// <summary>
+		/// The CodeMeter build: the licence lives on a CmStick or a network server and is read
+		/// through WupiBH.dll. Without it the licence is not valid.
+		/// </summary>
+		private void CodeMeterCheck()
+		{
+			bIsLicenseValid = false;
+			if (!File.Exists("WupiBH.dll"))
+			{
+				Utils.LogWrite(LogEventType.Error, "CodeMeterCheck: WupiBH.dll missing");
+				return;
+			}
+			using (WUPI_Checks checks = new WUPI_Checks(-1))
+			{
+				if (checks.IsActive && checks.CpSystem != 0)
+				{
+					Utils.LogWrite(LogEventType.Information, "CodeMeterCheck: licence found (" + checks.CpSystem + ")");
+					setLicenseIsValid();
+				}
+				else
+					Utils.LogWrite(LogEventType.Error, "CodeMeterCheck: no CodeMeter licence");
+			}
+		}
+
+		/// <summary>
+		/// Marks the licence as checked and valid and gives back the features the licence gate
+		/// took away. Only the licence checks call it.
+		/// </summary>
+		public void setLicenseIsValid()
+		{
+			bIsLicenseValid = true;
+			bRegistered = true;
+			bDemo = false;
+			isActivated = true;
+			Utils.LogWrite(LogEventType.Information, "Licence valid");
+			if (dataGridResults != null)
+				ReEnableAppFeatures();
+		}
+
+		/// <summary>
+		/// The edition name of a licence version code ("520" Ultra, "510" Standard, "500" Lite).
+		/// </summary>
+		public string GetVersionName(string version)
+		{
+			switch ((version ?? "").Trim())
+			{
+				case "520": return "ElveZo Ultra";
+				case "510": return "ElveZo Standard";
+				case "500": return "ElveZo Lite";
+				case "": return "";
+				default: return "Unknown Version (" + version + ")";
+			}
+		}
+
+		/// <summary>
+		/// The machine id the licences are bound to: the MAC address of the first working network
+		/// adapter that is not a loopback or tunnel, as 12 hex digits ("" when there is none).
+		/// </summary>
+		public string GetMACAddress()
+		{
+			try
+			{
+				foreach (System.Net.NetworkInformation.NetworkInterface nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+					.OrderBy(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up ? 0 : 1))
+				{
+					if (nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback
+						|| nic.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Tunnel)
+						continue;
+					string mac = nic.GetPhysicalAddress().ToString();
+					if (mac.Length > 0)
+						return mac;
+				}
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "GetMACAddress: " + ex.Message);
+			}
+			return "";
+		}
+
+		/// <summary>
+		/// The processor id of the first CPU (WMI Win32_Processor.ProcessorId), "" when unknown.
+		/// </summary>
+		public string GetProcessorSerial()
+		{
+			try
+			{
+				using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor"))
+				{
+					foreach (System.Management.ManagementObject mo in searcher.Get())
+					{
+						object id = mo["ProcessorId"];
+						if (id != null)
+							return id.ToString().Trim();
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "GetProcessorSerial: " + ex.Message);
+			}
+			return "";
+		}
+
+		/// <summary>
+		/// True when host answers a ping, or else an HTTP request, within 3 seconds.
+		/// </summary>
+		public bool CheckForInternetConnection(string host = "bing.com")
+		{
+			try
+			{
+				using (System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping())
+				{
+					if (ping.Send(host, 3000).Status == System.Net.NetworkInformation.IPStatus.Success)
+					{
+						IsInternetConnection = true;
+						return true;
+					}
+				}
+			}
+			catch (Exception)
+			{
+			}
+			try
+			{
+				System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://" + host);
+				request.Timeout = 3000;
+				request.Method = "HEAD";
+				using (request.GetResponse())
+				{
+					IsInternetConnection = true;
+					return true;
+				}
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Warning, "CheckForInternetConnection(" + host + "): " + ex.Message);
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// After the kill list was downloaded: a licence (ticket number or machine id) named in it
+		/// is revoked, and the features stay disabled.
+		/// </summary>
+		private void CheckIsKilled()
+		{
+			ApplyKillList(this.appDataTemp + @"killList.xml");
+		}
+
+		/// <summary>
+		/// Without internet checks the kill list of the last download is used, if there is one.
+		/// </summary>
+		private void CheckIsKilledNoInternet()
+		{
+			ApplyKillList(this.appDataTemp + @"killList.xml");
+		}
+
+		private void ApplyKillList(string killListFile)
+		{
+			if (!File.Exists(killListFile))
+			{
+				Utils.LogWrite(LogEventType.Information, "Kill list: none");
+				return;
+			}
+			HashSet<string> killed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			try
+			{
+				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+				doc.Load(killListFile);
+				foreach (System.Xml.XmlNode node in doc.SelectNodes("//*[not(*)]"))
+				{
+					if (node.InnerText.Trim().Length > 0)
+						killed.Add(node.InnerText.Trim());
+				}
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "Kill list unreadable: " + ex.Message);
+				return;
+			}
+			string mac = GetMACAddress();
+			bool isKilled = (sTicketNumber.Length > 0 && killed.Contains(sTicketNumber)) || (mac.Length > 0 && killed.Contains(mac));
+			if (!isKilled)
+				return;
+			Utils.LogWrite(LogEventType.Error, "Licence is on the kill list");
+			bIsLicenseValid = false;
+			bRegistered = false;
+			isActivated = false;
+			Dispatcher.BeginInvoke(new Action(() =>
+			{
+				DisableAppFeatures(false);
+				ShowMessage(LogEventType.Error, "\r\nLicense Revoked:", "This license has been revoked. Please contact ElveZo Support.", "");
+			}));
+		}
+
+		/// <summary>
+		/// Shows or enables the controls each edition has: Free (Creator) has no advanced search,
+		/// M/S decoder or Wwise; Lite has no VST rack and no details editing; only Ultra reverses.
+		/// </summary>
+		public void SetVersionControls()
+		{
+			Visibility freeOnly = IsFreeEdition ? Visibility.Visible : Visibility.Hidden;
+			lblFreeEdition.Visibility = freeOnly;
+			btnFreeDBInfo.Visibility = freeOnly;
+			freeDBInfo.Visibility = freeOnly;
+			chkMS.IsEnabled = !IsFreeEdition;
+			treeWwise.Visibility = IsFreeEdition ? Visibility.Collapsed : Visibility.Visible;
+			tabRack.IsEnabled = !IsLite;
+			tabRack.Opacity = IsLite ? 0.4 : 1.0;
+			btnDetailsDisplayEdit.IsEnabled = IsUltra && !IsLite;
+			btnDetailsDisplayEdit.Opacity = btnDetailsDisplayEdit.IsEnabled ? 1 : 0.4;
+			if (IsFreeEdition && isAdvancedSearchMode)
+				SimpleSearchMode();
+			RefreshPeekTree(false);
+		}
+
+		/// <summary>
+		/// The trial check of the licensing client: with no trial days left the features are
+		/// disabled and the activation window opens.
+		/// </summary>
+		private void TimeBomb()
+		{
+			trialDaysRemaining = ta.TrialDaysRemaining(trialFlags);
+			Utils.LogWrite(LogEventType.Information, "Trial days remaining: " + trialDaysRemaining);
+			if (trialDaysRemaining < 1 && !ta.IsActivated())
+			{
+				bDemo = false;
+				DisableAppFeatures(true);
+			}
+			else
+				bDemo = true;
+		}
+
+		/// <summary>
+		/// Opens the activation window on its licence page.
+		/// </summary>
+		private void showLicenseManager()
+		{
+			WindowActivate win = new WindowActivate(1, true, ref settings);
+			win.Owner = this;
+			win.ShowDialog();
+		}
+
+		#endregion Licence gate
+
 	}
 }

@@ -934,5 +934,303 @@ namespace ElveZo
 			}
 		}
 
+
+		#region Account and Cloud Pack Manager
+
+		/// <summary>
+		/// The install path of the Cloud Pack Manager program (beside ElveZo, in "CPM").
+		/// </summary>
+		public string GetCPMPath()
+		{
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CPM", CPMProcessName + ".exe");
+		}
+
+		public bool ExistCPM()
+		{
+			return File.Exists(GetCPMPath());
+		}
+
+		/// <summary>
+		/// True while the Cloud Pack Manager program runs.
+		/// </summary>
+		public bool IsRunningCPM
+		{
+			get { return Process.GetProcessesByName(CPMProcessName).Length > 0; }
+		}
+
+		/// <summary>
+		/// Starts the Cloud Pack Manager (or brings it up when it runs): autoLaunch starts it
+		/// hidden, storeView opens its store, sku opens that pack.
+		/// </summary>
+		public void LaunchCPM(bool autoLaunch, bool storeView, string sku = "")
+		{
+			if (!ExistCPM())
+			{
+				ShowMessage(LogEventType.Information, "\r\nThe CloudPacks Engine doesn't look to be Installed!", "Please Re-Run the ElveZo Full Installer OR you grab the update it from the Main Downloads Page..\r\n\r\n", "Expected path: " + GetCPMPath());
+				return;
+			}
+			if (IsRunningCPM)
+			{
+				if (ServerPipe != null)
+				{
+					if (storeView)
+						ServerPipe.PushMessage(BH_LM_COMMAND.REQUEST_GOTO_STORE.ToString() + ":::" + sku);
+					else if (!autoLaunch)
+						ServerPipe.PushMessage(BH_LM_COMMAND.REQUEST_VISIBLE.ToString());
+				}
+				return;
+			}
+			string args = "-pipe \"ElveZo_CPM_" + Environment.UserName + "\"";
+			if (autoLaunch) args += " -auto";
+			if (storeView) args += " -store";
+			if (!string.IsNullOrEmpty(sku)) args += " -sku \"" + sku + "\"";
+			if (IsFreeEdition) args += " -creator";
+			try
+			{
+				Process.Start(new ProcessStartInfo(GetCPMPath(), args) { WorkingDirectory = Path.GetDirectoryName(GetCPMPath()) });
+				Utils.LogWrite(LogEventType.Information, "LaunchCPM " + args);
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "LaunchCPM: " + ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// Queues a request for the Cloud Pack Manager; it is sent once the program runs
+		/// (ComponentDispatcher_ThreadIdle).
+		/// </summary>
+		public void AddParamToLaunchQueueForCPM(CPMRequestParam param)
+		{
+			LaunchQueueForCPM.Enqueue(param);
+		}
+
+		public void SetCPMServerName(string server)
+		{
+			if (ServerPipe != null)
+				ServerPipe.PushMessage(BH_LM_COMMAND.CHANGED_SERVER_NAME.ToString() + ":::" + server);
+		}
+
+		/// <summary>
+		/// The Creator (Free) edition's welcome after a login; it quits the program when the
+		/// edition was switched off.
+		/// </summary>
+		public void CreatorNAG()
+		{
+			if (!IsFreeEdition)
+				return;
+			WindowCreatorWelcome welcome = new WindowCreatorWelcome();
+			welcome.Owner = this;
+			welcome.ShowDialog();
+		}
+
+		/// <summary>
+		/// The "nonce" value of a login answer split at its commas ("key":"value" parts).
+		/// </summary>
+		public string GetNonceFromResponse(string[] responseLines)
+		{
+			foreach (string line in responseLines)
+			{
+				int colon = line.IndexOf(':');
+				if (colon < 0)
+					continue;
+				if (line.Substring(0, colon).Trim().Trim('"', '{', '}', ' ').Equals("nonce", StringComparison.OrdinalIgnoreCase))
+					return line.Substring(colon + 1).Trim().Trim('"', '{', '}', ' ');
+			}
+			return "";
+		}
+
+		/// <summary>
+		/// The database the Cloud Pack Manager keeps its packs in.
+		/// </summary>
+		public string GetCPMDatabasePath()
+		{
+			return Path.Combine(_masterCPMPath, "cpm.db");
+		}
+
+		/// <summary>
+		/// The folder cloud packs are downloaded to: the one the Cloud Pack Manager stores, else
+		/// the one set in ElveZo ("" when neither is set).
+		/// </summary>
+		public string GetCPMLocalPath()
+		{
+			string path = "";
+			if (File.Exists(GetCPMDatabasePath()))
+				path = dbc.GetDefaultPathForLocalize(GetCPMDatabasePath());
+			if (string.IsNullOrEmpty(path))
+				path = settings.strCPMDefaultPath;
+			return path ?? "";
+		}
+
+		public void ReadCPMLocalPath()
+		{
+			settings.strCPMDefaultPath = GetCPMLocalPath();
+			lblCPMPath.Content = settings.strCPMDefaultPath == "" ? "(not set)" : settings.strCPMDefaultPath;
+			lblCPMPath.ToolTip = settings.strCPMDefaultPath;
+		}
+
+		/// <summary>
+		/// Asks for the cloud pack download folder. 0: set, 1: cancelled.
+		/// </summary>
+		public int SetCPMLocalPath()
+		{
+			Ookii.Dialogs.Wpf.VistaFolderBrowserDialog dialog = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog();
+			dialog.Description = "Choose the 'Local CPM Path' for downloaded CloudPacks";
+			if (settings.strCPMDefaultPath != "" && Directory.Exists(settings.strCPMDefaultPath))
+				dialog.SelectedPath = settings.strCPMDefaultPath;
+			if (dialog.ShowDialog() != true)
+				return 1;
+			settings.strCPMDefaultPath = dialog.SelectedPath;
+			settings.SaveWindowSettings();
+			lblCPMPath.Content = settings.strCPMDefaultPath;
+			lblCPMPath.ToolTip = settings.strCPMDefaultPath;
+			if (ServerPipe != null)
+				ServerPipe.PushMessage(BH_LM_COMMAND.CHANGED_LOCAL_PATH.ToString() + ":::" + settings.strCPMDefaultPath);
+			return 0;
+		}
+
+		/// <summary>
+		/// 0: the download folder is set and reachable; 1: not set (it can be set now); 2: set
+		/// but its drive is missing.
+		/// </summary>
+		public int IsCPMPathMissing()
+		{
+			string path = GetCPMLocalPath();
+			if (path == "")
+				return 1;
+			return Directory.Exists(path) ? 0 : 2;
+		}
+
+		/// <summary>
+		/// Whether a paid pack bought on purchasedDate may still be streamed (14 days, or the
+		/// length the service reports). An empty date (free pack) streams while logged in.
+		/// </summary>
+		public STREAMABLE_STATE CheckStreamableForCP(string purchasedDate)
+		{
+			if (string.IsNullOrEmpty(purchasedDate))
+				return IsLoggedinToWP ? STREAMABLE_STATE.STREAMABLE_TILL : STREAMABLE_STATE.EXPIRED;
+			DateTime purchased;
+			if (!DateTime.TryParse(purchasedDate, out purchased))
+				return STREAMABLE_STATE.EXPIRED;
+			int maxDays = GeoLocationService.StreamingLength != 0 ? GeoLocationService.StreamingLength : 14;
+			return DateTime.Now <= purchased.AddDays(maxDays) ? STREAMABLE_STATE.STREAMABLE_TILL : STREAMABLE_STATE.EXPIRED;
+		}
+
+		/// <summary>
+		/// A downloaded pack whose folder is gone: the user may point to its new folder, which is
+		/// stored with the pack. True when the folder was found.
+		/// </summary>
+		public bool ResolveMissingLocationForCPItem(TreeItemCloud item)
+		{
+			Ookii.Dialogs.Wpf.VistaFolderBrowserDialog dialog = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog();
+			dialog.Description = "Where is the CloudPack '" + item.SKU + "' now?";
+			if (dialog.ShowDialog() != true || !Directory.Exists(dialog.SelectedPath))
+				return false;
+			int id;
+			if (!int.TryParse(item.Id, out id))
+				return false;
+			string folderPath = dialog.SelectedPath + "," + item.SKU;
+			if (item.Company != "" || item.PurchasedDate != "")
+				folderPath += "," + item.Company + "," + item.PurchasedDate;
+			dbc.UpdateFolderPathOfImportTableByID(id, folderPath);
+			if (item.DownloadPath != "")
+				dbc.ReplaceInFolderColumn(item.DownloadPath, dialog.SelectedPath, false);
+			ReadCloudPacks(false);
+			return true;
+		}
+
+		/// <summary>
+		/// Tells the Cloud Pack Manager that a pack's database was removed (0) or added (1).
+		/// </summary>
+		public void NotifyChangedDBInBH(string packName, int state)
+		{
+			if (ServerPipe == null)
+				return;
+			BH_LM_COMMAND cmd = state == 0 ? BH_LM_COMMAND.RESPONSE_REMOVEDDBINBH : BH_LM_COMMAND.RESPONSE_ADDEDDBINBH;
+			ServerPipe.PushMessage(cmd.ToString() + ":::" + packName);
+		}
+
+		/// <summary>
+		/// Imports the pack's database again (its records are replaced).
+		/// </summary>
+		public void RefreshCPDatabase(string SKU, string sku, string downloadPath, string company, string purchasedDate, bool flag)
+		{
+			string packDb = Path.Combine(downloadPath, sku + ".db");
+			if (!File.Exists(packDb))
+			{
+				SetMark("CloudPack database missing: " + packDb);
+				return;
+			}
+			int oldId = dbc.GetImportIDFromName("CloudPack-" + SKU);
+			if (oldId > 0)
+				dbc.DeleteImportWithRecords(oldId.ToString());
+			string folderPath = downloadPath + "," + SKU + "," + company + "," + purchasedDate;
+			int added = dbc.CreateImportFromDB(packDb, "CloudPack-" + SKU, true, company, sku, "", folderPath);
+			Utils.LogWrite(LogEventType.Information, "RefreshCPDatabase " + SKU + ": " + added);
+			if (flag)
+				NotifyChangedDBInBH(SKU, 1);
+		}
+
+		/// <summary>
+		/// Dims or undims the results of a pack (kept in the pack's import row).
+		/// </summary>
+		public void SetDimmedForCPItem(string sku, bool dimmed)
+		{
+			int id = dbc.GetImportIDFromName("CloudPack-" + sku);
+			if (id <= 0)
+				return;
+			dbc.updateHideMe(id.ToString(), dimmed ? 1 : 0);
+			string ids = dbc.GetFileIds(id.ToString());
+			foreach (string soundId in ids.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				if (dimmed)
+				{
+					if (!dimmedRecords.Contains(soundId)) dimmedRecords.Add(soundId);
+				}
+				else
+					dimmedRecords.Remove(soundId);
+			}
+			foreach (System.Data.DataRow row in _SoundDataTable.Rows)
+			{
+				if (ids.Length > 0 && ("," + ids + ",").Contains("," + Convert.ToString(row["id"]) + ","))
+					row["isdimmed"] = dimmed ? 1 : 0;
+			}
+		}
+
+		/// <summary>
+		/// After a login or logout: every pack item shows whether it may be played.
+		/// </summary>
+		public void RefreshDimmedStatusOfCPItem()
+		{
+			foreach (object o in treeCloud.Items)
+			{
+				TreeItemCloud item = o as TreeItemCloud;
+				if (item == null)
+					continue;
+				item.IsEnabled = IsLoggedinToWP || item.DownloadPath != "";
+			}
+		}
+
+		/// <summary>
+		/// The web address of the cloud packs (settings "cloudpacks" entry).
+		/// </summary>
+		public string GetCloudPacksUrl()
+		{
+			string url = GetCloudPacksUrlWithoutCode();
+			if (cp_login_nonce != "")
+				url += "?code=" + Uri.EscapeDataString(cp_login_nonce);
+			return url;
+		}
+
+		public string GetCloudPacksUrlWithoutCode()
+		{
+			string url = "https://www.vendor.example/cloudpacks";
+			if (settings.baseURLs.ContainsKey("cloudpacks"))
+				url = settings.baseURLs["cloudpacks"];
+			return url.TrimEnd('/');
+		}
+
+		#endregion Account and Cloud Pack Manager
+
     }
 }

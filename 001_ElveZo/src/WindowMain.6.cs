@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.IO;
 using System.Media;
 using System.Windows;
@@ -974,5 +976,255 @@ namespace ElveZo
 			set_treeFavorite_Count();
 			isRootClicked = true;
 		}
+
+		#region Side trees: imports, groups, cloud packs, libraries, categories
+
+		/// <summary>
+		/// Rows of a query on the current database ("" table when it fails).
+		/// </summary>
+		private DataTable SelectFromCurrentDB(string sql)
+		{
+			DataTable table = new DataTable();
+			try
+			{
+				System.Data.Common.DbConnection connection = dbc.dbConnection;
+				if (connection == null)
+					return table;
+				using (System.Data.Common.DbCommand cmd = clsGetConnection.GetCommand(connection))
+				{
+					cmd.CommandText = sql;
+					cmd.Connection = connection;
+					using (System.Data.Common.DbDataReader reader = cmd.ExecuteReader())
+						table.Load(reader);
+				}
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "SelectFromCurrentDB: " + ex.Message);
+			}
+			return table;
+		}
+
+		private const string ImportsQuery = "SELECT idImport, FolderPath, DateAdded, idGroup, ImportName, isDimmed, useDriveId FROM imports ORDER BY ImportName";
+
+		/// <summary>
+		/// Fills treeImports with the imports of the database (cloud packs go to treeCloud).
+		/// </summary>
+		public void ReadImports()
+		{
+			treeImports.Items.Clear();
+			foreach (System.Data.DataRow row in SelectFromCurrentDB(ImportsQuery).Rows)
+			{
+				string name = Convert.ToString(row["ImportName"]);
+				if (name.StartsWith("CloudPack-"))
+					continue;
+				treeImports.Items.Add(new TreeItemCheck(Convert.ToString(row["idImport"]), Convert.ToString(row["FolderPath"]), Convert.ToString(row["DateAdded"]),
+					Convert.ToString(row["idGroup"]), name, Convert.ToString(row["isDimmed"]), row["useDriveId"] == DBNull.Value ? 0 : Convert.ToInt32(row["useDriveId"])));
+			}
+			set_treeImports_Count();
+		}
+
+		/// <summary>
+		/// Fills treeGroups with the groups of the database.
+		/// </summary>
+		public void ReadGroups()
+		{
+			treeGroups.Items.Clear();
+			foreach (System.Data.DataRow row in SelectFromCurrentDB("SELECT idGroup, GroupName, Color, isDimmed FROM groups ORDER BY GroupName").Rows)
+			{
+				treeGroups.Items.Add(new TreeItemCheck(Convert.ToString(row["idGroup"]), Convert.ToString(row["GroupName"]), Convert.ToString(row["Color"]), Convert.ToString(row["isDimmed"])));
+			}
+			set_treeGroups_Count();
+		}
+
+		/// <summary>
+		/// Fills treeCloud with the cloud packs of the database (imports named "CloudPack-SKU");
+		/// refresh also asks the Cloud Pack Manager which packs it holds.
+		/// </summary>
+		public void ReadCloudPacks(bool refresh)
+		{
+			treeCloud.Items.Clear();
+			foreach (System.Data.DataRow row in SelectFromCurrentDB(ImportsQuery).Rows)
+			{
+				string name = Convert.ToString(row["ImportName"]);
+				if (!name.StartsWith("CloudPack-"))
+					continue;
+				treeCloud.Items.Add(new TreeItemCloud(Convert.ToString(row["idImport"]), Convert.ToString(row["FolderPath"]), Convert.ToString(row["DateAdded"]),
+					Convert.ToString(row["idGroup"]), name, Convert.ToString(row["isDimmed"]), row["useDriveId"] == DBNull.Value ? 0 : Convert.ToInt32(row["useDriveId"])));
+			}
+			set_treeCloudPack_Count();
+			if (refresh && ServerPipe != null)
+				ServerPipe.PushMessage(BH_LM_COMMAND.REQUEST_EXISTCPINBHDB.ToString());
+		}
+
+		/// <summary>
+		/// Fills treeCollections from the library file (libraryDefault.lib in the documents
+		/// folder: a "Libs" element with one child per library).
+		/// </summary>
+		public void ReadLibs()
+		{
+			treeCollections.Items.Clear();
+			string libPath = GetMyDocPath() + "libraryDefault.lib";
+			if (File.Exists(libPath))
+			{
+				try
+				{
+					System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+					document.Load(libPath);
+					System.Xml.XmlNode libs = document.SelectSingleNode("Libs");
+					if (libs != null)
+					{
+						foreach (System.Xml.XmlNode node in libs.ChildNodes)
+						{
+							LibraryTreeItem item = new LibraryTreeItem();
+							item.label.Content = decodeForXML(node.Name);
+							item.imgFolder.Visibility = Visibility.Collapsed;
+							item.innerXML = node.InnerXml;
+							item.isContentLoaded = true;
+							treeCollections.Items.Add(item);
+							BuildNodes(item, node);
+						}
+					}
+				}
+				catch (Exception ex)
+				{
+					Utils.LogWrite(LogEventType.Error, "ReadLibs: " + ex.Message);
+				}
+			}
+			set_treeCollection_Count();
+		}
+
+		/// <summary>
+		/// The UCS category lists (UCS\*.csv beside the program) offered in cmbUCS; the file name
+		/// without extension is the language identifier.
+		/// </summary>
+		private void AddUCSFiles()
+		{
+			cmbUCS.Items.Clear();
+			string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UCS");
+			if (!Directory.Exists(dir))
+				return;
+			foreach (string file in Directory.GetFiles(dir, "*.csv"))
+				cmbUCS.Items.Add(Path.GetFileNameWithoutExtension(file));
+		}
+
+		/// <summary>
+		/// Fills treeUCS from the UCS list chosen in cmbUCS: one item per category with its
+		/// subcategories below.
+		/// </summary>
+		public void ReadCategories()
+		{
+			treeUCS.Items.Clear();
+			_CatID_List = new List<string>();
+			string identifier = Convert.ToString(cmbUCS.SelectedValue ?? settings.strCmbUCS);
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UCS", identifier + ".csv");
+			if (identifier == "" || !File.Exists(path))
+				return;
+			List<CategoryModel> models = new List<CategoryModel>();
+			CategoryManager.CreateData(path, identifier.ToLower()).Subscribe(m => models.Add(m));
+			foreach (IGrouping<string, CategoryModel> group in models.GroupBy(m => m.Category))
+			{
+				TreeItemCategory parent = new TreeItemCategory();
+				parent.label.Content = group.Key;
+				foreach (CategoryModel model in group)
+				{
+					TreeItemCategory child = new TreeItemCategory();
+					child.label.Content = model.SubCategory;
+					child.Tag = model;
+					child.ToolTip = model.Explanations;
+					parent.Items.Add(child);
+					if (!string.IsNullOrEmpty(model.CatID))
+						_CatID_List.Add(model.CatID);
+				}
+				treeUCS.Items.Add(parent);
+			}
+		}
+
+		/// <summary>
+		/// Ctrl+click on a category: it becomes a favourite search (category, subcategory).
+		/// </summary>
+		public void AddCategoryFocusItem(string category, string subCategory)
+		{
+			storedSearchTermItem item = new storedSearchTermItem();
+			item.Header = DateTime.UtcNow.ToString();
+			item.Date = DateTime.Now.ToShortDateString();
+			item.Time = DateTime.Now.ToShortTimeString();
+			item.Fields = "Category\tSubcategory\t\t";
+			item.Values = category + "\t" + subCategory + "\t\t";
+			ptH.AddFaveSearchTerms(item);
+			SetMark("Added to Favorites: " + category + (subCategory != "" ? " / " + subCategory : ""));
+		}
+
+		/// <summary>
+		/// Files dropped on a category get its category, subcategory and CatID in the database.
+		/// </summary>
+		public void applyCategory(string[] files, string mainCat, string subCat, string catID, string catShort)
+		{
+			if (!ChkPrevileges("UPDATE", dbc))
+				return;
+			int changed = 0;
+			foreach (string file in files)
+			{
+				System.Data.DataRow record = dbc.getResultRecordByFileName(Path.GetFileName(file));
+				if (record == null)
+					continue;
+				string id = Convert.ToString(record["id"]);
+				dbc.UpdateSoundField(id, "category", mainCat);
+				dbc.UpdateSoundField(id, "subcategory", subCat);
+				if (!string.IsNullOrEmpty(catID))
+					dbc.UpdateSoundField(id, "short_id", catID);
+				changed++;
+			}
+			SetMark(changed + " file(s) categorized: " + mainCat + (subCat != "" ? " / " + subCat : ""));
+			if (changed > 0)
+				FillResults(false);
+		}
+
+		#endregion Side trees
+
+		#region Peek tree
+
+		/// <summary>
+		/// Rebuilds the peek tree branches (recent and favourite searches, history, transfers,
+		/// paths, Wwise objects); full also hands the tree and the settings to the handler first.
+		/// </summary>
+		public void RefreshPeekTree(bool full)
+		{
+			if (full)
+			{
+				ptH.SetPeekTree(treePeekTree);
+				ptH.SetSettings(settings);
+			}
+			ptH.BuildPeekTreeRecentItems();
+			ptH.BuildPeekTreeFaveItems();
+			ptH.BuildPeekTreeHistoryItems();
+			ptH.BuildPeekTreeXfers();
+			ptH.BuildPeekTreeTransferPaths();
+			if (!IsFreeEdition)
+				ptH.BuildPeekTreeWwiseItems();
+		}
+
+		/// <summary>
+		/// Reloads side-tree sections from the database: 0 all, 1 groups, 2 imports, 3 cloud packs.
+		/// </summary>
+		public void PeekTreeFill(int mode = 0)
+		{
+			if (mode == 0 || mode == 1) ReadGroups();
+			if (mode == 0 || mode == 2) ReadImports();
+			if (mode == 0 || mode == 3) ReadCloudPacks(false);
+			if (mode == 0) RefreshPeekTree(false);
+		}
+
+		/// <summary>
+		/// The label width of a peek tree item: the tree's width less the indent and icons.
+		/// </summary>
+		public double PeekTreeItemWidthValue()
+		{
+			double width = treePeekTree.ActualWidth > 0 ? treePeekTree.ActualWidth : settings.layoutColumn2Width;
+			return Math.Max(60.0, width - 90.0);
+		}
+
+		#endregion Peek tree
+
 	}
 }

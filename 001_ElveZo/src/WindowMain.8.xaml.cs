@@ -856,5 +856,209 @@ namespace ElveZo
 
         #endregion
 
+
+        #region Search entry
+
+        public bool bIsResultsLoading = false;
+        public bool bFirstAutoPlay = true;
+
+        /// <summary>
+        /// Runs the current search (the four search boxes, the tree filters and the category
+        /// filter) on the open database and shows the rows in the results grid. addToRecent puts
+        /// the search into the recent searches of the peek tree; importCount limits the rows to
+        /// the last imported records.
+        /// </summary>
+        public void FillResults(bool addToRecent = false, int importCount = 0)
+        {
+            SKUForCP = "";
+            IsUnPurchasedCP = false;
+            IsCPMasterDBFiles = false;
+
+            dataGridResults.AllowDrag = true;
+            dataGridResults.SelectionMode = SelectionMode.Extended;
+
+            Cursor prevCursor = Cursor;
+            try
+            {
+                bIsResultsLoading = true;
+                if (mnuRetainDimmedRecords.IsChecked == false)
+                {
+                    dimmedRecords = new List<string>();
+                }
+                lastPlayedRecord = -1;
+                _SoundPlayer.Pause();
+                Cursor = Cursors.Wait;
+                HideMru();
+                startTime = DateTime.Now.TimeOfDay;
+
+                string resultedIds = "";
+                try
+                {
+                    if (clsGetConnection.whichCon == "cube")
+                        resultedIds = FillResultForCubeDB(importCount, importIds_Tree_Show, groupname_toShow);
+                    else
+                        resultedIds = FillResultForSqlite(importCount, importIds_Tree_Show, groupname_toShow);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "FillResults: " + ex);
+                    lblWaveForm.Content = "Search failed!";
+                }
+                resultedIdsGlobal = resultedIds;
+                ClearDetails();
+
+                if (addToRecent)
+                {
+                    ptH.AddRecentSearchTerms(new[] { cboSearch1.Text, cboSearch2.Text, cboSearch3.Text, cboSearch4.Text },
+                        new[] { txtBoxSearch1.Text, txtBoxSearch2.Text, txtBoxSearch3.Text, txtBoxSearch4.Text }, resultedIds);
+                }
+                if (bSearched == false)
+                {
+                    firstsearch();
+                }
+                setGroupColor();
+
+                if (dataGridResults.Items.Count > 0)
+                {
+                    try
+                    {
+                        bFirstAutoPlay = false;
+                        dataGridResults.UpdateLayout();
+                        var first = dataGridResults.Items[0];
+                        dataGridResults.SelectedItem = first;
+                        dataGridResults.BringItemIntoView(first);
+                    }
+                    catch
+                    {
+                    }
+                }
+                bDrawWaveForm = false;
+                lblWaveForm.Visibility = Visibility.Visible;
+                HideMarkers();
+
+                ScrollViewer sv = this.FindVisualChild<ScrollViewer>(dataGridResults);
+                if (sv != null)
+                {
+                    sv.ScrollToTop();
+                }
+                bInit = false;
+            }
+            finally
+            {
+                bIsResultsLoading = false;
+                Cursor = prevCursor;
+            }
+        }
+
+        /// <summary>
+        /// The first search on a loaded database: the panels hidden on the start screen are shown
+        /// and the start panel goes away. Later calls do nothing.
+        /// </summary>
+        public void firstsearch()
+        {
+            if (bSearched)
+                return;
+            bSearched = true;
+            grdStartDatabases.Visibility = Visibility.Hidden;
+            grdCommandBar.Visibility = Visibility.Visible;
+            grdTransport.Opacity = 1;
+            expLeft.Visibility = Visibility.Visible;
+            expRight.Visibility = Visibility.Visible;
+            lblMenu.Visibility = Visibility.Visible;
+            stackMenuButtons.Visibility = Visibility.Visible;
+            if (_isPeekTreeHidable == false || chkPeekTreePin.IsChecked == true)
+                grdPeekTree.Visibility = Visibility.Visible;
+            lblWaveForm.Content = "";
+            PeekTreeFill(0);
+        }
+
+        /// <summary>
+        /// Empties the four search boxes and the tree and category filters, then shows every
+        /// record again.
+        /// </summary>
+        public void ClearAllSearchBoxes()
+        {
+            txtBoxSearch1.Text = "";
+            txtBoxSearch2.Text = "";
+            txtBoxSearch3.Text = "";
+            txtBoxSearch4.Text = "";
+            category_subcategory_search = "";
+            HideMru();
+            Keyboard.Focus(isAdvancedSearchMode ? txtBoxSearch1 : txtBoxSearch2);
+            if (bSearched)
+                FillResults(false);
+        }
+
+        /// <summary>
+        /// Four search boxes, each with its own field.
+        /// </summary>
+        public void AdvancedSearchMode()
+        {
+            if (isAdvancedSearchMode)
+                return;
+            isAdvancedSearchMode = true;
+            foreach (UIElement element in new UIElement[] { txtBoxSearch1, txtBoxSearch3, txtBoxSearch4, cboSearch1, cboSearch2, cboSearch3, cboSearch4 })
+                element.Visibility = Visibility.Visible;
+            cboSearch2.IsEnabled = true;
+            mnuAdvancedSearchMode.IsChecked = true;
+        }
+
+        /// <summary>
+        /// One search box (box 2) that searches all text fields at once.
+        /// </summary>
+        public void SimpleSearchMode()
+        {
+            if (!isAdvancedSearchMode)
+                return;
+            isAdvancedSearchMode = false;
+            foreach (UIElement element in new UIElement[] { txtBoxSearch1, txtBoxSearch3, txtBoxSearch4, cboSearch1, cboSearch3, cboSearch4 })
+                element.Visibility = Visibility.Collapsed;
+            cboSearch2.Visibility = Visibility.Collapsed;
+            cboSearch2.IsEnabled = false;
+            mnuAdvancedSearchMode.IsChecked = false;
+            // Text left in the hidden boxes would not be searched; clear it so what is shown is
+            // what is searched.
+            txtBoxSearch1.Text = "";
+            txtBoxSearch3.Text = "";
+            txtBoxSearch4.Text = "";
+        }
+
+        /// <summary>
+        /// Ctrl+Shift+F: the next search shows every matching record, above the record limit.
+        /// </summary>
+        private void mnuForceShowAllRecords_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsFreeEdition)
+            {
+                IsFreeEditionMessage("'Show All Records'");
+                return;
+            }
+            int limit = settings.iMaxRecords;
+            IsForceShowAllRecords = true;
+            settings.iMaxRecords = 0;
+            try
+            {
+                FillResults(false);
+            }
+            finally
+            {
+                settings.iMaxRecords = limit;
+            }
+        }
+
+        /// <summary>
+        /// Closes the suggestion lists of the search boxes.
+        /// </summary>
+        public void HideMru()
+        {
+            foreach (AutoCompleteManager acm in new[] { _acmBingSuggestion1, _acmBingSuggestion2, _acmBingSuggestion3, _acmBingSuggestion4 })
+            {
+                if (acm != null && acm.IsOpen)
+                    acm.Close();
+            }
+        }
+
+        #endregion Search entry
+
     }
 }

@@ -358,6 +358,12 @@ namespace ElveZo
         public List<string> disabledImportIdList = new List<string>();
         public List<string> disabledGroupList = new List<string>();
 
+        /// <summary>
+        /// The playback clock (15 ms): playhead, time display and meters (timerUpdate_Tick).
+        /// </summary>
+        private BASSTimer _updateTimer;
+        private int _tickCounter = 0;
+
         #endregion Start and state
 
         #region Licence state
@@ -365,7 +371,17 @@ namespace ElveZo
         /// <summary>
         /// The licensing client. It is asked, never told: only a real activation answers true.
         /// </summary>
-        public TurboActivate ta;
+        public TurboActivate ta
+        {
+            get
+            {
+                if (_ta == null)
+                    _ta = new TurboActivate(TA_GUID, null);
+                return _ta;
+            }
+            set { _ta = value; }
+        }
+        private TurboActivate _ta;
         public uint trialDaysRemaining = 0;
 
         public bool bIsLicenseValid = false;
@@ -1107,6 +1123,433 @@ namespace ElveZo
         }
 
 
+
+
+        #region Start helpers
+
+        /// <summary>
+        /// Process name of the Cloud Pack Manager companion program.
+        /// </summary>
+        private const string CPMProcessName = "ElveZo CPM";
+
+        /// <summary>
+        /// The program's folder in My Documents, with a trailing backslash ("...\ElveZo 5.x\").
+        /// It is created when missing.
+        /// </summary>
+        public string GetMyDocPath()
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ElveZo 5.x") + "\\";
+            try
+            {
+                if (!Directory.Exists(path))
+                    Directory.CreateDirectory(path);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "GetMyDocPath: " + ex.Message);
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// Ends the program: stops the licence timers and the player, tells the Cloud Pack Manager
+        /// and shuts the application down.
+        /// </summary>
+        public void quit(object sender, RoutedEventArgs e)
+        {
+            Utils.LogWrite(LogEventType.Information, "quit");
+            try
+            {
+                if (_ping_timer_for_sublicense != null) _ping_timer_for_sublicense.Stop();
+                if (_ping_timer_for_internet != null) _ping_timer_for_internet.Stop();
+                if (_updateTimer != null) _updateTimer.Stop();
+                if (ServerPipe != null)
+                {
+                    ServerPipe.PushMessage(BH_LM_COMMAND.CLOSED.ToString());
+                    ServerPipe.Dispose();
+                    ServerPipe = null;
+                }
+                if (_SoundPlayer != null)
+                    _SoundPlayer.KillBASS();
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "quit: " + ex.Message);
+            }
+            if (Application.Current != null)
+                Application.Current.Shutdown();
+            else
+                Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Emergency recovery: with Ctrl held at launch, a running Cloud Pack Manager is killed.
+        /// </summary>
+        private void ForceKillCPM()
+        {
+            if (!(Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)))
+                return;
+            foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(CPMProcessName))
+            {
+                try
+                {
+                    p.Kill();
+                    Utils.LogWrite(LogEventType.Information, "ForceKillCPM: killed " + p.Id);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "ForceKillCPM: " + ex.Message);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs before InitializeComponent, so it touches no control: it brings the stored
+        /// indexes and texts the combo boxes are set from into their valid ranges.
+        /// </summary>
+        private void InitializeAllComboboxValues()
+        {
+            if (settings.iMaxRecords < 0)
+                settings.iMaxRecords = 0;
+            // The Free edition never shows more rows than its record cap.
+            if (IsFreeEdition && (settings.iMaxRecords == 0 || settings.iMaxRecords > maxRecords))
+                settings.iMaxRecords = maxRecords;
+            if (string.IsNullOrEmpty(settings.strSearch1Field)) settings.strSearch1Field = "ALL";
+            if (string.IsNullOrEmpty(settings.strSearch2Field)) settings.strSearch2Field = "ALL";
+            if (string.IsNullOrEmpty(settings.strSearch3Field)) settings.strSearch3Field = "ALL";
+            if (string.IsNullOrEmpty(settings.strSearch4Field)) settings.strSearch4Field = "ALL";
+        }
+
+        /// <summary>
+        /// Gives the result tables one column per sound-table column of the result settings, plus
+        /// the calculated colorcode and isdimmed columns. The grid generates its columns from them.
+        /// </summary>
+        private void CreateResultsColumns()
+        {
+            foreach (DataTable table in new[] { _SoundDataTable, _backSoundDataTable })
+            {
+                foreach (string column in settings.resultColumns.Keys)
+                {
+                    if (!table.Columns.Contains(column))
+                        table.Columns.Add(column, typeof(string));
+                }
+                foreach (string column in calculatedColumns)
+                {
+                    if (!table.Columns.Contains(column))
+                        table.Columns.Add(column, typeof(int));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The details table: one row per field of the shown sound (Field, Value) and the id of
+        /// its record (empty for files that are not in the database).
+        /// </summary>
+        private void CreateDetailsColumns()
+        {
+            if (!detailsTable.Columns.Contains("Field")) detailsTable.Columns.Add("Field", typeof(string));
+            if (!detailsTable.Columns.Contains("Value")) detailsTable.Columns.Add("Value", typeof(string));
+            if (!detailsTable.Columns.Contains("id")) detailsTable.Columns.Add("id", typeof(string));
+            if (dgdDetails.Columns.Count == 0)
+            {
+                dgdDetails.AutoGenerateColumns = false;
+                dgdDetails.Columns.Add(new DataGridTextColumn() { Header = "Field", IsReadOnly = true });
+                dgdDetails.Columns.Add(new DataGridTextColumn() { Header = "Value", Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+            }
+        }
+
+        /// <summary>
+        /// The schema of the file browser table (dgdBrowser).
+        /// </summary>
+        private DataTable MakeDataTable()
+        {
+            DataTable table = new DataTable("Files");
+            table.Columns.Add("Name", typeof(string));
+            table.Columns.Add("Size", typeof(long));
+            table.Columns.Add("Type", typeof(string));
+            table.Columns.Add("Modified", typeof(DateTime));
+            table.Columns.Add("FullName", typeof(string));
+            return table;
+        }
+
+        /// <summary>
+        /// Rebuilds the list of mounted volumes and their serials that stored folder names are
+        /// mapped through; a drive remapping from the settings is applied to it.
+        /// </summary>
+        public void FillVolumes()
+        {
+            lock (volumes)
+            {
+                volumes.Clear();
+                foreach (DriveInfo drive in DriveInfo.GetDrives())
+                {
+                    try
+                    {
+                        if (!drive.IsReady)
+                            continue;
+                        MountedVolume volume = new MountedVolume(drive.Name, drive.DriveType);
+                        if (settings.bDriveMapping && !string.IsNullOrEmpty(settings.substSerial) && volume.Serial == settings.substSerial && !string.IsNullOrEmpty(settings.substDrive))
+                            volume.Drive = settings.substDrive;
+                        volumes.Add(volume);
+                    }
+                    catch (Exception ex)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "FillVolumes: " + drive.Name + " " + ex.Message);
+                    }
+                }
+            }
+        }
+
+        private void WindowMainActivated(object sender, EventArgs e)
+        {
+            parentwindowForMsg = this;
+        }
+
+        /// <summary>
+        /// Runs whenever the dispatcher is idle: sends the Cloud Pack Manager requests queued while
+        /// it was not running, once it runs.
+        /// </summary>
+        private void ComponentDispatcher_ThreadIdle(object sender, EventArgs e)
+        {
+            if (LaunchQueueForCPM.Count == 0 || ServerPipe == null || !IsRunningCPM)
+                return;
+            while (LaunchQueueForCPM.Count > 0)
+            {
+                CPMRequestParam param = LaunchQueueForCPM.Dequeue();
+                ServerPipe.PushMessage(param.request_msg.ToString() + ":::" + param.source_name);
+            }
+        }
+
+        /// <summary>
+        /// Access keys (Alt+letter) act only inside the window that owns the focus, so a key of
+        /// the main window does not fire a control of an open dialog and the other way round.
+        /// </summary>
+        private void OnAccessKeyPressed(object sender, AccessKeyPressedEventArgs e)
+        {
+            if (!e.Handled && e.Scope == null && e.Target == null)
+            {
+                e.Scope = Keyboard.FocusedElement as DependencyObject != null ? Window.GetWindow((DependencyObject)Keyboard.FocusedElement) : null;
+                e.Handled = e.Scope != null;
+            }
+        }
+
+        /// <summary>
+        /// The first visual child of type T below parent (depth first), or null.
+        /// </summary>
+        public T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            if (parent == null)
+                return null;
+            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                DependencyObject child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+                if (child is T)
+                    return (T)child;
+                T found = FindVisualChild<T>(child);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Places child centred horizontally over owner, at the owner's top edge.
+        /// </summary>
+        public static void setWindowPositionCenterTop(Window owner, Window child)
+        {
+            if (owner == null || child == null)
+                return;
+            double width = double.IsNaN(child.Width) ? child.ActualWidth : child.Width;
+            double ownerLeft = owner.WindowState == WindowState.Maximized ? 0 : owner.Left;
+            double ownerTop = owner.WindowState == WindowState.Maximized ? 0 : owner.Top;
+            double ownerWidth = owner.ActualWidth > 0 ? owner.ActualWidth : owner.Width;
+            child.WindowStartupLocation = WindowStartupLocation.Manual;
+            child.Left = ownerLeft + (ownerWidth - width) / 2;
+            child.Top = ownerTop;
+        }
+
+        /// <summary>
+        /// Shows a short status text in the marker label and writes it to the log. Safe to call
+        /// from any thread.
+        /// </summary>
+        public void SetMark(string text)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => SetMark(text)));
+                return;
+            }
+            Utils.LogWrite(LogEventType.Information, "Mark: " + text);
+            if (lblMarker == null)
+                return;
+            lblMarker.Content = text;
+            lblMarker.Visibility = Visibility.Visible;
+        }
+
+        private DispatcherTimer _infoStripTimer;
+
+        /// <summary>
+        /// Shows a message in the info strip (lblInfo) for three seconds. Safe to call from any
+        /// thread.
+        /// </summary>
+        public void ShowInfoStripMessage(string message)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => ShowInfoStripMessage(message)));
+                return;
+            }
+            Utils.LogWrite(LogEventType.Information, "Info: " + message);
+            if (lblInfo == null)
+                return;
+            lblInfo.Content = message;
+            lblInfo.Visibility = Visibility.Visible;
+            if (_infoStripTimer == null)
+            {
+                _infoStripTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+                _infoStripTimer.Tick += (s, args) =>
+                {
+                    _infoStripTimer.Stop();
+                    lblInfo.Visibility = Visibility.Hidden;
+                };
+            }
+            _infoStripTimer.Stop();
+            _infoStripTimer.Start();
+        }
+
+        /// <summary>
+        /// Dims (true) or undims (false) the main window behind a modal dialog. Calls nest: the
+        /// shade goes only when every dialog that dimmed it has undimmed it.
+        /// </summary>
+        public void BlackOut(bool on)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(new Action(() => BlackOut(on)));
+                return;
+            }
+            _blackOutCount = Math.Max(0, _blackOutCount + (on ? 1 : -1));
+            // The shade of the licence gate (DisableAppFeatures) stays while the features are off.
+            if (rctFade != null)
+                rctFade.Visibility = (_blackOutCount > 0 || (dataGridResults != null && !dataGridResults.IsEnabled)) ? Visibility.Visible : Visibility.Hidden;
+        }
+
+        private int _blackOutCount = 0;
+
+        #endregion Start helpers
+
+        #region Cloud Pack Manager pipe
+
+        /// <summary>
+        /// Starts the pipe the Cloud Pack Manager connects to.
+        /// </summary>
+        private CPMPipeServer CreatePipeServer()
+        {
+            CPMPipeServer pipe = new CPMPipeServer("ElveZo_CPM_" + Environment.UserName);
+            pipe.Start();
+            return pipe;
+        }
+
+        /// <summary>
+        /// A named pipe the Cloud Pack Manager connects to. Messages are text lines
+        /// "COMMAND:::arg:::..." (BH_LM_COMMAND names); lines pushed while no client is connected
+        /// wait in a queue and are sent once it connects.
+        /// </summary>
+        public class CPMPipeServer : IDisposable
+        {
+            private readonly string _name;
+            private readonly Queue<string> _pending = new Queue<string>();
+            private readonly object _lock = new object();
+            private System.IO.Pipes.NamedPipeServerStream _stream;
+            private StreamWriter _writer;
+            private Thread _thread;
+            private volatile bool _stopped;
+
+            public CPMPipeServer(string name)
+            {
+                _name = name;
+            }
+
+            public bool IsConnected
+            {
+                get { lock (_lock) { return _writer != null && _stream != null && _stream.IsConnected; } }
+            }
+
+            public void Start()
+            {
+                _thread = new Thread(Run) { IsBackground = true, Name = "CPMPipeServer" };
+                _thread.Start();
+            }
+
+            private void Run()
+            {
+                while (!_stopped)
+                {
+                    try
+                    {
+                        System.IO.Pipes.NamedPipeServerStream stream = new System.IO.Pipes.NamedPipeServerStream(_name, System.IO.Pipes.PipeDirection.Out, 1);
+                        lock (_lock) { _stream = stream; }
+                        stream.WaitForConnection();
+                        lock (_lock)
+                        {
+                            _writer = new StreamWriter(stream) { AutoFlush = true };
+                            while (_pending.Count > 0)
+                                _writer.WriteLine(_pending.Dequeue());
+                        }
+                        while (!_stopped && stream.IsConnected)
+                            Thread.Sleep(200);
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!_stopped)
+                            Utils.LogWrite(LogEventType.Warning, "CPMPipeServer: " + ex.Message);
+                        Thread.Sleep(1000);
+                    }
+                    finally
+                    {
+                        lock (_lock)
+                        {
+                            _writer = null;
+                            if (_stream != null) _stream.Dispose();
+                            _stream = null;
+                        }
+                    }
+                }
+            }
+
+            public void PushMessage(string message)
+            {
+                lock (_lock)
+                {
+                    try
+                    {
+                        if (_writer != null && _stream != null && _stream.IsConnected)
+                        {
+                            _writer.WriteLine(message);
+                            return;
+                        }
+                    }
+                    catch (IOException ex)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "CPMPipeServer.PushMessage: " + ex.Message);
+                    }
+                    _pending.Enqueue(message);
+                }
+            }
+
+            public void Dispose()
+            {
+                _stopped = true;
+                lock (_lock)
+                {
+                    if (_stream != null) _stream.Dispose();
+                    _stream = null;
+                    _writer = null;
+                }
+            }
+        }
+
+        #endregion Cloud Pack Manager pipe
 
         #endregion MISC
 

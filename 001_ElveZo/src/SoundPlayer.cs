@@ -8,21 +8,22 @@ using Un4seen.Bass.AddOn.Fx;
 using System.ComponentModel;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
+using WPFSoundVisualizationLib;
 
 namespace ElveZo
 {
     /// <summary>
-    /// Owns the BASS device, a decode-only mixer and up to six tempo streams. Streams[0] is always
-    /// the main stream; slots 1 to 5 are used only in split mode.
+    /// Owns the BASS device, a decode-only mixer and up to ten tempo streams. Streams[0] is always
+    /// the main stream; slots 1 to 9 are used only in split mode.
     /// </summary>
-    public class SoundProcess : INotifyPropertyChanged
+    public partial class SoundPlayer : INotifyPropertyChanged, ISpectrumPlayer
     {
         public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>
-        /// Used only when _IsSplitStereo is set. They are loaded in the order left, right, center,
-        /// LFE, left surround, right surround into stream slots 0 to 5.
+        /// Used only when _IsSplitStereo is set. path01 to path10 are loaded into stream slots 0 to
+        /// 9; an empty path leaves its slot empty.
         /// </summary>
-        public string pathLeft = "", pathRight = "", pathCenter = "", pathLFE = "", pathLS = "", pathRS = ""; //file paths, split stereo for SYNC
+        public string path01 = "", path02 = "", path03 = "", path04 = "", path05 = "", path06 = "", path07 = "", path08 = "", path09 = "", path10 = ""; //file paths, split stereo for SYNC
         public List<VSTPlugin> VSTPlugins;
         public bool isVSTEditorOpen;
         public int[] Streams; //stream handles
@@ -40,9 +41,9 @@ namespace ElveZo
             get { return _FolderPath; }
             set { _FolderPath = value; }
         }
-        private static SoundProcess self;
+        private static SoundPlayer self;
 
-        public SoundProcess()
+        public SoundPlayer()
         {
             BassNet.Registration("user@registration.example", "REGISTRATION_KEY");
             VSTPlugins = new List<VSTPlugin>();
@@ -77,11 +78,12 @@ namespace ElveZo
             set
             {
                 // Volume is set on each stream rather than on the mixer, so split stems keep the
-                // same level.
+                // same level. It is kept for the streams of the next file.
+                _Volume = value;
                 Bass.BASS_ChannelSetAttribute(Streams[0], BASSAttribute.BASS_ATTRIB_VOL, value);
                 if (_IsSplitStereo)
                 {
-                    for (int i = 1; i < 6; i++)
+                    for (int i = 1; i < Streams.Length; i++)
                     {
                         Bass.BASS_ChannelSetAttribute(Streams[i], BASSAttribute.BASS_ATTRIB_VOL, value);
                     }
@@ -93,10 +95,11 @@ namespace ElveZo
         {
             set
             {
+                _Pitch = value;
                 Bass.BASS_ChannelSetAttribute(Streams[0], BASSAttribute.BASS_ATTRIB_FREQ, value);
                 if (_IsSplitStereo)
                 {
-                    for (int i = 1; i < 6; i++)
+                    for (int i = 1; i < Streams.Length; i++)
                     {
                         Bass.BASS_ChannelSetAttribute(Streams[i], BASSAttribute.BASS_ATTRIB_FREQ, value);
                     }
@@ -112,8 +115,9 @@ namespace ElveZo
         {
             set
             {
+                _PitchFX = value;
                 Bass.BASS_ChannelSetAttribute(Streams[0], BASSAttribute.BASS_ATTRIB_TEMPO_PITCH, value);
-                for (int i = 1; i < 6; i++)
+                for (int i = 1; i < Streams.Length; i++)
                 {
                     Bass.BASS_ChannelSetAttribute(Streams[i], BASSAttribute.BASS_ATTRIB_TEMPO_PITCH, value);
                 }
@@ -125,10 +129,11 @@ namespace ElveZo
             set
             {
                 // BASS_ATTRIB_TEMPO is a percentage change, where 0 means normal speed.
+                _Speed = value;
                 Bass.BASS_ChannelSetAttribute(Streams[0], BASSAttribute.BASS_ATTRIB_TEMPO, value);
                 if (_IsSplitStereo)
                 {
-                    for (int i = 1; i < 6; i++)
+                    for (int i = 1; i < Streams.Length; i++)
                     {
                         Bass.BASS_ChannelSetAttribute(Streams[i], BASSAttribute.BASS_ATTRIB_TEMPO, value);
                     }
@@ -214,7 +219,7 @@ namespace ElveZo
                         // A failed init is only logged; mixer creation is still attempted.
                         if (err != BASSError.BASS_OK)
                         {
-                            Utils.LogWrite(LogEventType.Error, "SoundProcess.InitBass: BASS_Init failed with error code " + err.ToString());
+                            Utils.LogWrite(LogEventType.Error, "SoundPlayer.InitBass: BASS_Init failed with error code " + err.ToString());
                         }
                     }
 
@@ -234,12 +239,11 @@ namespace ElveZo
         {
             if (_IsSplitStereo)
             {
-                this.StreamsTempo[0] = Bass.BASS_StreamCreateFile(this.pathLeft, 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
-                this.StreamsTempo[1] = Bass.BASS_StreamCreateFile(this.pathRight, 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
-                this.StreamsTempo[2] = Bass.BASS_StreamCreateFile(this.pathCenter, 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
-                this.StreamsTempo[3] = Bass.BASS_StreamCreateFile(this.pathLFE, 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
-                this.StreamsTempo[4] = Bass.BASS_StreamCreateFile(this.pathLS, 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
-                this.StreamsTempo[5] = Bass.BASS_StreamCreateFile(this.pathRS, 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
+                string[] paths = { path01, path02, path03, path04, path05, path06, path07, path08, path09, path10 };
+                for (int i = 0; i < paths.Length; i++)
+                {
+                    this.StreamsTempo[i] = paths[i] == "" ? 0 : Bass.BASS_StreamCreateFile(paths[i], 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
+                }
             }
             else
             {
@@ -257,13 +261,13 @@ namespace ElveZo
             this.Streams[0] = BassFx.BASS_FX_TempoCreate(this.StreamsTempo[0], BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE);
             if (_IsSplitStereo)
             {
-                // In split mode, StreamsTempo[1..5] are overwritten with the tempo handles, while
-                // StreamsTempo[0] keeps the source handle.
-                this.Streams[1] = (this.StreamsTempo[1] = BassFx.BASS_FX_TempoCreate(this.StreamsTempo[1], BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE));
-                this.Streams[2] = (this.StreamsTempo[2] = BassFx.BASS_FX_TempoCreate(this.StreamsTempo[2], BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE));
-                this.Streams[3] = (this.StreamsTempo[3] = BassFx.BASS_FX_TempoCreate(this.StreamsTempo[3], BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE));
-                this.Streams[4] = (this.StreamsTempo[4] = BassFx.BASS_FX_TempoCreate(this.StreamsTempo[4], BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE));
-                this.Streams[5] = (this.StreamsTempo[5] = BassFx.BASS_FX_TempoCreate(this.StreamsTempo[5], BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE));
+                // In split mode, StreamsTempo[1..9] are overwritten with the tempo handles, while
+                // StreamsTempo[0] keeps the source handle. Empty slots stay 0.
+                for (int i = 1; i < Streams.Length; i++)
+                {
+                    if (this.StreamsTempo[i] != 0)
+                        this.Streams[i] = (this.StreamsTempo[i] = BassFx.BASS_FX_TempoCreate(this.StreamsTempo[i], BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE));
+                }
             }
         }
 
@@ -290,26 +294,25 @@ namespace ElveZo
                     //stream add channel
                     BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[0], BASSFlag.BASS_MIXER_MATRIX | BASSFlag.BASS_MIXER_NORAMPIN);
                 }
-                else if (SplitCount == 4) //Split option: Front Rear
+                else //Split option: one file per channel
                 {
-                    // Only four stems go into the mixer here. The rear files in slots 4 and 5 take
-                    // the third and fourth speaker positions. Slots 2 and 3 are loaded but never
-                    // added.
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[0], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_FRONTLEFT);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[1], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_FRONTRIGHT);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[4], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_CENTER);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[5], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_LFE);
-                }
-                else //Split option: Front Rear Center Sub
-                {
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[0], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_FRONTLEFT);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[1], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_FRONTRIGHT);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[2], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_CENTER);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[3], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_LFE);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[4], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_REARLEFT);
-                    BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[5], BASSFlag.BASS_MIXER_NORAMPIN | BASSFlag.BASS_SPEAKER_REARRIGHT);
+                    // Stream slot i feeds mixer channel i, so the four files of a front/rear set
+                    // (slots 0 to 3) take the first four channels and a 5.1 set takes six. Each
+                    // file gets a one-column matrix, since speaker flags name only six channels.
+                    for (int i = 0; i < Streams.Length; i++)
+                    {
+                        if (Streams[i] == 0)
+                            continue;
+                        float[,] slot = new float[Streams.Length, 1];
+                        slot[i, 0] = 1f;
+                        BassMix.BASS_Mixer_StreamAddChannel(Mixer, Streams[i], BASSFlag.BASS_MIXER_MATRIX | BASSFlag.BASS_MIXER_NORAMPIN);
+                        BassMix.BASS_Mixer_ChannelSetMatrix(Streams[i], slot);
+                    }
                 }
             }
+
+            // The volume is kept from the previous file.
+            Volume = _Volume;
 
             // Speed and pitch effects are applied only when a single item is selected. A locked,
             // non-zero pitch slider still forces Pitch below.
@@ -331,7 +334,7 @@ namespace ElveZo
                 BassMix.BASS_Mixer_ChannelSetPosition(Streams[0], 0L, BASSMode.BASS_POS_BYTES);
                 if (_IsSplitStereo)
                 {
-                    for (int i = 1; i < 6; i++)
+                    for (int i = 1; i < Streams.Length; i++)
                     {
                         BassMix.BASS_Mixer_ChannelSetPosition(Streams[i], 0L, BASSMode.BASS_POS_BYTES);
                     }
@@ -349,9 +352,9 @@ namespace ElveZo
             {
                 Bass.BASS_ChannelStop(Streams[0]);
                 Bass.BASS_StreamFree(Streams[0]);
-                if (Streams[1] != 0)
+                for (int i = 1; i < Streams.Length; i++)
                 {
-                    for (int i = 1; i < 6; i++)
+                    if (Streams[i] != 0)
                     {
                         Bass.BASS_ChannelStop(Streams[i]);
                         Bass.BASS_StreamFree(Streams[i]);
@@ -382,7 +385,7 @@ namespace ElveZo
         /// <summary>
         /// Frees BASS globally for the whole process, not only this instance's streams.
         /// </summary>
-        ~SoundProcess()
+        ~SoundPlayer()
         {
             Bass.BASS_PluginFree(0);
             Bass.BASS_Stop();
