@@ -340,6 +340,7 @@ namespace ElveZo
                     }
                 }
             }
+            ConnectOutput(!WindowMain.self.IsProcessing);
             // Runs after the channels are added, because the matrix needs them attached to the
             // mixer.
             WindowMain.self.UpdateMatrix(path); //Update audio matrix Input level

@@ -212,9 +212,111 @@ namespace Un4seen.Bass.AddOn.Vst
             }
         }
 
+        /// <summary>A bypassed plug-in leaves the data alone (as every plug-in does here).</summary>
+        public static bool BASS_VST_SetBypass(int vstHandle, bool onOff)
+        {
+            lock (Engine.Sync)
+            {
+                var plugin = Engine.Get<VstPlugin>(vstHandle);
+                if (plugin == null)
+                    return false;
+                plugin.Bypass = onOff;
+                return Engine.Ok();
+            }
+        }
+
+        /// <summary>No plug-in code runs here, so a plug-in has no parameters.</summary>
+        public static int BASS_VST_GetParamCount(int vstHandle)
+        {
+            lock (Engine.Sync)
+            {
+                if (Engine.Get<VstPlugin>(vstHandle) == null)
+                    return -1;
+                Engine.Ok();
+                return 0;
+            }
+        }
+
+        public static float BASS_VST_GetParam(int vstHandle, int paramIndex)
+        {
+            lock (Engine.Sync)
+            {
+                if (Engine.Get<VstPlugin>(vstHandle) != null)
+                    Engine.Fail(BASSError.BASS_ERROR_ILLPARAM);
+                return -1f;
+            }
+        }
+
+        public static bool BASS_VST_SetParam(int vstHandle, int paramIndex, float value)
+        {
+            lock (Engine.Sync)
+            {
+                return Engine.Get<VstPlugin>(vstHandle) != null && Engine.Fail(BASSError.BASS_ERROR_ILLPARAM);
+            }
+        }
+
+        /// <summary>null: the plug-in keeps no chunk (its state is its parameters).</summary>
+        public static byte[] BASS_VST_GetChunk(int vstHandle, bool isPreset)
+        {
+            lock (Engine.Sync)
+            {
+                if (Engine.Get<VstPlugin>(vstHandle) != null)
+                    Engine.Fail(BASSError.BASS_ERROR_NOTAVAIL);
+                return null;
+            }
+        }
+
+        /// <summary>Returns the bytes taken, -1 when the plug-in takes no chunk.</summary>
+        public static int BASS_VST_SetChunk(int vstHandle, bool isPreset, byte[] chunk)
+        {
+            lock (Engine.Sync)
+            {
+                if (Engine.Get<VstPlugin>(vstHandle) != null)
+                    Engine.Fail(BASSError.BASS_ERROR_NOTAVAIL);
+                return -1;
+            }
+        }
+
+        public static int BASS_VST_GetProgram(int vstHandle)
+        {
+            lock (Engine.Sync)
+            {
+                var plugin = Engine.Get<VstPlugin>(vstHandle);
+                if (plugin == null)
+                    return -1;
+                Engine.Ok();
+                return plugin.Program;
+            }
+        }
+
+        public static bool BASS_VST_SetProgram(int vstHandle, int programIndex)
+        {
+            lock (Engine.Sync)
+            {
+                var plugin = Engine.Get<VstPlugin>(vstHandle);
+                if (plugin == null)
+                    return false;
+                if (programIndex < 0)
+                    return Engine.Fail(BASSError.BASS_ERROR_ILLPARAM);
+                plugin.Program = programIndex;
+                return Engine.Ok();
+            }
+        }
+
+        /// <summary>No plug-in code runs here, so there is no editor to put in the window.</summary>
+        public static bool BASS_VST_EmbedEditor(int vstHandle, IntPtr parentWindow)
+        {
+            lock (Engine.Sync)
+            {
+                return Engine.Get<VstPlugin>(vstHandle) != null && Engine.Fail(BASSError.BASS_ERROR_NOTAVAIL);
+            }
+        }
+
         private sealed class VstPlugin
         {
             internal readonly Channel Channel;
+            internal bool Bypass;
+            internal int Program;
 
             internal VstPlugin(Channel channel)
             {
