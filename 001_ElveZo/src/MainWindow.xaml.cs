@@ -1081,5 +1081,96 @@ namespace ElveZo
                 throw Ex;
             }
         }
+
+        #region Group colours and cover art
+
+        /// <summary>
+        /// Gives every result row the colour index of its group (0: no group).
+        /// </summary>
+        public void setGroupColor()
+        {
+            Dictionary<string, int> colors = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (DataRow row in _SoundDataTable.Rows)
+            {
+                string group = Convert.ToString(row["group"]);
+                int color = 0;
+                if (group != "" && !colors.TryGetValue(group, out color))
+                {
+                    int.TryParse(dbc.getColorForGroup(group), out color);
+                    colors[group] = color;
+                }
+                if (!Equals(row["colorcode"], color))
+                    row["colorcode"] = color;
+            }
+        }
+
+        /// <summary>
+        /// The "#AARRGGBB" colour of a group colour number (1 to 16); other numbers are
+        /// transparent.
+        /// </summary>
+        public static string getColorCodeFromNumber(string colorNumber)
+        {
+            int n;
+            if (!int.TryParse(colorNumber, out n) || n < 1 || n > 16)
+                return "#00000000";
+            string[] colors = { settings.groupColor1, settings.groupColor2, settings.groupColor3, settings.groupColor4,
+                settings.groupColor5, settings.groupColor6, settings.groupColor7, settings.groupColor8,
+                settings.groupColor9, settings.groupColor10, settings.groupColor11, settings.groupColor12,
+                settings.groupColor13, settings.groupColor14, settings.groupColor15, settings.groupColor16 };
+            return colors[n - 1];
+        }
+
+        /// <summary>
+        /// A WPF image of a GDI+ image (cover art).
+        /// </summary>
+        public BitmapSource BitmapSourceFromImage(System.Drawing.Image img)
+        {
+            if (img == null)
+                return null;
+            using (MemoryStream ms = new MemoryStream())
+            {
+                img.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                ms.Position = 0;
+                BitmapImage bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.StreamSource = ms;
+                bitmap.EndInit();
+                bitmap.Freeze();
+                return bitmap;
+            }
+        }
+
+        /// <summary>
+        /// Writes the row's metadata into the iXML chunk at the end of its file: the database
+        /// record, or the details shown for a file outside the database.
+        /// </summary>
+        public void WriteiXMLTailForSelectedItem(SelectedRow row)
+        {
+            if (row == null || !File.Exists(row.sFullPath))
+                return;
+            using (iXMLTailWriter writer = new iXMLTailWriter())
+            {
+                if (!writer.Open(row.sFullPath))
+                {
+                    SetMark("iXML: can NOT open " + row.sSourceFilename);
+                    return;
+                }
+                bool filled = row.id > 0 ? writer.FillFromResults(row.id) : writer.FillFromDetails(detailsTable);
+                if (!filled || !writer.Write())
+                    SetMark("iXML: writing failed for " + row.sSourceFilename);
+            }
+        }
+
+        /// <summary>
+        /// True when a process of that name runs (e.g. a cloud sync client holding files).
+        /// </summary>
+        public bool IsProcessRunnning(string name)
+        {
+            return Process.GetProcessesByName(name).Length > 0;
+        }
+
+        #endregion Group colours and cover art
+
     }
 }

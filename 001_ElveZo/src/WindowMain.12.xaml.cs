@@ -1235,5 +1235,411 @@ namespace ElveZo
             }
         }
         #endregion
+
+        #region marker state and editing
+
+        /// <summary>
+        /// "Hide Markers" is on: markers are neither drawn nor added.
+        /// </summary>
+        public bool bDisableMarkers = false;
+
+        /// <summary>
+        /// x where a cue marker was pressed, and whether it has been dragged since; the cue marker
+        /// saves the markers on release only after a move.
+        /// </summary>
+        public double mrkCueClkDownPos = 0;
+        public bool bMrkCueMoved = false;
+
+        /// <summary>
+        /// Cue markers of the file shown, created at load.
+        /// </summary>
+        public List<CueMarker> lstCueMarker = new List<CueMarker>();
+
+        /// <summary>
+        /// Start and length (seconds) of the file's AXML region; CueChunkWF adds it as a region.
+        /// </summary>
+        public double axmlStart = 0;
+        public double axmlTime = 0;
+
+        /// <summary>
+        /// x on the waveform of the time sec: on the full width, or inside the zoom window when
+        /// zoomed.
+        /// </summary>
+        private double MarkerXOfSeconds(double sec, bool fullWidth)
+        {
+            double width = self.waveformTimeline.ActualWidth - 1;
+            double length = MyWaveForm.Instance.ChannelLength;
+            if (length <= 0)
+                return 0;
+            if (fullWidth || !_zoomed || _zoomEndBytes <= _zoomStartBytes || streamLength <= 0)
+                return sec / length * width;
+            double zoomStart = (double)_zoomStartBytes / streamLength * length;
+            double zoomEnd = (double)_zoomEndBytes / streamLength * length;
+            return (sec - zoomStart) / (zoomEnd - zoomStart) * width;
+        }
+
+        /// <summary>
+        /// Time (seconds) of the x on the waveform, the inverse of MarkerXOfSeconds.
+        /// </summary>
+        private double SecondsOfMarkerX(double x)
+        {
+            double width = self.waveformTimeline.ActualWidth - 1;
+            double length = MyWaveForm.Instance.ChannelLength;
+            if (width <= 0)
+                return 0;
+            if (!_zoomed || _zoomEndBytes <= _zoomStartBytes || streamLength <= 0)
+                return x / width * length;
+            double zoomStart = (double)_zoomStartBytes / streamLength * length;
+            double zoomEnd = (double)_zoomEndBytes / streamLength * length;
+            return zoomStart + (x / width * (zoomEnd - zoomStart));
+        }
+
+        /// <summary>
+        /// Markers change only in the file itself: web and cloud files, hidden markers and a
+        /// missing waveform refuse it with a beep.
+        /// </summary>
+        private bool CanEditMarkers()
+        {
+            if (bDisableMarkers || mnuDisableMarkers.IsChecked)
+            {
+                SetMark("Not Allowed When Hide Markers is ON");
+                return false;
+            }
+            SelectedRow sel = GetFileInfo();
+            if (sel == null || string.IsNullOrEmpty(sel.sSourceFilename) || MyWaveForm.Instance.ChannelLength <= 0)
+            {
+                System.Media.SystemSounds.Beep.Play();
+                return false;
+            }
+            if (sel.sFullPath.StartsWith("http") || isLocalCloud)
+            {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("Not Allowed for HTTP Files!");
+                return false;
+            }
+            if (IsReversed || IsExtracted)
+            {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("Not Allowed on a Preview!");
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Adds a cue marker at the play position (the paused position when not playing), to the
+        /// waveform and to the marker list.
+        /// </summary>
+        public void AddCueMarker()
+        {
+            if (!CanEditMarkers())
+                return;
+            long bytePos = _SoundPlayer._PausePos;
+            if (_SoundPlayer.IsPlaying)
+                bytePos = Un4seen.Bass.AddOn.Mix.BassMix.BASS_Mixer_ChannelGetPosition(_SoundPlayer.Streams[0]);
+            double sec;
+            if (_SoundPlayer.Streams[0] != 0)
+                sec = Bass.BASS_ChannelBytes2Seconds(_SoundPlayer.Streams[0], bytePos);
+            else
+                sec = streamLength > 0 ? (double)bytePos / streamLength * MyWaveForm.Instance.ChannelLength : 0;
+            if (sec < 0 || sec > MyWaveForm.Instance.ChannelLength)
+                sec = 0;
+
+            int identifier = windowMarkers.AddCue(MarkerXOfSeconds(sec, true));
+            AddCue(identifier, MarkerXOfSeconds(sec, false));
+            addControls.Clear();
+            windowMarkers.Refresh();
+            windowMarkers.ResizingMarkersContent();
+            SetMark("Marker Added!");
+        }
+
+        /// <summary>
+        /// Turns the yellow range into a playback region (key M while a range is shown).
+        /// </summary>
+        public void AddPlaybackRegion()
+        {
+            if (!AddRangeMarker(false))
+                return;
+            SetMark("Region Added!");
+        }
+
+        /// <summary>
+        /// Turns the yellow range into a loop region (Ctrl+M).
+        /// </summary>
+        public void AddLoopPoint()
+        {
+            if (IsLite || TabState == 3)
+                return;
+            if (!AddRangeMarker(true))
+                return;
+            SetMark("Loop Added!");
+        }
+
+        /// <summary>
+        /// The range from _zoomStartSec to _zoomEndSec becomes a region or loop pair on the
+        /// waveform and a row of the marker list, written to the file when auto-write is on.
+        /// </summary>
+        private bool AddRangeMarker(bool loop)
+        {
+            if (!CanEditMarkers())
+                return false;
+            if (mrkInYellow.Visibility != Visibility.Visible || _zoomStartSec < 0 || _zoomEndSec <= _zoomStartSec)
+            {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("Mark a Range First!");
+                return false;
+            }
+            // Regions and loops are placed on the full width; while zoomed DrawMarkers hides them.
+            double s = MarkerXOfSeconds(_zoomStartSec, true);
+            double e = MarkerXOfSeconds(_zoomEndSec, true);
+            int identifier = loop ? windowMarkers.AddLoopRegion() : windowMarkers.AddPlayback();
+            if (loop)
+                AddLoopRegion(identifier, s, e);
+            else
+                AddPlayback(identifier, s, e);
+            addControls.Clear();
+
+            mrkInYellow.Visibility = Visibility.Hidden;
+            mrkOutYellow.Visibility = Visibility.Hidden;
+            windowMarkers.Refresh();
+            windowMarkers.ResizingMarkersContent();
+            if (_zoomed)
+                DrawMarkers(false);
+            if (chkAutoWriteMarkers.IsChecked == true)
+                windowMarkers.SaveMarkerData(null);
+            return true;
+        }
+
+        /// <summary>
+        /// Hides every marker of the waveform: the file's cue, region and loop markers are taken
+        /// off (with the marker list), and the range, loop, sync and trigger markers hidden.
+        /// </summary>
+        public void HideMarkers()
+        {
+            ClearCueMarker();
+            lstCueMarker.Clear();
+            mrkIn.Visibility = Visibility.Hidden;
+            mrkOut.Visibility = Visibility.Hidden;
+            mrkInYellow.Visibility = Visibility.Hidden;
+            mrkOutYellow.Visibility = Visibility.Hidden;
+            mrkLoopIn.Visibility = Visibility.Hidden;
+            mrkLoopOut.Visibility = Visibility.Hidden;
+            mrkSync.Visibility = Visibility.Hidden;
+            syncBar.Visibility = Visibility.Hidden;
+            delBtn.Visibility = Visibility.Hidden;
+            mrkTrigger.Visibility = Visibility.Hidden;
+            mrkStart.Visibility = Visibility.Hidden;
+            mrkEnd.Visibility = Visibility.Hidden;
+            selectionBox.Visibility = Visibility.Collapsed;
+            selectionHighlight.Visibility = Visibility.Collapsed;
+            selectionRange.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Puts the markers on the waveform shown. With bRebuild they are made anew from the
+        /// file's cue list (and the marker list refilled); otherwise the existing ones are moved
+        /// to the zoom window.
+        /// </summary>
+        public void DrawMarkers(bool bRebuild)
+        {
+            if (bDisableMarkers || mnuDisableMarkers.IsChecked)
+                return;
+            int chans = MyWaveForm.Instance.ChannelNumber;
+            long start = _zoomed ? _frameStart : 0;
+            long end = _zoomed ? _frameEnd : MyWaveForm.Instance.TotalSampleCount;
+            if (bRebuild)
+            {
+                ClearCueMarker();
+                lstCueMarker.Clear();
+                DrawCueMarker(0, 0, 0, chans);
+                for (int i = windowMarkers.nBaseObjCnt; i < grdWaveform.Children.Count; i++)
+                {
+                    CueMarker cm = grdWaveform.Children[i] as CueMarker;
+                    if (cm != null)
+                        lstCueMarker.Add(cm);
+                }
+                windowMarkers.DisplayMarkers();
+            }
+            if (_zoomed || !bRebuild)
+                DrawCueMarker1(0, start, end, chans);
+            // The sync point is drawn on the full width only.
+            if (_zoomed)
+            {
+                mrkSync.Visibility = Visibility.Hidden;
+                syncBar.Visibility = Visibility.Hidden;
+                delBtn.Visibility = Visibility.Hidden;
+            }
+            else
+            {
+                DrawSyncPoint();
+            }
+        }
+
+        /// <summary>
+        /// Moves the pressed cue marker to x and gives its row the new time.
+        /// </summary>
+        public void MoveCueMarker(int x)
+        {
+            for (int i = windowMarkers.nBaseObjCnt; i < grdWaveform.Children.Count; i++)
+            {
+                CueMarker cm = grdWaveform.Children[i] as CueMarker;
+                if (cm == null || !cm.bMouseLeftDown)
+                    continue;
+                double sec = Math.Round(SecondsOfMarkerX(x), 3);
+                if (sec < 0 || sec > MyWaveForm.Instance.ChannelLength)
+                    return;
+                cm.SetPos(x);
+                windowMarkers.SetStartTime(cm.identifier, sec);
+                bMrkCueMoved = true;
+                return;
+            }
+        }
+
+        /// <summary>
+        /// Makes pos (a frame number) the file's sync point: in the details, the results row and
+        /// its database record; 0 removes it.
+        /// </summary>
+        public void UpdateSyncPoint(long pos, object sender = null)
+        {
+            SelectedRow sel = GetFileInfo();
+            if (sel == null || string.IsNullOrEmpty(sel.sSourceFilename))
+                return;
+            if (pos < 0)
+                pos = 0;
+            lock (detailsTable)
+            {
+                foreach (DataRow detailRow in detailsTable.Rows)
+                {
+                    string field = detailRow["Field"].ToString();
+                    if (field == "Sync Point" || field == "sync_point")
+                    {
+                        detailRow["Value"] = pos.ToString();
+                        break;
+                    }
+                }
+            }
+            if (TabState == 0 && dataGridResults.SelectedItem is DataRowView rowView && rowView.Row.Table.Columns.Contains("sync_point"))
+            {
+                rowView.Row["sync_point"] = pos;
+            }
+            // The catalogue record keeps the sync point the spotting and the results read.
+            if (TabState == 0 && sel.id > 0)
+            {
+                try
+                {
+                    dbc.UpdateSoundField(sel.id.ToString(), "sync_point", pos.ToString());
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "UpdateSyncPoint: " + ex.Message);
+                }
+            }
+            if (pos == 0)
+            {
+                mrkSync.Visibility = Visibility.Hidden;
+                syncBar.Visibility = Visibility.Hidden;
+                delBtn.Visibility = Visibility.Hidden;
+                SetMark("Sync Point Removed!");
+            }
+            else
+            {
+                SetMark("Sync Point Set!");
+            }
+        }
+
+        /// <summary>
+        /// The other half (subType) of the region pair identifier.
+        /// </summary>
+        public RegionMarker GetRegionMarkerPair(int identifier, int subType)
+        {
+            for (int i = windowMarkers.nBaseObjCnt; i < grdWaveform.Children.Count; i++)
+            {
+                RegionMarker rm = grdWaveform.Children[i] as RegionMarker;
+                if (rm != null && rm.identifier == identifier && rm.markerSubType == subType)
+                    return rm;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The other half (subType) of the loop pair identifier.
+        /// </summary>
+        public LoopMarker GetLoopMarkerPair(int identifier, int subType)
+        {
+            for (int i = windowMarkers.nBaseObjCnt; i < grdWaveform.Children.Count; i++)
+            {
+                LoopMarker lm = grdWaveform.Children[i] as LoopMarker;
+                if (lm != null && lm.identifier == identifier && lm.markerSubType == subType)
+                    return lm;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// F8: brings the marker panel up with the markers of the sound shown.
+        /// </summary>
+        private void menuItemShowMarkerPanel_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsLite)
+                return;
+            tabMarker.Visibility = Visibility.Visible;
+            tabMarker.IsSelected = true;
+            windowMarkers.DisplayMarkers();
+        }
+
+        /// <summary>
+        /// A press on the sync marker starts its drag (Ultra only); Alt-click removes it.
+        /// </summary>
+        private void mrkSync_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (!IsUltra)
+                return;
+            if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt))
+            {
+                RemoveMarkers(-1);
+                windowMarkers.RemoveSel(-1, true);
+                UpdateSyncPoint(0, null);
+                e.Handled = true;
+                return;
+            }
+            mrkSyncMouseDown = true;
+            mouseDown = false;
+            syncClkDownPos = Convert.ToInt32(e.GetPosition(grdWaveform).X);
+            clkDown = syncClkDownPos;
+            grdWaveform.CaptureMouse();
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// The release ends up in grdWaveform_MouseLeftButtonUp, which moves the sync point.
+        /// </summary>
+        private void mrkSync_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (!mrkSyncMouseDown)
+                return;
+            grdWaveform_MouseLeftButtonUp(grdWaveform, e);
+            e.Handled = true;
+        }
+
+        private void mrkSync_MouseEnter(object sender, MouseEventArgs e)
+        {
+            if (mrkSync.Visibility != Visibility.Visible)
+                return;
+            syncBar.Visibility = Visibility.Visible;
+            delBtn.Visibility = Visibility.Visible;
+            grdWaveform.Cursor = System.Windows.Input.Cursors.Hand;
+        }
+
+        private void mrkSync_MouseLeave(object sender, MouseEventArgs e)
+        {
+            if (!mrkSyncMouseDown)
+            {
+                syncBar.Visibility = Visibility.Hidden;
+                delBtn.Visibility = Visibility.Hidden;
+            }
+            grdWaveform.Cursor = System.Windows.Input.Cursors.Cross;
+        }
+
+        #endregion
     }
 }

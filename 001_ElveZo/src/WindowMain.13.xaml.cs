@@ -1170,5 +1170,48 @@ namespace ElveZo
 
         #endregion iXML field bits
 
+
+        #region Search indexes
+
+        /// <summary>
+        /// The index of the sound table that serves each combined search field.
+        /// </summary>
+        private static readonly Dictionary<string, string[]> searchFieldIndexes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Description+Filename", new[] { "index_sound_desc_fname", "description, filename" } },
+            { "Desc+FName+Category", new[] { "index_sound_desc_fname_category", "description, filename, category" } },
+            { "Desc+FName+Directory", new[] { "index_sound_desc_fname_dir", "description, filename, directory" } },
+            { "Desc+FName+Folder", new[] { "index_sound_desc_fname_folder", "description, filename, folder" } },
+            { "Description+Keywords", new[] { "index_sound_desc_keyword", "description, keywords" } },
+            { "Filename+Folder", new[] { "index_sound_fname_folder", "filename, folder" } },
+            { "FName+Desc+Kwrds", new[] { "index_sound_desc_fname_kwrds", "description, filename, keywords" } },
+            { "FName+Desc+Cat+Kwrds", new[] { "index_sound_desc_fname_cat_kwrds", "description, filename, category, keywords" } },
+        };
+
+        /// <summary>
+        /// After a search field was chosen: the index for each combined field in use is created
+        /// on a local database when missing, and the index menu shows the indexes present.
+        /// </summary>
+        private void rebuildIndexes()
+        {
+            if (clsGetConnection.whichCon != "sqlite" || dbc == null || dbc.dbConnection == null)
+                return;
+            foreach (string field in new[] { settings.strSearch1Field, settings.strSearch2Field, settings.strSearch3Field, settings.strSearch4Field })
+            {
+                string[] index;
+                if (field == null || !searchFieldIndexes.TryGetValue(field, out index))
+                    continue;
+                if (dbc.ExistTable(index[0], "index"))
+                    continue;
+                Cursor = Cursors.Wait;
+                dbc.ExecuteQuery("CREATE INDEX IF NOT EXISTS " + index[0] + " ON sound (" + index[1] + ")", null);
+                Cursor = null;
+                Utils.LogWrite(LogEventType.Information, "rebuildIndexes: " + index[0]);
+            }
+            ResetSubIndexMenuCheckState();
+        }
+
+        #endregion Search indexes
+
     }
 }

@@ -697,64 +697,6 @@ namespace ElveZo
         }
         #endregion
 
-        #region Style Events
-        /// <summary>
-        /// Connection ids must match the ids assigned in the compiled XAML, since each case casts
-        /// the target to a fixed control type and the cast throws if they differ.
-        /// </summary>
-        void IStyleConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 2:
-                    ((Image)target).MouseLeftButtonDown += mrkSync_MouseLeftButtonDown;
-                    ((Image)target).MouseLeftButtonUp += mrkSync_MouseLeftButtonUp;
-                    ((Image)target).MouseEnter += mrkSync_MouseEnter;
-                    ((Image)target).MouseLeave += mrkSync_MouseLeave;
-                    break;
-                case 3:
-                    ((Image)target).MouseUp += imgTreeDelete_MouseUp;
-                    break;
-                case 4:
-                    ((Image)target).MouseUp += imgTreeTransfer_MouseUp;
-                    break;
-                case 5:
-                    ((Button)target).Click += btnPeekTreeLibraryAdd_Click;
-                    break;
-                case 6:
-                    ((Image)target).MouseDown += btnLibraryLoad_MouseDown;
-                    break;
-                case 7:
-                    ((Button)target).Click += btnTransferPath_Click;
-                    break;
-                case 8:
-                    ((Button)target).Click += btnPeekTreeCreateGroup_Click;
-                    break;
-                case 9:
-                    ((Button)target).Click += btnSettingsPeekTreeWise_Click;
-                    break;
-                case 10:
-                    ((Button)target).Click += menuItemWwiseTransfer_Click;
-                    break;
-                case 11:
-                    ((Button)target).Click += BtnSliderMode_Click;
-                    break;
-                case 12:
-                    ((Button)target).Click += btnCPM_Click;
-                    break;
-                // For a style target the handlers are added as EventSetters, so they apply to
-                // every element that uses the style.
-                case 13:
-                    ((Style)target).Setters.Add(new EventSetter(Control.MouseDoubleClickEvent, new MouseButtonEventHandler(ListBoxItem_MouseDoubleClick)));
-                    ((Style)target).Setters.Add(new EventSetter(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(lstBoxUserPreset_PreviewMouseLeftButtonDown)));
-                    break;
-                case 14:
-                    ((TextBox)target).GotKeyboardFocus += anyControl_GotKeyboardFocus;
-                    ((TextBox)target).LostKeyboardFocus += anyControl_LostKeyboardFocus;
-                    break;
-            }
-        }
-        #endregion
 
     }
 }

@@ -920,5 +920,142 @@ namespace ElveZo
         return uniqueFilename;
       }
     }
+
+    #region Metadata tool windows
+
+    /// <summary>
+    /// F4: the chunk import options (which metadata chunks are read).
+    /// </summary>
+    private void ShowChunkWindow()
+    {
+      WindowChunks window = new WindowChunks();
+      window.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// F6: burns the database metadata into the selected files.
+    /// </summary>
+    private void mnuBurnInMetadata_Click(object sender, RoutedEventArgs e)
+    {
+      if (IsLite)
+      {
+        SystemSounds.Beep.Play();
+        SetMark("NOT Available in this Edition!");
+        return;
+      }
+      WindowBurnInMetadata window = new WindowBurnInMetadata();
+      window.Owner = this;
+      window.ShowDialog();
+    }
+
+    /// <summary>
+    /// True when exactly one item is selected in the list the results come from.
+    /// </summary>
+    public bool isSingleSelected()
+    {
+      switch (TabState)
+      {
+        case 1:
+          return lstTaglist.SelectedItems.Count == 1;
+        case 3:
+          return dgdBrowser.SelectedItems.Count == 1;
+        default:
+          return dataGridResults.SelectedItems.Count == 1;
+      }
+    }
+
+    /// <summary>
+    /// R: renames the selected file after its description (with the rename panel's clean-up
+    /// rules and prefix/suffix) and stores the new name in the database.
+    /// </summary>
+    private void RenameDescription()
+    {
+      if (!isSingleSelected() || IsReversed || IsExtracted)
+      {
+        SystemSounds.Beep.Play();
+        return;
+      }
+      SelectedRow row = GetFileInfo();
+      if (row == null || row.sFullPath.StartsWith("http") || !File.Exists(row.sFullPath))
+      {
+        SystemSounds.Beep.Play();
+        SetMark("File NOT Found!");
+        return;
+      }
+      if (row.id > 0 && !ChkPrevileges("UPDATE", dbc))
+        return;
+      string newName = row.RenameDescription(row.sDescription) + row.sExtension;
+      if (newName == row.sExtension || newName == row.sSourceFilename)
+        return;
+      string newPath = Path.Combine(row.sFolder, newName);
+      if (File.Exists(newPath))
+      {
+        SystemSounds.Beep.Play();
+        SetMark("A File with that Name Exists!");
+        return;
+      }
+      _SoundPlayer.Pause();
+      _SoundPlayer.KillBASS();
+      try
+      {
+        File.Move(row.sFullPath, newPath);
+      }
+      catch (Exception ex)
+      {
+        Utils.LogWrite(LogEventType.Error, "RenameDescription: " + ex.Message);
+        SetMark("Renaming Failed!");
+        return;
+      }
+      if (row.id > 0)
+      {
+        dbc.UpdateSoundField(row.id.ToString(), "filename", newName);
+        if (dataGridResults.SelectedItem is System.Data.DataRowView view)
+          view.Row["filename"] = newName;
+        loadDetailsGrid(null);
+      }
+      SetMark("Renamed to " + newName);
+    }
+
+    /// <summary>
+    /// Ctrl+Shift+M, twice: the first press takes the selected record as the source, the second
+    /// copies the source's editable metadata onto the selected record (database and iXML).
+    /// </summary>
+    private void MashAndReplace()
+    {
+      SelectedRow row = GetFileInfo();
+      if (row == null || row.id <= 0 || !isSingleSelected())
+      {
+        SystemSounds.Beep.Play();
+        return;
+      }
+      // A second press on the source itself takes it again as the source.
+      if (MashAndReplaceSourceFile == "" || MashAndReplaceSourceFile.Split('\t')[0] == row.id.ToString())
+      {
+        MashAndReplaceSourceFile = row.id + "\t" + row.sFullPath;
+        SetMark("Mash Source: " + row.sSourceFilename);
+        return;
+      }
+      if (!ChkPrevileges("UPDATE", dbc))
+        return;
+      int sourceId = Convert.ToInt32(MashAndReplaceSourceFile.Split('\t')[0]);
+      System.Collections.Generic.Dictionary<string, string> source = dbc.getRecordFromDB(sourceId);
+      int changed = 0;
+      foreach (string field in settings.editableFields)
+      {
+        string value;
+        if (field == "filename" || !source.TryGetValue(field, out value))
+          continue;
+        dbc.UpdateSoundField(row.id.ToString(), field, value);
+        changed++;
+      }
+      if (settings.IsEditiXMLEnable && Utils.isWaveFile(row.sFullPath))
+        WriteiXMLTailForSelectedItem(row);
+      MashAndReplaceSourceFile = "";
+      loadDetailsGrid(null);
+      SetMark(changed + " Fields Replaced on " + row.sSourceFilename);
+    }
+
+    #endregion Metadata tool windows
+
   }
 }

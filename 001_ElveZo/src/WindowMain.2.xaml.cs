@@ -782,6 +782,54 @@ namespace ElveZo
 			win.ShowDialog();
 		}
 
+		private System.Timers.Timer _watchdog_timer_for_offlinekey;
+
+		/// <summary>
+		/// While the program runs on the offline certificate of a cloud licence: every minute the
+		/// certificate's deadline is checked; once it has passed the program ends. When the
+		/// licence server answers again, the certificate is no longer needed.
+		/// </summary>
+		private void StartWatchDogCloudOfflineKey()
+		{
+			if (_watchdog_timer_for_offlinekey != null)
+				return;
+			_watchdog_timer_for_offlinekey = new System.Timers.Timer(60 * 1000);
+			_watchdog_timer_for_offlinekey.AutoReset = true;
+			_watchdog_timer_for_offlinekey.Elapsed += (s, e) =>
+			{
+				DateTime deadline;
+				bool expired = !DateTime.TryParse(CloudOfflineKeyManager.Instance.grace_period_started, out deadline) || deadline < DateTime.Now;
+				if (!expired && CheckForInternetConnection() && CheckSubscriptionLicense() == 1)
+				{
+					_watchdog_timer_for_offlinekey.Stop();
+					_watchdog_timer_for_offlinekey = null;
+					IsCloudOfflineKey = false;
+					Application.Current.Dispatcher.Invoke(() => SetMark("License Server CheckIn OK!"));
+					if (_ping_timer_for_sublicense == null)
+						StartPingTimerForSubscriptionLicense();
+					return;
+				}
+				if (expired)
+				{
+					_watchdog_timer_for_offlinekey.Stop();
+					_watchdog_timer_for_offlinekey = null;
+					Application.Current.Dispatcher.Invoke(() =>
+					{
+						Utils.LogWrite(LogEventType.Error, "Cloud offline certificate expired: ElveZo was shut down");
+						ShowMessage(LogEventType.Warning, "\r\nCloud Offline Certificate Expired:", "The offline certificate of your Cloud.key has expired. Check your internet connection and launch ElveZo again. ElveZo will now be closed.", "");
+						quit(null, null);
+					});
+					return;
+				}
+				TimeSpan remain = deadline.Subtract(DateTime.Now);
+				Application.Current.Dispatcher.Invoke(() =>
+				{
+					lblSubscription3.Content = "Cert. Expires: " + ((int)remain.TotalHours).ToString() + "." + remain.Minutes.ToString() + " hours";
+				});
+			};
+			_watchdog_timer_for_offlinekey.Start();
+		}
+
 		#endregion Licence gate
 
 	}

@@ -148,6 +148,148 @@ namespace ElveZo
 		}
 
 		/// <summary>
+		/// The pitch ball is held on the pitch pad.
+		/// </summary>
+		private bool bPitchBallEngaged = false;
+
+		/// <summary>
+		/// The delay slider's value.
+		/// </summary>
+		private int iDelay = 0;
+
+		/// <summary>
+		/// While a pitch or speed control is dragged, SmartLoop keeps the sound looping (and
+		/// starts it) so the change can be heard; bSmartLoopPrev is the loop state before.
+		/// </summary>
+		private bool bSmartLoopOn = false;
+		private bool bSmartLoopPrev = false;
+
+		/// <summary>
+		/// Numpad 0 to 9: n semitones up (or down after NumMinus, see bPitch) from the sound's own
+		/// rate; 0 resets. The slider shows it in its mode (semitones, percent or sample rate).
+		/// </summary>
+		private void SetPitch(int n)
+		{
+			if (!bSearched)
+				return;
+			if (n == 0)
+			{
+				SetPitchSliderToDefault();
+				SetMark("Pitch Reset!");
+				return;
+			}
+			SelectedRow row = GetFileInfo();
+			float baseRate = TabState != 0 ? (float)DetailsSampleRate() : row.samplerate;
+			if (baseRate <= 0f)
+				baseRate = row.samplerate > 0 ? row.samplerate : 48000f;
+			int steps = bPitch ? -n : n;
+			double ratio = Math.Pow(2.0, steps / 12.0);
+			float rate = (float)(baseRate * ratio);
+
+			bool? mode = chkSliderMode.IsChecked;
+			if (!mode.HasValue)
+			{
+				sliderPitch.Value = steps;
+				txtTimeDisplay.Text = $"{steps} semi";
+			}
+			else if (mode.Value)
+			{
+				double percent = Math.Round((ratio - 1.0) * 100.0, 1);
+				sliderPitch.Value = percent;
+				txtTimeDisplay.Text = $"{percent:F1} %";
+			}
+			else
+			{
+				sliderPitch.Value = rate;
+				txtTimeDisplay.Text = $"{rate:F0} Hz";
+			}
+			_SoundPlayer._Pitch = rate;
+			_SoundPlayer.Pitch = rate;
+			SetMark($"Pitch {(steps > 0 ? "+" : "")}{steps} semi");
+		}
+
+		/// <summary>
+		/// On: loop the sound while a pitch or speed control is moved, starting it when it is not
+		/// playing. Off: the loop state from before comes back.
+		/// </summary>
+		private void SmartLoop(bool on)
+		{
+			if (on)
+			{
+				if (bSmartLoopOn)
+					return;
+				bSmartLoopOn = true;
+				bSmartLoopPrev = bLoopPlayback;
+				bLoopPlayback = true;
+				if (bSearched && !_SoundPlayer.IsPlaying && _SoundPlayer.Streams[0] != 0)
+					_SoundPlayer.Play(PlayingPath());
+			}
+			else
+			{
+				if (!bSmartLoopOn)
+					return;
+				bSmartLoopOn = false;
+				bLoopPlayback = bSmartLoopPrev;
+			}
+		}
+
+		/// <summary>
+		/// Steps the pitch slider through its modes: sample rate, percent, semitones (the
+		/// three states of chkSliderMode), and resets the pitch.
+		/// </summary>
+		private void BtnSliderMode_Click(object sender, RoutedEventArgs e)
+		{
+			bool? mode = chkSliderMode.IsChecked;
+			if (mode.HasValue && !mode.Value)
+			{
+				sliderPitch.Maximum = 100.0;
+				sliderPitch.Minimum = -50.0;
+				chkSliderMode.IsChecked = true;
+				chkSliderMode.Content = "%";
+				settings.PitchSliderMode = 1;
+				SetMark("Percent Mode!");
+				SetPitchSliderToDefault();
+			}
+			else if (mode.HasValue)
+			{
+				// Indeterminate is semitone mode; its handler sets the range and resets.
+				chkSliderMode.IsChecked = null;
+			}
+			else
+			{
+				sliderPitch.Maximum = 192000.0;
+				sliderPitch.Minimum = 4000.0;
+				chkSliderMode.IsChecked = false;
+				chkSliderMode.Content = "Hz";
+				settings.PitchSliderMode = 0;
+				SetMark("Sample Rate Mode!");
+				SetPitchSliderToDefault();
+			}
+		}
+
+		/// <summary>
+		/// The sample rate the details pane shows for the sound (0 when it shows none).
+		/// </summary>
+		private double DetailsSampleRate()
+		{
+			lock (detailsTable)
+			{
+				if (!detailsTable.Columns.Contains("Field") || !detailsTable.Columns.Contains("Value"))
+					return 0;
+				foreach (DataRow detailRow in detailsTable.Rows)
+				{
+					string field = detailRow["Field"].ToString();
+					if (field == "sample_rate" || field == "Sample Rate")
+					{
+						double rate;
+						return double.TryParse(detailRow["Value"].ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out rate) ? rate : 0;
+					}
+				}
+			}
+			return 0;
+		}
+
+		/// <summary>
 		/// Maps a click on the pitch pad to the direction and pitch/stretch sliders. Horizontal
 		/// position drives direction: value = (192000 * X/width - 96000) * 2, so the left edge
 		/// gives -192000, the centre 0 and the right edge +192000. A zero width or height makes the

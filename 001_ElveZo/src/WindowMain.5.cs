@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Un4seen.Bass;
 
 namespace ElveZo
@@ -604,5 +606,663 @@ namespace ElveZo
             mrkEnd.Visibility = System.Windows.Visibility.Hidden;
             DrawMarkers(false);
         }
+
+        #region Waveform click and zoom state
+
+        /// <summary>
+        /// True while the waveform shows a zoom window (zoomList[zoomLevel] to
+        /// zoomList[zoomLevel + 1], in frames of MyWaveForm.Wave) instead of the whole file.
+        /// </summary>
+        public bool _zoomed = false;
+
+        /// <summary>
+        /// Index in zoomList of the start of the zoom window shown. zoomList holds one start/end
+        /// pair per zoom level, so the levels start at 0, 2, 4 ...
+        /// </summary>
+        public int zoomLevel = 0;
+
+        /// <summary>
+        /// Pixel x of the last press and release on the waveform, and the copies the mouse-up
+        /// handler keeps of them. clkDownTemp is the x of the previous move while a selection is
+        /// dragged as a whole.
+        /// </summary>
+        private int clkDown = 0;
+        private int clkUp = 0;
+        private int clkDownOld = 0;
+        private int clkUpOld = 0;
+        private int clkDownRemember = 0;
+        private int clkUpRemember = 0;
+        private int clkDownTemp = 0;
+
+        /// <summary>
+        /// Byte length and length in seconds of the sound shown.
+        /// </summary>
+        private long streamLength = 0;
+        private double channelLen = 0.0;
+
+        /// <summary>
+        /// Sample range (all channels counted) of the zoom window, and whether it is drawn from the
+        /// detailed peaks (MyWaveForm.WaveTemp).
+        /// </summary>
+        private long _frameStart = 0;
+        private long _frameEnd = 0;
+        private bool bShowWaveTemp = false;
+
+        /// <summary>
+        /// Byte position and byte length the paused play head is drawn from.
+        /// </summary>
+        private long pos = 0;
+        private long len = 0;
+
+        /// <summary>
+        /// Press state of the waveform and of its range, loop, trigger and sync markers.
+        /// </summary>
+        private bool mouseDown = false;
+        private System.Windows.Point mouseDownPos;
+        private System.Windows.Point startWaveDragPoint;
+        private bool mrkInMouseDown = false;
+        private bool mrkOutMouseDown = false;
+        private bool mrkLoopInMouseDown = false;
+        private bool mrkLoopOutMouseDown = false;
+        private bool mrkLoopInOutAltDown = false;
+        private bool mrkInYellowMouseDown = false;
+        private bool mrkOutYellowMouseDown = false;
+        private bool mrkInOutBetweenDown = false;
+        private System.Windows.Point mrkInOutBetweenDownPos;
+        private bool mrkTriggerMouseDown = false;
+        private bool mrkSyncMouseDown = false;
+        private int syncClkDownPos = 0;
+
+        /// <summary>
+        /// Half the width of the trigger marker image: the marker is drawn this far left of the
+        /// clicked x so that it is centred on it.
+        /// </summary>
+        private int maxListLength = 12;
+
+        /// <summary>
+        /// A range was marked with a Shift-drag (or a drag with zoom disabled).
+        /// </summary>
+        private bool _isRegionPresent = false;
+        private bool bRegionPresent = false;
+        private bool isRegionSelected = false;
+
+        /// <summary>
+        /// A web (cloud) file is still downloading, and how much of it has arrived (percent).
+        /// </summary>
+        public bool isDownloading = false;
+        public double DownloadProgress = 0;
+
+        /// <summary>
+        /// The waveform cache file of the sound shown (&lt;cache folder&gt;\&lt;file name&gt;.wf).
+        /// </summary>
+        public string sCachePath;
+
+        /// <summary>
+        /// Peaks per channel of the whole-file waveform, and of the detailed one zooming draws.
+        /// </summary>
+        private const int WaveformPoints = 2500;
+        private const int WaveformTempPoints = 20000;
+
+        private DispatcherTimer guardMakeWaveUpTimer;
+        private int guardMakeWaveUpTicks = 0;
+
+        #endregion
+
+        #region Waveform press
+
+        /// <summary>
+        /// A press on the waveform: notes where (clkDown) and on what, for grdWaveform_MouseMove
+        /// and grdWaveform_MouseLeftButtonUp. A press on a range, loop or trigger marker starts
+        /// dragging it, one in the strip between the yellow markers moves the whole range, Alt on
+        /// a loop marker removes the loop, and Ctrl readies a drag-out of the sound.
+        /// </summary>
+        private void grdWaveform_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (MyWaveForm.Instance.Wave == null)
+                return;
+            System.Windows.Point p = e.GetPosition(grdWaveform);
+            int maxpoint = Convert.ToInt32(waveformTimeline.ActualWidth - 1);
+            int x = Math.Max(0, Math.Min(Convert.ToInt32(p.X), maxpoint));
+            bool alt = System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftAlt) || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightAlt);
+            bool ctrl = System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightCtrl);
+            object source = e.OriginalSource;
+
+            mouseDown = false;
+            clkDown = x;
+            clkDownTemp = x;
+            mouseDownPos = p;
+            startWaveDragPoint = ctrl ? e.GetPosition(null) : new System.Windows.Point(0, 0);
+
+            if (source == mrkIn)
+                mrkInMouseDown = true;
+            else if (source == mrkOut)
+                mrkOutMouseDown = true;
+            else if (source == mrkLoopIn || source == mrkLoopOut)
+            {
+                if (alt)
+                {
+                    mrkLoopInOutAltDown = true;
+                    mrkLoopIn.Visibility = Visibility.Hidden;
+                    mrkLoopOut.Visibility = Visibility.Hidden;
+                    SetMark("Loop Removed!");
+                    return;
+                }
+                if (source == mrkLoopIn)
+                    mrkLoopInMouseDown = true;
+                else
+                    mrkLoopOutMouseDown = true;
+            }
+            else if (source == mrkInYellow)
+                mrkInYellowMouseDown = true;
+            else if (source == mrkOutYellow)
+                mrkOutYellowMouseDown = true;
+            else if (source == mrkTrigger)
+                mrkTriggerMouseDown = true;
+            else if (grdWaveform.Cursor == System.Windows.Input.Cursors.ScrollWE)
+            {
+                // The move handler shifts the whole yellow range by the moves from clkDownTemp.
+                mouseDown = true;
+            }
+            else
+            {
+                mouseDown = true;
+                Canvas.SetLeft(selectionBox, x);
+                selectionBox.Width = 0;
+                selectionBox.Visibility = Visibility.Visible;
+                Canvas.SetLeft(selectionHighlight, x);
+                selectionHighlight.Width = 0;
+                selectionHighlight.Visibility = Visibility.Visible;
+                Canvas.SetLeft(selectionRange, x);
+                selectionRange.Width = 0;
+                selectionRange.Visibility = Visibility.Visible;
+            }
+            grdWaveform.CaptureMouse();
+        }
+
+        /// <summary>
+        /// The right button readies a drag-out of the sound (see grdWaveform_MouseMove).
+        /// </summary>
+        private void grdWaveform_MouseRightButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            startWaveDragPoint = e.GetPosition(null);
+        }
+
+        #endregion
+
+        #region Waveform zoom, labels and drag-out
+
+        /// <summary>
+        /// Pushes the zoom window just drawn (_zoomStart to _zoomEnd) as the newest zoom level.
+        /// </summary>
+        private void AddToZoomList()
+        {
+            zoomList.Add(_zoomStart);
+            zoomList.Add(_zoomEnd);
+            zoomLevel = zoomList.Count - 2;
+            _zoomed = true;
+        }
+
+        /// <summary>
+        /// Shows the whole file again (key A): the zoom levels are dropped, the whole-file peaks
+        /// are drawn and the markers placed on the full width.
+        /// </summary>
+        public void UnZoomWaveformFull()
+        {
+            zoomList.Clear();
+            zoomLevel = 0;
+            _zoomed = false;
+            _zoomStart = -1;
+            _zoomEnd = -1;
+            _zoomStartTemp = -1;
+            _zoomEndTemp = -1;
+            _zoomStartSec = -1;
+            _zoomEndSec = -1;
+            _frameStart = 0;
+            _frameEnd = MyWaveForm.Instance.TotalSampleCount;
+            bShowWaveTemp = false;
+            selectionBox.Visibility = Visibility.Collapsed;
+            selectionHighlight.Visibility = Visibility.Collapsed;
+            selectionRange.Visibility = Visibility.Collapsed;
+            mrkInYellow.Visibility = Visibility.Hidden;
+            mrkOutYellow.Visibility = Visibility.Hidden;
+            lblStartBytes.Content = "-1";
+            lblEndBytes.Content = "-1";
+            if (MyWaveForm.Instance.Wave != null && MyWaveForm.Instance.Wave.Length > 0)
+            {
+                WaveformEngine.Instance.SetWaveformData(MyWaveForm.Instance.Wave, 0L, MyWaveForm.Instance.TotalSampleCount, 0d, MyWaveForm.Instance.ChannelLength);
+            }
+            DrawMarkers(false);
+            MyWFUpdateStartEndLength(true);
+        }
+
+        /// <summary>
+        /// Goes back to the previous zoom level (key Z), or to the whole file from the first one.
+        /// </summary>
+        public void UnZoomWaveOneLevel()
+        {
+            if (!_zoomed || zoomList.Count <= 2)
+            {
+                UnZoomWaveformFull();
+                return;
+            }
+            zoomList.RemoveRange(zoomList.Count - 2, 2);
+            zoomLevel = zoomList.Count - 2;
+            _zoomStart = zoomList[zoomLevel];
+            _zoomEnd = zoomList[zoomLevel + 1];
+
+            long length = streamLength / 2;
+            _frameStart = MyWaveForm.Instance.GetSamplePosition(_zoomStart, length, true);
+            _frameEnd = MyWaveForm.Instance.GetSamplePosition(_zoomEnd, length, false);
+            _zoomStartBytes = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(_zoomStart, true), streamLength, channelLen);
+            _zoomEndBytes = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(_zoomEnd, false), streamLength, channelLen);
+            // The detailed peaks are used as in makeWaveformTempUp: for a window under a quarter
+            // of the file, once they are built.
+            bShowWaveTemp = (_frameEnd - _frameStart) < length / 4 && WaveformEngine.Instance.bFinishedCompWaveformTemp && !mnuDisableZoom.IsChecked;
+
+            double startTime = MyWaveForm.Instance.FrameToSec(_zoomStart, true);
+            double endTime = MyWaveForm.Instance.FrameToSec(_zoomEnd, false);
+            short[][] data = bShowWaveTemp ? MyWaveForm.Instance.GetSubWaveArrayTemp(_zoomStart, _zoomEnd) : MyWaveForm.Instance.GetSubWaveArray(_zoomStart, _zoomEnd);
+            if (data != null)
+            {
+                WaveformEngine.Instance.SetWaveformData(data, _frameStart, _frameEnd, startTime, endTime);
+            }
+            lblStartBytes.Content = _zoomStartBytes;
+            lblEndBytes.Content = _zoomEndBytes;
+            MyWFUpdateStartEndLength();
+            DrawMarkers(false);
+        }
+
+        /// <summary>
+        /// Shows start, end and length of the frames start to end (the range being dragged) in the
+        /// marker label, and keeps them as the range times (_zoomStartSec, _zoomEndSec).
+        /// </summary>
+        private void MyWFUpdateMoveLength(int start, int end)
+        {
+            if (end < start)
+            {
+                int t = start;
+                start = end;
+                end = t;
+            }
+            _zoomStartSec = MyWaveForm.Instance.FrameToSec(start, true);
+            _zoomEndSec = MyWaveForm.Instance.FrameToSec(end, false);
+            ShowRangeTimes(_zoomStartSec, _zoomEndSec);
+        }
+
+        /// <summary>
+        /// Takes the range times from the frames _zoomStart to _zoomEnd and shows them. With
+        /// bClear the range is dropped instead (a click seeks and clears any range).
+        /// </summary>
+        private void MyWFUpdateStartEndLength(bool bClear = false)
+        {
+            if (bClear)
+            {
+                _zoomStartSec = -1;
+                _zoomEndSec = -1;
+                if (lblMarker != null)
+                    lblMarker.Content = "";
+                return;
+            }
+            int start = _zoomStart;
+            int end = _zoomEnd;
+            if (start > end && end != -1)
+            {
+                int t = start;
+                start = end;
+                end = t;
+            }
+            _zoomStartSec = MyWaveForm.Instance.FrameToSec(start, true);
+            _zoomEndSec = MyWaveForm.Instance.FrameToSec(end, false);
+            ShowRangeTimes(_zoomStartSec, _zoomEndSec);
+        }
+
+        /// <summary>
+        /// "In 0:01.250  Out 0:03.000  Len 0:01.750" in the marker label (no log entry: this runs
+        /// on every mouse move of a drag).
+        /// </summary>
+        private void ShowRangeTimes(double startSec, double endSec)
+        {
+            if (lblMarker == null)
+                return;
+            lblMarker.Content = string.Format("In {0}  Out {1}  Len {2}", FormatRangeTime(startSec), FormatRangeTime(endSec), FormatRangeTime(endSec - startSec));
+            lblMarker.Visibility = Visibility.Visible;
+        }
+
+        private static string FormatRangeTime(double sec)
+        {
+            if (sec < 0)
+                sec = 0;
+            TimeSpan t = TimeSpan.FromSeconds(sec);
+            return string.Format("{0}:{1:00}.{2:000}", (int)t.TotalMinutes, t.Seconds, t.Milliseconds);
+        }
+
+        /// <summary>
+        /// Drags the sound out of the waveform to another program: the marked range as its own WAV
+        /// file when a range is shown (and bWholeFile is false), else the file itself.
+        /// </summary>
+        private void DoDND(bool bWholeFile)
+        {
+            startWaveDragPoint = new System.Windows.Point(0, 0);
+            SelectedRow row = GetFileInfo();
+            if (row == null || string.IsNullOrEmpty(row.sSourceFilename))
+                return;
+            string path = row.sFullPath;
+            if (path.StartsWith("http") || isLocalCloud)
+            {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("Not Allowed for HTTP Files!");
+                return;
+            }
+            if (IsReversed && strTempReversedFile != "")
+                path = System.IO.Path.Combine(appDataTemp, strTempReversedFile);
+            if (!System.IO.File.Exists(path))
+            {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("File Missing!");
+                return;
+            }
+            _SoundPlayer.Pause();
+
+            string dragPath = path;
+            if (!bWholeFile && mrkInYellow.Visibility == Visibility.Visible && _rangeStart >= 0 && _rangeEnd > _rangeStart)
+            {
+                SelectedRow source = new SelectedRow();
+                source.sFolder = System.IO.Path.GetDirectoryName(path);
+                source.sSourceFilename = System.IO.Path.GetFileName(path);
+                string regionFile = CreateFileFromRegion(source, _rangeStart, _rangeEnd);
+                if (regionFile == "")
+                {
+                    System.Media.SystemSounds.Beep.Play();
+                    SetMark("Can't Write the Range!");
+                    return;
+                }
+                // The range gets a readable name next to the other temp files, so the drop target
+                // does not receive a .tmp name.
+                dragPath = System.IO.Path.Combine(appDataTemp, System.IO.Path.GetFileNameWithoutExtension(path) + "_Rgn.wav");
+                try
+                {
+                    if (!System.IO.Directory.Exists(appDataTemp))
+                        System.IO.Directory.CreateDirectory(appDataTemp);
+                    System.IO.File.Copy(regionFile, dragPath, true);
+                    System.IO.File.Delete(regionFile);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "DoDND: " + ex.Message);
+                    dragPath = regionFile;
+                }
+            }
+            DataObject data = new DataObject(DataFormats.FileDrop, new string[] { dragPath });
+            DragDrop.DoDragDrop(grdWaveform, data, DragDropEffects.Copy);
+        }
+
+        /// <summary>
+        /// Retries the zoomed drawing (makeWaveformTempUp) every 200 ms until the detailed peaks
+        /// are built, or the download they wait for has reached 75 %; after 30 s the whole-file
+        /// peaks are used.
+        /// </summary>
+        private void startGuardMakeWaveUpTimer()
+        {
+            if (guardMakeWaveUpTimer == null)
+            {
+                guardMakeWaveUpTimer = new DispatcherTimer(DispatcherPriority.Background);
+                guardMakeWaveUpTimer.Interval = TimeSpan.FromMilliseconds(200);
+                guardMakeWaveUpTimer.Tick += (s, args) =>
+                {
+                    guardMakeWaveUpTicks++;
+                    bool ready = isDownloading ? DownloadProgress >= 75 : WaveformEngine.Instance.bFinishedCompWaveformTemp;
+                    if (!ready && guardMakeWaveUpTicks < 150)
+                        return;
+                    guardMakeWaveUpTimer.Stop();
+                    if (!_zoomed && zoomList.Count > 0)
+                        return;
+                    bShowWaveTemp = WaveformEngine.Instance.bFinishedCompWaveformTemp && bShowWaveTemp;
+                    lblWaveForm.Visibility = Visibility.Hidden;
+                    makeWaveformTempUp();
+                };
+            }
+            guardMakeWaveUpTicks = 0;
+            guardMakeWaveUpTimer.Stop();
+            guardMakeWaveUpTimer.Start();
+        }
+
+        #endregion
+
+        #region Waveform drawing
+
+        /// <summary>
+        /// The folder the waveform cache files are kept in.
+        /// </summary>
+        private string WaveformCacheFolder()
+        {
+            return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ElveZo Inc", "ElveZo", "WFCache");
+        }
+
+        /// <summary>
+        /// Draws the waveform of the sound that GetFileInfo names now (after a reverse, a channel
+        /// extract or their undo): the peaks are read again from the file played, the zoom is
+        /// dropped and the markers are drawn again.
+        /// </summary>
+        public void WaveformRedraw()
+        {
+            SelectedRow row = GetFileInfo();
+            string path = row.sFullPath;
+            if (IsExtracted && strTempExtractedFile != "")
+                path = System.IO.Path.Combine(appDataTemp, strTempExtractedFile);
+            waveformTimeline.ClearWaveForm();
+            zoomList.Clear();
+            zoomLevel = 0;
+            _zoomed = false;
+            _zoomStart = -1;
+            _zoomEnd = -1;
+            // A reversed or extracted preview is a temp file: it is never cached.
+            sCachePath = null;
+            if (!LoadWaveform(path, IsReversed || IsExtracted ? null : CacheFileFor(path)))
+            {
+                lblWaveForm.Content = "Can't Read File!";
+                lblWaveForm.Visibility = Visibility.Visible;
+                return;
+            }
+            lblWaveForm.Visibility = Visibility.Hidden;
+            WaveformEngine.Instance.SetWaveformData(MyWaveForm.Instance.Wave, 0L, MyWaveForm.Instance.TotalSampleCount, 0d, MyWaveForm.Instance.ChannelLength);
+            if (IsReversed || IsExtracted)
+            {
+                // The markers of the original file do not fit the preview.
+                HideMarkers();
+            }
+            else
+            {
+                DrawMarkers(true);
+            }
+            BuildWaveformTemp(path);
+        }
+
+        private string CacheFileFor(string path)
+        {
+            if (path.StartsWith("http"))
+                return null;
+            return System.IO.Path.Combine(WaveformCacheFolder(), System.IO.Path.GetFileNameWithoutExtension(path) + ".wf");
+        }
+
+        /// <summary>
+        /// Makes MyWaveForm.Instance the waveform of path: from the cache file when caching is on
+        /// and the cache belongs to this file, else by decoding the file (which then refreshes the
+        /// cache). Also loads the file's cue points. False when the file can't be decoded.
+        /// </summary>
+        private bool LoadWaveform(string path, string cacheFile)
+        {
+            sCachePath = cacheFile;
+            WaveformEngine.Instance.CancelAsync = true;
+            WaveformEngine.Instance.bFinishedCompWaveformTemp = false;
+
+            bool caching = mnuWaveformCaching.IsChecked && cacheFile != null;
+            if (caching && WaveformEngine.Instance.checkCacheDrawing(cacheFile, true))
+            {
+                MyWaveForm probe = new MyWaveForm();
+                MyWaveForm.Instance = probe;
+                // A cache file is named after the file's name only, so one of a file with the same
+                // name elsewhere is decoded anew.
+                if (probe.WaveFormLoadFromJSONFile(cacheFile) && MyWaveForm.Instance != probe &&
+                    string.Equals(MyWaveForm.Instance.FileName, path, StringComparison.OrdinalIgnoreCase) &&
+                    MyWaveForm.Instance.Wave != null)
+                {
+                    return true;
+                }
+            }
+
+            MyWaveForm wf = ReadPeaks(path, WaveformPoints, null);
+            if (wf == null)
+                return false;
+            MyWaveForm.Instance = wf;
+            try
+            {
+                wf.ListCue = CueChunkWF.LoadCues(path) ?? new List<CueChunkWF.CueStruct>();
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Warning, "LoadWaveform cues: " + ex.Message);
+                wf.ListCue = new List<CueChunkWF.CueStruct>();
+            }
+            if (caching)
+            {
+                wf.WaveFormSaveToJSONFile();
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Decodes path and returns its peaks: per channel, points pairs (maximum, minimum) of the
+        /// 16-bit samples. Returns null when the file can't be opened or cancel is set while it
+        /// runs.
+        /// </summary>
+        private MyWaveForm ReadPeaks(string path, int points, Func<bool> cancel)
+        {
+            int stream = path.StartsWith("http")
+                ? Bass.BASS_StreamCreateURL(path, 0, BASSFlag.BASS_STREAM_DECODE, null, IntPtr.Zero)
+                : Bass.BASS_StreamCreateFile(path, 0L, 0L, BASSFlag.BASS_STREAM_DECODE);
+            if (stream == 0)
+            {
+                Utils.LogWrite(LogEventType.Error, "ReadPeaks: can't open " + path + " (" + Bass.BASS_ErrorGetCode() + ")");
+                return null;
+            }
+            try
+            {
+                BASS_CHANNELINFO info = new BASS_CHANNELINFO();
+                if (!Bass.BASS_ChannelGetInfo(stream, info) || info.chans <= 0)
+                    return null;
+                int chans = info.chans;
+                long bytes = Bass.BASS_ChannelGetLength(stream);
+                long totalSamples = bytes / 2;
+                long frames = totalSamples / chans;
+                if (frames <= 0)
+                    frames = 1;
+                int count = (int)Math.Max(1, Math.Min(points, frames));
+                double framesPerPoint = (double)frames / count;
+
+                short[][] wave = new short[chans][];
+                for (int c = 0; c < chans; c++)
+                    wave[c] = new short[count * 2];
+                short[] max = new short[chans];
+                short[] min = new short[chans];
+                for (int c = 0; c < chans; c++)
+                {
+                    max[c] = short.MinValue;
+                    min[c] = short.MaxValue;
+                }
+
+                byte[] buffer = new byte[65536 - (65536 % (chans * 2))];
+                long frame = 0;
+                int point = 0;
+                long pointEnd = (long)Math.Round(framesPerPoint);
+                int read;
+                while (point < count && (read = Bass.BASS_ChannelGetData(stream, buffer, buffer.Length)) > 0)
+                {
+                    if (cancel != null && cancel())
+                        return null;
+                    int frameBytes = chans * 2;
+                    for (int off = 0; off + frameBytes <= read; off += frameBytes)
+                    {
+                        for (int c = 0; c < chans; c++)
+                        {
+                            short v = BitConverter.ToInt16(buffer, off + (c * 2));
+                            if (v > max[c]) max[c] = v;
+                            if (v < min[c]) min[c] = v;
+                        }
+                        frame++;
+                        if (frame >= pointEnd && point < count)
+                        {
+                            for (int c = 0; c < chans; c++)
+                            {
+                                wave[c][point * 2] = max[c] == short.MinValue ? (short)0 : max[c];
+                                wave[c][(point * 2) + 1] = min[c] == short.MaxValue ? (short)0 : min[c];
+                                max[c] = short.MinValue;
+                                min[c] = short.MaxValue;
+                            }
+                            point++;
+                            pointEnd = (long)Math.Round(framesPerPoint * (point + 1));
+                        }
+                    }
+                }
+                // The last point takes what is left over when the frame count does not divide.
+                if (point < count)
+                {
+                    for (int c = 0; c < chans; c++)
+                    {
+                        wave[c][point * 2] = max[c] == short.MinValue ? (short)0 : max[c];
+                        wave[c][(point * 2) + 1] = min[c] == short.MaxValue ? (short)0 : min[c];
+                    }
+                }
+
+                MyWaveForm wf = new MyWaveForm();
+                wf.FileName = path;
+                wf.ChannelNumber = chans;
+                wf.Wave = wave;
+                wf.FramesToRender = count;
+                wf.CompressedPointCount = count;
+                wf.TotalSampleCount = totalSamples;
+                wf.ChannelLength = Bass.BASS_ChannelBytes2Seconds(stream, bytes);
+                wf.bHighRes = points > WaveformPoints;
+                return wf;
+            }
+            finally
+            {
+                Bass.BASS_StreamFree(stream);
+            }
+        }
+
+        /// <summary>
+        /// Builds the detailed peaks zooming draws (MyWaveForm.WaveTemp) on a worker thread, and
+        /// sets WaveformEngine.bFinishedCompWaveformTemp once they belong to the waveform shown.
+        /// Setting WaveformEngine.CancelAsync stops it.
+        /// </summary>
+        private void BuildWaveformTemp(string path)
+        {
+            MyWaveForm target = MyWaveForm.Instance;
+            WaveformEngine.Instance.CancelAsync = false;
+            WaveformEngine.Instance.bFinishedCompWaveformTemp = false;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                MyWaveForm detailed = null;
+                try
+                {
+                    detailed = ReadPeaks(path, WaveformTempPoints, () => WaveformEngine.Instance.CancelAsync);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Warning, "BuildWaveformTemp: " + ex.Message);
+                }
+                if (detailed == null)
+                    return;
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (MyWaveForm.Instance != target || WaveformEngine.Instance.CancelAsync)
+                        return;
+                    target.WaveTemp = detailed.Wave;
+                    WaveformEngine.Instance.bFinishedCompWaveformTemp = true;
+                }));
+            });
+        }
+
+        #endregion
     }
 }

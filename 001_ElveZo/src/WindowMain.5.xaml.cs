@@ -1180,5 +1180,453 @@ namespace ElveZo
                 }
             }
         }
+
+        #region Auditioning
+
+        /// <summary>
+        /// The sound being auditioned, as dgdGlobalRowChanged got it. Spotting reads its channels.
+        /// </summary>
+        public SelectedRow _ritem = new SelectedRow();
+
+        /// <summary>
+        /// The split-mono sibling files DetectSplit found for the sound (empty slots: none).
+        /// </summary>
+        private string[] _splitPaths = new string[10];
+
+        /// <summary>
+        /// The sound is a cloud file played from its downloaded copy in appDataCloud.
+        /// </summary>
+        public bool isLocalCloud = false;
+
+        /// <summary>
+        /// Timecode (seconds) of the sound's start, added to the time display when chkTC is on.
+        /// </summary>
+        public double dTimeCode = 0.0;
+
+        /// <summary>
+        /// The background load of search results, when one runs.
+        /// </summary>
+        private BackgroundWorker loadResult;
+
+        /// <summary>
+        /// Set by the random pick, so that the results grid may scroll the picked row into view.
+        /// </summary>
+        private bool idRandonClick = false;
+
+        /// <summary>
+        /// L: the file (or the marked range) starts again when it ends.
+        /// </summary>
+        private bool bLoopPlayback = false;
+
+        /// <summary>
+        /// Seconds the arrow keys skip.
+        /// </summary>
+        private const double SkipSeconds = 1.0;
+
+        private readonly Random randomPlay = new Random();
+        private List<int> shuffleOrder = new List<int>();
+        private int shufflePos = 0;
+        private bool lastTickPlaying = false;
+        private string lastLoadedPath = "";
+        private DateTime lastLoadedTime = DateTime.MinValue;
+
+        /// <summary>
+        /// Makes row the sound being auditioned. Every way of choosing a sound (results, taglist,
+        /// browser, peek tree, modules, Wwise recall) ends here: the previous sound and its
+        /// previews stop, the new one's split siblings, details and waveform are loaded with its
+        /// markers, and it plays (only loaded, for the row a new search selects).
+        /// </summary>
+        public void dgdGlobalRowChanged(SelectedRow row)
+        {
+            if (row == null || string.IsNullOrEmpty(row.sSourceFilename) || string.IsNullOrEmpty(row.sFolder))
+                return;
+            bool autoPlay = bFirstAutoPlay;
+            bFirstAutoPlay = true;
+
+            string path = row.sFullPath;
+            // An explicit call and the selection event of the same change load the sound once.
+            if (string.Equals(path, lastLoadedPath, StringComparison.OrdinalIgnoreCase) && (DateTime.Now - lastLoadedTime).TotalMilliseconds < 500)
+                return;
+            lastLoadedPath = path;
+            lastLoadedTime = DateTime.Now;
+
+            _SoundPlayer.Stop();
+            bDrawWaveForm = false;
+            lastTickPlaying = false;
+            mrkPlayHead.Visibility = Visibility.Hidden;
+            if (guardMakeWaveUpTimer != null)
+                guardMakeWaveUpTimer.Stop();
+
+            // Previews of the previous sound end with it.
+            if (IsReversed || IsExtracted)
+            {
+                strTempReversedFile = "";
+                strTempExtractedFile = "";
+                IsReversed = false;
+                IsExtracted = false;
+                iExtractedChan = 0;
+                WaveformEngine.Instance.SetColor("Normal");
+            }
+            iSoloed = 0;
+            zoomList.Clear();
+            zoomLevel = 0;
+            _zoomed = false;
+            _zoomStart = -1;
+            _zoomEnd = -1;
+            _zoomStartBytes = -1;
+            _zoomEndBytes = -1;
+            _zoomStartBytesForYellowMarker = -1;
+            _zoomEndBytesForYellowMarker = -1;
+            _rangeStart = -1;
+            _rangeEnd = -1;
+            mrkEndTime = -1;
+            bRegionPresent = false;
+            _isRegionPresent = false;
+            HideMarkers();
+            MyWFUpdateStartEndLength(true);
+
+            _ritem = row;
+            lastPlayedRecord = row.id;
+            bool isHttp = path.StartsWith("http");
+            // A cloud file already downloaded is played from its local copy.
+            isLocalCloud = false;
+            if (isHttp && File.Exists(Path.Combine(appDataCloud, row.sSourceFilename)))
+            {
+                isLocalCloud = true;
+                isHttp = false;
+                path = Path.Combine(appDataCloud, row.sSourceFilename);
+            }
+            if (!isHttp && !File.Exists(path))
+            {
+                waveformTimeline.ClearWaveForm();
+                lblWaveForm.Content = "File NOT Found!";
+                lblWaveForm.Visibility = Visibility.Visible;
+                SystemSounds.Beep.Play();
+                SetMark("File Missing!");
+                return;
+            }
+            if (!isHttp && (row.channels == 0 || row.samplerate == 0))
+                row.getSampleRate();
+
+            DetectSplit(path, row.channels);
+            loadDetailsGrid(row);
+            dTimeCode = DetailsTimeCode(row.samplerate);
+
+            lblWaveForm.Content = "Reading File...";
+            lblWaveForm.Visibility = Visibility.Visible;
+            waveformTimeline.ClearWaveForm();
+            if (LoadWaveform(path, CacheFileFor(path)))
+            {
+                lblWaveForm.Visibility = Visibility.Hidden;
+                streamLength = MyWaveForm.Instance.TotalSampleCount * 2;
+                channelLen = MyWaveForm.Instance.ChannelLength;
+                len = streamLength;
+                _frameStart = 0;
+                _frameEnd = MyWaveForm.Instance.TotalSampleCount;
+                WaveformEngine.Instance.SetColor("Normal");
+                WaveformEngine.Instance.SetWaveformData(MyWaveForm.Instance.Wave, 0L, MyWaveForm.Instance.TotalSampleCount, 0d, MyWaveForm.Instance.ChannelLength);
+                DrawMarkers(true);
+                BuildWaveformTemp(path);
+            }
+            else
+            {
+                lblWaveForm.Content = "Can't Read File!";
+            }
+            ExtractChannelsShow(row.channels);
+
+            isDownloading = isHttp && !isLocalCloud;
+            DownloadProgress = isDownloading ? 0 : 100;
+            _SoundPlayer._PausePos = 0;
+            _SoundPlayer.Play(path);
+            if (!autoPlay)
+                _SoundPlayer.Pause();
+            UpdateMatrix("");
+            SetPitchSliderToDefault(row);
+            bDrawWaveForm = true;
+            if (!isHttp)
+                ptH.AddHistoryItem(row.sSourceFilename, row.sFolder);
+        }
+
+        /// <summary>
+        /// Start timecode (seconds) of the sound from its details: the BWF time reference in
+        /// samples over the sample rate; 0 when there is none.
+        /// </summary>
+        private double DetailsTimeCode(long sampleRate)
+        {
+            if (sampleRate <= 0)
+                return 0.0;
+            lock (detailsTable)
+            {
+                if (!detailsTable.Columns.Contains("Field") || !detailsTable.Columns.Contains("Value"))
+                    return 0.0;
+                foreach (System.Data.DataRow detailRow in detailsTable.Rows)
+                {
+                    if (detailRow["Field"].ToString() != "timecode")
+                        continue;
+                    long samples;
+                    return long.TryParse(detailRow["Value"].ToString(), out samples) && samples > 0 ? (double)samples / sampleRate : 0.0;
+                }
+            }
+            return 0.0;
+        }
+
+        /// <summary>
+        /// The playback clock (every 15 ms): ends a marked range or the file (looping it, or going
+        /// on to the next result when continuous play is on), moves the play head and shows the
+        /// time played.
+        /// </summary>
+        private void timerUpdate_Tick(object sender, EventArgs e)
+        {
+            _tickCounter++;
+            if (_SoundPlayer == null || _SoundPlayer.Streams == null || _SoundPlayer.Streams[0] == 0)
+            {
+                lastTickPlaying = false;
+                return;
+            }
+            int stream = _SoundPlayer.Streams[0];
+            bool playing = _SoundPlayer.IsPlaying;
+            long position = playing ? Un4seen.Bass.AddOn.Mix.BassMix.BASS_Mixer_ChannelGetPosition(stream) : _SoundPlayer._PausePos;
+            long length = Un4seen.Bass.Bass.BASS_ChannelGetLength(stream);
+
+            if (isDownloading && Un4seen.Bass.Bass.BASS_StreamGetFilePosition(stream, Un4seen.Bass.BASSStreamFilePosition.BASS_FILEPOS_DOWNLOAD) < 0)
+            {
+                // The whole file has arrived: a command asked for while it downloaded runs now.
+                isDownloading = false;
+                DownloadProgress = 100;
+                rectCloudProgress.Visibility = Visibility.Hidden;
+                if (postDLCmd == "R")
+                {
+                    postDLCmd = "";
+                    ReverseFile(true);
+                    return;
+                }
+            }
+
+            // The end of a marked range.
+            if (playing && mrkEndTime > 0 && position >= (long)mrkEndTime)
+            {
+                long rangeStart = _rangeStart > 0 ? _rangeStart : 0;
+                if (bLoopPlayback)
+                {
+                    _SoundPlayer.SetPosition(rangeStart);
+                    position = rangeStart;
+                }
+                else
+                {
+                    _SoundPlayer.Pause();
+                    _SoundPlayer._PausePos = rangeStart;
+                    playing = false;
+                    position = rangeStart;
+                }
+            }
+            // The end of the file: it stopped by itself (not paused or stopped).
+            else if (lastTickPlaying && !playing && !_SoundPlayer._IsPaused)
+            {
+                lastTickPlaying = false;
+                if (bLoopPlayback)
+                {
+                    _SoundPlayer._PausePos = 0;
+                    _SoundPlayer.Play(PlayingPath());
+                    return;
+                }
+                _SoundPlayer._PausePos = 0;
+                mrkPlayHead.Visibility = Visibility.Hidden;
+                if (chkContinue.IsChecked == true)
+                    PlayNextResult();
+                return;
+            }
+            lastTickPlaying = playing;
+
+            if (playing && bDrawWaveForm)
+            {
+                double width = waveformTimeline.ActualWidth - 1;
+                double x = -1;
+                if (!_zoomed && length > 0)
+                    x = (double)position / length * width;
+                else if (_zoomed && _zoomEndBytes > _zoomStartBytes)
+                    x = (double)(position - _zoomStartBytes) / (_zoomEndBytes - _zoomStartBytes) * width;
+                if (x >= 0 && x <= width)
+                {
+                    mrkPlayHead.Margin = new Thickness(x, 0, 0, 0);
+                    mrkPlayHead.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    mrkPlayHead.Visibility = Visibility.Hidden;
+                }
+                double seconds = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, position);
+                if (chkTC.IsChecked == true && dTimeCode != 0.0)
+                    txtTimeDisplay.Text = string.Format("{0:0:#0.00}", Un4seen.Bass.Utils.FixTimespan(dTimeCode + seconds, "HHMMSSFF"));
+                else
+                    txtTimeDisplay.Text = string.Format("{0:#0.00}", Un4seen.Bass.Utils.FixTimespan(seconds, "MMSSFF"));
+            }
+        }
+
+        /// <summary>
+        /// The file the player plays now: the reversed or extracted preview, or the sound.
+        /// </summary>
+        private string PlayingPath()
+        {
+            if (IsReversed && strTempReversedFile != "")
+                return Path.Combine(appDataTemp, strTempReversedFile);
+            if (IsExtracted && strTempExtractedFile != "")
+                return Path.Combine(appDataTemp, strTempExtractedFile);
+            return GetFileInfo().sFullPath;
+        }
+
+        /// <summary>
+        /// Continuous play: the next result, or the next of the shuffled order when shuffle is on.
+        /// </summary>
+        private void PlayNextResult()
+        {
+            if (TabState != 0 || dataGridResults.Items.Count == 0)
+                return;
+            int next;
+            if (chkShuffle.IsChecked == true)
+            {
+                if (shuffleOrder.Count != dataGridResults.Items.Count || shufflePos >= shuffleOrder.Count)
+                    ShuffleMode();
+                next = shuffleOrder[shufflePos++];
+            }
+            else
+            {
+                next = dataGridResults.SelectedIndex + 1;
+                if (next >= dataGridResults.Items.Count)
+                    return;
+            }
+            SelectResultAndPlay(next);
+        }
+
+        /// <summary>
+        /// Selects result index, scrolls it into view and auditions it.
+        /// </summary>
+        private void SelectResultAndPlay(int index)
+        {
+            object item = dataGridResults.Items[index];
+            idRandonClick = true;
+            dataGridResults.SelectedItem = item;
+            dataGridResults.BringItemIntoView(item);
+            dgdGlobalRowChanged(GetFileInfo());
+        }
+
+        /// <summary>
+        /// Toggles looping (key L): the file, or the marked range, starts again when it ends.
+        /// </summary>
+        private void LoopPlayback()
+        {
+            bLoopPlayback = !bLoopPlayback;
+            SetMark(bLoopPlayback ? "Loop ON!" : "Loop OFF!");
+            if (bLoopPlayback && !_SoundPlayer.IsPlaying && _SoundPlayer.Streams[0] != 0)
+            {
+                if (mrkEndTime > 0 && _rangeStart >= 0)
+                    _SoundPlayer._PausePos = _rangeStart;
+                _SoundPlayer.Play(PlayingPath());
+            }
+        }
+
+        /// <summary>
+        /// Moves the play (or paused) position SkipSeconds on (key →).
+        /// </summary>
+        private void SkipForward()
+        {
+            Skip(SkipSeconds);
+        }
+
+        /// <summary>
+        /// Moves the play (or paused) position SkipSeconds back (key ←).
+        /// </summary>
+        private void SkipReverse()
+        {
+            Skip(-SkipSeconds);
+        }
+
+        private void Skip(double seconds)
+        {
+            int stream = _SoundPlayer.Streams[0];
+            if (stream == 0)
+                return;
+            long length = Un4seen.Bass.Bass.BASS_ChannelGetLength(stream);
+            double total = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, length);
+            if (length <= 0 || total <= 0)
+                return;
+            bool playing = _SoundPlayer.IsPlaying;
+            long current = playing ? Un4seen.Bass.AddOn.Mix.BassMix.BASS_Mixer_ChannelGetPosition(stream) : _SoundPlayer._PausePos;
+            int blockAlign = FrameBytes(stream);
+            long target = current + (long)(seconds / total * length);
+            target -= target % blockAlign;
+            target = Math.Max(0, Math.Min(target, length - blockAlign));
+            if (isDownloading && !isLocalCloud)
+            {
+                // A seek beyond the bytes downloaded so far is refused.
+                long downloaded = Un4seen.Bass.Bass.BASS_StreamGetFilePosition(stream, Un4seen.Bass.BASSStreamFilePosition.BASS_FILEPOS_DOWNLOAD);
+                if (downloaded >= 0 && target > downloaded)
+                    return;
+            }
+            _SoundPlayer.SetPosition(target);
+            _SoundPlayer._PausePos = target;
+            if (!playing)
+            {
+                len = length;
+                DrawStopPlayHead();
+                mrkPlayHead.Visibility = Visibility.Visible;
+            }
+        }
+
+        /// <summary>
+        /// Bytes per frame (all channels, 16-bit) of stream.
+        /// </summary>
+        private static int FrameBytes(int stream)
+        {
+            Un4seen.Bass.BASS_CHANNELINFO info = new Un4seen.Bass.BASS_CHANNELINFO();
+            return Un4seen.Bass.Bass.BASS_ChannelGetInfo(stream, info) && info.chans > 0 ? info.chans * 2 : 2;
+        }
+
+        /// <summary>
+        /// Shuffle: a new random order of the results, which continuous play follows.
+        /// </summary>
+        private void ShuffleMode()
+        {
+            int count = dataGridResults.Items.Count;
+            shuffleOrder = Enumerable.Range(0, count).ToList();
+            for (int i = count - 1; i > 0; i--)
+            {
+                int j = randomPlay.Next(i + 1);
+                int t = shuffleOrder[i];
+                shuffleOrder[i] = shuffleOrder[j];
+                shuffleOrder[j] = t;
+            }
+            shufflePos = 0;
+        }
+
+        /// <summary>
+        /// Auditions a random result (Shift+/).
+        /// </summary>
+        private void btnPlayRandom_Clk(object sender, RoutedEventArgs e)
+        {
+            int count = dataGridResults.Items.Count;
+            if (TabState != 0 || count == 0)
+            {
+                SystemSounds.Beep.Play();
+                return;
+            }
+            int index = randomPlay.Next(count);
+            // Another row than the current one, when there is another.
+            if (count > 1 && index == dataGridResults.SelectedIndex)
+                index = (index + 1 + randomPlay.Next(count - 1)) % count;
+            SelectResultAndPlay(index);
+            ShowInfoStripMessage("Random Play!");
+        }
+
+        /// <summary>
+        /// Selects and loads the first result (after a search).
+        /// </summary>
+        private void SelectFirstIndex()
+        {
+            if (dataGridResults.Items.Count == 0)
+                return;
+            SelectResultAndPlay(0);
+        }
+
+        #endregion
     }
 }

@@ -406,6 +406,30 @@ namespace ElveZo
 		}
 
 		/// <summary>
+		/// Channel state of the sound shown: the soloed channel (0: none), the extracted channel
+		/// (keys 1 to 0) with the channel count before extracting, and the mono/stereo sums.
+		/// IsReversed and IsExtracted mark a temp preview file played in place of the sound.
+		/// </summary>
+		public int iSoloed = 0;
+		public int iExtractedChan = 0;
+		private int iPreExtractChanCount = 0;
+		public bool IsExtracted = false;
+		public bool IsReversed = false;
+		public bool IsSummed2Mono = false;
+		public bool IsDmixMono = false;
+		public bool IsDmixStereo = false;
+
+		/// <summary>
+		/// A transfer is processing files; the matrix then keeps every channel on its own output.
+		/// </summary>
+		public bool IsProcessing = false;
+
+		/// <summary>
+		/// The next GetFileInfo takes the cloud copy of a web file that was just extracted.
+		/// </summary>
+		private bool bExtractedHttp = false;
+
+		/// <summary>
 		/// Only acts in extracted or summed-to-mono mode. It clears the solo and restores all ten
 		/// levels to 1.
 		/// </summary>

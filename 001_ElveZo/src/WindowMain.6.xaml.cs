@@ -111,6 +111,154 @@ namespace ElveZo {
         }
 
         /// <summary>
+        /// Keys 1 to 9 and 0: plays and shows channel chan of the sound alone, from a mono copy in
+        /// the temp folder (the split file of that channel for split sounds). The same key again
+        /// brings all channels back.
+        /// </summary>
+        public void ExtractWaveform(int chan) {
+            if (!bSearched || IsProcessing) {
+                return;
+            }
+            SelectedRow row = GetFileInfo();
+            if (row == null || string.IsNullOrEmpty(row.sSourceFilename)) {
+                return;
+            }
+            if (IsExtracted && iExtractedChan == chan) {
+                RestoreExtractedFile();
+                return;
+            }
+            if (IsReversed) {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("Not Allowed on a Reversed File!");
+                return;
+            }
+            string source = row.sFullPath;
+            if (source.StartsWith("http")) {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("Not Allowed for HTTP Files!");
+                return;
+            }
+            bool split = _SoundPlayer._IsSplitStereo;
+            int channels = split ? _SoundPlayer.SplitCount : row.channels;
+            if (channels == 0) {
+                channels = getChannels(source);
+            }
+            if (channels < 2 || chan > channels) {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark(string.Format("No Channel {0}!", chan));
+                return;
+            }
+            string channelSource = split ? _splitPaths[chan - 1] : source;
+            string target = System.IO.Path.Combine(appDataTemp, System.IO.Path.GetFileNameWithoutExtension(source) + ".A" + chan + ".wav");
+            if (string.IsNullOrEmpty(channelSource) || !WriteChannelFile(channelSource, split ? 0 : chan - 1, target)) {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("Extract Error!");
+                return;
+            }
+
+            // The preview starts where the sound was, in seconds.
+            bool wasPlaying = _SoundPlayer.IsPlaying;
+            double seconds = 0;
+            if (_SoundPlayer.Streams[0] != 0) {
+                long position = wasPlaying ? Un4seen.Bass.AddOn.Mix.BassMix.BASS_Mixer_ChannelGetPosition(_SoundPlayer.Streams[0]) : _SoundPlayer._PausePos;
+                seconds = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(_SoundPlayer.Streams[0], position);
+            }
+            _SoundPlayer.Stop();
+            iPreExtractChanCount = channels;
+            strTempExtractedFile = System.IO.Path.GetFileName(target);
+            iExtractedChan = chan;
+            IsExtracted = true;
+            iSoloed = 0;
+            WaveformRedraw();
+            QAPLabelColor(1);
+            SetMark(string.Format("Channel {0} Extracted!   (ESC) to Cancel", chan));
+            mrkPlayHead.Visibility = Visibility.Hidden;
+            // A 16-bit mono frame is 2 bytes.
+            long frames = (long)(seconds * MyWaveForm.Instance.TotalSampleCount / Math.Max(MyWaveForm.Instance.ChannelLength, 0.001));
+            _SoundPlayer._PausePos = Math.Max(0, Math.Min(frames, MyWaveForm.Instance.TotalSampleCount - 1)) * 2;
+            _SoundPlayer.Play(target);
+            if (!wasPlaying) {
+                _SoundPlayer.Pause();
+            }
+            UpdateMatrix("");
+        }
+
+        /// <summary>
+        /// Writes channel (0 = first) of source as a 16-bit mono WAV file target. False when the
+        /// source can't be decoded or the file can't be written.
+        /// </summary>
+        private bool WriteChannelFile(string source, int channel, string target) {
+            int stream = Un4seen.Bass.Bass.BASS_StreamCreateFile(source, 0L, 0L, Un4seen.Bass.BASSFlag.BASS_STREAM_DECODE);
+            if (stream == 0) {
+                Utils.LogWrite(LogEventType.Error, "WriteChannelFile: can't open " + source + " (" + Un4seen.Bass.Bass.BASS_ErrorGetCode() + ")");
+                return false;
+            }
+            try {
+                Un4seen.Bass.BASS_CHANNELINFO info = new Un4seen.Bass.BASS_CHANNELINFO();
+                if (!Un4seen.Bass.Bass.BASS_ChannelGetInfo(stream, info) || info.chans <= channel) {
+                    return false;
+                }
+                if (!Directory.Exists(appDataTemp)) {
+                    Directory.CreateDirectory(appDataTemp);
+                }
+                int frameBytes = info.chans * 2;
+                using (FileStream fs = new FileStream(target, FileMode.Create, FileAccess.Write))
+                using (BinaryWriter w = new BinaryWriter(fs)) {
+                    // RIFF header; the two sizes are written once the data length is known.
+                    w.Write(new char[] { 'R', 'I', 'F', 'F' });
+                    w.Write(0);
+                    w.Write(new char[] { 'W', 'A', 'V', 'E', 'f', 'm', 't', ' ' });
+                    w.Write(16);
+                    w.Write((short)1);
+                    w.Write((short)1);
+                    w.Write(info.freq);
+                    w.Write(info.freq * 2);
+                    w.Write((short)2);
+                    w.Write((short)16);
+                    w.Write(new char[] { 'd', 'a', 't', 'a' });
+                    w.Write(0);
+                    byte[] buffer = new byte[65536 - (65536 % frameBytes)];
+                    long dataBytes = 0;
+                    int read;
+                    while ((read = Un4seen.Bass.Bass.BASS_ChannelGetData(stream, buffer, buffer.Length)) > 0) {
+                        for (int off = 0; off + frameBytes <= read; off += frameBytes) {
+                            w.Write(buffer, off + (channel * 2), 2);
+                            dataBytes += 2;
+                        }
+                    }
+                    w.Seek(4, SeekOrigin.Begin);
+                    w.Write((int)(36 + dataBytes));
+                    w.Seek(40, SeekOrigin.Begin);
+                    w.Write((int)dataBytes);
+                }
+                return true;
+            } catch (Exception ex) {
+                Utils.LogWrite(LogEventType.Error, "WriteChannelFile: " + ex.Message);
+                return false;
+            } finally {
+                Un4seen.Bass.Bass.BASS_StreamFree(stream);
+            }
+        }
+
+        /// <summary>
+        /// Channel count of the audio file path, 0 when it can't be read.
+        /// </summary>
+        public int getChannels(string path) {
+            int stream = path.StartsWith("http")
+                ? Un4seen.Bass.Bass.BASS_StreamCreateURL(path, 0, Un4seen.Bass.BASSFlag.BASS_STREAM_DECODE, null, IntPtr.Zero)
+                : Un4seen.Bass.Bass.BASS_StreamCreateFile(path, 0L, 0L, Un4seen.Bass.BASSFlag.BASS_STREAM_DECODE);
+            if (stream == 0) {
+                return 0;
+            }
+            try {
+                Un4seen.Bass.BASS_CHANNELINFO info = new Un4seen.Bass.BASS_CHANNELINFO();
+                return Un4seen.Bass.Bass.BASS_ChannelGetInfo(stream, info) ? info.chans : 0;
+            } finally {
+                Un4seen.Bass.Bass.BASS_StreamFree(stream);
+            }
+        }
+
+        /// <summary>
         /// Shows one checkbox per channel, up to ten. Split-stereo mode overrides the file's count
         /// with the player's split count.
         /// </summary>

@@ -848,5 +848,111 @@ namespace ElveZo {
             } ) );
         }
         #endregion
+
+        #region Details editing helpers
+
+        /// <summary>
+        /// The suggestion list of the details cell being edited.
+        /// </summary>
+        public AutoCompleteManager _autoCompleteManager;
+
+        /// <summary>
+        /// Checks a details edit before anything is written: the field must be editable, a file
+        /// name must be a valid, non-empty name, a rating a number from 0 to 5, and BPM a number.
+        /// </summary>
+        public bool validateForDetailsUpdate( string fieldName, string newValue ) {
+            string field = ( fieldName ?? "" ).ToLower().Replace( " ", "_" );
+            if ( !settings.editableFields.Contains( field ) ) {
+                SetMark( "'" + fieldName + "' can NOT be edited!" );
+                return false;
+            }
+            newValue = newValue ?? "";
+            switch ( field ) {
+                case "filename":
+                    if ( newValue.Trim().Length == 0 || newValue.IndexOfAny( System.IO.Path.GetInvalidFileNameChars() ) >= 0 ) {
+                        System.Media.SystemSounds.Beep.Play();
+                        SetMark( "Invalid File Name!" );
+                        return false;
+                    }
+                    break;
+                case "rating":
+                    decimal rating;
+                    if ( newValue.Length > 0 && ( !decimal.TryParse( newValue, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out rating ) || rating < 0 || rating > 5 ) ) {
+                        System.Media.SystemSounds.Beep.Play();
+                        SetMark( "Rating must be a number from 0 to 5!" );
+                        return false;
+                    }
+                    break;
+                case "bpm":
+                    double bpm;
+                    if ( newValue.Length > 0 && ( !double.TryParse( newValue, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out bpm ) || bpm < 0 ) ) {
+                        System.Media.SystemSounds.Beep.Play();
+                        SetMark( "BPM must be a number!" );
+                        return false;
+                    }
+                    break;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// True when the file of every row exists (web files count as present). Otherwise the
+        /// missing files are listed and false is returned.
+        /// </summary>
+        public bool checkDoAllSelectedExist( List<SelectedRow> rows ) {
+            List<string> missing = new List<string>();
+            foreach ( SelectedRow row in rows ) {
+                if ( row == null )
+                    continue;
+                string path = row.sFullPath;
+                if ( path.StartsWith( "http" ) )
+                    continue;
+                if ( !System.IO.File.Exists( path ) )
+                    missing.Add( path );
+            }
+            if ( missing.Count == 0 )
+                return true;
+            System.Media.SystemSounds.Beep.Play();
+            ShowMessage( LogEventType.Warning, "\r\nFile(s) Missing!", string.Join( "\r\n", missing.Take( 10 ) ) + ( missing.Count > 10 ? "\r\n... (" + missing.Count + " files)" : "" ), null );
+            return false;
+        }
+
+        /// <summary>
+        /// Rows of fields that can not be edited are dimmed.
+        /// </summary>
+        private void dgdDetails_LoadingRow( object sender, DataGridRowEventArgs e ) {
+            DataRowView drv = e.Row.Item as DataRowView;
+            if ( drv == null )
+                return;
+            string field = Convert.ToString( drv.Row["Field"] ).ToLower();
+            e.Row.Opacity = ( !IsLite && settings.editableFields.Contains( field ) ) ? 1.0 : 0.6;
+        }
+
+        /// <summary>
+        /// F2 edits the value of the selected field; Escape gives the focus back.
+        /// </summary>
+        private void dgdDetails_KeyUp( object sender, KeyEventArgs e ) {
+            if ( e.Key == Key.F2 && dgdDetails.SelectedIndex >= 0 ) {
+                dgdDetails.CurrentCell = new DataGridCellInfo( dgdDetails.SelectedItem, dgdDetails.Columns[1] );
+                dgdDetails.BeginEdit();
+                e.Handled = true;
+            } else if ( e.Key == Key.Escape ) {
+                SnapFocus();
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Binds the commands of the details context menu (copy, remove, search, create group).
+        /// </summary>
+        private void BindCommandsToWindow( WindowMain window ) {
+            window.CommandBindings.Add( new CommandBinding( DetailsGridContextMenuCommands.CopyValue, DetailsGridContextMenuCommands.CopyValue_Executed, DetailsGridContextMenuCommands.CopyValue_CanExecute ) );
+            window.CommandBindings.Add( new CommandBinding( DetailsGridContextMenuCommands.RemoveEntitiesWith, DetailsGridContextMenuCommands.RemoveEntitiesWith_Executed, DetailsGridContextMenuCommands.RemoveEntitiesWith_CanExecute ) );
+            window.CommandBindings.Add( new CommandBinding( DetailsGridContextMenuCommands.SearchEntitiesWith, DetailsGridContextMenuCommands.SearchEntitiesWith_Executed, DetailsGridContextMenuCommands.SearchEntitiesWith_CanExecute ) );
+            window.CommandBindings.Add( new CommandBinding( DetailsGridContextMenuCommands.CreateGroupWith, DetailsGridContextMenuCommands.CreateGroupWith_Executed, DetailsGridContextMenuCommands.CreateGroupWith_CanExecute ) );
+        }
+
+        #endregion Details editing helpers
+
     }
 }

@@ -1033,5 +1033,82 @@ namespace ElveZo
         }
 
         #endregion
+
+        #region Browser file list
+
+        /// <summary>
+        /// Lists the sound files of the folder selected in the browser tree (filtered by the
+        /// browser filter box) in dgdBrowser.
+        /// </summary>
+        public void refreshDgdBrowser()
+        {
+            browserExplorerFileInfos = new List<FileInfo>();
+            if (treeBrowser.SelectedItem is ExplorerView.DirectoryRecord record && Directory.Exists(record.FullPath))
+            {
+                try
+                {
+                    browserExplorerFileInfos = new DirectoryInfo(record.FullPath).GetFiles()
+                        .Where(f => soundExtensions.Contains(f.Extension.ToLower()))
+                        .OrderBy(f => f.Name)
+                        .ToList();
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Warning, "refreshDgdBrowser: " + ex.Message);
+                }
+            }
+            List<FileInfo> files = browserExplorerFileInfos;
+            if (txtBoxFilterBrowser.Text != "")
+                files = browserExplorerFileInfos.FindAll(f => f.Name.ToLower().Contains(txtBoxFilterBrowser.Text.ToLower()));
+            fileDataTable.Clear();
+            fillFileDataTable(files);
+            dgdBrowser.ItemsSource = fileDataTable.DefaultView;
+            lblWaveForm.Content = "Displaying " + files.Count + " Files";
+        }
+
+        /// <summary>
+        /// Appends one browser row per file.
+        /// </summary>
+        public void fillFileDataTable(List<FileInfo> files)
+        {
+            foreach (FileInfo fi in files)
+                insertFileDataTable(fi, fileDataTable.Rows.Count);
+        }
+
+        /// <summary>
+        /// Inserts the browser row of one file at index.
+        /// </summary>
+        public void insertFileDataTable(FileInfo fi, int index)
+        {
+            System.Data.DataRow row = fileDataTable.NewRow();
+            row["Name"] = fi.Name;
+            row["Length"] = fi.Exists ? fi.Length : 0;
+            row["Extension"] = fi.Extension;
+            row["Directory"] = fi.DirectoryName;
+            row["LastWriteTime"] = fi.Exists ? fi.LastWriteTime : DateTime.MinValue;
+            fileDataTable.Rows.InsertAt(row, Math.Min(Math.Max(index, 0), fileDataTable.Rows.Count));
+        }
+
+        /// <summary>
+        /// Opens Explorer with the selected file marked.
+        /// </summary>
+        public void OpenContainingFolder()
+        {
+            SelectedRow row = GetFileInfo();
+            if (row == null || string.IsNullOrEmpty(row.sSourceFilename) || row.sFullPath.StartsWith("http"))
+            {
+                SystemSounds.Beep.Play();
+                return;
+            }
+            if (File.Exists(row.sFullPath))
+                Process.Start("explorer.exe", string.Format("/select, \"{0}\"", row.sFullPath));
+            else if (Directory.Exists(row.sFolder))
+                Process.Start("explorer.exe", row.sFolder);
+            else
+                SetMark("Folder NOT Found!");
+        }
+
+        #endregion Browser file list
+
     }
 }

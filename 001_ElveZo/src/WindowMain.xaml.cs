@@ -453,6 +453,25 @@ namespace ElveZo
         /// </summary>
         public ContextMenu cxMenuResults;
 
+        /// <summary>
+        /// Page Up/Down in the results: the scroll it causes is not a user scroll.
+        /// </summary>
+        public bool isThisPageUPDown = false;
+        public int oldSelctedIndexForResults = 0;
+
+        /// <summary>
+        /// Progress of the UCS metadata refresh: rows in all and rows changed.
+        /// </summary>
+        public int totalcount__refreshUCSmetada = 0;
+        public int changedcnt_refreshUCSmetada = 0;
+
+        /// <summary>
+        /// Peek tree state: a recall of a master (Wwise) object is running; a peek tree item's
+        /// target image was clicked.
+        /// </summary>
+        public bool m_isMasterRecall = false;
+        public bool bImgTreeTargetClicked = false;
+
         #endregion Search state
 
         #endregion Variables
@@ -1162,7 +1181,6 @@ namespace ElveZo
             {
                 if (_ping_timer_for_sublicense != null) _ping_timer_for_sublicense.Stop();
                 if (_ping_timer_for_internet != null) _ping_timer_for_internet.Stop();
-                if (_updateTimer != null) _updateTimer.Stop();
                 if (ServerPipe != null)
                 {
                     ServerPipe.PushMessage(BH_LM_COMMAND.CLOSED.ToString());
@@ -1263,12 +1281,14 @@ namespace ElveZo
         /// </summary>
         private DataTable MakeDataTable()
         {
+            // The columns are named after the FileInfo properties the browser grid shows
+            // (dbdBrowser_AutoGeneratingColumn); GetFileInfo reads Name (0) and Directory (3).
             DataTable table = new DataTable("Files");
             table.Columns.Add("Name", typeof(string));
-            table.Columns.Add("Size", typeof(long));
-            table.Columns.Add("Type", typeof(string));
-            table.Columns.Add("Modified", typeof(DateTime));
-            table.Columns.Add("FullName", typeof(string));
+            table.Columns.Add("Length", typeof(long));
+            table.Columns.Add("Extension", typeof(string));
+            table.Columns.Add("Directory", typeof(string));
+            table.Columns.Add("LastWriteTime", typeof(DateTime));
             return table;
         }
 
@@ -1437,6 +1457,102 @@ namespace ElveZo
         private int _blackOutCount = 0;
 
         #endregion Start helpers
+
+
+        #region Start: window settings and deferred deletions
+
+        /// <summary>
+        /// Keeps the state of this window's controls (check marks, selections, slider values, the
+        /// tag list) in User.config.
+        /// </summary>
+        private WindowSettings windowSettings;
+
+        /// <summary>
+        /// Leaves out values that can not be restored by name (unnamed elements, elements of
+        /// other windows) and the playback direction, which always starts forward.
+        /// </summary>
+        private void WindowSettingsCollectingSetting(object sender, SettingCollectorCancelEventArgs e)
+        {
+            if (e.Element == null || string.IsNullOrEmpty(e.Element.Name))
+            {
+                e.Cancel = true;
+                return;
+            }
+            Window owner = Window.GetWindow(e.Element);
+            if (owner != null && owner != this)
+            {
+                e.Cancel = true;
+                return;
+            }
+            if (e.Element.Name == "chkDirection")
+                e.Cancel = true;
+        }
+
+        private string ToBeExecutedListPath
+        {
+            get { return GetMyDocPath() + "ToBeDeleted.txt"; }
+        }
+
+        /// <summary>
+        /// A file that could not be deleted now (it was in use) is deleted at the next start.
+        /// </summary>
+        public void addFilePathToToBeExecutedList(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+                return;
+            try
+            {
+                File.AppendAllText(ToBeExecutedListPath, path + Environment.NewLine);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "addFilePathToToBeExecutedList: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Deletes the files queued by addFilePathToToBeExecutedList; those still in use stay
+        /// queued.
+        /// </summary>
+        private void ClearToBeExecutedList()
+        {
+            string listPath = ToBeExecutedListPath;
+            if (!File.Exists(listPath))
+                return;
+            List<string> remaining = new List<string>();
+            foreach (string path in File.ReadAllLines(listPath).Where(l => l.Trim().Length > 0).Distinct())
+            {
+                try
+                {
+                    if (File.Exists(path))
+                        File.Delete(path);
+                    Utils.LogWrite(LogEventType.Information, "Deleted (queued): " + path);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Warning, "ClearToBeExecutedList: " + path + " " + ex.Message);
+                    remaining.Add(path);
+                }
+            }
+            try
+            {
+                if (remaining.Count == 0)
+                    File.Delete(listPath);
+                else
+                    File.WriteAllLines(listPath, remaining);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "ClearToBeExecutedList: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// The news feed read at start (DownloadRSSFeed).
+        /// </summary>
+        public System.ServiceModel.Syndication.SyndicationFeed notification_feed;
+
+        #endregion Start: window settings and deferred deletions
 
         #region Cloud Pack Manager pipe
 

@@ -422,6 +422,576 @@ namespace ElveZo
             }
         }
 
+        #region VST rack and presets
+
+        /// <summary>
+        /// VST handles of the M/S decoder (chkMS) and the BC transmitter (chkBC) on the mixer, 0
+        /// when off.
+        /// </summary>
+        public int MStereoVST = 0;
+        public int BCVST = 0;
+
+        /// <summary>
+        /// Index of the preset double-clicked for renaming.
+        /// </summary>
+        private int m_nVstDoubleClickIdx = -1;
+
+        /// <summary>
+        /// Cancels the preview of a preset clicked once when a second click (rename) follows.
+        /// </summary>
+        private CancellationTokenSource cancellationTokenSource;
+
+        /// <summary>
+        /// The slot controls of the rack (m_nVstCnt effect slots, then the two monitor slots).
+        /// </summary>
+        private readonly List<ElveZo.UserControls.VST_Item> vstItems = new List<ElveZo.UserControls.VST_Item>();
+
+        /// <summary>
+        /// Names of the reset entries heading the preset lists.
+        /// </summary>
+        private const string ResetMainRack = "(-- reset main rack --)";
+        private const string ResetMonitorSection = "(-- reset monitor section --)";
+
+        /// <summary>
+        /// Builds the rack: one slot control per effect slot (m_nVstCnt) plus the two monitor
+        /// slots, with the player's plug-in list sized to match. bInit is the first build;
+        /// otherwise oldCount is the effect slot count the rack had, and the plug-ins of the slots
+        /// that remain are kept.
+        /// </summary>
+        public void FillVstControls(bool bInit, int oldCount)
+        {
+            int count = m_nVstCnt;
+            if (!bInit && oldCount != count && _SoundPlayer != null)
+            {
+                // The monitor pair stays last; effect slots are added or dropped before it.
+                List<VSTPlugin> plugins = _SoundPlayer.VSTPlugins;
+                int rack = plugins.Count - 2;
+                while (rack > count)
+                {
+                    plugins[rack - 1].Close();
+                    plugins.RemoveAt(rack - 1);
+                    rack--;
+                }
+                while (rack < count)
+                {
+                    plugins.Insert(rack, new VSTPlugin());
+                    rack++;
+                }
+                for (int i = 0; i < plugins.Count; i++)
+                    plugins[i].Scope = i + 1;
+                _SoundPlayer.CurVstPreset = new int[count];
+                bVSTCheckFlag = new bool[count + 2];
+            }
+
+            // The effect slots sit in the first column of the rack, below its check boxes.
+            foreach (var old in vstItems)
+                grdVSTRack.Children.Remove(old);
+            vstItems.Clear();
+            vstSlots.Clear();
+            vstButtons.Clear();
+            vstCheckBoxes.Clear();
+            for (int i = 0; i < count + 2; i++)
+            {
+                var item = new ElveZo.UserControls.VST_Item(i < count ? BH_VSTITEM_TYPE.BH_VSTITEM_MAIN : BH_VSTITEM_TYPE.BH_VSTITEM_MONITOR);
+                item.id = i + 1;
+                item.HorizontalAlignment = HorizontalAlignment.Stretch;
+                item.VerticalAlignment = VerticalAlignment.Top;
+                // Monitor slots are taller (their Process box is on a second line) and come after
+                // a gap.
+                double top = 26 + (i * 26) + (i >= count ? 10 + ((i - count) * 22) : 0);
+                item.Margin = new Thickness(2, top, 2, 0);
+                Grid.SetColumn(item, 0);
+                grdVSTRack.Children.Add(item);
+                vstItems.Add(item);
+                vstSlots[i] = item.btnVST;
+                vstButtons[i] = item.btnShowVST;
+                vstCheckBoxes[i] = item.chkBypassVST;
+                if (_SoundPlayer != null && i < _SoundPlayer.VSTPlugins.Count)
+                    item.btnVST.Content = _SoundPlayer.VSTPlugins[i].Stream != 0 || _SoundPlayer.VSTPlugins[i].ConnectionString != "" ? _SoundPlayer.VSTPlugins[i].Name : "";
+            }
+            enableVSTButtons(chkVSTEnable.IsChecked == true || bInit);
+        }
+
+        /// <summary>
+        /// Enables or dims the rack's slot, show and bypass controls.
+        /// </summary>
+        public void enableVSTButtons(bool enable)
+        {
+            foreach (var item in vstItems)
+            {
+                item.IsEnabled = enable;
+                item.Opacity = enable ? 1.0 : 0.5;
+            }
+            lstVstPreset.IsEnabled = enable;
+            lstVstMonPreset.IsEnabled = enable;
+        }
+
+        /// <summary>
+        /// Fills the plug-in picker with the scanned plug-ins (settings descriptors "name\t?\tDLL
+        /// path") whose DLL lies in one of the plug-in folders and is not blacklisted, by name.
+        /// </summary>
+        public void fillTreeVSTPicker(List<string> paths, List<string> plugins)
+        {
+            treeVSTPicker.Items.Clear();
+            if (plugins == null)
+                return;
+            var entries = new List<string[]>();
+            foreach (string desc in plugins)
+            {
+                string[] fields = desc.Split('\t');
+                if (fields.Length < 3 || fields[0] == "")
+                    continue;
+                if (settings.VSTBlackList.Contains(fields[2]))
+                    continue;
+                if (paths != null && paths.Count > 0 &&
+                    !paths.Any(p => fields[2].StartsWith(p.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
+                    continue;
+                entries.Add(fields);
+            }
+            foreach (string[] fields in entries.OrderBy(f => f[0], StringComparer.OrdinalIgnoreCase))
+            {
+                TreeItemVST item = new TreeItemVST();
+                item.label.Content = fields[0];
+                item.Tag = fields[2];
+                item.ToolTip = fields[2];
+                item.FontWeight = FontWeights.Normal;
+                treeVSTPicker.Items.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// Drops from the settings the plug-ins whose DLL is gone or blacklisted (a plug-in that
+        /// crashed a scan), so the rack never loads them.
+        /// </summary>
+        private void checkVSTPlugins()
+        {
+            int before = settings.VSTPlugins.Count;
+            settings.VSTPlugins = settings.VSTPlugins.Where(desc =>
+            {
+                string[] fields = desc.Split('\t');
+                return fields.Length >= 3 && File.Exists(fields[2]) && !settings.VSTBlackList.Contains(fields[2]);
+            }).ToList();
+            if (settings.VSTPlugins.Count != before)
+            {
+                Utils.LogWrite(LogEventType.Warning, string.Format("checkVSTPlugins: {0} missing or blacklisted plug-ins dropped", before - settings.VSTPlugins.Count));
+                SaveSettings();
+            }
+        }
+
+        /// <summary>
+        /// Presets\VST in the documents folder: a rack preset is "&lt;name&gt;.cfg", a monitor
+        /// preset "&lt;name&gt;.mon", and their plug-in programs are in the folder "&lt;name&gt;".
+        /// </summary>
+        private string VstPresetFolder()
+        {
+            string folder = GetMyDocPath() + @"Presets\VST";
+            if (!Directory.Exists(folder))
+                Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Lists the rack presets under the reset entry and selects select (none when empty).
+        /// </summary>
+        public void FillVSTPresetsList(string select)
+        {
+            FillPresetList(lstVstPreset, ResetMainRack, "*.cfg", select);
+        }
+
+        /// <summary>
+        /// Lists the monitor presets under the reset entry and selects select (none when empty).
+        /// </summary>
+        public void FillVSTMonPresetsList(string select)
+        {
+            FillPresetList(lstVstMonPreset, ResetMonitorSection, "*.mon", select);
+        }
+
+        private void FillPresetList(ListBox list, string resetEntry, string pattern, string select)
+        {
+            list.SelectionChanged -= lstBoxVstPreset_SelectionChanged;
+            try
+            {
+                list.Items.Clear();
+                list.Items.Add(resetEntry);
+                foreach (string file in Directory.GetFiles(VstPresetFolder(), pattern).OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+                    list.Items.Add(Path.GetFileNameWithoutExtension(file));
+                if (!string.IsNullOrEmpty(select) && list.Items.Contains(select))
+                    list.SelectedItem = select;
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "FillPresetList: " + ex.Message);
+            }
+            finally
+            {
+                list.SelectionChanged += lstBoxVstPreset_SelectionChanged;
+            }
+        }
+
+        /// <summary>
+        /// Saves the rack and the monitor section as the preset name (files name.cfg and name.mon,
+        /// their programs in the folder name) and lists it.
+        /// </summary>
+        public void SaveVstPreset(string name)
+        {
+            if (IsLite || _SoundPlayer == null || string.IsNullOrEmpty(name))
+                return;
+            try
+            {
+                string folder = VstPresetFolder();
+                string programs = Path.Combine(folder, name);
+                if (!Directory.Exists(programs))
+                    Directory.CreateDirectory(programs);
+                using (SettingsVST vst = new SettingsVST())
+                {
+                    vst.sPath = Path.Combine(folder, name + ".cfg");
+                    vst.sFolderPath = programs;
+                    vst.SavePresetSettings();
+                }
+                using (SettingsVST vst = new SettingsVST())
+                {
+                    // The monitor section is written from sPath/sFolderPath as well.
+                    vst.sPath = Path.Combine(folder, name + ".mon");
+                    vst.sFolderPath = programs;
+                    vst.SavePresetMonSettings();
+                }
+                FillVSTPresetsList(name);
+                FillVSTMonPresetsList(name);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "SaveVstPreset: " + ex.Message);
+                SetMark("VST Preset NOT Saved!");
+            }
+        }
+
+        /// <summary>
+        /// Opens every rack and monitor plug-in again (after the player's mixer changed), with its
+        /// state.
+        /// </summary>
+        public void RefreshAllVST()
+        {
+            if (_SoundPlayer == null)
+                return;
+            for (int i = 0; i < _SoundPlayer.VSTPlugins.Count && i < vstSlots.Count; i++)
+                _SoundPlayer.VSTSetupPlugin(i);
+            UpdateMatrix("");
+            SetProcessTabStatusLight();
+        }
+
+        /// <summary>
+        /// Empties every rack slot.
+        /// </summary>
+        public void ClearAllVST()
+        {
+            if (_SoundPlayer == null)
+                return;
+            for (int i = 0; i < _SoundPlayer.VSTPlugins.Count - 2 && i < vstSlots.Count; i++)
+                _SoundPlayer.VSTSetupPluginForPreset(i, "", false, null);
+            SetProcessTabStatusLight();
+        }
+
+        /// <summary>
+        /// Empties the two monitor slots.
+        /// </summary>
+        private void ClearMonitorVST()
+        {
+            int rack = _SoundPlayer.VSTPlugins.Count - 2;
+            for (int i = rack; i < rack + 2 && i < vstSlots.Count; i++)
+                _SoundPlayer.VSTSetupPluginForPreset(i, "", false, null);
+            SetMonCheckCtrlsState(false, false, 0);
+            SetMonCheckCtrlsState(false, false, 1);
+            ChangeMonCheckCtrlsOpacity(true, 0);
+            ChangeMonCheckCtrlsOpacity(true, 1);
+        }
+
+        /// <summary>
+        /// A preset picked in the rack or monitor list is loaded into its section; the reset entry
+        /// empties the section.
+        /// </summary>
+        private void lstBoxVstPreset_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ListBox list = sender as ListBox;
+            if (list == null || list.SelectedItem == null || _SoundPlayer == null)
+                return;
+            string name = list.SelectedItem.ToString();
+            bool monitor = list == lstVstMonPreset;
+            _SoundPlayer.Pause();
+            for (int i = 0; i < _SoundPlayer.VSTPlugins.Count; i++)
+                _SoundPlayer.VSTHide(i);
+            if (name == ResetMainRack)
+            {
+                ClearAllVST();
+                SetMark("Main Rack Reset!");
+                return;
+            }
+            if (name == ResetMonitorSection)
+            {
+                ClearMonitorVST();
+                SetMark("Monitor Section Reset!");
+                return;
+            }
+            string folder = VstPresetFolder();
+            string file = Path.Combine(folder, name + (monitor ? ".mon" : ".cfg"));
+            if (!File.Exists(file))
+            {
+                System.Media.SystemSounds.Beep.Play();
+                SetMark("VST Preset Missing!");
+                FillVSTPresetsList("");
+                FillVSTMonPresetsList("");
+                return;
+            }
+            using (SettingsVST vst = new SettingsVST())
+            {
+                if (monitor)
+                {
+                    vst.sPath = "";
+                    vst.sPath_Mon = file;
+                    vst.sFolderPath_Mon = Path.Combine(folder, name);
+                }
+                else
+                {
+                    vst.sPath = file;
+                    vst.sFolderPath = Path.Combine(folder, name);
+                    vst.sPath_Mon = "";
+                }
+                vst.ReadPresetSettings();
+            }
+            UpdateMatrix("");
+            SetProcessTabStatusLight();
+            SetMark("VST Preset: " + name);
+        }
+
+        /// <summary>
+        /// After a preset preview: shows the rate, channels and length of the sound in the info
+        /// label of the rack.
+        /// </summary>
+        private void GetSoundInfo()
+        {
+            SelectedRow row = GetFileInfo();
+            if (row == null || string.IsNullOrEmpty(row.sSourceFilename))
+                return;
+            if (row.samplerate == 0 || row.channels == 0)
+                row.getSampleRate();
+            lblInfo.Content = string.Format("{0} Hz  {1} ch  {2:0.00} s", row.samplerate, row.channels, MyWaveForm.Instance.ChannelLength);
+            lblInfo.Visibility = Visibility.Visible;
+        }
+
+        #endregion
+
+        #region VST rack slots
+
+        /// <summary>
+        /// 1-based slot the plug-in picker fills.
+        /// </summary>
+        public int vstButtonNumber = 0;
+
+        /// <summary>
+        /// The slot being dragged within the rack.
+        /// </summary>
+        public UIElement m_clsRealDragSource_VST;
+
+        /// <summary>
+        /// A slot is being filled by pasting another slot's plug-in.
+        /// </summary>
+        public bool isVSTPasting = false;
+
+        /// <summary>
+        /// The first or second monitor plug-in runs before the rack ("Pre").
+        /// </summary>
+        public bool isPreFirstMon = false;
+        public bool isPreSecondMon = false;
+
+        /// <summary>
+        /// Opens the plug-in named on slot's button in that slot (empty button: empties it), with
+        /// its editor when the plug-in is new there.
+        /// </summary>
+        public void setupVSTPlugin(int slot)
+        {
+            if (_SoundPlayer == null || slot < 0 || slot >= _SoundPlayer.VSTPlugins.Count)
+                return;
+            string name = vstSlots[slot].Content == null ? "" : vstSlots[slot].Content.ToString();
+            if (name == "")
+            {
+                _SoundPlayer.VSTPlugins[slot].Close();
+                _SoundPlayer.VSTPlugins[slot].ConnectionString = "";
+                _SoundPlayer.VSTPlugins[slot].Name = "";
+                return;
+            }
+            if (_SoundPlayer.Mixer == 0)
+                _SoundPlayer.InitBASS();
+            _SoundPlayer.VSTPlugins[slot].Scope = slot + 1;
+            _SoundPlayer.VSTSetupPlugin(slot);
+            if (_SoundPlayer.VSTPlugins[slot].Stream == 0)
+            {
+                SetMark("VST Plugin NOT Loaded!");
+                return;
+            }
+            if (!isVSTPasting)
+                _SoundPlayer.VSTPlugins[slot].ShowEditor();
+        }
+
+        /// <summary>
+        /// Shows the editor of the plug-in in slot.
+        /// </summary>
+        public void showVSTPlugin(int slot)
+        {
+            if (_SoundPlayer == null || slot < 0 || slot >= _SoundPlayer.VSTPlugins.Count)
+                return;
+            if (_SoundPlayer.VSTPlugins[slot].Stream == 0)
+            {
+                System.Media.SystemSounds.Beep.Play();
+                return;
+            }
+            _SoundPlayer.isVSTEditorOpen = true;
+            _SoundPlayer.VSTPlugins[slot].ShowEditor();
+        }
+
+        /// <summary>
+        /// Bypasses (or not) the plug-in in slot.
+        /// </summary>
+        public void bypassVSTPlugin(int slot, bool bypass)
+        {
+            if (_SoundPlayer == null || slot < 0 || slot >= _SoundPlayer.VSTPlugins.Count)
+                return;
+            _SoundPlayer.VSTPlugins[slot].SetByPass(bypass);
+            SetProcessTabStatusLight();
+        }
+
+        /// <summary>
+        /// Empties slot.
+        /// </summary>
+        public void DelVSTItem(int slot)
+        {
+            if (slot < 0 || slot >= vstSlots.Count)
+                return;
+            vstSlots[slot].Content = "";
+            vstCheckBoxes[slot].IsChecked = false;
+            setupVSTPlugin(slot);
+            SetProcessTabStatusLight();
+        }
+
+        /// <summary>
+        /// True when target lies above the slot being dragged.
+        /// </summary>
+        public bool IsMoveUpper_VST(ElveZo.UserControls.VST_Item target)
+        {
+            var source = m_clsRealDragSource_VST as ElveZo.UserControls.VST_Item;
+            if (source == null || target == null)
+                return false;
+            return target.id < source.id;
+        }
+
+        /// <summary>
+        /// A monitor plug-in marked "Pre" runs before the rack: it gets a DSP priority above every
+        /// rack slot and is attached again.
+        /// </summary>
+        public void makePreMonVSTs()
+        {
+            if (_SoundPlayer == null)
+                return;
+            int rack = _SoundPlayer.VSTPlugins.Count - 2;
+            bool[] pre = { isPreFirstMon, isPreSecondMon };
+            for (int k = 0; k < 2; k++)
+            {
+                int slot = rack + k;
+                // Higher priorities run first; the first monitor plug-in before the second.
+                _SoundPlayer.VSTPlugins[slot].Scope = pre[k] ? rack + 10 - k : slot + 1;
+                if (_SoundPlayer.VSTPlugins[slot].Stream != 0)
+                    _SoundPlayer.VSTSetupPlugin(slot);
+            }
+        }
+
+        /// <summary>
+        /// Lights the process indicator when some plug-in is in the rack and not bypassed, so a
+        /// transfer runs through the rack.
+        /// </summary>
+        public void SetProcessTabStatusLight()
+        {
+            bool active = false;
+            if (_SoundPlayer != null && chkVSTEnable.IsChecked == true)
+            {
+                for (int i = 0; i < _SoundPlayer.VSTPlugins.Count - 2 && i < vstSlots.Count; i++)
+                {
+                    if (isVSTforProcess(i))
+                    {
+                        active = true;
+                        break;
+                    }
+                }
+            }
+            rctProcessEnabled.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// True when slot i holds a plug-in that is not bypassed.
+        /// </summary>
+        public bool isVSTforProcess(int i)
+        {
+            if (_SoundPlayer == null || i < 0 || i >= _SoundPlayer.VSTPlugins.Count || i >= vstSlots.Count)
+                return false;
+            string name = vstSlots[i].Content == null ? "" : vstSlots[i].Content.ToString();
+            if (name == "" || name.StartsWith("!! "))
+                return false;
+            return vstCheckBoxes[i].IsChecked != true;
+        }
+
+        private ElveZo.UserControls.VST_Item MonitorItem(int monIndex)
+        {
+            int i = m_nVstCnt + monIndex;
+            return i >= 0 && i < vstItems.Count ? vstItems[i] : null;
+        }
+
+        /// <summary>
+        /// Sets the Pre and Process boxes of monitor slot monIndex (0 or 1).
+        /// </summary>
+        public void SetMonCheckCtrlsState(bool isChecked, bool enabled, int monIndex)
+        {
+            var item = MonitorItem(monIndex);
+            if (item == null)
+                return;
+            item.chkPre.IsChecked = isChecked;
+            item.chkPrcs.IsChecked = enabled;
+        }
+
+        /// <summary>
+        /// "\t&lt;Pre&gt;\t&lt;Process&gt;" of monitor slot monIndex, the two fields a monitor
+        /// preset entry ends with.
+        /// </summary>
+        public string GetMonCheckCtrlState(int monIndex)
+        {
+            var item = MonitorItem(monIndex);
+            bool pre = item != null && item.chkPre.IsChecked == true;
+            bool prcs = item != null && item.chkPrcs.IsChecked == true;
+            return "\t" + pre.ToString().ToLower() + "\t" + prcs.ToString().ToLower();
+        }
+
+        /// <summary>
+        /// Dims (an empty slot) or shows the Pre and Process boxes of monitor slot monIndex.
+        /// </summary>
+        public void ChangeMonCheckCtrlsOpacity(bool dim, int monIndex)
+        {
+            var item = MonitorItem(monIndex);
+            if (item == null)
+                return;
+            item.chkPre.Opacity = dim ? 0.4 : 1.0;
+            item.chkPrcs.Opacity = dim ? 0.4 : 1.0;
+            item.chkPre.IsEnabled = !dim;
+            item.chkPrcs.IsEnabled = !dim;
+        }
+
+        /// <summary>
+        /// Opens the plug-in folder settings (a rack slot clicked while no plug-in is known).
+        /// </summary>
+        public void btnVSTPaths_Click(object sender, RoutedEventArgs e)
+        {
+            WindowVSTPaths winPath = new WindowVSTPaths(_SoundPlayer);
+            winPath.Owner = this;
+            winPath.Show(this);
+        }
+
+        #endregion
+
         private void tabRack_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             lstVstPreset.Visibility = System.Windows.Visibility.Visible;
