@@ -43,7 +43,7 @@ namespace ElveZo
         /// severity is written to the log. Information gets the olive scheme, and every other
         /// severity falls to the warning scheme.
         /// </summary>
-        public static void ShowMessage(LogEventType severity, string source, string message, string details)
+        public static void ShowMessage(LogEventType severity, string source, string message = null, string details = null)
         {
 
 
@@ -135,7 +135,7 @@ namespace ElveZo
         /// Clears the main window's status mark before asking, so a stale status does not sit
         /// beside the question. It returns the Yes or No result.
         /// </summary>
-        public static Sid.Windows.Controls.TaskDialogResult ShowQuestion(string source, string message)
+        public static Sid.Windows.Controls.TaskDialogResult ShowQuestion(string source, string message = "")
         {
             if (self != null)
                 self.SetMark("");

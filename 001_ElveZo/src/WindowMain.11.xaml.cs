@@ -832,7 +832,7 @@ namespace ElveZo
                 // The test connection is opened and its _serverState read. Any state other than
                 // Closed leads to the branch below, which removes every server entry from the
                 // recent list and reselects the previous local database.
-                if (((CubeSqlConnection)dbc.dbConnection)._serverState != System.Data.ConnectionState.Closed)
+                if (((CubeSqlConnection)dbc.dbConnection)._serverState != (int)System.Data.ConnectionState.Closed)
                 {
                     dbc.dbConnection.Close();
                     // i is decremented after RemoveAt so the element that moves into slot i is not

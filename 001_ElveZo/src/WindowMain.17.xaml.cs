@@ -698,5 +698,25 @@ namespace ElveZo
         #endregion
 
 
+        #region IsLaunched
+
+        private static void OnIsLaunchedPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            Utils.LogWrite(LogEventType.Information, "IsLaunched: " + e.NewValue);
+        }
+
+        /// <summary>
+        /// IsLaunched stays false until the window is loaded.
+        /// </summary>
+        private static object OnIsLaunchedCoerceValueCallback(DependencyObject d, object baseValue)
+        {
+            WindowMain window = d as WindowMain;
+            if (window != null && !window.IsLoaded)
+                return false;
+            return baseValue;
+        }
+
+        #endregion IsLaunched
+
     }
 }

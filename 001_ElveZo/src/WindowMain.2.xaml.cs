@@ -77,7 +77,7 @@ namespace ElveZo
 								lblSubscription2.Content = "Use an Older BH Version";
 								lblSubscription3.Content = "OR 'Extend' the M.P.";
 								stackExtend.Visibility = Visibility.Visible;
-								WindowActivate windowActivate = new WindowActivate(5, bShowDatesEntry: true, ref settings);
+								WindowActivate windowActivate = new WindowActivate(5, true, ref settings);
 								windowActivate.maintenancePeriodEnd = maintenancePeriodEnd.ToShortDateString();
 								windowActivate.dateCreated = buildDate.ToShortDateString();
 								windowActivate.ShowDialog();
@@ -179,7 +179,7 @@ namespace ElveZo
 						lblSubscription2.Content = "Use an Older BH Version";
 						lblSubscription3.Content = "OR 'Extend' the M.P.";
 						Utils.LogWrite(LogEventType.Information, "Get Maintenance : 04 >>> ");
-						WindowActivate windowActivate2 = new WindowActivate(5, bShowDatesEntry: true, ref settings);
+						WindowActivate windowActivate2 = new WindowActivate(5, true, ref settings);
 						windowActivate2.maintenancePeriodEnd = dateTime2.ToShortDateString();
 						windowActivate2.dateCreated = buildDate2.ToShortDateString();
 						windowActivate2.ShowDialog();
@@ -275,7 +275,7 @@ namespace ElveZo
 				dgdBrowser.IsEnabled = false;
 				expLeft.IsEnabled = false;
 				SystemSounds.Beep.Play();
-				WindowActivate windowActivate = new WindowActivate(5, bShowDatesEntry: true, ref settings);
+				WindowActivate windowActivate = new WindowActivate(5, true, ref settings);
 				windowActivate.ShowDialog();
 			}
 			if (days < 0)
@@ -287,7 +287,7 @@ namespace ElveZo
 				}
 				// Reached for any negative count, and also for 3333 through the days < 0 check,
 				// because the first block does not return.
-				DisableAppFeatures(bDemoDays: true);
+				DisableAppFeatures(true);
 			}
 		}
 

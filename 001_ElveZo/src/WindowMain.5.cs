@@ -819,6 +819,7 @@ namespace ElveZo
             _zoomEndSec = -1;
             _frameStart = 0;
             _frameEnd = MyWaveForm.Instance.TotalSampleCount;
+            len = streamLength;
             bShowWaveTemp = false;
             selectionBox.Visibility = Visibility.Collapsed;
             selectionHighlight.Visibility = Visibility.Collapsed;
@@ -1039,25 +1040,23 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Draws the waveform of the sound that GetFileInfo names now (after a reverse, a channel
-        /// extract or their undo): the peaks are read again from the file played, the zoom is
-        /// dropped and the markers are drawn again.
+        /// Draws the waveform of the file GetFileInfo names now (after a reverse or its undo): the
+        /// peaks are read again from the file played, the zoom is dropped and the markers are drawn
+        /// again (a reversed file has none). An extracted channel stays shown alone.
         /// </summary>
         public void WaveformRedraw()
         {
             SelectedRow row = GetFileInfo();
             string path = row.sFullPath;
-            if (IsExtracted && strTempExtractedFile != "")
-                path = System.IO.Path.Combine(appDataTemp, strTempExtractedFile);
             waveformTimeline.ClearWaveForm();
             zoomList.Clear();
             zoomLevel = 0;
             _zoomed = false;
             _zoomStart = -1;
             _zoomEnd = -1;
-            // A reversed or extracted preview is a temp file: it is never cached.
+            // A reversed preview is a temp file: it is never cached.
             sCachePath = null;
-            if (!LoadWaveform(path, IsReversed || IsExtracted ? null : CacheFileFor(path)))
+            if (!LoadWaveform(path, IsReversed ? null : CacheFileFor(path)))
             {
                 lblWaveForm.Content = "Can't Read File!";
                 lblWaveForm.Visibility = Visibility.Visible;
@@ -1065,9 +1064,9 @@ namespace ElveZo
             }
             lblWaveForm.Visibility = Visibility.Hidden;
             WaveformEngine.Instance.SetWaveformData(MyWaveForm.Instance.Wave, 0L, MyWaveForm.Instance.TotalSampleCount, 0d, MyWaveForm.Instance.ChannelLength);
-            if (IsReversed || IsExtracted)
+            if (IsReversed)
             {
-                // The markers of the original file do not fit the preview.
+                // The markers of the original file do not fit the reversed audio.
                 HideMarkers();
             }
             else
@@ -1075,6 +1074,8 @@ namespace ElveZo
                 DrawMarkers(true);
             }
             BuildWaveformTemp(path);
+            if (IsExtracted)
+                ShowExtractedChannel();
         }
 
         private string CacheFileFor(string path)

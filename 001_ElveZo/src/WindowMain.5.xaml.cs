@@ -1257,7 +1257,13 @@ namespace ElveZo
             if (guardMakeWaveUpTimer != null)
                 guardMakeWaveUpTimer.Stop();
 
-            // Previews of the previous sound end with it.
+            // Previews, extracts and solos of the previous sound end with it.
+            if (IsExtracted || iSoloed != 0)
+            {
+                if (iSoloed != 0)
+                    SoloClear();
+                Chan1 = Chan2 = Chan3 = Chan4 = Chan5 = Chan6 = Chan7 = Chan8 = Chan9 = Chan10 = 1;
+            }
             if (IsReversed || IsExtracted)
             {
                 strTempReversedFile = "";
@@ -1314,6 +1320,8 @@ namespace ElveZo
 
             lblWaveForm.Content = "Reading File...";
             lblWaveForm.Visibility = Visibility.Visible;
+            if (waveformTimeline.soundPlayer == null)
+                waveformTimeline.RegisterSoundPlayer(WaveformEngine.Instance);
             waveformTimeline.ClearWaveForm();
             if (LoadWaveform(path, CacheFileFor(path)))
             {
@@ -1341,10 +1349,57 @@ namespace ElveZo
             if (!autoPlay)
                 _SoundPlayer.Pause();
             UpdateMatrix("");
-            SetPitchSliderToDefault(row);
+            // A locked pitch slider keeps its pitch for the next sound.
+            if (chkLockSlider.IsChecked != true)
+                SetPitchSliderToDefault(row);
             bDrawWaveForm = true;
             if (!isHttp)
-                ptH.AddHistoryItem(row.sSourceFilename, row.sFolder);
+            {
+                try
+                {
+                    ptH.AddHistoryItem(row.sSourceFilename, row.sFolder);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Warning, "dgdGlobalRowChanged history: " + ex.Message);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Play on select: a single result row chosen (by click or arrow key) is auditioned.
+        /// </summary>
+        private void dataGridResults_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            if (bIsResultsLoading || dataGridResults.SelectedItems.Count != 1)
+                return;
+            // Tab 2 (groups) lists folders, not sounds.
+            if (TabState == 2)
+                return;
+            TabState = 0;
+            dgdGlobalRowChanged(GetFileInfo());
+        }
+
+        /// <summary>
+        /// Play on select in the taglist.
+        /// </summary>
+        private void lstTaglist_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            if (lstTaglist.SelectedItems.Count != 1)
+                return;
+            TabState = 1;
+            dgdGlobalRowChanged(GetFileInfo());
+        }
+
+        /// <summary>
+        /// Play on select in the file browser.
+        /// </summary>
+        private void dgdBrowser_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            if (dgdBrowser.SelectedItems.Count != 1)
+                return;
+            TabState = 3;
+            dgdGlobalRowChanged(GetFileInfo());
         }
 
         /// <summary>
@@ -1463,14 +1518,13 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// The file the player plays now: the reversed or extracted preview, or the sound.
+        /// The file the player plays now: the reversed preview, or the sound (an extracted
+        /// channel is the sound with the other channels muted).
         /// </summary>
         private string PlayingPath()
         {
             if (IsReversed && strTempReversedFile != "")
                 return Path.Combine(appDataTemp, strTempReversedFile);
-            if (IsExtracted && strTempExtractedFile != "")
-                return Path.Combine(appDataTemp, strTempExtractedFile);
             return GetFileInfo().sFullPath;
         }
 

@@ -1250,5 +1250,159 @@ namespace ElveZo
 
 		#endregion Peek tree
 
+
+		#region Peek tree and cloud buttons
+
+		/// <summary>
+		/// Shows (true) or hides the cloud-pack controls: the CloudPacks search button (when
+		/// enabled in the options) and the buy button of an unpurchased pack.
+		/// </summary>
+		public void ShowCloudControls(bool bToggle)
+		{
+			btnSearchCPM.Visibility = (bToggle && settings.IsEnableMasterDBSearch) ? Visibility.Visible : Visibility.Hidden;
+			btnCPMBuyNow.Visibility = (bToggle && IsUnPurchasedCP) ? Visibility.Visible : Visibility.Hidden;
+		}
+
+		/// <summary>
+		/// The right sidebar folds away: its column shrinks to the expander header.
+		/// </summary>
+		private void expRight_Collapsed(object sender, RoutedEventArgs e)
+		{
+			settings.expRightExpanded = false;
+			if (grdLayoutRoot.ColumnDefinitions.Count > 1)
+				grdLayoutRoot.ColumnDefinitions[1].Width = GridLength.Auto;
+		}
+
+		/// <summary>
+		/// F12 and the CPM button: the login window, or the Cloud Pack Manager when logged in.
+		/// </summary>
+		private void btnCPM_Click(object sender, RoutedEventArgs e)
+		{
+			if (!IsLoggedinToWP)
+			{
+				BlackOut(true);
+				IsCPMAutoLaunch = false;
+				IsStoreView = false;
+				SKUForLaunchCPM = "";
+				_loginWindow = new WindowLogin(this, false);
+				_loginWindow.ShowDialog();
+			}
+			else
+				LaunchCPM(false, false, "");
+			if (e != null)
+				e.Handled = true;
+		}
+
+		/// <summary>
+		/// Ctrl+L: a new, empty library under Libraries.
+		/// </summary>
+		private void btnPeekTreeLibraryAdd_Click(object sender, RoutedEventArgs e)
+		{
+			LibraryTreeItem item = new LibraryTreeItem();
+			string name = "New Library";
+			while (treeCollections.Items.OfType<LibraryTreeItem>().Any(x => Convert.ToString(x.label.Content) == name))
+				name = item.createNewName(name);
+			item.label.Content = name;
+			item.imgFolder.Visibility = Visibility.Collapsed;
+			item.imgCollection.Visibility = Visibility.Visible;
+			item.isContentLoaded = true;
+			treeCollections.Items.Add(item);
+			treeCollections.IsExpanded = true;
+			item.IsSelected = true;
+			isLibUpdated = true;
+			set_treeCollection_Count();
+			if (e != null)
+				e.Handled = true;
+		}
+
+		/// <summary>
+		/// Loads libraries from a .lib file into Libraries.
+		/// </summary>
+		private void btnLibraryLoad_MouseDown(object sender, MouseButtonEventArgs e)
+		{
+			new LibraryTreeItem().mnuImportLibFile_Click(sender, e);
+			set_treeCollection_Count();
+			e.Handled = true;
+		}
+
+		/// <summary>
+		/// Creates a group (name and colour) in the group window.
+		/// </summary>
+		private void btnPeekTreeCreateGroup_Click(object sender, RoutedEventArgs e)
+		{
+			if (IsLite)
+			{
+				SystemSounds.Beep.Play();
+				SetMark("Groups are NOT available in this Edition!");
+				return;
+			}
+			if (!ChkPrevileges("INSERT", dbc))
+				return;
+			WindowGroupColors window = new WindowGroupColors();
+			window.Owner = this;
+			window.ShowDialog();
+			e.Handled = true;
+		}
+
+		/// <summary>
+		/// Shows or hides the peek tree settings panel.
+		/// </summary>
+		private void btnSettingsPeekTreeWise_Click(object sender, RoutedEventArgs e)
+		{
+			grdPeeKTreeSettings.Visibility = grdPeeKTreeSettings.Visibility == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
+			e.Handled = true;
+		}
+
+		/// <summary>
+		/// The delete mark of the selected peek tree item.
+		/// </summary>
+		private void imgTreeDelete_MouseUp(object sender, MouseButtonEventArgs e)
+		{
+			TreeItemDelete item = treePeekTree.SelectedItem as TreeItemDelete;
+			if (item == null)
+			{
+				SystemSounds.Beep.Play();
+				return;
+			}
+			item.imgTreeDelete.RaiseEvent(new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, e.ChangedButton) { RoutedEvent = UIElement.MouseUpEvent });
+			e.Handled = true;
+		}
+
+		/// <summary>
+		/// Copies the file of the selected peek tree item into the transfer folder and lists it
+		/// under Transfers.
+		/// </summary>
+		private void imgTreeTransfer_MouseUp(object sender, MouseButtonEventArgs e)
+		{
+			e.Handled = true;
+			TreeItemDelete item = treePeekTree.SelectedItem as TreeItemDelete;
+			if (item == null || string.IsNullOrEmpty(item.sKey) || !File.Exists(item.sKey))
+			{
+				SystemSounds.Beep.Play();
+				return;
+			}
+			if (string.IsNullOrEmpty(settings.strTransferPath) || !Directory.Exists(settings.strTransferPath))
+			{
+				SystemSounds.Beep.Play();
+				SetMark("Set a Transfer Path first!");
+				return;
+			}
+			string target = Path.Combine(settings.strTransferPath, Path.GetFileName(item.sKey));
+			try
+			{
+				File.Copy(item.sKey, target, false);
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "imgTreeTransfer_MouseUp: " + ex.Message);
+				SetMark("Transfer Failed!");
+				return;
+			}
+			ptH.AddXferItem(item.sKey, target, Path.GetFileName(item.sKey), "");
+			SetMark("Transferred: " + Path.GetFileName(target));
+		}
+
+		#endregion Peek tree and cloud buttons
+
 	}
 }

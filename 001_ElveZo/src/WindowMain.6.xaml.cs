@@ -111,9 +111,10 @@ namespace ElveZo {
         }
 
         /// <summary>
-        /// Keys 1 to 9 and 0: plays and shows channel chan of the sound alone, from a mono copy in
-        /// the temp folder (the split file of that channel for split sounds). The same key again
-        /// brings all channels back.
+        /// Keys 1 to 9 and 0: channel chan of the sound alone. The mixer plays only that channel
+        /// (on both sides), the waveform shows only its peaks, and a mono copy of it is written
+        /// to the temp folder (strTempExtractedFile) for transfers. The same key again brings all
+        /// channels back (RestoreExtractedFile).
         /// </summary>
         public void ExtractWaveform(int chan) {
             if (!bSearched || IsProcessing) {
@@ -148,6 +149,7 @@ namespace ElveZo {
                 SetMark(string.Format("No Channel {0}!", chan));
                 return;
             }
+            // A split sound keeps each channel in its own file.
             string channelSource = split ? _splitPaths[chan - 1] : source;
             string target = System.IO.Path.Combine(appDataTemp, System.IO.Path.GetFileNameWithoutExtension(source) + ".A" + chan + ".wav");
             if (string.IsNullOrEmpty(channelSource) || !WriteChannelFile(channelSource, split ? 0 : chan - 1, target)) {
@@ -156,31 +158,36 @@ namespace ElveZo {
                 return;
             }
 
-            // The preview starts where the sound was, in seconds.
-            bool wasPlaying = _SoundPlayer.IsPlaying;
-            double seconds = 0;
-            if (_SoundPlayer.Streams[0] != 0) {
-                long position = wasPlaying ? Un4seen.Bass.AddOn.Mix.BassMix.BASS_Mixer_ChannelGetPosition(_SoundPlayer.Streams[0]) : _SoundPlayer._PausePos;
-                seconds = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(_SoundPlayer.Streams[0], position);
-            }
-            _SoundPlayer.Stop();
             iPreExtractChanCount = channels;
             strTempExtractedFile = System.IO.Path.GetFileName(target);
             iExtractedChan = chan;
             IsExtracted = true;
             iSoloed = 0;
-            WaveformRedraw();
+            SoloMatrix(chan);
+            ShowExtractedChannel();
             QAPLabelColor(1);
             SetMark(string.Format("Channel {0} Extracted!   (ESC) to Cancel", chan));
-            mrkPlayHead.Visibility = Visibility.Hidden;
-            // A 16-bit mono frame is 2 bytes.
-            long frames = (long)(seconds * MyWaveForm.Instance.TotalSampleCount / Math.Max(MyWaveForm.Instance.ChannelLength, 0.001));
-            _SoundPlayer._PausePos = Math.Max(0, Math.Min(frames, MyWaveForm.Instance.TotalSampleCount - 1)) * 2;
-            _SoundPlayer.Play(target);
-            if (!wasPlaying) {
-                _SoundPlayer.Pause();
-            }
             UpdateMatrix("");
+        }
+
+        /// <summary>
+        /// Shows the peaks of the extracted channel alone on the whole width.
+        /// </summary>
+        private void ShowExtractedChannel() {
+            short[][] peaks = null;
+            if (_SoundPlayer._IsSplitStereo) {
+                MyWaveForm channelForm = ReadPeaks(System.IO.Path.Combine(appDataTemp, strTempExtractedFile), WaveformPoints, null);
+                if (channelForm != null) {
+                    peaks = channelForm.Wave;
+                }
+            } else if (MyWaveForm.Instance.Wave != null && iExtractedChan >= 1 && iExtractedChan <= MyWaveForm.Instance.Wave.Length) {
+                peaks = new short[][] { MyWaveForm.Instance.Wave[iExtractedChan - 1] };
+            }
+            if (peaks == null) {
+                return;
+            }
+            UnZoomWaveformFull();
+            WaveformEngine.Instance.SetWaveformData(peaks, 0L, MyWaveForm.Instance.TotalSampleCount, 0d, MyWaveForm.Instance.ChannelLength);
         }
 
         /// <summary>

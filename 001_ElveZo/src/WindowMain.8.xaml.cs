@@ -263,7 +263,7 @@ namespace ElveZo
         }
 
 
-        public void updateShowHideMeInGrid(string type)
+        public void updateShowHideMeInGrid(string type = "")
         {
 
             List<int> divInt_show = new List<int>();

@@ -470,6 +470,11 @@ namespace ElveZo
         /// target image was clicked.
         /// </summary>
         public bool m_isMasterRecall = false;
+
+        /// <summary>
+        /// GetFilesInfo takes the ticked tag-list rows instead of the selected ones.
+        /// </summary>
+        public bool bIsForCheck = false;
         public bool bImgTreeTargetClicked = false;
 
         #endregion Search state
@@ -1553,6 +1558,66 @@ namespace ElveZo
         public System.ServiceModel.Syndication.SyndicationFeed notification_feed;
 
         #endregion Start: window settings and deferred deletions
+
+
+        #region Record context menus
+
+        /// <summary>
+        /// Recording channels: 1 (mono) or 2 (stereo).
+        /// </summary>
+        private int recordChannels = 2;
+
+        /// <summary>
+        /// The context menu of the record switch: mono or stereo recording.
+        /// </summary>
+        private void SetRecordContext_Chnl()
+        {
+            ContextMenu menu = new ContextMenu();
+            foreach (int channels in new[] { 1, 2 })
+            {
+                MenuItem item = new MenuItem { Header = channels == 1 ? "  Record Mono" : "  Record Stereo", IsCheckable = true, IsChecked = channels == recordChannels, Tag = channels };
+                item.Click += (s, e) =>
+                {
+                    recordChannels = (int)((MenuItem)s).Tag;
+                    foreach (object o in menu.Items)
+                    {
+                        MenuItem other = o as MenuItem;
+                        if (other != null && other.Tag is int)
+                            other.IsChecked = (int)other.Tag == recordChannels;
+                    }
+                };
+                menu.Items.Add(item);
+            }
+            chkRecord.ContextMenu = menu;
+        }
+
+        /// <summary>
+        /// Adds the record folder to the record switch's context menu; choosing it asks for a
+        /// new folder (default: Recordings in the documents folder).
+        /// </summary>
+        private void SetRecordContext_Path()
+        {
+            if (wasapiRecordPath == "")
+                wasapiRecordPath = GetMyDocPath() + "Recordings";
+            if (chkRecord.ContextMenu == null)
+                chkRecord.ContextMenu = new ContextMenu();
+            MenuItem item = new MenuItem { Header = "  Record Path: " + wasapiRecordPath };
+            item.Click += (s, e) =>
+            {
+                Ookii.Dialogs.Wpf.VistaFolderBrowserDialog dialog = new Ookii.Dialogs.Wpf.VistaFolderBrowserDialog();
+                dialog.Description = "Choose the folder for recordings";
+                dialog.SelectedPath = wasapiRecordPath;
+                if (dialog.ShowDialog() == true)
+                {
+                    wasapiRecordPath = dialog.SelectedPath;
+                    item.Header = "  Record Path: " + wasapiRecordPath;
+                }
+            };
+            chkRecord.ContextMenu.Items.Add(new Separator());
+            chkRecord.ContextMenu.Items.Add(item);
+        }
+
+        #endregion Record context menus
 
         #region Cloud Pack Manager pipe
 

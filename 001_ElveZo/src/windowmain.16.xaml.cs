@@ -454,9 +454,9 @@ namespace ElveZo
 
         /// <summary>
         /// Builds the rack: one slot control per effect slot (m_nVstCnt) plus the two monitor
-        /// slots, with the player's plug-in list sized to match. bInit is the first build;
-        /// otherwise oldCount is the effect slot count the rack had, and the plug-ins of the slots
-        /// that remain are kept.
+        /// slots, with the player's plug-in list sized to match. bInit is the first build (at
+        /// start, which also sets up the preset lists); otherwise oldCount is the effect slot
+        /// count the rack had, and the plug-ins of the slots that remain are kept.
         /// </summary>
         public void FillVstControls(bool bInit, int oldCount)
         {
@@ -510,6 +510,9 @@ namespace ElveZo
                     item.btnVST.Content = _SoundPlayer.VSTPlugins[i].Stream != 0 || _SoundPlayer.VSTPlugins[i].ConnectionString != "" ? _SoundPlayer.VSTPlugins[i].Name : "";
             }
             enableVSTButtons(chkVSTEnable.IsChecked == true || bInit);
+            // The first build also lists the presets and starts with an empty rack.
+            if (bInit)
+                VSTRackInit();
         }
 
         /// <summary>
@@ -608,7 +611,8 @@ namespace ElveZo
 
         private void FillPresetList(ListBox list, string resetEntry, string pattern, string select)
         {
-            list.SelectionChanged -= lstBoxVstPreset_SelectionChanged;
+            // Refilling and reselecting is no pick: the selection handler ignores it.
+            bFillingPresetList = true;
             try
             {
                 list.Items.Clear();
@@ -624,9 +628,11 @@ namespace ElveZo
             }
             finally
             {
-                list.SelectionChanged += lstBoxVstPreset_SelectionChanged;
+                bFillingPresetList = false;
             }
         }
+
+        private bool bFillingPresetList = false;
 
         /// <summary>
         /// Saves the rack and the monitor section as the preset name (files name.cfg and name.mon,
@@ -712,7 +718,7 @@ namespace ElveZo
         private void lstBoxVstPreset_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ListBox list = sender as ListBox;
-            if (list == null || list.SelectedItem == null || _SoundPlayer == null)
+            if (bFillingPresetList || list == null || list.SelectedItem == null || _SoundPlayer == null)
                 return;
             string name = list.SelectedItem.ToString();
             bool monitor = list == lstVstMonPreset;

@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data.Common;
+using System.IO;
+using ElveZo;
+using ElveZo.Chunks;
+using Un4seen.Bass;
+using Xunit;
+
+// The library database: DatabaseController.Create, the import's AddFile, the search's
+// QueryBuilder/SqlBuilder over the created schema, record updates and deletes.
+public class DatabaseTests : IDisposable
+{
+    readonly string dir = Path.Combine(Path.GetTempPath(), "elvezo-db-" + Guid.NewGuid().ToString("N"));
+    readonly DatabaseController dbc = new DatabaseController();
+
+    public DatabaseTests() { Directory.CreateDirectory(dir); }
+
+    public void Dispose()
+    {
+        dbc.Close(2);
+        Directory.Delete(dir, true);
+    }
+
+    // As DBAddFile does: one file inside the import's transaction.
+    int Import(string name, string bextDescription, string group = "")
+    {
+        var info = new BASS_CHANNELINFO { freq = 48000, chans = 2, origres = 24, ctype = BASSChannelType.BASS_CTYPE_STREAM_WAV_PCM };
+        var tags = new List<Tag> { new Tag("WAV.BEXT", "Description", bextDescription) };
+        var errors = new StringCollection();
+        DbTransaction tr = dbc.dbConnection.BeginTransaction();
+        int id = dbc.AddFile(Path.Combine(dir, "Rain", name), tags, info, new insertParameters { length = 12.5 }, errors, tr, group);
+        tr.Commit();
+        Assert.Empty(errors);
+        return id;
+    }
+
+    // The full-text branch of the results query (ElveZoDataTableAdapters.soundTableAdapter.FillBy).
+    List<string> FullTextSearch(string field, string value)
+    {
+        var qb = new QueryBuilder();
+        string where;
+        value = qb.removeIllegalCharacter(value).Replace("'", "''").Trim();
+        if (QueryBuilder.IsOnlyNotQuery(value))
+            where = "WHERE " + qb.AddSearchParamForNotQuery(field.ToLower(), value, "AND");
+        else
+        {
+            qb.AddSearchParam(field.ToLower(), value, "AND");
+            where = " WHERE v_sound match '" + qb.GetSearchParams() + "'";
+        }
+        return Filenames("SELECT rowid as id, filename, type, sample_rate FROM v_sound nolock " + where);
+    }
+
+    List<string> Filenames(string sql)
+    {
+        var names = new List<string>();
+        using (DbCommand cmd = dbc.dbConnection.CreateCommand())
+        {
+            cmd.CommandText = sql;
+            using (DbDataReader r = cmd.ExecuteReader())
+                while (r.Read())
+                    names.Add(r["filename"] + "|" + r["type"] + "|" + r["sample_rate"]);
+        }
+        return names;
+    }
+
+    [Fact]
+    public void CreatedDatabaseTakesAnImportedFileAndTheSearchFindsIt()
+    {
+        Assert.True(dbc.Create(Path.Combine(dir, "library.db")));
+        Assert.True(dbc.CheckIsAllColumnsExist());
+
+        int id = Import("heavy_rain.wav", "Heavy rain on a tin roof");
+        Assert.True(id > 0);
+        Import("snow_steps.wav", "Footsteps in snow");
+
+        // Simple search mode: one box over several fields.
+        const string simple = "filename+description+subcategory+category+keywords+comments+notes";
+        Assert.Equal(new[] { "heavy_rain.wav|WAV|48000" }, FullTextSearch(simple, "tin ro"));
+        Assert.Empty(FullTextSearch("filename", "tin"));
+        Assert.Equal(new[] { "heavy_rain.wav|WAV|48000" }, FullTextSearch("All", "-snow"));
+
+        // The LIKE search when full-text search is off.
+        var sb = new SqlBuilder();
+        sb.AddSearchParam("desc+fname", "roof");
+        Assert.Equal(new[] { "heavy_rain.wav|WAV|48000" }, Filenames("SELECT filename, type, sample_rate FROM sound nolock" + sb.GetSearchParams()));
+
+        // The worker links the batch it committed to the import.
+        int idImport = dbc.insertIntoImports("Rain", new List<string> { dir }, "0", 0, true);
+        dbc.updateImportIds(idImport.ToString(), 2, "");
+        Assert.Equal(2, dbc.GetFileIds(idImport.ToString()).Split(',').Length);
+    }
+
+    [Fact]
+    public void UpdatesAndDeletesReachTheSearch()
+    {
+        Assert.True(dbc.Create(Path.Combine(dir, "library.db")));
+        int id = Import("heavy_rain.wav", "Heavy rain");
+
+        Assert.Equal(1, dbc.UpdateSoundField(id.ToString(), "Category", "WEATHER"));
+        Assert.Equal("WEATHER", dbc.getValueFromDB("category", id));
+        Assert.Single(FullTextSearch("category", "weather"));
+        Assert.Equal(0, dbc.UpdateSoundField(id.ToString(), "no_such_field", "x"));
+
+        dbc.Delete(new[] { id });
+        Assert.Equal(0, dbc.GetMaxRecordsOfDB());
+        Assert.Empty(FullTextSearch("description", "rain"));
+    }
+
+    [Fact]
+    public void AFileThatIsNotADatabaseIsRefused()
+    {
+        string junk = Path.Combine(dir, "notes.db");
+        File.WriteAllText(junk, new string('x', 4096));
+
+        Assert.False(dbc.Create(junk));
+        Assert.Equal(4096, new FileInfo(junk).Length);
+    }
+}
