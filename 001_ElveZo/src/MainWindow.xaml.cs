@@ -1170,6 +1170,52 @@ namespace ElveZo
             return Process.GetProcessesByName(name).Length > 0;
         }
 
+        /// <summary>
+        /// Files dropped on a group join it: their records (found among the results by folder and
+        /// name, else by name in the database) get the group.
+        /// </summary>
+        public void addFilesToGroup(string group, string[] files)
+        {
+            if (files == null || files.Length == 0)
+                return;
+            if (IsLite)
+            {
+                SetMark("Groups are NOT available in this Edition!");
+                return;
+            }
+            if (!ChkPrevileges("UPDATE", dbc))
+                return;
+            HashSet<string> paths = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
+            HashSet<string> found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            List<string> ids = new List<string>();
+            foreach (DataRow row in _SoundDataTable.Rows)
+            {
+                string folder = Convert.ToString(row["folder"]);
+                if (Encryption.IsEncrypt(folder))
+                    folder = Encryption.Decrypt(folder);
+                string path = Path.Combine(substPath(folder), Convert.ToString(row["filename"]));
+                if (!paths.Contains(path))
+                    continue;
+                ids.Add(Convert.ToString(row["id"]));
+                found.Add(path);
+                row["group"] = group;
+            }
+            foreach (string file in paths.Where(p => !found.Contains(p)))
+            {
+                DataRow record = dbc.getResultRecordByFileName(Path.GetFileName(file));
+                if (record != null)
+                    ids.Add(Convert.ToString(record["id"]));
+            }
+            if (ids.Count == 0)
+            {
+                SetMark("No Database Records for the Dropped Files!");
+                return;
+            }
+            dbc.updateFilesInSoundForGroup(ids.ToArray(), group, true);
+            setGroupColor();
+            SetMark(ids.Count + " file(s) added to Group '" + group + "'");
+        }
+
         #endregion Group colours and cover art
 
     }

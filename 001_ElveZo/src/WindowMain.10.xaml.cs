@@ -33,6 +33,8 @@ using Point = System.Windows.Point;
 using System.Net.Http.Headers;
 using System.Runtime.ConstrainedExecution;
 using System.Security.AccessControl;
+using System.Collections.Generic;
+using Ookii.Dialogs.Wpf;
 
 namespace ElveZo
 {
@@ -894,5 +896,131 @@ namespace ElveZo
             // stops.
             grdImport.Visibility = Visibility.Hidden;
         }
+
+        #region Import
+
+        /// <summary>
+        /// The running import, or null. Only one import runs at a time.
+        /// </summary>
+        public BackgroundWorker ImportWorker;
+
+        /// <summary>
+        /// Files imported since the last flush to the import record, and in the whole run.
+        /// </summary>
+        public int importedCount;
+        public int importedCountTotal;
+
+        /// <summary>
+        /// The import record (imports.idImport) that the running import adds to; 0 when none.
+        /// </summary>
+        public int idImport;
+
+        public WindowPleaseWait pleaseWaitWindow;
+        private bool isImportRowRunning;
+
+        /// <summary>
+        /// Set by WindowImport when an import was started from its dialog.
+        /// </summary>
+        public bool isFromImportWindow;
+
+        /// <summary>
+        /// The open-database worker of WindowMain.3 (OpenWorker_*).
+        /// </summary>
+        private BackgroundWorker OpenWorker;
+
+        /// <summary>
+        /// Set while rows of the results grid are dragged, so their drop back on the grid is
+        /// not taken as an import.
+        /// </summary>
+        private bool isResultsDrag;
+
+        /// <summary>
+        /// The import panel's Cancel without a running import stops the waveform building.
+        /// </summary>
+        private bool cancelBuildAllWaveForms;
+
+        /// <summary>
+        /// Ctrl+I: asks for a folder to import. The Lite edition imports it at once; the others
+        /// open the import dialog, which starts the import through importFiles.
+        /// </summary>
+        private void mnuImportFiles_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            if (ImportWorker != null && ImportWorker.IsBusy)
+            {
+                SetMark("Already Importing!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+            if (IsFreeEdition && CheckingMaxRecordsOfDB())
+                return;
+            if (!ChkPrevileges("INSERT", dbc, true))
+                return;
+
+            var dlg = new VistaFolderBrowserDialog();
+            dlg.Description = "Select a folder to import";
+            if (!string.IsNullOrEmpty(settings.ImportRecentPath) && Directory.Exists(settings.ImportRecentPath))
+                dlg.SelectedPath = settings.ImportRecentPath;
+            if (dlg.ShowDialog() != true)
+                return;
+
+            string folder = dlg.SelectedPath;
+            settings.ImportRecentPath = folder;
+            if (IsLite)
+            {
+                var importResults = new ImportResults();
+                importResults.ImportItems.Add(folder);
+                importResults.folder = folder;
+                StartImportWorker(importResults);
+            }
+            else
+            {
+                var window = new WindowImport(dbc, this, checkDropContent(new[] { folder }));
+                window.paths = new List<string> { folder };
+                window.ShowDialog(this);
+            }
+        }
+
+        /// <summary>
+        /// Called by WindowImport once the import record exists: imports the paths into it.
+        /// </summary>
+        public void importFiles(List<string> paths, WindowImport window, int idImport)
+        {
+            if (paths == null || paths.Count == 0)
+                return;
+            if (ImportWorker != null && ImportWorker.IsBusy)
+            {
+                SetMark("Already Importing!");
+                return;
+            }
+            this.idImport = idImport;
+            var importResults = new ImportResults();
+            foreach (string path in paths)
+                importResults.ImportItems.Add(path);
+            importResults.folder = paths[0];
+            importResults.IgnoreInjectorPlaybackRegions = settings.IgnoreInjectorPlaybackRegions;
+            importResults.LongPathsEnabled = settings.LongPathsEnabled;
+            _SoundPlayer.Pause();
+            StartImportWorker(importResults);
+        }
+
+        /// <summary>
+        /// The same start as a drop on the results grid: a new worker with its handlers, and the
+        /// import panel shown before it runs.
+        /// </summary>
+        private void StartImportWorker(ImportResults importResults)
+        {
+            ImportWorker = new BackgroundWorker();
+            ImportWorker.WorkerSupportsCancellation = true;
+            ImportWorker.WorkerReportsProgress = true;
+            ImportWorker.DoWork += ImportWorker_ImportSoundFiles;
+            ImportWorker.RunWorkerCompleted += ImportWorker_ImportSoundFilesCompleted;
+            ImportWorker.ProgressChanged += ImportWorker_ProgressChangedEventHandler;
+            grdImport.Visibility = Visibility.Visible;
+            ImportWorker.RunWorkerAsync(importResults);
+        }
+
+        #endregion
+
     }
 }

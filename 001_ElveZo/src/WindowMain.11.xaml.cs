@@ -11,6 +11,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Xml.Linq;
+using System.Linq;
+using System.Media;
+using Sid.Windows.Controls;
 using Application = System.Windows.Application;
 using Cursors = System.Windows.Input.Cursors;
 using Directory = System.IO.Directory;
@@ -968,5 +971,283 @@ namespace ElveZo
         }
 
         #endregion Dropdown
+
+        #region Databases
+
+        /// <summary>
+        /// After a database was created (true) or opened (false): the trees and the result list
+        /// follow the new database.
+        /// </summary>
+        public void NotifyDBChangeStatus(bool isCreated)
+        {
+            try
+            {
+                bNewDBSearch = true;
+                dimmedRecords = new List<string>();
+                lblResultsListDimmedRecords.Content = "(0)";
+                lblDBLocation.Content = Utils.TruncatePath(settings.strDatabase, 40);
+                lblDBLocation.ToolTip = settings.strDatabase;
+                ReadImports();
+                ReadGroups();
+                if (IsFreeEdition)
+                    GetTotalDBRecords(true);
+                ShowInfoStripMessage(isCreated ? "Database Created!" : "Database Changed!");
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "NotifyDBChangeStatus: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Shows the number of records of the open database; the Free edition also shows its
+        /// limit. Without force the label is only updated when it is shown.
+        /// </summary>
+        public void GetTotalDBRecords(bool force)
+        {
+            if (!force && freeDBInfo.Visibility != Visibility.Visible)
+                return;
+            int count = dbc.GetMaxRecordsOfDB();
+            if (IsFreeEdition)
+                freeDBInfo.Text = string.Format("{0} / {1} Records", count, maxRecords);
+            else
+                freeDBInfo.Text = string.Format("{0} Records", count);
+        }
+
+        /// <summary>
+        /// Full-text search needs the v_sound table; it is built when the open database lacks it.
+        /// </summary>
+        private void CheckFTSTable()
+        {
+            if (clsGetConnection.whichCon != "sqlite")
+                return;
+            if (dbc.ExistTable("v_sound", "table"))
+                return;
+            var waitWindow = new WindowPleaseWait();
+            waitWindow.Show();
+            try
+            {
+                dbc.CreateVirtualTable();
+            }
+            finally
+            {
+                waitWindow.Close();
+            }
+            ResetSubIndexMenuCheckState();
+            ShowInfoStripMessage(dbc.ExistTable("v_sound", "table") ? "Full Text Search Index Created!" : "Full Text Search Index NOT Created!");
+        }
+
+        /// <summary>
+        /// The last step of a hot swap: the connection of the chosen entry is open, and the index
+        /// menus, trees, VST rack and results follow it.
+        /// </summary>
+        private void LoadHotSwapDatabase()
+        {
+            try
+            {
+                if (!dbc.CheckIsAllColumnsExist())
+                    dbc.CorrectCoulmn();
+                if (clsGetConnection.whichCon == "sqlite")
+                    ResetSubIndexMenuCheckState();
+                _SoundDataTable.Rows.Clear();
+                _backSoundDataTable.Rows.Clear();
+                NotifyDBChangeStatus(false);
+                FillResults(false);
+                if (IsFreeEdition)
+                    CheckingMaxRecordsOfDB();
+                ShowInfoStripMessage("Database Loaded!!");
+            }
+            catch (Exception ex)
+            {
+                ShowError("LoadHotSwapDatabase", ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Makes the first entry of the database list the current database after the current one
+        /// left the list; with an empty list the results are cleared.
+        /// </summary>
+        private void OpenFirstMRUDatabase()
+        {
+            cmbDBHotSwap.Items.Refresh();
+            if (settings.MRUDatabases.Count == 0)
+            {
+                settings.strDatabase = "";
+                lblDBHotSwap.Content = "";
+                lblDBLocation.Content = "";
+                _SoundDataTable.Rows.Clear();
+                return;
+            }
+            cmbDBHotSwapItem first = settings.MRUDatabases[0];
+            if (first.Name.StartsWith("(S)"))
+            {
+                cmbDBHotSwap.SelectedIndex = 0;
+                return;
+            }
+            clsGetConnection.whichCon = "sqlite";
+            OpenDatabase(first.Path);
+            NotifyDBChangeStatus(false);
+        }
+
+        /// <summary>
+        /// "Remove Database from List" of a right-clicked entry: the entry leaves the list, the
+        /// file stays.
+        /// </summary>
+        private void RemoveCurrentDBFromList(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            string path = settings.strRightClickSelectedDatabase;
+            int index = settings.MRUDatabases.FindIndex(x => string.Compare(x.Path, path, StringComparison.OrdinalIgnoreCase) == 0);
+            if (index < 0)
+                return;
+            settings.MRUDatabases.RemoveAt(index);
+            if (string.Compare(path, settings.strDatabase, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                if (dbc != null)
+                    dbc.Close(0);
+                OpenFirstMRUDatabase();
+            }
+            else
+            {
+                isRecallHotswapChanged = false;
+                cmbDBHotSwap.Items.Refresh();
+                cmbDBHotSwap.SelectedIndex = settings.MRUDatabases.FindIndex(x => x.Path == settings.strDatabase);
+                isRecallHotswapChanged = true;
+            }
+            ShowInfoStripMessage("Removed from List!");
+        }
+
+        /// <summary>
+        /// Deletes every sound and import of the current local database; groups are kept.
+        /// </summary>
+        private void mnuClearDatabaseRecords_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            _SoundPlayer.Pause();
+            if (!ChkPrevileges("DELETE", dbc, true))
+                return;
+            if (ShowQuestion("\r\nDo you want to clear ALL records of the current Database?", settings.strDatabase) != TaskDialogResult.Yes)
+                return;
+            string prefix = dbc.IsMemoryDB() ? "ATable." : "";
+            dbc.ExecuteQuery("DELETE FROM " + prefix + "imports_sound", null);
+            dbc.ExecuteQuery("DELETE FROM " + prefix + "sound", null);
+            dbc.ExecuteQuery("DELETE FROM " + prefix + "imports", null);
+            _SoundDataTable.Rows.Clear();
+            _backSoundDataTable.Rows.Clear();
+            ReadImports();
+            FillResults(false, 0);
+            ShowInfoStripMessage("Database Cleared!");
+        }
+
+        /// <summary>
+        /// Drops the local entries of the database list whose file no longer exists.
+        /// </summary>
+        private void mnuCleanupBrokenDBLinks_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            int removed = settings.MRUDatabases.RemoveAll(x => !x.Name.StartsWith("(S)") && !File.Exists(x.Path));
+            if (settings.MRUDatabases.All(x => x.Path != settings.strDatabase))
+            {
+                OpenFirstMRUDatabase();
+            }
+            else
+            {
+                isRecallHotswapChanged = false;
+                cmbDBHotSwap.Items.Refresh();
+                cmbDBHotSwap.SelectedIndex = settings.MRUDatabases.FindIndex(x => x.Path == settings.strDatabase);
+                isRecallHotswapChanged = true;
+            }
+            ShowInfoStripMessage(removed + " Missing Database(s) Removed!");
+        }
+
+        /// <summary>
+        /// Takes the current database out of the list (the file stays) and opens the first entry
+        /// left.
+        /// </summary>
+        private void mnuRemoveCurrentDatabase_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            if (ShowQuestion("\r\nDo you want to remove the current Database from the list?", settings.strDatabase) != TaskDialogResult.Yes)
+                return;
+            settings.MRUDatabases.RemoveAll(x => string.Compare(x.Path, settings.strDatabase, StringComparison.OrdinalIgnoreCase) == 0);
+            if (dbc != null)
+                dbc.Close(0);
+            OpenFirstMRUDatabase();
+        }
+
+        /// <summary>
+        /// With the backup option on, the current local database is copied to the Backups folder
+        /// when the newest copy is nBackupDay days old or older.
+        /// </summary>
+        private void BackupDB()
+        {
+            try
+            {
+                string source = settings.strDatabase;
+                if (string.IsNullOrEmpty(source) || source.StartsWith("(S)") || !File.Exists(source))
+                    return;
+                string backupFolder = Path.Combine(GetMyDocPath(), "Backups");
+                Directory.CreateDirectory(backupFolder);
+                string name = Path.GetFileNameWithoutExtension(source);
+                DateTime newest = Directory.GetFiles(backupFolder, name + "_*.db")
+                    .Select(f => File.GetLastWriteTime(f))
+                    .DefaultIfEmpty(DateTime.MinValue)
+                    .Max();
+                if ((DateTime.Now - newest).TotalDays < settings.nBackupDay)
+                    return;
+                string target = CreateUniqueFilename(Path.Combine(backupFolder, name + "_" + DateTime.Now.ToString("yyyyMMdd") + ".db"));
+                File.Copy(source, target, false);
+                Utils.LogWrite(LogEventType.Information, "BackupDB: " + target);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "BackupDB: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// F7: picks a database file and opens WindowImportDatabase, which adds its records to
+        /// the current database as a new import.
+        /// </summary>
+        private void mnuImportExportDatabase_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            _SoundPlayer.Pause();
+            if (!ChkPrevileges("INSERT", dbc, true))
+                return;
+            var dlg = new OpenFileDialog();
+            dlg.Filter = "Database files (*.db)|*.db|All files (*.*)|*.*";
+            dlg.Title = "Select the Database to Import";
+            if (dlg.ShowDialog() != true)
+                return;
+            if (string.Compare(dlg.FileName, settings.strDatabase, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                SetMark("This is the current Database!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+            var window = new WindowImportDatabase();
+            window.completeDBPath = dlg.FileName;
+            window.Owner = this;
+            window.ShowDialog();
+        }
+
+        /// <summary>
+        /// "Upload Database to Server": the current local database goes to the connected server.
+        /// </summary>
+        private void mnuUploadCurrentDatabase_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            _SoundPlayer.Pause();
+            if (settings.strDatabase.StartsWith("(S)"))
+            {
+                ShowMessage(LogEventType.Information, "Upload Database", "The current Database is already a Server Database.", null);
+                return;
+            }
+            UploadDatabase();
+        }
+
+        #endregion
+
     }
 }

@@ -11,6 +11,7 @@ using System.Windows.Input;
 using Un4seen.Bass;
 using ElveZo.Chunks;
 using ElveZo.Chunks.Writers;
+using System.Media;
 
 
 
@@ -1212,6 +1213,132 @@ namespace ElveZo
         }
 
         #endregion Search indexes
+
+        #region Taglist
+
+        private Point startDragPoint;
+
+        /// <summary>
+        /// T adds the current sound, Ctrl+T every selected sound, to the taglist (checked, once
+        /// each).
+        /// </summary>
+        private void AddToTaglist(bool allSelected)
+        {
+            if (taglistFiles == null)
+            {
+                taglistFiles = CreateTagListTable();
+                lstTaglist.DataContext = taglistFiles;
+            }
+            List<SelectedRow> rows = allSelected ? GetFilesInfo() : new List<SelectedRow> { GetFileInfo() };
+            int added = 0;
+            foreach (SelectedRow row in rows)
+            {
+                if (row == null || string.IsNullOrEmpty(row.sSourceFilename))
+                    continue;
+                string fullPath = row.sFullPath;
+                bool exists = taglistFiles.Rows.Cast<DataRow>().Any(r => string.Compare(r["Name"].ToString().Trim(), fullPath.Trim(), StringComparison.OrdinalIgnoreCase) == 0);
+                if (exists)
+                    continue;
+                DataRow newRow = taglistFiles.NewRow();
+                newRow["_"] = true;
+                newRow["Name"] = fullPath;
+                newRow["Description"] = row.sDescription;
+                newRow["Length"] = row.id > 0 ? dbc.getValueFromDB("length", row.id) : "";
+                newRow["Channels"] = row.channels.ToString();
+                taglistFiles.Rows.Add(newRow);
+                added++;
+            }
+            taglistFiles.AcceptChanges();
+            TagListCount();
+            ShowInfoStripMessage(added > 0 ? "Added to Taglist!" : "Already in Taglist!");
+        }
+
+        /// <summary>
+        /// Shows checked / total entries of the taglist.
+        /// </summary>
+        private void TagListCount()
+        {
+            int total = taglistFiles == null ? 0 : taglistFiles.Rows.Count;
+            int tagged = taglistFiles == null ? 0 : taglistFiles.Rows.Cast<DataRow>().Count(r => r.RowState != DataRowState.Deleted && r["_"] != DBNull.Value && Convert.ToBoolean(r["_"]));
+            lblTaglistCount.Content = string.Format("{0} / {1}", tagged, total);
+            lblTaglistCount.Visibility = total > 0 ? Visibility.Visible : Visibility.Hidden;
+        }
+
+        /// <summary>
+        /// Prepares the taglist menu before it is shown: playback pauses, an entry is selected
+        /// so the menu acts on something, and the count is current.
+        /// </summary>
+        private void btnTaglistActions_Click(object sender, RoutedEventArgs e)
+        {
+            _SoundPlayer.Pause();
+            if (lstTaglist.SelectedItems.Count == 0 && lstTaglist.Items.Count > 0)
+                lstTaglist.SelectedIndex = 0;
+            grdMenuTaglist.Visibility = Visibility.Visible;
+            TagListCount();
+        }
+
+        /// <summary>
+        /// The checked taglist entries whose file exists, as rows to transfer.
+        /// </summary>
+        private List<SelectedRow> TaglistCheckedRows()
+        {
+            var rows = new List<SelectedRow>();
+            if (taglistFiles == null)
+                return rows;
+            foreach (DataRow row in taglistFiles.Rows)
+            {
+                if (row["_"] == DBNull.Value || !Convert.ToBoolean(row["_"]))
+                    continue;
+                string fullPath = row["Name"].ToString().Trim();
+                if (!File.Exists(fullPath))
+                    continue;
+                var item = new SelectedRow();
+                item.sFolder = Path.GetDirectoryName(fullPath);
+                item.sSourceFilename = Path.GetFileName(fullPath);
+                item.sDescription = row["Description"].ToString();
+                int channels;
+                if (int.TryParse(row["Channels"].ToString(), out channels))
+                    item.channels = channels;
+                item.getSampleRate();
+                rows.Add(item);
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// Shift+S: spots the checked taglist entries.
+        /// </summary>
+        private void mnuTaglistSpotCheckedToTrack_Click(object sender, RoutedEventArgs e)
+        {
+            HideMenuTaglist_BeginStoryboard.Storyboard.Begin();
+            List<SelectedRow> rows = TaglistCheckedRows();
+            if (rows.Count == 0)
+            {
+                SetMark("Nothing Checked in Taglist!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+            SpotToTrack(rows);
+        }
+
+        /// <summary>
+        /// Shift+X: transfers the checked taglist entries to the pool / bin.
+        /// </summary>
+        private void mnuTaglistXferCheckedToPool_Click(object sender, RoutedEventArgs e)
+        {
+            HideMenuTaglist_BeginStoryboard.Storyboard.Begin();
+            List<SelectedRow> rows = TaglistCheckedRows();
+            if (rows.Count == 0)
+            {
+                SetMark("Nothing Checked in Taglist!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+            XferToPool(rows);
+        }
+
+        #endregion
+
 
     }
 }

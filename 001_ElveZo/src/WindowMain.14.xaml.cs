@@ -10,6 +10,12 @@ using Path = System.IO.Path;
 using System.Windows.Threading;
 using Un4seen.Bass;
 using System.Diagnostics;
+using System.Collections.Generic;
+using System.Linq;
+using System.Media;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace ElveZo
 {
@@ -1030,5 +1036,714 @@ namespace ElveZo
             if (bWriteResult == false) return "";
             return resampleFile;
         }
+
+        #region Editors: Pro Tools, Nuendo/Cubase, REAPER
+
+        /// <summary>
+        /// Transfers to the Pro Tools bin only (no track); read by WindowPTSplitProgress.
+        /// </summary>
+        public bool XfertoPTBinOnly;
+
+        /// <summary>
+        /// Reference files: the sources are spotted, nothing is copied.
+        /// </summary>
+        private bool isRFWP;
+
+        private Timer reaperTimer;
+
+        /// <summary>
+        /// Local ports of the ElveZo plug-ins in Nuendo/Cubase (SKI) and REAPER (RPI).
+        /// </summary>
+        private readonly int nuendo_Port = 12102;
+        private readonly int reaper_Port = 12103;
+
+        private TcpClient nuendoClient;
+
+        [DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>
+        /// S: copies the selection (or the given rows) and spots the copies to the target
+        /// program's track.
+        /// </summary>
+        private void SpotToTrack(List<SelectedRow> rows = null)
+        {
+            IsSpotting = true;
+            IsXfering = false;
+            CopyRowsOrSelection(rows);
+            if (windowTransfer == null)
+                IsSpotting = false;
+        }
+
+        /// <summary>
+        /// Given rows (the checked taglist entries) are queued directly; without rows the
+        /// selection goes through CopyFile with its checks.
+        /// </summary>
+        private void CopyRowsOrSelection(List<SelectedRow> rows)
+        {
+            if (rows == null)
+            {
+                CopyFile();
+                return;
+            }
+            ClearAllQueues();
+            foreach (SelectedRow row in rows)
+                CopyFileToTransferPath(row);
+            CreateTransferWindow();
+        }
+
+        /// <summary>
+        /// X: copies the selection (or the given rows) into the target program's pool / bin.
+        /// </summary>
+        private void XferToPool(List<SelectedRow> rows = null)
+        {
+            IsXfering = true;
+            IsSpotting = false;
+            XfertoPTBinOnly = true;
+            CopyRowsOrSelection(rows);
+            if (windowTransfer == null)
+                IsXfering = false;
+        }
+
+        /// <summary>
+        /// Hands the copies in the spot queues to the running target program.
+        /// </summary>
+        private void SendToTargetApp(string[] files)
+        {
+            TargetApp ta = RegionSpotting();
+            string proc = ta.sTargetAppProc.ToLower();
+            if (proc.Contains("nuendo") || proc.Contains("cubase"))
+            {
+                if (IsSpotting)
+                    SpotNuendo(files);
+                else
+                    ShowInfoStripMessage("File(s) XFERed!!");
+            }
+            else if (proc == "reaper")
+            {
+                if (IsSpotting)
+                    SpotReaper(files);
+                else
+                    XferToReaper(files);
+            }
+            else if (proc == "protools")
+            {
+                var parms = new PTSplitParams();
+                bool zoomed = IsSpotting && chkSpotWithHandles.IsChecked && isRegion();
+                string[] descriptions = descriptionsToSpot.ToArray();
+                for (int i = 0; i < files.Length; i++)
+                {
+                    parms.items.Add(new PTSplitParams.Item
+                    {
+                        Name = files[i],
+                        Description = i < descriptions.Length ? descriptions[i] : Path.GetFileNameWithoutExtension(files[i]),
+                        Zoomed = zoomed,
+                        RegionStart = zoomed ? _rangeStart : 0,
+                        RegionEnd = zoomed ? _rangeEnd : 0
+                    });
+                }
+                if (!IsSpotting)
+                    XfertoPTBinOnly = true;
+                var window = new WindowPTSplitProgress(ref parms);
+                window.Owner = this;
+                window.ShowDialog();
+                XfertoPTBinOnly = false;
+            }
+            else
+            {
+                SetMark("No Target Application Running!");
+                SystemSounds.Beep.Play();
+            }
+        }
+
+        /// <summary>
+        /// Finds the program to spot to among the running processes: the one named in
+        /// settings.AppName when it runs, else the first of Pro Tools, Nuendo, Cubase, REAPER,
+        /// Premiere Pro. The process name found is kept in settings.AppName.
+        /// </summary>
+        private TargetApp RegionSpotting()
+        {
+            var ta = new TargetApp();
+            string[] processNames = Process.GetProcesses().Select(p => p.ProcessName).ToArray();
+            string found = null;
+            if (!string.IsNullOrEmpty(settings.AppName))
+                found = processNames.FirstOrDefault(p => string.Compare(p, settings.AppName, StringComparison.OrdinalIgnoreCase) == 0);
+            if (found == null)
+            {
+                string[] known = { "protools", "nuendo", "cubase", "reaper", "adobe premiere pro" };
+                foreach (string name in known)
+                {
+                    found = processNames.FirstOrDefault(p => p.ToLower().StartsWith(name));
+                    if (found != null)
+                        break;
+                }
+            }
+            if (found == null)
+                return ta;
+
+            ta.sTargetAppProc = found;
+            string lower = found.ToLower();
+            if (lower.StartsWith("protools"))
+            {
+                ta.sTargetApp = "Pro Tools";
+                ta.sImportPoolEng = "Import Audio";
+                ta.sImportPoolDeutsch = "Audio importieren";
+            }
+            else if (lower.StartsWith("nuendo"))
+                ta.sTargetApp = "Nuendo";
+            else if (lower.StartsWith("cubase"))
+                ta.sTargetApp = "Cubase";
+            else if (lower.StartsWith("reaper"))
+                ta.sTargetApp = "REAPER";
+            else
+                ta.sTargetApp = "Premiere Pro";
+            settings.AppName = found;
+            return ta;
+        }
+
+        /// <summary>
+        /// Handles of the spot: the region start moved back by the handle length chosen in
+        /// cmbHandles (its items start with the seconds), in seconds of the source.
+        /// </summary>
+        private double GetHandleSeconds()
+        {
+            double handle = 0;
+            if (cmbHandles.SelectedItem != null)
+            {
+                string text = cmbHandles.SelectedItem is ComboBoxItem cbi ? Convert.ToString(cbi.Content) : cmbHandles.SelectedItem.ToString();
+                string number = new string(text.TakeWhile(c => char.IsDigit(c) || c == '.' || c == ',').ToArray()).Replace(',', '.');
+                double.TryParse(number, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out handle);
+            }
+            double regionStart = _SoundPlayer.Streams[0] != 0 ? Bass.BASS_ChannelBytes2Seconds(_SoundPlayer.Streams[0], Math.Max(_zoomStartBytes, 0)) : 0;
+            return regionStart - handle;
+        }
+
+        /// <summary>
+        /// Positions taken from the source are read on the copy, which has the transfer rate:
+        /// this ratio maps them back (transfer rate / source rate).
+        /// </summary>
+        private double FileRatio()
+        {
+            long sourceRate = GetFileInfo().samplerate;
+            if (sourceRate <= 0)
+                return 1.0;
+            return GetTransferSampleRate() / (double)sourceRate;
+        }
+
+        /// <summary>
+        /// Spotting with handles needs a region; without one the whole file is spotted.
+        /// </summary>
+        private bool SpotCheck(bool spotWithHandles)
+        {
+            if (spotWithHandles && !isRegion())
+            {
+                ShowInfoStripMessage("No Region: Spotting without Handles");
+                return false;
+            }
+            return spotWithHandles;
+        }
+
+        /// <summary>
+        /// The sample rate files are written at: the rate of the sound loaded in the player (its
+        /// source, before tempo and pitch), 48000 when none is loaded.
+        /// </summary>
+        public int GetTransferSampleRate()
+        {
+            if (_SoundPlayer != null && _SoundPlayer.StreamsTempo != null && _SoundPlayer.StreamsTempo[0] != 0)
+            {
+                BASS_CHANNELINFO info = Bass.BASS_ChannelGetInfo(_SoundPlayer.StreamsTempo[0]);
+                if (info != null && info.freq > 0)
+                    return info.freq;
+            }
+            return 48000;
+        }
+
+        /// <summary>
+        /// Brings the target program's main window to the front.
+        /// </summary>
+        private void BringToForeground()
+        {
+            TargetApp ta = RegionSpotting();
+            if (ta.sTargetAppProc.Length == 0)
+                return;
+            foreach (Process p in Process.GetProcessesByName(ta.sTargetAppProc))
+            {
+                if (p.MainWindowHandle != IntPtr.Zero)
+                {
+                    SetForegroundWindow(p.MainWindowHandle);
+                    break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends one command line to the SKI plug-in in Nuendo/Cubase and returns its answer
+        /// line ("ok" or an error). The connection stays open for the next file until
+        /// HangUpNuendo; "" when the plug-in does not answer.
+        /// </summary>
+        private string CallNuendo(string spotFiles)
+        {
+            NuendoLockInput.WaitOne();
+            try
+            {
+                if (nuendoClient == null || !nuendoClient.Connected)
+                {
+                    nuendoClient = new TcpClient();
+                    nuendoClient.Connect("127.0.0.1", nuendo_Port);
+                    nuendoClient.ReceiveTimeout = 10000;
+                }
+                return SendLine(nuendoClient, spotFiles);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "CallNuendo: " + ex.Message);
+                HangUpNuendo();
+                return "";
+            }
+            finally
+            {
+                NuendoLockInput.ReleaseMutex();
+            }
+        }
+
+        /// <summary>
+        /// Ends the connection to the SKI plug-in.
+        /// </summary>
+        private void HangUpNuendo()
+        {
+            if (nuendoClient == null)
+                return;
+            try
+            {
+                nuendoClient.Close();
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Warning, "HangUpNuendo: " + ex.Message);
+            }
+            nuendoClient = null;
+        }
+
+        /// <summary>
+        /// Sends one command line to the RPI plug-in in REAPER and returns its answer line; ""
+        /// when REAPER does not answer.
+        /// </summary>
+        private string CallReaper(string spotFiles)
+        {
+            ReaperLockInput.WaitOne();
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect("127.0.0.1", reaper_Port);
+                    client.ReceiveTimeout = 10000;
+                    return SendLine(client, spotFiles);
+                }
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "CallReaper: " + ex.Message);
+                return "";
+            }
+            finally
+            {
+                ReaperLockInput.ReleaseMutex();
+            }
+        }
+
+        /// <summary>
+        /// One UTF-8 line out, one line back.
+        /// </summary>
+        private static string SendLine(TcpClient client, string line)
+        {
+            NetworkStream stream = client.GetStream();
+            byte[] data = Encoding.UTF8.GetBytes(line.Replace("\n", " ") + "\n");
+            stream.Write(data, 0, data.Length);
+            var answer = new List<byte>();
+            int b;
+            while ((b = stream.ReadByte()) != -1 && b != '\n')
+                answer.Add((byte)b);
+            return Encoding.UTF8.GetString(answer.ToArray()).TrimEnd('\r');
+        }
+
+        /// <summary>
+        /// With auto-switching paths the transfer folder follows the REAPER project: its own
+        /// folder when following the session folder, else its Audio folder.
+        /// </summary>
+        private void ReadPath()
+        {
+            if (string.IsNullOrEmpty(ReaperProject))
+                return;
+            string folder = Path.GetDirectoryName(ReaperProject);
+            if (string.IsNullOrEmpty(folder))
+                return;
+            string path = chkFollowSessionFolder.IsChecked == true ? folder : Path.Combine(folder, "Audio");
+            if (string.Compare(path, settings.strTransferPath, StringComparison.OrdinalIgnoreCase) == 0)
+                return;
+            settings.strTransferPath = path;
+            FinalizeTransferPath(true);
+        }
+
+        /// <summary>
+        /// Checked/Unchecked of chkAutoSwitchingPaths and chkFollowSessionFolder: the REAPER
+        /// session poll starts or stops with them.
+        /// </summary>
+        private void chkReaperSession_Changed(object sender, RoutedEventArgs e)
+        {
+            ReaperTimerStart();
+            if (chkAutoSwitchingPaths.IsChecked != true && chkFollowSessionFolder.IsChecked != true)
+                ReaperTimerStop();
+        }
+
+        /// <summary>
+        /// Shift+H / menu: spot with handles on.
+        /// </summary>
+        private void chkHandles_Checked(object sender, RoutedEventArgs e)
+        {
+            chkHandles.IsChecked = true;
+            chkSpotWithHandles.IsChecked = true;
+            SetMark("Spot with Handles ON");
+        }
+
+        private void chkHandles_Unchecked(object sender, RoutedEventArgs e)
+        {
+            chkHandles.IsChecked = false;
+            chkSpotWithHandles.IsChecked = false;
+            SetMark("Spot with Handles OFF");
+        }
+
+        /// <summary>
+        /// Shift+I / menu: several files are spotted one after the other on one track.
+        /// </summary>
+        private void chkInLine_Checked(object sender, RoutedEventArgs e)
+        {
+            chkInLine.IsChecked = true;
+            chkSpotInLine.IsChecked = true;
+            SetMark("Spot In-line ON");
+        }
+
+        private void chkInLine_Unchecked(object sender, RoutedEventArgs e)
+        {
+            chkInLine.IsChecked = false;
+            chkSpotInLine.IsChecked = false;
+            SetMark("Spot In-line OFF");
+        }
+
+        /// <summary>
+        /// Shift+R / menu: reference files, the sources are spotted without a copy.
+        /// </summary>
+        private void mnuRFWP_Checked(object sender, RoutedEventArgs e)
+        {
+            chkReference.IsChecked = true;
+            isRFWP = true;
+            if (!settings.NoShowRFWPInfo)
+            {
+                ShowMessage(LogEventType.Information, "Reference Files", "Spotting and transferring now use the original files in place; nothing is copied to the Transfer Path.", null);
+                settings.NoShowRFWPInfo = true;
+            }
+            SetMark("Reference Files ON");
+        }
+
+        private void mnuRFWP_Unchecked(object sender, RoutedEventArgs e)
+        {
+            chkReference.IsChecked = false;
+            isRFWP = false;
+            SetMark("Reference Files OFF");
+        }
+
+        #endregion
+
+        #region Wwise
+
+        /// <summary>
+        /// Port of the Wwise authoring API on this machine.
+        /// </summary>
+        public int WWise_Port = 8080;
+
+        private bool IsWwiseConnected;
+        private bool IsWwiseRecall;
+        private bool IsWwiseTransfer;
+
+        /// <summary>
+        /// Set by the Peek tree before a transfer that replaces the child of m_updateObjectGUID.
+        /// </summary>
+        public bool m_bWwiseObjectUpdate;
+
+        private SelectedRow _ritemForWwiseRecall;
+
+        /// <summary>
+        /// The ElveZo bridge to the Wwise authoring API (a native library beside the program).
+        /// </summary>
+        private static class BHWaapiNative
+        {
+            [DllImport("BH_Waapi.dll", EntryPoint = "BH_Waapi_Connect", CallingConvention = CallingConvention.Cdecl)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool Connect(int port);
+
+            [DllImport("BH_Waapi.dll", EntryPoint = "BH_Waapi_GetProjectName", CallingConvention = CallingConvention.Cdecl)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool GetProjectName(ref MyProjectInfo info);
+
+            [DllImport("BH_Waapi.dll", EntryPoint = "BH_Waapi_GetSelectedObject", CallingConvention = CallingConvention.Cdecl)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool GetSelectedObject(ref MyObject obj);
+
+            [DllImport("BH_Waapi.dll", EntryPoint = "BH_Waapi_CreateObject", CallingConvention = CallingConvention.Cdecl)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool CreateObject(ref MyCreateObject obj);
+
+            [DllImport("BH_Waapi.dll", EntryPoint = "BH_Waapi_ImportAudio", CallingConvention = CallingConvention.Cdecl)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool ImportAudio(ref MyImportingObject obj);
+
+            [DllImport("BH_Waapi.dll", EntryPoint = "BH_Waapi_GetProperty", CallingConvention = CallingConvention.Cdecl)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool GetProperty(ref MyProperty property);
+
+            [DllImport("BH_Waapi.dll", EntryPoint = "BH_Waapi_DeleteObject", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+            [return: MarshalAs(UnmanagedType.Bool)]
+            public static extern bool DeleteObject(string guid);
+        }
+
+        private bool IsRunningWwise()
+        {
+            return Process.GetProcessesByName("Wwise").Length > 0 || Process.GetProcessesByName("WwiseConsole").Length > 0;
+        }
+
+        /// <summary>
+        /// Connects to Wwise; false when the bridge library is missing or Wwise does not answer.
+        /// </summary>
+        private bool BH_Waapi_Connect(int port)
+        {
+            try
+            {
+                return BHWaapiNative.Connect(port);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Warning, "BH_Waapi_Connect: " + ex.Message);
+                return false;
+            }
+        }
+
+        private bool BH_Waapi_GetProjectName(ref MyProjectInfo info)
+        {
+            try
+            {
+                return BHWaapiNative.GetProjectName(ref info);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Warning, "BH_Waapi_GetProjectName: " + ex.Message);
+                IsWwiseConnected = false;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Connects when not yet connected; beeps and tells when Wwise cannot be reached.
+        /// </summary>
+        private bool EnsureWwiseConnected()
+        {
+            if (IsWwiseConnected)
+                return true;
+            if (IsRunningWwise() && BH_Waapi_Connect(WWise_Port))
+            {
+                IsWwiseConnected = true;
+                return true;
+            }
+            SystemSounds.Beep.Play();
+            SetMark("Failed to Connect to Wwise!");
+            return false;
+        }
+
+        /// <summary>
+        /// Ctrl+E: the selected sounds are copied to the transfer folder and imported into the
+        /// object selected in Wwise (or, for an update from the Peek tree, into
+        /// m_updateObjectGUID).
+        /// </summary>
+        public void menuItemWwiseTransfer_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            if (IsFreeEdition)
+            {
+                SetMark("Wwise Transfer is NOT available in the Free Edition!");
+                m_bWwiseObjectUpdate = false;
+                return;
+            }
+            if (!EnsureWwiseConnected())
+            {
+                m_bWwiseObjectUpdate = false;
+                return;
+            }
+            _SoundPlayer.Pause();
+            IsWwiseTransfer = true;
+            CopyFile();
+            if (windowTransfer == null)
+            {
+                IsWwiseTransfer = false;
+                EndWwiseTransfer();
+            }
+        }
+
+        /// <summary>
+        /// Imports the copies into Wwise: one new Sound object each, under the target object,
+        /// remembered in the Peek tree's Wwise branch.
+        /// </summary>
+        private void ImportIntoWwise(string[] files)
+        {
+            var project = new MyProjectInfo();
+            if (!BH_Waapi_GetProjectName(ref project))
+            {
+                SetMark("No Wwise Project Open!");
+                return;
+            }
+            m_curWwiseProject = project.name;
+            string parentGuid = m_bWwiseObjectUpdate ? m_updateObjectGUID : "";
+            if (parentGuid.Length == 0)
+            {
+                var selected = new MyObject();
+                try
+                {
+                    if (!BHWaapiNative.GetSelectedObject(ref selected) || string.IsNullOrEmpty(selected.guid))
+                    {
+                        SetMark("Select a Wwise Object first!");
+                        return;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "ImportIntoWwise: " + ex.Message);
+                    return;
+                }
+                parentGuid = selected.guid;
+            }
+
+            int imported = 0;
+            foreach (string file in files)
+            {
+                try
+                {
+                    var create = new MyCreateObject { parent = parentGuid, name = Path.GetFileNameWithoutExtension(file), return_guid = "" };
+                    if (!BHWaapiNative.CreateObject(ref create))
+                        continue;
+                    var import = new MyImportingObject { guid = create.return_guid, name = create.name, path = file, metadata = "" };
+                    if (!BHWaapiNative.ImportAudio(ref import))
+                        continue;
+                    storedTransferedFile xfer = settings.RecentTransferedFiles.Values.LastOrDefault(x => string.Compare(x.sDstFile, file, StringComparison.OrdinalIgnoreCase) == 0);
+                    string src = xfer != null ? xfer.sSrcFile : file;
+                    if (m_bWwiseObjectUpdate)
+                        ptH.UpdateWwiseObjectItem(src, Path.GetFileName(file), Path.GetDirectoryName(file), parentGuid, project.name, create.return_guid);
+                    else
+                        ptH.AddWwiseObjectItem(src, Path.GetFileName(file), Path.GetDirectoryName(file), parentGuid, project.name, create.return_guid);
+                    imported++;
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "ImportIntoWwise: " + ex.Message);
+                }
+            }
+            ShowInfoStripMessage(imported > 0 ? "Transferred to Wwise!" : "Wwise Transfer Failed!");
+        }
+
+        private void EndWwiseTransfer()
+        {
+            m_bWwiseObjectUpdate = false;
+            m_updateObjectGUID = "";
+        }
+
+        /// <summary>
+        /// Deletes a Wwise object that ElveZo created.
+        /// </summary>
+        public void deleteWwiseObject(string guid)
+        {
+            if (string.IsNullOrEmpty(guid) || !EnsureWwiseConnected())
+                return;
+            try
+            {
+                if (!BHWaapiNative.DeleteObject(guid))
+                    Utils.LogWrite(LogEventType.Warning, "deleteWwiseObject: not deleted " + guid);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "deleteWwiseObject: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Reads the trim and fade settings of a recalled Wwise object.
+        /// </summary>
+        private void readPropertyFromWwiseObject(string guid)
+        {
+            m_preRecallGUID = guid;
+            double value;
+            m_trimBegin = ReadWwiseProperty(guid, "TrimBegin", out value) ? value : -1;
+            m_trimEnd = ReadWwiseProperty(guid, "TrimEnd", out value) ? value : -1;
+            m_fadeInShape = ReadWwiseProperty(guid, "FadeInShape", out value) ? (int)value : -1;
+            m_fadeOutShape = ReadWwiseProperty(guid, "FadeOutShape", out value) ? (int)value : -1;
+            if (m_trimBegin >= 0 && m_trimEnd > m_trimBegin)
+                SetMark(string.Format("Wwise Trim {0:0.00} - {1:0.00}", m_trimBegin, m_trimEnd));
+        }
+
+        private bool ReadWwiseProperty(string guid, string name, out double value)
+        {
+            value = 0;
+            try
+            {
+                var property = new MyProperty { guid = guid, name = name, value = "" };
+                return BHWaapiNative.GetProperty(ref property)
+                    && double.TryParse(property.value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Warning, "readPropertyFromWwiseObject: " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A second launch from Wwise passes object GUIDs: the first one ElveZo knows is
+        /// recalled (its source is previewed and its trims read).
+        /// </summary>
+        public void RecallWwiseObjectFromWwise(IList<string> args)
+        {
+            if (args == null)
+                return;
+            Dispatcher.Invoke(new Action(() =>
+            {
+                foreach (string arg in args)
+                {
+                    string guid = arg.Trim();
+                    Guid parsed;
+                    if (!Guid.TryParse(guid.Trim('{', '}'), out parsed))
+                        continue;
+                    storedWwiseObjectItem item = settings.WwiseObjectItems.Values.FirstOrDefault(x =>
+                        string.Compare(x.sGUID, guid, StringComparison.OrdinalIgnoreCase) == 0 ||
+                        string.Compare(x.sChildGUID, guid, StringComparison.OrdinalIgnoreCase) == 0);
+                    if (item == null || !File.Exists(item.sSrcFile))
+                        continue;
+
+                    Activate();
+                    _SoundPlayer.Stop();
+                    var fi = new FileInfo(item.sSrcFile);
+                    _ritemForWwiseRecall = new SelectedRow();
+                    _ritemForWwiseRecall.sFolder = fi.DirectoryName;
+                    _ritemForWwiseRecall.sSourceFilename = fi.Name;
+                    _ritemForWwiseRecall.sDescription = Path.GetFileNameWithoutExtension(fi.Name);
+                    _ritemForWwiseRecall.getSampleRate();
+                    _bCopiedToTransfer = true;
+                    IsExtracted = IsReversed = false;
+                    TabState = 7;
+                    IsWwiseRecall = true;
+                    dgdGlobalRowChanged(_ritemForWwiseRecall);
+                    if (EnsureWwiseConnected())
+                        readPropertyFromWwiseObject(item.sGUID);
+                    break;
+                }
+            }));
+        }
+
+        #endregion
+
     }
 }

@@ -18,6 +18,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Vst;
+using System.Diagnostics;
 
 
 namespace ElveZo
@@ -894,5 +895,98 @@ namespace ElveZo
             iSoloed = 4;
             UpdateMatrix("");
         }
+
+        #region Frame, menus, keyboard
+
+        /// <summary>
+        /// The WinForms wrapper of this window (for WinForms dialogs and SendKeys).
+        /// </summary>
+        private System.Windows.Forms.Control winForm;
+
+        /// <summary>
+        /// Closes the main-menu panel and its sub menus.
+        /// </summary>
+        public void HideAllMenus()
+        {
+            mnuActions.Visibility = Visibility.Collapsed;
+            mnuDatabase.Visibility = Visibility.Collapsed;
+            mnuView.Visibility = Visibility.Collapsed;
+            mnuOptions.Visibility = Visibility.Collapsed;
+            mnuExtensions.Visibility = Visibility.Collapsed;
+            grdMainMenu.Visibility = Visibility.Collapsed;
+            lblMenu.Visibility = Visibility.Hidden;
+        }
+
+        /// <summary>
+        /// Keeps the layout and quick-access values that the start reads back (rows, columns,
+        /// side bars, volume).
+        /// </summary>
+        private void StoreQAPValues()
+        {
+            if (grdLayoutRoot.RowDefinitions.Count >= 3)
+            {
+                settings.layoutRow1Height = grdLayoutRoot.RowDefinitions[0].Height.Value;
+                settings.layoutRow2Height = grdLayoutRoot.RowDefinitions[1].Height.Value;
+                settings.layoutRow3Height = grdLayoutRoot.RowDefinitions[2].Height.Value;
+            }
+            if (grdLayoutRoot.ColumnDefinitions.Count >= 2)
+            {
+                settings.layoutColumn1Width = grdLayoutRoot.ColumnDefinitions[0].Width.Value;
+                settings.layoutColumn2Width = grdLayoutRoot.ColumnDefinitions[1].Width.Value;
+            }
+            if (grdExplorer.ColumnDefinitions.Count >= 2)
+                settings.spliterWidth = grdExplorer.ColumnDefinitions[1].Width.Value;
+            settings.expLeftExpanded = expLeft.IsExpanded;
+            settings.expRightExpanded = expRight.IsExpanded;
+            settings.VolumeSlider = sliderVolume.Value;
+        }
+
+        private const int WM_DEVICECHANGE = 0x0219;
+        private const int DBT_DEVICEARRIVAL = 0x8000;
+        private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
+
+        /// <summary>
+        /// Window messages of the main window: a drive that comes or goes refreshes the volume
+        /// list used for drive remapping.
+        /// </summary>
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == WM_DEVICECHANGE)
+            {
+                int evt = wParam.ToInt32();
+                if (evt == DBT_DEVICEARRIVAL || evt == DBT_DEVICEREMOVECOMPLETE)
+                    FillVolumes();
+            }
+            return IntPtr.Zero;
+        }
+
+        /// <summary>
+        /// While a text box has the keyboard, the letter shortcuts of Window_KeyDown stay off.
+        /// </summary>
+        private void anyControl_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            bFocus = true;
+        }
+
+        private void anyControl_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+        {
+            bFocus = false;
+        }
+
+        /// <summary>
+        /// F1: the online manual (address from the "manual" entry of the base URLs).
+        /// </summary>
+        private void mnuOnlineManual_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            string url;
+            if (settings.baseURLs.TryGetValue("manual", out url) && !string.IsNullOrEmpty(url))
+                Process.Start(url);
+            else
+                SetMark("Manual Address NOT Set!");
+        }
+
+        #endregion
+
     }
 }

@@ -16,6 +16,7 @@ using System.Windows.Threading;
 using System.Xml;
 using Microsoft.Win32;
 using Sid.Windows.Controls;
+using System.Media;
 using DragEventArgs = System.Windows.DragEventArgs;
 using Path = System.IO.Path;
 using IWin32Window = System.Windows.Forms.IWin32Window;
@@ -1079,5 +1080,136 @@ namespace ElveZo
 			HideAllMenus();
 			SetWaveEditor(2);
 		}
+
+		#region Destructive edits and tools
+
+		/// <summary>
+		/// Ctrl+Shift+T with a range: the file keeps only the selected range. WAV/BWF are
+		/// replaced in place; other formats get a WAV beside them.
+		/// </summary>
+		private void TrimDestructively()
+		{
+			HideAllMenus();
+			if (!IsUltra)
+			{
+				SetMark("Trim is only available in the Ultra Edition!");
+				return;
+			}
+			if (!isSingleSelected() || mrkInYellow.Visibility != Visibility.Visible || _rangeEnd <= _rangeStart)
+			{
+				SetMark("Select a Region to Trim!");
+				SystemSounds.Beep.Play();
+				return;
+			}
+			SelectedRow row = GetFileInfo();
+			string original = row.sFullPath;
+			if (!File.Exists(original))
+			{
+				SetMark("File Missing!");
+				return;
+			}
+			if (ShowQuestion("\r\nTrim this file destructively?", original + "\r\n\r\nEverything outside the selected region is removed.") != TaskDialogResult.Yes)
+				return;
+			_SoundPlayer.Stop();
+			_SoundPlayer.KillBASS();
+			if (IsFileLocked(original))
+			{
+				SetMark("File is Locked!");
+				return;
+			}
+
+			string temp = CreateFileFromRegion(row, _rangeStart, _rangeEnd);
+			if (temp.Length == 0 || !File.Exists(temp))
+			{
+				SetMark("Trim Failed!");
+				SystemSounds.Beep.Play();
+				return;
+			}
+			string ext = Path.GetExtension(original).ToLower();
+			string target = ext == ".wav" || ext == ".bwf" ? original : CreateUniqueFilename(Path.ChangeExtension(original, ".wav"));
+			File.Copy(temp, target, true);
+			File.Delete(temp);
+			HideMarkers();
+			WaveformRedraw();
+			ShowInfoStripMessage("File Trimmed!");
+		}
+
+		/// <summary>
+		/// The path itself when free, else with _1, _2, … before the extension.
+		/// </summary>
+		public string CreateUniqueFilename(string path)
+		{
+			if (!File.Exists(path))
+				return path;
+			string folder = Path.GetDirectoryName(path);
+			string name = Path.GetFileNameWithoutExtension(path);
+			string ext = Path.GetExtension(path);
+			for (int i = 1; ; i++)
+			{
+				string candidate = Path.Combine(folder, name + "_" + i + ext);
+				if (!File.Exists(candidate))
+					return candidate;
+			}
+		}
+
+		/// <summary>
+		/// W / Ctrl+W: opens the current sound in wave editor 1 or 2 (asks for it when unset).
+		/// </summary>
+		private void OpenInWaveEditor(int editor)
+		{
+			if (IsFreeEdition)
+			{
+				SetMark("Wave Editors are disabled in the Free Version!");
+				return;
+			}
+			string exe = editor == 1 ? settings.strWaveEditor1 : settings.strWaveEditor2;
+			if (string.IsNullOrEmpty(exe) || !File.Exists(exe))
+			{
+				SetWaveEditor(editor);
+				exe = editor == 1 ? settings.strWaveEditor1 : settings.strWaveEditor2;
+				if (string.IsNullOrEmpty(exe) || !File.Exists(exe))
+					return;
+			}
+			SelectedRow row = GetFileInfo();
+			if (row == null || !File.Exists(row.sFullPath))
+			{
+				SetMark("File Missing!");
+				SystemSounds.Beep.Play();
+				return;
+			}
+			_SoundPlayer.Pause();
+			Process.Start(exe, "\"" + row.sFullPath + "\"");
+		}
+
+		/// <summary>
+		/// Asks for the program of wave editor 1 or 2.
+		/// </summary>
+		private void SetWaveEditor(int editor)
+		{
+			if (IsFreeEdition)
+			{
+				SetMark("Wave Editors are disabled in the Free Version!");
+				return;
+			}
+			var dlg = new OpenFileDialog();
+			dlg.Filter = "Programs (*.exe)|*.exe";
+			dlg.Title = "Select Wave Editor " + editor;
+			if (dlg.ShowDialog() != true)
+				return;
+			if (editor == 1)
+			{
+				settings.strWaveEditor1 = dlg.FileName;
+				lblWaveEditor3.Content = Path.GetFileName(dlg.FileName);
+			}
+			else
+			{
+				settings.strWaveEditor2 = dlg.FileName;
+				lblWaveEditor4.Content = Path.GetFileName(dlg.FileName);
+			}
+			SetMark("Wave Editor " + editor + " Set!");
+		}
+
+		#endregion
+
 	}
 }

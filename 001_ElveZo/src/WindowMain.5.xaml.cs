@@ -1682,5 +1682,85 @@ namespace ElveZo
         }
 
         #endregion
+
+        #region Server connection
+
+        /// <summary>
+        /// How ConnectAndBindDB reports: Error shows every failure, Success also confirms.
+        /// </summary>
+        public enum MessageFlag
+        {
+            None = 0,
+            Error = 1,
+            Success = 2
+        }
+
+        /// <summary>
+        /// State of the server licence key kept in settings.isValidKey (-1 = not checked).
+        /// </summary>
+        public enum CheckCSQLCode
+        {
+            ok = 1,
+            notOfficialKey = 2
+        }
+
+        /// <summary>
+        /// The connection to the cubeSQL server; con is the one ConnectAndBindDB(…, bCntrl)
+        /// closes first.
+        /// </summary>
+        public CubeSqlConnection cCon;
+        public CubeSqlConnection con;
+
+        /// <summary>
+        /// 1 once the server lists are filled; while 0 their selection events do nothing.
+        /// </summary>
+        public int comboFlag;
+
+        /// <summary>
+        /// True while a local database is chosen although the server is on.
+        /// </summary>
+        public bool isSelSqlite;
+
+        private CSQLServerInfo _csqlServerInfo;
+        private upload_function uploadcallback;
+        private bool isUploading;
+
+        /// <summary>
+        /// Closes the other connections of the same user that the server still holds (left by a
+        /// crash); the newest one, this program's, stays.
+        /// </summary>
+        private void KillGhostConnections(CubeSqlConnection con)
+        {
+            try
+            {
+                if (con.State != ConnectionState.Open)
+                    con.Open();
+                var cmd = new CubeSqlCommand("SHOW CONNECTIONS;", con);
+                var adapter = new CubeSqlAdapter(cmd);
+                DataTable dt = new DataTable();
+                adapter.Fill(ref dt);
+                if (dt.Rows.Count == 0 || !dt.Columns.Contains("id") || !dt.Columns.Contains("username"))
+                    return;
+                List<int> ids = dt.Rows.Cast<DataRow>()
+                    .Where(r => string.Compare(Convert.ToString(r["username"]).Trim(), settings.strServerUser.Trim(), StringComparison.OrdinalIgnoreCase) == 0)
+                    .Select(r => Convert.ToInt32(r["id"]))
+                    .OrderBy(id => id)
+                    .ToList();
+                for (int i = 0; i < ids.Count - 1; i++)
+                {
+                    var close = new CubeSqlCommand("CLOSE CONNECTION ?;", con);
+                    close.Parameters.Add(new CubeSqlParameter("id", DbType.Int32, ids[i]));
+                    close.ExecuteNonQuery();
+                    Utils.LogWrite(LogEventType.Information, "KillGhostConnections: closed " + ids[i]);
+                }
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "KillGhostConnections: " + ex.Message);
+            }
+        }
+
+        #endregion
+
     }
 }

@@ -1125,6 +1125,8 @@ namespace ElveZo
 		private void AddUCSFiles()
 		{
 			cmbUCS.Items.Clear();
+			// Index 0 switches UCS off (WindowChunks and the UCS refresh test for it).
+			cmbUCS.Items.Add("(disabled)");
 			string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UCS");
 			if (!Directory.Exists(dir))
 				return;
@@ -1133,8 +1135,8 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// Fills treeUCS from the UCS list chosen in cmbUCS: one item per category with its
-		/// subcategories below.
+		/// Fills treeUCS from the UCS list chosen in cmbUCS (one item per category with its
+		/// subcategories below) and loads it into the UCS manager the metadata refresh uses.
 		/// </summary>
 		public void ReadCategories()
 		{
@@ -1142,8 +1144,9 @@ namespace ElveZo
 			_CatID_List = new List<string>();
 			string identifier = Convert.ToString(cmbUCS.SelectedValue ?? settings.strCmbUCS);
 			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UCS", identifier + ".csv");
-			if (identifier == "" || !File.Exists(path))
+			if (identifier == "" || identifier == "(disabled)" || !File.Exists(path))
 				return;
+			ucsManager.LoadUCSFile(path, identifier.ToLower());
 			List<CategoryModel> models = new List<CategoryModel>();
 			CategoryManager.CreateData(path, identifier.ToLower()).Subscribe(m => models.Add(m));
 			foreach (IGrouping<string, CategoryModel> group in models.GroupBy(m => m.Category))

@@ -861,6 +861,7 @@ namespace ElveZo
 
         public bool bIsResultsLoading = false;
         public bool bFirstAutoPlay = true;
+        private bool _firstSearchShown = false;
 
         /// <summary>
         /// Runs the current search (the four search boxes, the tree filters and the category
@@ -909,13 +910,21 @@ namespace ElveZo
 
                 if (addToRecent)
                 {
-                    ptH.AddRecentSearchTerms(new[] { cboSearch1.Text, cboSearch2.Text, cboSearch3.Text, cboSearch4.Text },
-                        new[] { txtBoxSearch1.Text, txtBoxSearch2.Text, txtBoxSearch3.Text, txtBoxSearch4.Text }, resultedIds);
+                    try
+                    {
+                        ptH.AddRecentSearchTerms(new[] { cboSearch1.Text, cboSearch2.Text, cboSearch3.Text, cboSearch4.Text },
+                            new[] { txtBoxSearch1.Text, txtBoxSearch2.Text, txtBoxSearch3.Text, txtBoxSearch4.Text }, resultedIds);
+                    }
+                    catch (Exception ex)
+                    {
+                        Utils.LogWrite(LogEventType.Error, "FillResults: recent searches " + ex.Message);
+                    }
                 }
                 if (bSearched == false)
                 {
                     firstsearch();
                 }
+                bSearched = true;
                 setGroupColor();
 
                 if (dataGridResults.Items.Count > 0)
@@ -956,9 +965,9 @@ namespace ElveZo
         /// </summary>
         public void firstsearch()
         {
-            if (bSearched)
+            if (_firstSearchShown)
                 return;
-            bSearched = true;
+            _firstSearchShown = true;
             grdStartDatabases.Visibility = Visibility.Hidden;
             grdCommandBar.Visibility = Visibility.Visible;
             grdTransport.Opacity = 1;

@@ -18,6 +18,9 @@ using ElveZo.Configuration;
 using Microsoft.VisualBasic.FileIO;
 using Ookii.Dialogs.Wpf;
 using Sid.Windows.Controls;
+using Un4seen.Bass;
+using Un4seen.Bass.AddOn.Mix;
+using ElveZo.Chunks.Writers;
 using FileSystem = Microsoft.VisualBasic.FileIO.FileSystem;
 using Directory = System.IO.Directory;
 
@@ -1109,6 +1112,398 @@ namespace ElveZo
         }
 
         #endregion Browser file list
+
+        #region Transfer folder and copy queue
+
+        private WindowTransfer windowTransfer;
+
+        /// <summary>
+        /// Set by the transfer window's Cancel; the copy queue stops at the next file.
+        /// </summary>
+        public bool m_bExportCanceled;
+
+        /// <summary>
+        /// True once a file was written to the transfer folder (previews then read the copy).
+        /// </summary>
+        public bool _bCopiedToTransfer;
+
+        /// <summary>
+        /// Set by ReverseRegion: the region is copied first and reversed when the copy is done.
+        /// </summary>
+        private bool bReverseAfterCopy;
+
+        /// <summary>
+        /// True while the queue is transferring (X) or spotting (S).
+        /// </summary>
+        public bool IsXfering;
+        public bool IsSpotting;
+
+        /// <summary>
+        /// The output of the last written file.
+        /// </summary>
+        private string m_lastTransferPath = "";
+
+        /// <summary>
+        /// Asks for the transfer folder.
+        /// </summary>
+        private void SetTransferPath()
+        {
+            HideAllMenus();
+            var dlg = new VistaFolderBrowserDialog();
+            dlg.Description = "Select the Transfer Path";
+            dlg.ShowNewFolderButton = true;
+            if (Directory.Exists(settings.strTransferPath))
+                dlg.SelectedPath = settings.strTransferPath;
+            if (dlg.ShowDialog() != true)
+                return;
+            settings.strTransferPath = dlg.SelectedPath;
+            FinalizeTransferPath(false);
+        }
+
+        /// <summary>
+        /// Applies a new settings.strTransferPath: label, recent-paths list, and, for a path
+        /// taken from a dropped project file, the audio folder is created when missing.
+        /// </summary>
+        private void FinalizeTransferPath(bool fromDrop)
+        {
+            string path = settings.strTransferPath.Trim().TrimEnd('\\');
+            settings.strTransferPath = path;
+            if (fromDrop && path.Length > 0 && !Directory.Exists(path))
+            {
+                try
+                {
+                    Directory.CreateDirectory(path);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "FinalizeTransferPath: " + ex.Message);
+                }
+            }
+            lblTransferPath.Content = Utils.TruncatePath(path, 40);
+            lblTransferPath.ToolTip = path;
+            if (path.Length > 0)
+                ptH.AddXferPathItem(path);
+            SetMark(Directory.Exists(path) ? "Transfer Path Changed!" : "Transfer Path NOT Found!");
+        }
+
+        /// <summary>
+        /// The set-path button of the transfer-paths branch in the Peek tree.
+        /// </summary>
+        private void btnTransferPath_Click(object sender, RoutedEventArgs e)
+        {
+            SetTransferPath();
+        }
+
+        /// <summary>
+        /// Clears the copy queues and the spot queues that are filled while copying.
+        /// </summary>
+        private void ClearAllQueues()
+        {
+            filesToTransfer.Clear();
+            filesToReference.Clear();
+            filesToSpot.Clear();
+            descriptionsToSpot.Clear();
+            commentsToSpot.Clear();
+            channelsToSpot.Clear();
+            sampleRateToSpot.Clear();
+            syncPointToSpot.Clear();
+        }
+
+        /// <summary>
+        /// Queues one sound for the transfer window. With reference files on, the source itself
+        /// is used and nothing is copied.
+        /// </summary>
+        private void CopyFileToTransferPath(SelectedRow item)
+        {
+            if (item == null)
+                return;
+            if (isRFWP)
+                filesToReference.Enqueue(item);
+            else
+                filesToTransfer.Enqueue(item);
+        }
+
+        /// <summary>
+        /// Opens the transfer window for the queued sounds; its Loaded handler starts
+        /// ProcessFileCopyQueue.
+        /// </summary>
+        private void CreateTransferWindow()
+        {
+            if (filesToTransfer.Count == 0 && filesToReference.Count == 0)
+                return;
+            if (filesToTransfer.Count > 0 && !Directory.Exists(settings.strTransferPath))
+            {
+                SetTransferPath();
+                if (!Directory.Exists(settings.strTransferPath))
+                {
+                    SetMark("Transfer Path NOT Set!");
+                    SystemSounds.Beep.Play();
+                    ClearAllQueues();
+                    IsSpotting = IsXfering = IsWwiseTransfer = false;
+                    return;
+                }
+            }
+            if (windowTransfer != null)
+                return;
+            m_bExportCanceled = false;
+            windowTransfer = new WindowTransfer();
+            windowTransfer.Owner = this;
+            windowTransfer.Show();
+        }
+
+        /// <summary>
+        /// Writes the next queued sound through the transfer window: a plain copy when nothing
+        /// changes, otherwise a BASS mix at the transfer rate (and the selected range). When the
+        /// queues are empty the transfer ends.
+        /// </summary>
+        public void ProcessFileCopyQueue()
+        {
+            if (windowTransfer == null)
+                return;
+            if (m_bExportCanceled)
+            {
+                DestroyWindowTransfer(m_lastTransferPath);
+                return;
+            }
+
+            bool isReference = false;
+            SelectedRow item;
+            if (filesToTransfer.Count > 0)
+                item = filesToTransfer.Dequeue();
+            else if (filesToReference.Count > 0)
+            {
+                item = filesToReference.Dequeue();
+                isReference = true;
+            }
+            else
+            {
+                FinishFileCopyQueue();
+                return;
+            }
+
+            string source = item.sFullPath;
+            if (!source.StartsWith("http") && !File.Exists(source))
+            {
+                SetMark("File Missing: " + item.sSourceFilename);
+                ProcessFileCopyQueue();
+                return;
+            }
+
+            // A range is written only for one sound with a visible in/out selection; handles
+            // need the whole file, the spot command then points into it.
+            bool bHandles = IsSpotting && chkSpotWithHandles.IsChecked;
+            bool bRange = !isReference && !bHandles && isSingleSelected() && mrkInYellow.Visibility == Visibility.Visible && _rangeEnd > _rangeStart;
+            int sampleRate = GetTransferSampleRate();
+
+            int stream = source.StartsWith("http")
+                ? Bass.BASS_StreamCreateURL(source, 0, BASSFlag.BASS_STREAM_DECODE, null, IntPtr.Zero)
+                : Bass.BASS_StreamCreateFile(source, 0L, 0L, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
+            if (stream == 0 && source.StartsWith("http"))
+            {
+                // A stream that cannot be opened can't be copied either.
+                SetMark("Can NOT open: " + item.sSourceFilename);
+                ProcessFileCopyQueue();
+                return;
+            }
+            BASS_CHANNELINFO info = stream != 0 ? Bass.BASS_ChannelGetInfo(stream) : null;
+            int channels = info != null ? info.chans : Math.Max(item.channels, 1);
+            int sourceRate = info != null ? info.freq : (int)item.samplerate;
+            double start = -1, stop = -1;
+            if (bRange && stream != 0)
+            {
+                start = Math.Round(Bass.BASS_ChannelBytes2Seconds(stream, _rangeStart), 2);
+                stop = Math.Round(Bass.BASS_ChannelBytes2Seconds(stream, _rangeEnd), 2);
+            }
+
+            string output;
+            if (isReference)
+                output = source;
+            else
+            {
+                output = Path.Combine(settings.strTransferPath, item.CreateName(start, stop, settings.strTransferPath.Length));
+                if (File.Exists(output) && IsFileLocked(output))
+                    output = CreateUniqueFilename(output);
+            }
+            item.sTransferpath = settings.strTransferPath;
+            item.sOutputFilename = Path.GetFileName(output);
+
+            // A WAV at the transfer rate with nothing to cut or process is copied as it is, so
+            // all its chunks stay.
+            bool bypassCopy = isReference || !source.StartsWith("http") && string.Compare(Path.GetFullPath(source), Path.GetFullPath(output), StringComparison.OrdinalIgnoreCase) == 0;
+            bool bypassSRC = !bypassCopy && item.isWaveFile() && !bRange && sourceRate == sampleRate && item.IsVSTEmpty() && !IsReversed && !IsExtracted && iSoloed == 0;
+
+            int[] streams = new int[10];
+            int mixer = 0;
+            if (bypassCopy || bypassSRC || stream == 0)
+            {
+                if (stream != 0)
+                    Bass.BASS_StreamFree(stream);
+                if (stream == 0 && !bypassCopy)
+                    bypassSRC = true;
+            }
+            else
+            {
+                streams[0] = stream;
+                mixer = BassMix.BASS_Mixer_StreamCreate(sourceRate, channels, BASSFlag.BASS_STREAM_DECODE);
+                BassMix.BASS_Mixer_StreamAddChannel(mixer, stream, BASSFlag.BASS_MIXER_MATRIX | BASSFlag.BASS_MIXER_NORAMPIN);
+            }
+
+            int bits = item.bits == 24 || item.bits == 32 ? item.bits : 16;
+            int quality = cmbTransferQuality.SelectedIndex >= 0 ? cmbTransferQuality.SelectedIndex : 1;
+            var writerData = new WriterData(source, output, streams, mixer, channels, sampleRate, quality, false, bits, true, item,
+                bypassSRC, bypassCopy, bRange ? _rangeStart : -1L, bRange ? _rangeEnd : -1L);
+            m_lastTransferPath = output;
+            try
+            {
+                windowTransfer.StartWriting(writerData);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "ProcessFileCopyQueue: " + ex.Message);
+                filesToTransfer.Enqueue(item);
+            }
+        }
+
+        /// <summary>
+        /// BassWriter reports one written (or, with bypassed, referenced) file: its streams are
+        /// freed, its metadata written, it is listed in the Peek tree and queued for spotting,
+        /// then the next file starts.
+        /// </summary>
+        public void ProcessingPerFileFinished(WriterData data, bool bypassed)
+        {
+            SelectedRow item = data.currentProcessedItem;
+            if (data.MixStream != 0)
+                Bass.BASS_StreamFree(data.MixStream);
+            if (data.Stream0 != 0)
+                Bass.BASS_StreamFree(data.Stream0);
+
+            if (!bypassed && !data.BypassSRC && File.Exists(data.OutputPath) && settings.IsTransferiXMLEnable && item != null && item.id > 0)
+            {
+                try
+                {
+                    using (var tailWriter = new iXMLTailWriter())
+                    {
+                        if (tailWriter.Open(data.OutputPath) && tailWriter.FillFromRecord(dbc.getRecordFromDB(item.id)))
+                            tailWriter.Write();
+                        tailWriter.Close();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "ProcessingPerFileFinished iXML: " + ex.Message);
+                }
+            }
+
+            if (item != null && File.Exists(data.OutputPath))
+            {
+                _bCopiedToTransfer = true;
+                string region = data.StartByte >= 0 ? data.StartByte + "-" + data.EndByte : "";
+                ptH.AddXferItem(data.SourcePath, data.OutputPath, item.sDescription ?? "", region);
+                filesToSpot.Enqueue(data.OutputPath);
+                descriptionsToSpot.Enqueue(string.IsNullOrEmpty(item.sDescription) ? Path.GetFileNameWithoutExtension(data.OutputPath) : item.sDescription);
+                commentsToSpot.Enqueue(item.sComments ?? "");
+                channelsToSpot.Enqueue(data.ChannelCount);
+                sampleRateToSpot.Enqueue(item.samplerate > 0 ? item.samplerate : data.SampleRate);
+                syncPointToSpot.Enqueue(item.syncpoint);
+            }
+            ProcessFileCopyQueue();
+        }
+
+        /// <summary>
+        /// The queue is done: the window closes and the copies go on to the target program, the
+        /// Wwise import or the reverse.
+        /// </summary>
+        private void FinishFileCopyQueue()
+        {
+            CloseTransferWindow();
+            string[] files = filesToSpot.ToArray();
+            try
+            {
+                if (bReverseAfterCopy && files.Length > 0)
+                {
+                    ClearAllQueues();
+                    ReverseRegion(files[files.Length - 1], true);
+                    bReverseAfterCopy = false;
+                }
+                else if (IsWwiseTransfer)
+                    ImportIntoWwise(files);
+                else if (IsSpotting || IsXfering)
+                    SendToTargetApp(files);
+                else
+                {
+                    ClearAllQueues();
+                    ShowInfoStripMessage(files.Length == 1 ? "File Copied!" : files.Length + " Files Copied!");
+                }
+            }
+            finally
+            {
+                ClearAllQueues();
+                IsSpotting = IsXfering = IsWwiseTransfer = false;
+                XfertoPTBinOnly = false;
+                EndWwiseTransfer();
+            }
+        }
+
+        private void CloseTransferWindow()
+        {
+            if (windowTransfer == null)
+                return;
+            WindowTransfer window = windowTransfer;
+            windowTransfer = null;
+            window.Close();
+        }
+
+        /// <summary>
+        /// Cancel of the transfer window: the queues are dropped and the window closes.
+        /// </summary>
+        public void DestroyWindowTransfer(string lastWritePath)
+        {
+            if (!string.IsNullOrEmpty(lastWritePath))
+                m_lastTransferPath = lastWritePath;
+            ClearAllQueues();
+            CloseTransferWindow();
+            IsSpotting = IsXfering = IsWwiseTransfer = false;
+            bReverseAfterCopy = false;
+            EndWwiseTransfer();
+            if (m_bExportCanceled)
+                ShowInfoStripMessage("Transfer Cancelled!");
+        }
+
+        /// <summary>
+        /// Marks a result row as transferred (dimmed).
+        /// </summary>
+        private void DimmRecord(int rowIndex)
+        {
+            if (rowIndex < 0 || rowIndex >= dataGridResults.Items.Count)
+                return;
+            DataRowView view = dataGridResults.Items[rowIndex] as DataRowView;
+            if (view == null)
+                return;
+            string id = view.Row["id"].ToString();
+            if (!dimmedRecords.Contains(id))
+                dimmedRecords.Add(id);
+            if (view.Row.Table.Columns.Contains("isdimmed"))
+                view.Row["isdimmed"] = 1;
+            lblResultsListDimmedRecords.Content = "(" + dimmedRecords.Count + ")";
+        }
+
+        /// <summary>
+        /// True when the sound belongs to a cloud pack that is shown dimmed (not purchased).
+        /// </summary>
+        private bool ContainsInCPItems(int id)
+        {
+            string sId = id.ToString();
+            foreach (ItemCloud cloud in ItemClouds.Where(c => c.IsDimmed))
+            {
+                int importId = dbc.GetImportIDFromName("CloudPack-" + cloud.SKU);
+                if (importId > 0 && dbc.GetFileIds(importId.ToString()).Split(',').Contains(sId))
+                    return true;
+            }
+            return false;
+        }
+
+        #endregion
+
 
     }
 }

@@ -7,6 +7,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Sid.Windows.Controls;
 using ElveZo.UserControls;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace ElveZo
 {
@@ -698,5 +700,153 @@ namespace ElveZo
             }
             e.Handled = true;
         }
+
+        #region Batch rename panel
+
+        public RenameRulesManager renameRulesMgr;
+
+        /// <summary>
+        /// The rule control being dragged in rulesPanel.
+        /// </summary>
+        public UIElement m_clsRealDragSource;
+
+        /// <summary>
+        /// Set before the preset combo is changed from code, so its change handler skips once.
+        /// </summary>
+        public bool m_bRenameFunctionChanged;
+
+        private bool m_bDown;
+        private bool m_bDragging;
+        private Point m_clsStartPoint;
+        private ContextMenu cxAddRule;
+
+        /// <summary>
+        /// Shows what the rules make of the selected sounds, one line each.
+        /// </summary>
+        public void displayRenameOutput()
+        {
+            if (renameRulesMgr == null)
+                return;
+            try
+            {
+                List<SelectedRow> rows = GetFilesInfo();
+                var lines = new List<string>();
+                for (int i = 0; i < rows.Count; i++)
+                {
+                    SelectedRow row = rows[i];
+                    Dictionary<string, string> record = null;
+                    Func<string, string> fieldValue = field =>
+                    {
+                        if (field == "filename")
+                            return row.sFilenameOnly;
+                        if (field == "description")
+                            return row.sDescription;
+                        if (record == null)
+                            record = row.id > 0 ? dbc.getRecordFromDB(row.id) : new Dictionary<string, string>();
+                        string value;
+                        return record != null && record.TryGetValue(field, out value) ? value : "";
+                    };
+                    lines.Add(renameRulesMgr.ApplyRenameRules("", fieldValue, i));
+                }
+                txtRenameTransferOutput.Text = string.Join(Environment.NewLine, lines);
+                btnOfflineClear.IsEnabled = renameRulesMgr.GetRuleCount() > 0;
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "displayRenameOutput: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// True for a key that types a character not allowed in file names (\ / : * ? " &lt; &gt; |).
+        /// </summary>
+        public bool CheckInvalidChar(Key key)
+        {
+            bool shift = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
+            switch (key)
+            {
+                case Key.Oem5:          // \ and |
+                case Key.OemBackslash:
+                case Key.Oem2:          // / and ?
+                case Key.Divide:
+                case Key.Multiply:
+                    return true;
+                case Key.Oem1:          // :
+                case Key.D8:            // *
+                case Key.OemComma:      // <
+                case Key.OemPeriod:     // >
+                case Key.OemQuotes:     // "
+                    return shift;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The add-rule menu of the rename panel.
+        /// </summary>
+        private void createContextMenuForAddRule()
+        {
+            cxAddRule = new ContextMenu();
+            Style style = TryFindResource("BHContextMenu") as Style;
+            if (style != null)
+                cxAddRule.Style = style;
+            AddRuleMenuItem("Field", click_Field);
+            AddRuleMenuItem("Strip", click_Strip);
+            AddRuleMenuItem("Case", click_Case);
+            AddRuleMenuItem("Replace", click_Replace);
+            AddRuleMenuItem("Your Text", click_FreeText);
+            AddRuleMenuItem("Number", click_Number);
+        }
+
+        private void AddRuleMenuItem(string header, RoutedEventHandler handler)
+        {
+            var item = new MenuItem();
+            item.Header = header;
+            item.Click += handler;
+            cxAddRule.Items.Add(item);
+        }
+
+        /// <summary>
+        /// The field rules choose from the database fields (without the rating).
+        /// </summary>
+        private void bindFieldsForOffLineRename()
+        {
+            List<string> fields = settings.detailsFieldsString
+                .Where(f => f != "rating" && f != "scene" && f != "take" && f != "tape")
+                .ToList();
+            int selected = cmbRenameCopyFields.SelectedIndex;
+            cmbRenameCopyFields.Items.Clear();
+            cmbRenameCopyFields.ItemsSource = fields;
+            cmbRenameCopyFields.SelectedIndex = selected >= 0 && selected < fields.Count ? selected : 0;
+            foreach (UIElement child in rulesPanel.Children)
+            {
+                var source = child as ElveZo.UserControls.Rule_Source;
+                if (source != null)
+                    source.bindSourceFieldsForOffLineRename();
+            }
+        }
+
+        /// <summary>
+        /// Escapes text for the attributes of rule and library files.
+        /// </summary>
+        public static string encodeForXML(string s)
+        {
+            if (string.IsNullOrEmpty(s))
+                return s ?? "";
+            return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
+        }
+
+        /// <summary>
+        /// Reverses the XML escapes of rule and library files.
+        /// </summary>
+        public static string decodeForXML(string s)
+        {
+            if (string.IsNullOrEmpty(s))
+                return s ?? "";
+            return s.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
+        }
+
+        #endregion
+
     }
 }

@@ -14,6 +14,7 @@ using CUETools.Codecs.FLAKE;
 using Sid.Windows.Controls;
 using ElveZo.Chunks.Writers;
 using ElveZo.Configuration;
+using System.Media;
 
 namespace ElveZo
 {
@@ -1329,7 +1330,7 @@ namespace ElveZo
             string sPath = "";
             string sConvertedPath = "";
             int id = 0;
-            if (this.ShowQuestion(string.Format("\r\nConvert to FLAC?"), "Choosing 'Yes' will convert selected Wave files to FLAC with the same file name but .flac extension.") == TaskDialogResult.Yes)
+            if (ShowQuestion(string.Format("\r\nConvert to FLAC?"), "Choosing 'Yes' will convert selected Wave files to FLAC with the same file name but .flac extension.") == TaskDialogResult.Yes)
             {
                 try
                 {
@@ -1406,5 +1407,33 @@ namespace ElveZo
             }
             return false;
         }
+
+        #region Module slots
+
+        /// <summary>
+        /// Ctrl+X: the selected sound goes into the active slot of the module tree.
+        /// </summary>
+        private void SendFileToActiveSlot()
+        {
+            TreeItemModule active = treeModules.Items.OfType<TreeItemModule>().FirstOrDefault(m => m.IsActive);
+            if (active == null)
+            {
+                SetMark("No Active Slot!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+            SelectedRow row = GetFileInfo();
+            if (row == null || string.IsNullOrEmpty(row.sSourceFilename) || !File.Exists(row.sFullPath))
+            {
+                SetMark("File Missing!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+            active.UpdateItemAndModule(row.sFullPath);
+            ShowInfoStripMessage("Sent to Slot!");
+        }
+
+        #endregion
+
     }
 }
