@@ -1206,30 +1206,15 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// F7: picks a database file and opens WindowImportDatabase, which adds its records to
-        /// the current database as a new import.
+        /// F7: exports the records' metadata to a CSV/TSV/TXT file or imports one (WindowTextFile,
+        /// which refreshes the results and imports itself).
         /// </summary>
         private void mnuImportExportDatabase_Click(object sender, RoutedEventArgs e)
         {
             HideAllMenus();
             _SoundPlayer.Pause();
-            if (!ChkPrevileges("INSERT", dbc, true))
-                return;
-            var dlg = new OpenFileDialog();
-            dlg.Filter = "Database files (*.db)|*.db|All files (*.*)|*.*";
-            dlg.Title = "Select the Database to Import";
-            if (dlg.ShowDialog() != true)
-                return;
-            if (string.Compare(dlg.FileName, settings.strDatabase, StringComparison.OrdinalIgnoreCase) == 0)
-            {
-                SetMark("This is the current Database!");
-                SystemSounds.Beep.Play();
-                return;
-            }
-            var window = new WindowImportDatabase();
-            window.completeDBPath = dlg.FileName;
-            window.Owner = this;
-            window.ShowDialog();
+            var window = new WindowTextFile();
+            window.ShowDialog(this);
         }
 
         /// <summary>

@@ -1436,10 +1436,11 @@ namespace ElveZo
         {
             chkReference.IsChecked = true;
             isRFWP = true;
+            // The information window's "Don't show again" sets NoShowRFWPInfo.
             if (!settings.NoShowRFWPInfo)
             {
-                ShowMessage(LogEventType.Information, "Reference Files", "Spotting and transferring now use the original files in place; nothing is copied to the Transfer Path.", null);
-                settings.NoShowRFWPInfo = true;
+                WindowRFWP window = new WindowRFWP();
+                window.ShowDialog(this);
             }
             SetMark("Reference Files ON");
         }

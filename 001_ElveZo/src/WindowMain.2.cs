@@ -490,6 +490,10 @@ namespace ElveZo
                 mnuOnlineManual_Click((object) null, (RoutedEventArgs) null);
                 e.Handled = true;
                 break;
+              case System.Windows.Input.Key.F3:
+                ShowMetadataViewer();
+                e.Handled = true;
+                break;
               case System.Windows.Input.Key.F4:
                 ShowChunkWindow();
                 e.Handled = true;
@@ -924,6 +928,23 @@ namespace ElveZo
     #region Metadata tool windows
 
     /// <summary>
+    /// F3: shows the chunks of the selected file in the metadata viewer, or hides it again (F3 in
+    /// the viewer hides it too). The viewer is kept and only hidden, so it is shown again here.
+    /// </summary>
+    private void ShowMetadataViewer()
+    {
+      if (windowMetadataViewer.IsVisible)
+      {
+        windowMetadataViewer.Hide();
+        return;
+      }
+      windowMetadataViewer.Owner = this;
+      windowMetadataViewer.Show();
+      // After the viewer's Loaded, which clears the "not found" label the chunks set.
+      Dispatcher.BeginInvoke(new Action(windowMetadataViewer.DisplayMetaChunks), System.Windows.Threading.DispatcherPriority.Background);
+    }
+
+    /// <summary>
     /// F4: the chunk import options (which metadata chunks are read).
     /// </summary>
     private void ShowChunkWindow()
@@ -1056,6 +1077,53 @@ namespace ElveZo
     }
 
     #endregion Metadata tool windows
+
+    #region Option windows
+
+    /// <summary>
+    /// Actions menu "Project Mode": the window's tick switches mnuActivateProjectMode, so the
+    /// menu item only opens it.
+    /// </summary>
+    private void mnuActivateProjectMode_Click(object sender, RoutedEventArgs e)
+    {
+      HideAllMenus();
+      WindowProjectMode window = new WindowProjectMode();
+      window.Owner = this;
+      window.ShowDialog();
+    }
+
+    /// <summary>
+    /// Options menu "Drive Re-Mapping": the window's tick switches mnuDriveReMapping, whose
+    /// Checked/Unchecked keep settings.bDriveMapping.
+    /// </summary>
+    private void mnuDriveReMapping_Click(object sender, RoutedEventArgs e)
+    {
+      HideAllMenus();
+      WindowDriveReMapping window = new WindowDriveReMapping();
+      window.ShowDialog(this);
+    }
+
+    private void mnuDriveReMapping_Checked(object sender, RoutedEventArgs e)
+    {
+      settings.bDriveMapping = true;
+    }
+
+    private void mnuDriveReMapping_Unchecked(object sender, RoutedEventArgs e)
+    {
+      settings.bDriveMapping = false;
+    }
+
+    /// <summary>
+    /// "Edit" beside the details panel (enabled for the user display): the fields the user
+    /// display shows. The window saves the choice and reloads the details itself.
+    /// </summary>
+    private void btnDetailsDisplayEdit_Click(object sender, RoutedEventArgs e)
+    {
+      WindowColumnSelection window = new WindowColumnSelection();
+      window.ShowDialog(this);
+    }
+
+    #endregion Option windows
 
   }
 }
