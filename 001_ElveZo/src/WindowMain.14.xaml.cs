@@ -1219,6 +1219,23 @@ namespace ElveZo
         }
 
         /// <summary>
+        /// A time of the source as it lies in the pitched copy: a sound played (and transferred)
+        /// faster by the pitch slider is shorter by source rate / played rate.
+        /// </summary>
+        private double PitchRatio(double value)
+        {
+            if (!isSingleSelected())
+                return value;
+            long sourceRate = GetFileInfo().samplerate;
+            if (sourceRate <= 0)
+                return value;
+            float playedRate = calcRealFreqFromPitchSliderValue(sourceRate, (float)sliderPitch.Value);
+            if (playedRate <= 0f)
+                return value;
+            return value * sourceRate / playedRate;
+        }
+
+        /// <summary>
         /// Positions taken from the source are read on the copy, which has the transfer rate:
         /// this ratio maps them back (transfer rate / source rate).
         /// </summary>

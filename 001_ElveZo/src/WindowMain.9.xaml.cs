@@ -1195,6 +1195,59 @@ namespace ElveZo
         }
 
         /// <summary>
+        /// The rate a sound of origSampleRate plays at for a pitch slider value, by the slider's
+        /// mode: semitones (indeterminate), percent (checked) or the rate itself (unchecked,
+        /// 0 = unchanged).
+        /// </summary>
+        public float calcRealFreqFromPitchSliderValue(long origSampleRate, float sliderValue)
+        {
+            bool? mode = chkSliderMode.IsChecked;
+            if (!mode.HasValue)
+                return (float)(origSampleRate * Math.Pow(2.0, sliderValue / 12.0));
+            if (mode.Value)
+                return (float)(origSampleRate * (1.0 + sliderValue / 100.0));
+            return sliderValue > 0f ? sliderValue : origSampleRate;
+        }
+
+        /// <summary>
+        /// The pitch of the current sound as a name tag for its copy ("_P+2st" for two semitones
+        /// up), "0" when it plays at its own rate or several sounds are selected.
+        /// </summary>
+        public string PitchSliderRatio()
+        {
+            if (!isSingleSelected())
+                return "0";
+            long sourceRate = GetFileInfo().samplerate;
+            if (sourceRate <= 0)
+                return "0";
+            float playedRate = calcRealFreqFromPitchSliderValue(sourceRate, (float)sliderPitch.Value);
+            if (playedRate <= 0f)
+                return "0";
+            double steps = Math.Round(12.0 * Math.Log(playedRate / (double)sourceRate, 2.0), 2);
+            if (Math.Abs(steps) < 0.01)
+                return "0";
+            return "_P" + steps.ToString("+0.##;-0.##", System.Globalization.CultureInfo.InvariantCulture) + "st";
+        }
+
+        /// <summary>
+        /// The name of channel (1-based) of the current sound, as the split files tag it: L/R for
+        /// stereo, L R C LFE Ls Rs for 5.1, else A and the number; longNames spells them out.
+        /// </summary>
+        public string GetTrackName(int channel, bool longNames)
+        {
+            if (channel < 1)
+                return "";
+            int channels = GetFileInfo().channels;
+            string[] tags = channels == 2 ? new[] { "L", "R" }
+                : channels == 6 ? new[] { "L", "R", "C", "LFE", "Ls", "Rs" } : null;
+            string[] names = channels == 2 ? new[] { "Left", "Right" }
+                : channels == 6 ? new[] { "Left", "Right", "Center", "LFE", "Left Surround", "Right Surround" } : null;
+            if (tags == null || channel > tags.Length)
+                return longNames ? "Channel " + channel : "A" + channel;
+            return longNames ? names[channel - 1] : tags[channel - 1];
+        }
+
+        /// <summary>
         /// Clears the copy queues and the spot queues that are filled while copying.
         /// </summary>
         private void ClearAllQueues()
@@ -1308,6 +1361,9 @@ namespace ElveZo
             BASS_CHANNELINFO info = stream != 0 ? Bass.BASS_ChannelGetInfo(stream) : null;
             int channels = info != null ? info.chans : Math.Max(item.channels, 1);
             int sourceRate = info != null ? info.freq : (int)item.samplerate;
+            // One selected sound is written at the pitch it is played at.
+            float playedRate = isSingleSelected() && sourceRate > 0 ? calcRealFreqFromPitchSliderValue(sourceRate, (float)sliderPitch.Value) : sourceRate;
+            bool bPitched = !isReference && Math.Abs(playedRate - sourceRate) > 0.5f;
             double start = -1, stop = -1;
             if (bRange && stream != 0)
             {
@@ -1330,7 +1386,7 @@ namespace ElveZo
             // A WAV at the transfer rate with nothing to cut or process is copied as it is, so
             // all its chunks stay.
             bool bypassCopy = isReference || !source.StartsWith("http") && string.Compare(Path.GetFullPath(source), Path.GetFullPath(output), StringComparison.OrdinalIgnoreCase) == 0;
-            bool bypassSRC = !bypassCopy && item.isWaveFile() && !bRange && sourceRate == sampleRate && item.IsVSTEmpty() && !IsReversed && !IsExtracted && iSoloed == 0;
+            bool bypassSRC = !bypassCopy && item.isWaveFile() && !bRange && sourceRate == sampleRate && item.IsVSTEmpty() && !IsReversed && !IsExtracted && iSoloed == 0 && !bPitched;
 
             int[] streams = new int[10];
             int mixer = 0;
@@ -1344,6 +1400,8 @@ namespace ElveZo
             else
             {
                 streams[0] = stream;
+                if (bPitched)
+                    Bass.BASS_ChannelSetAttribute(stream, BASSAttribute.BASS_ATTRIB_FREQ, playedRate);
                 mixer = BassMix.BASS_Mixer_StreamCreate(sourceRate, channels, BASSFlag.BASS_STREAM_DECODE);
                 BassMix.BASS_Mixer_StreamAddChannel(mixer, stream, BASSFlag.BASS_MIXER_MATRIX | BASSFlag.BASS_MIXER_NORAMPIN);
             }
@@ -1377,6 +1435,19 @@ namespace ElveZo
             if (data.Stream0 != 0)
                 Bass.BASS_StreamFree(data.Stream0);
 
+            if (item != null && File.Exists(data.OutputPath))
+            {
+                _bCopiedToTransfer = true;
+                string region = data.StartByte >= 0 ? data.StartByte + "-" + data.EndByte : "";
+                ptH.AddXferItem(data.SourcePath, data.OutputPath, item.sDescription ?? "", region);
+                filesToSpot.Enqueue(data.OutputPath);
+                descriptionsToSpot.Enqueue(string.IsNullOrEmpty(item.sDescription) ? Path.GetFileNameWithoutExtension(data.OutputPath) : item.sDescription);
+                commentsToSpot.Enqueue(item.sComments ?? "");
+                channelsToSpot.Enqueue(data.ChannelCount);
+                sampleRateToSpot.Enqueue(item.samplerate > 0 ? item.samplerate : data.SampleRate);
+                syncPointToSpot.Enqueue(item.syncpoint);
+            }
+
             if (!bypassed && !data.BypassSRC && File.Exists(data.OutputPath) && settings.IsTransferiXMLEnable && item != null && item.id > 0)
             {
                 try
@@ -1394,18 +1465,6 @@ namespace ElveZo
                 }
             }
 
-            if (item != null && File.Exists(data.OutputPath))
-            {
-                _bCopiedToTransfer = true;
-                string region = data.StartByte >= 0 ? data.StartByte + "-" + data.EndByte : "";
-                ptH.AddXferItem(data.SourcePath, data.OutputPath, item.sDescription ?? "", region);
-                filesToSpot.Enqueue(data.OutputPath);
-                descriptionsToSpot.Enqueue(string.IsNullOrEmpty(item.sDescription) ? Path.GetFileNameWithoutExtension(data.OutputPath) : item.sDescription);
-                commentsToSpot.Enqueue(item.sComments ?? "");
-                channelsToSpot.Enqueue(data.ChannelCount);
-                sampleRateToSpot.Enqueue(item.samplerate > 0 ? item.samplerate : data.SampleRate);
-                syncPointToSpot.Enqueue(item.syncpoint);
-            }
             ProcessFileCopyQueue();
         }
 

@@ -1014,7 +1014,7 @@ namespace ElveZo
             if (path.StartsWith("http") || WindowMain.self.isLocalCloud) return;
             if (!Utils.isWaveFile(path) && !Utils.isAiffFile(path)) return;
 
-            if (MyWaveForm.Instance.ChannelLength <= 0 || MyWaveForm.Instance.ChannelNumber <= 0) return;
+            if (MyWaveForm.Instance == null || MyWaveForm.Instance.ChannelLength <= 0 || MyWaveForm.Instance.ChannelNumber <= 0) return;
 
             // Seconds become sample frames the inverse way DisplayMarkers turns frames into seconds.
             var framesPerSec = MyWaveForm.Instance.TotalSampleCount /
