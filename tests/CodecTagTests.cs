@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using AHD.ID3;
+using AHD.ID3.Types;
+using ElveZo.Chunks.Writers;
+using Xunit;
+
+namespace ElveZo.Tests
+{
+    /// <summary>
+    /// The ID3 chunk job of WAV files: ID3RiffWriter appends, replaces and downgrades the tag it is
+    /// given (the ID3 library renders and parses the tag bytes).
+    /// </summary>
+    public class CodecTagTests
+    {
+        private static string MakeWave()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(36 + 200); w.Write("WAVE".ToCharArray());
+                w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+                w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+                w.Write("data".ToCharArray()); w.Write(200); w.Write(new byte[200]);
+            }
+            return path;
+        }
+
+        private static ID3v2 Tag(byte major, string title)
+        {
+            var tag = new ID3v2 { TagVersion = new ID3Version(major, 0) };
+            new ID3v2QuickWrapper(tag).Title = title;
+            return tag;
+        }
+
+        private static ID3v2 Write(string path, ID3v2 tag)
+        {
+            using (var writer = new ID3RiffWriter())
+            {
+                Assert.True(writer.Open(path));
+                Assert.True(writer.Write(tag));
+            }
+            using (var reader = new ID3RiffWriter())
+            {
+                Assert.True(reader.Open(path));
+                return reader.ID3v2;
+            }
+        }
+
+        [Fact]
+        public void Write_AppendsTagChunkToUntaggedWave()
+        {
+            string path = MakeWave();
+            try
+            {
+                ID3v2 read = Write(path, Tag(3, "Door slam"));
+                Assert.Equal("Door slam", new ID3v2QuickWrapper(read).Title);
+                // The RIFF size covers the appended chunk.
+                byte[] bytes = File.ReadAllBytes(path);
+                Assert.Equal(bytes.Length - 8, BitConverter.ToInt32(bytes, 4));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void Write_ReplacesTagThatIsLastChunk()
+        {
+            string path = MakeWave();
+            try
+            {
+                Write(path, Tag(3, "First"));
+                ID3v2 read = Write(path, Tag(3, "Second"));
+                Assert.Equal("Second", new ID3v2QuickWrapper(read).Title);
+                // The old chunk is replaced, not followed by a second one.
+                string text = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path));
+                Assert.Equal(text.IndexOf("ID3 "), text.LastIndexOf("ID3 "));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void Write_DowngradesVersion4TagTo23()
+        {
+            FramesManager.InstallFrames();
+            string path = MakeWave();
+            try
+            {
+                ID3v2 tag = Tag(4, "Rain");
+                new ID3v2QuickWrapper(tag).Mood = "Calm";
+                ID3v2 read = Write(path, tag);
+                Assert.Equal(3, read.TagVersion.Major);
+                Assert.Equal("Rain", new ID3v2QuickWrapper(read).Title);
+                // Mood is not among the frames the downgrade keeps.
+                Assert.Equal("", new ID3v2QuickWrapper(read).Mood);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
