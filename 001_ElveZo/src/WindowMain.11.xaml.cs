@@ -1232,6 +1232,21 @@ namespace ElveZo
             UploadDatabase();
         }
 
+        /// <summary>
+        /// Removes the playback-region records of the current database (the records of a file
+        /// after its first, [index] above 1) with their import links; the files then count as
+        /// having no regions.
+        /// </summary>
+        public void RemovePlaybackRegion()
+        {
+            const string regions = "SELECT id FROM sound WHERE CAST(ifnull([index],1) AS INTEGER) > 1";
+            dbc.ExecuteQuery("DELETE FROM imports_sound WHERE idSound IN (" + regions + ")", null);
+            int removed = dbc.ExecuteQuery("DELETE FROM sound WHERE id IN (" + regions + ")", null);
+            dbc.ExecuteQuery("UPDATE sound SET has_region=0", null);
+            if (removed >= 0)
+                ShowInfoStripMessage(removed + " Playback Regions Removed!");
+        }
+
         #endregion
 
     }

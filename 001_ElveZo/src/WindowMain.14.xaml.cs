@@ -1451,8 +1451,11 @@ namespace ElveZo
         /// </summary>
         private void mnuRFWP_Checked(object sender, RoutedEventArgs e)
         {
-            chkReference.IsChecked = true;
+            // Checking chkReference raises this handler again; that second call has nothing to do.
+            if (isRFWP)
+                return;
             isRFWP = true;
+            chkReference.IsChecked = true;
             // The information window's "Don't show again" sets NoShowRFWPInfo.
             if (!settings.NoShowRFWPInfo)
             {

@@ -1119,6 +1119,263 @@ namespace ElveZo
 		}
 
 		/// <summary>
+		/// Set by every change of the Libraries tree; WindowClosing then saves the tree with
+		/// SaveLibFile.
+		/// </summary>
+		public static bool isLibUpdated = false;
+
+		/// <summary>
+		/// The row a mouse press started on in the Libraries tree and where it was pressed; the
+		/// drop handler of LibraryTreeItem treats a set item as an internal move.
+		/// </summary>
+		public LibraryTreeItem currentDraggingItem;
+		public Point startPeekTreePoint;
+
+		/// <summary>
+		/// The parent deleteNode looks in; set by the drop handler around its call only.
+		/// </summary>
+		public LibraryTreeItem globalParent;
+
+		/// <summary>
+		/// Adds the children of a library element of the .lib XML to treeNode: &lt;sfile&gt;
+		/// elements become sound items (the text is the path), any other element a folder named
+		/// after it. A folder saved expanded is built at once; a collapsed one keeps its content
+		/// in innerXML behind the "Loading..." placeholder until it is expanded.
+		/// </summary>
+		public void BuildNodes(LibraryTreeItem treeNode, System.Xml.XmlNode node)
+		{
+			foreach (System.Xml.XmlNode child in node.ChildNodes)
+			{
+				if (child.NodeType != System.Xml.XmlNodeType.Element)
+					continue;
+				bool exported = child.Attributes["Exported"] != null && child.Attributes["Exported"].Value == "True";
+				LibraryTreeItem item = new LibraryTreeItem();
+				item.imgCollection.Visibility = Visibility.Collapsed;
+				item.AllowDrop = true;
+				item.Exported = exported;
+				if (child.Name == "sfile")
+				{
+					item.path = child.InnerText;
+					string path = Encryption.Decrypt(item.path);
+					item.label.Content = Utils.getFileNameFromHttpPath(path);
+					item.imgFolder.Visibility = Visibility.Collapsed;
+					item.btnTreeAdd.Visibility = Visibility.Collapsed;
+					item.isSoundFile = true;
+					item.isHTTP = path.StartsWith("http");
+					item.Opacity = exported ? 0.5 : 1.0;
+					treeNode.Items.Add(item);
+				}
+				else
+				{
+					item.label.Content = decodeForXML(child.Name);
+					item.innerXML = child.InnerXml;
+					treeNode.Items.Add(item);
+					if (!child.HasChildNodes)
+						item.Opacity = 0.5;
+					else if (child.Attributes["IsExpanded"] != null && child.Attributes["IsExpanded"].Value == "True")
+					{
+						BuildNodes(item, child);
+						item.IsExpanded = true;
+					}
+					else
+						item.CreateChildNode(item, null);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Loads the content of a library root that was left unloaded from libraryDefault.lib.
+		/// </summary>
+		public void LoadLib(LibraryTreeItem item)
+		{
+			string libPath = GetMyDocPath() + "libraryDefault.lib";
+			try
+			{
+				if (!File.Exists(libPath))
+					return;
+				System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+				document.Load(libPath);
+				System.Xml.XmlNode node = document.SelectSingleNode("Libs/" + encodeForXML(item.label.Content.ToString()));
+				if (node == null)
+					return;
+				item.Items.Clear();
+				item.innerXML = node.InnerXml;
+				BuildNodes(item, node);
+				item.isContentLoaded = true;
+				item.labelClickToLoad.Visibility = Visibility.Collapsed;
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "LoadLib: " + ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// Writes the whole Libraries tree to libraryDefault.lib. close is set when the window is
+		/// closing, and then no status message is shown.
+		/// </summary>
+		public void SaveLibFile(bool close)
+		{
+			isLibSaveComplete = false;
+			try
+			{
+				string xml = new LibraryTreeItem().CreateXMLForNode(treeCollections);
+				if (xml.Length > 0)
+				{
+					File.WriteAllText(GetMyDocPath() + "libraryDefault.lib", xml);
+					isLibUpdated = false;
+					if (!close)
+						SetMark("Libraries Saved!");
+				}
+			}
+			catch (Exception ex)
+			{
+				Utils.LogWrite(LogEventType.Error, "SaveLibFile: " + ex.Message);
+			}
+			finally
+			{
+				isLibSaveComplete = true;
+			}
+		}
+
+		/// <summary>
+		/// After an export: exported sound items are dimmed, the others shown in full; folders are
+		/// dimmed while empty.
+		/// </summary>
+		public void applyConstraintsToLibs(LibraryTreeItem treeNode)
+		{
+			try
+			{
+				foreach (LibraryTreeItem item in treeNode.Items)
+				{
+					if (item.isSoundFile)
+						item.Opacity = item.Exported ? 0.5 : 1.0;
+					else
+					{
+						item.Opacity = item.Items.Count == 0 ? 0.5 : 1.0;
+						applyConstraintsToLibs(item);
+					}
+				}
+			}
+			catch (Exception e)
+			{
+				ShowError("applyConstraintsToLibs", e.Message);
+			}
+		}
+
+		/// <summary>
+		/// Removes the sound item with this path (case ignored) from globalParent, so a sound
+		/// dragged within the tree leaves its old place; without globalParent nothing is removed.
+		/// </summary>
+		public void deleteNode(string path)
+		{
+			if (globalParent == null)
+				return;
+			LibraryTreeItem found = globalParent.Items.OfType<LibraryTreeItem>().FirstOrDefault(x => x.isSoundFile && string.Compare(x.path, path, StringComparison.OrdinalIgnoreCase) == 0);
+			if (found == null)
+				return;
+			globalParent.Items.Remove(found);
+			if (globalParent.Items.Count == 0)
+				globalParent.Opacity = 0.5;
+		}
+
+		/// <summary>
+		/// Sorts the children of a folder or collection by name, folders before sound items.
+		/// </summary>
+		public void SortTreeViewItem(LibraryTreeItem treeNode)
+		{
+			List<LibraryTreeItem> items = treeNode.Items.OfType<LibraryTreeItem>()
+				.OrderBy(x => x.isSoundFile)
+				.ThenBy(x => Convert.ToString(x.label.Content), StringComparer.OrdinalIgnoreCase)
+				.ToList();
+			treeNode.Items.Clear();
+			foreach (LibraryTreeItem item in items)
+				treeNode.Items.Add(item);
+		}
+
+		/// <summary>
+		/// "Create Database from Collection": a copy of the current database named after the
+		/// library, beside it, keeps only the records of the library's sound files
+		/// (settings.fileNamesToShow_LIB / foldersToShow_LIB, quoted SQL lists) and is then opened.
+		/// </summary>
+		public void createDbFromLib(string libName)
+		{
+			string source = settings.strDatabase;
+			if (clsGetConnection.whichCon != "sqlite" || !File.Exists(source))
+			{
+				ShowError("Create Database from Collection", "Only a local SQLite database can be copied.");
+				return;
+			}
+			HashSet<string> files = new HashSet<string>(ParseSqlList(settings.fileNamesToShow_LIB));
+			HashSet<string> folders = new HashSet<string>(ParseSqlList(settings.foldersToShow_LIB));
+			if (files.Count == 0 || folders.Count == 0)
+			{
+				ShowMessage(LogEventType.Information, "", "The Collection holds no sound files.", null);
+				return;
+			}
+			string target;
+			DatabaseController dbcNew = new DatabaseController();
+			try
+			{
+				target = CreateUniqueFilename(Path.Combine(Path.GetDirectoryName(source), libName + ".db"));
+				File.Copy(source, target);
+				if (!dbcNew.Create(target))
+				{
+					ShowError("Create Database from Collection", "Couldn't open " + target);
+					return;
+				}
+				List<int> others = new List<int>();
+				foreach (System.Data.DataRow row in dbcNew.SelectData("id, folder, filename").Rows)
+				{
+					if (!files.Contains(Convert.ToString(row["filename"])) || !folders.Contains(Convert.ToString(row["folder"])))
+						others.Add(Convert.ToInt32(row["id"]));
+				}
+				dbcNew.Delete(others.ToArray());
+			}
+			catch (Exception ex)
+			{
+				ShowError("Create Database from Collection", ex.Message);
+				return;
+			}
+			finally
+			{
+				dbcNew.Close(2);
+			}
+			OpenDatabase(target);
+		}
+
+		/// <summary>
+		/// The values of a list such as "'kick.wav','it''s.wav'" (quotes doubled inside).
+		/// </summary>
+		private static List<string> ParseSqlList(string list)
+		{
+			List<string> values = new List<string>();
+			int i = 0;
+			while ((i = list.IndexOf('\'', i)) >= 0)
+			{
+				System.Text.StringBuilder value = new System.Text.StringBuilder();
+				i++;
+				while (i < list.Length)
+				{
+					if (list[i] == '\'')
+					{
+						if (i + 1 < list.Length && list[i + 1] == '\'')
+						{
+							value.Append('\'');
+							i += 2;
+							continue;
+						}
+						break;
+					}
+					value.Append(list[i++]);
+				}
+				values.Add(value.ToString());
+				i++;
+			}
+			return values;
+		}
+
+		/// <summary>
 		/// The UCS category lists (UCS\*.csv beside the program) offered in cmbUCS; the file name
 		/// without extension is the language identifier.
 		/// </summary>

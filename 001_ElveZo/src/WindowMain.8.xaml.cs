@@ -586,6 +586,26 @@ namespace ElveZo
             }
             return folder;
         }
+
+        /// <summary>
+        /// A local folder in the form the sound table stores it, the inverse of GetFolderName:
+        /// with drive ids on (settings.useDriveId) the drive of a mounted volume becomes its
+        /// "&lt;-serial&gt;::\" prefix; otherwise the folder stays as it is.
+        /// </summary>
+        public static string EncodePath(string folder)
+        {
+            if (string.IsNullOrEmpty(folder) || settings.useDriveId == 0)
+                return folder ?? "";
+            lock (volumes)
+            {
+                foreach (MountedVolume volume in volumes)
+                {
+                    if (!string.IsNullOrEmpty(volume.Serial) && folder.StartsWith(volume.Drive, StringComparison.OrdinalIgnoreCase))
+                        return "<-" + volume.Serial + ">::\\" + folder.Substring(volume.Drive.Length).TrimStart('\\');
+                }
+            }
+            return folder;
+        }
         public DateTime getCorrectDate(string value)
         {
             DateTime today = DateTime.UtcNow;

@@ -1123,6 +1123,12 @@ namespace ElveZo
         public bool m_bExportCanceled;
 
         /// <summary>
+        /// True while the current copy got a new, unique name because a locked file held its
+        /// name; a BEXT written then carries no UMID of the source.
+        /// </summary>
+        public bool isUniqueFilename;
+
+        /// <summary>
         /// True once a file was written to the transfer folder (previews then read the copy).
         /// </summary>
         public bool _bCopiedToTransfer;
@@ -1372,13 +1378,17 @@ namespace ElveZo
             }
 
             string output;
+            isUniqueFilename = false;
             if (isReference)
                 output = source;
             else
             {
                 output = Path.Combine(settings.strTransferPath, item.CreateName(start, stop, settings.strTransferPath.Length));
                 if (File.Exists(output) && IsFileLocked(output))
+                {
                     output = CreateUniqueFilename(output);
+                    isUniqueFilename = true;
+                }
             }
             item.sTransferpath = settings.strTransferPath;
             item.sOutputFilename = Path.GetFileName(output);

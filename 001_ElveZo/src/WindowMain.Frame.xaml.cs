@@ -49,12 +49,15 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Saves the settings and the grid layouts when the window closes.
+        /// Saves the settings and the grid layouts, and the Libraries tree when it changed, when the
+        /// window closes.
         /// </summary>
         private void WindowClosing(object sender, CancelEventArgs e)
         {
             try
             {
+                if (isLibUpdated)
+                    SaveLibFile(true);
                 SaveSettings();
             }
             catch (Exception ex)

@@ -192,6 +192,7 @@ namespace ElveZo
         public int lastSoundId = -1;
         private readonly Queue<CPMRequestParam> LaunchQueueForCPM = new Queue<CPMRequestParam>();
         public string LibExportName = "";
+        public int LibExportCount = 0;
 
         public List<string> lstCheckedVstPlugins = new List<string>();
 
@@ -683,6 +684,15 @@ namespace ElveZo
 
                 CreateResultsColumns();
 
+                // A click on a cell of the "group" column opens its group picker.
+                dataGridResults.AutoGeneratingColumn += (s, e) =>
+                {
+                    if (e.PropertyName != "group")
+                        return;
+                    Style groupCellStyle = new Style(typeof(DataGridCell), dataGridResults.CellStyle);
+                    groupCellStyle.Setters.Add(new EventSetter(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(groupCell_MouseLeftButtonUp)));
+                    e.Column.CellStyle = groupCellStyle;
+                };
                 dataGridResults.DataContext = _SoundDataTable;
                 dataGridResults.SetBinding(ItemsControl.ItemsSourceProperty, resultsBinding);
                 dataGridResults.Items.Refresh();
