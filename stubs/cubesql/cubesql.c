@@ -4,8 +4,10 @@
  * give a host of this machine, port 4430 and the user and password in CUBESQL_USER / CUBESQL_PASSWORD.
  * Server commands: SHOW DATABASES, SHOW [MY] PRIVILEGES, USE / CREATE / DROP / RENAME DATABASE.
  * Also holds the two UTF-8 conversions CubeSQL.cs imports from kernel32.dll, for Mono on Linux
- * (ElveZo.dll.config maps them here); there a StringBuilder buffer holds UTF-8 bytes.
- * Build: cc -shared -fPIC -o libcubesql.so cubesql.c -lsqlite3 */
+ * (ElveZo.exe.config maps them here); there a StringBuilder buffer holds UTF-8 bytes.
+ * Build (.ci/run): SQLite linked in and hidden, so that it can't take the place of the SQLite that
+ * System.Data.SQLite brings in the same process:
+ *   cc -shared -fPIC -fvisibility=hidden -o libcubesql.so cubesql.c -Wl,--exclude-libs,ALL libsqlite3.a -lm */
 #include <sqlite3.h>
 #include <stdio.h>
 #include <stdlib.h>

@@ -1,0 +1,105 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using ElveZo;
+using Xunit;
+
+// The cubeSQL client layer (CubeSQL.cs) against the stand-in server (stubs/cubesql), in the calls
+// CubeSqlConnection / CubeSqlCommand / CubeSqlDataReader make. Those classes can't run here: only
+// CubeSqlConnection.Open gives a connection its server id, and Open names WindowMain (checkState).
+public class CubeSqlTests : IDisposable
+{
+    readonly string dir = Path.Combine(Path.GetTempPath(), "elvezo-cube-" + Guid.NewGuid().ToString("N"));
+    readonly int db = -1;
+    double uploaded;
+    readonly upload_function progress;
+
+    // As the upload to the server does: a local database goes up under its quoted name, then Open
+    // connects and selects it by that name.
+    public CubeSqlTests()
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "served"));
+        Environment.SetEnvironmentVariable("CUBESQL_ROOT", Path.Combine(dir, "served"));
+        Environment.SetEnvironmentVariable("CUBESQL_USER", "admin");
+        Environment.SetEnvironmentVariable("CUBESQL_PASSWORD", "secret");
+        string local = Path.Combine(dir, "local.db");
+        using (var con = new SQLiteConnection("Data Source=" + local))
+        {
+            con.Open();
+            using (var cmd = new SQLiteCommand("CREATE TABLE sound (id INTEGER PRIMARY KEY, filename TEXT, channels INTEGER);", con))
+                cmd.ExecuteNonQuery();
+        }
+        SQLiteConnection.ClearAllPools();
+
+        Assert.Equal(0, CubeSQL.Connect("localhost", 4430, "admin", "secret", 0, 0, ref db));
+        progress = p => uploaded = p;
+        CubeSQL.SetUploadCallback(progress);
+        Assert.Equal(0, CubeSQL.Upload(db, local, "'" + "O'Neil.db".Replace("'", "''") + "'"));
+        Assert.Equal(100, uploaded);   // below 100 the program takes the upload as cancelled
+        Assert.Equal(0, CubeSQL.SetDatabase(db, "'" + "O'Neil.db".Replace("'", "''") + "'"));
+    }
+
+    public void Dispose()
+    {
+        CubeSQL.Disconnect();
+        Directory.Delete(dir, true);
+    }
+
+    // CubeSqlCommand.ExecuteNonQuery with parameters (prepare, 1-based binds, execute, close, commit),
+    // then ExecuteReader with a parameter and the reader's Cursor setter and indexer.
+    [Fact]
+    public void RowsWrittenWithParametersReadBack()
+    {
+        foreach (var (name, channels) in new[] { ("Rain ü.wav", 2), ("Wind.wav", 1) })
+        {
+            int vm = CubeSQL.VMPrepare(db, "INSERT INTO sound (filename, channels) VALUES (?, ?);");
+            Assert.True(vm >= 0);
+            Assert.Equal(0, CubeSQL.VMBindText(db, vm, 1, name, -1));
+            Assert.Equal(0, CubeSQL.VMBindInt(db, vm, 2, channels));
+            Assert.Equal(0, CubeSQL.VMExecute(db, vm));
+            CubeSQL.VMClose(db, vm);
+            CubeSQL.Commit(db);
+        }
+
+        int sel = CubeSQL.VMPrepare(db, "SELECT filename, channels FROM sound WHERE channels = ?;");
+        CubeSQL.VMBindInt(db, sel, 1, 2);
+        int cur = CubeSQL.VMSelect(db, sel);
+        Assert.True(cur >= 0);
+        Assert.Equal(2, CubeSQL.CursorNumColumns(db, cur));
+        Assert.Equal("filename", CubeSQL.Utf8PtrToString(CubeSQL.CursorField(db, cur, 0, 1, 0)));
+        Assert.Equal("channels", CubeSQL.Utf8PtrToString(CubeSQL.CursorField(db, cur, 0, 2, 0)));
+        Assert.Equal(1, CubeSQL.CursorNumRows(db, cur));
+        Assert.Equal("Rain ü.wav", CubeSQL.Utf8PtrToString(CubeSQL.CursorCstring(db, cur, 1, 1)));
+        Assert.Equal(CubeSQL.TYPE_Integer, CubeSQL.CursorColumntype(db, cur, 2));
+        Assert.Equal("2", CubeSQL.Utf8PtrToString(CubeSQL.CursorCstring(db, cur, 1, 2)));
+        CubeSQL.CursorFree(db, cur);
+        CubeSQL.VMClose(db, sel);
+    }
+
+    // The server commits nothing on its own: a command with a transaction leaves the commit to
+    // CubeSqlTransaction, whose Rollback drops what ran since the last commit.
+    [Fact]
+    public void RollbackDropsUncommittedRows()
+    {
+        Assert.Equal(0, CubeSQL.Execute(db, "INSERT INTO sound (filename) VALUES ('kept.wav');"));
+        CubeSQL.Commit(db);
+        Assert.Equal(0, CubeSQL.Execute(db, "INSERT INTO sound (filename) VALUES ('dropped.wav');"));
+        CubeSQL.Rollback(db);
+
+        int cur = CubeSQL.Select(db, "SELECT filename FROM sound;");
+        Assert.Equal(1, CubeSQL.CursorNumRows(db, cur));
+        Assert.Equal("kept.wav", CubeSQL.Utf8PtrToString(CubeSQL.CursorCstring(db, cur, 1, 1)));
+        CubeSQL.CursorFree(db, cur);
+    }
+
+    // What ExecuteNonQuery and ExecuteReader log when a statement fails: the server's message.
+    [Fact]
+    public void BadStatementGivesTheServersError()
+    {
+        Assert.True(CubeSQL.Execute(db, "INSERT INTO nosuch VALUES (1);") < 0);
+        Assert.NotEqual(0, CubeSQL.Errcode(db));
+        Assert.Contains("no such table: nosuch", CubeSQL.Utf8PtrToString(CubeSQL.Errmsg(db)));
+        Assert.True(CubeSQL.Select(db, "SELEC filename FROM sound;") < 0);
+        Assert.Contains("syntax error", CubeSQL.Utf8PtrToString(CubeSQL.Errmsg(db)));
+    }
+}
