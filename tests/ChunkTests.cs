@@ -90,6 +90,24 @@ public class ChunkTests : IDisposable
     }
 
     [Fact]
+    public void CueChunkWF_pairs_the_AIFF_cue_points_with_their_labels_and_lengths()
+    {
+        byte[] cue = Le(2, 1, 100, 0x61746164, 0, 0, 100, 2, 400, 0x61746164, 0, 0, 400);
+        byte[] list = Concat(Id("adtl"), Id("labl"), Le(8, 1), Id("Hit\0"), Id("labl"), Le(9, 2), Id("Tail\0"), new byte[1],
+                             Id("ltxt"), Le(20, 2, 250), Id("rgn "), new byte[8]);
+        byte[] body = Concat(Id("AIFF"), Id("SSND"), new byte[] { 0, 0, 0, 8 }, new byte[8],
+                             Id("CUE "), BitConverter.GetBytes(Endian.SwapUInt32((uint)cue.Length)), cue,
+                             Id("LIST"), BitConverter.GetBytes(Endian.SwapUInt32((uint)list.Length)), list);
+        string path = Path.Combine(dir, "cues.aif");
+        File.WriteAllBytes(path, Concat(Id("FORM"), BitConverter.GetBytes(Endian.SwapUInt32((uint)body.Length)), body));
+
+        CueChunkWF.lsCuePointIDs = new Dictionary<int, CueChunkWF.CueStruct>();
+        Assert.Equal(1, CueChunkWF.ParseAIF(path));
+        Assert.Equal(("Hit", 100L, 0L), (CueChunkWF.lsCuePointIDs[1].Text, CueChunkWF.lsCuePointIDs[1].SamplePosition, CueChunkWF.lsCuePointIDs[1].SampleCount));
+        Assert.Equal(("Tail", 400L, 250L), (CueChunkWF.lsCuePointIDs[2].Text, CueChunkWF.lsCuePointIDs[2].SamplePosition, CueChunkWF.lsCuePointIDs[2].SampleCount));
+    }
+
+    [Fact]
     public void ID3RiffWriter_rewrite_keeps_the_bext_and_ChunkParser_reads_both_back()
     {
         // The old tag is not the last chunk, so Write rebuilds the whole file; the odd-sized LIST
