@@ -136,6 +136,9 @@ public class ChunkTests : IDisposable
         Assert.Equal("Thunder", Value(cp, "WAV.ID3v2", "Title"));
         Assert.Equal("Rainy", Value(cp, "WAV.LIST", "INAM"));
         Assert.Equal(1, cp.tags.Count(t => t.Chunk == "WAV.ID3v2" && t.Name == "Title"));
+        // The RIFF size covers the longer bext that was written.
+        byte[] file = File.ReadAllBytes(path);
+        Assert.Equal(file.Length - 8, BitConverter.ToInt32(file, 4));
     }
 
     [Fact]

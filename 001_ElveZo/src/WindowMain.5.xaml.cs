@@ -976,6 +976,11 @@ namespace ElveZo
 
             }
         }
+        private void mnuRefreshUCSMetadata_Click(object sender, RoutedEventArgs e)
+        {
+            refreshUCSMetadata();
+        }
+
         /// <summary>
         /// Needs a UCS template selected other than "(disabled)" and a Yes answer from the user.
         /// Both counters are reset first, so the summary reflects only this run.

@@ -901,6 +901,7 @@ namespace ElveZo.Chunks.Writers
                             if (isBextWriteable)
                             {
                                 bextChunk.Save(io);
+                                t1 += bextChunk.len + 8;
                             }
 
                             if ((axmlChunk != null) && isAxmlWriteable)
@@ -914,8 +915,9 @@ namespace ElveZo.Chunks.Writers
                                 if (ch.signature.ToLower().CompareTo("bext") == 0)
                                 {
                                     // t1 sums header-plus-body sizes of every non-data chunk that
-                                    // counts toward the RIFF size.
-                                    t1 += ch.len + 8;
+                                    // counts toward the RIFF size; the bext written above is
+                                    // already counted.
+                                    continue;
                                 }
                                 else if (ch.signature.ToLower().CompareTo("axml") == 0)
                                 {
