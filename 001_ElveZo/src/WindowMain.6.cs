@@ -16,6 +16,31 @@ namespace ElveZo
 	public partial class WindowMain
 	{
 		/// <summary>
+		/// A click on a channel strip's solo button: the number in the button's name is the channel.
+		/// </summary>
+		private void radioSolo_Click(object sender, RoutedEventArgs e)
+		{
+			Action[] solo = { SoloChan1, SoloChan2, SoloChan3, SoloChan4, SoloChan5, SoloChan6, SoloChan7, SoloChan8, SoloChan9, SoloChan10 };
+			solo[int.Parse(((FrameworkElement)sender).Name.Substring("radioSolo".Length)) - 1]();
+		}
+
+		/// <summary>
+		/// A click on a channel strip's mute box mutes or unmutes that channel (the solo buttons
+		/// check the boxes in code, which raises no click).
+		/// </summary>
+		private void chkMute_Click(object sender, RoutedEventArgs e)
+		{
+			Action[] mute = { MuteChan1, MuteChan2, MuteChan3, MuteChan4, MuteChan5, MuteChan6, MuteChan7, MuteChan8, MuteChan9, MuteChan10 };
+			Action[] unmute = { UnMuteChan1, UnMuteChan2, UnMuteChan3, UnMuteChan4, UnMuteChan5, UnMuteChan6, UnMuteChan7, UnMuteChan8, UnMuteChan9, UnMuteChan10 };
+			CheckBox box = (CheckBox)sender;
+			int i = int.Parse(box.Name.Substring("chkMute".Length)) - 1;
+			if (box.IsChecked == true)
+				mute[i]();
+			else
+				unmute[i]();
+		}
+
+		/// <summary>
 		/// Soloing the channel that is already soloed clears the solo instead. Otherwise every
 		/// other channel's mute box is checked, all levels are zeroed except this one, and the
 		/// matrix is rebuilt. The mute boxes and message only change when not extracted.
