@@ -1206,15 +1206,41 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// F7: exports the records' metadata to a CSV/TSV/TXT file or imports one (WindowTextFile,
-        /// which refreshes the results and imports itself).
+        /// F7: either exports the records' metadata to a CSV/TSV/TXT file or imports one
+        /// (WindowTextFile, which refreshes the results and imports itself), or picks another
+        /// database file and opens WindowImportDatabase, which adds its records to the current
+        /// database as a new import.
         /// </summary>
         private void mnuImportExportDatabase_Click(object sender, RoutedEventArgs e)
         {
             HideAllMenus();
             _SoundPlayer.Pause();
-            var window = new WindowTextFile();
-            window.ShowDialog(this);
+            TaskDialogResult choice = ShowQuestionCustom("\r\nImport / Export", "Export or import the records' metadata as a text file, or import another Database?", "Text File", "Database");
+            if (choice == TaskDialogResult.Yes)
+            {
+                var window = new WindowTextFile();
+                window.ShowDialog(this);
+                return;
+            }
+            if (choice != TaskDialogResult.No)
+                return;
+            if (!ChkPrevileges("INSERT", dbc, true))
+                return;
+            var dlg = new OpenFileDialog();
+            dlg.Filter = "Database files (*.db)|*.db|All files (*.*)|*.*";
+            dlg.Title = "Select the Database to Import";
+            if (dlg.ShowDialog() != true)
+                return;
+            if (string.Compare(dlg.FileName, settings.strDatabase, StringComparison.OrdinalIgnoreCase) == 0)
+            {
+                SetMark("This is the current Database!");
+                SystemSounds.Beep.Play();
+                return;
+            }
+            var importWindow = new WindowImportDatabase();
+            importWindow.completeDBPath = dlg.FileName;
+            importWindow.Owner = this;
+            importWindow.ShowDialog();
         }
 
         /// <summary>
