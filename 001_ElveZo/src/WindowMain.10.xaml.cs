@@ -846,6 +846,15 @@ namespace ElveZo
                 result.Dispose();
                 Utils.LogWrite(LogEventType.Information, Environment.NewLine + "Successfully Imported " + message.Replace(Environment.NewLine, " "));
 
+                // The import option "Remove Duplicates" (settings.removeDuplicates): the records
+                // that repeat another one go before the results are shown.
+                if (settings.removeDuplicates)
+                {
+                    WindowRemoveDuplicatesProgress removeDuplicates = new WindowRemoveDuplicatesProgress("");
+                    removeDuplicates.Owner = this;
+                    removeDuplicates.ShowDialog();
+                }
+
                 // Refreshes the result view with the imported count.
                 FillResults(false, iValue);
             }

@@ -191,20 +191,81 @@ namespace ElveZo
 
         private void menuRemove_Click(object sender, RoutedEventArgs e)
         {
-            SelectedRow row = GetFileInfo();
-            if (row == null)
-                return;
-            RemoveEntitiesWith("id", row.id.ToString());
+            DeleteSelectedRecords(false);
         }
 
         private void menuDelDupe_Click(object sender, RoutedEventArgs e)
         {
-            SelectedRow row = GetFileInfo();
-            if (row == null)
+            DeleteSelectedRecords(true);
+        }
+
+        /// <summary>
+        /// Removes the selected records of the results from the library, and deletes their files
+        /// too when deleteFiles is set, through WindowDeleteProgress. Afterwards the first row
+        /// below the selection that stays is selected.
+        /// </summary>
+        private void DeleteSelectedRecords(bool deleteFiles)
+        {
+            if (TabState != 0 || IsUnPurchasedCP || IsReversed || IsExtracted)
+            {
+                System.Media.SystemSounds.Beep.Play();
                 return;
-            if (ShowQuestion("Are you sure you want to Delete this File?", row.sFullPath) != TaskDialogResult.Yes)
+            }
+            List<SelectedRow> rows = GetFilesInfo().Where(row => row.id > 0).ToList();
+            if (rows.Count == 0)
                 return;
-            DeleteFiles();
+            string question = deleteFiles ? "Are you sure you want to Delete the selected File(s)?" : "Are you sure you want to Remove the selected Record(s) from the Library?";
+            if (ShowQuestion(question, rows.Count == 1 ? rows[0].sFullPath : rows.Count + " Records") != TaskDialogResult.Yes)
+                return;
+            if (!ChkPrevileges("DELETE", dbc, true))
+                return;
+            _SoundPlayer.Stop();
+
+            DeleteParams parms = new DeleteParams();
+            parms.deletedRows = rows;
+            parms.bDeleteFiles = deleteFiles;
+            parms.selectedIndex = dataGridResults.SelectedIndex;
+            HashSet<string> deletedIds = new HashSet<string>(rows.Select(row => row.id.ToString()));
+            for (int i = Math.Max(parms.selectedIndex, 0); i < dataGridResults.Items.Count; i++)
+            {
+                DataRowView view = dataGridResults.Items[i] as DataRowView;
+                if (view != null && !deletedIds.Contains(Convert.ToString(view["id"])))
+                {
+                    parms.id = Convert.ToInt32(view["id"]);
+                    parms.bFound2 = true;
+                    break;
+                }
+            }
+
+            // The window finds the rows to take out of the results by id, which needs the id
+            // column as the table's key while it runs.
+            DataColumn idColumn = _SoundDataTable.Columns["id"];
+            bool keySet = false;
+            bool allowDBNull = idColumn != null && idColumn.AllowDBNull;
+            if (idColumn != null && _SoundDataTable.PrimaryKey.Length == 0)
+            {
+                try
+                {
+                    _SoundDataTable.PrimaryKey = new[] { idColumn };
+                    keySet = true;
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Warning, "DeleteSelectedRecords: " + ex.Message);
+                }
+            }
+
+            WindowDeleteProgress window = new WindowDeleteProgress(ref parms);
+            window.Owner = this;
+            window.ShowDialog();
+
+            if (keySet)
+            {
+                _SoundDataTable.PrimaryKey = new DataColumn[0];
+                idColumn.AllowDBNull = allowDBNull;
+            }
+            if (window.Results == ElveZoResults.OK)
+                SetMark(deleteFiles ? "File(s) Deleted!" : "Record(s) Removed!");
         }
 
         /// <summary>
