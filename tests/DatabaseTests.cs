@@ -117,4 +117,23 @@ public class DatabaseTests : IDisposable
         Assert.False(dbc.Create(junk));
         Assert.Equal(4096, new FileInfo(junk).Length);
     }
+
+    // The import option "Remove Duplicates": WindowRemoveDuplicatesProgress runs
+    // RemoveDuplicates, which keeps the oldest record of each file.
+    [Fact]
+    public void ARepeatedImportLeavesTheOldestRecordOfEachFile()
+    {
+        Assert.True(dbc.Create(Path.Combine(dir, "library.db")));
+        int rain = Import("rain.wav", "Rain");
+        int wind = Import("wind.wav", "Wind");
+        int rainAgain = Import("rain.wav", "Rain");
+        Assert.Equal(3, dbc.GetMaxRecordsOfDB());
+
+        dbc.RemoveDuplicates();
+
+        Assert.Equal(2, dbc.GetMaxRecordsOfDB());
+        Assert.Equal("rain.wav", dbc.getValueFromDB("filename", rain));
+        Assert.Equal("wind.wav", dbc.getValueFromDB("filename", wind));
+        Assert.Equal("", dbc.getValueFromDB("filename", rainAgain) ?? "");
+    }
 }
