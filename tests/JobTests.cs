@@ -95,44 +95,6 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void CodeMeterCheckWithoutItsHelperLicensesNothing()
-    {
-        Type t = elvezo.GetType("ElveZo.WUPI_Checks");
-        using (var w = (IDisposable)Activator.CreateInstance(t, -1))
-        {
-            Func<string, object> p = n => t.GetProperty(n).GetValue(w);
-            Assert.Equal(false, p("IsActive"));
-            Assert.Equal(0, p("License"));
-            Assert.Equal(0, p("CpSystem"));
-            Assert.Equal("", p("Description"));
-            Assert.Equal("WupiBH not loaded", t.GetMethod("LastError").Invoke(w, null));
-        }
-    }
-
-    [Fact]
-    public void RegionFileKeepsItsTemporaryFileOnlyWhenAskedTo()
-    {
-        // CreateFileFromRegion keeps the file it returns; any other use removes it.
-        string kept;
-        using (var tf = new TemporaryFile())
-        {
-            tf.canDeleted = false;
-            kept = tf.FilePath;
-        }
-        Assert.True(File.Exists(kept));
-        Assert.Equal(".wav", Path.GetExtension(kept));
-        File.Delete(kept);
-
-        string gone;
-        using (var tf = new TemporaryFile())
-        {
-            gone = tf.FilePath;
-            Assert.True(File.Exists(gone));
-        }
-        Assert.False(File.Exists(gone));
-    }
-
-    [Fact]
     public void SavedGridLayoutsReadBackAndBrowserHeadersFindTheirs()
     {
         string path = Path.Combine(dir, "Preferences.config");

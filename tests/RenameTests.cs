@@ -3,7 +3,7 @@ using ElveZo;
 using Xunit;
 
 // The batch-rename panel: each Rule_* control adds its rule to renameRulesMgr and writes its
-// settings into m_lstRenameRules[id]; the preview and the renaming take the manager's output.
+// settings into m_lstRenameRules[id]; these tests check the names the manager's rules build from a record.
 public class RenameTests
 {
     static readonly Dictionary<string, string> row = new Dictionary<string, string>

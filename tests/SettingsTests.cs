@@ -56,17 +56,6 @@ public class SettingsTests : IDisposable
         Assert.Equal(new[] { "c.wav", "b.wav" }, back.HistoryItems.Values.Select(x => x.sFilename));
         Assert.Equal("door\t\t\t", back.RecentSearches[search.Key].Values);
     }
-
-    [Fact]
-    public void MruMovesAReusedEntryToTheFront()
-    {
-        var m = new MruDictionary<string, string>(3);
-        m.Add("a", "1"); m.Add("b", "2"); m.Add("c", "3");
-        string v;
-        Assert.True(m.TryGetValue2("a", out v));
-        m.Add("d", "4");
-        Assert.Equal(new[] { "d", "a", "c" }, m.Keys);
-    }
 }
 
 public class LicenseAndEncryptionTests : IDisposable

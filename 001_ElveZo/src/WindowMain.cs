@@ -207,6 +207,7 @@ namespace ElveZo
 			txtBoxPost.Text = settings.RenamePost;
 			txtBoxRenameReplace.Text = settings.RenameReplace;
 			txtBoxRenameWith.Text = settings.RenameWith;
+			lstBoxUserPreset_Loaded();
 		}
 
 		private void dgdDetails_PreparingCellForEdit(object sender, DataGridPreparingCellForEditEventArgs e)
