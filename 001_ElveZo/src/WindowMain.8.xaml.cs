@@ -995,8 +995,9 @@ namespace ElveZo
             expRight.Visibility = Visibility.Visible;
             lblMenu.Visibility = Visibility.Visible;
             stackMenuButtons.Visibility = Visibility.Visible;
-            if (_isPeekTreeHidable == false || chkPeekTreePin.IsChecked == true)
-                grdPeekTree.Visibility = Visibility.Visible;
+            grdPeekTree.Visibility = Visibility.Visible;
+            grdQuickAccess.Visibility = Visibility.Visible;
+            expQAP.Visibility = Visibility.Visible;
             lblWaveForm.Content = "";
             PeekTreeFill(0);
         }
