@@ -616,6 +616,24 @@ namespace ElveZo
 
         }
 
+        private void btnMainMenuExtensions_Click(object sender, RoutedEventArgs e)
+        {
+            mnuDatabase.Visibility = Visibility.Collapsed;
+            mnuView.Visibility = Visibility.Collapsed;
+            mnuOptions.Visibility = Visibility.Collapsed;
+            mnuActions.Visibility = Visibility.Collapsed;
+            mnuExtensions.Visibility = Visibility.Visible;
+            if ((ActualWidth - mainDivider.ActualWidth) > 850)
+            {
+                lblMenu.Content = "Extensions";
+                lblMenu.Visibility = Visibility.Visible;
+            }
+            else lblMenu.Visibility = Visibility.Hidden;
+            grdMainMenu.Visibility = Visibility.Visible;
+            grdMainMenu.Height = 200;
+            ShowMainMenu_BeginStoryboard.Storyboard.Begin();
+        }
+
         /// <summary>
         /// Clicking the area right of the menu closes all menus, and the click does not pass
         /// through.

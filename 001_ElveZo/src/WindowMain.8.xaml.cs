@@ -998,6 +998,7 @@ namespace ElveZo
             grdPeekTree.Visibility = Visibility.Visible;
             grdQuickAccess.Visibility = Visibility.Visible;
             expQAP.Visibility = Visibility.Visible;
+            btnDetailsSettings.Visibility = Visibility.Visible;
             lblWaveForm.Content = "";
             PeekTreeFill(0);
         }

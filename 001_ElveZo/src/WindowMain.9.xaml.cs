@@ -743,6 +743,16 @@ namespace ElveZo
             grdBrowserMenuSettings.Visibility = Visibility.Hidden; //Hidden
         }
 
+        private void btnWaveFormSettings_Click(object sender, RoutedEventArgs e)
+        {
+            grdWaveFormMenuSettings.Visibility = Visibility.Visible;
+        }
+
+        private void btnWaveFormSettingsClose_Click(object sender, RoutedEventArgs e)
+        {
+            grdWaveFormMenuSettings.Visibility = Visibility.Collapsed;
+        }
+
         #region DATA GRID ITEMS
 
         private void dbdBrowser_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)

@@ -1081,6 +1081,11 @@ namespace ElveZo
         {
             this.grdUCSSettings.Visibility = Visibility.Hidden;
         }
+
+        private void btnUCSSettings_Click(object sender, RoutedEventArgs e)
+        {
+            this.grdUCSSettings.Visibility = Visibility.Visible;
+        }
         #endregion
 
         #region Detail List Handling
@@ -1091,6 +1096,16 @@ namespace ElveZo
         private void dgdDetails_ContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             int nCount = dgdDetails.Items.Count;
+        }
+
+        private void btnDetailsSettings_Click(object sender, RoutedEventArgs e)
+        {
+            this.grdDetailsDisplaySettings.Visibility = Visibility.Visible;
+        }
+
+        private void btnDetailsSettingsClose_Click(object sender, RoutedEventArgs e)
+        {
+            this.grdDetailsDisplaySettings.Visibility = Visibility.Collapsed;
         }
         #endregion
 
