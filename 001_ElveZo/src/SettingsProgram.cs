@@ -357,11 +357,11 @@ namespace ElveZo
         public int gridSplitterRightSideBar = 300;
 
         public double layoutColumn1Width = 0;
-        public double layoutColumn2Width = 0;
+        public double layoutColumn2Width = 300;
         public double layoutRow1Height = 0;
         public double layoutRow2Height = 0;
         public double layoutRow3Height = 0;
-        public double spliterWidth = 5;
+        public double spliterWidth = 250;
         public double VolumeSlider = 0.8;
 
         // The group colours are bound by WindowGroupColors, so they are properties that notify.
