@@ -284,8 +284,9 @@ namespace ElveZo
                 grdStartDatabases.Visibility = Visibility.Hidden;
 
                 // strConnection is built but never used. The connection itself comes from
-                // clsGetConnection.dbName, set on the next line.
+                // clsGetConnection.whichCon and dbName, set on the next lines.
                 var strConnection = string.Format("Data Source={0}; Version=3; New=False; FailIfMissing=True", dbFilePath);
+                clsGetConnection.whichCon = "sqlite";
                 clsGetConnection.dbName = dbFilePath;
 
                 // The current connection is closed before dbc.Open reads the new dbName. If dbc is
@@ -538,10 +539,9 @@ namespace ElveZo
 
 
             var current = settings.strDatabase;
-            // Substring(0, 3) throws if settings.strDatabase is shorter than three characters.
-            // Server entries begin with "(S)" and have no local folder.
-            var chkServdb = current.Substring(0, 3);
-            if (chkServdb != "(S)")
+            // Server entries begin with "(S)" and have no local folder, nor has the empty entry of
+            // a first run.
+            if (current != "" && !current.StartsWith("(S)"))
             {
                 var lastIndex = settings.strDatabase.LastIndexOf('\\');
                 var length = settings.strDatabase.Length;
@@ -1087,6 +1087,26 @@ namespace ElveZo
             clsGetConnection.whichCon = "sqlite";
             OpenDatabase(first.Path);
             NotifyDBChangeStatus(false);
+        }
+
+        /// <summary>
+        /// "Load last used Database" of the start screen (also the first key before a search): a
+        /// server entry is opened through the hot swap, a file through OpenDatabase.
+        /// </summary>
+        private void mnuItemStartLoadDB_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            if (settings.strDatabase.StartsWith("(S)"))
+            {
+                cmbDBHotSwap.SelectedIndex = -1;
+                bInit = false;
+                cmbDBHotSwap.SelectedIndex = settings.MRUDatabases.FindIndex(x => x.Path == settings.strDatabase);
+            }
+            else if (settings.strDatabase != "" && OpenDatabase(settings.strDatabase))
+            {
+                NotifyDBChangeStatus(false);
+                FillResults(false);
+            }
         }
 
         /// <summary>

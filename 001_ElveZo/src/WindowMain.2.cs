@@ -20,6 +20,8 @@ namespace ElveZo
 {
   public partial class WindowMain : Window, IWin32Window, IComponentConnector, IStyleConnector
   {
+    private bool bStartKeyUsed = false;
+
     /// <summary>
     /// Keys are ignored while focus is anywhere inside dgdDetails, so typing into its cells is
     /// never taken as a shortcut. The loop walks up the visual tree from the focused element.
@@ -37,6 +39,14 @@ namespace ElveZo
       }
       if (flag)
         return;
+      // The first key before any search loads the last used database, as the start screen says.
+      if (!bSearched && !bStartKeyUsed && settings.strDatabase != "")
+      {
+        bStartKeyUsed = true;
+        mnuItemStartLoadDB_Click((object) null, (RoutedEventArgs) null);
+        e.Handled = true;
+        return;
+      }
       // Ctrl combinations come first. Shift and Alt are read through the Windows Forms modifier
       // state, not through the WPF key event.
       if (Keyboard.IsKeyDown(System.Windows.Input.Key.LeftCtrl) || Keyboard.IsKeyDown(System.Windows.Input.Key.RightCtrl))
