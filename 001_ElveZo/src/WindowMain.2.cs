@@ -202,6 +202,7 @@ namespace ElveZo
             // restores it. Any other width docks it.
             if (Width == Screen.PrimaryScreen.Bounds.Width)
             {
+              SizeToContent = SizeToContent.WidthAndHeight;
               Width = 0.0;
               Left = (double) y + ((double) width - ActualWidth) / 2.0;
               Top = ((double) height - ActualHeight) / 2.0;
@@ -209,6 +210,7 @@ namespace ElveZo
             }
             else
             {
+              SizeToContent = SizeToContent.Manual;
               Left = (double) y;
               Height = (double) (height / 2);
               Top = (double) height - ActualHeight;

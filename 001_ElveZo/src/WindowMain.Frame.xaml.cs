@@ -89,6 +89,7 @@ namespace ElveZo
             if (IsOnBorderResizeGrip(e))
             {
                 bBorderResizing = true;
+                SizeToContent = SizeToContent.Manual;
                 ((UIElement)sender).CaptureMouse();
             }
             else if (e.ClickCount == 2)
