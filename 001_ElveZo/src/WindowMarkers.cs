@@ -78,7 +78,7 @@ namespace ElveZo
         /// </summary>
         public void dgdMarker_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
-            bFocus = false;
+            WindowMain.self.bFocus = false;
             var dtView = e.Row.Item as DataRowView;
             var row_index = e.Row.GetIndex();
             var col_idx = e.Column.DisplayIndex;
