@@ -746,6 +746,7 @@ namespace ElveZo
 			freeDBInfo.Visibility = freeOnly;
 			chkMS.IsEnabled = !IsFreeEdition;
 			treeWwise.Visibility = IsFreeEdition ? Visibility.Collapsed : Visibility.Visible;
+			mnuPeekWwise.IsChecked = !IsFreeEdition;
 			tabRack.IsEnabled = !IsLite;
 			tabRack.Opacity = IsLite ? 0.4 : 1.0;
 			btnDetailsDisplayEdit.IsEnabled = IsUltra && !IsLite;

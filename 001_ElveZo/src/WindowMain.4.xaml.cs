@@ -398,6 +398,7 @@ namespace ElveZo
 				mnuExpandRowsDynamically_UnChecked(null, null);
 				DataGridHeight_Resize();
 			}
+			mnuShowHeaderGrouping.IsChecked = settings.bShowHeaderGroup == 1;
 
 			tabsMain.SelectedIndex = 4;
 			tabsLeftSidebar.SelectedIndex = 0;
