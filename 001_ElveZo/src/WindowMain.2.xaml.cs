@@ -485,7 +485,8 @@ namespace ElveZo
 		/// Runs the licence scan (WindowDeviceScan: key files, USB keys, the cloud licence and
 		/// its offline certificate). The scan window sets the licence flags and the edition; bShow
 		/// shows it at once instead of fading it in. With a valid licence a removed USB device
-		/// starts the scan again, and a cloud licence starts its keep-alive ping.
+		/// starts the scan again, and a cloud licence starts its keep-alive ping. A demo then runs
+		/// the trial check.
 		/// </summary>
 		public void DeviceScan(bool bShow)
 		{
@@ -498,7 +499,11 @@ namespace ElveZo
 			scan.ShowDialog();
 
 			if (!bIsLicenseValid)
+			{
+				if (bDemo)
+					TimeBomb();
 				return;
+			}
 			if (IsSubscriptionLicense && _ping_timer_for_sublicense == null && _ping_timer_for_internet == null)
 				StartPingTimerForSubscriptionLicense();
 			try
