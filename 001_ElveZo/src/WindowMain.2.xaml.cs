@@ -486,7 +486,7 @@ namespace ElveZo
 		/// its offline certificate). The scan window sets the licence flags and the edition; bShow
 		/// shows it at once instead of fading it in. With a valid licence a removed USB device
 		/// starts the scan again, and a cloud licence starts its keep-alive ping. A demo then runs
-		/// the trial check.
+		/// the trial check, a valid licence the expiry check.
 		/// </summary>
 		public void DeviceScan(bool bShow)
 		{
@@ -504,6 +504,7 @@ namespace ElveZo
 					TimeBomb();
 				return;
 			}
+			SubscriptionCheck();
 			if (IsSubscriptionLicense && _ping_timer_for_sublicense == null && _ping_timer_for_internet == null)
 				StartPingTimerForSubscriptionLicense();
 			try
