@@ -516,7 +516,6 @@ namespace ElveZo
               case System.Windows.Input.Key.F12:
                 if (!IsLoggedinToWP)
                 {
-                  BlackOut(true);
                   IsCPMAutoLaunch = false;
                   IsStoreView = false;
                   SKUForLaunchCPM = "";

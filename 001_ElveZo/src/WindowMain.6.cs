@@ -1565,7 +1565,6 @@ namespace ElveZo
 		{
 			if (!IsLoggedinToWP)
 			{
-				BlackOut(true);
 				IsCPMAutoLaunch = false;
 				IsStoreView = false;
 				SKUForLaunchCPM = "";

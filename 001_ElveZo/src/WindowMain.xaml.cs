@@ -1453,8 +1453,7 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Dims (true) or undims (false) the main window behind a modal dialog. Calls nest: the
-        /// shade goes only when every dialog that dimmed it has undimmed it.
+        /// Dims (true) or undims (false) the main window behind a modal dialog.
         /// </summary>
         public void BlackOut(bool on)
         {
@@ -1463,13 +1462,10 @@ namespace ElveZo
                 Dispatcher.Invoke(new Action(() => BlackOut(on)));
                 return;
             }
-            _blackOutCount = Math.Max(0, _blackOutCount + (on ? 1 : -1));
             // The shade of the licence gate (DisableAppFeatures) stays while the features are off.
             if (rctFade != null)
-                rctFade.Visibility = (_blackOutCount > 0 || (dataGridResults != null && !dataGridResults.IsEnabled)) ? Visibility.Visible : Visibility.Hidden;
+                rctFade.Visibility = (on || (dataGridResults != null && !dataGridResults.IsEnabled)) ? Visibility.Visible : Visibility.Hidden;
         }
-
-        private int _blackOutCount = 0;
 
         #endregion Start helpers
 
