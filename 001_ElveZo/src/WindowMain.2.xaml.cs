@@ -788,6 +788,14 @@ namespace ElveZo
 			win.ShowDialog();
 		}
 
+		private void btnRegister_Click(object sender, RoutedEventArgs e)
+		{
+			showLicenseManager();
+			// The activation window opened to quit leaves the shade on when it closes; the shade
+			// of the licence gate stays.
+			BlackOut(false);
+		}
+
 		private System.Timers.Timer _watchdog_timer_for_offlinekey;
 
 		/// <summary>
