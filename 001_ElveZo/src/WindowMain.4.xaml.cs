@@ -1070,7 +1070,7 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// Asks for the cloud pack download folder. 0: set, 1: cancelled.
+		/// Asks for the cloud pack download folder. 1: set, 0: cancelled.
 		/// </summary>
 		public int SetCPMLocalPath()
 		{
@@ -1079,14 +1079,14 @@ namespace ElveZo
 			if (settings.strCPMDefaultPath != "" && Directory.Exists(settings.strCPMDefaultPath))
 				dialog.SelectedPath = settings.strCPMDefaultPath;
 			if (dialog.ShowDialog() != true)
-				return 1;
+				return 0;
 			settings.strCPMDefaultPath = dialog.SelectedPath;
 			settings.SaveWindowSettings();
 			lblCPMPath.Content = settings.strCPMDefaultPath;
 			lblCPMPath.ToolTip = settings.strCPMDefaultPath;
 			if (ServerPipe != null)
 				ServerPipe.PushMessage(BH_LM_COMMAND.CHANGED_LOCAL_PATH.ToString() + ":::" + settings.strCPMDefaultPath);
-			return 0;
+			return 1;
 		}
 
 		/// <summary>
