@@ -1012,12 +1012,12 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// The Creator (Free) edition's welcome after a login; it quits the program when the
-		/// edition was switched off.
+		/// The Creator (Free) edition's welcome after a login, unless "Don't show again" was
+		/// ticked; it quits the program when the edition was switched off.
 		/// </summary>
 		public void CreatorNAG()
 		{
-			if (!IsFreeEdition)
+			if (!IsFreeEdition || (settings.IsHiddenCreatorWindow == 1 && !isCreatorKilled))
 				return;
 			WindowCreatorWelcome welcome = new WindowCreatorWelcome();
 			welcome.Owner = this;
