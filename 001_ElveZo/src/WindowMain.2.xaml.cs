@@ -485,7 +485,8 @@ namespace ElveZo
 		/// Runs the licence scan (WindowDeviceScan: key files, USB keys, the cloud licence and
 		/// its offline certificate). The scan window sets the licence flags and the edition; bShow
 		/// shows it at once instead of fading it in. With a valid licence a removed USB device
-		/// starts the scan again, and a cloud licence starts its keep-alive ping.
+		/// starts the scan again, and a cloud licence starts its keep-alive ping. A demo then runs
+		/// the trial check, a valid licence the expiry check.
 		/// </summary>
 		public void DeviceScan(bool bShow)
 		{
@@ -498,7 +499,12 @@ namespace ElveZo
 			scan.ShowDialog();
 
 			if (!bIsLicenseValid)
+			{
+				if (bDemo)
+					TimeBomb();
 				return;
+			}
+			SubscriptionCheck();
 			if (IsSubscriptionLicense && _ping_timer_for_sublicense == null && _ping_timer_for_internet == null)
 				StartPingTimerForSubscriptionLicense();
 			try
@@ -781,6 +787,14 @@ namespace ElveZo
 			WindowActivate win = new WindowActivate(1, true, ref settings);
 			win.Owner = this;
 			win.ShowDialog();
+		}
+
+		private void btnRegister_Click(object sender, RoutedEventArgs e)
+		{
+			showLicenseManager();
+			// The activation window opened to quit leaves the shade on when it closes; the shade
+			// of the licence gate stays.
+			BlackOut(false);
 		}
 
 		private System.Timers.Timer _watchdog_timer_for_offlinekey;

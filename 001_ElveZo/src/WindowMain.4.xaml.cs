@@ -1013,12 +1013,12 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// The Creator (Free) edition's welcome after a login; it quits the program when the
-		/// edition was switched off.
+		/// The Creator (Free) edition's welcome after a login, unless "Don't show again" was
+		/// ticked; it quits the program when the edition was switched off.
 		/// </summary>
 		public void CreatorNAG()
 		{
-			if (!IsFreeEdition)
+			if (!IsFreeEdition || (settings.IsHiddenCreatorWindow == 1 && !isCreatorKilled))
 				return;
 			WindowCreatorWelcome welcome = new WindowCreatorWelcome();
 			welcome.Owner = this;
@@ -1071,7 +1071,7 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// Asks for the cloud pack download folder. 0: set, 1: cancelled.
+		/// Asks for the cloud pack download folder. 1: set, 0: cancelled.
 		/// </summary>
 		public int SetCPMLocalPath()
 		{
@@ -1080,14 +1080,14 @@ namespace ElveZo
 			if (settings.strCPMDefaultPath != "" && Directory.Exists(settings.strCPMDefaultPath))
 				dialog.SelectedPath = settings.strCPMDefaultPath;
 			if (dialog.ShowDialog() != true)
-				return 1;
+				return 0;
 			settings.strCPMDefaultPath = dialog.SelectedPath;
 			settings.SaveWindowSettings();
 			lblCPMPath.Content = settings.strCPMDefaultPath;
 			lblCPMPath.ToolTip = settings.strCPMDefaultPath;
 			if (ServerPipe != null)
 				ServerPipe.PushMessage(BH_LM_COMMAND.CHANGED_LOCAL_PATH.ToString() + ":::" + settings.strCPMDefaultPath);
-			return 0;
+			return 1;
 		}
 
 		/// <summary>
