@@ -112,7 +112,7 @@ namespace ElveZo
 			}
 			else { treeCollections.IsExpanded = false; }
 
-			set_treeCollection_Count();
+			ReadLibs();
 
 			if (settings.treeGroupExpanded)
 			{
