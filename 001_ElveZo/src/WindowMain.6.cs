@@ -1584,7 +1584,7 @@ namespace ElveZo
 		private void btnPeekTreeLibraryAdd_Click(object sender, RoutedEventArgs e)
 		{
 			LibraryTreeItem item = new LibraryTreeItem();
-			string name = "New Library";
+			string name = "NewLibrary";
 			while (treeCollections.Items.OfType<LibraryTreeItem>().Any(x => Convert.ToString(x.label.Content) == name))
 				name = item.createNewName(name);
 			item.label.Content = name;
