@@ -367,6 +367,7 @@ namespace ElveZo
 			dgdMarker.MouseDoubleClick += windowMarkers.dgdMarker_MouseDoubleClick;
 
 			grdExplorer.ColumnDefinitions[1].Width = new GridLength(settings.spliterWidth);
+			grdSubResults.ColumnDefinitions[0].Width = new GridLength(settings.LeftSidebarSize);
 
 			cmbDBHotSwap_CreateContextMenu();
 			cmbBrowserFavs_CreateContextMenu(true);

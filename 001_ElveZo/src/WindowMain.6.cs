@@ -932,6 +932,7 @@ namespace ElveZo
 		private void treeGroups_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treeGroups.IsExpanded = !treeGroups.IsExpanded;
+			settings.treeGroupExpanded = treeGroups.IsExpanded;
 			set_treeGroups_Count();
 			isRootClicked = true;
 		}
@@ -978,6 +979,7 @@ namespace ElveZo
 		private void treeImports_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treeImports.IsExpanded = !treeImports.IsExpanded;
+			settings.treeImportsExpanded = treeImports.IsExpanded;
 			set_treeImports_Count();
 			isRootClicked = true;
 		}
@@ -985,6 +987,7 @@ namespace ElveZo
 		private void treeCollections_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
 			treeCollections.IsExpanded = !treeCollections.IsExpanded;
+			settings.treeLibraryExpanded = treeCollections.IsExpanded;
 			set_treeCollection_Count();
 			isRootClicked = true;
 		}
@@ -992,36 +995,42 @@ namespace ElveZo
 		private void treeXfers_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treeXfers.IsExpanded = !treeXfers.IsExpanded;
+			settings.treeXfersExpanded = treeXfers.IsExpanded;
 			isRootClicked = true;
 		}
 
 		private void treePaths_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treePaths.IsExpanded = !treePaths.IsExpanded;
+			settings.treePathsExpanded = treePaths.IsExpanded;
 			isRootClicked = true;
 		}
 
 		private void treeRecentSearches_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treeRecentSearches.IsExpanded = !treeRecentSearches.IsExpanded;
+			settings.treeRecentSearchesExpanded = treeRecentSearches.IsExpanded;
 			isRootClicked = true;
 		}
 
 		private void treeHistory_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treeHistory.IsExpanded = !treeHistory.IsExpanded;
+			settings.treeHistoryExpanded = treeHistory.IsExpanded;
 			isRootClicked = true;
 		}
 
 		private void treeWwise_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treeWwise.IsExpanded = !treeWwise.IsExpanded;
+			settings.treeWwiseExpanded = treeWwise.IsExpanded;
 			isRootClicked = true;
 		}
 
 		private void treeFavoriteSearches_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
 			treeFavoriteSearches.IsExpanded = !treeFavoriteSearches.IsExpanded;
+			settings.treeFavoriteSearchesExpanded = treeFavoriteSearches.IsExpanded;
 			set_treeFavorite_Count();
 			isRootClicked = true;
 		}
