@@ -236,6 +236,20 @@ namespace ElveZo
             }
         }
 
+        private void txtBoxCATFilter_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            FilterCategory(txtBoxCATFilter.Text);
+        }
+
+        /// <summary>
+        /// Another UCS list is kept in settings and its categories are read.
+        /// </summary>
+        private void cmbUCS_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            settings.strCmbUCS = Convert.ToString(cmbUCS.SelectedValue);
+            ReadCategories();
+        }
+
 
         #region ContextMenu Rename
 
