@@ -371,6 +371,11 @@ namespace ElveZo
 
 			cmbDBHotSwap_CreateContextMenu();
 			cmbBrowserFavs_CreateContextMenu(true);
+			foreach (DriveInfo drive in DriveInfo.GetDrives())
+				cmbBrowser.Items.Add(drive.Name);
+			foreach (string place in settings.cmbBrowserFavs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+				cmbBrowserFavs.Items.Add(place);
+			browserFillTree();
 
 			Utils.LogWrite(LogEventType.Information, "Window_Loaded:  HideaAllMenus");
 

@@ -325,6 +325,14 @@ namespace ElveZo
             }
         }
 
+        /// <summary>
+        /// A folder chosen in the browser tree lists its sound files.
+        /// </summary>
+        private void treeBrowser_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            refreshDgdBrowser();
+        }
+
         private void browserFillTree()
         {
             // The setting holds either a literal path or one of the keywords "mydocuments" and
@@ -953,6 +961,13 @@ namespace ElveZo
                 }
         }
 
+        private void mnuBrowserDeleteFiles_Click(object sender, RoutedEventArgs e)
+        {
+            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin();
+            DeleteFiles();
+            refreshDgdBrowser();
+        }
+
         #endregion   
         #region LEFT MENU ACTIONS
 
@@ -1066,6 +1081,7 @@ namespace ElveZo
             fileDataTable.Clear();
             fillFileDataTable(files);
             dgdBrowser.ItemsSource = fileDataTable.DefaultView;
+            grdBrowerFilter.Visibility = Visibility.Visible;
             lblWaveForm.Content = "Displaying " + files.Count + " Files";
         }
 
