@@ -1012,6 +1012,7 @@ namespace ElveZo
                 freeDBInfo.Text = string.Format("{0} / {1} Records", count, maxRecords);
             else
                 freeDBInfo.Text = string.Format("{0} Records", count);
+            btnFreeDBInfo.ToolTip = freeDBInfo.Text;
         }
 
         /// <summary>
