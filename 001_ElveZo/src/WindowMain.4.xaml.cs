@@ -112,7 +112,7 @@ namespace ElveZo
 			}
 			else { treeCollections.IsExpanded = false; }
 
-			set_treeCollection_Count();
+			ReadLibs();
 
 			if (settings.treeGroupExpanded)
 			{
@@ -367,9 +367,15 @@ namespace ElveZo
 			dgdMarker.MouseDoubleClick += windowMarkers.dgdMarker_MouseDoubleClick;
 
 			grdExplorer.ColumnDefinitions[1].Width = new GridLength(settings.spliterWidth);
+			grdSubResults.ColumnDefinitions[0].Width = new GridLength(settings.LeftSidebarSize);
 
 			cmbDBHotSwap_CreateContextMenu();
 			cmbBrowserFavs_CreateContextMenu(true);
+			foreach (DriveInfo drive in DriveInfo.GetDrives())
+				cmbBrowser.Items.Add(drive.Name);
+			foreach (string place in settings.cmbBrowserFavs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+				cmbBrowserFavs.Items.Add(place);
+			browserFillTree();
 
 			Utils.LogWrite(LogEventType.Information, "Window_Loaded:  HideaAllMenus");
 
