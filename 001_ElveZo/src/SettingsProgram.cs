@@ -308,7 +308,7 @@ namespace ElveZo
         public bool isInternalDisabled = false;
         public bool LongPathsEnabled = false;
         public bool IgnoreInjectorPlaybackRegions = true;
-        public bool IsDisableInMemoryDB = false;
+        public bool IsDisableInMemoryDB = true;
         public bool IsIncludeMandatoryColumnForExport = true;
         public bool IsBurnIntoMetadaForUCS = false;
         public bool IsAddTagOnFrontOfFilenameForUCS = false;

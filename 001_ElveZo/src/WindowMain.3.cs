@@ -1008,6 +1008,16 @@ namespace ElveZo
 			settings.hideRecordsWithIndexGt1 = false;
 		}
 
+		/// <summary>
+		/// Ticked, the next connection works on an in-memory copy of the database file (changes
+		/// are not written back); unticked, on the file itself.
+		/// </summary>
+		private void mnuRAM_DB_Click(object sender, RoutedEventArgs e)
+		{
+			settings.IsDisableInMemoryDB = !mnuRAM_DB.IsChecked;
+			settings.SaveWindowSettings();
+		}
+
 		private void chkIgnoreKeycommands_Checked(object sender, RoutedEventArgs e)
 		{
 			bPreventOperation = false;

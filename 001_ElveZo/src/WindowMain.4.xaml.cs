@@ -179,6 +179,8 @@ namespace ElveZo
 
 			mnuHideIndexes.IsChecked = settings.hideRecordsWithIndexGt1;
 
+			mnuRAM_DB.IsChecked = !settings.IsDisableInMemoryDB;
+
 			// The index comes from the stored backup day using integer division. For example,
 			// nBackupDay 5 gives ((5-1)/2)-1 = 1 and 3 gives 0. A value of 1 or 2 gives -1, which
 			// leaves the combo box with no selection.
