@@ -414,8 +414,9 @@ namespace ElveZo
                 throw new InvalidOperationException("No database is open.");
             DbCommand cmd = con.CreateCommand();
             cmd.CommandText = sql;
-            if (tr != null)
-                cmd.Transaction = tr;
+            // Also when tr is null: the server's command comes with a transaction of its own and
+            // commits a statement only without one.
+            cmd.Transaction = tr;
             foreach (object value in values)
             {
                 DbParameter p = cmd.CreateParameter();
@@ -462,9 +463,11 @@ namespace ElveZo
                     reader = cmd.ExecuteReader();
                 using (reader)
                 {
+                    // The server's reader counts its columns from 1.
+                    int first = reader is CubeSqlDataReader ? 1 : 0;
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        string name = reader.GetName(i);
+                        string name = reader.GetName(i + first);
                         while (table.Columns.Contains(name))
                             name += "_";
                         table.Columns.Add(name, typeof(string));
@@ -474,7 +477,7 @@ namespace ElveZo
                         DataRow row = table.NewRow();
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            object value = reader.GetValue(i);
+                            object value = reader.GetValue(i + first);
                             row[i] = value == null || value is DBNull ? (object)DBNull.Value : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                         }
                         table.Rows.Add(row);

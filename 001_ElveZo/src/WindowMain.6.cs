@@ -1043,6 +1043,10 @@ namespace ElveZo
 				{
 					cmd.CommandText = sql;
 					cmd.Connection = connection;
+					// The server command has a reader of its own, whose GetSchemaTable gives the rows.
+					if (cmd is CubeSqlCommand cube)
+						using (CubeSqlDataReader reader = cube.ExecuteReader())
+							return reader == null ? table : reader.GetSchemaTable();
 					using (System.Data.Common.DbDataReader reader = cmd.ExecuteReader())
 						table.Load(reader);
 				}
