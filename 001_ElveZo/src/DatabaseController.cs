@@ -197,6 +197,33 @@ namespace ElveZo
         }
 
         /// <summary>
+        /// Creates (create true) or drops one of OptionalIndexes, or v_sound ("v_sound") with its
+        /// triggers.
+        /// </summary>
+        public void SetOptionalIndex(string name, bool create)
+        {
+            try
+            {
+                if (name == "v_sound" && create)
+                    CreateVirtualTable();
+                else if (name == "v_sound")
+                {
+                    foreach (string trigger in new[] { "v_sound_ai", "v_sound_ad", "v_sound_au" })
+                        Execute("DROP TRIGGER IF EXISTS " + trigger);
+                    Execute("DROP TABLE IF EXISTS v_sound");
+                }
+                else if (create)
+                    Execute("CREATE INDEX IF NOT EXISTS " + name + " ON sound (" + OptionalIndexes[name] + ")");
+                else if (OptionalIndexes.ContainsKey(name))
+                    Execute("DROP INDEX IF EXISTS " + name);
+            }
+            catch (Exception ex)
+            {
+                Log("SetOptionalIndex", ex);
+            }
+        }
+
+        /// <summary>
         /// True when the database has a schema object of this name and type ("table", "index").
         /// </summary>
         public bool ExistTable(string name, string type)

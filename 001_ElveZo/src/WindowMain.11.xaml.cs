@@ -525,6 +525,17 @@ namespace ElveZo
         }
 
         /// <summary>
+        /// Ticking an index item creates its index (or the full-text table), unticking drops it;
+        /// the ticks then show what the database has.
+        /// </summary>
+        private void mnuSubIndexes_Click(object sender, RoutedEventArgs e)
+        {
+            MenuItem item = (MenuItem)sender;
+            dbc.SetOptionalIndex(Convert.ToString(item.Tag), item.IsChecked);
+            ResetSubIndexMenuCheckState();
+        }
+
+        /// <summary>
         /// This starts the file dialog in the folder of the current local database. A cancelled
         /// dialog returns true, so the caller treats it as no failure.
         /// </summary>
