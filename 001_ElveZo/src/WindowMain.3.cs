@@ -1018,6 +1018,20 @@ namespace ElveZo
 			settings.SaveWindowSettings();
 		}
 
+		private void chkBackupDatabaseEnable_Click(object sender, RoutedEventArgs e)
+		{
+			settings.EnableBackupDB = chkBackupDatabaseEnable.IsChecked == true ? 1 : 0;
+		}
+
+		/// <summary>
+		/// Item i backs up every 2i+3 days, the inverse of the index set at startup.
+		/// </summary>
+		private void cmbSelBackupDay_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (cmbSelBackupDay.SelectedIndex >= 0)
+				settings.nBackupDay = (cmbSelBackupDay.SelectedIndex + 1) * 2 + 1;
+		}
+
 		private void chkIgnoreKeycommands_Checked(object sender, RoutedEventArgs e)
 		{
 			bPreventOperation = false;
