@@ -628,8 +628,8 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Only right-clicks on the column header row get cxMenuResults. Clicks on data cells stop
-        /// the walk without attaching anything.
+        /// Right-clicks on the column header row get cxMenuResults, those on data cells the
+        /// ResultsRowContextMenu that removes or deletes the selected records.
         /// </summary>
         private void dataGridResults_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -648,6 +648,8 @@ namespace ElveZo
                 colMgrRow.ContextMenu = cxMenuResults;
                 colMgrRow.ContextMenuOpening += ColumnManagerRow_ContextMenuOpening;
             }
+            else if (dep != null)
+                ((Xceed.Wpf.DataGrid.DataCell)dep).ContextMenu = (System.Windows.Controls.ContextMenu)FindResource("ResultsRowContextMenu");
 
 
         }
