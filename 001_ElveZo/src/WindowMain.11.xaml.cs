@@ -1128,6 +1128,15 @@ namespace ElveZo
             ShowInfoStripMessage("Removed from List!");
         }
 
+        private void mnuRemovePlaybackRegions_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            _SoundPlayer.Pause();
+            WindowRemoveDuplicatesProgress removePlaybackRegions = new WindowRemoveDuplicatesProgress("rm_playback");
+            removePlaybackRegions.Owner = this;
+            removePlaybackRegions.ShowDialog();
+        }
+
         /// <summary>
         /// Deletes every sound and import of the current local database; groups are kept.
         /// </summary>

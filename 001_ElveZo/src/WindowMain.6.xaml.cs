@@ -803,6 +803,13 @@ namespace ElveZo {
             cmenu.Items.Add(menuItemClearDatabase);
             menuItemClearDatabase.Click += new System.Windows.RoutedEventHandler(mnuClearDatabaseRecords_Click);
 
+            MenuItem menuItemRemovePlaybackRegions = new MenuItem();
+            menuItemRemovePlaybackRegions.Header = "Remove Playback Regions in Current Database";
+            menuItemRemovePlaybackRegions.IsCheckable = false;
+            menuItemRemovePlaybackRegions.IsEnabled = isLocalDB;
+            cmenu.Items.Add(menuItemRemovePlaybackRegions);
+            menuItemRemovePlaybackRegions.Click += new System.Windows.RoutedEventHandler(mnuRemovePlaybackRegions_Click);
+
             MenuItem menuItemCheckBrokenDBLinks = new MenuItem();
             menuItemCheckBrokenDBLinks.Header = "Cleanup Missing Databases";
             menuItemCheckBrokenDBLinks.IsCheckable = false;
