@@ -635,7 +635,7 @@ namespace ElveZo
                 string folder = Path.GetDirectoryName(file) ?? "";
                 var values = new Dictionary<string, object>();
                 values["path"] = file;
-                values["folder"] = folder;
+                values["folder"] = p.storedFolder ?? folder;
                 values["filename"] = Path.GetFileName(file);
                 values["description"] = Path.GetFileNameWithoutExtension(file);
                 values["directory"] = Path.GetFileName(folder.TrimEnd('\\', '/'));
@@ -667,6 +667,8 @@ namespace ElveZo
                             values[column] = tag.Value;
                     }
                 }
+                if (p.decapDescriptions)
+                    values["description"] = Utils.DecapRecap(Convert.ToString(values["description"]));
 
                 List<string> columns = values.Keys.ToList();
                 Execute("INSERT INTO sound (" + string.Join(", ", columns.Select(Quote)) + ") VALUES (" + string.Join(", ", columns.Select(c => "?")) + ")",

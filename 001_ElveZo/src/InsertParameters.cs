@@ -9,6 +9,10 @@ namespace ElveZo
     public int countAxmlIndexes;
     public string AxmlFullDescription;
     public bool IgnoreInjectorPlaybackRegions;
+    // The import options: "Decapitalize Descriptions", and the folder as the sound table stores it
+    // (WindowMain.EncodePath; null stores the plain folder).
+    public bool decapDescriptions;
+    public string storedFolder;
 
     public insertParameters()
     {

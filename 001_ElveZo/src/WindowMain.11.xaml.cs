@@ -75,6 +75,8 @@ namespace ElveZo
             // flags they set (isWMA, isMP4, isFLAC) choose how channel info is read there.
             var insertExtras = new insertParameters();
             insertExtras.IgnoreInjectorPlaybackRegions = IgnoreInjectorPlaybackRegions;
+            insertExtras.decapDescriptions = settings.decapDescriptions;
+            insertExtras.storedFolder = EncodePath(Path.GetDirectoryName(fileName));
 
             using (ChunkParser chunks = new ChunkParser())
             {
