@@ -427,6 +427,23 @@ namespace ElveZo
 		}
 
 		/// <summary>
+		/// Enter in the password box connects: the server settings are saved, the server's licence
+		/// key is checked and, when it passes, the server's databases are listed.
+		/// </summary>
+		private void txtServerPassword_KeyDown(object sender, KeyEventArgs e)
+		{
+			if (e.Key != Key.Enter)
+				return;
+			settings.strServerIP = txtServerIP.Text;
+			settings.strServerUser = txtServerUser.Text;
+			settings.strServerPass = txtServerPassword.Password;
+			settings.EnableServerDB = 1;
+			settings.SaveWindowSettings();
+			if (matchLicenseCSQL(settings.strServerIP, settings.strServerUser, settings.strServerPass, settings.severKey))
+				ConnectAndBindDB((int)MessageFlag.Success, settings.strServerIP, settings.strServerUser, settings.strServerPass, false);
+		}
+
+		/// <summary>
 		/// Runs after the import worker ends. Nothing happens without INSERT rights. results.code
 		/// below 0 is a failure already reported by the worker; 0 means no audio files; above 0 is
 		/// the number imported from results.total.

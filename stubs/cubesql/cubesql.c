@@ -2,7 +2,10 @@
  * Exports the functions CubeSQL.cs declares and does their work over SQLite in this process: the
  * "server" is this machine and serves the database files of the folder CUBESQL_ROOT; a login must
  * give a host of this machine, port 4430 and the user and password in CUBESQL_USER / CUBESQL_PASSWORD.
- * Server commands: SHOW DATABASES, SHOW [MY] PRIVILEGES, USE / CREATE / DROP / RENAME DATABASE.
+ * Server commands: SHOW DATABASES, SHOW [MY] PRIVILEGES, USE / CREATE / DROP / RENAME DATABASE,
+ * SHOW INFO (name/value rows, server_version 5.8.0), SHOW PREFERENCE name (none is set: no licence
+ * key KEY_NAME), SHOW CONNECTIONS and CLOSE CONNECTION id (the open connections of this process);
+ * a command also runs as a prepared statement, its ? bound like SQL values.
  * Also holds the two UTF-8 conversions CubeSQL.cs imports from kernel32.dll, for Mono on Linux
  * (ElveZo.exe.config maps them here); there a StringBuilder buffer holds UTF-8 bytes.
  * Build (.ci/run): SQLite linked in and hidden, so that it can't take the place of the SQLite that
@@ -23,7 +26,7 @@ enum { kERR = -1, kTRUE = 1, kFALSE = 0, MAXCONN = 64, NTOK = 8 };
 
 typedef struct { int ncols, nrows, cur, *types, *lens; char **cells; } cursor;   /* cells[row*ncols+col], row 0 = names */
 typedef struct { int used, err, timeout; long seq; sqlite3 *db; char msg[512]; sqlite3_int64 changes;
-                 cursor **curs; int ncurs; sqlite3_stmt **vms; int nvms; volatile int cancel; } conn;
+                 cursor **curs; int ncurs; sqlite3_stmt **vms; char **vmcmds; int nvms; volatile int cancel; char user[128]; } conn;
 
 static conn conns[MAXCONN];
 static int last_err; static char last_msg[512];           /* errors of Connect and of unknown ids */
@@ -148,6 +151,12 @@ static int set_db(conn *c, const char *name) {                  /* a transaction
     sqlite3_busy_timeout(db, c->timeout * 1000);                 /* waits that long for another connection's transaction */
     return 0;
 }
+static void drop(conn *c);
+static cursor *name_value(const char *a, const char *b) {        /* a cursor of two text columns */
+    cursor *k = cur_new(2);
+    cur_set(k, 0, 0, a, strlen(a)); cur_set(k, 0, 1, b, strlen(b)); k->types[0] = k->types[1] = 3;
+    return k;
+}
 static int command(conn *c, const char *sql, int *rc) {
     char buf[4096], *t[NTOK] = {0}, *s = buf; int n = 0;
     snprintf(buf, sizeof buf, "%s", sql);
@@ -181,6 +190,31 @@ static int command(conn *c, const char *sql, int *rc) {
         const char *h[] = {"privilege", "database", "table"}, *v[] = {"ADMIN", "*", "*"};
         for (int i = 0; i < 3; i++) { cur_set(k, 0, i, h[i], strlen(h[i])); cur_set(k, 1, i, v[i], strlen(v[i])); k->types[i] = 3; }
         *rc = add_cursor(c, k); return 2;
+    }
+    if (IS(0, "SHOW") && IS(1, "INFO") && n == 2) {
+        cursor *k = name_value("name", "value");
+        const char *nm[] = {"server_version", "server_name"}, *v[] = {"5.8.0", "cubeSQL stand-in"};
+        for (int i = 0; i < 2; i++) { cur_set(k, i + 1, 0, nm[i], strlen(nm[i])); cur_set(k, i + 1, 1, v[i], strlen(v[i])); }
+        *rc = add_cursor(c, k); return 2;
+    }
+    if (IS(0, "SHOW") && IS(1, "PREFERENCE") && n == 3) {       /* no preference is set */
+        *rc = add_cursor(c, name_value("name", "value")); return 2;
+    }
+    if (IS(0, "SHOW") && IS(1, "CONNECTIONS") && n == 2) {
+        cursor *k = name_value("id", "username"); int r = 0;
+        k->types[0] = 1;
+        for (int i = 0; i < MAXCONN; i++) {
+            if (!conns[i].used) continue;
+            snprintf(a, sizeof a, "%d", i);
+            cur_set(k, ++r, 0, a, strlen(a)); cur_set(k, r, 1, conns[i].user, strlen(conns[i].user));
+        }
+        *rc = add_cursor(c, k); return 2;
+    }
+    if (IS(0, "CLOSE") && IS(1, "CONNECTION") && n == 3) {
+        int i = atoi(t[2]);
+        if (i < 0 || i >= MAXCONN || !conns[i].used) *rc = fail(c, 1, "Connection %s does not exist", t[2]);
+        else { drop(&conns[i]); *rc = 0; }
+        return 1;
     }
     if (!IS(1, "DATABASE") || n < 3) return 0;
     unquote(t[2], a);
@@ -244,19 +278,23 @@ API int Connect(const char *host, int port, const char *user, const char *passwo
     if (i == MAXCONN) return fail(NULL, 1, "The maximum number of allowed connections has been reached", NULL);
     memset(&conns[i], 0, sizeof(conn));
     conns[i].used = 1; conns[i].timeout = timeout > 0 ? timeout : 12; conns[i].seq = ++seq;
+    snprintf(conns[i].user, sizeof conns[i].user, "%s", user);
     *id = i; last_err = 0; last_msg[0] = 0;
     return 0;
+}
+
+static void drop(conn *c) {
+    for (int i = 0; i < c->ncurs; i++) if (c->curs[i]) cur_free(c->curs[i]);
+    for (int i = 0; i < c->nvms; i++) { if (c->vms[i]) sqlite3_finalize(c->vms[i]); free(c->vmcmds[i]); }
+    free(c->curs); free(c->vms); free(c->vmcmds);
+    if (c->db) sqlite3_close_v2(c->db);
+    memset(c, 0, sizeof(conn));
 }
 
 API void Disconnect(void) {                                      /* takes no id: closes the newest open connection */
     conn *c = NULL;
     for (int i = 0; i < MAXCONN; i++) if (conns[i].used && (!c || conns[i].seq > c->seq)) c = &conns[i];
-    if (!c) return;
-    for (int i = 0; i < c->ncurs; i++) if (c->curs[i]) cur_free(c->curs[i]);
-    for (int i = 0; i < c->nvms; i++) if (c->vms[i]) sqlite3_finalize(c->vms[i]);
-    free(c->curs); free(c->vms);
-    if (c->db) sqlite3_close_v2(c->db);
-    memset(c, 0, sizeof(conn));
+    if (c) drop(c);
 }
 
 API int SetDatabase(int id, const char *name) { conn *c = get(id); return c ? set_db(c, name ? name : "") : kERR; }
@@ -369,15 +407,48 @@ static sqlite3_stmt *getvm(int id, int vm, conn **pc) {
     if (!c || vm < 0 || vm >= c->nvms || !c->vms[vm]) { if (c) fail(c, 1, "Invalid virtual machine", NULL); return NULL; }
     return c->vms[vm];
 }
+/* A server command is prepared as "SELECT ?, ?, ..." on a database of its own, which holds the
+ * bound values until VMExecute puts them in place of the command's ? marks. */
+static sqlite3 *binds;
+static int is_command(const char *sql) {
+    char w[2][16] = {"", ""};
+    sscanf(sql, " %15[A-Za-z] %15[A-Za-z]", w[0], w[1]);
+    return !strcasecmp(w[0], "SHOW") || !strcasecmp(w[0], "CLOSE") || !strcasecmp(w[1], "DATABASE");
+}
 API int VMPrepare(int id, const char *sql) {
-    conn *c = get(id); sqlite3_stmt *st; int i = 0;
-    if (!c || need_db(c)) return kERR;
-    if (sqlite3_prepare_v2(c->db, sql, -1, &st, NULL) != SQLITE_OK) return sqlfail(c);
-    if (!st) return fail(c, 1, "Empty statement", NULL);
+    conn *c = get(id); sqlite3_stmt *st; int i = 0; char sel[4096] = "SELECT NULL";
+    if (!c) return kERR;
+    if (is_command(sql)) {
+        int n = 0;
+        for (const char *q = sql; *q; q++) if (*q == '?') n++;
+        for (int k = 0; k < n && strlen(sel) < sizeof sel - 4; k++) strcat(sel, ", ?");
+        if (!binds && sqlite3_open(":memory:", &binds) != SQLITE_OK) return fail(c, 1, "Out of memory", NULL);
+        if (sqlite3_prepare_v2(binds, sel, -1, &st, NULL) != SQLITE_OK) return fail(c, 1, "%s", sqlite3_errmsg(binds));
+    } else {
+        if (need_db(c)) return kERR;
+        if (sqlite3_prepare_v2(c->db, sql, -1, &st, NULL) != SQLITE_OK) return sqlfail(c);
+        if (!st) return fail(c, 1, "Empty statement", NULL);
+    }
     while (i < c->nvms && c->vms[i]) i++;
-    if (i == c->nvms) c->vms = realloc(c->vms, sizeof(sqlite3_stmt *) * ++c->nvms);
+    if (i == c->nvms) {
+        c->vms = realloc(c->vms, sizeof(sqlite3_stmt *) * ++c->nvms);
+        c->vmcmds = realloc(c->vmcmds, sizeof(char *) * c->nvms);
+    }
     c->vms[i] = st;
+    c->vmcmds[i] = is_command(sql) ? strdup(sql) : NULL;
     return i;
+}
+static int vm_command(int id, conn *c, int vm, int *rc) {      /* runs a prepared server command */
+    char text[4096] = ""; const char *q = c->vmcmds[vm]; int k = 1; sqlite3_stmt *st = c->vms[vm];
+    if (sqlite3_step(st) != SQLITE_ROW) { sqlite3_reset(st); return fail(c, 1, "%s", sqlite3_errmsg(binds)); }
+    for (; *q && strlen(text) < sizeof text - 1; q++) {
+        size_t l = strlen(text);
+        if (*q != '?') { text[l] = *q; text[l + 1] = 0; continue; }
+        const char *v = (const char *)sqlite3_column_text(st, k++);
+        snprintf(text + l, sizeof text - l, sqlite3_column_type(st, k - 1) == SQLITE_TEXT ? "'%s'" : "%s", v ? v : "NULL");
+    }
+    sqlite3_reset(st);
+    return command(c, text, rc);
 }
 #define VMBIND(call) conn *c; sqlite3_stmt *st = getvm(id, vm, &c); if (!st) return kERR; return call == SQLITE_OK ? 0 : sqlfail(c)
 API int VMBindInt(int id, int vm, int i, int v) { VMBIND(sqlite3_bind_int(st, i, v)); }
@@ -386,14 +457,26 @@ API int VMBindText(int id, int vm, int i, const char *v, int len) { VMBIND(sqlit
 API int VMBindNull(int id, int vm, int i) { VMBIND(sqlite3_bind_null(st, i)); }
 API int VMBindInt64(int id, int vm, int i, sqlite3_int64 v) { VMBIND(sqlite3_bind_int64(st, i, v)); }
 API int VMExecute(int id, int vm) {
-    conn *c; sqlite3_stmt *st = getvm(id, vm, &c);
+    conn *c; sqlite3_stmt *st = getvm(id, vm, &c); int rc, r;
+    if (st && c->vmcmds[vm]) {
+        if (!(r = vm_command(id, c, vm, &rc))) return fail(c, 1, "Unknown command", NULL);
+        if (r == 2 && rc >= 0) CursorFree(id, rc);
+        return rc < 0 ? rc : 0;
+    }
     return st ? run(c, st) : kERR;
 }
-API int VMSelect(int id, int vm) { conn *c; sqlite3_stmt *st = getvm(id, vm, &c); return st ? fill(c, st) : kERR; }
+API int VMSelect(int id, int vm) {
+    conn *c; sqlite3_stmt *st = getvm(id, vm, &c); int rc, r;
+    if (st && c->vmcmds[vm]) {
+        if (!(r = vm_command(id, c, vm, &rc))) return fail(c, 1, "Unknown command", NULL);
+        return r == 2 || rc < 0 ? rc : add_cursor(c, cur_new(0));
+    }
+    return st ? fill(c, st) : kERR;
+}
 API int VMClose(int id, int vm) {
     conn *c; sqlite3_stmt *st = getvm(id, vm, &c);
     if (!st) return kERR;
-    sqlite3_finalize(st); c->vms[vm] = NULL;
+    sqlite3_finalize(st); c->vms[vm] = NULL; free(c->vmcmds[vm]); c->vmcmds[vm] = NULL;
     return 0;
 }
 
