@@ -1,12 +1,19 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
+using System.Reflection;
 using ElveZo;
+using Un4seen.Bass;
 using Xunit;
 
 // The cubeSQL client layer (CubeSQL.cs) against the stand-in server (stubs/cubesql), in the calls
-// CubeSqlConnection / CubeSqlCommand / CubeSqlDataReader make. Those classes can't run here: only
-// CubeSqlConnection.Open gives a connection its server id, and Open names WindowMain (checkState).
+// CubeSqlConnection / CubeSqlCommand / CubeSqlDataReader make, and DatabaseController on a server
+// connection. CubeSqlConnection.Open can't run here (it names WindowMain, in checkState): the
+// connection is given the server id and state that Open leaves.
 public class CubeSqlTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), "elvezo-cube-" + Guid.NewGuid().ToString("N"));
@@ -90,6 +97,52 @@ public class CubeSqlTests : IDisposable
         Assert.Equal(1, CubeSQL.CursorNumRows(db, cur));
         Assert.Equal("kept.wav", CubeSQL.Utf8PtrToString(CubeSQL.CursorCstring(db, cur, 1, 1)));
         CubeSQL.CursorFree(db, cur);
+    }
+
+    static DatabaseController ServerController(int id)
+    {
+        var con = new CubeSqlConnection("Data Source=localhost;User ID=admin;Password=secret");
+        typeof(CubeSqlConnection).GetProperty("dbId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(con, id);
+        typeof(CubeSqlConnection).GetField("_connectionState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(con, ConnectionState.Open);
+        con._serverState = ADOConnectionState.Established;
+        return new DatabaseController { dbConnection = con };
+    }
+
+    // An import into a server database: the ids read back through the server's reader (its columns
+    // count from 1), the statements outside a transaction committed, so a later session sees them.
+    [Fact]
+    public void ControllerReadsTheServerAndCommitsItsWrites()
+    {
+        string local = Path.Combine(dir, "library.db");
+        var creator = new DatabaseController();
+        Assert.True(creator.Create(local));
+        creator.Close(2);
+        SQLiteConnection.ClearAllPools();
+        Assert.Equal(0, CubeSQL.Upload(db, local, "'library.db'"));
+        Assert.Equal(0, CubeSQL.SetDatabase(db, "'library.db'"));
+
+        DatabaseController dbc = ServerController(db);
+        int idImport = dbc.insertIntoImports("Rain", new List<string> { "/sfx/rain" }, "0", 0, true);
+        Assert.True(idImport > 0);
+        var errors = new StringCollection();
+        var info = new BASS_CHANNELINFO { freq = 48000, chans = 2, origres = 24, ctype = BASSChannelType.BASS_CTYPE_STREAM_WAV_PCM };
+        DbTransaction tr = dbc.dbConnection.BeginTransaction();
+        int id = dbc.AddFile("/sfx/rain/heavy.wav", null, info, new insertParameters { length = 3 }, errors, tr, "");
+        tr.Commit();
+        Assert.Empty(errors);
+        Assert.True(id > 0);
+        dbc.updateImportIds(idImport.ToString(), 1, "");
+        Assert.Equal(1, dbc.UpdateSoundField(id.ToString(), "Category", "WEATHER"));
+        Assert.Equal("heavy.wav", dbc.getValueFromDB("filename", id));
+
+        CubeSQL.Disconnect();
+        int next = -1;
+        Assert.Equal(0, CubeSQL.Connect("localhost", 4430, "admin", "secret", 0, 0, ref next));
+        Assert.Equal(0, CubeSQL.SetDatabase(next, "'library.db'"));
+        DatabaseController later = ServerController(next);
+        Assert.Equal("WEATHER", later.getValueFromDB("category", id));
+        Assert.Equal(idImport, later.insertedID(true));
+        Assert.Equal(id.ToString(), later.GetFileIds(idImport.ToString()));
     }
 
     // What ExecuteNonQuery and ExecuteReader log when a statement fails: the server's message.
