@@ -197,6 +197,33 @@ namespace ElveZo
         }
 
         /// <summary>
+        /// Creates (create true) or drops one of OptionalIndexes, or v_sound ("v_sound") with its
+        /// triggers.
+        /// </summary>
+        public void SetOptionalIndex(string name, bool create)
+        {
+            try
+            {
+                if (name == "v_sound" && create)
+                    CreateVirtualTable();
+                else if (name == "v_sound")
+                {
+                    foreach (string trigger in new[] { "v_sound_ai", "v_sound_ad", "v_sound_au" })
+                        Execute("DROP TRIGGER IF EXISTS " + trigger);
+                    Execute("DROP TABLE IF EXISTS v_sound");
+                }
+                else if (create)
+                    Execute("CREATE INDEX IF NOT EXISTS " + name + " ON sound (" + OptionalIndexes[name] + ")");
+                else if (OptionalIndexes.ContainsKey(name))
+                    Execute("DROP INDEX IF EXISTS " + name);
+            }
+            catch (Exception ex)
+            {
+                Log("SetOptionalIndex", ex);
+            }
+        }
+
+        /// <summary>
         /// True when the database has a schema object of this name and type ("table", "index").
         /// </summary>
         public bool ExistTable(string name, string type)
@@ -414,8 +441,9 @@ namespace ElveZo
                 throw new InvalidOperationException("No database is open.");
             DbCommand cmd = con.CreateCommand();
             cmd.CommandText = sql;
-            if (tr != null)
-                cmd.Transaction = tr;
+            // Also when tr is null: the server's command comes with a transaction of its own and
+            // commits a statement only without one.
+            cmd.Transaction = tr;
             foreach (object value in values)
             {
                 DbParameter p = cmd.CreateParameter();
@@ -462,9 +490,11 @@ namespace ElveZo
                     reader = cmd.ExecuteReader();
                 using (reader)
                 {
+                    // The server's reader counts its columns from 1.
+                    int first = reader is CubeSqlDataReader ? 1 : 0;
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        string name = reader.GetName(i);
+                        string name = reader.GetName(i + first);
                         while (table.Columns.Contains(name))
                             name += "_";
                         table.Columns.Add(name, typeof(string));
@@ -474,7 +504,7 @@ namespace ElveZo
                         DataRow row = table.NewRow();
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
-                            object value = reader.GetValue(i);
+                            object value = reader.GetValue(i + first);
                             row[i] = value == null || value is DBNull ? (object)DBNull.Value : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                         }
                         table.Rows.Add(row);
@@ -605,7 +635,7 @@ namespace ElveZo
                 string folder = Path.GetDirectoryName(file) ?? "";
                 var values = new Dictionary<string, object>();
                 values["path"] = file;
-                values["folder"] = folder;
+                values["folder"] = p.storedFolder ?? folder;
                 values["filename"] = Path.GetFileName(file);
                 values["description"] = Path.GetFileNameWithoutExtension(file);
                 values["directory"] = Path.GetFileName(folder.TrimEnd('\\', '/'));
@@ -637,6 +667,8 @@ namespace ElveZo
                             values[column] = tag.Value;
                     }
                 }
+                if (p.decapDescriptions)
+                    values["description"] = Utils.DecapRecap(Convert.ToString(values["description"]));
 
                 List<string> columns = values.Keys.ToList();
                 Execute("INSERT INTO sound (" + string.Join(", ", columns.Select(Quote)) + ") VALUES (" + string.Join(", ", columns.Select(c => "?")) + ")",

@@ -75,6 +75,8 @@ namespace ElveZo
             // flags they set (isWMA, isMP4, isFLAC) choose how channel info is read there.
             var insertExtras = new insertParameters();
             insertExtras.IgnoreInjectorPlaybackRegions = IgnoreInjectorPlaybackRegions;
+            insertExtras.decapDescriptions = settings.decapDescriptions;
+            insertExtras.storedFolder = EncodePath(Path.GetDirectoryName(fileName));
 
             using (ChunkParser chunks = new ChunkParser())
             {
@@ -523,6 +525,17 @@ namespace ElveZo
                 mnuSubRebuildIndexes.Header = "Create Indexes";
             else
                 mnuSubRebuildIndexes.Header = "Rebuild Indexes";
+        }
+
+        /// <summary>
+        /// Ticking an index item creates its index (or the full-text table), unticking drops it;
+        /// the ticks then show what the database has.
+        /// </summary>
+        private void mnuSubIndexes_Click(object sender, RoutedEventArgs e)
+        {
+            MenuItem item = (MenuItem)sender;
+            dbc.SetOptionalIndex(Convert.ToString(item.Tag), item.IsChecked);
+            ResetSubIndexMenuCheckState();
         }
 
         /// <summary>
@@ -1136,6 +1149,15 @@ namespace ElveZo
                 isRecallHotswapChanged = true;
             }
             ShowInfoStripMessage("Removed from List!");
+        }
+
+        private void mnuRemovePlaybackRegions_Click(object sender, RoutedEventArgs e)
+        {
+            HideAllMenus();
+            _SoundPlayer.Pause();
+            WindowRemoveDuplicatesProgress removePlaybackRegions = new WindowRemoveDuplicatesProgress("rm_playback");
+            removePlaybackRegions.Owner = this;
+            removePlaybackRegions.ShowDialog();
         }
 
         /// <summary>

@@ -427,6 +427,23 @@ namespace ElveZo
 		}
 
 		/// <summary>
+		/// Enter in the password box connects: the server settings are saved, the server's licence
+		/// key is checked and, when it passes, the server's databases are listed.
+		/// </summary>
+		private void txtServerPassword_KeyDown(object sender, KeyEventArgs e)
+		{
+			if (e.Key != Key.Enter)
+				return;
+			settings.strServerIP = txtServerIP.Text;
+			settings.strServerUser = txtServerUser.Text;
+			settings.strServerPass = txtServerPassword.Password;
+			settings.EnableServerDB = 1;
+			settings.SaveWindowSettings();
+			if (matchLicenseCSQL(settings.strServerIP, settings.strServerUser, settings.strServerPass, settings.severKey))
+				ConnectAndBindDB((int)MessageFlag.Success, settings.strServerIP, settings.strServerUser, settings.strServerPass, false);
+		}
+
+		/// <summary>
 		/// Runs after the import worker ends. Nothing happens without INSERT rights. results.code
 		/// below 0 is a failure already reported by the worker; 0 means no audio files; above 0 is
 		/// the number imported from results.total.
@@ -1006,6 +1023,30 @@ namespace ElveZo
 		private void mnuHideIndexes_Unchecked(object sender, RoutedEventArgs e)
 		{
 			settings.hideRecordsWithIndexGt1 = false;
+		}
+
+		/// <summary>
+		/// Ticked, the next connection works on an in-memory copy of the database file (changes
+		/// are not written back); unticked, on the file itself.
+		/// </summary>
+		private void mnuRAM_DB_Click(object sender, RoutedEventArgs e)
+		{
+			settings.IsDisableInMemoryDB = !mnuRAM_DB.IsChecked;
+			settings.SaveWindowSettings();
+		}
+
+		private void chkBackupDatabaseEnable_Click(object sender, RoutedEventArgs e)
+		{
+			settings.EnableBackupDB = chkBackupDatabaseEnable.IsChecked == true ? 1 : 0;
+		}
+
+		/// <summary>
+		/// Item i backs up every 2i+3 days, the inverse of the index set at startup.
+		/// </summary>
+		private void cmbSelBackupDay_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			if (cmbSelBackupDay.SelectedIndex >= 0)
+				settings.nBackupDay = (cmbSelBackupDay.SelectedIndex + 1) * 2 + 1;
 		}
 
 		private void chkIgnoreKeycommands_Checked(object sender, RoutedEventArgs e)
