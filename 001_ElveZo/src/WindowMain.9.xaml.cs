@@ -1306,6 +1306,7 @@ namespace ElveZo
                 return;
             m_bExportCanceled = false;
             windowTransfer = new WindowTransfer();
+            windowTransfer.FileSaveComplete += (s, e) => ProcessFileCopyQueue();
             windowTransfer.Owner = this;
             windowTransfer.Show();
         }
@@ -1434,8 +1435,8 @@ namespace ElveZo
 
         /// <summary>
         /// BassWriter reports one written (or, with bypassed, referenced) file: its streams are
-        /// freed, its metadata written, it is listed in the Peek tree and queued for spotting,
-        /// then the next file starts.
+        /// freed, its metadata written, it is listed in the Peek tree and queued for spotting.
+        /// The next file starts when the writer has finished (FileSaveComplete).
         /// </summary>
         public void ProcessingPerFileFinished(WriterData data, bool bypassed)
         {
@@ -1474,8 +1475,6 @@ namespace ElveZo
                     Utils.LogWrite(LogEventType.Error, "ProcessingPerFileFinished iXML: " + ex.Message);
                 }
             }
-
-            ProcessFileCopyQueue();
         }
 
         /// <summary>
