@@ -10,7 +10,8 @@ namespace ElveZo
     {
         /// <summary>
         /// One file to send. With Zoomed set, RegionStart and RegionEnd are the byte range of the
-        /// shown region (16-bit frames of the whole file).
+        /// shown region (16-bit frames of the whole file). With Reference set, Name is the user's
+        /// own source (reference files), which is never deleted.
         /// </summary>
         public class Item
         {
@@ -19,6 +20,7 @@ namespace ElveZo
             public bool Zoomed;
             public long RegionStart;
             public long RegionEnd;
+            public bool Reference;
         }
 
         public List<Item> items = new List<Item>();

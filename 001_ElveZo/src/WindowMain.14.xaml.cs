@@ -1139,7 +1139,8 @@ namespace ElveZo
                         Description = i < descriptions.Length ? descriptions[i] : Path.GetFileNameWithoutExtension(files[i]),
                         Zoomed = zoomed,
                         RegionStart = zoomed ? _rangeStart : 0,
-                        RegionEnd = zoomed ? _rangeEnd : 0
+                        RegionEnd = zoomed ? _rangeEnd : 0,
+                        Reference = isRFWP
                     });
                 }
                 if (!IsSpotting)

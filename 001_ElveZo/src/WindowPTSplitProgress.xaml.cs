@@ -105,8 +105,8 @@ namespace ElveZo
 
         /// <summary>
         /// For each item: split the file into one file per channel, spot each channel file as a
-        /// numbered track, delete the source file, then report progress. Returns the number of
-        /// items processed.
+        /// numbered track, delete the source file (a reference source is kept), then report
+        /// progress. Returns the number of items processed.
         /// </summary>
         public Int64 ProgressFiles(PTSplitParams parms, BackgroundWorker worker, DoWorkEventArgs e)
         {
@@ -177,7 +177,7 @@ namespace ElveZo
                 }
 
                 // cleanup tempfile
-                if (File.Exists(filename))
+                if (!parms.items[iFile].Reference && File.Exists(filename))
                 {
                     try { File.Delete(filename); }
                     catch (Exception e2)
