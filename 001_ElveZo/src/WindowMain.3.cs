@@ -1090,11 +1090,6 @@ namespace ElveZo
 		private void TrimDestructively()
 		{
 			HideAllMenus();
-			if (!IsUltra)
-			{
-				SetMark("Trim is only available in the Ultra Edition!");
-				return;
-			}
 			if (!isSingleSelected() || mrkInYellow.Visibility != Visibility.Visible || _rangeEnd <= _rangeStart)
 			{
 				SetMark("Select a Region to Trim!");
@@ -1108,8 +1103,6 @@ namespace ElveZo
 				SetMark("File Missing!");
 				return;
 			}
-			if (ShowQuestion("\r\nTrim this file destructively?", original + "\r\n\r\nEverything outside the selected region is removed.") != TaskDialogResult.Yes)
-				return;
 			_SoundPlayer.Stop();
 			_SoundPlayer.KillBASS();
 			if (IsFileLocked(original))
