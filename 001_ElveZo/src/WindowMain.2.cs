@@ -588,6 +588,13 @@ namespace ElveZo
                 SkipForward();
                 e.Handled = true;
                 break;
+              case System.Windows.Input.Key.Delete:
+                if (mrkInYellow.Visibility == Visibility.Visible)
+                {
+                  TrimDestructively(true);
+                  e.Handled = true;
+                }
+                break;
               // Space and the System key (Alt combinations and F10) are marked handled and nothing
               // more. This keeps WPF from using them to activate a focused button or the menu.
               case System.Windows.Input.Key.Space:

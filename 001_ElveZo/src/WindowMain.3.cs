@@ -1059,9 +1059,8 @@ namespace ElveZo
 		private void mnuDeleteSelectedRegion_Click(object sender, RoutedEventArgs e)
 		{
 			HideAllMenus();
-			// Sends a Delete key press to the focused control, so the region is removed by the
-			// normal Delete key handler.
-			System.Windows.Forms.SendKeys.SendWait("{DEL}");
+			// Writes the file without the selected region over the source.
+			TrimDestructively(true);
 		}
 
 		private void mnuSetTransferPath_Click(object sender, RoutedEventArgs e)
@@ -1084,10 +1083,11 @@ namespace ElveZo
 		#region Destructive edits and tools
 
 		/// <summary>
-		/// Ctrl+Shift+T with a range: the file keeps only the selected range. WAV/BWF are
+		/// Ctrl+Shift+T with a range: the file keeps only the selected range; with deleteRegion
+		/// (Delete Selected Region, Delete) the file keeps everything but the range. WAV/BWF are
 		/// replaced in place; other formats get a WAV beside them.
 		/// </summary>
-		private void TrimDestructively()
+		private void TrimDestructively(bool deleteRegion = false)
 		{
 			HideAllMenus();
 			if (!isSingleSelected() || mrkInYellow.Visibility != Visibility.Visible || _rangeEnd <= _rangeStart)
@@ -1111,7 +1111,7 @@ namespace ElveZo
 				return;
 			}
 
-			string temp = CreateFileFromRegion(row, _rangeStart, _rangeEnd);
+			string temp = deleteRegion ? CreateFileWithoutRegion(row, _rangeStart, _rangeEnd) : CreateFileFromRegion(row, _rangeStart, _rangeEnd);
 			if (temp.Length == 0 || !File.Exists(temp))
 			{
 				SetMark("Trim Failed!");
@@ -1124,7 +1124,7 @@ namespace ElveZo
 			File.Delete(temp);
 			HideMarkers();
 			WaveformRedraw();
-			ShowInfoStripMessage("File Trimmed!");
+			ShowInfoStripMessage(deleteRegion ? "Region Deleted!" : "File Trimmed!");
 		}
 
 		/// <summary>
