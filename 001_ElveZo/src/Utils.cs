@@ -258,8 +258,8 @@ namespace ElveZo
             out uint volumeSerialNumber, out uint maximumComponentLength, out uint fileSystemFlags, StringBuilder fileSystemNameBuffer, int nFileSystemNameSize);
 
         /// <summary>
-        /// The serial number of the volume mounted at the drive letter ("C" or "C:"), as 8
-        /// upper-case hex digits, or "" when it cannot be read.
+        /// The serial number of the volume mounted at the drive letter ("C" or "C:"), as a signed
+        /// decimal int (the form WindowDriveReMapping parses), or "" when it cannot be read.
         /// </summary>
         public static string GetVolumeSerialNumber(string driveLetter)
         {
@@ -268,7 +268,7 @@ namespace ElveZo
                 string root = driveLetter.TrimEnd('\\', ':') + ":\\";
                 uint serial, maxLen, flags;
                 if (GetVolumeInformation(root, null, 0, out serial, out maxLen, out flags, null, 0))
-                    return serial.ToString("X8");
+                    return ((int)serial).ToString();
             }
             catch (Exception e)
             {
