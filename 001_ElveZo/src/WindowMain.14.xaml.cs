@@ -1403,11 +1403,12 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Checked/Unchecked of chkAutoSwitchingPaths and chkFollowSessionFolder: the REAPER
-        /// session poll starts or stops with them.
+        /// Checked/Unchecked of chkAutoSwitchingPaths and chkFollowSessionFolder: the target app
+        /// is found first, then the REAPER session poll starts or stops with them.
         /// </summary>
         private void chkReaperSession_Changed(object sender, RoutedEventArgs e)
         {
+            RegionSpotting();
             ReaperTimerStart();
             if (chkAutoSwitchingPaths.IsChecked != true && chkFollowSessionFolder.IsChecked != true)
                 ReaperTimerStop();
