@@ -1032,8 +1032,8 @@ namespace ElveZo
         public bool IsPreviewCloud = false;
 
         /// <summary>
-        /// Adds a field to the details being collected. Empty values are skipped, and the first
-        /// non-empty value of a field wins (the chunks are read in order of preference).
+        /// Adds a field to the details being collected. Empty values are skipped, and a later
+        /// non-empty value of a field overwrites an earlier one, as in the import.
         /// </summary>
         public void AddDetail(ref Dictionary<string, string> dic, string key, string value)
         {
@@ -1042,9 +1042,7 @@ namespace ElveZo
             value = value.Trim('\0', ' ');
             if (value.Length == 0)
                 return;
-            string existing;
-            if (!dic.TryGetValue(key, out existing) || string.IsNullOrEmpty(existing))
-                dic[key] = value;
+            dic[key] = value;
         }
 
         /// <summary>
