@@ -1154,7 +1154,7 @@ namespace ElveZo
                     {
                         var Field = detailRow["Field"].ToString();
                         string sVal = detailRow["Value"].ToString();
-                        if (Field.CompareTo("Sync Point") == 0)
+                        if (string.Compare(Field, "Sync Point", StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             // A value that fails to parse becomes 0, which then falls below the
                             // 1500 threshold and hides nothing new.
@@ -1511,7 +1511,7 @@ namespace ElveZo
                 foreach (DataRow detailRow in detailsTable.Rows)
                 {
                     string field = detailRow["Field"].ToString();
-                    if (field == "Sync Point" || field == "sync_point")
+                    if (string.Equals(field, "Sync Point", StringComparison.OrdinalIgnoreCase) || field == "sync_point")
                     {
                         detailRow["Value"] = pos.ToString();
                         break;

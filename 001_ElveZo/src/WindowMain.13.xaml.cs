@@ -1090,7 +1090,8 @@ namespace ElveZo
                         value = "";
                     if (field == "folder" && Encryption.IsEncrypt(value))
                         value = Encryption.Decrypt(value);
-                    detailsTable.Rows.Add(field, value, id);
+                    // The readers of the Field column take the name with spaces, case ignored.
+                    detailsTable.Rows.Add(field.Replace("_", " "), value, id);
                 }
             }
             BIsDrawn = true;

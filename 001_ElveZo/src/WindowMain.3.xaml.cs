@@ -279,7 +279,7 @@ namespace ElveZo
 				foreach (DataRow detailRow in detailsTable.Rows)
 				{
 					string field = detailRow["Field"].ToString();
-					if (field == "sample_rate" || field == "Sample Rate")
+					if (field == "sample_rate" || string.Equals(field, "Sample Rate", StringComparison.OrdinalIgnoreCase))
 					{
 						double rate;
 						return double.TryParse(detailRow["Value"].ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out rate) ? rate : 0;

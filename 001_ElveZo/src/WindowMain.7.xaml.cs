@@ -413,7 +413,7 @@ namespace ElveZo {
                                         dbcupd.UpdateSoundField( Convert.ToString( dw.Row["id"] ), "description", Convert.ToString( newValue ) );
                                         for ( int i = 0; i < dgdDetails.Items.Count; i++ ) {
                                             DataRowView dataRowView = dgdDetails.Items[i] as DataRowView;
-                                            if ( dataRowView != null && Convert.ToString( dataRowView.Row[0] ) == "Description" ) {
+                                            if ( dataRowView != null && string.Equals( Convert.ToString( dataRowView.Row[0] ), "Description", StringComparison.OrdinalIgnoreCase ) ) {
                                                 dataRowView.Row[1] = newValue;
                                             }
                                         }
@@ -924,7 +924,7 @@ namespace ElveZo {
             DataRowView drv = e.Row.Item as DataRowView;
             if ( drv == null )
                 return;
-            string field = Convert.ToString( drv.Row["Field"] ).ToLower();
+            string field = Convert.ToString( drv.Row["Field"] ).ToLower().Replace( " ", "_" );
             e.Row.Opacity = ( !IsLite && settings.editableFields.Contains( field ) ) ? 1.0 : 0.6;
         }
 

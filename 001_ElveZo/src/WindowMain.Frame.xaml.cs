@@ -283,7 +283,7 @@ namespace ElveZo
                 foreach (object item in dgdDetails.Items)
                 {
                     DataRowView row = item as DataRowView;
-                    if (row == null || string.Compare(Convert.ToString(row["Field"]), field, StringComparison.OrdinalIgnoreCase) != 0)
+                    if (row == null || string.Compare(Convert.ToString(row["Field"]), field.Replace("_", " "), StringComparison.OrdinalIgnoreCase) != 0)
                         continue;
                     dgdDetails.SelectedItem = item;
                     dgdDetails.ScrollIntoView(item);
