@@ -1061,12 +1061,16 @@ namespace ElveZo
       int sourceId = Convert.ToInt32(MashAndReplaceSourceFile.Split('\t')[0]);
       System.Collections.Generic.Dictionary<string, string> source = dbc.getRecordFromDB(sourceId);
       int changed = 0;
+      // The results row takes the new values too: the iXML below is written from it.
+      System.Data.DataRowView view = dataGridResults.SelectedItem as System.Data.DataRowView;
       foreach (string field in settings.editableFields)
       {
         string value;
         if (field == "filename" || !source.TryGetValue(field, out value))
           continue;
         dbc.UpdateSoundField(row.id.ToString(), field, value);
+        if (view != null && Convert.ToString(view["id"]) == row.id.ToString() && view.Row.Table.Columns.Contains(field))
+          view.Row[field] = value;
         changed++;
       }
       if (settings.IsEditiXMLEnable && Utils.isWaveFile(row.sFullPath))
