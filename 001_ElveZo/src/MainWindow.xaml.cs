@@ -1219,4 +1219,20 @@ namespace ElveZo
         #endregion Group colours and cover art
 
     }
+
+    /// <summary>
+    /// The background of a results row: the colour of its colorcode (the group's colour number).
+    /// </summary>
+    public class GroupColorConverter : System.Windows.Data.IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(WindowMain.getColorCodeFromNumber(System.Convert.ToString(value))));
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
 }

@@ -693,6 +693,10 @@ namespace ElveZo
                     groupCellStyle.Setters.Add(new EventSetter(UIElement.MouseLeftButtonUpEvent, new MouseButtonEventHandler(groupCell_MouseLeftButtonUp)));
                     e.Column.CellStyle = groupCellStyle;
                 };
+                // Each row takes the colour of its group.
+                Style groupColorRowStyle = new Style(typeof(Xceed.Wpf.DataGrid.DataRow));
+                groupColorRowStyle.Setters.Add(new Setter(Control.BackgroundProperty, new Binding("colorcode") { Converter = new GroupColorConverter() }));
+                dataGridResults.ItemContainerStyle = groupColorRowStyle;
                 dataGridResults.DataContext = _SoundDataTable;
                 dataGridResults.SetBinding(ItemsControl.ItemsSourceProperty, resultsBinding);
                 dataGridResults.Items.Refresh();
