@@ -1127,6 +1127,29 @@ namespace ElveZo
       window.ShowDialog(this);
     }
 
+    /// <summary>
+    /// "Display" beside the details panel: shows or hides the details display settings.
+    /// </summary>
+    private void btnDetailsSettings_Click(object sender, RoutedEventArgs e)
+    {
+      grdDetailsDisplaySettings.Visibility = grdDetailsDisplaySettings.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>
+    /// "User Display" (the fields chosen with Edit: "defined") or "Dynamic Display" (all
+    /// fields: "all"): saves the choice and reloads the details.
+    /// </summary>
+    private void mnuDetailsDisplay_Click(object sender, RoutedEventArgs e)
+    {
+      settings.detailsFieldsViewType = sender == mnuDetailsUserDisplay ? "defined" : "all";
+      mnuDetailsUserDisplay.IsChecked = sender == mnuDetailsUserDisplay;
+      mnuDetailsDynamicDisplay.IsChecked = sender == mnuDetailsDynamicDisplay;
+      btnDetailsDisplayEdit.IsEnabled = mnuDetailsUserDisplay.IsChecked && IsUltra;
+      btnDetailsDisplayEdit.Opacity = btnDetailsDisplayEdit.IsEnabled ? 1 : 0.4;
+      settings.SaveDetailsPanelCheckedList();
+      loadDetailsGrid(null);
+    }
+
     #endregion Option windows
 
   }

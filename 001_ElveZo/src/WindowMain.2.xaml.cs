@@ -426,7 +426,6 @@ namespace ElveZo
 			lblTaglistCount.Visibility = Visibility.Hidden;
 			lblResultsListDimmedRecords.Visibility = Visibility.Hidden;
 			grdDetailsDisplaySettings.Visibility = Visibility.Hidden;
-			btnDetailsSettings.Visibility = Visibility.Hidden;
 			mrkPlayHead.Visibility = Visibility.Hidden;
 			cmbDemoVersion.IsEnabled = false;
 			cmbDemoVersion.Opacity = 0.0;
