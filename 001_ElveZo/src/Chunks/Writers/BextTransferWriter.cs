@@ -496,16 +496,14 @@ namespace ElveZo.Chunks.Writers
                             Utils.WaveHeaderdWrite(bwriter, wavHeader); //align of wav.data==0 as well
 
                             bext.Save(bwriter);
+                            WAVDataLen += bext.len + 8;
                             //for each chunk in source file
                             foreach (Chunk ch in reader.chunkList)
                             {
                                 if (ch.signature.ToLower().CompareTo("bext") == 0)
                                 {
                                     // The source bext is skipped because the new one has already
-                                    // been written. Its length still counts toward the RIFF size
-                                    // total, so a source bext that differs in size from the new
-                                    // one shifts that total.
-                                    WAVDataLen += ch.len + 8;
+                                    // been written and counted.
                                     continue;
                                 }
                                 else if (ch.signature.ToLower().CompareTo("fmt ") == 0)
@@ -572,11 +570,11 @@ namespace ElveZo.Chunks.Writers
                                 cbSize = cbSize + 2;
 
                             // The RIFF size is derived from pieces instead of being read back from
-                            // the stream. Here 44 is the canonical header plus bext length as
-                            // counted by the header writer, minus 8 for "RIFF" and the size field.
-                            // Every extra chunk adds its length plus 8. cbSize adds 2 for its own
-                            // field when the format has an extension. With 1000 data bytes,
-                            // WAVDataLen 700 and cbSize 0, the value is 1736.
+                            // the stream. Here 44 is the canonical header (RIFF, fmt and data
+                            // headers), minus 8 for "RIFF" and the size field. Every other chunk
+                            // written, the bext included, adds its length plus 8. cbSize adds 2
+                            // for its own field when the format has an extension. With 1000 data
+                            // bytes, WAVDataLen 700 and cbSize 0, the value is 1736.
                             Utils.WaveDataHeaderLengthdWrite(bwriter,
                                 (uint)(uDataSize + 44 - 8 + WAVDataLen + cbSize),
                                 uDataSize,

@@ -1560,6 +1560,7 @@ namespace ElveZo.Chunks.Writers
                             if (isBextWriteable)
                             {
                                 bext.Save(writer);
+                                addChunksLen += bext.len + 8;
                             }
 
                             // AXML
@@ -1578,10 +1579,8 @@ namespace ElveZo.Chunks.Writers
                             {  
                                 if (chunk.signature.ToLower().CompareTo("bext") == 0)
                                 {
-                                    // bext still counts toward the RIFF size because it was
-                                    // written before this loop, but only when it actually was
-                                    // written above.
-                                    addChunksLen += chunk.len + 8;
+                                    // bext was written (and counted) before this loop when it
+                                    // is writeable.
                                     continue;
                                 }
                                 else if (chunk.signature.ToLower().CompareTo("axml") == 0)
