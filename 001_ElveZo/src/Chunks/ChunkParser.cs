@@ -156,6 +156,16 @@ namespace ElveZo.Chunks
 			AddTag(label, "Genre", w.Genre);
 			AddTag(label, "Composer", w.Composer);
 			AddTag(label, "Publisher", w.Publisher);
+			// The year: TYER in ID3v2.3, TDRC in ID3v2.4.
+			foreach (object frame in id3.Frames)
+			{
+				AHD.ID3.Frames.TextFrame text = frame as AHD.ID3.Frames.TextFrame;
+				if (text != null && (text.ID == "TYER" || text.ID == "TDRC"))
+				{
+					AddTag(label, "Year", text.Text);
+					break;
+				}
+			}
 		}
 
 		private static List<KeyValuePair<string, string>> IXmlValues(iXmlChunk x)
