@@ -1079,12 +1079,16 @@ namespace ElveZo
       int sourceId = Convert.ToInt32(MashAndReplaceSourceFile.Split('\t')[0]);
       System.Collections.Generic.Dictionary<string, string> source = dbc.getRecordFromDB(sourceId);
       int changed = 0;
+      // The results row takes the new values too: the iXML below is written from it.
+      System.Data.DataRowView view = dataGridResults.SelectedItem as System.Data.DataRowView;
       foreach (string field in settings.editableFields)
       {
         string value;
         if (field == "filename" || !source.TryGetValue(field, out value))
           continue;
         dbc.UpdateSoundField(row.id.ToString(), field, value);
+        if (view != null && Convert.ToString(view["id"]) == row.id.ToString() && view.Row.Table.Columns.Contains(field))
+          view.Row[field] = value;
         changed++;
       }
       if (settings.IsEditiXMLEnable && Utils.isWaveFile(row.sFullPath))
@@ -1139,6 +1143,29 @@ namespace ElveZo
     {
       WindowColumnSelection window = new WindowColumnSelection();
       window.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// "Display" beside the details panel: shows or hides the details display settings.
+    /// </summary>
+    private void btnDetailsSettings_Click(object sender, RoutedEventArgs e)
+    {
+      grdDetailsDisplaySettings.Visibility = grdDetailsDisplaySettings.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>
+    /// "User Display" (the fields chosen with Edit: "defined") or "Dynamic Display" (all
+    /// fields: "all"): saves the choice and reloads the details.
+    /// </summary>
+    private void mnuDetailsDisplay_Click(object sender, RoutedEventArgs e)
+    {
+      settings.detailsFieldsViewType = sender == mnuDetailsUserDisplay ? "defined" : "all";
+      mnuDetailsUserDisplay.IsChecked = sender == mnuDetailsUserDisplay;
+      mnuDetailsDynamicDisplay.IsChecked = sender == mnuDetailsDynamicDisplay;
+      btnDetailsDisplayEdit.IsEnabled = mnuDetailsUserDisplay.IsChecked && IsUltra;
+      btnDetailsDisplayEdit.Opacity = btnDetailsDisplayEdit.IsEnabled ? 1 : 0.4;
+      settings.SaveDetailsPanelCheckedList();
+      loadDetailsGrid(null);
     }
 
     #endregion Option windows
