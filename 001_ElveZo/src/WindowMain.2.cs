@@ -1146,14 +1146,6 @@ namespace ElveZo
     }
 
     /// <summary>
-    /// "Display" beside the details panel: shows or hides the details display settings.
-    /// </summary>
-    private void btnDetailsSettings_Click(object sender, RoutedEventArgs e)
-    {
-      grdDetailsDisplaySettings.Visibility = grdDetailsDisplaySettings.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
-    }
-
-    /// <summary>
     /// "User Display" (the fields chosen with Edit: "defined") or "Dynamic Display" (all
     /// fields: "all"): saves the choice and reloads the details.
     /// </summary>
