@@ -1087,6 +1087,19 @@ namespace ElveZo
             }
         }
 
+        /// <summary>
+        /// Enter in a search box runs the search (a suggestion taken with Enter is in the box by
+        /// then).
+        /// </summary>
+        private void txtBoxSearch_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+            {
+                FillResults(true);
+                e.Handled = true;
+            }
+        }
+
         #endregion Search entry
 
     }
