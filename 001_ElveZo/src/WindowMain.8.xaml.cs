@@ -925,7 +925,6 @@ namespace ElveZo
                     Utils.LogWrite(LogEventType.Error, "FillResults: " + ex);
                     lblWaveForm.Content = "Search failed!";
                 }
-                resultedIdsGlobal = resultedIds;
                 ClearDetails();
 
                 if (addToRecent)
