@@ -627,6 +627,8 @@ namespace ElveZo
                 values["sync_point"] = 0;
                 values["has_region"] = 0;
                 values["is_edited"] = 0;
+                // The rating the search gives an empty one (FillBy: empty rating as 3).
+                values["rating"] = 3;
                 values["group"] = groupName ?? "";
                 if (tags != null)
                 {
