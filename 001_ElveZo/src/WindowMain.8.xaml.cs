@@ -1063,7 +1063,7 @@ namespace ElveZo
             }
             int limit = settings.iMaxRecords;
             IsForceShowAllRecords = true;
-            settings.iMaxRecords = 0;
+            settings.iMaxRecords = -1;
             try
             {
                 FillResults(false);
@@ -1072,6 +1072,22 @@ namespace ElveZo
             {
                 settings.iMaxRecords = limit;
             }
+        }
+
+        /// <summary>
+        /// The record limit of the searches (the item's Tag: a row count, -1 for all), saved at
+        /// once.
+        /// </summary>
+        private void cmbMaxRecords_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ComboBoxItem item = cmbMaxRecords.SelectedItem as ComboBoxItem;
+            if (item == null)
+                return;
+            settings.iMaxRecords = Convert.ToInt32(item.Tag);
+            // The Free edition never shows more rows than its record cap.
+            if (IsFreeEdition && (settings.iMaxRecords < 0 || settings.iMaxRecords > maxRecords))
+                settings.iMaxRecords = maxRecords;
+            settings.SaveWindowSettings();
         }
 
         /// <summary>

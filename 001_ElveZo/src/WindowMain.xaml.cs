@@ -770,6 +770,7 @@ namespace ElveZo
 
                 AddUCSFiles();
                 cmbUCS.SelectedValue = settings.strCmbUCS;
+                cmbMaxRecords.SelectedValue = settings.iMaxRecords.ToString();
 
                 if (settings.firstRun != 0 && iDefaultDevice != -1)
                     cmbAudioDevice.SelectedIndex = iDefaultDevice;
@@ -1242,10 +1243,11 @@ namespace ElveZo
         /// </summary>
         private void InitializeAllComboboxValues()
         {
-            if (settings.iMaxRecords < 0)
-                settings.iMaxRecords = 0;
+            // 0 or less: no limit, which FillBy takes as -1.
+            if (settings.iMaxRecords <= 0)
+                settings.iMaxRecords = -1;
             // The Free edition never shows more rows than its record cap.
-            if (IsFreeEdition && (settings.iMaxRecords == 0 || settings.iMaxRecords > maxRecords))
+            if (IsFreeEdition && (settings.iMaxRecords < 0 || settings.iMaxRecords > maxRecords))
                 settings.iMaxRecords = maxRecords;
             if (string.IsNullOrEmpty(settings.strSearch1Field)) settings.strSearch1Field = "ALL";
             if (string.IsNullOrEmpty(settings.strSearch2Field)) settings.strSearch2Field = "ALL";
