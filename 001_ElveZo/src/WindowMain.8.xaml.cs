@@ -939,6 +939,18 @@ namespace ElveZo
                         Utils.LogWrite(LogEventType.Error, "FillResults: recent searches " + ex.Message);
                     }
                 }
+                // Each box's text goes first in the list its autocomplete offers.
+                string[] texts = { txtBoxSearch1.Text, txtBoxSearch2.Text, txtBoxSearch3.Text, txtBoxSearch4.Text };
+                List<storedSearchValue>[] values = { settings.Search1Values, settings.Search2Values, settings.Search3Values, settings.Search4Values };
+                for (int n = 0; n < texts.Length; n++)
+                {
+                    if (string.IsNullOrWhiteSpace(texts[n]))
+                        continue;
+                    values[n].RemoveAll(v => v.SearchTerms == texts[n]);
+                    values[n].Insert(0, new storedSearchValue { SearchTerms = texts[n] });
+                    if (settings.iPeekTreeMaxRecentSearches > 0 && values[n].Count > settings.iPeekTreeMaxRecentSearches)
+                        values[n].RemoveRange(settings.iPeekTreeMaxRecentSearches, values[n].Count - settings.iPeekTreeMaxRecentSearches);
+                }
                 if (bSearched == false)
                 {
                     firstsearch();
