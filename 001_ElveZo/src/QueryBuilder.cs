@@ -162,7 +162,7 @@ namespace ElveZo
         /// The FTS5 expression of a value. Plain word lists become the included words joined by
         /// AND, followed by NOT and each excluded word ("rain -wind" gives "rain"* NOT "wind"*). A
         /// value with AND, OR or parentheses keeps its structure, with each word turned into a term,
-        /// "-word" into NOT word, and AND written where two operands meet.
+        /// "-word" into NOT word, and AND written where two operands meet (OR inside parentheses).
         /// </summary>
         private static string BuildExpression(string value)
         {
@@ -202,8 +202,10 @@ namespace ElveZo
 
             var sb = new StringBuilder();
             int depth = 0;
-            // FTS5 takes no implicit AND before a parenthesis, so one is written between two
-            // operands: "(rain) (wind)" gives ("rain"*) AND ("wind"*).
+            // FTS5 takes no implicit operator before a parenthesis, so one is written between two
+            // operands: "(rain) (wind)" gives ("rain"*) AND ("wind"*). Inside a group (a thesaurus
+            // group of synonyms) the words are alternatives: "(heavy strong)" gives ("heavy"* OR
+            // "strong"*).
             bool afterOperand = false;
             foreach (string word in words)
             {
@@ -231,7 +233,7 @@ namespace ElveZo
                     continue;
                 bool operator_ = word == "AND" || word == "OR" || word == "NOT";
                 if (afterOperand && !operator_ && part != ")" && !part.StartsWith("NOT "))
-                    sb.Append(" AND");
+                    sb.Append((part == "(" ? depth - 1 : depth) > 0 ? " OR" : " AND");
                 if (sb.Length > 0 && part != ")" && !sb.ToString().EndsWith("("))
                     sb.Append(' ');
                 sb.Append(part);
