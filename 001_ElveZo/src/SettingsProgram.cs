@@ -302,6 +302,7 @@ namespace ElveZo
         public bool IsSubscribedToMailjet = false;
         public bool IsEnableFullTextSearch = true;
         public bool IsEnableMasterDBSearch = false;
+        public bool isAdvancedSearchMode = false;
         public bool hideRecordsWithIndexGt1 = false;
         public bool bDriveMapping = false;
         public bool ShowExtraSplitChannels = false;
@@ -720,6 +721,7 @@ namespace ElveZo
             IsSubscribedToMailjet = b("IsSubscribedToMailjet", IsSubscribedToMailjet);
             IsEnableFullTextSearch = b("IsEnableFullTextSearch", IsEnableFullTextSearch);
             IsEnableMasterDBSearch = b("IsEnableMasterDBSearch", IsEnableMasterDBSearch);
+            isAdvancedSearchMode = b("isAdvancedSearchMode", isAdvancedSearchMode);
             hideRecordsWithIndexGt1 = b("hideRecordsWithIndexGt1", hideRecordsWithIndexGt1);
             bDriveMapping = b("bDriveMapping", bDriveMapping);
             ShowExtraSplitChannels = b("ShowExtraSplitChannels", ShowExtraSplitChannels);

@@ -919,7 +919,7 @@ namespace ElveZo
 
         /// <summary>
         /// Keeps the layout and quick-access values that the start reads back (rows, columns,
-        /// side bars, volume).
+        /// side bars, volume, search mode).
         /// </summary>
         private void StoreQAPValues()
         {
@@ -939,6 +939,7 @@ namespace ElveZo
             settings.expLeftExpanded = expLeft.IsExpanded;
             settings.expRightExpanded = expRight.IsExpanded;
             settings.VolumeSlider = sliderVolume.Value;
+            settings.isAdvancedSearchMode = isAdvancedSearchMode;
         }
 
         private const int WM_DEVICECHANGE = 0x0219;

@@ -179,6 +179,13 @@ namespace ElveZo
 
 			mnuHideIndexes.IsChecked = settings.hideRecordsWithIndexGt1;
 
+			// The saved search mode; the mode methods show only the boxes it reads.
+			isAdvancedSearchMode = !settings.isAdvancedSearchMode;
+			if (settings.isAdvancedSearchMode)
+				AdvancedSearchMode();
+			else
+				SimpleSearchMode();
+
 			// The index comes from the stored backup day using integer division. For example,
 			// nBackupDay 5 gives ((5-1)/2)-1 = 1 and 3 gives 0. A value of 1 or 2 gives -1, which
 			// leaves the combo box with no selection.
