@@ -36,7 +36,8 @@ public class DatabaseTests : IDisposable
         return id;
     }
 
-    // The full-text branch of the results query (ElveZoDataTableAdapters.soundTableAdapter.FillBy).
+    // The full-text branch of the results query (ElveZoDataTableAdapters.soundTableAdapter.FillBy,
+    // which itself reads WindowMain and so does not load under Mono).
     List<string> FullTextSearch(string field, string value)
     {
         var qb = new QueryBuilder();
@@ -80,6 +81,13 @@ public class DatabaseTests : IDisposable
         Assert.Equal(new[] { "heavy_rain.wav|WAV|48000" }, FullTextSearch(simple, "tin ro"));
         Assert.Empty(FullTextSearch("filename", "tin"));
         Assert.Equal(new[] { "heavy_rain.wav|WAV|48000" }, FullTextSearch("All", "-snow"));
+        // A second search gives its own record, not the first one's.
+        Assert.Equal(new[] { "snow_steps.wav|WAV|48000" }, FullTextSearch(simple, "snow"));
+        // Thesaurus groups as FillBy joins them: the words of a group are alternatives.
+        Assert.Equal(new[] { "heavy_rain.wav|WAV|48000", "snow_steps.wav|WAV|48000" }, FullTextSearch(simple, "(rain snow)"));
+        Assert.Equal(new[] { "heavy_rain.wav|WAV|48000" }, FullTextSearch(simple, "(tin ceiling)AND(roof attic)"));
+        // The results list reads the rating of an imported record as a number.
+        Assert.Equal(3m, Convert.ToDecimal(dbc.getValueFromDB("rating", id), System.Globalization.CultureInfo.InvariantCulture));
 
         // The LIKE search when full-text search is off.
         var sb = new SqlBuilder();
