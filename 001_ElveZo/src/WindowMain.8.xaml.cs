@@ -925,7 +925,6 @@ namespace ElveZo
                     Utils.LogWrite(LogEventType.Error, "FillResults: " + ex);
                     lblWaveForm.Content = "Search failed!";
                 }
-                resultedIdsGlobal = resultedIds;
                 ClearDetails();
 
                 if (addToRecent)
@@ -939,6 +938,18 @@ namespace ElveZo
                     {
                         Utils.LogWrite(LogEventType.Error, "FillResults: recent searches " + ex.Message);
                     }
+                }
+                // Each box's text goes first in the list its autocomplete offers.
+                string[] texts = { txtBoxSearch1.Text, txtBoxSearch2.Text, txtBoxSearch3.Text, txtBoxSearch4.Text };
+                List<storedSearchValue>[] values = { settings.Search1Values, settings.Search2Values, settings.Search3Values, settings.Search4Values };
+                for (int n = 0; n < texts.Length; n++)
+                {
+                    if (string.IsNullOrWhiteSpace(texts[n]))
+                        continue;
+                    values[n].RemoveAll(v => v.SearchTerms == texts[n]);
+                    values[n].Insert(0, new storedSearchValue { SearchTerms = texts[n] });
+                    if (settings.iPeekTreeMaxRecentSearches > 0 && values[n].Count > settings.iPeekTreeMaxRecentSearches)
+                        values[n].RemoveRange(settings.iPeekTreeMaxRecentSearches, values[n].Count - settings.iPeekTreeMaxRecentSearches);
                 }
                 if (bSearched == false)
                 {
@@ -1066,7 +1077,7 @@ namespace ElveZo
             }
             int limit = settings.iMaxRecords;
             IsForceShowAllRecords = true;
-            settings.iMaxRecords = 0;
+            settings.iMaxRecords = -1;
             try
             {
                 FillResults(false);
@@ -1078,6 +1089,22 @@ namespace ElveZo
         }
 
         /// <summary>
+        /// The record limit of the searches (the item's Tag: a row count, -1 for all), saved at
+        /// once.
+        /// </summary>
+        private void cmbMaxRecords_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ComboBoxItem item = cmbMaxRecords.SelectedItem as ComboBoxItem;
+            if (item == null)
+                return;
+            settings.iMaxRecords = Convert.ToInt32(item.Tag);
+            // The Free edition never shows more rows than its record cap.
+            if (IsFreeEdition && (settings.iMaxRecords < 0 || settings.iMaxRecords > maxRecords))
+                settings.iMaxRecords = maxRecords;
+            settings.SaveWindowSettings();
+        }
+
+        /// <summary>
         /// Closes the suggestion lists of the search boxes.
         /// </summary>
         public void HideMru()
@@ -1086,6 +1113,19 @@ namespace ElveZo
             {
                 if (acm != null && acm.IsOpen)
                     acm.Close();
+            }
+        }
+
+        /// <summary>
+        /// Enter in a search box runs the search (a suggestion taken with Enter is in the box by
+        /// then).
+        /// </summary>
+        private void txtBoxSearch_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter)
+            {
+                FillResults(true);
+                e.Handled = true;
             }
         }
 
