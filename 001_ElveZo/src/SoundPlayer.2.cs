@@ -77,6 +77,7 @@ namespace ElveZo
             _IsPaused = false;
             if (_PausePos > 0 && _PausePos < Bass.BASS_ChannelGetLength(Streams[0]))
                 SetPosition(_PausePos);
+            Bass.BASS_ChannelPlay(output, true);
         }
 
         /// <summary>
@@ -86,6 +87,7 @@ namespace ElveZo
         {
             if (Streams[0] == 0)
                 return;
+            Bass.BASS_ChannelPause(output);
             if (IsPlaying)
                 _PausePos = BassMix.BASS_Mixer_ChannelGetPosition(Streams[0]);
             playing = false;
@@ -101,6 +103,7 @@ namespace ElveZo
             playing = false;
             _IsPaused = false;
             _PausePos = 0;
+            Bass.BASS_ChannelStop(output);
             KillBASS();
         }
 
@@ -138,7 +141,7 @@ namespace ElveZo
             if (Mixer == 0)
                 return;
             if (output == 0)
-                output = BassMix.BASS_Mixer_StreamCreate(sampleRate, speakers, BASSFlag.BASS_SAMPLE_FLOAT | BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_MIXER_NORAMPIN);
+                output = BassMix.BASS_Mixer_StreamCreate(sampleRate, speakers, BASSFlag.BASS_SAMPLE_FLOAT | BASSFlag.BASS_MIXER_NORAMPIN);
             // Taken out of the mixer it is in (the output or a finished transfer's) first.
             BassMix.BASS_Mixer_ChannelRemove(Mixer);
             if (playback)
@@ -158,74 +161,12 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// FFT magnitudes (0..1, lowest frequency first) of the next output block: a buffer of n
-        /// values takes 2n frames. The data read is the data played, since the output has no
-        /// device here to pull it.
+        /// FFT magnitudes (0..1, lowest frequency first) of what the device plays: a 2048-point
+        /// FFT, 1024 values. The library reads them from the output without taking its data.
         /// </summary>
         public bool GetFFTData(float[] fftDataBuffer)
         {
-            if (!IsPlaying || output == 0 || fftDataBuffer.Length == 0)
-                return false;
-            int size = 1;
-            while (size < fftDataBuffer.Length * 2)
-                size <<= 1;
-            int chans = speakers;
-            float[] data = new float[size * chans];
-            int got = Bass.BASS_ChannelGetData(output, data, data.Length * 4);
-            if (got <= 0)
-                return false;
-            int frames = got / 4 / chans;
-            double[] re = new double[size];
-            double[] im = new double[size];
-            for (int f = 0; f < frames; f++)
-            {
-                double sum = 0;
-                for (int c = 0; c < chans; c++)
-                    sum += data[f * chans + c];
-                // Hann window against the leakage of the block edges.
-                re[f] = sum / chans * (0.5 - 0.5 * Math.Cos(2 * Math.PI * f / (size - 1)));
-            }
-            FFT(re, im);
-            // A full-scale sine through the Hann window peaks at size / 4.
-            for (int k = 0; k < fftDataBuffer.Length; k++)
-                fftDataBuffer[k] = (float)Math.Min(1.0, Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * 4 / size);
-            return true;
-        }
-
-        /// <summary>
-        /// In-place radix-2 FFT; the length is a power of two.
-        /// </summary>
-        private static void FFT(double[] re, double[] im)
-        {
-            int n = re.Length;
-            for (int i = 1, j = 0; i < n; i++)
-            {
-                int bit = n >> 1;
-                for (; (j & bit) != 0; bit >>= 1)
-                    j ^= bit;
-                j ^= bit;
-                if (i < j)
-                {
-                    double t = re[i]; re[i] = re[j]; re[j] = t;
-                    t = im[i]; im[i] = im[j]; im[j] = t;
-                }
-            }
-            for (int len = 2; len <= n; len <<= 1)
-            {
-                double angle = -2 * Math.PI / len;
-                for (int i = 0; i < n; i += len)
-                {
-                    for (int k = 0; k < len / 2; k++)
-                    {
-                        double wr = Math.Cos(angle * k), wi = Math.Sin(angle * k);
-                        int a = i + k, b = i + k + len / 2;
-                        double xr = re[b] * wr - im[b] * wi;
-                        double xi = re[b] * wi + im[b] * wr;
-                        re[b] = re[a] - xr; im[b] = im[a] - xi;
-                        re[a] += xr; im[a] += xi;
-                    }
-                }
-            }
+            return IsPlaying && Bass.BASS_ChannelGetData(output, fftDataBuffer, (int)BASSData.BASS_DATA_FFT2048) > 0;
         }
 
         /// <summary>

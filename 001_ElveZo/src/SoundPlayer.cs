@@ -212,8 +212,16 @@ namespace ElveZo
                     // data.
                     Bass.BASS_SetConfig(BASSConfig.BASS_CONFIG_FLOATDSP, 1);
 
+                    // The device chosen in cmbAudioDevice (by name), else the default one.
+                    int device = -1;
+                    var info = new BASS_DEVICEINFO();
+                    for (int n = 1; Bass.BASS_GetDeviceInfo(n, info); n++)
+                    {
+                        if (info.name == Convert.ToString(WindowMain.self.cmbAudioDevice.SelectedItem))
+                            device = n;
+                    }
                     //Init BASS
-                    if (!Bass.BASS_Init(0, sampleRate, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero))
+                    if (!Bass.BASS_Init(device, sampleRate, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero))
                     {
                         BASSError err = Bass.BASS_ErrorGetCode();
                         // A failed init is only logged; mixer creation is still attempted.

@@ -1,6 +1,7 @@
 // Stand-in for Bass.Net's core namespace Un4seen.Bass (class Bass and its types), holding only what
-// ElveZo calls. The output device is a plain stand-in: no sound card here, nothing is heard. File
-// streams, lengths, positions, channel info and sample data do real work (see Engine.cs).
+// ElveZo calls. The output device is a plain stand-in: no sound card here, nothing is heard, and a
+// playing channel moves on by the wall clock. File streams, lengths, positions, channel info, sample
+// and FFT data do real work (see Engine.cs).
 using System;
 using System.Threading;
 
@@ -32,6 +33,17 @@ namespace Un4seen.Bass
                 initialised = true;
                 return Engine.Ok();
             }
+        }
+
+        /// <summary>Device 0 is "No sound", device 1 the silent output the WASAPI list names.</summary>
+        public static bool BASS_GetDeviceInfo(int device, BASS_DEVICEINFO info)
+        {
+            if (device < 0 || device > 1)
+                return Engine.Fail(BASSError.BASS_ERROR_DEVICE);
+            info.name = device == 0 ? "No sound" : "Silent output";
+            info.IsEnabled = true;
+            info.IsDefault = device == 1;
+            return Engine.Ok();
         }
 
         public static bool BASS_Free()
@@ -205,25 +217,61 @@ namespace Un4seen.Bass
             return GetData(handle, buffer, length);
         }
 
+        /// <summary>With a BASS_DATA_FFT flag as length, float magnitudes of the samples at the position.</summary>
         private static int GetData(int handle, Array buffer, int length)
         {
             lock (Engine.Sync)
             {
                 var channel = Engine.Channel(handle);
+                if (channel != null && length < 0 && buffer is float[])
+                    return channel.GetFft((float[])buffer, length);
                 return channel == null ? -1 : channel.GetData(buffer, length);
             }
         }
 
-        /// <summary>A decoding channel is active until its end is reached or it is stopped.</summary>
+        /// <summary>A decoding channel is active until its end is reached or it is stopped; another
+        /// one while it plays (or is paused).</summary>
         public static BASSActive BASS_ChannelIsActive(int handle)
         {
             lock (Engine.Sync)
             {
                 var channel = Engine.Channel(handle);
-                if (channel == null || channel.Stopped || channel.Ended)
+                if (channel == null || channel.Stopped || channel.Ended || !channel.Decode && !channel.Playing && !channel.Paused)
                     return BASSActive.BASS_ACTIVE_STOPPED;
                 Engine.Ok();
-                return BASSActive.BASS_ACTIVE_PLAYING;
+                return channel.Paused ? BASSActive.BASS_ACTIVE_PAUSED : BASSActive.BASS_ACTIVE_PLAYING;
+            }
+        }
+
+        /// <summary>Plays a channel that is not decoding on the (silent) device.</summary>
+        public static bool BASS_ChannelPlay(int handle, bool restart)
+        {
+            lock (Engine.Sync)
+            {
+                var channel = Engine.Channel(handle);
+                if (channel == null)
+                    return false;
+                if (channel.Decode)
+                    return Engine.Fail(BASSError.BASS_ERROR_DECODE);
+                channel.Play(restart);
+                return Engine.Ok();
+            }
+        }
+
+        public static bool BASS_ChannelPause(int handle)
+        {
+            lock (Engine.Sync)
+            {
+                var channel = Engine.Channel(handle);
+                if (channel == null)
+                    return false;
+                if (channel.Decode)
+                    return Engine.Fail(BASSError.BASS_ERROR_DECODE);
+                if (!channel.Playing)
+                    return Engine.Fail(BASSError.BASS_ERROR_NOPLAY);
+                channel.Playing = false;
+                channel.Paused = true;
+                return Engine.Ok();
             }
         }
 
@@ -235,6 +283,7 @@ namespace Un4seen.Bass
                 if (channel == null)
                     return false;
                 channel.Stopped = true;
+                channel.Playing = channel.Paused = false;
                 return Engine.Ok();
             }
         }
@@ -263,6 +312,13 @@ namespace Un4seen.Bass
         public int chans;
         public BASSChannelType ctype;
         public int origres;
+    }
+
+    public sealed class BASS_DEVICEINFO
+    {
+        public string name;
+        public bool IsEnabled { get; internal set; }
+        public bool IsDefault { get; internal set; }
     }
 
     public delegate void DOWNLOADPROC(IntPtr buffer, int length, IntPtr user);
@@ -394,6 +450,19 @@ namespace Un4seen.Bass
     {
         BASS_ACTIVE_STOPPED = 0,
         BASS_ACTIVE_PLAYING = 1,
+        BASS_ACTIVE_PAUSED = 3,
+    }
+
+    public enum BASSData
+    {
+        BASS_DATA_FFT256 = -2147483648,
+        BASS_DATA_FFT512,
+        BASS_DATA_FFT1024,
+        BASS_DATA_FFT2048,
+        BASS_DATA_FFT4096,
+        BASS_DATA_FFT8192,
+        BASS_DATA_FFT16384,
+        BASS_DATA_FFT32768,
     }
 
     public enum BASSStreamFilePosition
@@ -412,5 +481,8 @@ namespace Un4seen.Bass
         BASS_ERROR_ILLPARAM,
         BASS_ERROR_NOTAVAIL,
         BASS_ERROR_ENDED,
+        BASS_ERROR_DEVICE,
+        BASS_ERROR_NOPLAY,
+        BASS_ERROR_DECODE,
     }
 }

@@ -3,9 +3,11 @@
 // tempo streams pass their source through; reverse streams read their source backwards; mixers mix
 // their sources (matrix, speaker flags, volume, linear resampling); encoders write what is read.
 // Decoded data is 16-bit PCM, or 32-bit float with BASS_SAMPLE_FLOAT. There is no sound card here, so
-// nothing is ever heard.
+// nothing is ever heard: a playing (non-decoding) channel is read as the wall clock runs, as a device
+// would pull it, and what it played last gives BASS_DATA_FFT.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using NAudio.Wave;
 
@@ -45,7 +47,17 @@ namespace Un4seen.Bass
             return result;
         }
 
-        internal static Channel Channel(int handle) { return Get<Channel>(handle); }
+        /// <summary>Every playing channel is brought up to the wall clock first.</summary>
+        internal static Channel Channel(int handle)
+        {
+            foreach (var item in handles.Values)
+            {
+                var channel = item as Channel;
+                if (channel != null)
+                    channel.Advance();
+            }
+            return Get<Channel>(handle);
+        }
 
         internal static int Register(Channel channel)
         {
@@ -82,12 +94,17 @@ namespace Un4seen.Bass
         internal int Freq, Chans, OrigRes;
         internal bool Float;
         internal BASSChannelType CType = BASSChannelType.BASS_CTYPE_STREAM;
-        internal bool Stopped;
+        internal bool Stopped, Decode, Playing, Paused;
         internal Channel FreeSource;
         internal float Volume = 1f, FreqAttribute;
         internal float[,] Matrix;
         internal MixerChannel Mixer;
         internal readonly List<WavSink> Sinks = new List<WavSink>();
+        /// <summary>A ring of the last frames the (silent) device took from a playing channel.</summary>
+        private float[] played;
+        private int playedNext, playedCount;
+        private long playedAt;
+        private const int PlayedFrames = 32768;
 
         internal int BytesPerFrame { get { return Chans * (Float ? 4 : 2); } }
 
@@ -101,6 +118,127 @@ namespace Un4seen.Bass
         public virtual void Dispose() { }
 
         internal bool Ended { get { return Length >= 0 && Position >= Length; } }
+
+        /// <summary>BASS_ChannelPlay: from the start with restart, else from where it was.</summary>
+        internal void Play(bool restart)
+        {
+            if (restart)
+            {
+                Seek(0);
+                playedCount = 0;
+            }
+            Playing = true;
+            Paused = Stopped = false;
+            playedAt = Stopwatch.GetTimestamp();
+        }
+
+        /// <summary>Reads from a playing channel the frames the wall clock ran since the last read, as
+        /// the device does; a channel that reaches its end stops.</summary>
+        internal void Advance()
+        {
+            if (!Playing)
+                return;
+            long frames = (Stopwatch.GetTimestamp() - playedAt) * Freq / Stopwatch.Frequency;
+            playedAt += frames * Stopwatch.Frequency / Freq;
+            var block = new float[4096 * Chans];
+            while (frames > 0)
+            {
+                int n = Read(block, (int)Math.Min(frames, 4096));
+                if (n == 0)
+                {
+                    Playing = false;
+                    break;
+                }
+                frames -= n;
+                if (frames >= PlayedFrames)
+                    continue;
+                if (played == null)
+                    played = new float[PlayedFrames * Chans];
+                for (int f = 0; f < n; f++, playedNext = (playedNext + 1) % PlayedFrames)
+                    Array.Copy(block, f * Chans, played, playedNext * Chans, Chans);
+                playedCount = Math.Min(PlayedFrames, playedCount + n);
+            }
+        }
+
+        /// <summary>BASS_DATA_FFT256 to FFT32768 (flags & 7 gives the size 256 &lt;&lt; n): size / 2
+        /// magnitudes (0..1, lowest frequency first) of the Hann-windowed channels mixed to mono. A
+        /// playing or paused channel gives those of the frames at its position, the last it played
+        /// (nothing is read); a decoding channel reads the frames, as BASS does.</summary>
+        internal int GetFft(float[] target, int flags)
+        {
+            int size = 256 << (flags & 7);
+            var frames = new float[size * Chans];
+            int count;
+            if (!Decode)
+            {
+                if (!Playing && !Paused)
+                {
+                    Engine.Fail(BASSError.BASS_ERROR_NOPLAY);
+                    return -1;
+                }
+                count = Math.Min(size, playedCount);
+                for (int f = 0; f < count; f++)
+                    Array.Copy(played, (playedNext - count + f + PlayedFrames) % PlayedFrames * Chans, frames, f * Chans, Chans);
+            }
+            else
+            {
+                if (Stopped || Ended)
+                {
+                    Engine.Fail(BASSError.BASS_ERROR_ENDED);
+                    return -1;
+                }
+                count = Read(frames, size);
+            }
+            double[] re = new double[size];
+            double[] im = new double[size];
+            for (int f = 0; f < count; f++)
+            {
+                double sum = 0;
+                for (int c = 0; c < Chans; c++)
+                    sum += frames[f * Chans + c];
+                re[f] = sum / Chans * (0.5 - 0.5 * Math.Cos(2 * Math.PI * f / (size - 1)));
+            }
+            Fft(re, im);
+            // A full-scale sine through the Hann window peaks at size / 4.
+            for (int k = 0; k < Math.Min(size / 2, target.Length); k++)
+                target[k] = (float)Math.Min(1.0, Math.Sqrt(re[k] * re[k] + im[k] * im[k]) * 4 / size);
+            Engine.Ok();
+            return size * BytesPerFrame;
+        }
+
+        /// <summary>In-place radix-2 FFT; the length is a power of two.</summary>
+        private static void Fft(double[] re, double[] im)
+        {
+            int n = re.Length;
+            for (int i = 1, j = 0; i < n; i++)
+            {
+                int bit = n >> 1;
+                for (; (j & bit) != 0; bit >>= 1)
+                    j ^= bit;
+                j ^= bit;
+                if (i < j)
+                {
+                    double t = re[i]; re[i] = re[j]; re[j] = t;
+                    t = im[i]; im[i] = im[j]; im[j] = t;
+                }
+            }
+            for (int len = 2; len <= n; len <<= 1)
+            {
+                double angle = -2 * Math.PI / len;
+                for (int i = 0; i < n; i += len)
+                {
+                    for (int k = 0; k < len / 2; k++)
+                    {
+                        double wr = Math.Cos(angle * k), wi = Math.Sin(angle * k);
+                        int a = i + k, b = i + k + len / 2;
+                        double xr = re[b] * wr - im[b] * wi;
+                        double xi = re[b] * wi + im[b] * wr;
+                        re[b] = re[a] - xr; im[b] = im[a] - xi;
+                        re[a] += xr; im[a] += xi;
+                    }
+                }
+            }
+        }
 
         internal BASS_CHANNELINFO Info()
         {
@@ -160,6 +298,7 @@ namespace Un4seen.Bass
             Chans = plain.WaveFormat.Channels;
             OrigRes = plain.WaveFormat.BitsPerSample;
             Float = (flags & BASSFlag.BASS_SAMPLE_FLOAT) != 0;
+            Decode = (flags & BASSFlag.BASS_STREAM_DECODE) != 0;
             if (reader is AiffFileReader)
                 CType = BASSChannelType.BASS_CTYPE_STREAM_AIFF;
             else if (plain.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat)
@@ -261,6 +400,7 @@ namespace Un4seen.Bass
             Chans = source.Chans;
             OrigRes = source.OrigRes;
             Float = source.Float;
+            Decode = (flags & BASSFlag.BASS_STREAM_DECODE) != 0;
             if ((flags & BASSFlag.BASS_FX_FREESOURCE) != 0)
                 FreeSource = source;
         }
@@ -392,6 +532,7 @@ namespace Un4seen.Bass
             Chans = chans;
             OrigRes = 0;
             Float = (flags & BASSFlag.BASS_SAMPLE_FLOAT) != 0;
+            Decode = (flags & BASSFlag.BASS_STREAM_DECODE) != 0;
         }
 
         internal override long Length { get { return -1; } }
