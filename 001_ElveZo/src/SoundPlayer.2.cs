@@ -77,6 +77,7 @@ namespace ElveZo
             _IsPaused = false;
             if (_PausePos > 0 && _PausePos < Bass.BASS_ChannelGetLength(Streams[0]))
                 SetPosition(_PausePos);
+            Pan = _Pan;
             Bass.BASS_ChannelPlay(output, true);
         }
 

@@ -91,6 +91,20 @@ namespace ElveZo
             }
         }
 
+        public float _Pan;
+
+        /// <summary>
+        /// The balance of what the device plays, -1 (left) to 1 (right); kept for the output.
+        /// </summary>
+        public float Pan
+        {
+            set
+            {
+                _Pan = value;
+                Bass.BASS_ChannelSetAttribute(output, BASSAttribute.BASS_ATTRIB_PAN, value);
+            }
+        }
+
         public float Pitch
         {
             set

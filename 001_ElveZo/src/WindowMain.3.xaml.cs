@@ -355,6 +355,53 @@ namespace ElveZo
 			}
 		}
 
+		private void sliderVolume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+		{
+			_SoundPlayer.Volume = (float)sliderVolume.QuadraticValue;
+		}
+
+		private void sliderPan_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+		{
+			_SoundPlayer.Pan = (float)sliderPan.Value;
+		}
+
+		/// <summary>
+		/// The player plays the sound at the rate the slider gives in its mode. Before a search
+		/// there is no sound, as in SetPitchSliderToDefault.
+		/// </summary>
+		private void sliderPitch_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+		{
+			if (!bSearched)
+				return;
+			_SoundPlayer._Pitch = calcRealFreqFromPitchSliderValue(GetFileInfo().samplerate, (float)sliderPitch.Value);
+			_SoundPlayer.Pitch = _SoundPlayer._Pitch;
+		}
+
+		private void sliderStretch_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+		{
+			_SoundPlayer.Speed = (float)sliderStretch.Value;
+		}
+
+		/// <summary>
+		/// Left of the middle the direction slider reverses the sound, as the Reverse box does.
+		/// </summary>
+		private void sliderDirection_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+		{
+			chkDirection.IsChecked = sliderDirection.Value < 0;
+		}
+
+		private void chkDirection_Checked(object sender, RoutedEventArgs e)
+		{
+			if (bSearched && !IsReversed)
+				ReverseFile(true);
+		}
+
+		private void chkDirection_Unchecked(object sender, RoutedEventArgs e)
+		{
+			if (IsReversed)
+				RestoreExtractedFile();
+		}
+
 		private void sliderVolume_GotMouseCapture(object sender, MouseEventArgs e)
 		{
 			// Ctrl-clicking a slider resets it to its default instead of starting a drag. Volume

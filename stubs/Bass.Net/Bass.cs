@@ -289,7 +289,7 @@ namespace Un4seen.Bass
         }
 
         /// <summary>VOL scales the channel in a mixer, FREQ sets the rate a mixer takes it at (0 = its own);
-        /// the tempo attributes are kept only.</summary>
+        /// the tempo and pan attributes are kept only.</summary>
         public static bool BASS_ChannelSetAttribute(int handle, BASSAttribute attrib, float value)
         {
             lock (Engine.Sync)
@@ -427,6 +427,7 @@ namespace Un4seen.Bass
         BASS_ATTRIB_VOL,
         BASS_ATTRIB_TEMPO,
         BASS_ATTRIB_TEMPO_PITCH,
+        BASS_ATTRIB_PAN,
     }
 
     public enum BASSConfig
