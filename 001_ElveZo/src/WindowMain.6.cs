@@ -25,10 +25,10 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// A click on a channel strip's mute box mutes or unmutes that channel (the solo buttons
-		/// check the boxes in code, which raises no click).
+		/// Checking a channel strip's mute box mutes that channel, unchecking it unmutes it, by a
+		/// click or in code (solo, SoloClear, MutesClear).
 		/// </summary>
-		private void chkMute_Click(object sender, RoutedEventArgs e)
+		private void chkMute_Changed(object sender, RoutedEventArgs e)
 		{
 			Action[] mute = { MuteChan1, MuteChan2, MuteChan3, MuteChan4, MuteChan5, MuteChan6, MuteChan7, MuteChan8, MuteChan9, MuteChan10 };
 			Action[] unmute = { UnMuteChan1, UnMuteChan2, UnMuteChan3, UnMuteChan4, UnMuteChan5, UnMuteChan6, UnMuteChan7, UnMuteChan8, UnMuteChan9, UnMuteChan10 };
