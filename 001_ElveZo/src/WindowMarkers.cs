@@ -1088,6 +1088,8 @@ namespace ElveZo
                     new ElveZo.Chunks.LISTChunk(new ElveZo.Chunks.Chunk(0, "LIST", listData.ToArray())),
                     new ElveZo.Chunks.Chunk(0, "smpl", smplData.ToArray()));
             }
+            // DisplayMarkers (F8) rebuilds the grid from ListCue: it gets the cues just written.
+            MyWaveForm.Instance.ListCue = CueChunkWF.LoadCues(path) ?? MyWaveForm.Instance.ListCue;
         }
 
         /// <summary>
