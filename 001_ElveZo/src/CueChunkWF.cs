@@ -44,8 +44,8 @@ namespace ElveZo
         public static List<ElveZo.Chunks.LoopPoint> lsSampler;
 
         /// <summary>
-        /// Returns null when the file was not parsed (a URL, an extension other than wav, a
-        /// rejected format or a read error). Otherwise it returns the entries in dictionary
+        /// Returns null when the file was not parsed (a URL, an extension other than wav, bwf or
+        /// aif/aiff/aifc, a rejected format or a read error). Otherwise it returns the entries in dictionary
         /// enumeration order, which may be empty.
         /// </summary>
         public static List<CueStruct> LoadCues(string filename)
@@ -79,13 +79,9 @@ namespace ElveZo
                 return 0;
             }
             //ファイルの拡張子からファイルの種類を判定
-            int p = filename.LastIndexOf('.');
-            // When there is no dot, p is -1 and the whole file name is used as the extension, so
-            // the wav check fails.
-            string fileExt = filename.Substring(p + 1, filename.Length - p - 1);
-
             int ret = 0;
-            if (String.Equals(fileExt.ToLower(), "wav")) ret = ParseWave(filename);
+            if (Utils.isWaveFile(filename)) ret = ParseWave(filename);
+            else if (Utils.isAiffFile(filename)) ret = ParseAIF(filename);
             return ret;
         }
 
