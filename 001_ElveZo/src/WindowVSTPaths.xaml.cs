@@ -1,12 +1,16 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using Ookii.Dialogs.Wpf;
+using Un4seen.Bass.AddOn.Vst;
 
 namespace ElveZo
 {
     /// <summary>
     /// Edits the folders scanned for VST plug-ins (settings.VSTPaths) and the blacklist of
     /// plug-ins that crashed a scan (settings.VSTBlackList). On closing after a change the
-    /// settings are saved and the plug-in picker is filled again. The player is the one whose
+    /// folders are scanned into settings.VSTPlugins, the settings are saved and the plug-in
+    /// picker is filled again. The player is the one whose
     /// plug-ins the picker lists; the window itself does not use it.
     /// </summary>
     public partial class WindowVSTPaths : Window
@@ -66,8 +70,43 @@ namespace ElveZo
         {
             if (!changed)
                 return;
+            ScanPlugins();
             WindowMain.self.SaveSettings();
             WindowMain.self.fillTreeVSTPicker(WindowMain.settings.VSTPaths, WindowMain.settings.VSTPlugins);
+        }
+
+        /// <summary>
+        /// Lists the plug-in DLLs of the folders that load (not blacklisted) into
+        /// settings.VSTPlugins as "name\t\tDLL path", the descriptor the picker reads. While a DLL
+        /// is probed, VSTScan\scanVst.txt names it, so one that crashes the program is blacklisted
+        /// at the next start.
+        /// </summary>
+        private void ScanPlugins()
+        {
+            string scanDirPath = WindowMain.self.GetMyDocPath() + "\\VSTScan";
+            Directory.CreateDirectory(scanDirPath);
+            string scanFilePath = scanDirPath + "\\scanVst.txt";
+            List<string> plugins = new List<string>();
+            foreach (string folder in WindowMain.settings.VSTPaths)
+            {
+                if (!Directory.Exists(folder))
+                    continue;
+                foreach (string dll in Directory.GetFiles(folder, "*.dll", SearchOption.AllDirectories))
+                {
+                    if (WindowMain.settings.VSTBlackList.Contains(dll))
+                        continue;
+                    File.WriteAllText(scanFilePath, dll);
+                    // Channel 0: the plug-in is loaded without being put on a channel.
+                    int probe = BassVst.BASS_VST_ChannelSetDSP(0, dll, BASSVSTDsp.BASSVSTDSP_NODSP, 0);
+                    if (probe != 0)
+                    {
+                        BassVst.BASS_VST_ChannelRemoveDSP(0, probe);
+                        plugins.Add(Path.GetFileNameWithoutExtension(dll) + "\t\t" + dll);
+                    }
+                    File.Delete(scanFilePath);
+                }
+            }
+            WindowMain.settings.VSTPlugins = plugins;
         }
     }
 }

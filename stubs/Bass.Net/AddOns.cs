@@ -181,14 +181,14 @@ namespace Un4seen.Bass.AddOn.Vst
 {
     public static class BassVst
     {
-        /// <summary>Attaches the plug-in file to the channel and returns its handle (0 when the file is
-        /// missing). Plug-ins cannot be hosted here: the data passes unchanged.</summary>
+        /// <summary>Attaches the plug-in file to the channel (none when chan is 0) and returns its handle
+        /// (0 when the file is missing). Plug-ins cannot be hosted here: the data passes unchanged.</summary>
         public static int BASS_VST_ChannelSetDSP(int chan, string dllFile, BASSVSTDsp flags, int priority)
         {
             lock (Engine.Sync)
             {
-                var channel = Engine.Channel(chan);
-                if (channel == null)
+                var channel = chan == 0 ? null : Engine.Channel(chan);
+                if (chan != 0 && channel == null)
                     return 0;
                 if (!File.Exists(dllFile))
                 {
@@ -205,7 +205,7 @@ namespace Un4seen.Bass.AddOn.Vst
             lock (Engine.Sync)
             {
                 var plugin = Engine.Get<VstPlugin>(vstHandle);
-                if (plugin == null || plugin.Channel.Handle != chan)
+                if (plugin == null || (plugin.Channel == null ? 0 : plugin.Channel.Handle) != chan)
                     return Engine.Fail(BASSError.BASS_ERROR_HANDLE);
                 Engine.Remove(vstHandle);
                 return Engine.Ok();
