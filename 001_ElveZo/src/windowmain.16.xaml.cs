@@ -531,6 +531,27 @@ namespace ElveZo
         }
 
         /// <summary>
+        /// V or a click: the rack comes on with its plug-ins opened again.
+        /// </summary>
+        private void chkVSTEnable_Checked(object sender, RoutedEventArgs e)
+        {
+            settings.isVSTEnabled = true;
+            enableVSTButtons(true);
+            RefreshAllVST();
+        }
+
+        /// <summary>
+        /// The rack goes off: its plug-ins are closed (keeping their state) and its controls dimmed.
+        /// </summary>
+        private void chkVSTEnable_Unchecked(object sender, RoutedEventArgs e)
+        {
+            settings.isVSTEnabled = false;
+            enableVSTButtons(false);
+            _SoundPlayer.VSTCleanup();
+            SetProcessTabStatusLight();
+        }
+
+        /// <summary>
         /// Fills the plug-in picker with the scanned plug-ins (settings descriptors "name\t?\tDLL
         /// path") whose DLL lies in one of the plug-in folders and is not blacklisted, by name.
         /// </summary>
