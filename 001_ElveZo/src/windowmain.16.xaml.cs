@@ -395,6 +395,10 @@ namespace ElveZo
                                 _SoundPlayer.CurVstMonPreset[0] = prev1;
                                 _SoundPlayer.VstReloadProgram(selIdx);
                                 GetSoundInfo();
+                                // Selecting the item loads its preset file
+                                // (lstBoxVstPreset_SelectionChanged), unless a double click came.
+                                if (!ct.IsCancellationRequested)
+                                    lstTemp.SelectedIndex = selIdx;
                             });
 
 
