@@ -1117,6 +1117,8 @@ namespace ElveZo
             MyWaveForm.Instance = wf;
             try
             {
+                // The axml region is added to the cues (CueChunkWF.ParseWave).
+                global::ElveZo.Chunks.ChunkParser.ReadAxmlRegion(path, out axmlStart, out axmlTime, out axmlDescription);
                 wf.ListCue = CueChunkWF.LoadCues(path) ?? new List<CueChunkWF.CueStruct>();
             }
             catch (Exception ex)

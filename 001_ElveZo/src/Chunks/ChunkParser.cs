@@ -233,6 +233,46 @@ namespace ElveZo.Chunks
 			return list;
 		}
 
+		///<summary>
+		///The region of a WAV file's axml chunk: start and time (length) in seconds, from the leaf
+		///elements whose names hold "start" and "time", "length" or "duration" (seconds or
+		///hh:mm:ss.fff), and the "description"; 0, 0 and "" when the file has none.
+		///</summary>
+		public static void ReadAxmlRegion(string file, out double start, out double time, out string description)
+		{
+			start = time = 0;
+			description = "";
+			if (!Utils.isWaveFile(file) || !File.Exists(file))
+				return;
+			using (WaveStreamReader ws = new WaveStreamReader(file))
+			{
+				foreach (Chunk chunk in ws.chunkList)
+				{
+					if (chunk.signature.ToLower() != "axml")
+						continue;
+					foreach (KeyValuePair<string, string> kv in AxmlValues(chunk))
+					{
+						string name = kv.Key.ToLower();
+						if (name.Contains("start"))
+							start = AxmlSeconds(kv.Value);
+						else if (name.Contains("time") || name.Contains("length") || name.Contains("duration"))
+							time = AxmlSeconds(kv.Value);
+						else if (name.Contains("description"))
+							description = kv.Value;
+					}
+				}
+			}
+		}
+
+		private static double AxmlSeconds(string value)
+		{
+			double seconds;
+			TimeSpan span;
+			if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds))
+				return seconds;
+			return TimeSpan.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out span) ? span.TotalSeconds : 0;
+		}
+
 		private void ParseAxml(Chunk chunk, insertParameters p)
 		{
 			List<KeyValuePair<string, string>> values = AxmlValues(chunk);
