@@ -409,6 +409,10 @@ namespace ElveZo
                                 _SoundPlayer.CurVstMonPreset[0] = prev1;
                                 _SoundPlayer.VstReloadProgram(selIdx);
                                 GetSoundInfo();
+                                // Selecting the item loads its preset file
+                                // (lstBoxVstPreset_SelectionChanged), unless a double click came.
+                                if (!ct.IsCancellationRequested)
+                                    lstTemp.SelectedIndex = selIdx;
                             });
 
 
@@ -542,6 +546,27 @@ namespace ElveZo
             }
             lstVstPreset.IsEnabled = enable;
             lstVstMonPreset.IsEnabled = enable;
+        }
+
+        /// <summary>
+        /// V or a click: the rack comes on with its plug-ins opened again.
+        /// </summary>
+        private void chkVSTEnable_Checked(object sender, RoutedEventArgs e)
+        {
+            settings.isVSTEnabled = true;
+            enableVSTButtons(true);
+            RefreshAllVST();
+        }
+
+        /// <summary>
+        /// The rack goes off: its plug-ins are closed (keeping their state) and its controls dimmed.
+        /// </summary>
+        private void chkVSTEnable_Unchecked(object sender, RoutedEventArgs e)
+        {
+            settings.isVSTEnabled = false;
+            enableVSTButtons(false);
+            _SoundPlayer.VSTCleanup();
+            SetProcessTabStatusLight();
         }
 
         /// <summary>
