@@ -8,8 +8,7 @@ using ElveZo;
 using Xunit;
 
 // Jobs whose first-commit code names no WPF type and no WindowMain member: UCS categories, the
-// cloud licence certificate, the CodeMeter check, the temporary files of the region edits and the
-// grid layouts kept in the preferences.
+// cloud licence certificate and the grid layouts kept in the preferences.
 public class JobTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), "hjobt-" + Guid.NewGuid().ToString("N"));

@@ -39,6 +39,7 @@ public class SettingsTests : IDisposable
         var s = new SettingsProgram(path);
         Assert.Equal(-1, s.isValidKey);
         Assert.Empty(s.RecentSearches);
+        Assert.True(s.IsDisableInMemoryDB);     // the program's connection writes to the file itself
 
         s.iPeekTreeMaxHistory = 2;
         s.strTransferPath = @"D:\xfer";

@@ -137,6 +137,8 @@ namespace ElveZo
                             names.AddRange(valueColumns.Select(Column));
                             var all = new List<object> { folder, filename, folder.Length > 0 ? Path.Combine(folder, filename) : filename };
                             all.AddRange(values);
+                            // The rating AddFile gives, which the results list reads as a number.
+                            if (!names.Contains("rating")) { names.Add("rating"); all.Add(3); }
                             Execute("INSERT INTO sound (" + string.Join(", ", names.Select(Quote)) + ") VALUES (" + string.Join(", ", names.Select(n => "?")) + ")", tr, all.ToArray());
                             int id = insertedID(false);
                             Execute("INSERT INTO imports_sound (idImport, idSound) VALUES (?, ?)", tr, parms.importId, id);

@@ -343,8 +343,14 @@ namespace ElveZo
                     string oldName = Convert.ToString(label.Content);
                     // The new name is made unique among the siblings. Siblings with this item's
                     // own current name are skipped, so keeping the same name does not turn "beat"
-                    // into "beat-1".
-                    string newName = getNewName(txtbox.Text.Trim(), (TreeViewItem)Parent, this);
+                    // into "beat-1". The name becomes an XML element name in BuildXML, so it is
+                    // cleaned as the folder names are; a name that cleans to nothing is kept.
+                    string typed = txtbox.Text.Trim();
+                    if (!IsValidXmlString(typed))
+                        typed = CleanInput(typed);
+                    if (typed.Length == 0)
+                        typed = oldName;
+                    string newName = getNewName(typed, (TreeViewItem)Parent, this);
                     label.Content = newName;
                     // A change of letter case alone updates the label but does not set
                     // isLibUpdated.

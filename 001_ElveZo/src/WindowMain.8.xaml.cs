@@ -1009,7 +1009,6 @@ namespace ElveZo
             grdPeekTree.Visibility = Visibility.Visible;
             grdQuickAccess.Visibility = Visibility.Visible;
             expQAP.Visibility = Visibility.Visible;
-            btnDetailsSettings.Visibility = Visibility.Visible;
             lblWaveForm.Content = "";
             PeekTreeFill(0);
         }

@@ -410,9 +410,14 @@ namespace ElveZo
                                 _SoundPlayer.VstReloadProgram(selIdx);
                                 GetSoundInfo();
                                 // Selecting the item loads its preset file
-                                // (lstBoxVstPreset_SelectionChanged), unless a double click came.
+                                // (lstBoxVstPreset_SelectionChanged), unless a double click came;
+                                // a preset already selected is selected anew.
                                 if (!ct.IsCancellationRequested)
+                                {
+                                    if (lstTemp.SelectedIndex == selIdx)
+                                        lstTemp.SelectedIndex = -1;
                                     lstTemp.SelectedIndex = selIdx;
+                                }
                             });
 
 

@@ -205,14 +205,15 @@ static int command(conn *c, const char *sql, int *rc) {
         k->types[0] = 1;
         for (int i = 0; i < MAXCONN; i++) {
             if (!conns[i].used) continue;
-            snprintf(a, sizeof a, "%d", i);
+            snprintf(a, sizeof a, "%ld", conns[i].seq);
             cur_set(k, ++r, 0, a, strlen(a)); cur_set(k, r, 1, conns[i].user, strlen(conns[i].user));
         }
         *rc = add_cursor(c, k); return 2;
     }
     if (IS(0, "CLOSE") && IS(1, "CONNECTION") && n == 3) {
-        int i = atoi(t[2]);
-        if (i < 0 || i >= MAXCONN || !conns[i].used) *rc = fail(c, 1, "Connection %s does not exist", t[2]);
+        long s = atol(t[2]); int i = 0;
+        while (i < MAXCONN && !(conns[i].used && conns[i].seq == s)) i++;
+        if (i == MAXCONN) *rc = fail(c, 1, "Connection %s does not exist", t[2]);
         else { drop(&conns[i]); *rc = 0; }
         return 1;
     }
