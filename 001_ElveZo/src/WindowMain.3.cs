@@ -427,8 +427,8 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// Enter in the password box connects: the server settings are saved, the server's licence
-		/// key is checked and, when it passes, the server's databases are listed.
+		/// Enter in the password box connects: the server's licence key is checked and, only when it
+		/// passes, the server settings are saved with the server on and the server's databases are listed.
 		/// </summary>
 		private void txtServerPassword_KeyDown(object sender, KeyEventArgs e)
 		{
@@ -437,10 +437,12 @@ namespace ElveZo
 			settings.strServerIP = txtServerIP.Text;
 			settings.strServerUser = txtServerUser.Text;
 			settings.strServerPass = txtServerPassword.Password;
-			settings.EnableServerDB = 1;
-			settings.SaveWindowSettings();
 			if (matchLicenseCSQL(settings.strServerIP, settings.strServerUser, settings.strServerPass, settings.severKey))
+			{
+				settings.EnableServerDB = 1;
+				settings.SaveWindowSettings();
 				ConnectAndBindDB((int)MessageFlag.Success, settings.strServerIP, settings.strServerUser, settings.strServerPass, false);
+			}
 		}
 
 		/// <summary>
