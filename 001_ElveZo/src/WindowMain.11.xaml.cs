@@ -1287,7 +1287,8 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// "Upload Database to Server": the current local database goes to the connected server.
+        /// "Upload Database to Server": the current local database goes to the connected server, only
+        /// once the server key check has passed (as ConnectAndBindDB).
         /// </summary>
         private void mnuUploadCurrentDatabase_Click(object sender, RoutedEventArgs e)
         {
@@ -1298,7 +1299,8 @@ namespace ElveZo
                 ShowMessage(LogEventType.Information, "Upload Database", "The current Database is already a Server Database.", null);
                 return;
             }
-            UploadDatabase();
+            if (settings.isValidKey == (int)CheckCSQLCode.ok)
+                UploadDatabase();
         }
 
         /// <summary>
