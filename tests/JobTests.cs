@@ -85,12 +85,17 @@ public class JobTests : IDisposable
         again.readFile(cert);
         Assert.Equal("2030-01-02 03:04:05", again.grace_period_started);
 
-        // A certificate that does not decrypt to one is not taken.
+        // A certificate that does not decrypt to one is not taken, nor one written by hand in plain XML.
         File.WriteAllText(cert, "Encrypted - " + text.Substring(20));
         var broken = KeyManager("TEST-MAC");
         broken.readFile(cert);
         Assert.False(broken.IsReady);
         Assert.Null(broken.system_id);
+        File.Copy(key, cert, true);
+        var plain = KeyManager("TEST-MAC");
+        plain.readFile(cert);
+        Assert.False(plain.IsReady);
+        Assert.Null(plain.serial);
     }
 
     [Fact]

@@ -91,7 +91,7 @@ public class LicenseAndEncryptionTests : IDisposable
         string file = "Encrypted - " + Encryption.Encrypt(xml, "ENCRYPTION_PASSWORD");
 
         Assert.Equal(xml, Encryption.Decrypt(file, "ENCRYPTION_PASSWORD"));
-        Assert.Equal(file, Encryption.Decrypt(file, "other password"));
+        Assert.Null(Encryption.Decrypt(file, "other password"));
         Assert.Equal(@"C:\fx\door.wav", Encryption.Decrypt(@"C:\fx\door.wav"));
         string stored = Encryption.EncryptWithEncryptedString("https://host/packs/a.wav");
         Assert.True(Encryption.IsEncrypt(stored));

@@ -107,8 +107,8 @@ namespace ElveZo
                 {
                     String readText = tr.ReadToEnd();
 
-                    //Decrypt the read text with the same password used to encrypt it.
-                    String decryptText = Encryption.Decrypt(readText, "ENCRYPTION_PASSWORD");
+                    //Decrypt a certificate with the same password used to encrypt it (null when it does not open); a .key file is plain XML.
+                    String decryptText = path.EndsWith(".cert") ? Encryption.Decrypt(readText, "ENCRYPTION_PASSWORD") : readText;
 
                     XmlDocument xmldoc = new XmlDocument();
                     xmldoc.LoadXml(decryptText);

@@ -66,14 +66,14 @@ namespace ElveZo
 
         public static string Decrypt(string text)
         {
-            return Decrypt(text, DefaultPassword);
+            return Decrypt(text, DefaultPassword) ?? text;
         }
 
         /// <summary>
         /// Reads back what Encrypt or EncryptWithEncryptedString wrote, with or without the
         /// "Encrypted - " mark. Text that is not encrypted, or that this password does not open,
-        /// comes back unchanged (a path stored in plain text stays usable; a path of another
-        /// account still starts with "Encrypted -").
+        /// gives null; the one-argument overload then hands it back unchanged (a path stored in
+        /// plain text stays usable; a path of another account still starts with "Encrypted -").
         /// </summary>
         public static string Decrypt(string text, string password)
         {
@@ -87,11 +87,11 @@ namespace ElveZo
             }
             catch (FormatException)
             {
-                return text;
+                return null;
             }
             // salt + IV + at least one cipher block
             if (data.Length < SaltSize + 32 || (data.Length - SaltSize) % 16 != 0)
-                return text;
+                return null;
             try
             {
                 byte[] salt = new byte[SaltSize];
@@ -110,11 +110,11 @@ namespace ElveZo
             }
             catch (CryptographicException)
             {
-                return text;
+                return null;
             }
             catch (ArgumentException)
             {
-                return text;
+                return null;
             }
         }
 
