@@ -1526,7 +1526,7 @@ namespace ElveZo
         /// The file the player plays now: the reversed preview, or the sound (an extracted
         /// channel is the sound with the other channels muted).
         /// </summary>
-        private string PlayingPath()
+        public string PlayingPath()
         {
             if (IsReversed && strTempReversedFile != "")
                 return Path.Combine(appDataTemp, strTempReversedFile);

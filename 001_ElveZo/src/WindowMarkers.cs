@@ -1011,7 +1011,8 @@ namespace ElveZo
             var sel = WindowMain.self.GetFileInfo();
             if (sel == null || dtMarker == null) return;
             var path = sel.sFullPath;
-            if (path.StartsWith("http") || WindowMain.self.isLocalCloud) return;
+            // On the Browser tab (3) dtMarker is not filled with the sound's markers.
+            if (path.StartsWith("http") || WindowMain.self.isLocalCloud || WindowMain.self.TabState == 3) return;
             if (!Utils.isWaveFile(path) && !Utils.isAiffFile(path)) return;
 
             if (MyWaveForm.Instance == null || MyWaveForm.Instance.ChannelLength <= 0 || MyWaveForm.Instance.ChannelNumber <= 0) return;
@@ -1084,12 +1085,26 @@ namespace ElveZo
                     Utils.LogWrite(LogEventType.Error, "SaveMarkerData: couldn't open " + path);
                     return;
                 }
+                // The player lets go of the file for the write, as TrimDestructively does, and
+                // comes back at its position, paused or playing.
+                var player = WindowMain.self._SoundPlayer;
+                bool loaded = player.Streams[0] != 0, playing = player.IsPlaying;
+                player.Pause();
+                player.KillBASS();
                 writer.Write(new ElveZo.Chunks.CueChunk(new ElveZo.Chunks.Chunk(0, "cue ", cueData.ToArray())),
                     new ElveZo.Chunks.LISTChunk(new ElveZo.Chunks.Chunk(0, "LIST", listData.ToArray())),
                     new ElveZo.Chunks.Chunk(0, "smpl", smplData.ToArray()));
+                if (loaded)
+                {
+                    player.Play(WindowMain.self.PlayingPath());
+                    if (!playing) player.Pause();
+                }
             }
-            // DisplayMarkers (F8) rebuilds the grid from ListCue: it gets the cues just written.
+            // DisplayMarkers (F8) rebuilds the grid from ListCue: it gets the cues just written,
+            // with this file's axml region, and so does the waveform cache.
+            ElveZo.Chunks.ChunkParser.ReadAxmlRegion(path, out WindowMain.self.axmlStart, out WindowMain.self.axmlTime, out WindowMain.self.axmlDescription);
             MyWaveForm.Instance.ListCue = CueChunkWF.LoadCues(path) ?? MyWaveForm.Instance.ListCue;
+            if (WindowMain.self.mnuWaveformCaching.IsChecked) MyWaveForm.Instance.WaveFormSaveToJSONFile();
         }
 
         /// <summary>
