@@ -108,6 +108,24 @@ public class ChunkTests : IDisposable
     }
 
     [Fact]
+    public void CueChunkWF_reads_the_names_and_region_length_of_an_AIFF_with_a_Loop_by_cue_id()
+    {
+        // As SaveMarkerData lays them out: a CUE, a Region (labl + ltxt) and a Loop (labl + "type=6" note).
+        byte[] cue = Le(3, 1, 100, 0x61746164, 0, 0, 100, 2, 400, 0x61746164, 0, 0, 400, 3, 800, 0x61746164, 0, 0, 800);
+        byte[] list = Concat(Id("adtl"), Id("labl"), Le(8, 1), Id("Hit\0"), Id("labl"), Le(9, 2), Id("Tail\0"), new byte[1],
+                             Id("ltxt"), Le(20, 2, 250), Id("rgn "), new byte[8],
+                             Id("labl"), Le(9, 3), Id("Loop\0"), new byte[1], Id("note"), Le(11, 3), Id("type=6\0"), new byte[1]);
+        byte[] body = Concat(Id("AIFF"), Id("SSND"), new byte[] { 0, 0, 0, 8 }, new byte[8],
+                             Id("CUE "), BitConverter.GetBytes(Endian.SwapUInt32((uint)cue.Length)), cue,
+                             Id("LIST"), BitConverter.GetBytes(Endian.SwapUInt32((uint)list.Length)), list);
+        string path = Path.Combine(dir, "loop.aif");
+        File.WriteAllBytes(path, Concat(Id("FORM"), BitConverter.GetBytes(Endian.SwapUInt32((uint)body.Length)), body));
+
+        Assert.Equal(new[] { ("Hit", 100L, 0L), ("Tail", 400L, 250L), ("Loop", 800L, 0L) },
+                     CueChunkWF.LoadCues(path).Select(c => (c.Text, c.SamplePosition, c.SampleCount)));
+    }
+
+    [Fact]
     public void ID3RiffWriter_rewrite_keeps_the_bext_and_ChunkParser_reads_both_back()
     {
         // The old tag is not the last chunk, so Write rebuilds the whole file; the odd-sized LIST

@@ -2,6 +2,7 @@ using ElveZo.Chunks;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace ElveZo
@@ -367,7 +368,8 @@ namespace ElveZo
 
             //AxmlTimeはAxmlStartが-の時にカウントしなかったので、
             //if条件をisAxmlTimeに変更
-            if (isAxmlTime)
+            // A region saved from it (SaveMarkerData) is in the cue chunk already: it appears once.
+            if (isAxmlTime && !lsCuePointIDs.Values.Any(c => c.Text == axmlDescription && c.LoopType == 0 && c.SampleCount > 0))
             {
                 // Converts seconds into per-channel sample frames. For example, a start of 2 s on
                 // a 10 s channel with 960000 total samples across 2 channels gives 2/10×480000 =
@@ -607,27 +609,17 @@ namespace ElveZo
                 return 0;
             }
 
-            // When the number of texts does not match the number of cues, texts cannot be paired
-            // by index, so every cue is stored with an empty label.
-            if (lsCuePoint.Count != lsTexts.Count)
+            for (int i = 0; i < lsCuePoint.Count; i++)
             {
-                foreach (ElveZo.Chunks.CuePoint cp2 in lsCuePoint)
+                int sLength = 0;
+                if (dicDataLength.ContainsKey(lsCuePoint[i].dwIdentifier))
                 {
-                    lsCuePointIDs.Add(cp2.dwIdentifier, new CueStruct("", cp2.dwPosition, cp2.dwSampleOffset, 0, 0, 0, 0));
+                    sLength = dicDataLength[lsCuePoint[i].dwIdentifier];
                 }
-            }
-            else
-            {
-                for (int i = 0; i < lsCuePoint.Count; i++)
-                {
-                    int sLength = 0;
-                    if (dicDataLength.ContainsKey(lsCuePoint[i].dwIdentifier))
-                    {
-                        sLength = dicDataLength[lsCuePoint[i].dwIdentifier];
-                    }
-                    // Text i is paired with cue i purely by list order.
-                    lsCuePointIDs.Add(lsCuePoint[i].dwIdentifier, new CueStruct(lsTexts[i], lsCuePoint[i].dwPosition, lsCuePoint[i].dwSampleOffset, sLength, 0, 0, 0));
-                }
+                // The label is paired with its cue by id ("labl:<id>"), as in ParseWave, so a note
+                // in the list doesn't shift the names.
+                string label = "labl:" + lsCuePoint[i].dwIdentifier.ToString();
+                lsCuePointIDs.Add(lsCuePoint[i].dwIdentifier, new CueStruct(listChunk.tags.ContainsKey(label) ? listChunk.tags[label] : "", lsCuePoint[i].dwPosition, lsCuePoint[i].dwSampleOffset, sLength, 0, 0, 0));
             }
 
             return 1;
