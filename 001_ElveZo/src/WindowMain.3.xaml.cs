@@ -235,36 +235,33 @@ namespace ElveZo
 
 		/// <summary>
 		/// Steps the pitch slider through its modes: sample rate, percent, semitones (the
-		/// three states of chkSliderMode), and resets the pitch.
+		/// three states of chkSliderMode). Each state's handler sets the range and resets the
+		/// pitch, so restored settings, the pitch pad and a click on the box do the same.
 		/// </summary>
 		private void BtnSliderMode_Click(object sender, RoutedEventArgs e)
 		{
 			bool? mode = chkSliderMode.IsChecked;
-			if (mode.HasValue && !mode.Value)
-			{
-				sliderPitch.Maximum = 100.0;
-				sliderPitch.Minimum = -50.0;
-				chkSliderMode.IsChecked = true;
-				chkSliderMode.Content = "%";
-				settings.PitchSliderMode = 1;
-				SetMark("Percent Mode!");
-				SetPitchSliderToDefault();
-			}
-			else if (mode.HasValue)
-			{
-				// Indeterminate is semitone mode; its handler sets the range and resets.
-				chkSliderMode.IsChecked = null;
-			}
-			else
-			{
-				sliderPitch.Maximum = 192000.0;
-				sliderPitch.Minimum = 4000.0;
-				chkSliderMode.IsChecked = false;
-				chkSliderMode.Content = "Hz";
-				settings.PitchSliderMode = 0;
-				SetMark("Sample Rate Mode!");
-				SetPitchSliderToDefault();
-			}
+			chkSliderMode.IsChecked = mode == false ? true : mode == true ? (bool?)null : false;
+		}
+
+		private void ChkSliderMode_Checked(object sender, RoutedEventArgs e)
+		{
+			sliderPitch.Maximum = 100.0;
+			sliderPitch.Minimum = -50.0;
+			chkSliderMode.Content = "%";
+			settings.PitchSliderMode = 1;
+			SetMark("Percent Mode!");
+			SetPitchSliderToDefault();
+		}
+
+		private void ChkSliderMode_Unchecked(object sender, RoutedEventArgs e)
+		{
+			sliderPitch.Maximum = 192000.0;
+			sliderPitch.Minimum = 4000.0;
+			chkSliderMode.Content = "Hz";
+			settings.PitchSliderMode = 0;
+			SetMark("Sample Rate Mode!");
+			SetPitchSliderToDefault();
 		}
 
 		/// <summary>

@@ -720,6 +720,8 @@ namespace ElveZo
         {
             if (MyWaveForm.Instance.Wave == null)
                 return;
+            // The press is the waveform's: it doesn't reach the frame, whose handler moves the window.
+            e.Handled = true;
             System.Windows.Point p = e.GetPosition(grdWaveform);
             int maxpoint = Convert.ToInt32(waveformTimeline.ActualWidth - 1);
             int x = Math.Max(0, Math.Min(Convert.ToInt32(p.X), maxpoint));
