@@ -205,4 +205,39 @@ public class ChunkTests : IDisposable
         Assert.Equal(0, new ChunkParser().ParseWaveTags(path, new insertParameters(), errors));
         Assert.NotEmpty(errors);
     }
+
+    [Fact]
+    public void ID3_burn_in_into_an_AIFF_with_an_odd_sized_chunk_keeps_the_chunk_and_the_audio()
+    {
+        // AIFF chunks: big-endian sizes, an odd body followed by a pad byte.
+        byte[] Be(int v) => BitConverter.GetBytes(Endian.SwapUInt32((uint)v));
+        byte[] Aiff(string id, byte[] body) => Concat(Id(id), Be(body.Length), body, new byte[body.Length % 2]);
+        byte[] comm = Aiff("COMM", new byte[] { 0, 2, 0, 0, 0, 4, 0, 16, 0x40, 0x0E, 0xBB, 0x80, 0, 0, 0, 0, 0, 0 });
+        byte[] ssnd = Aiff("SSND", Concat(new byte[8], Enumerable.Range(1, 16).Select(i => (byte)i).ToArray()));
+        byte[] anno = Aiff("ANNO", Id("Thunder"));
+        // An old tag before the audio makes Write rebuild the file; with no tag it appends after the
+        // odd chunk.
+        foreach (byte[] chunks in new[] { Concat(comm, anno, Aiff("ID3 ", Id3Tag("Old")), ssnd), Concat(comm, ssnd, anno) })
+        {
+            string path = Path.Combine(dir, "odd.aif");
+            File.WriteAllBytes(path, Concat(Id("FORM"), Be(chunks.Length + 4), Id("AIFF"), chunks));
+            var record = new Dictionary<string, string> { { "id", "1" }, { "filename", "odd.aif" }, { "track_title", "Downpour" } };
+            using (var writer = new ID3ChunkWriter(path))
+            {
+                Assert.True(writer.FillFromRecord(record));
+                Assert.True(writer.Save());
+            }
+
+            var cp = new ChunkParser();
+            var p = new insertParameters();
+            Assert.Equal(1, cp.ParseAifTags(path, p, new StringCollection()));
+            Assert.Equal("Downpour", Value(cp, "AIF.ID3v2", "Title"));
+            Assert.Equal("Thunder", Value(cp, "AIF.ANNO", "Annotation"));
+            Assert.True(p.isComm && p.isSSND);
+            byte[] file = File.ReadAllBytes(path);
+            Assert.Equal((uint)file.Length - 8, Endian.SwapUInt32(BitConverter.ToUInt32(file, 4)));
+            int at = Enumerable.Range(0, file.Length - ssnd.Length + 1).Where(i => file.Skip(i).Take(ssnd.Length).SequenceEqual(ssnd)).DefaultIfEmpty(-1).First();
+            Assert.True(at > 0 && at % 2 == 0);
+        }
+    }
 }

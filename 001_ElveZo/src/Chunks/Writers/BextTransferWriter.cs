@@ -238,10 +238,11 @@ namespace ElveZo.Chunks.Writers
                                 }
                             }
 
-                            // The position advances by the declared size and not by what was
-                            // actually read. After a chunk that did not fit, the loop still ends
-                            // because index1 reaches AIFSize.
-                            index1 += AIFchunkSize;
+                            // The position advances by the declared size and the pad byte after
+                            // an odd size, not by what was actually read. After a chunk that did
+                            // not fit, the loop still ends because index1 reaches AIFSize.
+                            index1 += AIFchunkSize + AIFchunkSize % 2;
+                            reader.BaseStream.Seek(index1, SeekOrigin.Begin);
                             if (index1 >= AIFSize)
                                 isTrue = false;
 
@@ -736,8 +737,7 @@ namespace ElveZo.Chunks.Writers
                                         {
                                             bwriter.Write(chunkName);
                                             // The size is written back in its original big-endian
-                                            // byte order. No pad byte is added after an odd-sized
-                                            // SSND chunk.
+                                            // byte order.
                                             bwriter.Write(chunkSize);
 
                                             int num = READ_SIZE;
@@ -805,7 +805,12 @@ namespace ElveZo.Chunks.Writers
                                 }
                             }
 
-                            index1 += aifChunkSize;
+                            // A copied chunk of odd size keeps its pad byte, and the read steps
+                            // over the source's.
+                            if (bwriter.BaseStream.Position % 2 != 0)
+                                bwriter.Write((byte)0);
+                            index1 += aifChunkSize + aifChunkSize % 2;
+                            breader.BaseStream.Seek(index1, SeekOrigin.Begin);
                             if (index1 >= AIFSize)
                                 isTrue = false;
 

@@ -303,9 +303,11 @@ namespace ElveZo.Chunks.Writers
                                 }
                             }
 
-                            // The position advances by len even when the chunk was skipped, so a
-                            // truncated final chunk ends the loop.
-                            position += len;
+                            // The position advances by len and the pad byte after an odd len,
+                            // even when the chunk was skipped, so a truncated final chunk ends the
+                            // loop.
+                            position += len + len % 2;
+                            reader.BaseStream.Seek(position, SeekOrigin.Begin);
                             if (position >= fileSize)
                             {
                                 m = false;
@@ -419,8 +421,8 @@ namespace ElveZo.Chunks.Writers
                     using (io = new BinaryWriter(fs))
                     {
                         // The last chunk is padded out to the alignment, and its size field is
-                        // rewritten to include the padding. Example: len 101 with align 4 gives d
-                        // = 3 and a new size of 104.
+                        // rewritten to include the padding (big-endian in AIFF). Example: len 101
+                        // with align 4 gives d = 3 and a new size of 104.
                         if ((last.len % align) > 0)
                         {
                             int d = align - (last.len % align);
@@ -432,7 +434,7 @@ namespace ElveZo.Chunks.Writers
 
                             int l = last.len + d;
                             io.Seek((int)(last.position) + 4, SeekOrigin.Begin);
-                            io.Write(l);
+                            io.Write(isAifc ? (int)Endian.SwapUInt32((uint)l) : l);
 
                             io.Seek(0, SeekOrigin.End);
                             io.Write(pad);
@@ -1186,7 +1188,11 @@ namespace ElveZo.Chunks.Writers
                                 }
                             }
 
-                            position += len;
+                            // A copied chunk of odd size keeps its pad byte, and the read steps
+                            // over the source's.
+                            if (io.BaseStream.Position % 2 != 0) { io.Write((byte)0); }
+                            position += len + len % 2;
+                            reader.BaseStream.Seek(position, SeekOrigin.Begin);
                             if (position >= fileSize)
                             {
                                 m = false;

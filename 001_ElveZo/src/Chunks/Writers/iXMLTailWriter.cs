@@ -408,7 +408,9 @@ namespace ElveZo.Chunks.Writers
                                 chunkList.Add(chunk);
                                 k++;
                             }
-                            ActualChunkPos += size;
+                            // An odd size is followed by a pad byte, which is stepped over.
+                            ActualChunkPos += size + size % 2;
+                            reader.BaseStream.Seek(ActualChunkPos, SeekOrigin.Begin);
                             if (ActualChunkPos >= inOutFileSize)
                             {
                                 collect = false;
@@ -1270,9 +1272,9 @@ namespace ElveZo.Chunks.Writers
                             }
                             int len = chunk.len + pad;
                             // The size field sits 4 bytes after the chunk start. The integer is
-                            // written little-endian, as in RIFF.
+                            // written little-endian as in RIFF, or big-endian in AIFF.
                             writer.Seek((int)chunk.position + 4, SeekOrigin.Begin);
-                            writer.Write(len);
+                            writer.Write(isAIFF ? (int)Endian.SwapUInt32((uint)len) : len);
                             writer.Seek(0, SeekOrigin.End);
                             writer.Write(padded);
                         }
@@ -1844,7 +1846,14 @@ namespace ElveZo.Chunks.Writers
                                     writer.Write(data);
                                 }
                             }
-                            ActualChunkPos += size;
+                            // A copied chunk of odd size keeps its pad byte, and the read steps
+                            // over the source's.
+                            if (writer.BaseStream.Position % 2 != 0)
+                            {
+                                writer.Write((byte)0);
+                            }
+                            ActualChunkPos += size + size % 2;
+                            reader.BaseStream.Seek(ActualChunkPos, SeekOrigin.Begin);
                             if (ActualChunkPos >= inOutFileSize)
                             {
                                 collect = false;
