@@ -11,7 +11,7 @@ namespace ElveZo
         /// <summary>
         /// One file to send. With Zoomed set, RegionStart and RegionEnd are the byte range of the
         /// shown region (16-bit frames of the whole file). With Reference set, Name is the user's
-        /// own source (reference files), which is never deleted.
+        /// own source (reference files, or a source whose copy was skipped), which is never deleted.
         /// </summary>
         public class Item
         {

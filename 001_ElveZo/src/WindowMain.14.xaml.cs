@@ -1140,7 +1140,7 @@ namespace ElveZo
                         Zoomed = zoomed,
                         RegionStart = zoomed ? _rangeStart : 0,
                         RegionEnd = zoomed ? _rangeEnd : 0,
-                        Reference = isRFWP
+                        Reference = isRFWP || filesNotCopied.Contains(files[i])
                     });
                 }
                 if (!IsSpotting)

@@ -1287,6 +1287,7 @@ namespace ElveZo
             filesToTransfer.Clear();
             filesToReference.Clear();
             filesToSpot.Clear();
+            filesNotCopied.Clear();
             descriptionsToSpot.Clear();
             commentsToSpot.Clear();
             channelsToSpot.Clear();
@@ -1478,6 +1479,8 @@ namespace ElveZo
                 string region = data.StartByte >= 0 ? data.StartByte + "-" + data.EndByte : "";
                 ptH.AddXferItem(data.SourcePath, data.OutputPath, item.sDescription ?? "", region);
                 filesToSpot.Enqueue(data.OutputPath);
+                if (bypassed)
+                    filesNotCopied.Add(data.OutputPath);
                 descriptionsToSpot.Enqueue(string.IsNullOrEmpty(item.sDescription) ? Path.GetFileNameWithoutExtension(data.OutputPath) : item.sDescription);
                 commentsToSpot.Enqueue(item.sComments ?? "");
                 channelsToSpot.Enqueue(data.ChannelCount);

@@ -76,6 +76,8 @@ namespace ElveZo
         private readonly Queue<string> descriptionsToSpot = new Queue<string>();
 
         private readonly Queue<string> filesToSpot = new Queue<string>();
+        // Queued files whose copy was skipped: the source itself, kept after a Pro Tools split.
+        private readonly HashSet<string> filesNotCopied = new HashSet<string>();
         public readonly Queue<long> sampleRateToSpot = new Queue<long>();
 
         public readonly Queue<double> syncPointToSpot = new Queue<double>();
