@@ -811,7 +811,8 @@ namespace ElveZo
       if (!bReverseAfterCopy)
       {
         bReverseAfterCopy = true;
-        CopyFileToTransferPath(selectedRow1);
+        // The region is cut into a copy even with reference files on.
+        filesToTransfer.Enqueue(selectedRow1);
         CreateTransferWindow();
       }
       else
