@@ -630,6 +630,8 @@ namespace ElveZo {
             cboSearch2.Visibility = Visibility.Hidden;
             this.txtBoxSearch2.Foreground = new SolidColorBrush(Color.FromArgb(255, 192, 202, 150));
             lbThesaurus.Visibility = Visibility.Visible;
+            // Box 1 takes the words that the thesaurus expands into box 2, in simple mode too.
+            txtBoxSearch1.Visibility = Visibility.Visible;
             ThesaurusEnabled();
             // Appending a space and trimming it again leaves the text unchanged but raises a text
             // change, which makes the suggestions refresh for the current query.
@@ -639,6 +641,8 @@ namespace ElveZo {
         }
 
         private void chkThesaurus_Unchecked(object sender, System.Windows.RoutedEventArgs e) {
+            if (!isAdvancedSearchMode)
+                txtBoxSearch1.Visibility = Visibility.Collapsed;
             // The switch back to separate per-box suggestions happens only once a search has been
             // made.
             if (bSearched) {

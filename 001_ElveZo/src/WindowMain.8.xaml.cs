@@ -1058,8 +1058,11 @@ namespace ElveZo
             cboSearch2.IsEnabled = false;
             mnuAdvancedSearchMode.IsChecked = false;
             // Text left in the hidden boxes would not be searched; clear it so what is shown is
-            // what is searched.
-            txtBoxSearch1.Text = "";
+            // what is searched. Box 1 stays while the thesaurus is on: it feeds box 2.
+            if (chkThesaurus.IsChecked == true)
+                txtBoxSearch1.Visibility = Visibility.Visible;
+            else
+                txtBoxSearch1.Text = "";
             txtBoxSearch3.Text = "";
             txtBoxSearch4.Text = "";
         }
