@@ -100,6 +100,25 @@ public class DatabaseTests : IDisposable
         Assert.Equal(2, dbc.GetFileIds(idImport.ToString()).Split(',').Length);
     }
 
+    // Thesaurus searches as the search box writes them from Thesaurus.xml (SearchBoxSuggestionProvider
+    // reads WindowMain and so does not load under Mono): a word's synonyms widen, an excluded word's narrow.
+    [Fact]
+    public void ThesaurusSynonymsWidenAndExcludedSynonymsNarrow()
+    {
+        Assert.True(dbc.Create(Path.Combine(dir, "library.db")));
+        Import("rain.wav", "Rain on leaves");
+        Import("drizzle.wav", "Light drizzle");
+        Import("heavy_shower.wav", "Heavy shower");
+        Import("strong_wind.wav", "Strong wind");
+
+        const string simple = "filename+description+subcategory+category+keywords+comments+notes";
+        // "rain"
+        Assert.Equal(3, FullTextSearch(simple, "(rain drizzle shower downpour)").Count);
+        // "heavy -rain" in simple mode, and "-rain heavy" as FillBy joins boxes 1 and 2 in advanced mode.
+        Assert.Equal(new[] { "strong_wind.wav|WAV|48000" }, FullTextSearch(simple, "(heavy strong hard) (-rain -drizzle -shower -downpour)"));
+        Assert.Equal(new[] { "strong_wind.wav|WAV|48000" }, FullTextSearch("description", "(-rain -drizzle -shower -downpour)AND(heavy strong hard)"));
+    }
+
     [Fact]
     public void UpdatesAndDeletesReachTheSearch()
     {

@@ -200,6 +200,23 @@ namespace ElveZo
                 return expression;
             }
 
+            // A group of excluded words, as the thesaurus writes "-rain" ("(-rain -drizzle)"), moves
+            // to the end without its parentheses and the AND joining it, so each of its words is
+            // excluded from what comes before: "(-rain -drizzle) (heavy strong)" gives ("heavy"* OR
+            // "strong"*) NOT "rain"* NOT "drizzle"*.
+            for (int i = words.Count - 2; i >= 0; i--)
+            {
+                int close = words.IndexOf(")", i);
+                if (words[i] != "(" || !(words[i + 1].StartsWith("-") && words[i + 1].Length > 1) || close < 0)
+                    continue;
+                List<string> excluded = words.GetRange(i + 1, close - i - 1);
+                words.RemoveRange(i, close - i + 1);
+                if (i < words.Count && words[i] == "AND")
+                    words.RemoveAt(i);
+                else if (i > 0 && words[i - 1] == "AND")
+                    words.RemoveAt(i - 1);
+                words.AddRange(excluded);
+            }
             var sb = new StringBuilder();
             int depth = 0;
             // FTS5 takes no implicit operator before a parenthesis, so one is written between two

@@ -205,7 +205,8 @@ namespace ElveZo
 
                                 // A query of several words is expanded word by word with bracketed
                                 // groups (single = false), so each word's synonyms stay grouped; a
-                                // single word gets a flat list.
+                                // single word gets one group too, so its synonyms are alternatives,
+                                // but an excluded one ("-rain") a flat list, each word excluded.
                                 if (typedString.Trim().Contains(" "))
                                 {
                                     string[] words;
@@ -246,7 +247,7 @@ namespace ElveZo
 
                                 else
                                 {
-                                    theSaurus = GetTheSaurusList(typedString.Trim(), true);
+                                    theSaurus = GetTheSaurusList(typedString.Trim(), typedString.Trim().StartsWith("-"));
 
                                 }
                             }
