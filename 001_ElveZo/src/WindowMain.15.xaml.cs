@@ -26,15 +26,16 @@ namespace ElveZo
     public partial class WindowMain : Window
     {
         /// <summary>
-        /// Fills the first search slot whose field matches, then runs the search. If no slot
-        /// matches, nothing is searched and no message is shown. Any playback is paused first.
+        /// Fills the first search slot whose field matches (box 2 in simple mode), then runs the
+        /// search. If no slot matches, nothing is searched and no message is shown. Any playback
+        /// is paused first.
         /// </summary>
         public void SearchEntitiesWith(string field, string value)
         {
             ClearAllSearchBoxes();
-            // Both sides of each comparison below go through CapitalizeWords, so a lower-case
-            // field from the details grid still matches the combo text.
-            field = Utils.CapitalizeWords(field);
+            // The field takes the combos' own spelling of its name, matched ignoring case ("cd
+            // title" gives "CD Title"), so the comparisons below match the combo text.
+            field = cboSearch3.Items.OfType<string>().FirstOrDefault(item => string.Equals(item, field, StringComparison.OrdinalIgnoreCase)) ?? Utils.CapitalizeWords(field);
             _SoundPlayer.Pause();
 
             // This assigns the dbc field rather than a new local, unlike the remove and group
@@ -50,10 +51,15 @@ namespace ElveZo
                 if (!String.IsNullOrEmpty(field) && !String.IsNullOrEmpty(value))
                 {
                     Boolean success = false;
-                    // Slots are tried in order 1 to 4, and the first match wins. The matched
-                    // slot's box is overwritten, and the other boxes stay cleared from the call
-                    // above.
-                    if (Utils.CapitalizeWords(cboSearch1.Text) == field)
+                    // Simple mode searches box 2 only, over the text fields. Otherwise slots are
+                    // tried in order 1 to 4, and the first match wins. The matched slot's box is
+                    // overwritten, and the other boxes stay cleared from the call above.
+                    if (!isAdvancedSearchMode)
+                    {
+                        txtBoxSearch2.Text = value;
+                        success = true;
+                    }
+                    else if (Utils.CapitalizeWords(cboSearch1.Text) == field)
                     {
                         txtBoxSearch1.Text = value;
                         success = true;
@@ -952,7 +958,9 @@ namespace ElveZo
             if (grdLayoutRoot.ColumnDefinitions.Count >= 2)
             {
                 settings.layoutColumn1Width = grdLayoutRoot.ColumnDefinitions[0].Width.Value;
-                settings.layoutColumn2Width = grdLayoutRoot.ColumnDefinitions[1].Width.Value;
+                // A folded sidebar's Auto width is not kept; the start reads a star width.
+                if (grdLayoutRoot.ColumnDefinitions[1].Width.IsStar)
+                    settings.layoutColumn2Width = grdLayoutRoot.ColumnDefinitions[1].Width.Value;
             }
             if (grdExplorer.ColumnDefinitions.Count >= 2)
                 settings.spliterWidth = grdExplorer.ColumnDefinitions[1].Width.Value;
