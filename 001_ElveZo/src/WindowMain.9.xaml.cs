@@ -412,7 +412,7 @@ namespace ElveZo
                 // is handled, which stops the usual right-click handling.
                 if (!File.Exists(selectedTVI.FullPath) && !Directory.Exists(selectedTVI.FullPath))
                 {
-                    BHShowBrowserMenuLeft_BeginStoryboard.Storyboard.Begin();
+                    BHShowBrowserMenuLeft_BeginStoryboard.Storyboard.Begin(treeBrowser.ContextMenu);
                     e.Handled = true; //Blocking of other Mouserdown actions
                     return;
                 }
@@ -857,7 +857,7 @@ namespace ElveZo
 
         private void mnuBrowserOpenContainingFolder(object sender, RoutedEventArgs e)
         {
-            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin();
+            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin(dgdBrowser.ContextMenu);
             OpenContainingFolder();
         }
 
@@ -927,7 +927,7 @@ namespace ElveZo
 
         private void mnuBrowserCopyFIle_Click(object sender, RoutedEventArgs e)
         {
-            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin();
+            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin(dgdBrowser.ContextMenu);
             CopyFile();
         }
 
@@ -973,7 +973,7 @@ namespace ElveZo
 
         private void mnuBrowserDeleteFiles_Click(object sender, RoutedEventArgs e)
         {
-            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin();
+            HideBrowserMenuRight_BeginStoryboard.Storyboard.Begin(dgdBrowser.ContextMenu);
             DeleteFiles();
             refreshDgdBrowser();
         }
@@ -983,7 +983,7 @@ namespace ElveZo
 
         private void mnuBrowserOpenFolder_Click(object sender, RoutedEventArgs e)
         {
-            HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin();
+            HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin(treeBrowser.ContextMenu);
 
             if (!(treeBrowser.SelectedItem is ExplorerView.DirectoryRecord selectedTVI))
                 return;
@@ -1000,7 +1000,7 @@ namespace ElveZo
             if (ChkPrevileges("INSERT", dbc, true))
             {
                 //Stop Status Animations on Click
-                HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin();
+                HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin(treeBrowser.ContextMenu);
 
                 //Process Import
                 _SoundPlayer.Pause();
@@ -1031,7 +1031,7 @@ namespace ElveZo
 
         private void mnuBrowserDeleteFolder_Click(object sender, RoutedEventArgs e)
         {
-            HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin();
+            HideBrowserMenuLeft_BeginStoryboard1.Storyboard.Begin(treeBrowser.ContextMenu);
             if (!(treeBrowser.SelectedItem is ExplorerView.DirectoryRecord selectedTVI))
                 return;
             _SoundPlayer.Pause();
@@ -1065,8 +1065,8 @@ namespace ElveZo
         #region Browser file list
 
         /// <summary>
-        /// Lists the sound files of the folder selected in the browser tree (filtered by the
-        /// browser filter box) in dgdBrowser.
+        /// Lists the sound files (every file when "Show all files" is ticked) of the folder
+        /// selected in the browser tree (filtered by the browser filter box) in dgdBrowser.
         /// </summary>
         public void refreshDgdBrowser()
         {
@@ -1076,7 +1076,7 @@ namespace ElveZo
                 try
                 {
                     browserExplorerFileInfos = new DirectoryInfo(record.FullPath).GetFiles()
-                        .Where(f => soundExtensions.Contains(f.Extension.ToLower()))
+                        .Where(f => chkBrowserShowAll.IsChecked == true || soundExtensions.Contains(f.Extension.ToLower()))
                         .OrderBy(f => f.Name)
                         .ToList();
                 }
