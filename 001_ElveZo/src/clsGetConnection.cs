@@ -161,11 +161,14 @@ namespace ElveZo
 
                 else
                 {
-                    if (_connection != null)
-                        _connection.Close();
                     // Removes the "(S)" display mark added by GetDBName before the name is used as
                     // the database.
                     dbName = dbName.Replace("(S)", "");
+                    if (_connection != null)
+                        if (dbName == prevDBName && _connection.State == ConnectionState.Open)
+                            return _connection;
+                        else
+                            _connection.Close();
                     SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
 
 
