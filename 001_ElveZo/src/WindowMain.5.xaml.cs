@@ -1754,7 +1754,7 @@ namespace ElveZo
                 for (int i = 0; i < ids.Count - 1; i++)
                 {
                     var close = new CubeSqlCommand("CLOSE CONNECTION ?;", con);
-                    close.Parameters.Add(new CubeSqlParameter("id", DbType.Int32, ids[i]));
+                    close.Parameters.Add(new CubeSqlParameter("id", DbType.Int32, (object)ids[i]));
                     close.ExecuteNonQuery();
                     Utils.LogWrite(LogEventType.Information, "KillGhostConnections: closed " + ids[i]);
                 }
