@@ -76,17 +76,22 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// The records of an import by full file path (the folder as the drive map shows it plus
-        /// the file name), for the rescan to compare with the files on disk.
+        /// The records of an import by full file path (the folder as the drive map shows it, a
+        /// drive-id folder first turned into its volume's drive as the search does, plus the file
+        /// name), for the rescan to compare with the files on disk.
         /// </summary>
         public Dictionary<string, RescanItem> getImportedFileIDsByidimports(string idImport)
         {
             var result = new Dictionary<string, RescanItem>();
             DataTable rows = Select("SELECT id, folder, filename, [group] FROM sound WHERE id IN (SELECT idSound FROM imports_sound WHERE idImport=?)",
                 Convert.ToInt32(idImport));
+            var drives = new Dictionary<string, string>();
+            lock (WindowMain.volumes)
+                foreach (MountedVolume volume in WindowMain.volumes)
+                    drives["<-" + volume.Serial + ">::\\"] = volume.Drive;
             foreach (DataRow row in rows.Rows)
             {
-                string folder = WindowMain.self.substPath(Encryption.Decrypt(Convert.ToString(row["folder"])));
+                string folder = WindowMain.self.substPath(WindowMain.self.GetFolderName(Encryption.Decrypt(Convert.ToString(row["folder"])), drives));
                 string key = Path.Combine(folder, Convert.ToString(row["filename"]));
                 if (!result.ContainsKey(key))
                     result.Add(key, new RescanItem { dbid = Convert.ToInt32(row["id"]), group = Convert.ToString(row["group"]) });
