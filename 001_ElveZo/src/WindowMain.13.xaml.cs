@@ -574,7 +574,7 @@ namespace ElveZo
 						}
 						else if (async.tags[i].Name.CompareTo("Comment") == 0)
 						{
-							dic["Comments"] = async.tags[i].Value;
+							dic["comments"] = async.tags[i].Value;
 						}
 						else if (async.tags[i].Name.CompareTo("Composer") == 0)
 						{
