@@ -272,6 +272,8 @@ namespace ElveZo.Chunks.Writers
                         }
 
                         byte[] data = aifReader.ReadBytes((int)clen);
+                        // The pad byte after an odd length is stepped over.
+                        aifReader.BaseStream.Seek(clen % 2, SeekOrigin.Current);
                         // Zero-length chunks are skipped and never enter the chunk list, so cnt
                         // and index count only chunks that have data.
                         if (clen == 0)
@@ -436,10 +438,10 @@ namespace ElveZo.Chunks.Writers
                                 nulls[i] = 0;
                             }
                             int newLen = prevChunk.len + delta;
-                            // This size field is written little-endian even when isAif is true,
-                            // unlike the AIFF size fields written below.
+                            // This size field is written big-endian when isAif is true, like
+                            // the AIFF size fields written below.
                             writer.Seek((int)prevChunk.position + 4, SeekOrigin.Begin);
-                            writer.Write((int)newLen);
+                            writer.Write(isAif ? (int)Endian.SwapUInt32((uint)newLen) : (int)newLen);
                             writer.Seek(0, SeekOrigin.End);
                             writer.Write(nulls);
                         }
@@ -994,7 +996,11 @@ namespace ElveZo.Chunks.Writers
 
                             // The loop advances by the declared chunk length only to decide when
                             // to stop; the stream itself has already moved past the chunk through
-                            // the read, copy or seek above.
+                            // the read, copy or seek above, and steps over the pad byte after an
+                            // odd length here, which a copied chunk keeps.
+                            reader.BaseStream.Seek(clen % 2, SeekOrigin.Current);
+                            if (writer.BaseStream.Position % 2 != 0)
+                                writer.Write((byte)0);
                             curPos += clen;
                             if (curPos >= length)
                             {
