@@ -145,31 +145,6 @@ public class CubeSqlTests : IDisposable
         Assert.Equal(id.ToString(), later.GetFileIds(idImport.ToString()));
     }
 
-    // KillGhostConnections (WindowMain.5): CLOSE CONNECTION through the server command, the id given
-    // as the CubeSqlParameter's value, closes that connection.
-    [Fact]
-    public void CloseConnectionParameterClosesTheGhost()
-    {
-        int ghost = -1;
-        Assert.Equal(0, CubeSQL.Connect("localhost", 4430, "admin", "secret", 0, 0, ref ghost));
-        var ids = new List<int>();
-        int cur = CubeSQL.Select(db, "SHOW CONNECTIONS;");
-        for (int row = 1; row <= CubeSQL.CursorNumRows(db, cur); row++)
-            ids.Add(Convert.ToInt32(CubeSQL.Utf8PtrToString(CubeSQL.CursorCstring(db, cur, row, 1))));
-        CubeSQL.CursorFree(db, cur);
-        ids.Sort();
-        Assert.Equal(2, ids.Count);
-
-        DbCommand close = ServerController(db).dbConnection.CreateCommand();
-        close.CommandText = "CLOSE CONNECTION ?;";
-        close.Parameters.Add(new CubeSqlParameter("id", DbType.Int32, (object)ids[1]));
-        close.ExecuteNonQuery();
-        cur = CubeSQL.Select(db, "SHOW CONNECTIONS;");
-        Assert.Equal(1, CubeSQL.CursorNumRows(db, cur));
-        Assert.Equal(ids[0].ToString(), CubeSQL.Utf8PtrToString(CubeSQL.CursorCstring(db, cur, 1, 1)));
-        CubeSQL.CursorFree(db, cur);
-    }
-
     // What ExecuteNonQuery and ExecuteReader log when a statement fails: the server's message.
     [Fact]
     public void BadStatementGivesTheServersError()

@@ -471,6 +471,9 @@ namespace ElveZo
             if (isAdvancedSearchMode == false)
             {
                 searchIn2 = "filename+description+subcategory+category+keywords+comments+notes";
+                // With the thesaurus on, box 1's words are searched when box 2 got no synonyms.
+                if (chkThesaurus.IsChecked == true && searchText2.Trim() == "")
+                    searchText2 = searchText1;
                 searchText1 = "";
                 searchText3 = "";
                 searchText4 = "";
