@@ -308,6 +308,9 @@ namespace ElveZo.Chunks.Writers
                                     {
                                         byte[] bv = br.ReadBytes((int)nChunkLength);
 
+                                        // The pad byte after an odd length is stepped over.
+                                        br.BaseStream.Seek(nChunkLength % 2, SeekOrigin.Current);
+
                                         // Zero-length chunks are not listed and do not advance
                                         // index.
                                         if (nChunkLength != 0)
