@@ -533,6 +533,7 @@ namespace ElveZo.Chunks.Writers
             }
             // Get temporary file name
             string tempName = Path.ChangeExtension(Utils.GetTempFileName(), ".flac");
+            bool originalDeleted = false;
             try
             {
                 // The tags are edited on a copy so the original stays untouched until the copy has
@@ -679,6 +680,7 @@ namespace ElveZo.Chunks.Writers
                 }
                 // Delete original file
                 File.Delete(fileName);
+                originalDeleted = true;
                 // Move temp to original
                 File.Move(tempName, fileName);
             }
@@ -689,12 +691,17 @@ namespace ElveZo.Chunks.Writers
             }
             finally
             {
-                // Delete temporary file if exists
-                if (File.Exists(tempName))
+                // Once the original is deleted, the temporary file is the only copy and is kept;
+                // otherwise it is deleted if it exists.
+                if (File.Exists(tempName) && originalDeleted)
+                {
+                    Utils.LogWrite(LogEventType.Warning, "FlacWriter: Updated file kept as " + tempName);
+                }
+                else if (File.Exists(tempName))
                 {
                     // After a successful move the temporary name no longer exists, so this cleanup
-                    // only acts when an earlier step failed. A failure here is only logged and
-                    // does not change the result.
+                    // only acts when a step failed before the original was deleted. A failure
+                    // here is only logged and does not change the result.
                     try
                     {
                         File.Delete(tempName);
