@@ -16,8 +16,8 @@ namespace ElveZo.Chunks.Writers
         private string fileName;
         private string fileExt;
         private bool dirty;
-        static ID3v1 id3v1;
-        static ID3v2 id3v2;
+        private ID3v1 id3v1;
+        private ID3v2 id3v2;
         public ID3ChunkWriter(string filename)
         {
             fileName = filename;
@@ -978,6 +978,7 @@ namespace ElveZo.Chunks.Writers
             afp.PictureData = cover;
 
             id3v2.Frames.Add(afp);
+            dirty = true;
 
             res = true;
 
