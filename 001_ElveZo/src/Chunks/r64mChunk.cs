@@ -133,7 +133,7 @@ namespace ElveZo.Chunks
 					// The label occupies a fixed 256-byte slot; text ends at the first zero byte,
 					// and each byte maps to one char, so only single-byte text reads as intended.
 					StringBuilder txt = new StringBuilder();
-					for (int n = 0; n < 256; n++)
+					for (int n = 0; n < 256 && iDataIndex + n < len; n++)
 					{
 						char c = (char)data[iDataIndex + n];
 						if (c == '\0') break;
@@ -147,11 +147,11 @@ namespace ElveZo.Chunks
 					marker.lablChunkIdentifier = BitConverter.ToUInt32(data, iDataIndex); iDataIndex += 4; if (iDataIndex >= len) break;
 
 					// The vendor and product fields take 4+2+2+4+4 = 16 bytes, and the end is
-					// checked only after the last of them.
-					marker.vendorAndProduct.data1 = BitConverter.ToUInt32(data, iDataIndex); iDataIndex += 4;
-					marker.vendorAndProduct.data2 = BitConverter.ToUInt16(data, iDataIndex); iDataIndex += 2;
-					marker.vendorAndProduct.data3 = BitConverter.ToUInt16(data, iDataIndex); iDataIndex += 2;
-					marker.vendorAndProduct.data4 = BitConverter.ToUInt32(data, iDataIndex); iDataIndex += 4;
+					// checked after each of them.
+					marker.vendorAndProduct.data1 = BitConverter.ToUInt32(data, iDataIndex); iDataIndex += 4; if (iDataIndex >= len) break;
+					marker.vendorAndProduct.data2 = BitConverter.ToUInt16(data, iDataIndex); iDataIndex += 2; if (iDataIndex >= len) break;
+					marker.vendorAndProduct.data3 = BitConverter.ToUInt16(data, iDataIndex); iDataIndex += 2; if (iDataIndex >= len) break;
+					marker.vendorAndProduct.data4 = BitConverter.ToUInt32(data, iDataIndex); iDataIndex += 4; if (iDataIndex >= len) break;
 					marker.vendorAndProduct.data5 = BitConverter.ToUInt32(data, iDataIndex); iDataIndex += 4; if (iDataIndex >= len) break;
 
 					marker.userData1 = BitConverter.ToUInt32(data, iDataIndex); iDataIndex += 4; if (iDataIndex >= len) break;
