@@ -315,14 +315,13 @@ namespace ElveZo
             // This sizing call passes the exact length, so the count excludes any NUL; e.g. "abc"
             // measures 3 bytes.
             int nchars = WideCharToMultiByte(Convert.ToUInt32(Encoding.UTF8.CodePage), 0, utf16String, utf16String.Length, null, 0, IntPtr.Zero, IntPtr.Zero);
-            // A count of 0 means failure and 1 is treated the same way, so a single-byte result
-            // also returns an empty string.
-            if (nchars > 1)
+            // A count of 0 means failure, in which case an empty string is returned.
+            if (nchars > 0)
             {
-                StringBuilder buff = new StringBuilder(nchars);
+                StringBuilder buff = new StringBuilder(nchars + 1);
                 // This call passes -1, so it converts through the terminating NUL, which needs one
                 // more byte than was measured.
-                WideCharToMultiByte(Convert.ToUInt32(Encoding.UTF8.CodePage), 0, utf16String, -1, buff, buff.Capacity, IntPtr.Zero, IntPtr.Zero);
+                WideCharToMultiByte(Convert.ToUInt32(Encoding.UTF8.CodePage), 0, utf16String, -1, buff, nchars + 1, IntPtr.Zero, IntPtr.Zero);
                 return buff.ToString();
             }
             return string.Empty;
