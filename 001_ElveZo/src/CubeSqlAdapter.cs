@@ -200,19 +200,19 @@ namespace ElveZo {
 
             if (!WindowMain.settings.IsEnableFullTextSearch) {
                 SqlBuilder sqlquery = new SqlBuilder();
-                if (field1 != "" || field1 == null) {
+                if (field1 != "" && field1 != null) {
                     sqlquery.AddSearchParam(field1.Replace("'", "''"), val1.Replace("'", "''"));
                 }
 
-                if (field2 != "" || field2 == null) {
+                if (field2 != "" && field2 != null) {
                     sqlquery.AddSearchParam(field2.Replace("'", "''"), val2.Replace("'", "''"));
                 }
 
-                if (field3 != "" || field3 == null) {
+                if (field3 != "" && field3 != null) {
                     sqlquery.AddSearchParam(field3, val3.Replace("'", "''"));
                 }
 
-                if (field4 != "" || field4 == null) {
+                if (field4 != "" && field4 != null) {
                     sqlquery.AddSearchParam(field4, val4.Replace("'", "''"));
                 }
 
@@ -477,11 +477,13 @@ namespace ElveZo {
                     hiddenGroup = "select * from sound where id not in (select idSound from imports_sound where idImport IN (select idImport from imports where isDimmed=1)) ";
                 }
                 if (importIds_Tree_Show != null && importIds_Tree_Show.Count > 0) {
-
+                    // With a group list too, the rows of those groups are taken as well: "in these
+                    // imports OR in these groups", as on the path without search terms.
+                    string groupsToo = (groupname_toShow != null && groupname_toShow.Count > 0) ? " OR (ifnull([group], '')) in ('" + JoinGroupNames(groupname_toShow) + "')" : "";
                     if (hiddenGroup.Length == 0) {
-                        hiddenGroup = "select * from sound where id in (select idSound from imports_sound where idImport IN (" + String.Join(",", importIds_Tree_Show) + "))";
+                        hiddenGroup = "select * from sound where id in (select idSound from imports_sound where idImport IN (" + String.Join(",", importIds_Tree_Show) + "))" + groupsToo;
                     } else {
-                        hiddenGroup = hiddenGroup + " and id in (select idSound from imports_sound where idImport IN(" + String.Join(",", importIds_Tree_Show) + "))";
+                        hiddenGroup = hiddenGroup + " and (id in (select idSound from imports_sound where idImport IN(" + String.Join(",", importIds_Tree_Show) + "))" + groupsToo + ")";
                     }
                 }
                 //show groups or else empty groups will be hind
@@ -492,9 +494,9 @@ namespace ElveZo {
                         searchParamwithAnd = " WHERE (ifnull([group], '')) in ('" + JoinGroupNames(groupname_toShow) + "')";
                     } else {
 
-                        if (importIds_Tree_Show != null && importIds_Tree_Show.Count > 0)
-                            searchParamwithAnd = searchParamwithAnd + " OR (ifnull([group], '')) in ('" + JoinGroupNames(groupname_toShow) + "'))";
-                        else
+                        if (importIds_Tree_Show != null && importIds_Tree_Show.Count > 0) {
+                            // The groups are already part of the import select above.
+                        } else
                             searchParamwithAnd = searchParamwithAnd + " AND (ifnull([group], '')) in ('" + JoinGroupNames(groupname_toShow) + "')";
                     }
 
@@ -611,7 +613,7 @@ namespace ElveZo {
                     s[i] += ") VALUES ('";
 
                     for (int j = 0; j < o.FieldCount; j++) {
-                        s[i] += dataTable.Rows[i][j].ToString().Replace("'", "''") + "', '";
+                        s[i] += dataTable.Rows[sData.Rows.Count + i][j].ToString().Replace("'", "''") + "', '";
                     }
 
                     s[i] = s[i].Substring(0, s[i].Length - 3);
@@ -667,7 +669,7 @@ namespace ElveZo {
 
                         s = "DELETE FROM " + GetTableName() + " WHERE ";
 
-                        if (!CompareDataRow(sData.Rows[i], dataTable.Rows[j])) {
+                        if (j >= dataTable.Rows.Count || !CompareDataRow(sData.Rows[i], dataTable.Rows[j])) {
                             for (int k = 0; k < oData.FieldCount; k++) {
                                 s += oData.GetName(k) + " = '" + oData.GetString(k).Replace("'", "''") + "' AND ";
                             }
@@ -759,7 +761,7 @@ namespace ElveZo {
 
         private string GetTableName() {
             string tbname = _strcommand.Substring(_strcommand.LastIndexOf("FROM"));
-            tbname = tbname.Substring(5, tbname.Length - 6);
+            tbname = tbname.Substring(5).Trim().TrimEnd(';').Trim();
 
             return tbname;
         }
