@@ -380,8 +380,8 @@ namespace ElveZo
                             }
                         }
                     }
-                    // On success the returned reader owns the cursor; vm is not closed on this
-                    // path.
+                    // On success the returned reader owns the cursor; vm is closed before the
+                    // reader is returned.
                     cursor = CubeSQL.VMSelect(_dbConnection.SqlDB, vm);
                     if (cursor < 0)
                     {
@@ -394,9 +394,10 @@ namespace ElveZo
                         CubeSqlDataReader dr = new CubeSqlDataReader();
                         dr.Connection = _dbConnection;
                         dr.Cursor = cursor;
+                        CubeSQL.VMClose(_dbConnection.SqlDB, vm);
                         return dr;
                     }
-                    // vm is closed only when the select fails.
+                    // vm is also closed when the select fails.
                     CubeSQL.VMClose(_dbConnection.SqlDB, vm);
                 }
             }
