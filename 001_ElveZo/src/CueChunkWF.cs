@@ -377,8 +377,10 @@ namespace ElveZo
                 long axmlStartPos = (long)(axmlStart / MyWaveForm.Instance.ChannelLength * (MyWaveForm.Instance.TotalSampleCount / MyWaveForm.Instance.ChannelNumber));
                 long axmlTimePos = (long)(axmlTime / MyWaveForm.Instance.ChannelLength * (MyWaveForm.Instance.TotalSampleCount / MyWaveForm.Instance.ChannelNumber));
                 // The key is one above cue count plus sampler count, so it does not collide with
-                // index-style keys. It is still a plain integer, so it could match a real cue ID.
-                lsCuePointIDs.Add(lsCuePoint.Count + lsSampler.Count + 1, new CueStruct(axmlDescription, axmlStartPos, 0, axmlTimePos, 0, 0, 0));
+                // index-style keys. If it matches a real cue ID, the next free key is used.
+                int axmlKey = lsCuePoint.Count + lsSampler.Count + 1;
+                while (lsCuePointIDs.ContainsKey(axmlKey)) axmlKey++;
+                lsCuePointIDs.Add(axmlKey, new CueStruct(axmlDescription, axmlStartPos, 0, axmlTimePos, 0, 0, 0));
             }
 
             return 1;
@@ -712,6 +714,7 @@ namespace ElveZo
                         break;
                     default:
                         //読み飛ばし
+                        ckSize = br.ReadInt32();
                         br.ReadBytes(ckSize);
                         break;
                 }
