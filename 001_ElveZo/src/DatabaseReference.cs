@@ -507,7 +507,7 @@ namespace ElveZo
 
         public override void CopyTo(Array array, int index)
         {
-            Array.Copy(array, 0, this._paramArray, index, Math.Min(this._paramArray.Length - index, array.Length));
+            Array.Copy(this._paramArray, 0, array, index, this._paramArray.Length);
         }
 
         public override System.Collections.IEnumerator GetEnumerator()
@@ -580,7 +580,7 @@ namespace ElveZo
             newParas.SetValue((CubeSqlParameter)para, index);
             Array.Copy(this._paramArray, index, newParas, index + 1, Math.Max(0, this.Count - index));
             Array.Resize(ref this._paramArray, this._paramArray.Length + 1);
-            this.CopyTo(newParas, 0);
+            Array.Copy(newParas, this._paramArray, newParas.Length);
         }
 
         /// <summary>
@@ -611,7 +611,7 @@ namespace ElveZo
             Array.Copy(this._paramArray, 0, newParas, 0, Math.Min(index, this.Count));
             Array.Copy(this._paramArray, index + 1, newParas, index, Math.Max(0, this.Count - index - 1));
             Array.Resize(ref this._paramArray, this._paramArray.Length - 1);
-            this.CopyTo(newParas, 0);
+            Array.Copy(newParas, this._paramArray, newParas.Length);
         }
 
         /// <summary>
@@ -810,9 +810,9 @@ namespace ElveZo
             get 
             {
                 if (_row > _rows)
-                    return false;
-                else
                     return true;
+                else
+                    return false;
             }
         }
 
