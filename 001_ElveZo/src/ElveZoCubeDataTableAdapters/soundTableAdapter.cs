@@ -479,19 +479,32 @@ WHERE        (filename LIKE @filename) AND (description LIKE @description) LIMIT
                     using (System.Data.Odbc.OdbcCommand command2 = new System.Data.Odbc.OdbcCommand())
                     {
                         command2.Connection = this.Connection;
-                        command2.Connection.Open();
+                        global::System.Data.ConnectionState previousConnectionState = command2.Connection.State;
+                        if (((command2.Connection.State & global::System.Data.ConnectionState.Open) 
+                                    != global::System.Data.ConnectionState.Open)) {
+                            command2.Connection.Open();
+                        }
                         string quotedField = "[" + field.Replace("]", "]]") + "]";
                         command2.CommandText = "SELECT DISTINCT " + quotedField + " FROM sound ORDER BY " + quotedField;
                         command2.CommandType = System.Data.CommandType.Text;
-                        using (System.Data.Odbc.OdbcDataReader reader = command2.ExecuteReader())
+                        try
                         {
-                            while (reader.Read())
+                            using (System.Data.Odbc.OdbcDataReader reader = command2.ExecuteReader())
                             {
-                                string str = reader[0].ToString();
-                                if (str.Length > 0)
+                                while (reader.Read())
                                 {
-                                    lst.Items.Add(str.ToString());
+                                    string str = reader[0].ToString();
+                                    if (str.Length > 0)
+                                    {
+                                        lst.Items.Add(str.ToString());
+                                    }
                                 }
+                            }
+                        }
+                        finally
+                        {
+                            if ((previousConnectionState == global::System.Data.ConnectionState.Closed)) {
+                                command2.Connection.Close();
                             }
                         }
                     }
