@@ -664,11 +664,14 @@ namespace ElveZo.ElveZoDataTableAdapters {
                 // than into SearchParams. SearchParams is later placed inside the v_sound
                 // subquery.
                 if (importIds_Tree_Show != null && importIds_Tree_Show.Count > 0) {
+                    // With a group list too, the rows of those groups are taken as well: "in these
+                    // imports OR in these groups", as on the path without search terms.
+                    string groupsToo = (groupname_toShow != null && groupname_toShow.Count > 0) ? " OR (ifnull([group], '')) in (" + QuotedList(groupname_toShow) + ")" : "";
                     if (strimportFileIdReords.Length == 0) {
-                        strimportFileIdReords = "select * from sound where id in (select idSound from imports_sound where idImport IN (" + string.Join(",", importIds_Tree_Show) + "))";
+                        strimportFileIdReords = "select * from sound where id in (select idSound from imports_sound where idImport IN (" + string.Join(",", importIds_Tree_Show) + "))" + groupsToo;
                     }
                     else {
-                        strimportFileIdReords += " and id in (select idSound from imports_sound where idImport IN(" + string.Join(",", importIds_Tree_Show) + "))";
+                        strimportFileIdReords += " and (id in (select idSound from imports_sound where idImport IN(" + string.Join(",", importIds_Tree_Show) + "))" + groupsToo + ")";
                     }
                 }
                 if (groupname_toShow != null && groupname_toShow.Count > 0) {
@@ -677,7 +680,7 @@ namespace ElveZo.ElveZoDataTableAdapters {
                     }
                     else {
                         if (importIds_Tree_Show != null && importIds_Tree_Show.Count > 0) {
-                            SearchParams += " OR (ifnull([group], '')) in (" + QuotedList(groupname_toShow) + "))";
+                            // The groups are already part of the import select above.
                         }
                         else {
                             SearchParams += " AND (ifnull([group], '')) in (" + QuotedList(groupname_toShow) + ")";
@@ -1054,9 +1057,9 @@ namespace ElveZo.ElveZoDataTableAdapters {
                 else
                     qb.AddSearchParam(f4, v4, "AND");
 
-                if (WindowMain.self.category_subcategory_search != "")
+                if (cat_subcat != "")
                 {
-                    var searchTxt = Array.ConvertAll(WindowMain.self.category_subcategory_search.Split(new string[] { ":::" }, StringSplitOptions.RemoveEmptyEntries), s => s.Replace("'", "''"));
+                    var searchTxt = Array.ConvertAll(cat_subcat.Split(new string[] { ":::" }, StringSplitOptions.RemoveEmptyEntries), s => s.Replace("'", "''"));
                     if (searchTxt.Length > 1)
                     {
                         qb.AddSearchParam("category", searchTxt[0], "AND");
@@ -1397,9 +1400,10 @@ namespace ElveZo.ElveZoDataTableAdapters {
             {
 
                 command.Connection = this.Connection;
-                // Open requires the connection to be closed. It is not closed again, so the
-                // connection stays open after this method.
-                command.Connection.Open();
+                // The connection is opened here unless it is already open. It is not closed again,
+                // so the connection stays open after this method.
+                if ((command.Connection.State & global::System.Data.ConnectionState.Open) != global::System.Data.ConnectionState.Open)
+                    command.Connection.Open();
                 command.CommandText = "SELECT DISTINCT " + column + " FROM sound ORDER BY " + column;
                 command.CommandType = global::System.Data.CommandType.Text;
                 using (global::System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader())
@@ -1437,12 +1441,12 @@ namespace ElveZo.ElveZoDataTableAdapters {
                 sb.AddHideMeParam(hide_me);
             }
             string query = "SELECT * FROM sound";
-            string SearchParams = sb.GetSearchParams() + limitStr;
+            string SearchParams = sb.GetSearchParams();
             if (SearchParams.Length > 0) {
-                query += SearchParams + " AND folder = @folder;";
+                query += SearchParams + " AND folder = @folder" + limitStr + ";";
             }
             else {
-                query += " WHERE folder = @folder;";
+                query += " WHERE folder = @folder" + limitStr + ";";
             }
 
             global::System.Data.SQLite.SQLiteCommand command = new global::System.Data.SQLite.SQLiteCommand();
