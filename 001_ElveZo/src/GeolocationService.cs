@@ -185,15 +185,15 @@ namespace ElveZo
             if(GeoLocationOk.StartsWith("--"))
             {
                 // Contains is a substring test, so a short code can match inside a longer entry.
-                if (GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
+                if (GeoPlugin == null || GeoPlugin.CountryCode == null || GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
                     return false;
                 else
                     return true;
             }
 
-            // GeoPlugin or CountryCode is null when the lookup or parse failed; reaching this
-            // point then throws.
-            if (GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
+            // GeoPlugin or CountryCode is null when the lookup or parse failed; the country
+            // then matches no entry.
+            if (GeoPlugin != null && GeoPlugin.CountryCode != null && GeoLocationOk.Contains(GeoPlugin.CountryCode.ToLower()))
                 return true;
 
             return false;
