@@ -878,22 +878,22 @@ namespace ElveZo
         {
             bool foundFilePath = false;
             SelectedRow row = GetFileInfo();
-            // Assumes a row is selected; GetFileInfo returning null throws here, before the later
-            // null check.
-            string tmp_path = Path.ChangeExtension(row.sFullPath, null);
-            if (System.IO.File.Exists(tmp_path + ".png"))
+            // GetFileInfo gives null when it holds no row (no Wwise recall item yet); the
+            // same-name image lookup is then skipped.
+            string tmp_path = row != null ? Path.ChangeExtension(row.sFullPath, null) : null;
+            if (tmp_path != null && System.IO.File.Exists(tmp_path + ".png"))
             {
                 var tmp_img = new BitmapImage(new Uri((tmp_path + ".png")));
                 imgID3.Source = tmp_img;
                 foundFilePath = true;
             }
-            else if (System.IO.File.Exists(tmp_path + ".jpg") && !foundFilePath)
+            else if (tmp_path != null && System.IO.File.Exists(tmp_path + ".jpg") && !foundFilePath)
             {
                 var tmp_img2 = new BitmapImage(new Uri((tmp_path + ".jpg")));
                 imgID3.Source = tmp_img2;
                 foundFilePath = true;
             }
-            else if (System.IO.File.Exists(tmp_path + ".jpeg") && !foundFilePath)
+            else if (tmp_path != null && System.IO.File.Exists(tmp_path + ".jpeg") && !foundFilePath)
             {
                 var tmp_img3 = new BitmapImage(new Uri((tmp_path + ".jpeg")));
                 imgID3.Source = tmp_img3;
