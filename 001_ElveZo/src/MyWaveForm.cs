@@ -542,9 +542,9 @@ namespace ElveZo
                 }
                 bRendered = true;
             }
-            catch (System.IO.FileFormatException e)
+            catch (Exception e)
             {
-                WaveFormLocalCloud(sCachePath);
+                bRendered = WaveFormLocalCloud(sCachePath);
                 System.Console.WriteLine("Failed to Json deserialize. Reason: " + e.Message);
             }
 
@@ -702,7 +702,7 @@ namespace ElveZo
             if (start == -1)
                 start = 0;
             if (end == -1)
-                end = WaveTemp[0].Length / 2 - 1;
+                end = Wave[0].Length / 2 - 1;
 
             double relation = (double)(WaveTemp[0].Length) / (double)(Wave[0].Length);
             start = (int)System.Math.Max(Math.Round(start * relation), 0);
