@@ -349,7 +349,7 @@ namespace ElveZo
                 // In master-recall mode the first row is focused and selected. ContainerFromItem
                 // returns null until WPF has generated the container, and in that case nothing is
                 // selected.
-                if (WindowMain.self.m_isMasterRecall)
+                if (WindowMain.self.m_isMasterRecall && branchRecentWwiseObjects.Items.Count > 0)
                 {
                     TreeItemDelete tiRow = branchRecentWwiseObjects.Items.GetItemAt(0) as TreeItemDelete;
                     TreeViewItem tvConfig = branchRecentWwiseObjects.ItemContainerGenerator.ContainerFromItem(tiRow) as TreeViewItem;
