@@ -383,7 +383,7 @@ namespace ElveZo
                                             select p;
                             allNeighbours = allNeighbours.Descendants("v");
                             if (ccnt < allNeighbours.Count())
-                                if ((allNeighbours.ElementAt(ccnt).Value.ToString().ToUpper() == typedString.ToUpper()) && !settings.disabledUserIDs.Contains(id))
+                                if ((allNeighbours.ElementAt(ccnt).Value.ToString().ToUpper() == typedString.ToUpper()) && !settings.disabledUserIDs.Split(',').Contains(id))
                                 {
                                     int kk = 0;
                                     bool islast = false;
@@ -459,7 +459,7 @@ namespace ElveZo
                                    where (seg.Value.ToString().ToUpper() == typedString.ToUpper())
                                    select seg.Parent.Attribute("id").Value.ToString();
 
-                // Unlike the user list, this match uses whole ids split on commas. Only the first
+                // As with the user list, this match uses whole ids split on commas. Only the first
                 // built-in list found, by the lowest position, is used.
                 string[] inds = settings.disabledIDs.Split(',');
                 List<string> MyIds1 = neighbourIds.ToList();
