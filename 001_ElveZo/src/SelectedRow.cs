@@ -228,9 +228,9 @@ namespace ElveZo
             GetMaxFileLength();
 
             // Cut so that the base name plus the time range fits maxlength. If sTimes alone is
-            // longer than maxlength, the Substring length goes negative and the call throws.
+            // longer than maxlength, the base name is cut to an empty string.
             if ((rename.Length + sTimes.Length) > maxlength)
-                rename = rename.Substring(0, maxlength - sTimes.Length);
+                rename = rename.Substring(0, Math.Max(0, maxlength - sTimes.Length));
 
             GetPrePost();
 
@@ -272,11 +272,11 @@ namespace ElveZo
 
             // Above 254 characters the base name is cut down to a total of 250, leaving 4
             // characters spare. For example, a length of 260 removes 10 characters. If rename is
-            // shorter than the excess, Remove throws.
+            // shorter than the excess, it is cut to an empty string.
             if (length > 254)
             {
                 int excess = length - 250;
-                rename = rename.Remove(rename.Length - excess);
+                rename = rename.Remove(Math.Max(0, rename.Length - excess));
             }
 
             // Add prefix and postfix
