@@ -345,12 +345,11 @@ namespace ElveZo
                             vstPlugParam = new List<float>();
                             for (int ii = 0; ii < iParamCnt; ii++)
                             {
-                                // This parameter key is built from j+1, the absolute slot index,
-                                // while the plugin key and the parameter count key use the
-                                // monitor-relative number (j - m_nVstCnt + 1). With a rack of 8,
-                                // the second monitor slot reads "VSTPlugin02Parameters" but then
-                                // looks for "VSTPlugin10ParameterNN".
-                                string txtVSTParamName = "ElveZo.VSTPlugin" + (j + 1).ToString("d2") + "Parameter" + (ii + 1).ToString("d2");
+                                // This parameter key uses the monitor-relative number
+                                // (j - m_nVstCnt + 1), like the plugin key and the parameter
+                                // count key. With a rack of 8, the second monitor slot reads
+                                // "VSTPlugin02Parameters" and "VSTPlugin02ParameterNN".
+                                string txtVSTParamName = "ElveZo.VSTPlugin" + (j - WindowMain.self.m_nVstCnt + 1).ToString("d2") + "Parameter" + (ii + 1).ToString("d2");
                                 string txtVSTParamValue = ReadString(ref cfgAppSettings, txtVSTParamName, "0", false).ToString();
                                 float fParamValue = 0;
                                 float plugParam = 0;
@@ -613,13 +612,18 @@ namespace ElveZo
                     int nIndex = 0;
                     // The program file is first stored under its absolute slot number. It is then
                     // renamed to the monitor-relative number, so with 8 rack slots "09-Name.fxp"
-                    // becomes "01-Name.fxp". If the target name already exists, File.Move throws
-                    // and the outer catch skips the remaining slot and the config save.
+                    // becomes "01-Name.fxp". An existing file with the target name is replaced by
+                    // the stored one.
                     nIndex = Path.GetFileName(snPath).IndexOf("-") + 1;
                     if (nIndex > 1)
                     {
                         string snPathNew = Path.GetDirectoryName(snPath) + @"\" + (i - snCountVstPlugins + 1).ToString("d2") + "-" + Path.GetFileName(snPath).Substring(nIndex);
+                        if (File.Exists(snPath) && !string.Equals(snPath, snPathNew, StringComparison.OrdinalIgnoreCase) && File.Exists(snPathNew))
+                        {
+                            File.Delete(snPathNew);
+                        }
                         File.Move(snPath, snPathNew);
+                        WindowMain.self._SoundPlayer.VSTPlugins[i].FxpPresetPath = snPathNew;
                     }
                 }
                 cfgAppSettings.saveToConfig();
