@@ -131,12 +131,11 @@ namespace ElveZo
             }
 
             e.Handled = true;
-            // Reads the first advertised format, not FileDrop by name, so a drop whose first
-            // format yields no string array leaves paths null.
-            string[] paths = e.Data.GetData(e.Data.GetFormats()[0]) as string[];
+            // Reads the dropped file list as a string array.
+            string[] paths = e.Data.GetData(System.Windows.DataFormats.FileDrop) as string[];
 
             // Only the first dropped file is assigned; any others are ignored.
-            if (paths.Length != 0)
+            if (paths != null && paths.Length != 0)
                 UpdateItemAndModule(paths[0]);
 
             border.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 69, 67, 67));
