@@ -292,8 +292,8 @@ namespace ElveZo
                     return;
                 }
 
-                // Keeps only the roots that still exist: a directory after substPath, or a single
-                // file at its stored path. FolderPaths is replaced by that list for the rest of
+                // Keeps only the roots that still exist: a directory or a single file after
+                // substPath. FolderPaths is replaced by that list for the rest of
                 // this item's life, and the rescan stops when none is left.
                 var missingFolders = new List<string>();
                 foreach (var folder in FolderPaths)
@@ -302,7 +302,7 @@ namespace ElveZo
                     {
                         missingFolders.Add(folder);
                     }
-                    else if (File.Exists(folder))
+                    else if (File.Exists(WindowMain.self.substPath(folder)))
                     {
                         missingFolders.Add(folder);
                     }
@@ -564,6 +564,8 @@ namespace ElveZo
                                 // group its old record had, when that group is not empty.
                                 var gname = WindowMain.self.dbc.getGroupNameById(_group);
                                 var tran = WindowMain.self.dbc.dbConnection.BeginTransaction();
+                                try
+                                {
                                 List<string> newSingleImportNewFiles = new List<string>();
                                 foreach (var item in newFiles)
                                 {
@@ -625,6 +627,11 @@ namespace ElveZo
                                 // commit last
                                 tran.Commit();
                                 tran.Dispose();
+                                }
+                                finally
+                                {
+                                    tran.Dispose();
+                                }
 
                                 // The "cube" connection links the new files through the shared
                                 // controller. Otherwise a separate controller is opened and closed
@@ -647,10 +654,13 @@ namespace ElveZo
                         }
                     }, new ProgressDialogSettings(true, true, false));
 
-                    // The scan date is stamped whether the commit finished, was cancelled or
-                    // failed, so the next rescan only treats files written after now as changed.
-                    _dateAdded = DateTime.Now.ToString();
-                    WindowMain.self.dbc.updateImportDate(_id, _dateAdded);
+                    // The scan date is stamped only when the commit finished, so the next rescan
+                    // only treats files written after now as changed.
+                    if (!dgresult.Cancelled && !dgresult.OperationFailed)
+                    {
+                        _dateAdded = DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", new System.Globalization.CultureInfo("en-US"));
+                        WindowMain.self.dbc.updateImportDate(_id, _dateAdded);
+                    }
 
                     if (dgresult.Cancelled)
                     {
@@ -1045,9 +1055,8 @@ namespace ElveZo
             }
 
             e.Handled = true;
-            // Reads the data in its first offered format as a string array. When that format is
-            // not a file list, tfiles is null.
-            var tfiles = e.Data.GetData(e.Data.GetFormats()[0]) as string[];
+            // Reads the dropped file list as a string array.
+            var tfiles = e.Data.GetData(DataFormats.FileDrop) as string[];
 
             WindowMain.self.addFilesToGroup(treeItem._group, tfiles);
             WindowMain.self.ReadGroups();
