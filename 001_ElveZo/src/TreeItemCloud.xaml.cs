@@ -363,11 +363,11 @@ namespace ElveZo
 
         private void stackPanel_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // Expired packs stop here with a message that depends on whether the SKU ends in
-            // "000", the free-pack marker.
+            // Expired packs stop here with a message that depends on whether the pack is free
+            // ("000" second SKU segment) or its SKU ends in "000".
             if (isExpired)
             {
-                if (SKU.EndsWith("000"))
+                if (isFreeCloudPack || SKU.EndsWith("000"))
                 {
                     WindowMain.ShowMessage(LogEventType.Warning, "\r\nStreaming no longer Possible:",
                     "Free CloudPack Streaming is No Longer Available cuz your Maintenance Plan has Ended.  Renew it on your 'My Licenses' page to get this feature back.   8)");
@@ -627,8 +627,9 @@ namespace ElveZo
 
         private void btnLocalize_Click(object sender, RoutedEventArgs e)
         {
-            // Free packs ("000" suffix) cannot be localized, so the click is ignored.
-            if (SKU.EndsWith("000"))
+            // Free packs ("000" second SKU segment) and SKUs ending in "000" cannot be
+            // localized, so the click is ignored.
+            if (isFreeCloudPack || SKU.EndsWith("000"))
             {
                 return;
             }
