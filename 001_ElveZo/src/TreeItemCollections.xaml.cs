@@ -305,14 +305,15 @@ namespace ElveZo
         public string CleanInput(string strIn)
         {
             // Removes leading digits, then leading dots, then every character that is not a word
-            // character, dot or hyphen. "01 Drums (old)" becomes "Drumsold", and "1.x" becomes
-            // "x". An empty result makes the callers skip the folder.
+            // character, dot or hyphen, then any digits, dots or hyphens left at the start.
+            // "01 Drums (old)" becomes "Drumsold", "1.x" becomes "x" and "1-x" becomes "x". An
+            // empty result makes the callers skip the folder.
             try
             {
                 string noDigitsAtFirstChar = System.Text.RegularExpressions.Regex.Replace(strIn, @"^\d+", "");
                 string noDotsAtFirstChar = System.Text.RegularExpressions.Regex.Replace(noDigitsAtFirstChar, @"^\.+", "");
                 string onlyNeededChar = System.Text.RegularExpressions.Regex.Replace(noDotsAtFirstChar, @"[^\w\.-]", "");
-                return onlyNeededChar;
+                return System.Text.RegularExpressions.Regex.Replace(onlyNeededChar, @"^[\d\.-]+", "");
             }
             catch (Exception)
             {
@@ -1683,7 +1684,7 @@ namespace ElveZo
                     if (currUser.isSoundFile)
                     {
                         FileInfo file = new FileInfo(currUser.path);
-                        if (!filelist.Contains(file.Name.Replace("'", "''")))
+                        if (!filelist.Contains(",'" + file.Name.Replace("'", "''") + "'"))
                         {
                             filelist = filelist + ",'" + file.Name.Replace("'", "''") + "'";
                         }
