@@ -197,7 +197,8 @@ namespace ElveZo
 			{
 				var strOut = System.Text.RegularExpressions.Regex.Replace(strIn, @"^\d+", "");
 				strOut = System.Text.RegularExpressions.Regex.Replace(strOut, @"^\.+", "");
-				return System.Text.RegularExpressions.Regex.Replace(strOut, @"[^\w\.-]", "");
+				strOut = System.Text.RegularExpressions.Regex.Replace(strOut, @"[^\w\.-]", "");
+				return System.Text.RegularExpressions.Regex.Replace(strOut, @"^[\d\.-]+", "");
 			}
 			// If we timeout when replacing invalid characters, 
 			// we should return Empty.
@@ -778,8 +779,8 @@ namespace ElveZo
 		}
 
 		/// <summary>
-		/// Builds comma-led lists such as ",'a.wav','b.wav'". File names are deduplicated by
-		/// substring, folders by the quoted token.
+		/// Builds comma-led lists such as ",'a.wav','b.wav'". File names and folders are
+		/// deduplicated by the quoted token.
 		/// </summary>
 		private void getListOfSoundFiles(ref string filelist, ref string folderlist, TreeItemWwise treeNode)
 		{
@@ -793,7 +794,7 @@ namespace ElveZo
 						var file = new FileInfo(node.path);
 
 						// Create the list...
-						if (!filelist.Contains(file.Name))
+						if (!filelist.Contains(",'" + file.Name + "'"))
 							filelist = filelist + ",'" + file.Name + "'";
 
 						var safeFolder = WindowMain.EncodePath(file.DirectoryName);
