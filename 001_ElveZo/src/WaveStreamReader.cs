@@ -369,9 +369,7 @@ namespace ElveZo
                     string.Format("The file {0} does not open", waveFile));
             }
 
-            // This function need SEEK! ahead of reading data
-            if (offset != 0)
-                Seek(offset, SeekOrigin.Current);
+            // The offset is the position in the buffer where the data is written.
 
             // Reads are limited to the end of the data chunk. For example, with dataOffset 44,
             // audioLength 1000 and the stream at 1000, only 44 bytes remain, so a 4096-byte
@@ -380,12 +378,12 @@ namespace ElveZo
             int data = 0;
             if (count < count_left)
             {
-                // Data is always written starting at buffer[0].
-                data = reader.Read(buffer, 0, count);
+                // Data is written starting at buffer[offset].
+                data = reader.Read(buffer, offset, count);
             }
             else if (count_left > 0)
             {
-                data = reader.Read(buffer, 0, (int)count_left);
+                data = reader.Read(buffer, offset, (int)count_left);
             }
             return data;
         }
@@ -453,7 +451,7 @@ namespace ElveZo
         public override long Position
         {
             get => 0;
-            set => Seek(value + dataOffset, SeekOrigin.Begin);
+            set => Seek(value, SeekOrigin.Begin);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
