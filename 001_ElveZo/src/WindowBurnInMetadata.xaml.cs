@@ -492,7 +492,8 @@ namespace ElveZo
                 }
 
                 searched++;
-                burned += BurnInMetadataForFile(record);
+                int fileResult = BurnInMetadataForFile(record);
+                burned += fileResult;
                 processed = burned;
                 // count includes skipped records. For example, with 4 records and 1 missing file,
                 // the last update is 3 * 100 / 4 = 75.
@@ -500,7 +501,7 @@ namespace ElveZo
 
                 worker.ReportProgress((int)percentage, record.sFilenameOnly);
 
-                writeLogFile(LogEventType.Information, path + " - Successful!");
+                writeLogFile(LogEventType.Information, path + (fileResult == 1 ? " - Successful!" : " - Failed!"));
             }
             return burned;
         }
