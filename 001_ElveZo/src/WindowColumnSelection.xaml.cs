@@ -80,15 +80,15 @@ namespace ElveZo
         {
             string String = WindowMain.settings.detailsUserDefinedFields;
             List<string> SelectedValues = null;
-            // Splitting an empty string would give one empty entry, so an empty setting becomes an
-            // empty list.
+            // An empty setting shows the defaults ticked, so the list then starts from the ticked
+            // fields.
             if (String.Trim().Length > 0)
             {
                 SelectedValues = String.Split(',').ToList();
             }
             else
             {
-                SelectedValues = new List<string>();
+                SelectedValues = TheList.Where(x => x.IsSelected).Select(x => x.TheText).ToList();
             }
  
             string sFieldName = ((BoolStringClass)sender).TheText;
