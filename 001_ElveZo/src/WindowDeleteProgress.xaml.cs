@@ -194,12 +194,12 @@ namespace ElveZo
                     return parms.iFile;
                 }
 
-                // A failure is only logged, and the loop below still removes the rows from the
-                // table and deletes files.
+                // A failure is logged and passed on, so no rows are removed and no files deleted.
                 WindowMain.self.dbc.Delete(selectedIds);
             }
             catch (Exception ex) {
                 Utils.LogWrite(LogEventType.Warning, methodName + ": " + ex.Message);
+                throw;
             }
 
             foreach (SelectedRow row in parms.deletedRows)
@@ -252,12 +252,14 @@ namespace ElveZo
 
                     // Find needs a primary key on the table; Select then fetches the row itself to
                     // remove it.
-                    if (WindowMain.self._SoundDataTable.Rows.Find(row.id) != null)
-                    {
-                        DataRow[] rows = WindowMain.self._SoundDataTable.Select("id = " + row.id);
-                        if ((rows is {Length: > 0}))
-                            WindowMain.self._SoundDataTable.Rows.Remove(rows[0]);
-                    }
+                    this.Dispatcher.Invoke(() => {
+                        if (WindowMain.self._SoundDataTable.Rows.Find(row.id) != null)
+                        {
+                            DataRow[] rows = WindowMain.self._SoundDataTable.Select("id = " + row.id);
+                            if ((rows is {Length: > 0}))
+                                WindowMain.self._SoundDataTable.Rows.Remove(rows[0]);
+                        }
+                    });
                 }
                 catch (Exception ex) {
                     Utils.LogWrite(LogEventType.Warning, methodName + ": " + ex.Message);
