@@ -388,19 +388,23 @@ namespace ElveZo
             if(txtBoxDriveMapFrom1.Text == "")
             {
                 txtBoxDriveMapFrom1.Text = path;
+                WindowMain.settings.sSubstPathsFrom[0] = txtBoxDriveMapFrom1.Text;
                 return;
             }
             if (txtBoxDriveMapFrom2.Text == "")
             {
                 txtBoxDriveMapFrom2.Text = path;
+                WindowMain.settings.sSubstPathsFrom[1] = txtBoxDriveMapFrom2.Text;
                 return;
             }
             if (txtBoxDriveMapFrom3.Text == "")
             {
                 txtBoxDriveMapFrom3.Text = path;
+                WindowMain.settings.sSubstPathsFrom[2] = txtBoxDriveMapFrom3.Text;
                 return;
             }
             txtBoxDriveMapFrom4.Text = path;
+            WindowMain.settings.sSubstPathsFrom[3] = txtBoxDriveMapFrom4.Text;
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
