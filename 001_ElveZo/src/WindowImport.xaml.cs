@@ -368,7 +368,7 @@ namespace ElveZo
         private void cmbSetGroup_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var cbi = (ComboBoxItem)cmbSetGroup.SelectedItem;
-            if (cbi != null)
+            if (cbi != null && groups != null)
             {
                 var groupName = Convert.ToString(cbi.Content) == "(none)" ? "" : Convert.ToString(cbi.Content);
                 // Single quotes are doubled to escape them in the DataTable.Select filter.
