@@ -246,6 +246,11 @@ namespace ElveZo
         /// </summary>
         public void upgradeDBWorker_UpgradeDBCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                WindowMain.ShowError("Upgrade Database", e.Error.Message);
+                return;
+            }
             if (!string.IsNullOrEmpty(System.Convert.ToString(e.Result)))
             {
                 WindowMain.ShowMessage(LogEventType.Information, "Upgrade Database", "Database Upgrade was Successful!!\r\n\r\n" + e.Result, null);
@@ -254,11 +259,13 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Points the global connection at the file before opening it, so after a failed check
-        /// clsGetConnection still names that rejected file.
+        /// Points the global connection at the file before opening it; after a failed check
+        /// clsGetConnection is set back to its previous database.
         /// </summary>
         private bool CheckDatabase(string strDatabase)
         {
+            string oldDbName = clsGetConnection.dbName;
+            string oldWhichCon = clsGetConnection.whichCon;
             using (DatabaseController Dbc = new DatabaseController())
             {
                 clsGetConnection.dbName = strDatabase;
@@ -266,6 +273,8 @@ namespace ElveZo
                 if (!Dbc.Open())
                 {
                     WindowMain.ShowError("Couldn't connect to database", strDatabase, "Wrong format or file locked");
+                    clsGetConnection.dbName = oldDbName;
+                    clsGetConnection.whichCon = oldWhichCon;
                     return false;
                 }
                 else
@@ -273,6 +282,8 @@ namespace ElveZo
                     if (!Dbc.CheckIsAllColumnsExist())
                     {
                         WindowMain.ShowError("This is also an Incompatible Database!\r\n'Select' a different one or create a 'New' one.", strDatabase, "");
+                        clsGetConnection.dbName = oldDbName;
+                        clsGetConnection.whichCon = oldWhichCon;
                         return false;
                     }
                 }
@@ -394,9 +405,10 @@ namespace ElveZo
             if (result != true)
                 return;
 
-            // Its return value is ignored: the path goes into the MRU list and the dialog closes
-            // even if creation failed.
-            CreateDatabase(dialog.FileName);
+            // If creation failed, the path is not added to the MRU list and the dialog stays
+            // open.
+            if (!CreateDatabase(dialog.FileName))
+                return;
             indexDatabase = InsertDatabaseItem(dialog.FileName);
             Close();
         }
