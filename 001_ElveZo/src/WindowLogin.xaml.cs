@@ -222,6 +222,9 @@ namespace ElveZo
                 Uri requestUri = new Uri(strPath);
                 client.Timeout = TimeSpan.FromMinutes(1);  // 1 Min
                 var taskResponse = client.GetStringAsync(requestUri);
+                DispatcherFrame waitFrame = new DispatcherFrame();
+                taskResponse.ContinueWith(t => waitFrame.Continue = false);
+                Dispatcher.PushFrame(waitFrame);
                 string strResult = taskResponse.Result;
                 if ( !(strResult.Contains("Missing!!!") || strResult.Contains("Already Logged In")) )
                 {
