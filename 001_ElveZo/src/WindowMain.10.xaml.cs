@@ -445,7 +445,7 @@ namespace ElveZo
                                 pleaseWaitWindow.Dispatcher.BeginInvoke(DispatcherPriority.Normal, closePleaseWaitWindow);
                             }
 
-                            ShowMessage(LogEventType.Error, "FindFiles.Search", file, ex.Message);
+                            this.Dispatcher.Invoke(() => ShowMessage(LogEventType.Error, "FindFiles.Search", file, ex.Message));
                             importResult.code = -2;
                             importResult.errors.Add("FindFiles.Search: " + file + "):\n" + ex.Message);
                             e.Result = importResult;
@@ -551,7 +551,7 @@ namespace ElveZo
                     pleaseWaitWindow.Dispatcher.BeginInvoke(DispatcherPriority.Normal, closePleaseWaitWindow);
                 }
                 filesToImport.Clear();
-                ShowMessage(LogEventType.Error, "Couldn't connect to database", settings.strDatabase, "Wrong format or file locked");
+                this.Dispatcher.Invoke(() => ShowMessage(LogEventType.Error, "Couldn't connect to database", settings.strDatabase, "Wrong format or file locked"));
                 importResult.code = -3;
                 importResult.errors.Add("Couldn't connect to database " + settings.strDatabase + ": Wrong format or file locked");
                 e.Result = importResult;
