@@ -685,12 +685,11 @@ namespace ElveZo
 
             if (e.Key == Key.OemPlus)
             {
-                // OemPlus (the '+' key) copies a recent search into favourites. It looks the key
-                // up in RecentSearches even when the item is a favourite, and indexing with a key
-                // that is not there throws KeyNotFoundException.
+                // OemPlus (the '+' key) copies a recent search into favourites. Only recent
+                // search items are looked up in RecentSearches.
                 var item = treePeekTree.SelectedItem as TreeItemDelete;
                 if (item == null) return;
-                if (item.sKey.Length > 0)
+                if (item.sKey.Length > 0 && item.Name.CompareTo("RecentSearchItems") == 0)
                 {
                     ptH.AddFaveSearchTerms(settings.RecentSearches[item.sKey]);
                     return;
