@@ -718,7 +718,10 @@ namespace ElveZo
               // Local cloud files are looked up in the cloud app-data folder unless the file is
               // already a reversed copy.
               if (isLocalCloud && !fileInfo.sFilenameOnly.Contains("_Rvrs"))
+              {
                 fileInfo.sFolder = appDataCloud;
+                sFullPath = fileInfo.sFullPath;
+              }
               string str;
               // A file that is already a reversed copy keeps its source name and gets no second
               // "_Rvrs". CreateUniqueFilename keeps it from overwriting the existing copy.
@@ -761,6 +764,13 @@ namespace ElveZo
                   }
                   while (num != -1);
                   Bass.BASS_StreamFree(source);
+                }
+                else
+                {
+                  Bass.BASS_StreamFree(stream);
+                  SystemSounds.Beep.Play();
+                  SetMark("File Reversing Error:");
+                  return;
                 }
               }
               catch (Exception ex)
@@ -847,6 +857,13 @@ namespace ElveZo
             while (num != -1);
             Bass.BASS_StreamFree(source);
           }
+          else
+          {
+            Bass.BASS_StreamFree(stream);
+            SystemSounds.Beep.Play();
+            SetMark("File Reversing Error:");
+            return;
+          }
         }
         catch (Exception ex)
         {
@@ -920,6 +937,13 @@ namespace ElveZo
           }
           while (num != -1);
           Bass.BASS_StreamFree(source);
+        }
+        else
+        {
+          Bass.BASS_StreamFree(stream);
+          SystemSounds.Beep.Play();
+          SetMark("Reversing Processing Error:");
+          return filePath;
         }
       }
       catch (Exception ex)
