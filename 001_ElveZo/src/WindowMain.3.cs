@@ -733,7 +733,7 @@ namespace ElveZo
 				}
 				string cImportingFolder = "";
 				// Every ImportSoundFile call shares this one transaction.
-				DbTransaction tr = dbc.dbConnection.BeginTransaction();
+				DbTransaction tr = dbcImport.dbConnection.BeginTransaction();
 				foreach (string item in list)
 				{
 					// A cancel request stops the loop; files already done still count in ok and c.
@@ -788,6 +788,8 @@ namespace ElveZo
 					c++;
 				}
 				
+				tr.Commit();
+				tr.Dispose();
 				list.Clear();
 				results.code = ok;
 				// total counts the files attempted, which is fewer than list.Count after a cancel.
