@@ -824,6 +824,7 @@ namespace ElveZo
 									var strFolder = Convert.ToString(Encryption.Decrypt(dataRowView["folder"].ToString()));
 									if (strFolder.StartsWith("http"))
 									{
+										strFolder = strFolder.Replace("\\", "/");
 										if (!strFolder.EndsWith("/"))
 										{
 											strFolder += "/";
@@ -906,7 +907,7 @@ namespace ElveZo
 								if (libraryTreeItem.isSoundFile)
 								{
 									var resultSelectedRow = new SelectedRow();
-									var filePath = libraryTreeItem.path;
+									var filePath = Encryption.Decrypt(libraryTreeItem.path);
 									if (filePath.StartsWith("http"))
 									{
 										resultSelectedRow.sSourceFilename = Utils.getFileNameFromHttpPath(filePath);
