@@ -503,20 +503,20 @@ namespace ElveZo
 
                         if (mouseDownPos.Y < 500)
                         {
-                            Canvas.SetTop(grdWaveform, 0);
+                            Canvas.SetTop(selectionBox, 0);
                             selectionBox.Height = grdWaveform.ActualHeight - 10 - 20;
-                            Canvas.SetTop(grdWaveform, 0);
+                            Canvas.SetTop(selectionHighlight, 0);
                             selectionHighlight.Height = grdWaveform.ActualHeight - 10 - 20;
-                            Canvas.SetTop(grdWaveform, 0);
+                            Canvas.SetTop(selectionRange, 0);
                             selectionRange.Height = grdWaveform.ActualHeight - 10 - 20;
                         }
                         else
                         {
                             Canvas.SetTop(selectionBox, 20);
                             selectionBox.Height = grdWaveform.ActualHeight - 10 - 20;
-                            Canvas.SetTop(selectionBox, 20);
+                            Canvas.SetTop(selectionHighlight, 20);
                             selectionHighlight.Height = grdWaveform.ActualHeight - 10 - 20;
-                            Canvas.SetTop(selectionBox, 20);
+                            Canvas.SetTop(selectionRange, 20);
                             selectionRange.Height = grdWaveform.ActualHeight - 10 - 20;
                         }
                         // Marking the event handled keeps other handlers from acting on a
