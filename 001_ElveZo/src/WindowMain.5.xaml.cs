@@ -588,7 +588,11 @@ namespace ElveZo
         {
             try
             {
-                if (e.Cancelled)
+                if (e.Error != null)
+                {
+                    ShowMessage(LogEventType.Error, "UploadDatabase", "Problem in Uploading Database.", e.Error.ToString());
+                }
+                else if (e.Cancelled)
                 {
                     SetMark("Operation Cancelled!");
                 }
@@ -609,7 +613,7 @@ namespace ElveZo
                 // Switches the shared connection setting back to SQLite whatever the outcome,
                 // since the uploaded file is still the one open locally.
                 clsGetConnection.whichCon = "sqlite";
-                if (e.Cancelled)
+                if (e.Cancelled || e.Error != null)
                     return;
 
                 // Adds "(S)" plus the local file name to the MRU list unless an entry whose path
