@@ -152,6 +152,11 @@ namespace ElveZo
 
 		private void SoloChan9()
 		{
+			if (iSoloed == 9)
+			{
+				SoloClear();
+				return;
+			}
 			if (!IsExtracted)
 			{
 				chkMute1.IsChecked = true;
@@ -173,6 +178,11 @@ namespace ElveZo
 
 		private void SoloChan10()
 		{
+			if (iSoloed == 10)
+			{
+				SoloClear();
+				return;
+			}
 			if (!IsExtracted)
 			{
 				chkMute1.IsChecked = true;
@@ -673,7 +683,7 @@ namespace ElveZo
 							matrix[MM(1) * inputs + 2] = Chan3;
 						// With 5 source channels, channel 4 is placed in the 6-speaker block below
 						// instead.
-						if (sourceChannels != 5 && sourceChannels > 3)
+						if (sourceChannels != 5 && sourceChannels > 3 && MM(5) < speakers)
 							matrix[MM(5) * inputs + 3] = Chan4;
 					}
 					else if (channelOrder == 1)
@@ -685,9 +695,9 @@ namespace ElveZo
 					}
 					else
 					{
-						if (sourceChannels > 2)
+						if (sourceChannels > 2 && MM(4) < speakers)
 							matrix[MM(4) * inputs + 2] = Chan3;
-						if (sourceChannels != 5 && sourceChannels > 3)
+						if (sourceChannels != 5 && sourceChannels > 3 && MM(5) < speakers)
 							matrix[MM(5) * inputs + 3] = Chan4;
 					}
 				}
