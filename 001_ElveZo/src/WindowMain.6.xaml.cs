@@ -379,11 +379,17 @@ namespace ElveZo {
                         // The comparison ignores case, since Windows paths are case-insensitive.
                         if (fi2.FullName.ToLower().Equals(new FileInfo(settings.strDatabase).FullName.ToLower())) {
                             renamedb.Close();
+                            return;
                         }
                         if(ShowQuestion("A Database with same name already exists, Do you want to replace this Database??", newDatabaseName) == TaskDialogResult.Yes){
-                            // This waits for the existing target file to be released before it is
-                            // deleted to make room for the copy.
+                            // This waits, for up to about 2000 ms, for the existing target file to
+                            // be released before it is deleted to make room for the copy.
+                            Stopwatch lockTimer = Stopwatch.StartNew();
                             while(IsFileLocked(sPath)){
+                                if (lockTimer.ElapsedMilliseconds > 2000) {
+                                    ShowError("RenameDatabase", "Failed because the Db is locked");
+                                    return;
+                                }
                             }
                             File.Delete(sPath);
                         }else {
