@@ -28,6 +28,10 @@ namespace ElveZo {
             if ( IsReversed || IsExtracted ) {
                 System.Media.SystemSounds.Beep.Play();
                 SetMark( "Not Allowed with Temp Files!" );
+                if ( e != null ) {
+                    e.Cancel = true;
+                }
+                return;
             }
 
             DataRowView dw = null;
@@ -126,7 +130,7 @@ namespace ElveZo {
                         // Several refusal paths cancel the edit before any of that happens.
                         if ( rowsCount == 1 ) {
                             DataRowView drw = dataGridResults.SelectedItems[0] as DataRowView;
-                            DataGridRow dgr = null;
+                            DataGridRow dgr = dr;
                             if ( e != null ) {
                                 dgr = DataGridHelper.GetSelectedRow( dgdDetails );
                             }
@@ -206,7 +210,7 @@ namespace ElveZo {
                                 MyWaveForm.Instance = myForm;
                                 if ( fieldName.ToLower().Equals( "filename" ) ) {
                                     //  check the physical file
-                                    string fn2 = substPath( Convert.ToString( drw["Folder"] ) ) + "\\" + newValue;
+                                    string fn2 = substPath( Encryption.Decrypt( Convert.ToString( drw["Folder"] ) ) ) + "\\" + newValue;
                                     // The base name is everything before the last dot, so
                                     // "rain.01.wav" gives "rain.01". This becomes the name of the
                                     // cached waveform file.
@@ -574,7 +578,7 @@ namespace ElveZo {
                                         if ( flacField != 0 ) {
                                             using ( FLACVorbisCommentWriter flacVorbisCommentWriter = new FLACVorbisCommentWriter() ) {
                                                 //  we let do it on main thread
-                                                System.Windows.Application.Current.Dispatcher.BeginInvoke( new Action( () => {
+                                                System.Windows.Application.Current.Dispatcher.Invoke( new Action( () => {
                                                     if ( flacVorbisCommentWriter.Open( completePath ) ) {
                                                         flacVorbisCommentWriter.FillFromResults( id );
                                                         flacVorbisCommentWriter.SetFlacParameter( ( FlacVorbisCommentParameterType )flacField, newValue );
@@ -781,6 +785,7 @@ namespace ElveZo {
                                                 if ( iXmlTailWriter.Open( fn ) ) {
                                                     iXmlTailWriter.SetiXMLParameter( ( iXMLParameterType )iXmlField, newValue );
                                                     iXmlTailWriter.SetiXMLSTMediaAlbumOrCompany( ( iXMLParameterType )iXmlField, newValue );
+                                                    iXmlTailWriter.Write();
                                                 }
                                             }
                                         }
