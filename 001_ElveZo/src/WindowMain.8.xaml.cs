@@ -283,6 +283,7 @@ namespace ElveZo
                 {
                     divInt_hide = divInt_hide.Concat(Array.ConvertAll(dbc.GetFileIds(id).Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries), int.Parse)).ToList();
                 }
+                commonDBController.Close(1);
             }
   
             // BinarySearch below requires these lists to be sorted.
