@@ -1045,12 +1045,14 @@ namespace ElveZo
             {
                 FileSystem.DeleteDirectory(selectedTVI.FullPath, UIOption.OnlyErrorDialogs,
                     RecycleOption.SendToRecycleBin);
-                // After a delete, the browser root moves up one level. For "D:\Sfx\Old",
+                // After a delete, the browser root moves up one level unless it is already a
+                // drive root. For "D:\Sfx\Old",
                 // GetParent("D:\Sfx\Old\") returns "D:\Sfx\Old", its Parent is "D:\Sfx", and the
                 // new root becomes "D:\Sfx\".
                 var startPath =
                     Directory.GetParent(settings.sBrowserDrive.EndsWith("\\") ? settings.sBrowserDrive : settings.sBrowserDrive + "\\");
-                settings.sBrowserDrive = startPath.Parent.FullName.EndsWith("\\") ? startPath.Parent.FullName : startPath.Parent.FullName + "\\"; //Set up level folder path
+                if (startPath?.Parent != null)
+                    settings.sBrowserDrive = startPath.Parent.FullName.EndsWith("\\") ? startPath.Parent.FullName : startPath.Parent.FullName + "\\"; //Set up level folder path
                 ShowInfoStripMessage("FOLDER DELETED!!");
                 browserFillTree();
             }
