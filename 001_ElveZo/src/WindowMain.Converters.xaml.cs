@@ -116,10 +116,9 @@ private bool WriteFileWithoutRegionBass(string sourceFile, string destFile, long
                 uint totalLenCopy = 0;
                 if (from > 0)
                 {
-                    // from is rounded down to a multiple of the channel count, so the copy does
-                    // not stop partway through a channel group. This counts channels, not bytes
-                    // per frame.
-                    from = ((from / info.chans) * info.chans);
+                    // from is rounded down to a multiple of the block align, so the copy does
+                    // not stop partway through a sample frame. This counts bytes per frame.
+                    from = ((from / header.wBlockAlign) * header.wBlockAlign);
                     long tmpLen = from;
                     // The stream is rewound to 0 and bytes are copied until from bytes have been
                     // written. The last partial buffer is cut to the remaining count.
@@ -145,7 +144,7 @@ private bool WriteFileWithoutRegionBass(string sourceFile, string destFile, long
                 // the end leaves just the head.
                 if (totalLen > to)
                 {
-                    to = ((to / info.chans) * info.chans);
+                    to = ((to / header.wBlockAlign) * header.wBlockAlign);
                     long tmpLen = totalLen - to;
                     Bass.BASS_ChannelSetPosition(stream, to, BASSMode.BASS_POS_BYTE);
                     int got;
