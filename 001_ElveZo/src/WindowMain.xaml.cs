@@ -572,6 +572,7 @@ namespace ElveZo
                         // A one-second pause comes before Application.Restart.
                         Thread.Sleep(1000);
                         System.Windows.Forms.Application.Restart();
+                        Environment.Exit(0);
                     }
                 }
 
@@ -920,7 +921,7 @@ namespace ElveZo
 
 
 
-                grdOnlineLogin.Visibility = Visibility;
+                grdOnlineLogin.Visibility = Visibility.Visible;
                 grdLoginInfoPanel.Visibility = Visibility.Collapsed;
                 btnOnlineStartLogin.Content = "Login";
                 lblSignIn.Content = "Sign In";
