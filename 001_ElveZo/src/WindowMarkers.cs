@@ -100,6 +100,8 @@ namespace ElveZo
                     // the stored row. The beep and message are queued to run after the edit has
                     // finished.
                     dtMarker.Rows[row_index].ItemArray.SetValue(strOldValue, col_idx);
+                    // The editing text box gets the old text back, so that is what the edit commits.
+                    txt1.Text = strOldValue;
                     dtMarker.AcceptChanges();
                     Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                     {
