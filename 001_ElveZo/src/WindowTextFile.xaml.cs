@@ -546,7 +546,7 @@ namespace ElveZo
             //this is the UI thread
             btnClose.Content = "Close";
             SystemSounds.Beep.Play();
-            var resultParam = (ExportImportParams)e.Result;
+            var resultParam = (e.Error == null && !e.Cancelled) ? (ExportImportParams)e.Result : null;
             string resultMessage;
             if (e.Error != null)
             {
@@ -584,7 +584,7 @@ namespace ElveZo
             btnImport.Opacity =1;
             btnExport.IsEnabled = true;
             btnExport.Opacity = 1;
-            if (resultParam.failureCount > 0)
+            if (resultParam != null && resultParam.failureCount > 0)
             {
                 string resultMessageIconFont = "Text File Importing Complete! with a few errors" + " ... 8" + "(" + "\r\n\r\nYou can view the ImportTextFile.log file at " + WindowMain.self.GetMyDocPath() +
                                                "\r\n\r\nOR just hold 'Ctrl' when clicking 'OK' to view it now.";
@@ -783,9 +783,9 @@ namespace ElveZo
                     oStreamWriter.Write(oStreamWriter.NewLine);
 
                     param.successCount = param.successCount + 1;
-                    // Each row is logged by its "filename" cell. A table without that column
-                    // throws on the first row, and the catch below ends the export.
-                    writeLogFile(LogEventType.Information, drow["filename"]?.ToString() + " - Successful!");
+                    // Each row is logged by its "filename" cell, or by its row number when the
+                    // table has no such column.
+                    writeLogFile(LogEventType.Information, (param.data.Columns.Contains("filename") ? drow["filename"]?.ToString() : "Row " + param.successCount) + " - Successful!");
                     // successCount * 100 / Rows.Count is integer division before the cast. Row 1
                     // of 3 gives 33 and row 3 of 3 gives 100; the added 0.05 never reaches the
                     // next whole number.
@@ -1027,11 +1027,12 @@ namespace ElveZo
                 {
                     if (lineNum == 0)
                     {
-                        // The header line is split without quote handling and fixes the field
+                        // The header line has its double quotes removed, is split without further
+                        // quote handling, and fixes the field
                         // count every later line must match. Columns added by name are string
                         // columns. A duplicate header name throws, and the outer catch then
                         // returns an empty table. An empty header name gets an automatic one.
-                        headers = line.Split(seperator.ToArray());
+                        headers = line.Replace("\"", "").Split(seperator.ToArray());
                         foreach (string header in headers)
                         {
                             dt.Columns.Add(header);
@@ -1047,7 +1048,7 @@ namespace ElveZo
                             // data line is logged as 1.
                             if (headers.Length == fields.Length)
                             {
-                                dt.Rows.Add(fields);
+                                dt.Rows.Add(fields.Select(f => f.Replace("\"", "")).ToArray());
                             }
                             else
                             {
@@ -1473,7 +1474,7 @@ namespace ElveZo
                 // file open for writing.
                 FileStream fileStr = new FileStream(fileNameToImport, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 StreamReader _tempStreamReader = new StreamReader(fileStr);
-                var firstLine = _tempStreamReader.ReadLine();
+                var firstLine = _tempStreamReader.ReadLine() ?? "";
                 _tempStreamReader.Close();
                 fileStr.Close();
 
