@@ -385,6 +385,7 @@ namespace ElveZo
                             // cancels the token, and if that happens before the delay ends, the
                             // preset is not loaded.
                             Thread.Sleep(1000);
+                            ct.ThrowIfCancellationRequested();
 
                             // Player and UI calls are marshalled back to the UI thread, because
                             // the task runs on a thread-pool thread.
@@ -1411,7 +1412,7 @@ namespace ElveZo
                     for (int i = 0; i < self.dataGridResults.SelectedItems.Count; i++)
                     {
                         System.Data.DataRowView r = self.dataGridResults.SelectedItems[i] as System.Data.DataRowView;
-                        sPath = substPath(r["Folder"].ToString() + "\\" + r["fileName"].ToString());
+                        sPath = substPath(Encryption.Decrypt(r["Folder"].ToString()) + "\\" + r["fileName"].ToString());
                         id = Convert.ToInt32(r["id"].ToString());
                         // Paths that start with "http" are cloud files, which cannot be edited;
                         // the batch stops at the first one.
