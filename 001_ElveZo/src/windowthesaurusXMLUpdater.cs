@@ -391,8 +391,9 @@ namespace ElveZo
                 return;
             }
             // With CanUserAddRows, the new-item row sits right after the data rows, so index id
-            // (the WL count) selects it, provided the grid holds exactly one row per WL.
-            dgdThesaurusUser.CurrentCell = new DataGridCellInfo(dgdThesaurusUser.Items[id], dgdThesaurusUser.Columns[0]);
+            // (the WL count) selects it; a filtered grid holds fewer rows, so the index is capped
+            // at the last item.
+            dgdThesaurusUser.CurrentCell = new DataGridCellInfo(dgdThesaurusUser.Items[Math.Min(id, dgdThesaurusUser.Items.Count - 1)], dgdThesaurusUser.Columns[0]);
             dgdThesaurusUser.BeginEdit();
         }
 
@@ -414,11 +415,13 @@ namespace ElveZo
             // DisplayIndex maps to the child position inside a WL: column 0 (Root) is the first v,
             // and column 8 is the ninth.
             var col = e.Column.DisplayIndex;
-            // The grid row index is used as the position of the WL element, which holds only while
-            // the grid shows every file row in file order, unfiltered and renumbered.
+            // The edited row is matched to its WL by the idRow value rather than by grid position,
+            // so filtered rows edit the right group.
             var row = e.Row.GetIndex();
             var txt = e.EditingElement as System.Windows.Controls.TextBox;
             bool saveFile = false;
+            var drv = e.Row.Item as DataRowView;
+            string idText = drv != null ? Convert.ToString(drv["idRow"]) : "";
 
             XDocument xDoc = XDocument.Load(fileName);
             XElement rootElem = xDoc.Root;
@@ -428,9 +431,9 @@ namespace ElveZo
             {
                 try
                 {
-                    // ElementAt throws when the edited row lies past the last WL, as happens on
-                    // the grid's new-item row; the catch below then appends a WL.
-                    XElement xele = rootElem.Elements("WL").ElementAt(row);
+                    // First throws when no WL carries the row's id, as happens on the grid's
+                    // new-item row; the catch below then appends a WL.
+                    XElement xele = rootElem.Elements("WL").First(w => (string)w.Attribute("id") == idText);
                     int i = 0;
                     foreach (XElement xel in xele.Elements())
                     {
@@ -459,13 +462,17 @@ namespace ElveZo
                         XmlAttribute atri;
                         graphNode = doc.DocumentElement;
                         titleNode = doc.CreateElement("WL");
-                        // The id is the row index plus one, so an edit on grid row 3 creates id 4.
+                        // The id is the WL count plus one, so a file with 3 groups creates id 4.
                         // The typed text goes into the first v, followed by eight empty v
                         // elements.
-                        row++;  // We already counted this row - its just not written to disk ...
+                        row = rootElem.Elements("WL").Count() + 1;  // This row is not written to disk yet ...
                         atri = doc.CreateAttribute("id");
                         atri.Value = row.ToString();
                         titleNode.Attributes.Append(atri);
+                        if (drv != null)
+                        {
+                            drv["idRow"] = atri.Value;
+                        }
                         tempNode = doc.CreateElement("v");
                         tempNode.InnerText = txt.Text;
                         titleNode.AppendChild(tempNode);
@@ -656,16 +663,18 @@ namespace ElveZo
             }
             catch
             {
-                // When the user file can't be read, it is deleted and replaced by an empty
-                // Collection, so its previous contents are lost.
+                // When the user file is missing, it is created with an empty Collection; an
+                // existing file is left as it is.
                 WindowMain.ShowMessage(LogEventType.Information, "", "Error in reading user Thesaurus data.");
-                File.Delete(fileName);
+                if (!File.Exists(fileName))
+                {
                 XmlDocument doc = new XmlDocument();
                 XmlNode docNode = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
                 doc.AppendChild(docNode);
                 XmlNode node = doc.CreateElement("Collection");
                 doc.AppendChild(node);
                 doc.Save(fileName);
+                }
             }
         }
         #endregion
@@ -690,13 +699,17 @@ namespace ElveZo
                 // match.
                 if (src != dest)
                 {
-                    if (File.Exists(dest) == true)
+                    try
                     {
-                        // File.Copy without an overwrite flag throws when the target exists, so
-                        // the target is deleted first.
-                        File.Delete(dest);
+                        // File.Copy with the overwrite flag replaces an existing target in one
+                        // step.
+                        File.Copy(src, dest, true);
                     }
-                    File.Copy(src, dest);
+                    catch (Exception)
+                    {
+                        WindowMain.ShowMessage(LogEventType.Information, "", "Error in importing user Thesaurus data.");
+                        return;
+                    }
                     ReadAndLoadXML();
                     WindowMain.self.SetMark("User Thesaurus Import Successful!");
                 }
@@ -753,7 +766,7 @@ namespace ElveZo
             }
             // row[0] is idRow, the WL id attribute, so removal matches by id and works on filtered
             // rows too.
-            foreach (DataRowView row in dgdThesaurusUser.SelectedItems)
+            foreach (DataRowView row in dgdThesaurusUser.SelectedItems.OfType<DataRowView>())
             {
                 string xPath = "/Collection/WL[@id='" + Convert.ToString(row[0]) + "']";
                 XmlNode node = root.SelectSingleNode(xPath);
