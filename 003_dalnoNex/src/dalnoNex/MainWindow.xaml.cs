@@ -53,7 +53,7 @@ namespace dalnoNex
             else
             {
                 RegistryKey key86 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\REAPER");
-                if (key86 == null)
+                if (key86 == null || key86.GetValue(null) == null)
                     checkButtonx86.IsChecked = false;
                 else
                 {
@@ -64,7 +64,7 @@ namespace dalnoNex
                     return;
                 }
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\REAPER");
-                if (key == null)
+                if (key == null || key.GetValue(null) == null)
                     checkButtonx64.IsChecked = false;
                 else
                 {
@@ -181,7 +181,7 @@ namespace dalnoNex
         }
         private void Btnx64Browse_Click(object sender, RoutedEventArgs e)
         {
-            // Clearing every path means only a check box ticked after this browse supplies a
+            // Clearing every path means only a check box that is ticked supplies the browsed
             // target folder.
             reaperX64Path = @"";
             reaperX86Path = @"";
@@ -192,6 +192,13 @@ namespace dalnoNex
             if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 this.reaperTempPath = Path.GetDirectoryName(openFileDialog.FileName);
+                if (checkButtonx64.IsChecked == true)
+                    reaperX64Path = reaperTempPath;
+                if (checkButtonx86.IsChecked == true)
+                {
+                    reaperX86Path = reaperTempPath;
+                    isOnlyx86 = false;
+                }
                 btnInstall.IsEnabled = true;
                 checkButtonx64.IsEnabled = true;
                 checkButtonx86.IsEnabled = true;
