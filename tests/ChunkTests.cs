@@ -225,6 +225,20 @@ public class ChunkTests : IDisposable
     }
 
     [Fact]
+    public void ID3ChunkWriter_saves_its_own_file_s_tag_while_a_second_writer_is_open()
+    {
+        string first = Wave("first.wav", ("fmt ", Fmt), ("data", new byte[16]), ("id3 ", Id3Tag("Alpha")));
+        string second = Wave("second.wav", ("fmt ", Fmt), ("data", new byte[16]), ("id3 ", Id3Tag("Beta")));
+        using (var writer = new ID3ChunkWriter(first))
+        using (new ID3ChunkWriter(second))
+            Assert.True(writer.Save());
+
+        var cp = new ChunkParser();
+        Assert.Equal(1, cp.ParseWaveTags(first, new insertParameters(), new StringCollection()));
+        Assert.Equal("Alpha", Value(cp, "WAV.ID3v2", "Title"));
+    }
+
+    [Fact]
     public void ID3_burn_in_into_an_AIFF_with_an_odd_sized_chunk_keeps_the_chunk_and_the_audio()
     {
         // AIFF chunks: big-endian sizes, an odd body followed by a pad byte.
