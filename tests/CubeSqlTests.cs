@@ -145,6 +145,19 @@ public class CubeSqlTests : IDisposable
         Assert.Equal(id.ToString(), later.GetFileIds(idImport.ToString()));
     }
 
+    // A read with a parameter (CubeSqlCommand.ExecuteReader) closes the statement it prepared once
+    // the reader holds the cursor, so the server's statement slot is free again.
+    [Fact]
+    public void ParameterisedReadClosesItsStatement()
+    {
+        Assert.Equal(0, CubeSQL.Execute(db, "INSERT INTO sound (filename) VALUES ('Rain.wav');"));
+        CubeSQL.Commit(db);
+        Assert.Equal("Rain.wav", ServerController(db).getValueFromDB("filename", 1));
+        int vm = CubeSQL.VMPrepare(db, "SELECT 1;");
+        Assert.Equal(0, vm);
+        CubeSQL.VMClose(db, vm);
+    }
+
     // What ExecuteNonQuery and ExecuteReader log when a statement fails: the server's message.
     [Fact]
     public void BadStatementGivesTheServersError()
