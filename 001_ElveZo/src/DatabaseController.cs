@@ -798,7 +798,7 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Deletes the records and their import links.
+        /// Deletes the records and their import links; a database error is logged and passed on.
         /// </summary>
         public void Delete(int[] ids)
         {
@@ -816,6 +816,7 @@ namespace ElveZo
             catch (Exception ex)
             {
                 Log("Delete", ex);
+                throw;
             }
         }
 
