@@ -848,7 +848,7 @@ namespace ElveZo
             try
             {
                 Execute("INSERT INTO imports (DateAdded, ImportName, FolderPath, idGroup, isDimmed, useDriveId) VALUES (?, ?, ?, ?, 0, ?)", null,
-                    stampDate ? DateTime.Now.ToString() : null, name, string.Join(",", paths), idGroup, useDriveId);
+                    stampDate ? DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", new System.Globalization.CultureInfo("en-US")) : null, name, string.Join(",", paths), idGroup, useDriveId);
                 return insertedID(true);
             }
             catch (Exception ex)
