@@ -438,6 +438,7 @@ namespace ElveZo.Chunks.Writers
             BinaryWriter bwriter = null;
 
             string tempFile = useBHTemp ? Path.ChangeExtension(Utils.GetTempFileName(), ".aif") : Path.ChangeExtension(Utils.GetTempFileName(), ".wav");
+            bool originalDeleted = false;
 
             if (!useBHTemp)
             {
@@ -593,8 +594,9 @@ namespace ElveZo.Chunks.Writers
                         // The original is replaced only after the complete temp file has been
                         // written and closed. A failure before this point leaves the original
                         // untouched. If Delete succeeds but Move fails, the file survives only as
-                        // the temp, which the finally block then deletes.
+                        // the temp, which the finally block then keeps.
                         File.Delete(path); //delete the original file
+                        originalDeleted = true;
                         File.Move(tempFile, path); //rename the new file to the original name
                     }
                 }
@@ -614,7 +616,11 @@ namespace ElveZo.Chunks.Writers
 
                     // The temp file exists here only when the move did not happen, that is, after
                     // a failure or an early return.
-                    if (File.Exists(tempFile))
+                    if (File.Exists(tempFile) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "BextTransferWriter: Updated file kept as " + tempFile);
+                    }
+                    else if (File.Exists(tempFile))
                     {
                         try
                         {
@@ -863,6 +869,7 @@ namespace ElveZo.Chunks.Writers
                     }
 
                     File.Delete(path); //delete the original file
+                    originalDeleted = true;
                     File.Move(tempFile, path); //rename the new file to the original name
                 }
                 catch (Exception ex)
@@ -879,7 +886,11 @@ namespace ElveZo.Chunks.Writers
                     if (bwriter != null)
                         bwriter.Close();
 
-                    if (File.Exists(tempFile))
+                    if (File.Exists(tempFile) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "BextTransferWriter: Updated file kept as " + tempFile);
+                    }
+                    else if (File.Exists(tempFile))
                     {
                         try
                         {
