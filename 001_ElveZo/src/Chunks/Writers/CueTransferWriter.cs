@@ -665,6 +665,7 @@ namespace ElveZo.Chunks.Writers
 			// The temporary file keeps the audio extension so it is classified the same way as the
 			// original.
 			string tempFile = isAif ? Path.ChangeExtension(Utils.GetTempFileName(), ".aif") : Path.ChangeExtension(Utils.GetTempFileName(), ".wav");
+			bool originalDeleted = false;
 			Chunk smpl = null;
 
 			if (!isAif)
@@ -797,6 +798,7 @@ namespace ElveZo.Chunks.Writers
                     // The original is deleted only after the temporary copy is complete, so a
                     // failure before this point leaves the original untouched.
                     File.Delete(this.fileName);
+                    originalDeleted = true;
                     File.Move(tempFile, this.fileName);
 
                 }
@@ -816,8 +818,13 @@ namespace ElveZo.Chunks.Writers
                         writer.Close();
 
                     // The finally block removes the temporary file whenever the move did not
-                    // happen, including after any error.
-                    if (File.Exists(tempFile))
+                    // happen, including after any error, unless the original is already deleted:
+                    // then the temporary file is the only copy and is kept.
+                    if (File.Exists(tempFile) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "CueTransferWriter: Updated file kept as " + tempFile);
+                    }
+                    else if (File.Exists(tempFile))
                     {
                         try
                         {
@@ -1087,6 +1094,7 @@ namespace ElveZo.Chunks.Writers
                         reader.Close();
 
                     File.Delete(this.fileName);
+                    originalDeleted = true;
                     File.Move(tempFile, this.fileName);
                 
                 }
@@ -1103,7 +1111,11 @@ namespace ElveZo.Chunks.Writers
                     if (writer != null)
                         writer.Close();
 
-                    if (File.Exists(tempFile))
+                    if (File.Exists(tempFile) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "CueTransferWriter: Updated file kept as " + tempFile);
+                    }
+                    else if (File.Exists(tempFile))
                     {
                         try
                         {
