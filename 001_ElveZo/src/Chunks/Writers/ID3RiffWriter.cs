@@ -827,6 +827,7 @@ namespace ElveZo.Chunks.Writers
             // The temp file keeps the source's extension; it replaces the original only after it
             // has been written completely.
             string tmpName = isAifc ? Path.ChangeExtension(Utils.GetTempFileName(), ".aif") : Path.ChangeExtension(Utils.GetTempFileName(), ".wav");
+            bool originalDeleted = false;
 
             if (!isAifc)
             {
@@ -1007,6 +1008,7 @@ namespace ElveZo.Chunks.Writers
                     // The original is deleted before the move, because File.Move does not
                     // overwrite an existing file.
                     System.IO.File.Delete(fName);
+                    originalDeleted = true;
                     System.IO.File.Move(tmpName, fName);
                 }
                 catch (Exception)
@@ -1018,7 +1020,11 @@ namespace ElveZo.Chunks.Writers
                     if (rW != null) { rW.Close(); }
                     if (io != null) { io.Close(); }
 
-                    if (File.Exists(tmpName))
+                    if (File.Exists(tmpName) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, className + ": Updated file kept as " + tmpName);
+                    }
+                    else if (File.Exists(tmpName))
                     {
                         try
                         {
@@ -1241,6 +1247,7 @@ namespace ElveZo.Chunks.Writers
                         reader.Close();
                     }
                     File.Delete(fName);
+                    originalDeleted = true;
                     File.Move(tmpName, fName);
                 }
                 catch (Exception)
@@ -1255,7 +1262,11 @@ namespace ElveZo.Chunks.Writers
                     }
                     if (io != null) { io.Close(); }
 
-                    if (File.Exists(tmpName))
+                    if (File.Exists(tmpName) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, className + ": Updated file kept as " + tmpName);
+                    }
+                    else if (File.Exists(tmpName))
                     {
                         try
                         {
