@@ -1469,6 +1469,7 @@ namespace ElveZo.Chunks.Writers
             // The temporary file keeps the source's extension so the format checks on the name
             // still hold after the move.
             string fNameOut = isAIFFF ? Path.ChangeExtension(Utils.GetTempFileName(), ".aif") : Path.ChangeExtension(Utils.GetTempFileName(), ".wav");
+            bool originalDeleted = false;
 
             if (!isAIFFF)
             {
@@ -1666,6 +1667,7 @@ namespace ElveZo.Chunks.Writers
                         reader.Close();
                     }
                     File.Delete(fName);
+                    originalDeleted = true;
                     File.Move(fNameOut, fName); // remove and rename
                 }
                 catch (Exception ex)
@@ -1684,9 +1686,14 @@ namespace ElveZo.Chunks.Writers
                         writer.Close();
                     }
 
-                    // A temporary file that is still present here was not moved over the original,
-                    // so it is removed. A failed delete is only logged.
-                    if (File.Exists(fNameOut))
+                    // A temporary file that is still present here was not moved over the original.
+                    // It is kept once the original is deleted, as it is then the only copy;
+                    // otherwise it is removed. A failed delete is only logged.
+                    if (File.Exists(fNameOut) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "iXMLTailWriter: Updated file kept as " + fNameOut);
+                    }
+                    else if (File.Exists(fNameOut))
                     {
                         try
                         {
@@ -1899,6 +1906,7 @@ namespace ElveZo.Chunks.Writers
                         // written and closed. Any failure before this point leaves the original
                         // untouched.
                         File.Delete(fName);
+                        originalDeleted = true;
                         File.Move(fNameOut, fName); // remove and rename
                     }
                 }
@@ -1917,7 +1925,11 @@ namespace ElveZo.Chunks.Writers
                     {
                         writer.Close();
                     }
-                    if (File.Exists(fNameOut))
+                    if (File.Exists(fNameOut) && originalDeleted)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "iXMLTailWriter: Updated file kept as " + fNameOut);
+                    }
+                    else if (File.Exists(fNameOut))
                     {
                         try
                         {
