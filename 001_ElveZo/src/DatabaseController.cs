@@ -74,7 +74,7 @@ namespace ElveZo
         };
 
         /// <summary>
-        /// The optional indexes of the sound table that the index menus show (WindowMain.11).
+        /// The optional indexes of the sound table that the index menus show (WindowMain.Databases).
         /// </summary>
         private static readonly Dictionary<string, string> OptionalIndexes = new Dictionary<string, string>
         {
@@ -569,7 +569,7 @@ namespace ElveZo
 
         /// <summary>
         /// Where the tags of the chunk parser go: "chunk|name" to the sound column, in the order
-        /// the details panel reads them (WindowMain.13). A later non-empty tag overwrites an
+        /// the details panel reads them (WindowMain.DetailsAndTaglist). A later non-empty tag overwrites an
         /// earlier one.
         /// </summary>
         private static readonly Dictionary<string, string> TagColumns = BuildTagColumns();

@@ -99,7 +99,7 @@ namespace ElveZo
     }
 
     /// <summary>
-    /// State of the result filling; a new search clears isUpdatePeakTree (WindowMain.8).
+    /// State of the result filling; a new search clears isUpdatePeakTree (WindowMain.Search).
     /// </summary>
     public static class SelectResult
     {

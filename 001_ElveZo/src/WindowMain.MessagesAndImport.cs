@@ -933,7 +933,7 @@ namespace ElveZo
         public bool isFromImportWindow;
 
         /// <summary>
-        /// The open-database worker of WindowMain.3 (OpenWorker_*).
+        /// The open-database worker of WindowMain.ServerOptions (OpenWorker_*).
         /// </summary>
         private BackgroundWorker OpenWorker;
 
