@@ -1,4 +1,4 @@
-/* Stand-in for the cubeSQL server and its client library cubeSQL.dll (001_ElveZo/src/CubeSQL.cs).
+/* Stand-in for the cubeSQL server and its client library cubeSQL.dll (ElveZo/src/CubeSQL.cs).
  * Exports the functions CubeSQL.cs declares and does their work over SQLite in this process: the
  * "server" is this machine and serves the database files of the folder CUBESQL_ROOT; a login must
  * give a host of this machine, port 4430 and the user and password in CUBESQL_USER / CUBESQL_PASSWORD.
