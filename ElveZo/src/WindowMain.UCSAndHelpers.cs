@@ -679,7 +679,7 @@ namespace ElveZo
         #endregion
 
         #region SearchForCPM
-        private class SearchParam22
+        private class SearchParamForCPM
         {
             public string f1;
             public string v1;
