@@ -117,12 +117,12 @@ namespace ElveZo
 					}), Array.Empty<object>());
 					return;
 				}
-				long num = Bass.BASS_ChannelGetLength(writerData.Stream0);
+				long sourceLength = Bass.BASS_ChannelGetLength(writerData.Stream0);
 				Bass.BASS_SetConfig(BASSConfig.BASS_CONFIG_SRC, writerData.Quality);
-				int num2 = writerData.ChannelCount;
-				int num3 = BassMix.BASS_Mixer_StreamCreate(writerData.SampleRate, num2, BASSFlag.BASS_STREAM_DECODE);
+				int channelCount = writerData.ChannelCount;
+				int mixerHandle = BassMix.BASS_Mixer_StreamCreate(writerData.SampleRate, channelCount, BASSFlag.BASS_STREAM_DECODE);
 				BASSFlag bassflag = BASSFlag.BASS_MIXER_MATRIX | BASSFlag.BASS_MIXER_NORAMPIN;
-				BassMix.BASS_Mixer_StreamAddChannel(num3, writerData.MixStream, bassflag);
+				BassMix.BASS_Mixer_StreamAddChannel(mixerHandle, writerData.MixStream, bassflag);
 				Application.Current.Dispatcher.BeginInvoke((Action)(() =>
 				{
 					WindowMain.self.UpdateMatrix(writerData.SourcePath);
@@ -135,7 +135,7 @@ namespace ElveZo
 				{
 					case SaveFormat.Mp3:
 						{
-							EncoderLAME encoderLAME = new EncoderLAME(num3);
+							EncoderLAME encoderLAME = new EncoderLAME(mixerHandle);
 							encoderLAME.LAME_Bitrate = 256;
 							encoderLAME.LAME_Mode = EncoderLAME.LAMEMode.Default;
 							encoderLAME.LAME_Quality = EncoderLAME.LAMEQuality.Quality;
@@ -144,13 +144,13 @@ namespace ElveZo
 						}
 					case SaveFormat.Aac:
 						{
-							EncoderFAAC encoderFAAC = new EncoderFAAC(num3);
+							EncoderFAAC encoderFAAC = new EncoderFAAC(mixerHandle);
 							encoder = encoderFAAC;
 							break;
 						}
 					default:
 						{
-							EncoderWAV encoderWAV = new EncoderWAV(num3);
+							EncoderWAV encoderWAV = new EncoderWAV(mixerHandle);
 							// Bit depth applies only to WAV. MP3 is fixed at 256 kbps.
 							encoderWAV.WAV_BitsPerSample = writerData.BitDepth;
 							encoder = encoderWAV;
@@ -164,31 +164,31 @@ namespace ElveZo
 				encoder.Start(null, IntPtr.Zero, false);
 				// The same value sizes the float buffer and is the byte count asked for on each
 				// read, so one read always fits the buffer. Stereo gives 2048.
-				int num4 = 1024 * bass_CHANNELINFO.chans;
-				float[] array = new float[num4];
+				int readSize = 1024 * bass_CHANNELINFO.chans;
+				float[] buffer = new float[readSize];
 				// A value of -1 means unset, so the range falls back to the start and to the full
 				// length of Stream0.
-				long num5 = (writerData.StartByte != -1L) ? writerData.StartByte : 0L;
-				long num6 = (writerData.EndByte != -1L) ? writerData.EndByte : num;
+				long startByte = (writerData.StartByte != -1L) ? writerData.StartByte : 0L;
+				long endByte = (writerData.EndByte != -1L) ? writerData.EndByte : sourceLength;
 				// All source streams move to the same start so they stay in step. A zero Stream1
 				// means only Stream0 is used.
-				BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream0, num5);
+				BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream0, startByte);
 				if (writerData.Stream1 != 0)
 				{
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream1, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream2, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream3, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream4, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream5, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream6, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream7, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream8, num5);
-					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream9, num5);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream1, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream2, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream3, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream4, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream5, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream6, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream7, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream8, startByte);
+					BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream9, startByte);
 				}
 				Bass.BASS_ChannelSetAttribute(writerData.MixStream, BASSAttribute.BASS_ATTRIB_VOL, 1f);
 				if (encoder.EncoderExists)
 				{
-					while (Bass.BASS_ChannelIsActive(num3) == BASSActive.BASS_ACTIVE_PLAYING)
+					while (Bass.BASS_ChannelIsActive(mixerHandle) == BASSActive.BASS_ACTIVE_PLAYING)
 					{
 						if (this.writerWorker.CancellationPending)
 						{
@@ -200,23 +200,23 @@ namespace ElveZo
 							e.Cancel = true;
 							break;
 						}
-						long num8 = Bass.BASS_ChannelGetPosition(writerData.Stream0, BASSMode.BASS_POS_BYTES);
-						if (num6 - num8 < (long)num4)
+						long position = Bass.BASS_ChannelGetPosition(writerData.Stream0, BASSMode.BASS_POS_BYTES);
+						if (endByte - position < (long)readSize)
 						{
 							// Near the end the read shrinks to the bytes left, so with 500 bytes
 							// before the end point and 2048 asked for, only 500 are read.
-							num4 = (int)(num6 - num8);
+							readSize = (int)(endByte - position);
 						}
 						// With start 0, end 1000 and position 250, this gives 25 percent.
-						double num9 = (double)(BassMix.BASS_Mixer_ChannelGetPosition(writerData.Stream0) - num5) / (double)(num6 - num5) * 100.0;
-						int num10 = Bass.BASS_ChannelGetData(num3, array, num4);
-						this.writerWorker.ReportProgress((int)num9);
+						double percent = (double)(BassMix.BASS_Mixer_ChannelGetPosition(writerData.Stream0) - startByte) / (double)(endByte - startByte) * 100.0;
+						int bytesRead = Bass.BASS_ChannelGetData(mixerHandle, buffer, readSize);
+						this.writerWorker.ReportProgress((int)percent);
 						// A position of -1 means the query failed. The temporary file is removed
 						// and the loop ends.
-						if (num8 == -1L)
+						if (position == -1L)
 						{
 							WindowMain.self.IsProcessing = false;
-							Bass.BASS_StreamFree(num3);
+							Bass.BASS_StreamFree(mixerHandle);
 							encoder.Stop();
 							if (File.Exists(encoder.OutputFile))
 							{
@@ -224,12 +224,12 @@ namespace ElveZo
 							}
 							break;
                         }
-						if (num8 + (long)num10 >= num6)
+						if (position + (long)bytesRead >= endByte)
 						{
 							this.writerWorker.ReportProgress(100);
 							break;
 						}
-                        if (num10 <= 0)
+                        if (bytesRead <= 0)
 		                {
 			                break;
                         }
@@ -269,10 +269,10 @@ namespace ElveZo
 					{
 					}
 				}
-				Bass.BASS_ChannelStop(num3);
-				BassMix.BASS_Mixer_ChannelRemove(num3);
-				Bass.BASS_StreamFree(num3);
-				num3 = 0;
+				Bass.BASS_ChannelStop(mixerHandle);
+				BassMix.BASS_Mixer_ChannelRemove(mixerHandle);
+				Bass.BASS_StreamFree(mixerHandle);
+				mixerHandle = 0;
 				Application.Current.Dispatcher.BeginInvoke((Action)(() =>
 				{
 					WindowMain.self.ProcessingPerFileFinished(writerData, false);
