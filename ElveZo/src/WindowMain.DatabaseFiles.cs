@@ -612,20 +612,20 @@ namespace ElveZo {
         private void chkThesaurus_Checked(object sender, System.Windows.RoutedEventArgs e) {
             // Detaching the old providers stops the previous managers from still feeding
             // suggestions into the boxes.
-            if (_acmBingSuggestion1 != null) {
-                _acmBingSuggestion1.DataProvider = null;
+            if (_searchAutoComplete1 != null) {
+                _searchAutoComplete1.DataProvider = null;
             }
-            if (_acmBingSuggestion2 != null) {
-                _acmBingSuggestion2.DataProvider = null;
+            if (_searchAutoComplete2 != null) {
+                _searchAutoComplete2.DataProvider = null;
             }
             //
-            this._acmBingSuggestion1 = new AutoCompleteManager(this.txtBoxSearch1, this.txtBoxSearch2);
-            this._BingSuggestion1 = new SearchBoxSuggestionProvider(settings, 5);
-            this._acmBingSuggestion1.DataProvider = this._BingSuggestion1;
-            this._acmBingSuggestion1.Asynchronous = true;
-            this._acmBingSuggestion1.IsOpen = true;
+            this._searchAutoComplete1 = new AutoCompleteManager(this.txtBoxSearch1, this.txtBoxSearch2);
+            this._searchSuggestionProvider1 = new SearchBoxSuggestionProvider(settings, 5);
+            this._searchAutoComplete1.DataProvider = this._searchSuggestionProvider1;
+            this._searchAutoComplete1.Asynchronous = true;
+            this._searchAutoComplete1.IsOpen = true;
             //
-            if (_BingSuggestion1.initXMLDocument()) {
+            if (_searchSuggestionProvider1.initXMLDocument()) {
                 txtBoxSearch2.Text = "";
             }
             // The second combo's index is saved before it is forced to mirror the first, so
@@ -652,24 +652,24 @@ namespace ElveZo {
             // The switch back to separate per-box suggestions happens only once a search has been
             // made.
             if (bSearched) {
-                if (_acmBingSuggestion1 != null) {
-                    _acmBingSuggestion1.DataProvider = null;
+                if (_searchAutoComplete1 != null) {
+                    _searchAutoComplete1.DataProvider = null;
                 }
-                if (_acmBingSuggestion2 != null) {
-                    _acmBingSuggestion2.DataProvider = null;
+                if (_searchAutoComplete2 != null) {
+                    _searchAutoComplete2.DataProvider = null;
                 }
                 // Each box gets its own manager again, with providers created with 1 and 2, and no
                 // linked second box.
-                _acmBingSuggestion1 = new AutoCompleteManager(txtBoxSearch1, (TextBox)null);
-                _BingSuggestion1 = new SearchBoxSuggestionProvider(settings, 1);
-                this._acmBingSuggestion1.DataProvider = this._BingSuggestion1;
-                this._acmBingSuggestion1.Asynchronous = true;
-                this._acmBingSuggestion1.IsOpen = true;
+                _searchAutoComplete1 = new AutoCompleteManager(txtBoxSearch1, (TextBox)null);
+                _searchSuggestionProvider1 = new SearchBoxSuggestionProvider(settings, 1);
+                this._searchAutoComplete1.DataProvider = this._searchSuggestionProvider1;
+                this._searchAutoComplete1.Asynchronous = true;
+                this._searchAutoComplete1.IsOpen = true;
                 //
-                _acmBingSuggestion2 = new AutoCompleteManager(txtBoxSearch2, (TextBox)null);
-                _acmBingSuggestion2.DataProvider = new SearchBoxSuggestionProvider(settings, 2);
-                this._acmBingSuggestion2.Asynchronous = true;
-                this._acmBingSuggestion2.IsOpen = true;
+                _searchAutoComplete2 = new AutoCompleteManager(txtBoxSearch2, (TextBox)null);
+                _searchAutoComplete2.DataProvider = new SearchBoxSuggestionProvider(settings, 2);
+                this._searchAutoComplete2.Asynchronous = true;
+                this._searchAutoComplete2.IsOpen = true;
                 //
 
                 cboSearch2.SelectedIndex = settings.cboSearch2_selectedIndex;

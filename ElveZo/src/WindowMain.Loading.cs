@@ -76,22 +76,22 @@ namespace ElveZo
 			SetProgramControls();
 
 			splash.lblStatus.Content = "Initializing: Loading Settings...";
-			_acmBingSuggestion1 = new AutoCompleteManager(txtBoxSearch1, (bool)false);
-			_BingSuggestion1 = new SearchBoxSuggestionProvider(settings, 1);
-			_acmBingSuggestion1.DataProvider = _BingSuggestion1;
-			_acmBingSuggestion1.Asynchronous = true;
+			_searchAutoComplete1 = new AutoCompleteManager(txtBoxSearch1, (bool)false);
+			_searchSuggestionProvider1 = new SearchBoxSuggestionProvider(settings, 1);
+			_searchAutoComplete1.DataProvider = _searchSuggestionProvider1;
+			_searchAutoComplete1.Asynchronous = true;
 
-			_acmBingSuggestion2 = new AutoCompleteManager(txtBoxSearch2, (bool)false);
-			_acmBingSuggestion2.DataProvider = new SearchBoxSuggestionProvider(settings, 2);
-			_acmBingSuggestion2.Asynchronous = true;
+			_searchAutoComplete2 = new AutoCompleteManager(txtBoxSearch2, (bool)false);
+			_searchAutoComplete2.DataProvider = new SearchBoxSuggestionProvider(settings, 2);
+			_searchAutoComplete2.Asynchronous = true;
 
-			_acmBingSuggestion3 = new AutoCompleteManager((TextBox)txtBoxSearch3, (TextBox)null);
-			_acmBingSuggestion3.DataProvider = new SearchBoxSuggestionProvider(settings, 3);
-			_acmBingSuggestion3.Asynchronous = true;
+			_searchAutoComplete3 = new AutoCompleteManager((TextBox)txtBoxSearch3, (TextBox)null);
+			_searchAutoComplete3.DataProvider = new SearchBoxSuggestionProvider(settings, 3);
+			_searchAutoComplete3.Asynchronous = true;
 
-			_acmBingSuggestion4 = new AutoCompleteManager((TextBox)txtBoxSearch4, (TextBox)null);
-			_acmBingSuggestion4.DataProvider = new SearchBoxSuggestionProvider(settings, 4);
-			_acmBingSuggestion4.Asynchronous = true;
+			_searchAutoComplete4 = new AutoCompleteManager((TextBox)txtBoxSearch4, (TextBox)null);
+			_searchAutoComplete4.DataProvider = new SearchBoxSuggestionProvider(settings, 4);
+			_searchAutoComplete4.Asynchronous = true;
 			
 			_updateTimer = new BASSTimer(_updateInterval);
 			_updateTimer.Tick += new EventHandler(timerUpdate_Tick);

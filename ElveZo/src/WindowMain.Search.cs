@@ -1115,7 +1115,7 @@ namespace ElveZo
         /// </summary>
         public void HideMru()
         {
-            foreach (AutoCompleteManager acm in new[] { _acmBingSuggestion1, _acmBingSuggestion2, _acmBingSuggestion3, _acmBingSuggestion4 })
+            foreach (AutoCompleteManager acm in new[] { _searchAutoComplete1, _searchAutoComplete2, _searchAutoComplete3, _searchAutoComplete4 })
             {
                 if (acm != null && acm.IsOpen)
                     acm.Close();

@@ -739,14 +739,14 @@ namespace ElveZo
 
                 // Suggestion callbacks are disabled while the boxes are filled, so setting Text
                 // does not fire lookups. They are re-enabled after filling.
-                if (_acmBingSuggestion1 != null)
-                    _acmBingSuggestion1.callFunction = 0;
-                if (_acmBingSuggestion2 != null)
-                    _acmBingSuggestion2.callFunction = 0;
-                if (_acmBingSuggestion3 != null)
-                    _acmBingSuggestion3.callFunction = 0;
-                if (_acmBingSuggestion4 != null)
-                    _acmBingSuggestion4.callFunction = 0;
+                if (_searchAutoComplete1 != null)
+                    _searchAutoComplete1.callFunction = 0;
+                if (_searchAutoComplete2 != null)
+                    _searchAutoComplete2.callFunction = 0;
+                if (_searchAutoComplete3 != null)
+                    _searchAutoComplete3.callFunction = 0;
+                if (_searchAutoComplete4 != null)
+                    _searchAutoComplete4.callFunction = 0;
 
                 if (item.Name.CompareTo("RecentSearchItems") == 0)
                 {
@@ -766,26 +766,26 @@ namespace ElveZo
                     else
                     {
                         txtBoxSearch2.Text = "";
-                        if (_acmBingSuggestion1 != null)
-                            _acmBingSuggestion1.callFunction = 1;
+                        if (_searchAutoComplete1 != null)
+                            _searchAutoComplete1.callFunction = 1;
                     }
                     // Box 1 is cleared first and then set, so a change event fires even if the
-                    // text is the same. _acmBingSuggestion1 is dereferenced here without the null
+                    // text is the same. _searchAutoComplete1 is dereferenced here without the null
                     // check used around it.
                     txtBoxSearch1.Text = "";
-                    _acmBingSuggestion1._callFillResult = true;
+                    _searchAutoComplete1._callFillResult = true;
                     txtBoxSearch1.Text = (String)valuesSplit[0].ToString();
                     txtBoxSearch3.Text = (String)valuesSplit[2].ToString();
                     txtBoxSearch4.Text = (String)valuesSplit[3].ToString();
 
-                    if (_acmBingSuggestion1 != null)
-                        _acmBingSuggestion1.callFunction = 1;
-                    if (_acmBingSuggestion2 != null)
-                        _acmBingSuggestion2.callFunction = 1;
-                    if (_acmBingSuggestion3 != null)
-                        _acmBingSuggestion3.callFunction = 1;
-                    if (_acmBingSuggestion4 != null)
-                        _acmBingSuggestion4.callFunction = 1;
+                    if (_searchAutoComplete1 != null)
+                        _searchAutoComplete1.callFunction = 1;
+                    if (_searchAutoComplete2 != null)
+                        _searchAutoComplete2.callFunction = 1;
+                    if (_searchAutoComplete3 != null)
+                        _searchAutoComplete3.callFunction = 1;
+                    if (_searchAutoComplete4 != null)
+                        _searchAutoComplete4.callFunction = 1;
 
                     // In thesaurus mode the search is left to the suggestion callback instead of
                     // running here.
@@ -812,21 +812,21 @@ namespace ElveZo
                     else
                     {
                         txtBoxSearch2.Text = "";
-                        if (_acmBingSuggestion1 != null)
-                            _acmBingSuggestion1.callFunction = 1;
+                        if (_searchAutoComplete1 != null)
+                            _searchAutoComplete1.callFunction = 1;
                     }
 
-                    _acmBingSuggestion1._callFillResult = true;
+                    _searchAutoComplete1._callFillResult = true;
                     txtBoxSearch1.Text = (String)valuesSplit[0].ToString();
 
-                    if (_acmBingSuggestion1 != null)
-                        _acmBingSuggestion1.callFunction = 1;
-                    if (_acmBingSuggestion2 != null)
-                        _acmBingSuggestion2.callFunction = 1;
-                    if (_acmBingSuggestion3 != null)
-                        _acmBingSuggestion3.callFunction = 1;
-                    if (_acmBingSuggestion4 != null)
-                        _acmBingSuggestion4.callFunction = 1;
+                    if (_searchAutoComplete1 != null)
+                        _searchAutoComplete1.callFunction = 1;
+                    if (_searchAutoComplete2 != null)
+                        _searchAutoComplete2.callFunction = 1;
+                    if (_searchAutoComplete3 != null)
+                        _searchAutoComplete3.callFunction = 1;
+                    if (_searchAutoComplete4 != null)
+                        _searchAutoComplete4.callFunction = 1;
 
                     if (chkThesaurus.IsChecked == false)
                         FillResults(false);

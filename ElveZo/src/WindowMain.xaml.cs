@@ -445,11 +445,11 @@ namespace ElveZo
         public bool isRootClicked = false;
         public List<string> _CatID_List = new List<string>();
 
-        public AutoCompleteManager _acmBingSuggestion1;
-        public AutoCompleteManager _acmBingSuggestion2;
-        public AutoCompleteManager _acmBingSuggestion3;
-        public AutoCompleteManager _acmBingSuggestion4;
-        public SearchBoxSuggestionProvider _BingSuggestion1;
+        public AutoCompleteManager _searchAutoComplete1;
+        public AutoCompleteManager _searchAutoComplete2;
+        public AutoCompleteManager _searchAutoComplete3;
+        public AutoCompleteManager _searchAutoComplete4;
+        public SearchBoxSuggestionProvider _searchSuggestionProvider1;
 
         /// <summary>
         /// The context menu of the results grid header (columns, snapshots, fonts).

@@ -134,7 +134,7 @@ namespace ElveZo
             // step.
             if (WindowMain.self.chkThesaurus.IsChecked == true)
             {
-                WindowMain.self._BingSuggestion1.initXMLDocument();
+                WindowMain.self._searchSuggestionProvider1.initXMLDocument();
             }
             ReWriteUserXML();
             this.Close();
