@@ -616,8 +616,6 @@ namespace ElveZo.Chunks.Writers
             {
                 string ID = frame.ID;
 
-                string id_30 = ID;
-
                 if (framesV4[ID] is AHD.ID3.Frames.TextFrame)
                 {
                     if ((ID.CompareTo("TIT2") == 0)
@@ -625,7 +623,7 @@ namespace ElveZo.Chunks.Writers
                         || (ID.CompareTo("TALB") == 0)
                         || (ID.CompareTo("TCON") == 0))
                     {
-                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id_30, framesV4[ID].Name);
+                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(ID, framesV4[ID].Name);
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
@@ -638,31 +636,31 @@ namespace ElveZo.Chunks.Writers
                     }
                     else if (ID.CompareTo("TRCK") == 0)
                     {
-                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id_30, framesV4[ID].Name);
+                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(ID, framesV4[ID].Name);
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
                     else if (ID.CompareTo("POPM") == 0)
                     {
-                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id_30, framesV4[ID].Name);
+                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(ID, framesV4[ID].Name);
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
                     else if (ID.CompareTo("TIT3") == 0)
                     {
-                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id_30, framesV4[ID].Name);
+                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(ID, framesV4[ID].Name);
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
                     else if (ID.CompareTo("TPUB") == 0)
                     {
-                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id_30, framesV4[ID].Name);
+                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(ID, framesV4[ID].Name);
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
                     else if (ID.CompareTo("TCOM") == 0)
                     {
-                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id_30, framesV4[ID].Name);
+                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(ID, framesV4[ID].Name);
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
@@ -688,7 +686,7 @@ namespace ElveZo.Chunks.Writers
                     // pictures are dropped.
                     if (pFrame.PictureType == AHD.ID3.Types.ID3FrameConsts.PictureTypes[3])
                     {
-                        AHD.ID3.Frames.AttachedPictureFrame aFrame = new AHD.ID3.Frames.AttachedPictureFrame(id_30, framesV4[ID].Name);
+                        AHD.ID3.Frames.AttachedPictureFrame aFrame = new AHD.ID3.Frames.AttachedPictureFrame(ID, framesV4[ID].Name);
 
                         aFrame.MIME = pFrame.MIME;
                         aFrame.PictureData = pFrame.PictureData;
@@ -705,7 +703,7 @@ namespace ElveZo.Chunks.Writers
                 {
                     // http://id3.org/id3v2.4.0-frames (4.11.   Comments)
 
-                    AHD.ID3.Frames.CommentsFrame cFrame = new AHD.ID3.Frames.CommentsFrame(id_30, framesV4[ID].Name);
+                    AHD.ID3.Frames.CommentsFrame cFrame = new AHD.ID3.Frames.CommentsFrame(ID, framesV4[ID].Name);
 
                     cFrame.Text = ((AHD.ID3.Frames.CommentsFrame)frame).Text;
 
