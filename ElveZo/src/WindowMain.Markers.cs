@@ -872,7 +872,7 @@ namespace ElveZo
                 // channels gives 48000 frames.
                 start = start / chans;
                 end = end / chans;
-                long haba = end - start;
+                long visibleFrames = end - start;
                 int pointNum = pointNumber;
                 double dActualWidth = self.waveformTimeline.ActualWidth - 1;
                 List<LoopMarker> lstLoopRegion = new List<LoopMarker>();
@@ -901,9 +901,9 @@ namespace ElveZo
                     double playCount = cs.PlayCount;
                     double loopLength = cs.LoopLength;
                     // Region length and loop length are scaled to pixels over the visible span,
-                    // haba.
-                    double val2 = (sampleCount / haba) * dActualWidth;
-                    loopLength = (loopLength / haba) * dActualWidth;
+                    // visibleFrames.
+                    double val2 = (sampleCount / visibleFrames) * dActualWidth;
+                    loopLength = (loopLength / visibleFrames) * dActualWidth;
 
                     string label = cs.Text;
 
@@ -931,7 +931,7 @@ namespace ElveZo
                         }
                     }
 
-                    double val2Pos = (((double)samplePos - start) / haba) * dActualWidth;
+                    double val2Pos = (((double)samplePos - start) / visibleFrames) * dActualWidth;
 
                     // A cue with no length on screen is a plain marker. A cue with a length
                     // becomes an IN/OUT pair.
