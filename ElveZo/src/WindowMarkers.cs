@@ -304,7 +304,7 @@ namespace ElveZo
         /// Sets a marker's tooltip to the full name from column 2 and its label to a name shortened
         /// with "..." so it fits the room up to the next marker. While editing, bedited is true and
         /// the cell holds a TextBox; otherwise it holds a TextBlock. Returns the neighbour row
-        /// index found by GetBetweenDistance2, or -1 when bedited is true.
+        /// index found by GetBetweenDistanceToNearest, or -1 when bedited is true.
         /// </summary>
         private int changeMarkerName(UIElement marker, int idx, int col, bool bedited)
         {
@@ -340,10 +340,10 @@ namespace ElveZo
                 strNameIndent = MeasureString(cueMarker, strNameTag);
                 cueMarker.SetToolTip(strNameTag);
                 if (bedited)
-                    betweenDistance = GetBetweenDistance1(cueMarker.identifier, idx);
+                    betweenDistance = GetBetweenDistanceInGrid(cueMarker.identifier, idx);
                 else
                 {
-                    prevResult = GetBetweenDistance2(cueMarker.identifier, idx);
+                    prevResult = GetBetweenDistanceToNearest(cueMarker.identifier, idx);
                     betweenDistance = prevResult[0];
                     prevIdx = (int)prevResult[1];
                 }
@@ -368,10 +368,10 @@ namespace ElveZo
                 strNameIndent = MeasureString(rgnMarker, strNameTag);
                 rgnMarker.SetToolTip(strNameTag);
                 if (bedited)
-                    betweenDistance = GetBetweenDistance1(rgnMarker.identifier, idx);
+                    betweenDistance = GetBetweenDistanceInGrid(rgnMarker.identifier, idx);
                 else
                 {
-                    prevResult = GetBetweenDistance2(rgnMarker.identifier, idx);
+                    prevResult = GetBetweenDistanceToNearest(rgnMarker.identifier, idx);
                     betweenDistance = prevResult[0];
                     prevIdx = (int)prevResult[1];
                 }
@@ -394,11 +394,11 @@ namespace ElveZo
                 loopMarker.SetToolTip(strNameTag);
                 if (bedited)
                 {
-                    betweenDistance = GetBetweenDistance1(loopMarker.identifier, idx);
+                    betweenDistance = GetBetweenDistanceInGrid(loopMarker.identifier, idx);
                 }
                 else
                 {
-                    prevResult = GetBetweenDistance2(loopMarker.identifier, idx);
+                    prevResult = GetBetweenDistanceToNearest(loopMarker.identifier, idx);
                     betweenDistance = prevResult[0];
                     prevIdx = (int)prevResult[1];
                 }
@@ -1574,7 +1574,7 @@ namespace ElveZo
                 {
                     text = GetMarkerContent1(cueMarker.identifier);
                     wid = MeasureString(cueMarker, text);
-                    dist = GetBetweenDistance1(cueMarker.identifier, idx);
+                    dist = GetBetweenDistanceInGrid(cueMarker.identifier, idx);
                     if (wid > dist)
                     {
                         ratio = wid / text.Length;
@@ -1593,7 +1593,7 @@ namespace ElveZo
                     {
                         text = GetMarkerContent1(rgnMarker.identifier);
                         wid = MeasureString(rgnMarker, text);
-                        dist = GetBetweenDistance1(rgnMarker.identifier, idx);
+                        dist = GetBetweenDistanceInGrid(rgnMarker.identifier, idx);
                         if (wid > dist)
                         {
                             ratio = wid / text.Length;
@@ -1613,7 +1613,7 @@ namespace ElveZo
                     {
                         text = GetMarkerContent1(loopMarker.identifier);
                         wid = MeasureString(loopMarker, text);
-                        dist = GetBetweenDistance1(loopMarker.identifier, idx);
+                        dist = GetBetweenDistanceInGrid(loopMarker.identifier, idx);
                         if (wid > dist)
                         {
                             ratio = wid / text.Length;
@@ -1711,7 +1711,7 @@ namespace ElveZo
         /// Like GetBetweenDistance, but reads row idx and the row after it from the grid cells. The
         /// last row is measured up to the right edge of the timeline.
         /// </summary>
-        private double GetBetweenDistance1(int identifier, int idx)
+        private double GetBetweenDistanceInGrid(int identifier, int idx)
         {
             double distance = 0;
             double startPos = 0;
@@ -1810,11 +1810,11 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Like GetBetweenDistance1, but the neighbour is the nearest row at or after the start
+        /// Like GetBetweenDistanceInGrid, but the neighbour is the nearest row at or after the start
         /// from any row, not just the next one. Returns [distance, index of the row before that
         /// neighbour]; the index is -1 when nothing closer than the full width was found.
         /// </summary>
-        private List<double> GetBetweenDistance2(int identifier, int idx)
+        private List<double> GetBetweenDistanceToNearest(int identifier, int idx)
         {
             double distance = 0;
             double startPos = 0;
