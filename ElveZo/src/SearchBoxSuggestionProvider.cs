@@ -361,7 +361,7 @@ namespace ElveZo
                 // The match ignores case against every <v>. Each match gives the id attribute of
                 // its parent <WL>, and a <WL> without an id throws here.
                 var neighbourIdsUser = from seg in xUserdoc.Descendants("v")
-                                       where (seg.Value.ToString().ToUpper() == typedString.ToUpper())
+                                       where (seg.Value.ToUpper() == typedString.ToUpper())
                                        select seg.Parent.Attribute("id").Value.ToString();
 
 
@@ -456,7 +456,7 @@ namespace ElveZo
             {
 
                 var neighbourIds = from seg in xdoc.Descendants("v")
-                                   where (seg.Value.ToString().ToUpper() == typedString.ToUpper())
+                                   where (seg.Value.ToUpper() == typedString.ToUpper())
                                    select seg.Parent.Attribute("id").Value.ToString();
 
                 // As with the user list, this match uses whole ids split on commas. Only the first

@@ -142,8 +142,8 @@ namespace ElveZo
                         break;
                 }
 
-                sPre = WindowMain.self.txtBoxPre.Text.ToString() + separatorPre;
-                sPost = separatorPost + WindowMain.self.txtBoxPost.Text.ToString();
+                sPre = WindowMain.self.txtBoxPre.Text + separatorPre;
+                sPost = separatorPost + WindowMain.self.txtBoxPost.Text;
 
                 // A prefix box left empty still leaves its separator behind, giving one character.
                 // That lone separator is dropped, for example "" + "_" becomes "". A one-character

@@ -94,7 +94,7 @@ namespace ElveZo
                 TreeViewItem item = Parent as TreeViewItem;
                 item.Items.Remove(this);
                 ptH.BuildPeekTreeHistoryItems(false);
-                String sTempFileName = System.IO.Path.GetFileNameWithoutExtension(sKey).ToString();
+                String sTempFileName = System.IO.Path.GetFileNameWithoutExtension(sKey);
                 // The length check must pass before Substring(0, 5) runs. A name of exactly
                 // "PERF-" (length 5) is kept on disk.
                 if (sTempFileName.Length > 5 && sTempFileName.Substring(0, 5).Equals("PERF-"))

@@ -654,7 +654,7 @@ namespace ElveZo {
                                             var tbValue = columnValue.Content as TextBox;
                                             if ( tbValue != null ) {
                                                 _autoCompleteManager = new AutoCompleteManager( tbValue, true );
-                                                DetailsBoxSuggestionProvider dbProvider = new DetailsBoxSuggestionProvider( tbField.Text.ToString() );
+                                                DetailsBoxSuggestionProvider dbProvider = new DetailsBoxSuggestionProvider( tbField.Text );
                                                 dbProvider.SetPossibleValuesFromDB();
                                                 _autoCompleteManager.DataProvider = dbProvider;
                                                 _autoCompleteManager.Asynchronous = true;

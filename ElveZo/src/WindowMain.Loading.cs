@@ -76,20 +76,20 @@ namespace ElveZo
 			SetProgramControls();
 
 			splash.lblStatus.Content = "Initializing: Loading Settings...";
-			_searchAutoComplete1 = new AutoCompleteManager(txtBoxSearch1, (bool)false);
+			_searchAutoComplete1 = new AutoCompleteManager(txtBoxSearch1, false);
 			_searchSuggestionProvider1 = new SearchBoxSuggestionProvider(settings, 1);
 			_searchAutoComplete1.DataProvider = _searchSuggestionProvider1;
 			_searchAutoComplete1.Asynchronous = true;
 
-			_searchAutoComplete2 = new AutoCompleteManager(txtBoxSearch2, (bool)false);
+			_searchAutoComplete2 = new AutoCompleteManager(txtBoxSearch2, false);
 			_searchAutoComplete2.DataProvider = new SearchBoxSuggestionProvider(settings, 2);
 			_searchAutoComplete2.Asynchronous = true;
 
-			_searchAutoComplete3 = new AutoCompleteManager((TextBox)txtBoxSearch3, (TextBox)null);
+			_searchAutoComplete3 = new AutoCompleteManager(txtBoxSearch3, (TextBox)null);
 			_searchAutoComplete3.DataProvider = new SearchBoxSuggestionProvider(settings, 3);
 			_searchAutoComplete3.Asynchronous = true;
 
-			_searchAutoComplete4 = new AutoCompleteManager((TextBox)txtBoxSearch4, (TextBox)null);
+			_searchAutoComplete4 = new AutoCompleteManager(txtBoxSearch4, (TextBox)null);
 			_searchAutoComplete4.DataProvider = new SearchBoxSuggestionProvider(settings, 4);
 			_searchAutoComplete4.Asynchronous = true;
 			
