@@ -45,38 +45,38 @@ namespace ElveZo
             // always opens at Show All.
             cxMenuResults.SizeChanged += new SizeChangedEventHandler(Contextmenu_SizeChanged);
             cxMenuResults.Loaded += new RoutedEventHandler(Contextmenu_Loaded);
-            System.Windows.Controls.MenuItem menuItemF = new System.Windows.Controls.MenuItem();
-            menuItemF.Header = "  Show All";
-            menuItemF.IsCheckable = false;
-            cxMenuResults.Items.Add(menuItemF);
-            menuItemF.Click += new RoutedEventHandler(dataGridResultsShowAll_Click);
-            System.Windows.Controls.MenuItem menuItemZero = new System.Windows.Controls.MenuItem();
-            menuItemZero.Header = "  Reset to Defaults";
-            menuItemZero.IsCheckable = false;
-            cxMenuResults.Items.Add(menuItemZero);
-            menuItemZero.Click += new RoutedEventHandler(dataGridResultsRestoreDefaults_Click);
-            System.Windows.Controls.MenuItem menuItemR = new System.Windows.Controls.MenuItem();
-            menuItemR.Style = null;
-            menuItemR.ItemContainerStyle = menuItemZero.ItemContainerStyle;
+            System.Windows.Controls.MenuItem menuItemShowAll = new System.Windows.Controls.MenuItem();
+            menuItemShowAll.Header = "  Show All";
+            menuItemShowAll.IsCheckable = false;
+            cxMenuResults.Items.Add(menuItemShowAll);
+            menuItemShowAll.Click += new RoutedEventHandler(dataGridResultsShowAll_Click);
+            System.Windows.Controls.MenuItem menuItemResetDefaults = new System.Windows.Controls.MenuItem();
+            menuItemResetDefaults.Header = "  Reset to Defaults";
+            menuItemResetDefaults.IsCheckable = false;
+            cxMenuResults.Items.Add(menuItemResetDefaults);
+            menuItemResetDefaults.Click += new RoutedEventHandler(dataGridResultsRestoreDefaults_Click);
+            System.Windows.Controls.MenuItem menuItemSnapshots = new System.Windows.Controls.MenuItem();
+            menuItemSnapshots.Style = null;
+            menuItemSnapshots.ItemContainerStyle = menuItemResetDefaults.ItemContainerStyle;
             // The free edition gets no recall items and no separator. The Store Snapshot items
             // below are still added.
             if (!IsFreeEdition)
             {
                 System.Windows.Controls.MenuItem menuItemS1 = new System.Windows.Controls.MenuItem();
                 menuItemS1.Header = "  Snapshot 1";
-                menuItemR.Items.Add(menuItemS1);
+                menuItemSnapshots.Items.Add(menuItemS1);
                 menuItemS1.Click += new RoutedEventHandler(dataGridRecallSnapshot1_Click);
                 System.Windows.Controls.MenuItem menuItemS2 = new System.Windows.Controls.MenuItem();
                 menuItemS2.Header = "  Snapshot 2";
-                menuItemR.Items.Add(menuItemS2);
+                menuItemSnapshots.Items.Add(menuItemS2);
                 menuItemS2.Click += new RoutedEventHandler(dataGridRecallSnapshot2_Click);
                 System.Windows.Controls.MenuItem menuItemS3 = new System.Windows.Controls.MenuItem();
                 menuItemS3.Header = "  Snapshot 3";
-                menuItemR.Items.Add(menuItemS3);
+                menuItemSnapshots.Items.Add(menuItemS3);
                 menuItemS3.Click += new RoutedEventHandler(dataGridRecallSnapshot3_Click);
                 System.Windows.Controls.MenuItem menuItemS4 = new System.Windows.Controls.MenuItem();
                 menuItemS4.Header = "  Snapshot 4";
-                menuItemR.Items.Add(menuItemS4);
+                menuItemSnapshots.Items.Add(menuItemS4);
                 menuItemS4.Click += new RoutedEventHandler(dataGridRecallSnapshot4_Click);
 
                 #region Highlight saved snapshot if it exists
@@ -100,39 +100,39 @@ namespace ElveZo
                 }
                 #endregion
 
-                menuItemR.Items.Add(new System.Windows.Controls.Separator());
+                menuItemSnapshots.Items.Add(new System.Windows.Controls.Separator());
             }
             System.Windows.Controls.MenuItem menuItemSS1 = new System.Windows.Controls.MenuItem();
             menuItemSS1.Header = "  Store Snapshot 1";
-            menuItemR.Items.Add(menuItemSS1);
+            menuItemSnapshots.Items.Add(menuItemSS1);
             menuItemSS1.Click += new RoutedEventHandler(dataGridStoreSnapshot1_Click);
             System.Windows.Controls.MenuItem menuItemSS2 = new System.Windows.Controls.MenuItem();
             menuItemSS2.Header = "  Store Snapshot 2";
-            menuItemR.Items.Add(menuItemSS2);
+            menuItemSnapshots.Items.Add(menuItemSS2);
             menuItemSS2.Click += new RoutedEventHandler(dataGridStoreSnapshot2_Click);
             System.Windows.Controls.MenuItem menuItemSS3 = new System.Windows.Controls.MenuItem();
             menuItemSS3.Header = "  Store Snapshot 3";
-            menuItemR.Items.Add(menuItemSS3);
+            menuItemSnapshots.Items.Add(menuItemSS3);
             menuItemSS3.Click += new RoutedEventHandler(dataGridStoreSnapshot3_Click);
             System.Windows.Controls.MenuItem menuItemSS4 = new System.Windows.Controls.MenuItem();
             menuItemSS4.Header = "  Store Snapshot 4";
-            menuItemR.Items.Add(menuItemSS4);
+            menuItemSnapshots.Items.Add(menuItemSS4);
             menuItemSS4.Click += new RoutedEventHandler(dataGridStoreSnapshot4_Click);
 
-            menuItemR.Header = "  SnapShots";
-            cxMenuResults.Items.Add(menuItemR);
+            menuItemSnapshots.Header = "  SnapShots";
+            cxMenuResults.Items.Add(menuItemSnapshots);
 
-            System.Windows.Controls.MenuItem menuItemY1 = CreateFontSizeMenuItem(settings.nFontSizeIndex);
-            // menuItemR.Style was set to null above, so this clears the style on the font menu as
+            System.Windows.Controls.MenuItem menuItemFontSize = CreateFontSizeMenuItem(settings.nFontSizeIndex);
+            // menuItemSnapshots.Style was set to null above, so this clears the style on the font menu as
             // well.
-            menuItemY1.Style = menuItemR.Style; ;
-            cxMenuResults.Items.Add(menuItemY1);
-            System.Windows.Controls.MenuItem menuItemF1 = CreateFontNameMenuItem(settings.nFontNameIndex);
-            menuItemF1.Style = menuItemY1.Style;
+            menuItemFontSize.Style = menuItemSnapshots.Style; ;
+            cxMenuResults.Items.Add(menuItemFontSize);
+            System.Windows.Controls.MenuItem menuItemFontName = CreateFontNameMenuItem(settings.nFontNameIndex);
+            menuItemFontName.Style = menuItemFontSize.Style;
             // Index 0 is the font name submenu and index 1 is a separator, so the sizes start at
             // index 2. GridFontSize_Changed relies on this layout.
-            menuItemY1.Items.Insert(0, menuItemF1);
-            menuItemY1.Items.Insert(1, new System.Windows.Controls.Separator());
+            menuItemFontSize.Items.Insert(0, menuItemFontName);
+            menuItemFontSize.Items.Insert(1, new System.Windows.Controls.Separator());
 
 
             #region check the items for the results menu
@@ -166,11 +166,11 @@ namespace ElveZo
                     {
                         if (dr1.Key.CompareTo(s1) == 0)
                         {
-                            System.Windows.Controls.MenuItem menuItemY2 = new System.Windows.Controls.MenuItem();
-                            menuItemY2.Header = PimpMyDBField(Convert.ToString(dr2.Title));
+                            System.Windows.Controls.MenuItem menuItemColumn = new System.Windows.Controls.MenuItem();
+                            menuItemColumn.Header = PimpMyDBField(Convert.ToString(dr2.Title));
                             // The menu check mark follows the saved visibility even for columns
                             // that the rules below hide.
-                            menuItemY2.IsChecked = (dr1.Value.Visilibity) ? true : false;
+                            menuItemColumn.IsChecked = (dr1.Value.Visilibity) ? true : false;
                             dr2.Visible = (!dr1.Value.Visilibity || (dr1.Key.CompareTo("hide_me") == 0 && dr1.Key.CompareTo("is_edited") == 0)) ? false : true;
                             if (dr1.Value.DisplayWidth != -1)
                             {
@@ -209,14 +209,14 @@ namespace ElveZo
                                 {
                                     // The three-space indent is part of the header. The Checked
                                     // and Unchecked handlers strip it again before the key lookup.
-                                    menuItemY2.Header = "   " + menuItemY2.Header?.ToString();
-                                    menuItemY2.Click += new RoutedEventHandler(dataGridResultsMenuItem_Click);
-                                    menuItemY2.Checked += new RoutedEventHandler(dataGridResultsMenuItem_Checked);
-                                    menuItemY2.Unchecked += new RoutedEventHandler(dataGridResultsMenuItem_Unchecked);
+                                    menuItemColumn.Header = "   " + menuItemColumn.Header?.ToString();
+                                    menuItemColumn.Click += new RoutedEventHandler(dataGridResultsMenuItem_Click);
+                                    menuItemColumn.Checked += new RoutedEventHandler(dataGridResultsMenuItem_Checked);
+                                    menuItemColumn.Unchecked += new RoutedEventHandler(dataGridResultsMenuItem_Unchecked);
                                     // The menu stays open so several columns can be toggled in one
                                     // visit.
-                                    menuItemY2.StaysOpenOnClick = true;
-                                    tempMenuItems.Add(menuItemY2);
+                                    menuItemColumn.StaysOpenOnClick = true;
+                                    tempMenuItems.Add(menuItemColumn);
                                     break;
                                 }
                             }
@@ -339,8 +339,8 @@ namespace ElveZo
         /// </summary>
         private System.Windows.Controls.MenuItem CreateFontSizeMenuItem(int selIndex)
         {
-            System.Windows.Controls.MenuItem menuItemY1 = new System.Windows.Controls.MenuItem();
-            menuItemY1.Header = "   Font Size/Style";
+            System.Windows.Controls.MenuItem menuItemFontSize = new System.Windows.Controls.MenuItem();
+            menuItemFontSize.Header = "   Font Size/Style";
 
             System.Windows.Controls.MenuItem menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Header = "  10 pt";
@@ -354,7 +354,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
             menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Header = "  11 pt";
@@ -366,7 +366,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
             menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Header = "  12 pt";
@@ -378,7 +378,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
             menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Header = "  14 pt";
@@ -390,7 +390,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
 
             menuItemY = new System.Windows.Controls.MenuItem();
@@ -403,7 +403,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
             menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Tag = 5;
@@ -415,7 +415,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
             menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Header = "  20 pt";
@@ -427,7 +427,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
             menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Header = "  22 pt";
@@ -439,7 +439,7 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
             menuItemY = new System.Windows.Controls.MenuItem();
             menuItemY.Header = "  24 pt";
@@ -451,9 +451,9 @@ namespace ElveZo
             {
                 menuItemY.IsChecked = true;
             }
-            menuItemY1.Items.Add(menuItemY);
+            menuItemFontSize.Items.Add(menuItemY);
 
-            return menuItemY1;
+            return menuItemFontSize;
         }
         /// <summary>
         /// Resets the menu scroll to the top after it loads.
@@ -689,17 +689,17 @@ namespace ElveZo
         public void checkVisibleColumnsOnHeaderClick()
         {
             cxMenuResults.Items.Clear();
-            System.Windows.Controls.MenuItem menuItemF = new System.Windows.Controls.MenuItem();
-            menuItemF.Header = "  Show All";
-            menuItemF.IsCheckable = false;
-            cxMenuResults.Items.Add(menuItemF);
-            menuItemF.Click += new RoutedEventHandler(dataGridResultsShowAll_Click);
+            System.Windows.Controls.MenuItem menuItemShowAll = new System.Windows.Controls.MenuItem();
+            menuItemShowAll.Header = "  Show All";
+            menuItemShowAll.IsCheckable = false;
+            cxMenuResults.Items.Add(menuItemShowAll);
+            menuItemShowAll.Click += new RoutedEventHandler(dataGridResultsShowAll_Click);
 
-            System.Windows.Controls.MenuItem menuItemR = new System.Windows.Controls.MenuItem();
-            menuItemR.Header = "  Reset to Defaults";
-            menuItemR.IsCheckable = false;
-            cxMenuResults.Items.Add(menuItemR);
-            menuItemR.Click += new RoutedEventHandler(dataGridResultsRestoreDefaults_Click);
+            System.Windows.Controls.MenuItem menuItemSnapshots = new System.Windows.Controls.MenuItem();
+            menuItemSnapshots.Header = "  Reset to Defaults";
+            menuItemSnapshots.IsCheckable = false;
+            cxMenuResults.Items.Add(menuItemSnapshots);
+            menuItemSnapshots.Click += new RoutedEventHandler(dataGridResultsRestoreDefaults_Click);
 
             System.Windows.Controls.MenuItem menuItemZ = new System.Windows.Controls.MenuItem();
             menuItemZ.Style = null;
@@ -768,16 +768,16 @@ namespace ElveZo
                     healthyString = healthyString.Replace(" ", "_");
                     if (c.Key.CompareTo(healthyString) == 0)
                     {
-                        System.Windows.Controls.MenuItem menuItemY2 = new System.Windows.Controls.MenuItem();
-                        menuItemY2.Header = PimpMyDBField(Convert.ToString(c2.Title));
-                        menuItemY2.IsChecked = true;
+                        System.Windows.Controls.MenuItem menuItemColumn = new System.Windows.Controls.MenuItem();
+                        menuItemColumn.Header = PimpMyDBField(Convert.ToString(c2.Title));
+                        menuItemColumn.IsChecked = true;
                         if (c.Value.DisplayWidth != -1)
                         {
                             c2.Width = c.Value.DisplayWidth;
                         }
                         if (c.Value.Visilibity == false)
                         {
-                            menuItemY2.IsChecked = false;
+                            menuItemColumn.IsChecked = false;
                             c2.Visible = false;
                         }
                         else
@@ -792,12 +792,12 @@ namespace ElveZo
                         {
                             if (c.Key.CompareTo("group") != 0 || IsLite == false)
                             {
-                                menuItemY2.Header = "   " + menuItemY2.Header?.ToString();
-                                menuItemY2.StaysOpenOnClick = true;
-                                menuItemY2.Click += new RoutedEventHandler(dataGridResultsMenuItem_Click);
-                                menuItemY2.Checked += new RoutedEventHandler(dataGridResultsMenuItem_Checked);
-                                menuItemY2.Unchecked += new RoutedEventHandler(dataGridResultsMenuItem_Unchecked);
-                                cxMenuResults.Items.Add(menuItemY2);
+                                menuItemColumn.Header = "   " + menuItemColumn.Header?.ToString();
+                                menuItemColumn.StaysOpenOnClick = true;
+                                menuItemColumn.Click += new RoutedEventHandler(dataGridResultsMenuItem_Click);
+                                menuItemColumn.Checked += new RoutedEventHandler(dataGridResultsMenuItem_Checked);
+                                menuItemColumn.Unchecked += new RoutedEventHandler(dataGridResultsMenuItem_Unchecked);
+                                cxMenuResults.Items.Add(menuItemColumn);
                             }
                         }
                     }
