@@ -377,9 +377,9 @@ namespace ElveZo
         private void rulesPanel_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // Reset the field
+			m_bDown = false;
 			if (m_clsRealDragSource != null)
 			{
-				m_bDown = false;
 				m_bDragging = false;
                 m_clsRealDragSource.ReleaseMouseCapture();
 			}
