@@ -143,8 +143,9 @@ namespace ElveZo.ElveZoCubeDataTableAdapters {
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Design.TypedDataSetGenerator", "4.0.0.0")]
         private void InitConnection() {
             this._connection = new global::System.Data.Odbc.OdbcConnection();
-            this._connection.ConnectionString = "Driver={cubeSQL ODBC};database=test.db;server=localhost;includeviews=Yes;uid=admin;" +
-                "pwd=admin";
+            // The account is the server login that the user gives in the server options.
+            this._connection.ConnectionString = new global::System.Data.Odbc.OdbcConnectionStringBuilder("Driver={cubeSQL ODBC};database=test.db;server=localhost;includeviews=Yes") {
+                ["uid"] = global::ElveZo.WindowMain.settings.strServerUser, ["pwd"] = global::ElveZo.WindowMain.settings.strServerPass }.ConnectionString;
         }
 
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
