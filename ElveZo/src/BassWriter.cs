@@ -88,7 +88,10 @@ namespace ElveZo
 					}), Array.Empty<object>());
 					this.writerWorker.ReportProgress(0);
 				}
-				catch { }
+				catch (Exception ex)
+				{
+					WindowMain.self.SetMark("Can NOT copy: " + Path.GetFileName(writerData.OutputPath) + " (" + ex.Message + ")");
+				}
 				return;
 			}
 			else
