@@ -266,6 +266,13 @@ namespace ElveZo
 					try
 					{
 						File.Copy(encoder.OutputFile, writerData.OutputPath, true);
+					}
+					catch (Exception ex)
+					{
+						WindowMain.self.SetMark("Can NOT copy: " + Path.GetFileName(writerData.OutputPath) + " (" + ex.Message + ")");
+					}
+					try
+					{
 						File.Delete(encoder.OutputFile);
 					}
 					catch (Exception)
