@@ -57,6 +57,21 @@ public class SettingsTests : IDisposable
         Assert.Equal(new[] { "c.wav", "b.wav" }, back.HistoryItems.Values.Select(x => x.sFilename));
         Assert.Equal("door\t\t\t", back.RecentSearches[search.Key].Values);
     }
+
+    [Fact]
+    public void IxmlDeleteKeyRemovesTheKeyUnderTheRoot()
+    {
+        foreach (string bext in new[] { "", "<BEXT><BWF_DESCRIPTION>Rain</BWF_DESCRIPTION></BEXT>" })
+        {
+            var xml = new iXML();
+            xml.loadFromMemory(System.Text.Encoding.UTF8.GetBytes("<BWFXML><NOTE>take 2</NOTE>" + bext + "</BWFXML>"));
+
+            xml.DeleteKey("NOTE");
+
+            Assert.False(xml.KeyExists("NOTE"));
+            Assert.Equal(bext.Length > 0 ? "Rain" : "", xml.GetValue("BWF_DESCRIPTION", "BWFXML/BEXT"));
+        }
+    }
 }
 
 public class LicenseAndEncryptionTests : IDisposable

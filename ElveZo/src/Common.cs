@@ -264,7 +264,7 @@ namespace ElveZo
         {
             if (KeyExists(strKey))
             {
-                XmlNode node = xmlDoc.SelectSingleNode(sBWFNode);
+                XmlNode node = xmlDoc.SelectSingleNode(sBWFXMLNode);
                 foreach (XmlNode subNode in node)
                 {
                     if (subNode.Name == strKey)
