@@ -59,6 +59,24 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void NewKeyIsAddedWhenAppSettingsIsEmptyOrStartsWithAComment()
+    {
+        foreach (string settings in new[] { "<appSettings />", "<appSettings><!-- saved --><add key=\"a\" value=\"1\" /></appSettings>" })
+        {
+            string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".config");
+            File.WriteAllText(path, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration>" + settings + "</configuration>");
+            var cfg = new SetReader();
+            cfg.loadFromConfig(path);
+
+            cfg.UpdateKey("ElveZo.strTransferPath", @"D:\xfer");
+
+            var back = new SetReader();
+            back.loadFromConfig(path);
+            Assert.Equal(@"D:\xfer", back.GetValue("ElveZo.strTransferPath"));
+        }
+    }
+
+    [Fact]
     public void IxmlDeleteKeyRemovesTheKeyUnderTheRoot()
     {
         foreach (string bext in new[] { "", "<BEXT><BWF_DESCRIPTION>Rain</BWF_DESCRIPTION></BEXT>" })

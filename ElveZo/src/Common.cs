@@ -553,12 +553,9 @@ namespace ElveZo
 
             if (xndoc != null)
             {
-                // The new entry is cloned from the first child so it keeps that child's shape.
-                // This requires the first child to be an element with both key and value
-                // attributes.
-                XmlNode newChild = xndoc.FirstChild.Clone();
-                newChild.Attributes["key"].Value = strKey;
-                newChild.Attributes["value"].Value = strValue;
+                XmlElement newChild = xmlDoc.CreateElement("add");
+                newChild.SetAttribute("key", strKey);
+                newChild.SetAttribute("value", strValue);
 
                 xndoc.AppendChild(newChild);
             }

@@ -565,8 +565,7 @@ namespace ElveZo
 
         /// <summary>
         /// Loads an appSettings file for writing, creating it (and its folder) first when it does
-        /// not exist: SetReader adds a key by copying the first entry of appSettings, so a new
-        /// file starts with one entry.
+        /// not exist, with one entry.
         /// </summary>
         internal static SetReader OpenConfigForWriting(string path)
         {
