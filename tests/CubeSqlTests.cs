@@ -158,6 +158,27 @@ public class CubeSqlTests : IDisposable
         CubeSQL.VMClose(db, vm);
     }
 
+    DbCommand ServerCommand(string sql)
+    {
+        var cmd = (DbCommand)Activator.CreateInstance(typeof(CubeSqlConnection).Assembly.GetType("ElveZo.CubeSqlCommand"), sql);
+        cmd.Connection = ServerController(db).dbConnection;
+        return cmd;
+    }
+
+    // CubeSqlCommand.ExecuteScalar frees the cursor it read, so the server's first cursor slot is
+    // free again afterwards.
+    [Fact]
+    public void ScalarFreesItsCursor()
+    {
+        Assert.Equal(0, CubeSQL.Execute(db, "INSERT INTO sound (filename) VALUES ('Rain.wav');"));
+        CubeSQL.Commit(db);
+        DbCommand cmd = ServerCommand("SELECT filename FROM sound;");
+        Assert.Equal("Rain.wav", cmd.ExecuteScalar());
+        int cur = CubeSQL.Select(db, "SELECT 1;");
+        Assert.Equal(0, cur);
+        CubeSQL.CursorFree(db, cur);
+    }
+
     // What ExecuteNonQuery and ExecuteReader log when a statement fails: the server's message.
     [Fact]
     public void BadStatementGivesTheServersError()

@@ -259,6 +259,7 @@ namespace ElveZo
             // The column type decides how the string is converted; codes not listed fall through
             // to the raw string.
             int columnType = CubeSQL.CursorColumntype(_dbConnection.SqlDB, cursor, 1);
+            CubeSQL.CursorFree(_dbConnection.SqlDB, cursor);
 
             switch (columnType)
             {
