@@ -179,6 +179,24 @@ public class CubeSqlTests : IDisposable
         CubeSQL.CursorFree(db, cur);
     }
 
+    // CubeSqlAdapter.Fill frees the cursor it read, for a server command as for plain SQL.
+    [Fact]
+    public void FillFreesItsCursor()
+    {
+        Assert.Equal(0, CubeSQL.Execute(db, "INSERT INTO sound (filename) VALUES ('Rain.wav');"));
+        CubeSQL.Commit(db);
+        foreach (string sql in new[] { "SELECT filename FROM sound;", "SHOW DATABASES;", "PRAGMA table_info(sound);" })
+        {
+            Type type = typeof(CubeSqlConnection).Assembly.GetType("ElveZo.CubeSqlAdapter");
+            object adapter = Activator.CreateInstance(type, ServerCommand(sql));
+            var args = new object[] { new DataTable() };
+            Assert.True((int)type.GetMethod("Fill", new[] { typeof(DataTable).MakeByRefType() }).Invoke(adapter, args) > 0);
+            int cur = CubeSQL.Select(db, "SELECT 1;");
+            Assert.Equal(0, cur);
+            CubeSQL.CursorFree(db, cur);
+        }
+    }
+
     // What ExecuteNonQuery and ExecuteReader log when a statement fails: the server's message.
     [Fact]
     public void BadStatementGivesTheServersError()

@@ -100,6 +100,7 @@ namespace ElveZo {
 
                         dataTable.LoadDataRow(buffer2, true);
                     }
+                    CubeSQL.CursorFree(_connection.SqlDB, iBuffer);
                 } else if (SelectCommand.CommandText.ToUpper().StartsWith("PRAGMA")) {
                     iBuffer = CubeSQL.Select(_connection.SqlDB, SelectCommand.CommandText);
                     if (iBuffer < 0) {
@@ -121,6 +122,7 @@ namespace ElveZo {
 
                         dataTable.LoadDataRow(buffer2, true);
                     }
+                    CubeSQL.CursorFree(_connection.SqlDB, iBuffer);
 
                 } else if (_connection.State == ConnectionState.Closed) {
                     _connection.Open();
@@ -145,6 +147,7 @@ namespace ElveZo {
 
                         dataTable.LoadDataRow(buffer2, true);
                     }
+                    CubeSQL.CursorFree(_connection.SqlDB, iBuffer);
                     _connection.Close();
                 } else {
                     iBuffer = CubeSQL.Select(_connection.SqlDB, SelectCommand.CommandText);
@@ -166,6 +169,7 @@ namespace ElveZo {
                         }
                         dataTable.LoadDataRow(buffer2, true);
                     }
+                    CubeSQL.CursorFree(_connection.SqlDB, iBuffer);
                 }
 
             } catch (Exception ex) {
