@@ -101,15 +101,15 @@ namespace ElveZo.Chunks.Writers
                 {
 					using (wav = new WaveStreamReader(fName))
 					{
-						// Files with format tag 3 (IEEE float) are always refused; the message is
-						// logged only when bits per sample is below 32.
+						// Files with format tag 3 (IEEE float) are refused, with a logged message,
+						// only when bits per sample is below 32.
 						if (wav.FormatTag == 3) // WAVE_FORMAT_IEEE_FLOAT
 						{
 							if (wav.BitsPerSample < 32)
 							{
 								Utils.LogWrite(LogEventType.Error, $"ProcessingPerFileFinished: {fName}\twrong bits per sample={wav.BitsPerSample} for FormatTag=3 (IEEE floating-point)");
+								return false;
 							}
-							return false;
 						}
 						n = wav.chunkList.Count;
 						this.wav = Utils.WaveHeaderFill(wav);
