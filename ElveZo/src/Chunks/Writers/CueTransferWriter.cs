@@ -696,9 +696,9 @@ namespace ElveZo.Chunks.Writers
                             foreach (Chunk chunk in wav.chunkList)
                             {
                                 // The fmt chunk is written by WaveHeaderdWrite, and the cue, LIST
-                                // and smpl chunks are written again from the new values after the
-                                // loop, so the old copies are dropped here.
-                                if (chunk.signature.ToLower().CompareTo("cue ") == 0 || chunk.signature.ToLower().CompareTo("list") == 0 || chunk.signature.ToLower().CompareTo("smpl") == 0 || chunk.signature.ToLower().CompareTo("fmt ") == 0)
+                                // and (when a new one is given) smpl chunks are written again from
+                                // the new values after the loop, so the old copies are dropped here.
+                                if (chunk.signature.ToLower().CompareTo("cue ") == 0 || chunk.signature.ToLower().CompareTo("list") == 0 || (chunk.signature.ToLower().CompareTo("smpl") == 0 && smplChunk != null) || chunk.signature.ToLower().CompareTo("fmt ") == 0)
                                 {
                                     continue;
                                 }
@@ -741,8 +741,8 @@ namespace ElveZo.Chunks.Writers
 
                             wav.Close();
                             wav = null;
-                            // A sampler chunk of 36 bytes or less is not written; any old smpl
-                            // chunk was already dropped in the loop above.
+                            // A sampler chunk of 36 bytes or less is not written; when one is
+                            // given, the old smpl chunk was already dropped in the loop above.
                             if (smplChunk != null && smplChunk.len > 36)
                             {
                                 smplChunk.Align(align);
