@@ -695,10 +695,10 @@ namespace ElveZo.Chunks.Writers
 
                             foreach (Chunk chunk in wav.chunkList)
                             {
-                                // The fmt chunk is written by WaveHeaderdWrite, and the cue, LIST
-                                // and (when a new one is given) smpl chunks are written again from
+                                // The fmt chunk is written by WaveHeaderdWrite, and the LIST and
+                                // (when a new one is given) cue and smpl chunks are written again from
                                 // the new values after the loop, so the old copies are dropped here.
-                                if (chunk.signature.ToLower().CompareTo("cue ") == 0 || chunk.signature.ToLower().CompareTo("list") == 0 || (chunk.signature.ToLower().CompareTo("smpl") == 0 && smplChunk != null) || chunk.signature.ToLower().CompareTo("fmt ") == 0)
+                                if ((chunk.signature.ToLower().CompareTo("cue ") == 0 && cueChunk != null) || chunk.signature.ToLower().CompareTo("list") == 0 || (chunk.signature.ToLower().CompareTo("smpl") == 0 && smplChunk != null) || chunk.signature.ToLower().CompareTo("fmt ") == 0)
                                 {
                                     continue;
                                 }
