@@ -1020,35 +1020,38 @@ namespace ElveZo.Chunks.Writers
 
                     }
 
-                    // listChunk is used here without a null check, so the AIFF rebuild relies on
-                    // the caller passing a LIST chunk along with the cue chunk.
-                    int len4 = listChunk.len;
-                    // An odd chunk length is rounded up to even and followed by one zero pad byte;
-                    // for example a length of 37 is written as 38 plus a single 0 byte.
-                    int pad = len4 % 2;
-
-                    if (pad != 0)
+                    // The LIST chunk written is the one given or, without one, the file's own;
+                    // with neither, none is written.
+                    if (this.isListExist)
                     {
-                        len4++;
-                    }
+                        int len4 = lst.len;
+                        // An odd chunk length is rounded up to even and followed by one zero pad byte;
+                        // for example a length of 37 is written as 38 plus a single 0 byte.
+                        int pad = len4 % 2;
 
-                    /*
-                     *  Info Chunks 
-                     */
+                        if (pad != 0)
+                        {
+                            len4++;
+                        }
 
-                    StringBuilder sb3 = new StringBuilder(listChunk.signature);
-                    for (int i = 0; i < 4; i++)
-                    {
-                        writer.Write(Convert.ToByte(sb3[i]));
-                    }
+                        /*
+                         *  Info Chunks 
+                         */
 
-                    writer.Write(Endian.SwapUInt32((UInt32)len4));
-                    writer.Write(listChunk.data);
+                        StringBuilder sb3 = new StringBuilder(lst.signature);
+                        for (int i = 0; i < 4; i++)
+                        {
+                            writer.Write(Convert.ToByte(sb3[i]));
+                        }
 
-                    if (pad != 0)
-                    {
-                        byte nul = 0;
-                        writer.Write(nul);
+                        writer.Write(Endian.SwapUInt32((UInt32)len4));
+                        writer.Write(lst.data);
+
+                        if (pad != 0)
+                        {
+                            byte nul = 0;
+                            writer.Write(nul);
+                        }
                     }
 
                     /*
