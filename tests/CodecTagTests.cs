@@ -104,5 +104,25 @@ namespace ElveZo.Tests
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void Write_DowngradeKeepsVersion4YearAsTyer()
+        {
+            FramesManager.InstallFrames();
+            string path = MakeWave();
+            try
+            {
+                ID3v2 tag = Tag(4, "Rain");
+                tag.Frames.Add(new AHD.ID3.Frames.TextFrame("TDRC", "Recording time") { Text = "1999" });
+                ID3v2 read = Write(path, tag);
+                Assert.Contains(read.Frames, f => f is AHD.ID3.Frames.TextFrame && ((AHD.ID3.Frames.TextFrame)f).Text == "1999");
+                // A 2.3 tag holds the year in TYER.
+                Assert.Contains("TYER", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
     }
 }

@@ -627,10 +627,10 @@ namespace ElveZo.Chunks.Writers
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
-                    else if (ID.CompareTo("TYER") == 0)
+                    else if (ID.CompareTo("TDRC") == 0)
                     {
-                        string id = "TDRC";
-                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id, framesV4[id].Name);
+                        string id = "TYER";
+                        AHD.ID3.Frames.TextFrame tFrame = new AHD.ID3.Frames.TextFrame(id, framesV3[id].Name);
                         tFrame.Text = ((AHD.ID3.Frames.TextFrame)frame).Text;
                         mID3v2.Frames.Add(tFrame);
                     }
@@ -676,7 +676,7 @@ namespace ElveZo.Chunks.Writers
                      *   TIT3 [#TIT3 Subtitle/Description refinement]
                      *   TPUB [#TPUB Publisher]
                      *   TCOM [#TCOM Composer]
-                     *   TYER is stored as TDRC
+                     *   TDRC is stored as TYER
                      */
                 }
                 else if (framesV4[ID] is AHD.ID3.Frames.AttachedPictureFrame)
