@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using AHD.ID3;
 using AHD.ID3.Types;
 using ElveZo.Chunks.Writers;
@@ -123,6 +124,24 @@ namespace ElveZo.Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void R64mToBytes_GivesFirstMarkerEntry()
+        {
+            byte[] body = new byte[640];
+            for (int i = 0; i < body.Length; i++)
+                body[i] = (byte)(i * 7 + 1);
+            Type type = typeof(ElveZo.Chunks.Chunk).Assembly.GetType("ElveZo.Chunks.r64mChunk");
+            object r64m = Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
+                null, new object[] { new ElveZo.Chunks.Chunk(0, "r64m", body) }, null);
+            byte[] bytes = (byte[])type.GetMethod("ToBytes").Invoke(r64m, null);
+            Assert.Equal(body.Take(320).ToArray(), bytes);
+            // A body shorter than one entry is copied and the rest left zero.
+            object shortR64m = Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
+                null, new object[] { new ElveZo.Chunks.Chunk(0, "r64m", body.Take(100).ToArray()) }, null);
+            bytes = (byte[])type.GetMethod("ToBytes").Invoke(shortR64m, null);
+            Assert.Equal(body.Take(100).Concat(new byte[220]).ToArray(), bytes);
         }
     }
 }

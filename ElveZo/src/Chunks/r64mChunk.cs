@@ -66,16 +66,16 @@ namespace ElveZo.Chunks
 		}
 
 		///<summary>
-		///Convert to bytes.
+		///Convert to bytes: the first 320-byte marker entry of the chunk body, zero-filled past its end.
 		///</summary>
 		public byte[] ToBytes()
 		{
 			byte[] array = new byte[320];
-			GCHandle handle = GCHandle.Alloc(this, GCHandleType.Pinned);
+			GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
 
 			try
 			{
-				Marshal.Copy(handle.AddrOfPinnedObject(), array, 0, array.Length);
+				Marshal.Copy(handle.AddrOfPinnedObject(), array, 0, Math.Min(data.Length, array.Length));
 				return array;
 			}
 			finally
