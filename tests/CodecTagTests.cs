@@ -143,5 +143,20 @@ namespace ElveZo.Tests
             bytes = (byte[])type.GetMethod("ToBytes").Invoke(shortR64m, null);
             Assert.Equal(body.Take(100).Concat(new byte[220]).ToArray(), bytes);
         }
+
+        [Fact]
+        public void R64mToStruct_ReadsFieldsAfterThe256ByteLabel()
+        {
+            byte[] entry = new byte[320];
+            for (int i = 0; i < entry.Length; i++)
+                entry[i] = (byte)(i * 7 + 1);
+            Type type = typeof(ElveZo.Chunks.Chunk).Assembly.GetType("ElveZo.Chunks.r64mChunk");
+            object r64m = Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
+                null, new object[] { new ElveZo.Chunks.Chunk(0, "r64m", entry) }, null);
+            object marker = type.GetMethod("ToStruct").Invoke(r64m, new object[] { entry });
+            var vendor = (ElveZo.Chunks._Guid)marker.GetType().GetField("vendorAndProduct").GetValue(marker);
+            // Parse reads the vendor and product GUID after 7 fields, the 256-byte label and the label chunk id.
+            Assert.Equal(BitConverter.ToUInt32(entry, 288), vendor.data1);
+        }
     }
 }

@@ -33,7 +33,7 @@ namespace ElveZo.Chunks
 			public unsafe fixed byte byteOffsetHigh[4];											// Most Significant Word => highest 32-bit value
 			public unsafe fixed byte intraSmplOffsetHigh[4];
 			public unsafe fixed byte intraSmplOffsetLow[4];
-			public unsafe fixed byte labelText[4];
+			public unsafe fixed byte labelText[256];
 			public unsafe fixed byte lablChunkIdentifier[4];
 			public _Guid vendorAndProduct;														// Manuf_And_Product_ID field of the marker
 			public unsafe fixed byte userData1[4];
