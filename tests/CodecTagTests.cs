@@ -126,37 +126,23 @@ namespace ElveZo.Tests
             }
         }
 
+        // ToBytes gives the first 320-byte marker entry of the body (zeros past a short one), and
+        // ToStruct reads the fields after the 256-byte label as Parse does.
         [Fact]
-        public void R64mToBytes_GivesFirstMarkerEntry()
+        public void R64mEntryBytesAndFields()
         {
             byte[] body = new byte[640];
             for (int i = 0; i < body.Length; i++)
                 body[i] = (byte)(i * 7 + 1);
             Type type = typeof(ElveZo.Chunks.Chunk).Assembly.GetType("ElveZo.Chunks.r64mChunk");
-            object r64m = Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
-                null, new object[] { new ElveZo.Chunks.Chunk(0, "r64m", body) }, null);
-            byte[] bytes = (byte[])type.GetMethod("ToBytes").Invoke(r64m, null);
+            Func<byte[], object> r64m = data => Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
+                null, new object[] { new ElveZo.Chunks.Chunk(0, "r64m", data) }, null);
+            byte[] bytes = (byte[])type.GetMethod("ToBytes").Invoke(r64m(body), null);
             Assert.Equal(body.Take(320).ToArray(), bytes);
-            // A body shorter than one entry is copied and the rest left zero.
-            object shortR64m = Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
-                null, new object[] { new ElveZo.Chunks.Chunk(0, "r64m", body.Take(100).ToArray()) }, null);
-            bytes = (byte[])type.GetMethod("ToBytes").Invoke(shortR64m, null);
-            Assert.Equal(body.Take(100).Concat(new byte[220]).ToArray(), bytes);
-        }
-
-        [Fact]
-        public void R64mToStruct_ReadsFieldsAfterThe256ByteLabel()
-        {
-            byte[] entry = new byte[320];
-            for (int i = 0; i < entry.Length; i++)
-                entry[i] = (byte)(i * 7 + 1);
-            Type type = typeof(ElveZo.Chunks.Chunk).Assembly.GetType("ElveZo.Chunks.r64mChunk");
-            object r64m = Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public,
-                null, new object[] { new ElveZo.Chunks.Chunk(0, "r64m", entry) }, null);
-            object marker = type.GetMethod("ToStruct").Invoke(r64m, new object[] { entry });
+            Assert.Equal(body.Take(100).Concat(new byte[220]).ToArray(), (byte[])type.GetMethod("ToBytes").Invoke(r64m(body.Take(100).ToArray()), null));
+            object marker = type.GetMethod("ToStruct").Invoke(r64m(body), new object[] { bytes });
             var vendor = (ElveZo.Chunks._Guid)marker.GetType().GetField("vendorAndProduct").GetValue(marker);
-            // Parse reads the vendor and product GUID after 7 fields, the 256-byte label and the label chunk id.
-            Assert.Equal(BitConverter.ToUInt32(entry, 288), vendor.data1);
+            Assert.Equal(BitConverter.ToUInt32(body, 288), vendor.data1);
         }
     }
 }
